@@ -1,0 +1,49 @@
+using System.Data;
+using CyviVia.ManagementSuite.Database;
+
+namespace CyviVia.ManagementSuite.Data
+{
+    public enum DBLoadSaveLevel
+    {
+        ExportableOnly = 0,
+        /// <summary>
+        /// Shares the value 0 with ExportableOnly, so the two levels cannot be told apart at
+        /// runtime.
+        /// </summary>
+        BaseClassOnly = 0,
+        DerivedClass = 1,
+        OneToManyRelationships = 2,
+        Everything = 3,
+    }
+
+    public interface DBSaveable
+    {
+        /// <summary>
+        /// Implementations in this library treat an ID of 0 or below as an unsaved row.
+        /// </summary>
+        int ID { get; set; }
+        string TableName { get; }
+        string IDColumnName { get; }
+        void OnLoadFromDB(RowHelper rh, DBLoadSaveLevel whatToLoad);
+    }
+
+    public interface DBSaveable2 : DBSaveable
+    {
+        /// <summary>
+        /// The default saves everything, including derived data and one-to-many relationships.
+        /// </summary>
+        void OnSaveToDB(DBLoadSaveLevel whatToSave = DBLoadSaveLevel.Everything);
+    }
+
+    public interface DBUniqueName
+    {
+        string Name { get; set; }
+        /// <summary>
+        /// Looks for another object with the same Name for duplicate checks. Its result when none
+        /// exists is up to the implementation.
+        /// </summary>
+        DBUniqueName TryFindDuplicate();
+    }
+
+    public delegate DataTable DataTableGetterDelegate(NameValueList parameters);
+}

@@ -1,0 +1,116 @@
+using System;
+using Microsoft.Win32;
+using System.IO;
+using System.Reflection;
+using System.Management;
+using CyviVia.ManagementSuite.Data;
+
+namespace CyviVia.Provisioning.Business
+{
+	/// <summary>
+	/// Resolves the product's folders from the setup path held by DB; every folder property below
+	/// ends with a directory separator so callers can append file names directly.
+	/// </summary>
+	public class InstallInfo
+	{
+        // do not change these to reflect INSTALLDIR changes in the setup projects.
+        private const string ldmsRegPath = @"Software\CyviVia\ManagementSuite\Setup";
+        /// <summary>
+        /// The key names stay fixed even when the installer's target folder changes, because they
+        /// are read by name, not derived from the folder.
+        /// </summary>
+        private const string ldsmRegPath = @"Software\CyviVia\ServerManager\Setup";
+        private const string regKeyForPath = "LdmainPath";
+
+	    private const string ldlogonDir			= @"ldlogon";
+	    private const string cacheDir			= @"cache";
+        private const string provConfigDir		= @"ldlogon\Provisioning\config";
+        /// <summary>
+        /// Folder name under the cache folder; also exposed on its own through
+        /// ProvisioningContentServerAndCoreDownloadDirectory.
+        /// </summary>
+        private const string provContentServerAndCoreDownloadDirectory = @"provisioning88";
+
+        private static string _ldmainPath = string.Empty;
+
+        public static string InstallPath
+        {
+            get
+            {
+                return DB.SetupPath;
+            }
+        }
+        public static string LDLogonPath
+        {
+            get
+            {
+                string logonPath = 
+                    Path.Combine(InstallPath, ldlogonDir) + Path.DirectorySeparatorChar;
+                return logonPath;
+            }
+        }
+        public static string CachePath
+        {
+            get
+            {
+                string cachPath = 
+                    Path.Combine(InstallPath, cacheDir) + Path.DirectorySeparatorChar;
+                return cachPath;
+            }
+        }
+        public static string ProvConfigPath
+        {
+            get
+            {
+                string cachPath = 
+                    Path.Combine(InstallPath, provConfigDir) + Path.DirectorySeparatorChar;
+                return cachPath;
+            }
+        }
+        public static string ProvCachePath
+        {
+            get
+            {
+                // Two nested Combine calls give InstallPath\cache\provisioning88 plus a trailing
+                // separator.
+                string cachPath = 
+                    Path.Combine(Path.Combine(InstallPath, cacheDir), provContentServerAndCoreDownloadDirectory) + 
+					Path.DirectorySeparatorChar;
+				return cachPath;
+            }
+        }
+
+		public static string ProvisioningContentServerAndCoreDownloadDirectory
+		{
+			get
+			{
+				return provContentServerAndCoreDownloadDirectory;
+			}
+		}
+
+        private static string CodebaseToPath( string codebase )
+        {
+            codebase = codebase.Replace('/', Path.DirectorySeparatorChar);
+            int i = codebase.IndexOf(":") + 1;
+            while(codebase[i] == Path.DirectorySeparatorChar) 
+            {
+                i++;
+            }
+            return codebase.Substring( i );
+        }
+
+        public static string GetCurrentAssemblyPath()
+        {
+            Assembly thisAssembly = Assembly.GetExecutingAssembly();
+            if( thisAssembly == null )
+            {
+                return string.Empty;
+            }
+
+            // CodeBase is a URI, not a file path, so it has to be converted before
+            // GetDirectoryName can use it.
+            string assemblyPath = CodebaseToPath( thisAssembly.GetName().CodeBase );
+            return Path.GetDirectoryName( assemblyPath );
+        }
+	}
+}
