@@ -1,0 +1,192 @@
+// Stand-in for the core database's SQL Server: PostgreSQL, reached through Npgsql, takes its place.
+// This file opens the connection and rewrites the few SQL Server forms that no PostgreSQL function
+// can give (WITH(NOLOCK), TOP n, [bracketed] names, DELETE without FROM, @@IDENTITY, the `?`
+// placeholders); the functions that SQL Server has and PostgreSQL lacks are in functions.sql.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Text;
+using System.Text.RegularExpressions;
+using Npgsql;
+using NpgsqlTypes;
+
+namespace Stubs.SqlServer
+{
+    public static class SqlServerOnPostgres
+    {
+        /// <summary>Opens a connection; the connection string is Npgsql's (Host=...;Database=...).</summary>
+        public static DbConnection Open(string connectionString)
+        {
+            var conn = new NpgsqlConnection(connectionString);
+            conn.Open();
+            return conn;
+        }
+
+        public static DbDataAdapter NewAdapter(DbCommand select)
+        {
+            return new NpgsqlDataAdapter((NpgsqlCommand)select);
+        }
+
+        /// <summary>A command for the given SQL Server text with its `?` placeholders bound, in order, to args.</summary>
+        public static DbCommand Command(DbConnection conn, DbTransaction tx, string sql, IList<object> args, int timeoutSeconds)
+        {
+            var cmd = new NpgsqlCommand(Rewrite(sql), (NpgsqlConnection)conn, (NpgsqlTransaction)tx);
+            if (timeoutSeconds > 0)
+                cmd.CommandTimeout = timeoutSeconds;
+            int n = 0;
+            foreach (object a in args ?? new object[0])
+                cmd.Parameters.Add(Parameter("p" + n++, a));
+            return cmd;
+        }
+
+        static NpgsqlParameter Parameter(string name, object value)
+        {
+            if (value == null || value == DBNull.Value)
+                return new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = DBNull.Value };
+            if (value is Enum)
+                value = Convert.ToInt32(value);
+            if (value is bool)
+                return new NpgsqlParameter(name, NpgsqlDbType.Integer) { Value = (bool)value ? 1 : 0 };
+            if (value is string || value is char || value is Guid)
+                // Sent untyped, as SQL Server converts a string to the type of what it is compared with.
+                return new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value.ToString() };
+            if (value is DateTime)
+                return new NpgsqlParameter(name, NpgsqlDbType.Timestamp) { Value = value };
+            if (value is uint || value is long || value is ulong)
+                return new NpgsqlParameter(name, NpgsqlDbType.Bigint) { Value = Convert.ToInt64(value) };
+            if (value is byte || value is sbyte || value is short || value is ushort)
+                return new NpgsqlParameter(name, NpgsqlDbType.Integer) { Value = Convert.ToInt32(value) };
+            return new NpgsqlParameter(name, value);
+        }
+
+        static readonly Regex NoLock = new Regex(@"\s*\bWITH\s*\(\s*NOLOCK\s*\)|\s*\(\s*NOLOCK\s*\)", RegexOptions.IgnoreCase);
+        static readonly Regex Top = new Regex(@"^TOP\s*(\(\s*(\d+|@p\d+)\s*\)|(\d+|@p\d+))\s*", RegexOptions.IgnoreCase);
+        static readonly Regex DeleteNoFrom = new Regex(@"^(DELETE)\s+(?!FROM\b)", RegexOptions.IgnoreCase);
+        static readonly Regex Identity = new Regex(@"@@IDENTITY|SCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase);
+        static readonly Regex NVarChar = new Regex(@"\bN(VARCHAR|CHAR|TEXT)\s*\(\s*MAX\s*\)|\bN(VARCHAR|CHAR|TEXT)\b|\bVARCHAR\s*\(\s*MAX\s*\)|\bDATETIME\b", RegexOptions.IgnoreCase);
+
+        /// <summary>Rewrites SQL Server text for PostgreSQL, leaving string literals as they are.</summary>
+        public static string Rewrite(string sql)
+        {
+            // Split into code and quoted pieces; only code pieces are rewritten.
+            var code = new StringBuilder();
+            var quoted = new List<string>();
+            int p = 0, n = 0;
+            while (p < sql.Length)
+            {
+                char c = sql[p];
+                if (c == '\'' || c == '"')
+                {
+                    int e = p + 1;
+                    while (e < sql.Length && (sql[e] != c || (e + 1 < sql.Length && sql[e + 1] == c && ++e > 0)))
+                        e++;
+                    string q = sql.Substring(p, Math.Min(e + 1, sql.Length) - p);
+                    // A "quoted" name is folded as PostgreSQL folds plain names: SQL Server's are caseless.
+                    quoted.Add(c == '"' ? q.ToLowerInvariant() : q);
+                    code.Append('\u0001').Append(quoted.Count - 1).Append('\u0002');
+                    p = e + 1;
+                }
+                else if (c == '[')
+                {
+                    int e = sql.IndexOf(']', p);
+                    if (e < 0) e = sql.Length;
+                    code.Append(sql, p + 1, e - p - 1);
+                    p = e + 1;
+                }
+                else if (c == '?')
+                {
+                    code.Append("@p").Append(n++);
+                    p++;
+                }
+                else
+                {
+                    code.Append(c);
+                    p++;
+                }
+            }
+            string s = code.ToString();
+            s = NoLock.Replace(s, "");
+            s = Identity.Replace(s, "at_at_identity()");
+            s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"
+                : m.Value.ToUpperInvariant().Contains("MAX") ? "text" : m.Value.Substring(1));
+            s = RewriteStatements(s);
+            return Regex.Replace(s, "\u0001(\\d+)\u0002", m => quoted[int.Parse(m.Groups[1].Value)]);
+        }
+
+        // Walks the text by parenthesis depth: moves TOP n of each SELECT to a LIMIT at the end of
+        // that SELECT, and puts FROM after a DELETE that lacks it.
+        static string RewriteStatements(string s)
+        {
+            var sb = new StringBuilder();
+            var pending = new Stack<KeyValuePair<int, string>>(); // depth -> LIMIT to add
+            int depth = 0;
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                bool wordStart = i == 0 || !(char.IsLetterOrDigit(s[i - 1]) || s[i - 1] == '_' || s[i - 1] == '@');
+                if (wordStart && IsWord(s, i, "SELECT"))
+                {
+                    sb.Append(s, i, 6);
+                    i += 6;
+                    int j = i;
+                    while (j < s.Length && char.IsWhiteSpace(s[j])) j++;
+                    string distinct = "";
+                    if (IsWord(s, j, "DISTINCT"))
+                    {
+                        distinct = " DISTINCT";
+                        j += 8;
+                        while (j < s.Length && char.IsWhiteSpace(s[j])) j++;
+                    }
+                    Match m = Top.Match(s.Substring(j));
+                    if (m.Success)
+                    {
+                        string count = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+                        pending.Push(new KeyValuePair<int, string>(depth, " LIMIT " + count));
+                        sb.Append(distinct).Append(' ');
+                        i = j + m.Length - 1;
+                    }
+                    else
+                        i--;
+                    continue;
+                }
+                if (wordStart && IsWord(s, i, "DELETE"))
+                {
+                    Match m = DeleteNoFrom.Match(s.Substring(i));
+                    if (m.Success)
+                    {
+                        sb.Append("DELETE FROM ");
+                        i += m.Length - 1;
+                        continue;
+                    }
+                }
+                if (c == '(')
+                    depth++;
+                else if (c == ')' || c == ';')
+                {
+                    CloseLimits(sb, pending, c == ')' ? depth : depth);
+                    if (c == ')') depth--;
+                }
+                else if (wordStart && (IsWord(s, i, "UNION") || IsWord(s, i, "EXCEPT") || IsWord(s, i, "INTERSECT")))
+                    CloseLimits(sb, pending, depth);
+                sb.Append(c);
+            }
+            CloseLimits(sb, pending, 0);
+            return sb.ToString();
+        }
+
+        static void CloseLimits(StringBuilder sb, Stack<KeyValuePair<int, string>> pending, int depth)
+        {
+            while (pending.Count > 0 && pending.Peek().Key >= depth)
+                sb.Append(pending.Pop().Value).Append(' ');
+        }
+
+        static bool IsWord(string s, int i, string w)
+        {
+            if (i + w.Length > s.Length || string.Compare(s, i, w, 0, w.Length, StringComparison.OrdinalIgnoreCase) != 0)
+                return false;
+            int e = i + w.Length;
+            return e == s.Length || !(char.IsLetterOrDigit(s[e]) || s[e] == '_');
+        }
+    }
+}

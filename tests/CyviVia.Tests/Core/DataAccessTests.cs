@@ -1,0 +1,49 @@
+using System;
+using System.Data;
+using CyviVia.DataServices;
+using CyviVia.ManagementSuite.Database;
+using Xunit;
+
+namespace CyviVia.Tests.Core
+{
+    // Against the PostgreSQL database that test.sh sets up; the connection string comes from the registry.
+    public class DataAccessTests
+    {
+        [Fact]
+        public void RowInsertedThroughDataServicesIsReadBackByItsNewIdn()
+        {
+            string name = "user-" + Guid.NewGuid();
+            using (IDatabase db = DBProvider.GetDatabaseInstance())
+            {
+                int id = db.ExecuteInsert("ConsoleUser", new[] { "UserName" }, new object[] { name });
+                Assert.True(id > 0);
+                DataRow row = db.ExecuteRow("SELECT UserName FROM ConsoleUser WHERE ConsoleUser_Idn = ?", id);
+                Assert.Equal(name, row["UserName"]);
+                Assert.Equal(1, db.ExecuteUpdate("ConsoleUser", new[] { "UserName" }, new object[] { name + "x" }, id));
+                Assert.Equal(name + "x", db.ExecuteScalar("SELECT UserName FROM ConsoleUser WHERE ConsoleUser_Idn = ?", id));
+            }
+        }
+
+        [Fact]
+        public void ScalarTakesALeadingDefaultBeyondThePlaceholders()
+        {
+            CyviViaDatabase db = DBCache.db;
+            Assert.Equal(-1, db.ExecuteScalarP("SELECT ConsoleUser_Idn FROM ConsoleUser WHERE UserName = ?", -1, "nobody-" + Guid.NewGuid()));
+            int id = db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, "CORE\\Someone-" + id0);
+            // SQL Server's forms in the given SQL run as written, and names compare without case.
+            Assert.Equal(id, db.ExecuteScalarP("SELECT TOP 1 ConsoleUser_Idn FROM ConsoleUser WITH(NOLOCK) WHERE UserName = ? ORDER BY ConsoleUser_Idn", "core\\someone-" + id0));
+        }
+
+        static readonly string id0 = Guid.NewGuid().ToString("N");
+
+        [Fact]
+        public void KeyValueSettingsAreKeptAndAMissingKeyThrows()
+        {
+            IKeyValue kv = DBProvider.GetKeyValueInstance();
+            kv.SetIntValue("Tests", "Answer", 41);
+            kv.SetIntValue("Tests", "Answer", 42);
+            Assert.Equal(42, kv.GetIntValue("tests", "ANSWER"));
+            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => kv.GetStringValue("Tests", "Never-" + id0));
+        }
+    }
+}
