@@ -24,3 +24,33 @@ CREATE TABLE ConsoleUser (
   ConsoleUser_Idn serial PRIMARY KEY,
   UserName citext NOT NULL
 );
+
+-- Devices: tables that most parts read. A part that needs more columns adds them in its own
+-- db/<part>.sql with ALTER TABLE ... ADD COLUMN IF NOT EXISTS.
+CREATE TABLE Computer (
+  Computer_Idn serial PRIMARY KEY,
+  DeviceId citext,
+  DeviceName citext,
+  DisplayName citext,
+  Type citext
+);
+
+CREATE TABLE TCP (
+  TCP_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL,
+  Address citext,
+  HostName citext
+);
+
+CREATE TABLE CompSystem (
+  CompSystem_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL,
+  AgentlessInstall int
+);
+
+CREATE TABLE Operating_System (
+  Operating_System_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL,
+  OSType citext,
+  Version citext
+);
