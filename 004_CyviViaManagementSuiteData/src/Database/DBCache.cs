@@ -73,7 +73,7 @@ namespace CyviVia.ManagementSuite.Database
     /// <summary>
     /// The thread's database and the data cached per console user, per core and per connection.
     /// </summary>
-    public class DBCache
+    public partial class DBCache
     {
         static readonly Dictionary<string, DataCache> _userData = new Dictionary<string, DataCache>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, DataCache> _connectionData = new Dictionary<string, DataCache>();
