@@ -57,7 +57,7 @@ namespace CyviVia.AlertManager.Data
 		/// <returns></returns>
 		protected override string[] RuleColumns()
 		{
-			return (new string[]{"AlertRulesets_Idn", "AlertNames_Idn", "AlertHandlers_Idn", "State", "OSType", "OSFamily", "Terminal"});
+			return (new string[]{"AlertRulesets_Idn", "AlertHandlerConfigs_Idn", "AlertHandlers_Idn", "State", "AlertId", "OSType", "OSFamily", "Terminal"});
 		}
 
 

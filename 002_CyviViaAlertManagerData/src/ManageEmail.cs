@@ -23,11 +23,11 @@ namespace CyviVia.AlertManager.Data
 
 		public DataTable GetEmailConfigList()
 		{
-			// The value 6 is written into the query template's {0}.
-			string sql = String.Format(SQLPackage.GetEmailConfigList(), 6);
+			// The value 6 is bound to the query's ?.
+			string sql = SQLPackage.GetEmailConfigList();
 			
 			using (CyviViaDatabase db = _provider.Database)
-				return db.ExecuteDataTable(sql);
+				return db.ExecuteDataTableP(sql, 6);
 		}
 
 		public DataTable GetEmailConfig(int emailId)

@@ -184,8 +184,8 @@ namespace CyviVia.AlertManager.Data
                         db.ExecuteNonQuery(SQLPackage.addMonitoredLog(),
                                            pathname,
                                            backuppath,
-                                           ruleID,
-                                           monitorwholefile);
+                                           monitorwholefile,
+                                           ruleID);
                     }
                 }
             }

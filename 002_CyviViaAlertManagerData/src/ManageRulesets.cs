@@ -276,7 +276,7 @@ namespace CyviVia.AlertManager.Data
 
 				using (IDatabase db = DBProvider.GetDatabaseInstance())
 				{
-					DataTable dt = db.ExecuteDataTable(GetRuleNamesSQL, state.ToString(), _currentLanguage.ToLower());
+					DataTable dt = db.ExecuteDataTable(String.Format(GetRuleNamesSQL, state, _currentLanguage.ToLower()), state.ToString(), _currentLanguage.ToLower());
 					ds.Tables.Add(dt);
 				}
 				return ds;
@@ -963,7 +963,8 @@ namespace CyviVia.AlertManager.Data
 					else if (typeDel.Equals("delete"))
 					{
 						strSQL = "UPDATE AlertLog SET Purge = ? WHERE AlertLog_Idn IN (?)";
-						db.ExecuteNonQuery(strSQL, 1, alertLogID);
+						foreach (string id in alertLogID.Split(','))
+							db.ExecuteNonQuery(strSQL, 1, Convert.ToInt32(id));
 					}
 					else if (typeDel.Equals("clear"))
 					{

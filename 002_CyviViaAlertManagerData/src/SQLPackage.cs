@@ -194,7 +194,7 @@ namespace CyviVia.AlertManager.Data
 			"DELETE FROM MonitorLogFileMap WHERE MonitorLogFile_Idn = ? AND MonitorLogFileRules_Idn = ?";
 		private static string _removeMonitoredLogRuleByRuleID =
 			"DELETE FROM MonitorLogFileMap WHERE MonitorLogFileRules_Idn = ?";
-		private static string _getHealthContributor = "SELECT ContributeToHealth FROM AlertNames, AlertRules WHERE AlertId = ? AND AlertNames.AlertNames_Idn = AlertRules.AlertNames_Idn AND AlertRules.AlertRulesets_Idn = ?";
+		private static string _getHealthContributor = "SELECT ContributeToHealth FROM AlertHealthContrib WHERE AlertId = ? AND AlertRulesets_Idn = ?";
 		private static string _getAlertHealthContrib = "SELECT * FROM ALERTHEALTHCONTRIB";
 		private static string _deleteAlertHealthContrib = "DELETE FROM ALERTHEALTHCONTRIB WHERE AlertRulesets_Idn = ?";
 		#endregion MonitorLogFile

@@ -89,7 +89,7 @@ namespace CyviVia.AlertManager.Data
                                                          "alerthandlerconfigs",
                                                          "alertactionfilters",
                                                          "monitorrules", 
-                                                         "monitorlogfilerule"};
+                                                         "monitorlogfilerules"};
 
             for (int i = 0; i < exportableTableNames.Length; i++)
                 if (string.Compare(tableName, exportableTableNames[i], true) == 0)

@@ -1,0 +1,231 @@
+using System;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Linq;
+using CyviVia.AlertManager.Business;
+using CyviVia.ManagementSuite.Data;
+using Xunit;
+
+namespace CyviVia.Tests.Part003
+{
+    // RSMgr keeps its ruleset type in statics: the tests that use it run one after another.
+    [CollectionDefinition("RSMgr")]
+    public class RSMgrCollection { }
+
+    [Collection("RSMgr")]
+    public class RulesetTests
+    {
+        readonly HybridDictionary dict = Db.Dictionary();
+
+        static string RulesFolder(string kind)
+        {
+            return Path.Combine(Path.Combine(DB.SetupPath, "LDLOGON"), kind + "rules");
+        }
+
+        /// <summary>An alert the alert service knows, with a handler and one of its configurations.</summary>
+        static void AlertWithHandler(out string alertId, out int handler, out int config)
+        {
+            alertId = Db.Unique("Alert.Disk");
+            Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU" }, alertId, "1234", "Disk space");
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, alertId, "Disk space", "ENU", alertId);
+            handler = Db.Insert("AlertHandlers", new[] { "Handler", "DisplayName", "CoreHandler", "UIControlType" }, Db.Unique("xmldoc"), "Write XML", 1, 0);
+            config = Db.Insert("AlertHandlerConfigs", new[] { "AlertHandlers_Idn", "DisplayName" }, handler, Db.Unique("to-file"));
+        }
+
+        static int[] Ids(ArrayList rulesets)
+        {
+            return rulesets.Cast<Ruleset>().Select(r => r.RulesetId).ToArray();
+        }
+
+        [Fact]
+        public void AlertRulesetIsCreatedListedExportedRenamedClonedAndDeleted()
+        {
+            RSMgr.Init(dict, "alert");
+            string name = Db.Unique("servers");
+            Ruleset rs = RSMgr.RS;
+            rs.RulesetName = name;
+            rs.RulesetDescription = "web servers";
+            Assert.True(rs.AddRuleset());
+            int id = rs.RulesetId;
+            Assert.Equal("internal." + id, AlertRuleset.GetRuleset(dict, id).RulesetInternalName);
+            Assert.Contains(id, Ids(rs.GetRulesets(0)));
+            Assert.Equal(id != 2, Ids(rs.GetRulesets(1)).Contains(id));   // ruleset 2 is never deployed
+
+            // The ruleset goes out as XML through alertrule2xml.exe, with its rules.
+            string alertId; int handler, config;
+            AlertWithHandler(out alertId, out handler, out config);
+            File.Delete(Path.Combine(RulesFolder("alert"), "alert.sig"));
+            Assert.True(new AlertRules(dict) { RulesetsId = id, RuleId = alertId, HandlerConfigsId = config, HandlersId = handler, States = "4" }.AddRule());
+            Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.sig")));
+            rs.RulesetName = name + "-renamed";
+            Assert.True(rs.UpdateRuleset(id));
+            string xml = Db.WaitForFile(Path.Combine(RulesFolder("alert"), "internal." + id + ".xml"), name + "-renamed");
+            Assert.Contains(name + "-renamed", xml);
+            Assert.Contains(alertId, xml);
+
+            rs.RulesetName = name + "-copy";
+            Assert.True(rs.CloneRuleset(id));
+            int copy = rs.RulesetId;
+            Assert.NotEqual(id, copy);
+            Assert.Equal(new[] { alertId }, rs.GetRules(copy).Cast<AlertRules>().Select(r => r.RuleId).ToArray());
+
+            rs.DeleteRuleSet(id);
+            Assert.DoesNotContain(id, Ids(rs.GetRulesets(0)));
+            Assert.DoesNotContain(id, Ids(rs.GetRulesets(1)));
+            Assert.Contains(copy, Ids(rs.GetRulesets(0)));
+        }
+
+        [Fact]
+        public void MonitorRulesetStartsWithEveryMonitorAndExportsThroughItsOwnProgram()
+        {
+            string monitorId = Db.Unique("Mon.Cpu");
+            Db.Insert("MonitorNames", new[] { "MonitorId", "MonitorType", "ENU" }, monitorId, "01", "Processor");
+            RSMgr.Init(dict, "monitor");
+            File.Delete(Path.Combine(RulesFolder("monitor"), "monitor.sig"));
+            Ruleset rs = RSMgr.RS;
+            rs.RulesetName = Db.Unique("monitors");
+            Assert.True(rs.AddRuleset());
+
+            MonitorRules rule = rs.GetRules(rs.RulesetId).Cast<MonitorRules>().Single(r => r.RuleId == monitorId);
+            Assert.Equal("Processor", rule.RuleName);
+            Assert.Equal(0, rule.Enabled);
+            string xml = Db.WaitForFile(Path.Combine(RulesFolder("monitor"), "internal." + rs.RulesetId + ".xml"), monitorId);
+            Assert.Contains("MonitorRuleset", xml);
+            Assert.True(File.Exists(Path.Combine(RulesFolder("monitor"), "monitor.sig")));
+        }
+
+        [Fact]
+        public void AlertRulesAreAddedListedUpdatedAndDeleted()
+        {
+            RSMgr.Init(dict, "alert");
+            RSMgr.RS.RulesetName = Db.Unique("rules");
+            Assert.True(RSMgr.RS.AddRuleset());
+            int rsId = RSMgr.RS.RulesetId;
+            string alertId; int handler, config;
+            AlertWithHandler(out alertId, out handler, out config);
+
+            var rule = new AlertRules(dict) { RulesetsId = rsId, RuleId = alertId, HandlerConfigsId = config, HandlersId = handler, States = "24", healthContributor = true };
+            Assert.True(rule.AddRule());
+            Assert.False(rule.AddRule());   // the same rule again is refused
+            Assert.Equal(new[] { 1, 2, 3, 4 }, rule.GetPossibleStates(alertId));
+
+            AlertRules got = RSMgr.RSRULES.GetRulesetRules(rsId, 0).Cast<AlertRules>().Single();
+            Assert.Equal("Disk space", got.RuleName);
+            Assert.Equal("Write XML", got.HandlerName);
+            Assert.Equal(config, got.HandlerConfigsId);
+            Assert.Equal(new[] { 2, 4 }, got.AlertStates.Take(2).ToArray());
+            Assert.True(got.healthContributor);
+
+            got.States = "3";
+            got.healthContributor = false;
+            Assert.True(got.Update());
+            AlertRules updated = (AlertRules)RSMgr.RSRULES.GetRulesetRule(got.Id);
+            Assert.Equal(3, updated.State);
+            Assert.False(updated.healthContributor);
+            Assert.Single(RSMgr.RSRULES.GetRulesetRules(rsId, 3));
+            Assert.Empty(RSMgr.RSRULES.GetRulesetRules(rsId, 4));
+
+            updated.DeleteRule(updated.Id);
+            Assert.Empty(RSMgr.RSRULES.GetRulesetRules(rsId, 0));
+        }
+
+        [Fact]
+        public void MonitorRuleKeepsItsServicesAndOSLogs()
+        {
+            string monitorId = Db.Unique("Mon.Svc");
+            Db.Insert("MonitorNames", new[] { "MonitorId", "MonitorType", "ENU" }, monitorId, "0157", "Services");
+            int os = Db.Insert("Operating_System", new[] { "Computer_Idn", "OSType" }, 0, "Debian Linux");
+            Db.Insert("Services", new[] { "Name", "Operating_System_Idn" }, "sshd", os);
+            RSMgr.Init(dict, "monitor");
+            RSMgr.RS.RulesetName = Db.Unique("services");
+            Assert.True(RSMgr.RS.AddRuleset());
+
+            MonitorRules rule = RSMgr.RS.GetRules(RSMgr.RS.RulesetId).Cast<MonitorRules>().Single(r => r.RuleId == monitorId);
+            Assert.True(rule.HasServices && rule.HasOSLogs);
+            Assert.Contains("sshd", rule.GetAllServices("%linux%").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+            rule.Enabled = 1;
+            rule.PollingInterval = 60;
+            rule.Services = new ArrayList { "sshd", "cron" };
+            rule.OSLogs = new ArrayList { new MonitorRules.LogSeverities { logName = "System", severity = "3" } };
+            Assert.True(rule.Update());
+
+            MonitorRules got = (MonitorRules)RSMgr.RSRULES.GetRulesetRule(rule.Id);
+            Assert.Equal(60, got.PollingInterval);
+            Assert.Equal(new[] { "cron", "sshd" }, got.Services.Cast<object>().Select(s => s.ToString()).OrderBy(s => s).ToArray());
+            Assert.Equal("System", ((MonitorRules.LogSeverities)got.OSLogs.Cast<object>().Single()).logName);
+        }
+
+        [Fact]
+        public void AlertLogIsReadFilteredDeletedAndCleared()
+        {
+            string alertId = Db.Unique("Alert.Fan");
+            string host = Db.Unique("host");
+            int cidn = Db.Computer("{" + Guid.NewGuid() + "}", host, "192.0.2.20");
+            Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, alertId, "24", "Fan stopped", "Fan");
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, alertId, "Fan stopped", "ENU", alertId);
+            Db.HealthString(4, "Critical");
+            Db.HealthString(2, "OK");
+            string[] cols = { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "Computer_Idn", "Purge" };
+            int a1 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 5, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
+            int a2 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 6, 10, 0, 0), 4, 4, "Fan 2", host, cidn, 0);
+            int a3 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 7, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
+            Db.Insert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, a1, "RPM", "0");
+
+            var biz = new AlertLogBiz(dict) { ServerID = cidn };
+            DataTable log = biz.GetAlertData();
+            Assert.Equal(new[] { a3, a2, a1 }, log.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["AlertLog_Idn"])).ToArray());
+            biz.FilterColumn = "Instance";
+            biz.FilterValue = "fan 1";
+            biz.StartDate = new DateTime(2024, 3, 5);
+            biz.EndDate = new DateTime(2024, 3, 6);
+            Assert.Equal(a1, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single()["AlertLog_Idn"]));
+            Assert.Equal("0", biz.GetAlertParameters(a1).Rows[0]["ParamValue"]);
+
+            RSMgr.Init(dict, "alert");
+            int total = 0;
+            DataTable page = RSMgr.RS.getAlertLogInfo("HostName", host, "GMTTime", "DESC", 10, 10, ref total);
+            Assert.Equal(3, total);
+            Assert.Equal("Fan stopped", page.Rows[0]["ENU"]);
+            Assert.Single(RSMgr.RS.getAlertParams((ulong)a1, ref total).Rows);
+
+            File.Delete(Path.Combine(RulesFolder("alert"), "alert.del"));
+            File.Delete(Path.Combine(RulesFolder("alert"), "alert.clr"));
+            RSMgr.RS.DeleteAlertLogEntry(a1 + "," + a2, "delete");
+            Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.del")));
+            RSMgr.RS.DeleteAlertLogEntry(a3.ToString(), "clear");
+            biz = new AlertLogBiz(dict) { ServerID = cidn };
+            Assert.Equal(2, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single()["EffectiveState"]));
+            Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.clr")));
+        }
+
+        [Fact]
+        public void MachineIsLookedUpByNameAddressAndAgent()
+        {
+            int agent = Db.Computer("{" + Guid.NewGuid() + "}", "web01", "192.0.2.10");
+            int agentless = Db.Computer("AGENTLESS", "ipmi01", "192.0.2.11");
+            int flagged = Db.Computer("{" + Guid.NewGuid() + "}", "bmc01", "192.0.2.12");
+            Db.Insert("CompSystem", new[] { "Computer_Idn", "AgentlessInstall" }, flagged, "Yes");
+
+            var rs = new AlertRuleset(dict);
+            Ruleset info = rs.GetComputerInfoById(agent);
+            Assert.Equal("web01", info.ComputerName);
+            Assert.Equal("192.0.2.10", info.IPAddress);
+            Assert.False(rs.GetAgentLessStatus(agent));
+            Assert.True(rs.GetAgentLessStatus(agentless));
+            Assert.True(rs.GetAgentLessStatus(flagged));
+        }
+
+        [Fact]
+        public void StringsFallBackAndTheLanguageDefaultsToEnglish()
+        {
+            Assert.Equal("String not found", L10n.GetString("AlertState.Ok"));
+            Assert.Equal("AlertState.Ok", L10n.GetStringNoMessage("AlertState.Ok"));
+            // The registry names no language here (setup writes none): English, and no file-name prefix.
+            // (No test writes the registry: Mono's registry is not safe to write while other threads read it.)
+            Assert.Equal("en-US", L10n.GetCurrentCulture().Name);
+            Assert.Equal("help.xml", L10n.GetLocalizedFileName("help.xml"));
+        }
+    }
+}
