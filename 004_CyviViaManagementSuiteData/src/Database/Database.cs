@@ -101,10 +101,14 @@ namespace CyviVia.ManagementSuite.Database
             return Convert.ToDateTime(Scalar("SELECT getdate()", null));
         }
 
+        static readonly object _registryLock = new object();
+
         internal static object RegistryValue(string key, string name)
         {
             try
             {
+                // Mono's registry answers null now and then when threads read it at once.
+                lock (_registryLock)
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
                     return k == null ? null : k.GetValue(name);
             }
