@@ -55,8 +55,6 @@ CREATE TABLE IF NOT EXISTS Services (Services_Idn serial PRIMARY KEY);
 ALTER TABLE Services
   ADD COLUMN IF NOT EXISTS Name citext, ADD COLUMN IF NOT EXISTS Operating_System_Idn int;
 
--- ManageAlerts.GetAgentLessStatus compares AgentlessInstall with 'YES': a string, not a flag.
-ALTER TABLE CompSystem ALTER COLUMN AgentlessInstall TYPE citext USING AgentlessInstall::text;
 
 -- Tables only parts 002/003 use.
 CREATE TABLE IF NOT EXISTS MonitorRulesets (

@@ -45,7 +45,7 @@ CREATE TABLE TCP (
 CREATE TABLE CompSystem (
   CompSystem_Idn serial PRIMARY KEY,
   Computer_Idn int NOT NULL,
-  AgentlessInstall int
+  AgentlessInstall citext
 );
 
 CREATE TABLE Operating_System (
