@@ -1,5 +1,4 @@
 using System;
-using au.com.ddx;
 
 
 namespace CyviVia.ManagementSuite.PatchBiz

@@ -5,7 +5,6 @@ using System.Collections;
 
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite;
-using au.com.ddx;
 using System.Xml.Serialization;
 
 namespace CyviVia.ManagementSuite.PatchBiz
@@ -72,7 +71,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
                 ID = Convert.ToInt32(row["BackupFiles_Idn"]);
                 Computer_Idn = Convert.ToInt32(row["Computer_Idn"]);
-                Filename = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "Filename");
+                Filename = GlobalBiz.GetOptionalRowStringValue(row, "Filename");
                 if (row["Status"] == DBNull.Value)
                 {
                     Status = QuarantinedFile.QFileStatus.Unknown;
@@ -81,9 +80,9 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 {
                     Status = (QuarantinedFile.QFileStatus)Convert.ToInt32(row["Status"]);
                 }
-                Virus = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "Virus");
-                OriginalLocation = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "OriginalLocation");
-                GUIDFilename = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "GUIDFilename");
+                Virus = GlobalBiz.GetOptionalRowStringValue(row, "Virus");
+                OriginalLocation = GlobalBiz.GetOptionalRowStringValue(row, "OriginalLocation");
+                GUIDFilename = GlobalBiz.GetOptionalRowStringValue(row, "GUIDFilename");
                 if (row["BackupDate"] == DBNull.Value)
                 {
                     BackupDate = DateTime.MinValue;

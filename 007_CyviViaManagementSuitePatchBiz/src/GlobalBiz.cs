@@ -1,6 +1,5 @@
 namespace CyviVia.ManagementSuite.PatchBiz
 {
-    using nsoftware.IPWorks;
     using ICSharpCode.SharpZipLib.Zip;
     using CyviVia.ManagementSuite.Data;
     using CyviVia.ManagementSuite.Data.Utils;
@@ -33,7 +32,6 @@ namespace CyviVia.ManagementSuite.PatchBiz
     using System.Windows.Forms;
     using System.Xml;
     using System.Xml.Serialization;
-    using CyviVia.ManagementSuite.KeyValue.DataModel;
     using System.Linq;
     using Quamenia.ManagementSuite.Telemetry;
 

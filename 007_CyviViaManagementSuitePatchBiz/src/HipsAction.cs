@@ -4,7 +4,6 @@ using System.Data;
 using System.ServiceModel;
 using CyviVia.DataServices;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.CoreCloudConnector;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {

@@ -6,9 +6,7 @@ using System.Xml;
 
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.ManagementSuite.Networking;
 using CyviVia.ManagementSuite.Patch;
-using CyviVia.ManagementSuite.Privilege;
 using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.ManagementSuite.PatchBiz

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite;
-using au.com.ddx;
 using CyviVia.ManagementSuite.Data;
 using System.Xml.Serialization;
 

@@ -7,8 +7,6 @@ using CyviVia.ManagementSuite.PatchBiz.GenericBusiness;
 using CyviVia.ManagementSuite.PatchBiz.XML;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Database.Parsers;
-using ST.Libraries;
 using System.Linq;
 using CyviVia.ManagementSuite.PatchBiz.AgentBehaviors;
 using Action = CyviVia.ManagementSuite.PatchBiz.XML.Action;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections;
 using CyviVia.ManagementSuite.PatchBiz.XML;
-using CyviVia.ManagementSuite.Database.Parsers;
 using CyviVia.ManagementSuite.Database;
 using Action = CyviVia.ManagementSuite.PatchBiz.XML.Action;
 

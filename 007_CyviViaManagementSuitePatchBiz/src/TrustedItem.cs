@@ -5,7 +5,6 @@ using System.Collections;
 
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite;
-using au.com.ddx;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.PatchBiz;
 
@@ -117,8 +116,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 {
                     Status = (QuarantinedFile.QFileStatus)Convert.ToInt32(row["Status"]);
                 }
-                Item = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "Item");
-                Folder = CyviVia.ManagementSuite.GlobalBiz.GetOptionalRowStringValue(row, "Folder");
+                Item = GlobalBiz.GetOptionalRowStringValue(row, "Item");
+                Folder = GlobalBiz.GetOptionalRowStringValue(row, "Folder");
                 if (row["AddedDate"] == DBNull.Value)
                 {
                     AddedDate = DateTime.MinValue;

@@ -7,7 +7,6 @@ using System.Collections;
 using System.Xml.Serialization;
 using System.IO;
 using CyviVia.Core.Alerting.Payload;
-using CyviVia.Resources.VulnerabilityModel;
 using CyviVia.DataServices;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Data.ComputerTypes;
 
 namespace CyviVia.ManagementSuite.PatchBiz.Business
 {	

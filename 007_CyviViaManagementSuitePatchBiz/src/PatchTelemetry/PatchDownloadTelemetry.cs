@@ -4,7 +4,7 @@ using System.Linq;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using CyviVia.ManagementSuite.SoftwareDistribution.Apm;
-using Ivanti.ManagementSuite.Telemetry;
+using Quamenia.ManagementSuite.Telemetry;
 
 namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
 {
@@ -21,8 +21,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
         /// <param name="functionality">Telemetry functionality</param>
         /// <param name="functionalityAction">Enum representing the action taken</param>
         /// <param name="data">Patch download scheduled task ID. Can be null.</param>
-        public void SendTelemetryData(Ivanti.ManagementSuite.Telemetry.Telemetry.Component component, Ivanti.ManagementSuite.Telemetry.Telemetry.Functionality functionality,
-                                        Ivanti.ManagementSuite.Telemetry.Telemetry.FunctionalityAction functionalityAction, object data)
+        public void SendTelemetryData(Quamenia.ManagementSuite.Telemetry.Telemetry.Component component, Quamenia.ManagementSuite.Telemetry.Telemetry.Functionality functionality,
+                                        Quamenia.ManagementSuite.Telemetry.Telemetry.FunctionalityAction functionalityAction, object data)
         {
             // Base settings are gathered on every call; the scheduled-task keys are added on top.
             Dictionary<string, string> dataDictionary = GatherData();
@@ -42,7 +42,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
                 dataDictionary.Add("ScheduledTask", "false");
             }
 
-            Ivanti.ManagementSuite.Telemetry.Telemetry.TrackEvent(component, functionality, functionalityAction, dataDictionary);
+            Quamenia.ManagementSuite.Telemetry.Telemetry.TrackEvent(component, functionality, functionalityAction, dataDictionary);
         }
 
         /// <summary>

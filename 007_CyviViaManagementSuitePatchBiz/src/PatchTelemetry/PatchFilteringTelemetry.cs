@@ -3,7 +3,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Ivanti.ManagementSuite.Telemetry;
+    using Quamenia.ManagementSuite.Telemetry;
 
     public class PatchFilteringTelemetry : IPatchTelemetry
     {
@@ -34,11 +34,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
             // not used, and every event is tracked under PatchEvaluation.
             switch (functionalityAction)
             {
-                case Telemetry.FunctionalityAction.PatchingFilterSaved:
-                case Telemetry.FunctionalityAction.PatchingFilterUpdated:
+                case Telemetry.FunctionalityAction.AddFilter:
+                case Telemetry.FunctionalityAction.UpdateFilter:
                     this.SendFilterTelemetry();
                     break;
-                case Telemetry.FunctionalityAction.PatchingFilterDeleted:
+                case Telemetry.FunctionalityAction.DeleteFilter:
                     this.SendDeleteFilterTelemetry();
                     break;
             }          

@@ -586,21 +586,21 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 // reports no more fallbacks, the method returns null.
                 while (true)
                 {
-                    using (Stream reader = CyviVia.ManagementSuite.Data.StreamHelper.GetStreamForPath(path))
+                    using (Stream reader = StreamHelper.GetStreamForPath(path))
                     {
                         if (reader == null)
                         {
-                            path = CyviVia.ManagementSuite.Data.StreamHelper.FallBackDirectory(path, ref bFallback);
+                            path = StreamHelper.FallBackDirectory(path, ref bFallback);
                             if (bFallback == false)
                                 return null;
                             continue;
                         }
 
                         // Copy the data to seekable stream
-                        using (MemoryStream mem = CyviVia.ManagementSuite.Data.StreamHelper.SuckIntoSeekableMemoryStream(reader))
+                        using (MemoryStream mem = StreamHelper.SuckIntoSeekableMemoryStream(reader))
                         {
                             // Copy the file if we need to for participants
-                            CyviVia.ManagementSuite.Data.StreamHelper.CopyFile(path, mem);
+                            StreamHelper.CopyFile(path, mem);
                             // Deserialize from there
                             mem.Seek(0, SeekOrigin.Begin);
                             return DeserializeWithHash(mem, sha256);
@@ -616,15 +616,15 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 
         public static PatchProductXML DeserializeLocalCopyWithHash(string directory, string prod_id, string sha256)
         {
-            string path = CyviVia.ManagementSuite.Data.StreamHelper.AddSlash(directory) + "P_" + prod_id + ".xml";
-            path = CyviVia.ManagementSuite.Data.StreamHelper.GetFileCopyLocation(path);
+            string path = StreamHelper.AddSlash(directory) + "P_" + prod_id + ".xml";
+            path = StreamHelper.GetFileCopyLocation(path);
             return DeserializeWithHash(path, sha256);
         }
 
         public static PatchProductXML DeserializeWithHash(string directory, string prod_id, string sha256)
         {
             string basePath = "P_" + prod_id + ".xml";
-            string path = CyviVia.ManagementSuite.Data.StreamHelper.AddSlash(directory)+basePath;
+            string path = StreamHelper.AddSlash(directory)+basePath;
             return DeserializeWithHash(path, sha256);
         }
 

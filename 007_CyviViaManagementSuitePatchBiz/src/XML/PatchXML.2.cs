@@ -10,7 +10,6 @@ using System.Web.UI;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.DataExchange;
-using CyviVia.ManagementSuite.Data.Metadata;
 
 namespace CyviVia.ManagementSuite.PatchBiz.XML
 {

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 
-using CyviVia.ManagementSuite.Exceptions;
 
 namespace CyviVia.ManagementSuite.PatchBiz.XML
 {

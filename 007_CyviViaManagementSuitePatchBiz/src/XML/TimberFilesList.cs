@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Text;
 using CyviVia.ManagementSuite.PatchBiz.Antivirus;
-using NSoftware.IPWorks;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.PatchBiz.Business;
 using System.Collections.Generic;
@@ -101,15 +100,15 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			try
 			{
 				XmlSerializer ser = new XmlSerializer(typeof(TimberFilesList));
-				using(Stream stream = Business.StreamHelper.GetStreamForPath(path))
+				using(Stream stream = StreamHelper.GetStreamForPath(path))
 				{
 					if(stream != null)
 					{
-						using (MemoryStream memStream = Business.StreamHelper.SuckIntoSeekableMemoryStream(stream))
+						using (MemoryStream memStream = StreamHelper.SuckIntoSeekableMemoryStream(stream))
 						{
 							// This copies the downloaded data to path. The stream is then rewound
 							// so it can be deserialized from the start.
-							Business.StreamHelper.CopyFile(path, memStream);
+							StreamHelper.CopyFile(path, memStream);
 							memStream.Seek(0, SeekOrigin.Begin);
 							return ser.Deserialize(memStream) as TimberFilesList;
 						}

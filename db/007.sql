@@ -1,0 +1,105 @@
+-- Part 007 (PatchBiz): patch and endpoint security. Plainest form: only the tables and columns
+-- that the code reads or writes. Flags are int, strings citext, dates timestamp.
+
+-- Definitions (vulnerabilities, spyware, updates, custom definitions ...) and their patches.
+CREATE TABLE Vulnerability (
+  Vulnerability_Idn serial PRIMARY KEY,
+  Vul_ID citext NOT NULL,
+  Lang citext NOT NULL DEFAULT 'INTL',
+  Title citext, Description text, Summary text, MoreInfoURL citext, FAQURL citext,
+  Vendor citext, Category citext, CVE_ID citext, CVSS citext, Notes text, SourceCore citext,
+  Hash citext, ApprovedHash citext, SupercededByVulID citext, DateDetected citext,
+  Severity int DEFAULT 6, OrigSeverity int, OverrideSeverity int DEFAULT 0, SeverityType int DEFAULT 0,
+  Status int DEFAULT 2, Type int DEFAULT 0, AutoFix int DEFAULT 0, MaxAutoFixTries int DEFAULT 0,
+  Fixable int DEFAULT 2, CanRunSilent int DEFAULT 2, Compliance int DEFAULT 0, Alert int DEFAULT 0,
+  HasCustomVars int DEFAULT 0, CacheRetainPatch int DEFAULT 0, SupercededState int DEFAULT 0,
+  PublishDate timestamp, LastSerialized timestamp, CyviviaRevision int DEFAULT 0, Revision int DEFAULT 0,
+  SyncEnabled int DEFAULT 0, Guid citext, XML text, Downloaded int DEFAULT 0,
+  Scanned int DEFAULT 0, Detected int DEFAULT 0, NotScannedCount int DEFAULT 0, Repaired int DEFAULT 0, RepairFailures int DEFAULT 0,
+  UNIQUE (Vul_ID, Lang)
+);
+
+-- The definitions a definition depends on (by Vul_ID).
+CREATE TABLE VulnerabilityDependsOn (
+  VulnerabilityDependsOn_Idn serial PRIMARY KEY,
+  Vulnerability_Idn int NOT NULL,
+  DependsOnVul_ID citext NOT NULL
+);
+
+CREATE TABLE Patch (
+  Patch_Idn serial PRIMARY KEY,
+  Vulnerability_Idn int,
+  Vul_ID citext,
+  UniqueFilename citext, Name citext, URL citext, Comments text, Commands bytea,
+  Ignore int DEFAULT 0, Hash citext, Sha1 citext, Sha256 citext, FileSize bigint,
+  CanRunSilent int, Uninstallable int, Download int, Reboot int,
+  SupercededByVulID citext, InPatchDir int, DiscardPeriodHours int DEFAULT 0,
+  Guid citext, FamilyId int, FamilyName citext, DetectedCount int DEFAULT 0, VulDownloadedState int DEFAULT 0
+);
+
+CREATE TABLE PatchProduct (
+  PatchProduct_Idn serial PRIMARY KEY,
+  Prod_ID citext, Name citext, Vendor citext, Version citext, Revision int DEFAULT 0,
+  LastSerialized timestamp, PatchProductXML bytea, Hash citext, ApprovedHash citext
+);
+
+CREATE TABLE PatchToPatchProduct (
+  PatchToPatchProduct_Idn serial PRIMARY KEY,
+  Patch_Idn int NOT NULL,
+  PatchProduct_Idn int NOT NULL
+);
+
+CREATE TABLE Platform (
+  Platform_Idn serial PRIMARY KEY,
+  Name citext,
+  FilePrefix citext
+);
+
+CREATE TABLE PatchToPlatform (
+  PatchToPlatform_Idn serial PRIMARY KEY,
+  Patch_Idn int NOT NULL,
+  Platform_Idn int NOT NULL
+);
+
+-- Scan results: what each computer has (CVDetected) and the report copy (ComputerVulnerability).
+CREATE TABLE CVDetected (
+  CVDetected_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL, Vulnerability_Idn int NOT NULL,
+  Reason citext, Expected citext, Found citext, Patch citext, DateDetected timestamp,
+  PatchDetected int DEFAULT 2, PatchInstallSucceeded int DEFAULT 0, NumInstallTries int DEFAULT 0
+);
+
+CREATE TABLE ComputerVulnerability (
+  ComputerVulnerability_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL, Vul_ID citext, Lang citext, Patch citext, Detected int DEFAULT 0,
+  Reason citext, Expected citext, Found citext, PatchDetected int DEFAULT 2,
+  DateDetected timestamp, LastScanDate timestamp, PatchInstallDate timestamp,
+  PatchInstallStatus citext, PatchInstallSucceeded int DEFAULT 0, NumInstallTries int DEFAULT 0
+);
+
+-- A definition's settings and counts per scope.
+CREATE TABLE VulCountsScoped (
+  VulCountsScoped_Idn serial PRIMARY KEY,
+  Vulnerability_Idn int NOT NULL, Scope_Idn int NOT NULL,
+  Scan int DEFAULT 0, Autofix int DEFAULT 0,
+  Scanned int DEFAULT 0, Detected int DEFAULT 0, NotScannedCount int DEFAULT 0, Repaired int DEFAULT 0, RepairFailures int DEFAULT 0
+);
+
+-- Console view filters of the definitions.
+CREATE TABLE ViewFilter (
+  ViewFilter_Idn serial PRIMARY KEY,
+  Name citext, Severities citext, Platforms citext
+);
+
+-- Scopes and the members of custom groups of definitions (also used by 004).
+CREATE TABLE IF NOT EXISTS Scope (
+  Scope_Idn serial PRIMARY KEY,
+  Name citext,
+  ScopeType int DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS CustomGroupVuln (
+  CustomGroupVuln_Idn serial PRIMARY KEY,
+  CustomGroup_Idn int NOT NULL,
+  Vulnerability_Idn int NOT NULL
+);
