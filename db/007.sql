@@ -103,3 +103,9 @@ CREATE TABLE IF NOT EXISTS CustomGroupVuln (
   CustomGroup_Idn int NOT NULL,
   Vulnerability_Idn int NOT NULL
 );
+
+-- Requests to forget stored scan results, applied to each computer's results (PatchTask).
+CREATE TABLE PatchTask (
+  PatchTask_Idn serial PRIMARY KEY,
+  TaskType int NOT NULL, Param1 citext, Param2 citext, Param3 citext, RequestDate timestamp NOT NULL
+);
