@@ -65,7 +65,11 @@ namespace CyviVia.ManagementSuite.Data
 		INVALID = 13,
 		CANCEL_REQUESTED = 14,
 		FAILED_EXCEPTION = 15,
-		ASYNC_EXECUTION = 16
+		ASYNC_EXECUTION = 16,
+		// a task the scheduler has connected to its targets, has started on them, is rebooting them
+		CONNECTED = 17,
+		STARTED = 18,
+		REBOOTING = 19
 	};
 
 	public enum SWDTYPE
@@ -95,7 +99,8 @@ namespace CyviVia.ManagementSuite.Data
 		Inherit = 1,
 		Sync = 2,
 		Delete = 3,
-		Unsync = 4
+		Unsync = 4,
+		CreateOrUpdate = 5
 	};
 
 	public enum ScriptType
@@ -115,7 +120,8 @@ namespace CyviVia.ManagementSuite.Data
 		/// InheritedYes values.
 		/// </summary>
 		Synced = -1,
-		Unknown = -2
+		Unknown = -2,
+		Local = -3
 	};
 
 	[ComVisible(true)]

@@ -1,5 +1,4 @@
 using System;
-using CyviVia.ManagementSuite.WebTools;
 using CyviVia.ManagementSuite.KeyValue;
 using System.Windows.Forms;
 using Newtonsoft.Json;

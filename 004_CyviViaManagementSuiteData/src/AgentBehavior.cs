@@ -8,12 +8,9 @@ using System.Data;
 
 using CyviVia.ManagementSuite.Database;
 using CYVIVIA.LDCrypto.Facade;
-using CyviVia.ManagementSuite.Reporting;
 using System.Xml;
 using CyviVia.ManagementSuite.Diagnostics;
-using CyviVia.ManagementSuite.Data.Messages;
 using CyviVia.ManagementSuite.Data.Utils;
-using CyviVia.ManagementSuite.Data.Repositories;
 using System.Collections;
 
 namespace CyviVia.ManagementSuite.Data

@@ -4,6 +4,7 @@ using System.Runtime.Remoting;
 using System.Security;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Diagnostics;
+using RollingLog = CyviVia.ManagementSuite.Diagnostics.RollingLog;
 using Microsoft.Runtime.Hosting;
 using Microsoft.Win32;
 

@@ -5,7 +5,6 @@ using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Diagnostics;
 using CyviVia.ManagementSuite.Information;
 using CyviVia.ManagementSuite.KeyValue;
-using CyviVia.Shared.RAXfer;
 using Newtonsoft.Json;
 
 namespace CyviVia.ManagementSuite.Data
@@ -54,6 +53,17 @@ namespace CyviVia.ManagementSuite.Data
         // any new behaviors know about, must be added before this.
         // other modules in the core that are unknown by agent webservices can use types above this one
         LastHardcodedType = 16,
+        // types of later behaviors
+        [Description("OSS")]
+        OSS = 16,
+        [Description("Lta8021x")]
+        Lta8021x = 6,
+        [Description("LocalTask")]
+        LocalTask = 18,
+        [Description("RebootAgent")]
+        RebootAgent = 29,
+        // FindWithGuid: look the type up from the behavior's row
+        Find_Unknown = -2,
     };
 
 

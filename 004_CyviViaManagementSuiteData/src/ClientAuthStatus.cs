@@ -436,7 +436,7 @@ namespace CyviVia.ManagementSuite.Data
 
 		private void GetClientCertResultEx(HttpContext context)
 		{
-			this.AuthRequired = CyviVia.LDCrypto.Facade.KeyXMLBase.IsSecureMode();
+			this.AuthRequired = CYVIVIA.LDCrypto.Facade.KeyXMLBase.IsSecureMode();
 			this.AuthDate = DateTime.Now;
 			this.AuthSucceeded = !AuthRequired;
 

@@ -1,4 +1,5 @@
 using System;
+using CyviVia.ManagementSuite.Database;
 using System.Collections.Generic;
 
 namespace CyviVia.ManagementSuite.Data

@@ -12,6 +12,7 @@ using Microsoft.Win32;
 using CyviVia.DataServices;
 
 namespace CyviVia.ManagementSuite.Data {
+    using Database = CyviVia.ManagementSuite.Database.Database;
     internal class EColumnsCacheEntry {
         internal Dictionary<String, FieldInfo> Fields = new Dictionary<string, FieldInfo>();
         internal Dictionary<String, PropertyInfo> Properties = new Dictionary<string, PropertyInfo>();

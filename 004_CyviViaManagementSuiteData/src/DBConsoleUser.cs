@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CyviVia.ManagementSuite.WebTools;
 using CyviVia.ManagementSuite;
 using System.Data;
 using System.IO;
@@ -85,7 +84,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             try
             {
-                string path = Path.Combine(DBConsoleUser.DB.SetupPath, "UserManagement.Business.dll");
+                string path = Path.Combine(DB.SetupPath, "UserManagement.Business.dll");
                 Assembly myAsm = AssemblyHelper.LoadFile(path);
 
                 Type dynClass = myAsm.GetType("CyviVia.ManagementSuite.UserManagement.Business.LDConsoleUser");
@@ -431,7 +430,7 @@ namespace CyviVia.ManagementSuite.Data
             if (UserType == 1)   //TEAM
                 user = new DBConsoleUser();
             else
-                user = DBConsoleUser.DB.LoadWithID<DBConsoleUser>(DBLoadSaveLevel.Everything, 2);
+                user = DB.LoadWithID<DBConsoleUser>(DBLoadSaveLevel.Everything, 2);
             // Setting ID to -1 marks the object as new, so Save inserts it rather than overwriting
             // the source row.
             user.ID = -1;

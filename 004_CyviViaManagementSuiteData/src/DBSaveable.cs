@@ -14,6 +14,26 @@ namespace CyviVia.ManagementSuite.Data
         DerivedClass = 1,
         OneToManyRelationships = 2,
         Everything = 3,
+        // Other names the callers use for these levels.
+        None = -1,
+        DB_SAVE_NONE = -1,
+        Basic = 0,
+        Shallow = 0,
+        Minimal = 0,
+        MinimumSet = 0,
+        SrcTableOnly = 0,
+        LoadImmutable = 0,
+        FriendlyElement = 0,
+        Core = 1,
+        Normal = 1,
+        Object = 1,
+        HasIDsAndHasExtraData = 1,
+        AvailablePatch = 1,
+        MemberData = 2,
+        Database = 2,
+        Full = 3,
+        All = 3,
+        Complete = 3,
     }
 
     public interface DBSaveable

@@ -6,7 +6,6 @@ using CyviVia.ManagementSuite.Database;
 using CyviVia.Crypto;
 using System.Collections.Generic;
 using System.Text;
-using CyviVia.ManagementSuite.EntityBase;
 using System.Linq;
 
 namespace CyviVia.ManagementSuite.Data

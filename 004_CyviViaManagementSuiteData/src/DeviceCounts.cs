@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CyviVia.ManagementSuite.Utility;
-using CyviVia.ManagementSuite.Scopes;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.LDCallback;
 using CyviVia.ManagementSuite.Diagnostics;
 using System.Data;
 using Newtonsoft.Json;

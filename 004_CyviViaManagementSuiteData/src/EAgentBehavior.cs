@@ -1233,5 +1233,25 @@ namespace CyviVia.ManagementSuite.Data
         public virtual void UpgradeValue(string pairName)
         {
         }
+
+		/// <summary>The behavior types by the names the console's groups use (BehaviorType numbers).</summary>
+		public enum BehaviorTypes
+		{
+			CYVIVIA_ANTIVIRUS = 1,
+			SCANREPAIR = 2,
+			COMPLIANCE_SETTINGS = 3,
+			HIPS = 4,
+			WINDOWS_FIREWALL = 5,
+			ENDPOINT_SECURITY = 7,
+			DEVICE_CONTROL_SETTINGS = 8,
+			MULTICAST_DELIVERY_METHOD_OPTIONS = 9,
+			PUSH_PULL_DELIVERY_METHOD_OPTIONS = 10,
+			PUSH_DELIVERY_METHOD_OPTIONS = 11,
+			PULL_DELIVERY_METHOD_OPTIONS = 12,
+			LDMS_FIREWALL_ADAPTER = 13,
+			REPLICATION = 14,
+			TRUSTED_FILE_LIST = 15,
+			CUSTOM_VARIABLES = 46,
+		}
 	}
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Diagnostics;
+using RollingLog = CyviVia.ManagementSuite.Diagnostics.RollingLog;
 using System.Text;
 
 

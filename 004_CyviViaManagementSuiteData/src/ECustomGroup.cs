@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using System.Collections;
 using System.ComponentModel;
 using CyviVia.ManagementSuite.Diagnostics;
+using RollingLog = CyviVia.ManagementSuite.Diagnostics.RollingLog;
 
 namespace CyviVia.ManagementSuite.Data
 {

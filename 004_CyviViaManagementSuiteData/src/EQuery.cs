@@ -7,15 +7,27 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
-using CyviVia.DataServices.ConfigInfo;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Database.Bnf;
+using static CyviVia.ManagementSuite.Database.Bnf;
 
 namespace CyviVia.ManagementSuite.Data
 {
     public class EQuery : Exportable
     {
         #region public members
+
+        /// <summary>ScheduledQueries.Query_Type of a task's database queries.</summary>
+        public const int ThisType = (int)ETask.QueryType.DbQuery;
+
+        /// <summary>How an LDAP target came to a task (LD_LDAP_TARGETS.LDAP_SOURCE_TYPE).</summary>
+        public enum SourceType
+        {
+            None = 0,
+            DbQuery = 1,
+            LdapQuery = 2,
+            DeviceGroup = 3,
+            User = 4,
+        }
 
         public static readonly string[] RequiredColumns = {
             Computer.ID,                 

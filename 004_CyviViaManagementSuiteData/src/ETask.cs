@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Text;
 using System.Linq;
-using CyviVia.ManagementSuite.Shared;
 using CyviVia.ManagementSuite.KeyValue;
 using CyviVia.ManagementSuite.Database;
 using System.Diagnostics;

@@ -93,7 +93,7 @@ namespace CyviVia.ManagementSuite.Data
             this.TaskType = e.TaskType;
             // Templates start on hold, the same status NewETaskFromTemplate gives to tasks made
             // from them.
-            this.taskStatus = ETask.STATUS.HOLD;
+            this.taskStatus = STATUS.HOLD;
             this.Overrides = e.Overrides;
             this.ClientPolicy = e.ClientPolicy;
         }
@@ -259,7 +259,7 @@ namespace CyviVia.ManagementSuite.Data
             task.OwnerID = DBCache.CurrentUserIdn;
             task.TaskType = this.TaskType;
             task.LD_TASK_CONFIG_IDN = LD_TASK_CONFIG_IDN;
-            task.taskStatus = ETask.STATUS.HOLD;
+            task.taskStatus = STATUS.HOLD;
             task.packageid = this.packageid;
             task.package = this.package;
             task.queryIdn = this.queryIdn;
@@ -602,7 +602,7 @@ namespace CyviVia.ManagementSuite.Data
                 sql += " and TemplateType&0x80000000 != 0";
             }
 
-            return Data.Exportable.LoadFromDBWithSQL(typeof(ETaskTemplate), whatToLoad, sql, (int)type).Cast<ETaskTemplate>().ToList<ETaskTemplate>();
+            return Exportable.LoadFromDBWithSQL(typeof(ETaskTemplate), whatToLoad, sql, (int)type).Cast<ETaskTemplate>().ToList<ETaskTemplate>();
         }
 
         public static List<ETaskTemplate> GetTemplatesByType(TaskTemplateType type)
@@ -623,7 +623,7 @@ namespace CyviVia.ManagementSuite.Data
 
         public static List<ETaskTemplate> GetTemplates()
         {
-            return Data.Exportable.LoadFromDBWithSQL(typeof(ETaskTemplate), DBLoadSaveLevel.DerivedClass, "select * from LD_TASK_TEMPLATE").Cast<ETaskTemplate>().ToList<ETaskTemplate>();
+            return Exportable.LoadFromDBWithSQL(typeof(ETaskTemplate), DBLoadSaveLevel.DerivedClass, "select * from LD_TASK_TEMPLATE").Cast<ETaskTemplate>().ToList<ETaskTemplate>();
         }
 
         /// <summary>

@@ -13,12 +13,12 @@ namespace CyviVia.ManagementSuite.Data
 
         public static String Encrypt(String original)
         {
-            return CYVIVIA.LDCrypto.Facade.CryptoHelper.EncryptWithCore(original, 10);
+            return CryptoHelper.EncryptWithCore(original, 10);
         }
 
         public static String Decrypt(String encryptedString)
         {
-            return CYVIVIA.LDCrypto.Facade.CryptoHelper.Decrypt(encryptedString, 10);
+            return CryptoHelper.Decrypt(encryptedString, 10);
         }
     }
 }

@@ -43,6 +43,9 @@ namespace CyviVia.ManagementSuite.Data
         /// A behavior's group type is 1000 plus its behavior id, which must stay at or below 1099.
         /// For example, Replication (14) maps to 1014.
         /// </summary>
+        Vulnerability = 4, // the member type of the patch groups
+        VulnerabilityGroup = 4,
+        AgentBehaviorDetectorTriggerAdd = 1000, // behavior type + this: the group of that behavior type
         BehaviorTypeToGroupOffset = 1000, // behavior types can add this to their id to make a valid groupMemberType
         BehaviorTypeToGroupMaxOffset = 1099, // behavior types can add this to their id to make a valid groupMemberType
         RootTasksGroup = 1100, // not a directory service group - maps to a type not in groupMemberType table - group immune to dynamic view series
@@ -53,6 +56,7 @@ namespace CyviVia.ManagementSuite.Data
         /// A flag bit OR'd onto any type above. Mask it off, as type &amp; ~0x40000000, before
         /// comparing types.
         /// </summary>
+        DependencyCalculatedOnDemand = 0x20000000, // or'd in: the dummy group whose members are worked out when asked for
         GroupIsReadOnly = 0x40000000 // if or'd in, means read only group along with any type listed above
     }
 }

@@ -25,6 +25,7 @@ namespace CyviVia.ManagementSuite.Data
         EVERY = 255
     }
 
+#if INTFAPMDBAPI_STRUCTS // another version of QUERY_APM_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// The field order and marshaling attributes make up the COM layout. Reordering, inserting or
     /// changing a type breaks existing native callers.
@@ -136,7 +137,9 @@ namespace CyviVia.ManagementSuite.Data
         [MarshalAs(UnmanagedType.BStr)]
         public string lastRunMatchMachines;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of POLICY_TARGET_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// This COM-visible layout is passed to AddTarget, GetTarget and UpdateTarget, so its field
     /// order is fixed.
@@ -170,6 +173,7 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public Int32 queryId;
     }
+#endif
 
     /// <summary>
     /// Values start at 1, so 0 in a zeroed struct is not a valid frequency.
@@ -197,6 +201,7 @@ namespace CyviVia.ManagementSuite.Data
         USE_DELIVERY_METHOD = 4, // used with push/pull bootstrap or Lms, etc.  if you want to push, schedule the task instead of using apm
     }
 
+#if INTFAPMDBAPI_STRUCTS // another version of POLICY_CFG_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// Frequency and type are enums held as 4-byte ints across COM. Add new enum values without
     /// renumbering the old ones.
@@ -284,6 +289,7 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public UInt32 activeTime; //use as unsigned long
     }
+#endif
 
     /// <summary>
     /// Policy entry returned by the find-policy iterators. poltype and polfrequency hold
@@ -308,6 +314,7 @@ namespace CyviVia.ManagementSuite.Data
         public string cmdLineData;
     }
 
+#if INTFAPMDBAPI_STRUCTS // another version of USER_APM_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// Holds lsd by value, so its size and layout depend on LDAP_SERVER_DATA.
     /// </summary>
@@ -350,7 +357,9 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public int removed;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of USER_APM_DATA_WITH_STATUS in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// Status variant of the user record. Its fields are not in the same order as USER_APM_DATA, so
     /// the two cannot be cast into each other.
@@ -396,7 +405,9 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public int objDeliverActionStatus;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of MACH_APM_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// lc, reg and siteId are compared with equality, not as bit flags.
     /// </summary>
@@ -436,7 +447,9 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public int siteId;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of MACH_APM_DATA_WITH_STATUS in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// Same leading fields as MACH_APM_DATA, with the status ints appended, so the common prefix
     /// layout matches.
@@ -485,7 +498,9 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public int objDeliverActionStatus;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of POLICY_STATUS in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// Record for the FindFirst/FindNext status calls and the Add/Update status calls. The check-in
     /// times are 32-bit ints.
@@ -526,7 +541,9 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public int lastPolCfgUpdate;
     }
+#endif
 
+#if INTFAPMDBAPI_STRUCTS // another version of QUERY_TGT_APM_DATA in structs.cs/389.cs, whose fields APMAPI and TaskApi use
     /// <summary>
     /// One row linking a query to a target and a policy config, returned by the targeted-query
     /// iterators.
@@ -539,6 +556,7 @@ namespace CyviVia.ManagementSuite.Data
         public int QUERY_ID;
         public int POLICY_CONFIG_ID;
     }
+#endif
     /// <summary>
     /// The IAPMDBAPI interface
     /// </summary>

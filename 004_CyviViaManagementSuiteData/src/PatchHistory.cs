@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using CyviVia.ManagementSuite.Database;
-using ActionCode = CyviVia.ManagementSuite.CF.PatchMgmt.ActionCodeEnum;
+using ActionCode = CyviVia.ManagementSuite.Data.ActionCodeEnum;
 
 namespace CyviVia.ManagementSuite.Data
 {

@@ -7,5 +7,11 @@ public class PkgFileList
 {
     public string[] Directories;
     public string[] Files;
+
+    /// <summary>The list as the core's web service hands it back.</summary>
+    public static implicit operator PkgFileList(Core_Request.PkgFileList l)
+    {
+        return l == null ? null : new PkgFileList { Directories = l.Directories, Files = l.Files };
+    }
 }
 }

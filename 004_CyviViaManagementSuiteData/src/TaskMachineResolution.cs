@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Misc;
 
 namespace CyviVia.ManagementSuite.Data
 {

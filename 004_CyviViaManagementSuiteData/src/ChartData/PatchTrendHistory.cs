@@ -1,4 +1,5 @@
 using System;
+using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.ManagementSuite.Data.ChartData
 {

@@ -105,8 +105,9 @@ namespace CyviVia.ManagementSuite.Database
         {
             try
             {
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
-                    return k == null ? null : k.GetValue(name);
+                lock (RegistryLock)
+                    using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
+                        return k == null ? null : k.GetValue(name);
             }
             catch (Exception) { return null; }
         }

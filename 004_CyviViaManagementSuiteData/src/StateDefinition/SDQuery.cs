@@ -1,4 +1,5 @@
 using System;
+using CyviVia.ManagementSuite.Database;
 using System.Xml.Serialization;
 
 namespace CyviVia.ManagementSuite.Data.StateDefinition

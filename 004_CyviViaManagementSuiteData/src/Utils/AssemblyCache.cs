@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using CyviVia.ManagementSuite.Diagnostics;
-using CyviVia.Shared.RAXfer;
 
 namespace CyviVia.ManagementSuite.Data.Utils
 {

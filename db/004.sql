@@ -1,0 +1,676 @@
+-- Tables of part 004 (CyviVia.ManagementSuite.Data): tasks, targets, queries, groups, behaviours,
+-- scopes, workflows, dashboards, scripts, reports, core sync, export/import and the inventory
+-- metadata the query translator (stubs/IDALLib) reads. Plainest form: only the columns the code
+-- reads or writes. Tables another part may also create use IF NOT EXISTS.
+
+-- Console users: the columns DBConsoleUser keeps.
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS ADRights int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS DisplayName citext;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS Email citext;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS Groups citext;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS LastLogin timestamp;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS ObjectSid citext;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnFriday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnMonday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnSaturday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnSunday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnThursday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnTuesday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS OnWednesday int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS Rights int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS StartHour timestamp;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS StopHour timestamp;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS UserType int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS UseTimeFilter int;
+ALTER TABLE ConsoleUser ADD COLUMN IF NOT EXISTS Zoned int;
+
+CREATE TABLE IF NOT EXISTS AgentBehavior (
+  AgentBehavior_Idn serial PRIMARY KEY,
+  BehaviorType int,
+  BehaviorXML citext,
+  ConsoleUser_Idn int,
+  Guid citext,
+  IsDefault int,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int
+);
+CREATE TABLE IF NOT EXISTS ApmCommandLines (
+  ApmCommandLines_Idn serial PRIMARY KEY,
+  CmdLine citext,
+  LD_TASK_IDN int,
+  Version int
+);
+CREATE TABLE IF NOT EXISTS APM_LDAP_Server (
+  APM_LDAP_Server_Idn serial PRIMARY KEY,
+  LDAP_Password citext,
+  LDAP_Security int,
+  LDAP_Server_URL citext,
+  LDAP_Username citext
+);
+CREATE TABLE IF NOT EXISTS APM_POLICY_QUERY (
+  APM_POLICY_QUERY_IDN serial PRIMARY KEY,
+  LDAP_Server_DBID int,
+  QueryAttr citext,
+  QueryCmd citext,
+  QueryFlags int,
+  QueryRoot citext,
+  Query_Name citext,
+  Query_Type int
+);
+CREATE TABLE IF NOT EXISTS APM_POLICY_USERS (
+  APM_POLICY_USERS_IDN serial PRIMARY KEY,
+  CANONICAL_NAME citext,
+  OBJECT_TYPE int,
+  USER_NAME citext
+);
+CREATE TABLE IF NOT EXISTS BehaviorType (
+  BehaviorType_Idn serial PRIMARY KEY,
+  BehaviorType int,
+  CanBeAdaptive int,
+  ExportableClass citext,
+  Name citext,
+  ParentBehaviorType int,
+  ParentCustomGroupTypeEnumType int,
+  Prefix citext,
+  ProviderAssembly citext,
+  ProviderClass citext,
+  RequiredByClient int
+);
+CREATE TABLE IF NOT EXISTS BootstrapTokenData (
+  BootstrapTokenData_Idn serial PRIMARY KEY,
+  DeviceID citext,
+  TokenData bytea
+);
+CREATE TABLE IF NOT EXISTS CDSClient (
+  CDSClient_Idn serial PRIMARY KEY,
+  DeviceID citext,
+  DisplayName citext,
+  FirstContact timestamp,
+  SerialNumber citext
+);
+CREATE TABLE IF NOT EXISTS CDSClientData (
+  CDSClientData_Idn serial PRIMARY KEY,
+  CDSClient_Idn int,
+  Data bytea,
+  DateReceived timestamp,
+  Name citext
+);
+CREATE TABLE IF NOT EXISTS ClientAuthStatus (
+  ClientAuthStatus_Idn serial PRIMARY KEY,
+  AuthDate timestamp,
+  AuthRequired int,
+  AuthSucceeded int,
+  CertResult_ID int,
+  Computer_Idn int
+);
+CREATE TABLE IF NOT EXISTS ClientDecryptStatus (
+  ClientDecryptStatus_Idn serial PRIMARY KEY,
+  Computer_Idn int,
+  DecryptDate timestamp,
+  DecryptResult_ID int,
+  DecryptSucceeded int,
+  DeviceID citext,
+  Keyname citext
+);
+CREATE TABLE IF NOT EXISTS ComputerNotScannedCounts (
+  ComputerNotScannedCounts_Idn serial PRIMARY KEY,
+  Computer_Idn int,
+  LogDate timestamp,
+  NotScannedCount0 int,
+  NotScannedCount1 int,
+  NotScannedCount2 int,
+  NotScannedCount3 int,
+  NotScannedCount4 int,
+  NotScannedCount5 int,
+  NotScannedCount6 int,
+  Type int
+);
+
+CREATE TABLE IF NOT EXISTS CoreSyncHistory (
+  CoreSyncHistory_Idn serial PRIMARY KEY,
+  CompletionDate timestamp,
+  DisplayName citext,
+  ExportableGuid citext,
+  Message citext,
+  RequestDate timestamp,
+  RequestedAction int,
+  Revision int,
+  Status int,
+  Target_Idn int,
+  TryCount int,
+  Type_Idn int
+);
+CREATE TABLE IF NOT EXISTS CoreSyncRequest (
+  CoreSyncRequest_Idn serial PRIMARY KEY,
+  DisplayName citext,
+  ExportableGuid citext,
+  RequestDate timestamp,
+  RequestedAction int,
+  Revision int,
+  Target_Idn int,
+  Type_Idn int
+);
+CREATE TABLE IF NOT EXISTS CoreSyncTarget (
+  CoreSyncTarget_Idn serial PRIMARY KEY,
+  CoreName citext,
+  Enabled int
+);
+CREATE TABLE IF NOT EXISTS CoreSyncType (
+  CoreSyncType_Idn serial PRIMARY KEY,
+  AssemblyName citext,
+  ClassName citext,
+  GroupKey citext,
+  SyncEnabled int
+);
+CREATE TABLE IF NOT EXISTS CustomGroup (
+  CustomGroup_Idn serial PRIMARY KEY,
+  ConsoleUser_Idn int,
+  Guid citext,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  ParentCustomGroup_Idn int,
+  ReadOnly int,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int,
+  Type int
+);
+CREATE TABLE IF NOT EXISTS Dashboard (
+  Dashboard_Idn serial PRIMARY KEY,
+  ChartDataXML citext,
+  ConsoleUser_Idn int,
+  DefaultTool int,
+  Guid citext,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  Revision int,
+  Scope_Idn int,
+  SourceCore citext,
+  SyncEnabled int,
+  ViewFilter_Idn int,
+  VulType int
+);
+CREATE TABLE IF NOT EXISTS DeviceCounts (
+  DeviceCounts_Idn serial PRIMARY KEY,
+  LogDate timestamp,
+  Scope_Idn int,
+  total int,
+  totalInv int,
+  totalInvUpToDate int,
+  totalVulscan int,
+  totalVulscanUpToDate int
+);
+CREATE TABLE IF NOT EXISTS Exportable (
+  Exportable_Idn serial PRIMARY KEY,
+  Assembly citext,
+  ClassName citext,
+  ConsoleUser_Idn int,
+  Data text,
+  Guid citext,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int
+);
+CREATE TABLE IF NOT EXISTS LD_SCHEDULE_EXE (
+  LD_SCHEDULE_EXE_IDN serial PRIMARY KEY,
+  EXE_CLSID citext,
+  EXE_NAME citext,
+  EXE_UNC citext,
+  IGSCLIENT_ASSEMBLY citext,
+  IGSCLIENT_CLASS citext,
+  IGSSERVER_ASSEMBLY citext,
+  IGSSERVER_CLASS citext,
+  STHClientAssembly citext,
+  STHClientClass citext,
+  STHServerClassId citext
+);
+CREATE TABLE IF NOT EXISTS LD_TARGETS (
+  LD_TARGETS_Idn serial PRIMARY KEY,
+  ConsoleUser_Idn int,
+  Guid citext,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int,
+  TargetBlob citext
+);
+CREATE TABLE IF NOT EXISTS LD_TASK (
+  LD_TASK_Idn serial PRIMARY KEY,
+  ALWAYS_RUN int,
+  AutoStart int,
+  COMMON_CUSTOMGROUP_IDN int,
+  ConsoleUser_Idn int,
+  DAY_MONTH_FLAGS bigint,
+  DAY_WEEK_FLAGS bigint,
+  DELIVERYMETHOD_IDN int,
+  GroupTag citext,
+  Guid citext,
+  INITIAL_START timestamp,
+  ISPUBLIC int,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  LAST_END timestamp,
+  LAST_MODIFIED timestamp,
+  LAST_RESCHEDULE_TIMET int,
+  LAST_START timestamp,
+  LAST_STATUS int,
+  LD_TASK_CONFIG_IDN int,
+  MAX_RETRIES int,
+  NEXT_START timestamp,
+  Overrides citext,
+  PACKAGE_IDN int,
+  QUERY_IDN int,
+  QUERY_TYPE int,
+  RepeatInterval int,
+  RESCHEDULE_TYPE int,
+  RESCHEDULE_TYPE_GUI int,
+  Revision int,
+  ScopeUser_Idn int,
+  SourceCore citext,
+  SyncEnabled int,
+  TargetAllUsers int,
+  TaskType int,
+  TASK_NAME citext,
+  TASK_REBOOT_MACHINES int,
+  TASK_STATUS int,
+  TASK_WAKE_MACHINES int,
+  TIMES_TRIED int,
+  TIMEZONE_AWARE citext,
+  USER_CUSTOMGROUP_IDN int
+);
+CREATE TABLE IF NOT EXISTS LD_TASK_CONFIG (
+  LD_TASK_CONFIG_IDN serial PRIMARY KEY,
+  Cfg_Name citext,
+  Cfg_Params bytea,
+  LD_Schedule_Exe_Idn int
+);
+CREATE TABLE IF NOT EXISTS LD_TASK_TEMPLATE (
+  LD_TASK_IDN serial PRIMARY KEY,
+  ALWAYS_RUN int,
+  AutoStart int,
+  COMMON_CUSTOMGROUP_IDN int,
+  ConsoleUser_Idn int,
+  DAY_MONTH_FLAGS bigint,
+  DAY_WEEK_FLAGS bigint,
+  DELIVERYMETHOD_IDN int,
+  GroupTag citext,
+  Guid citext,
+  INITIAL_START timestamp,
+  ISPUBLIC int,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  LAST_END timestamp,
+  LAST_MODIFIED timestamp,
+  LAST_RESCHEDULE_TIMET int,
+  LAST_START timestamp,
+  LAST_STATUS int,
+  LD_TARGETS_IDN int,
+  LD_TASK_CONFIG_IDN int,
+  MAX_RETRIES int,
+  NEXT_START timestamp,
+  Overrides citext,
+  PACKAGE_IDN int,
+  QUERY_IDN int,
+  QUERY_TYPE int,
+  RepeatInterval int,
+  RESCHEDULE_TYPE int,
+  RESCHEDULE_TYPE_GUI int,
+  Revision int,
+  ScopeUser_Idn int,
+  SourceCore citext,
+  SyncEnabled int,
+  TargetAllUsers int,
+  TaskType int,
+  TASK_NAME citext,
+  TASK_REBOOT_MACHINES int,
+  TASK_STATUS int,
+  TASK_WAKE_MACHINES int,
+  TemplateType int,
+  TIMES_TRIED int,
+  TIMEZONE_AWARE citext,
+  USER_CUSTOMGROUP_IDN int
+);
+CREATE TABLE IF NOT EXISTS PackageToWorkflow (
+  PackageToWorkflow_Idn serial PRIMARY KEY,
+  AppliedDate timestamp,
+  ApprovedDate timestamp,
+  BaggageXML citext,
+  DeviceCountTotal int,
+  LastProcessedDate timestamp,
+  MetDateTimeWindow timestamp,
+  MetMinimumDuration timestamp,
+  MetPostDuration timestamp,
+  MetSuccessCriteria timestamp,
+  MinimumAdvanceDate timestamp,
+  Package_Idn int,
+  PercentComplete int,
+  ReasonDidntExit citext,
+  SampleSize int,
+  Stopped int,
+  TaskIdn int,
+  WorkflowStep_Idn int
+);
+CREATE TABLE IF NOT EXISTS PackageWorkflowAction (
+  PackageWorkflowAction_Idn serial PRIMARY KEY,
+  Action int,
+  ConsoleUser_Idn int,
+  ContentToWorkflow_Idn int,
+  Detail citext,
+  Package_Idn int,
+  StartDate timestamp,
+  TaskIdn int,
+  WorkflowStep_Idn int,
+  Workflow_Idn int
+);
+CREATE TABLE IF NOT EXISTS PatchHistory (
+  PatchHistory_Idn serial PRIMARY KEY,
+  ActionCode int,
+  ActionDate timestamp,
+  Computer_Idn int,
+  CurrentUser citext,
+  Message citext,
+  Patch citext,
+  Type int,
+  WorkflowStatusId int
+);
+CREATE TABLE IF NOT EXISTS PatchIssueList (
+  PatchIssueList_Idn serial PRIMARY KEY,
+  CoreTaskID citext,
+  Impact int,
+  PatchFilename citext,
+  PatchIdn int,
+  PatchIssueReport_Idn int,
+  PatchVulId citext
+);
+CREATE TABLE IF NOT EXISTS Query (
+  Query_Idn serial PRIMARY KEY,
+  ConsoleUser_Idn int,
+  Filter citext,
+  Guid citext,
+  LastResolvedDate timestamp,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  QuerySQL citext,
+  QueryType int,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int
+);
+CREATE TABLE IF NOT EXISTS Report (
+  Report_Idn serial PRIMARY KEY,
+  ChartField citext,
+  ChartType citext,
+  ConsoleUser_Idn int,
+  Description citext,
+  Guid citext,
+  IsCanned int,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Layout text /*Object*/,
+  Name citext,
+  ReportType int,
+  Revision int,
+  SourceCore citext,
+  SyncEnabled int,
+  Title citext,
+  Type int
+);
+CREATE TABLE IF NOT EXISTS ReturnCodeMapping (
+  ReturnCodeMapping_Idn serial PRIMARY KEY,
+  ChsDescription citext,
+  ChtDescription citext,
+  DeuDescription citext,
+  EnuDescription citext,
+  EspDescription citext,
+  FraDescription citext,
+  JpnDescription citext,
+  KorDescription citext,
+  MapToCode int,
+  PtbDescription citext,
+  ReturnCode citext,
+  ReturnCodeTemplate_Idn int,
+  RusDescription citext
+);
+CREATE TABLE IF NOT EXISTS ReturnCodeTemplate (
+  ReturnCodeTemplate_Idn serial PRIMARY KEY,
+  ChsDescription citext,
+  ChsName citext,
+  ChtDescription citext,
+  ChtName citext,
+  ConsoleUser_Idn int,
+  DeuDescription citext,
+  DeuName citext,
+  EnuDescription citext,
+  EnuName citext,
+  EspDescription citext,
+  EspName citext,
+  FraDescription citext,
+  FraName citext,
+  Guid citext,
+  IsDefault int,
+  JpnDescription citext,
+  JpnName citext,
+  KorDescription citext,
+  KorName citext,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  PtbDescription citext,
+  PtbName citext,
+  Revision int,
+  RusDescription citext,
+  RusName citext,
+  SourceCore citext,
+  SyncEnabled int,
+  Type int
+);
+CREATE TABLE IF NOT EXISTS ScheduledQueries (
+  ScheduledQueries_Idn serial PRIMARY KEY,
+  LD_TASK_IDN int,
+  Query_Idn int,
+  Query_Type int
+);
+CREATE TABLE IF NOT EXISTS Scope (
+  Scope_Idn serial PRIMARY KEY,
+  BNF citext,
+  Description citext,
+  Directory_Idn int,
+  LastResolution timestamp,
+  Name citext,
+  ParentScope_Idn int,
+  ScopeType int
+);
+CREATE TABLE IF NOT EXISTS Script (
+  Script_Idn serial PRIMARY KEY,
+  ConsoleUser_Idn int,
+  Description citext,
+  FileName citext,
+  Guid citext,
+  IsMBCSScript int,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Revision int,
+  ScriptType int,
+  SourceCore citext,
+  SyncEnabled int
+);
+CREATE TABLE IF NOT EXISTS TaskContent (
+  TaskContent_Idn serial PRIMARY KEY,
+  ContentIdn int,
+  ContentOrder int,
+  ContentType citext,
+  LD_Task_Idn int
+);
+CREATE TABLE IF NOT EXISTS TrustedToken (
+  TrustedToken_Idn serial PRIMARY KEY,
+  Rights int,
+  Token citext
+);
+CREATE TABLE IF NOT EXISTS VulToWorkflow (
+  VulToWorkflow_Idn serial PRIMARY KEY,
+  AppliedDate timestamp,
+  ApprovedDate timestamp,
+  BaggageXML citext,
+  DeviceCountTotal int,
+  LastProcessedDate timestamp,
+  MetDateTimeWindow timestamp,
+  MetMinimumDuration timestamp,
+  MetPostDuration timestamp,
+  MetSuccessCriteria timestamp,
+  MinimumAdvanceDate timestamp,
+  PercentComplete int,
+  ReasonDidntExit citext,
+  SampleSize int,
+  Stopped int,
+  TaskIdn int,
+  Vulnerability_Idn int,
+  WorkflowStep_Idn int
+);
+CREATE TABLE IF NOT EXISTS VulWorkflowAction (
+  VulWorkflowAction_Idn serial PRIMARY KEY,
+  Action int,
+  ConsoleUser_Idn int,
+  ContentToWorkflow_Idn int,
+  Detail citext,
+  StartDate timestamp,
+  TaskIdn int,
+  Vulnerability_Idn int,
+  WorkflowStep_Idn int,
+  Workflow_Idn int
+);
+CREATE TABLE IF NOT EXISTS Workflow (
+  Workflow_Idn serial PRIMARY KEY,
+  BaggageXML citext,
+  ConsoleUser_Idn int,
+  Guid citext,
+  LastProcessedDate timestamp,
+  LastSavedBy citext,
+  LastSavedDate timestamp,
+  Name citext,
+  Revision int,
+  ScopeUser_Idn int,
+  SourceCore citext,
+  Stopped int,
+  SyncEnabled int,
+  Type int
+);
+CREATE TABLE IF NOT EXISTS WorkflowStep (
+  WorkflowStep_Idn serial PRIMARY KEY,
+  Actions citext,
+  ExitCriteria citext,
+  Name citext,
+  RunOrder int,
+  Workflow_Idn int
+);
+
+-- Group membership: one table per kind of member (ECustomGroup.MemberTable).
+CREATE TABLE IF NOT EXISTS CustomGroupComputer (CustomGroupComputer_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupQuery (CustomGroupQuery_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupColumnSet (CustomGroupColumnSet_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupDynamic (CustomGroupDynamic_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupScript (CustomGroupScript_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupReport (CustomGroupReport_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupPackage (CustomGroupPackage_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupProduct (CustomGroupProduct_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupTask (CustomGroupTask_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupDashboard (CustomGroupDashboard_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupWorkflow (CustomGroupWorkflow_Idn serial PRIMARY KEY, CustomGroup_Idn int NOT NULL, Member_Idn int NOT NULL);
+
+-- A query's columns and sort order (EQuery).
+CREATE TABLE IF NOT EXISTS QueryFields (QueryFields_Idn serial PRIMARY KEY, Query_Idn int NOT NULL, DispName citext, BNFFields citext, Qualifier citext);
+CREATE TABLE IF NOT EXISTS QuerySort (QuerySort_Idn serial PRIMARY KEY, Query_Idn int NOT NULL, BNFSort citext);
+
+-- A task's targets: machines and LDAP objects, and the query results the scheduler resolved.
+CREATE TABLE IF NOT EXISTS LD_TASK_MACHINE (
+  LD_TASK_MACHINE_IDN serial PRIMARY KEY,
+  LD_TASK_IDN int NOT NULL, COMPUTER_IDN int NOT NULL,
+  MAC_STATUS int, MAC_RETCODE int, MAC_WOKE_UP int, STATUS_TIME timestamp,
+  RETCODE_MESSAGE citext, CUSTOM_MESSAGE citext,
+  APM_POLICY_USERS_IDN int, SOURCE_TYPE int, SOURCE_IDN int, PACKAGE_IDN int
+);
+CREATE TABLE IF NOT EXISTS LD_LDAP_TARGETS (
+  LD_LDAP_TARGETS_IDN serial PRIMARY KEY,
+  APM_POLICY_USERS_IDN int, LD_TASK_IDN int, COMPUTER_IDN int, LDAP_SOURCE_TYPE int, LDAP_SOURCE_IDN int
+);
+CREATE TABLE IF NOT EXISTS ScheduledQueriesTemp (ScheduledQueriesTemp_Idn serial PRIMARY KEY, Target_Idn int, Query_Type int, Query_Idn int);
+
+-- Scopes: the devices each scope holds and the scopes of users and groups.
+CREATE TABLE IF NOT EXISTS ScopeComputer (ScopeComputer_Idn serial PRIMARY KEY, Scope_Idn int NOT NULL, Computer_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS ConsoleUserScope (ConsoleUserScope_Idn serial PRIMARY KEY, ConsoleUser_Idn int NOT NULL, Scope_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS ConsoleUserGroup (ConsoleUserGroup_Idn serial PRIMARY KEY, Group_Idn int NOT NULL, User_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS TeamConsoleUser (TeamConsoleUser_Idn serial PRIMARY KEY, ParentConsoleUser_Idn int NOT NULL, ConsoleUser_Idn int NOT NULL);
+
+-- Inventory tables the tasks and the query translator read.
+CREATE TABLE IF NOT EXISTS NetworkSoftware (NetworkSoftware_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, NicAddress citext);
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS LoginName citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS InventoryServer citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS NetwareAddr citext;
+ALTER TABLE TCP ADD COLUMN IF NOT EXISTS SubnetMask citext;
+ALTER TABLE TCP ADD COLUMN IF NOT EXISTS NetworkSoftware_Idn int;
+CREATE TABLE IF NOT EXISTS UnmodeledData (UnmodeledData_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, MetaObjAttrRelations_Idn int NOT NULL, DataString citext);
+
+-- The inventory's metadata, read by the query translator (stubs/IDALLib): the table of each class
+-- of the query language's tree, the column of each attribute, and names in other languages.
+CREATE TABLE IF NOT EXISTS MetaObjects (MetaObjects_Idn serial PRIMARY KEY, Bnf citext NOT NULL, TableName citext NOT NULL, JoinColumn citext);
+CREATE TABLE IF NOT EXISTS MetaObjAttrRelations (
+  MetaObjAttrRelations_Idn serial PRIMARY KEY, MetaObjects_Idn int NOT NULL, Name citext NOT NULL, ColumnName citext NOT NULL,
+  DataType citext, DisplayMask citext, PrimaryKey int, UserDefined int
+);
+CREATE TABLE IF NOT EXISTS MetaTranslation (MetaTranslation_Idn serial PRIMARY KEY, Lang citext NOT NULL, Name citext NOT NULL, LangName citext NOT NULL);
+
+INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
+  ('"Computer"', 'Computer', 'Computer_Idn'),
+  ('"Computer"."Network"', 'NetworkSoftware', 'Computer_Idn'),
+  ('"Computer"."Network"."TCPIP"', 'TCP', 'Computer_Idn'),
+  ('"Computer"."OS"', 'Operating_System', 'Computer_Idn'),
+  ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn');
+INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
+SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', a.PrimaryKey, 0
+FROM MetaObjects o JOIN (VALUES
+  ('"Computer"', 'ID', 'Computer_Idn', 'INT', 1),
+  ('"Computer"', 'Device ID', 'DeviceID', 'VARCHAR', 0),
+  ('"Computer"', 'Device Name', 'DeviceName', 'VARCHAR', 0),
+  ('"Computer"', 'Display Name', 'DisplayName', 'VARCHAR', 0),
+  ('"Computer"', 'Type', 'Type', 'VARCHAR', 0),
+  ('"Computer"', 'Login Name', 'LoginName', 'VARCHAR', 0),
+  ('"Computer"', 'Inventory Server', 'InventoryServer', 'VARCHAR', 0),
+  ('"Computer"."Network"', 'NIC Address', 'NicAddress', 'VARCHAR', 0),
+  ('"Computer"."Network"."TCPIP"', 'Address', 'Address', 'VARCHAR', 0),
+  ('"Computer"."Network"."TCPIP"', 'Subnet Mask', 'SubnetMask', 'VARCHAR', 0),
+  ('"Computer"."Network"."TCPIP"', 'Host Name', 'HostName', 'VARCHAR', 0),
+  ('"Computer"."OS"', 'Name', 'OSType', 'VARCHAR', 0),
+  ('"Computer"."OS"', 'Version', 'Version', 'VARCHAR', 0),
+  ('"Computer"."Group"', 'ID', 'CustomGroup_Idn', 'INT', 0)
+) AS a(Bnf, Name, ColumnName, DataType, PrimaryKey) ON a.Bnf = o.Bnf;
+
+-- The exportable classes of this part that core sync and exports know (ExportableContainer).
+INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EQuery', 'Query', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.ETask', 'Task', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.ETaskTemplate', 'Task', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.ETargets', 'Task', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EScript', 'Script', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EReport', 'Report', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EReturnCodeTemplate', 'ReturnCodeTemplate', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EAgentBehavior', 'AgentBehavior', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.ChartData.EDashboard', 'Dashboard', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.Workflow.EWorkflow', 'Workflow', 1),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.ExportableContainer', 'Container', 0),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EFile', 'File', 0),
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.EBinaryFile', 'File', 0);
+
+-- Assemblies the console may load (AssemblyHelper): this build's assemblies carry no strong name,
+-- so loading rests on the "*" entry.
+INSERT INTO TrustedToken (Token, Rights) VALUES ('*', 1);
