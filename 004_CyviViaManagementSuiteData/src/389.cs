@@ -477,7 +477,17 @@ namespace CyviVia.ManagementSuite.Data
 		/// <summary>
 		/// AllTypes (100) is a filter value placed above every real type.
 		/// </summary>
-		AllTypes = 100
+		AllTypes = 100,
+		// Other names the callers use for these types (PatchBiz).
+		OtherVulnerabilities = Vulnerability, Security = Configuration, UserDefined = Custom, Blocked = Blocker,
+		Patch = Software, Driver = Drivers, Definitions = AV, UpdatePackageVulnerability = SWPackage,
+		AlertCompliance = Compliance, All = AllTypes, ALL = AllTypes, AllPatches = AllTypes,
+		NumTypes = TypeLastTypePlusOne, HistoryAntiVirus = CyviViaAV, eOSVulDefault = Vulnerability,
+		// Types and markers of PatchBiz with no value above.
+		ServicePack = 16, ServicePackEssential = 17, Informational = 18, ClientPatchInstaller = 19,
+		SoftwareDeploymentV3 = 20, RebootPatch = 21, MIARecord = 22, SoftwareAndHardwareComplianceRevisionTwo = 23,
+		BestPracticeVulnerability = 24, CROWDSTRIKE = 25, MSInstallPatch = 26,
+		AND = 1000, UNKNOWN = 0x2000
 	};
 
 	public enum WNetRscDisplay

@@ -129,7 +129,8 @@ namespace CyviVia.ManagementSuite.Data
 
         public enum FirewallType
         {
-            WindowsXP, Vista
+            WindowsXP, Vista,
+            WindowsXPSP2 = WindowsXP, WindowsVista = Vista
         }
 
         public enum AntivirusSettingsOSType

@@ -64,6 +64,12 @@ namespace CyviVia.ManagementSuite.Data
         RebootAgent = 29,
         // FindWithGuid: look the type up from the behavior's row
         Find_Unknown = -2,
+        // Other names the callers use for these types (PatchBiz).
+        HIPS = Hips, Endpoint = EndpointSecurity, eAVScanBehavior = AV, eScanningBehavior = CV,
+        eFirewallBehavior = WindowsFirewall, eDeviceControlBehavior = DeviceControl,
+        // PatchBiz behaviour types with no value above.
+        SecPolicy = 30, HIPSAlter = 31, eSecurityBehavior = 32, eAppExeBlockingBehavior = 33, eAutofixBehavior = 34,
+        eAVPatternUpdateBehavior = 35, eAVAuditBehavior = 36, eEventThrottlingBehavior = 37, eManagementSuiteBehavior = 38,
     };
 
 

@@ -10,7 +10,8 @@ namespace CyviVia.ManagementSuite.Data
 {
 	public class DeviceCounts : DBSaveable
 	{
-		public enum ScanTypeEnum { HWLastScanDate, SWLastScanDate, VALastScanDate, SpywareLastScanDate, SecurityLastScanDate, UpdateLastScanDate, UserDefinedLastScanDate, BlockedLastScanDate, PatchSWLastScanDate, PatchDriversLastScanDate, PatchAVLastScanDate, ComplianceLastScanDate, SWPackageLastScanDate };
+		public enum ScanTypeEnum { HWLastScanDate, SWLastScanDate, VALastScanDate, SpywareLastScanDate, SecurityLastScanDate, UpdateLastScanDate, UserDefinedLastScanDate, BlockedLastScanDate, PatchSWLastScanDate, PatchDriversLastScanDate, PatchAVLastScanDate, ComplianceLastScanDate, SWPackageLastScanDate,
+			Inventory = HWLastScanDate, INVENTORY = HWLastScanDate, Vulscan = VALastScanDate, VULSCAN = VALastScanDate };
 		/// <summary>
 		/// Checkpoints for trend charts, in days before now, ordered from oldest to newest.
 		/// </summary>

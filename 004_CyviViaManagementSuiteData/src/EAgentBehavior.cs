@@ -1252,6 +1252,8 @@ namespace CyviVia.ManagementSuite.Data
 			REPLICATION = 14,
 			TRUSTED_FILE_LIST = 15,
 			CUSTOM_VARIABLES = 46,
+			// Other names the callers use for these types (PatchBiz).
+			Firewall = WINDOWS_FIREWALL, CyviViaFirewall = LDMS_FIREWALL_ADAPTER,
 		}
 	}
 }

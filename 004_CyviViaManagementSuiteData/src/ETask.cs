@@ -2815,7 +2815,9 @@ namespace CyviVia.ManagementSuite.Data
             PushPull = 1,
             Pull = 2,
             Push = 3,
-            CustJob = 4
+            CustJob = 4,
+            // task kinds whose default delivery method GlobalBiz repairs (PatchBiz)
+            eDelivery = 5, eUpdate = 6, eCollectMachine = 7
         }
     }
 }

@@ -357,7 +357,8 @@ namespace CyviVia.ManagementSuite.Data
 		{
 			minute, 
 			hour, 
-			day
+			day,
+			Minute = minute, Hour = hour
 		};
 		[Flags]
 		public enum MachineLockedStateFlags
@@ -378,7 +379,8 @@ namespace CyviVia.ManagementSuite.Data
 			/// <summary>
 			/// IDLE is LOCK, STARTSCREENSAVER and LOGOFF, 2 + 8 + 64 = 74.
 			/// </summary>
-			IDLE		= LOCK + STARTSCREENSAVER + LOGOFF
+			IDLE		= LOCK + STARTSCREENSAVER + LOGOFF,
+			None = NONE, DontCare = NONE, LoggedIn = LOGON
 		};
 
 		/// <summary>

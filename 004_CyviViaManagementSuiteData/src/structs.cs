@@ -76,7 +76,24 @@ namespace CyviVia.ManagementSuite.Data
         ShowPercentCompleteDialog,	// params PercentCount, NULL
         DisableCancel,				// params NULL, NULL
         EnableCancel,				// params NULL, NULL
-        Custom				        // For customer-defined messages
+        Custom,				        // For customer-defined messages
+        // Other names the callers use for these events (PatchBiz).
+        Info = NormalMessage, NORMAL = NormalMessage, Message = NormalMessage, LogMessage = NormalMessage,
+        Log = NormalMessage, LogOnly = NormalMessage, LogSuccess = NormalMessage, Success = NormalMessage,
+        Status = NormalMessage, STATUS = NormalMessage, CurrentAction = NormalMessage, Verbose = NormalMessage,
+        Step = NormalMessage, Warning = NormalMessage, Text_Progress = NormalMessage, StatusBarText = NormalMessage,
+        ProgressSecondaryText = NormalMessage, NumberOfWorkItems = NormalMessage, FailedButContinuing = NormalMessage,
+        PET_INFORM = NormalMessage, PET_INFORMATION = NormalMessage, PE_INFORATIONAL_MESSAGE = NormalMessage,
+        PE_UPDATE_STATUS = NormalMessage, deruping = NormalMessage, milestones = NormalMessage,
+        FileRemovePrepComplete = NormalMessage, FileRemoveComplete = NormalMessage,
+        Error = ErrorMessage, ERROR = ErrorMessage, LogError = ErrorMessage, PE_ERROR = ErrorMessage,
+        PET_ERROR = ErrorMessage, CORE_PROGRESS_EVENT_TYPES_ERROR = ErrorMessage,
+        GROUP = GroupMessage, TASK = GroupMessage,
+        DONE = DoneSuccess, Complete = DoneSuccess, Finished = DoneSuccess, Shutdown = DoneFailed,
+        PERCENT = PercentCompleteMessage, PERCENT_COMPLETE = PercentCompleteMessage, Percent_Complete = PercentCompleteMessage,
+        PercentCompleteInPhase = PercentCompleteMessage, PE_UPDATE_PROGRESS = PercentCompleteMessage,
+        PET_PROGRESS = PercentCompleteMessage, UPDATEPROGRESS = PercentCompleteMessage, StatusBarProgress = PercentCompleteMessage,
+        TASK_START_END = 10
     };
 
     public struct RetainFileInfo

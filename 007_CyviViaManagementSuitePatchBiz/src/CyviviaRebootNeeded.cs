@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {

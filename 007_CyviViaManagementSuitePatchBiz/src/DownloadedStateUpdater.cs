@@ -220,7 +220,7 @@ order by v.Vulnerability_Idn", where);
 
 			// Patches with no unique filename or marked as not existing are left out of all three
 			// counts. This includes the empty sentinel Patch passed in by Finish.
-			if (!string.IsNullOrEmpty(p.UniqueFilename) && p.State != ExistenceState.DoesntExist)
+			if (!string.IsNullOrEmpty(p.UniqueFilename) && p.State != Patch.States.Disabled)
 			{
 				if (p.InPatchDir > 0)
 				{

@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Patch;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {

@@ -81,7 +81,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
         AVManual,
         Spyware,
         AVRepairFailure,
-        BlockedApp
+        BlockedApp,
+        Virus = Top5Viruses
     }
 
     //! An enum that defines possible download enum values.
@@ -92,7 +93,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
     public enum DownloadEnum
     {
         //! Download enumeration values are DManual and DAuto, indicating Manual and Automatic.
-        DManual, DAuto
+        DManual, DAuto,
+        DManually = DManual
     }
     
     //! An enum that defines possible exception request status values.
@@ -260,7 +262,23 @@ namespace CyviVia.ManagementSuite.PatchBiz
         SecurityActionCodeAutoRestart,
         SecurityActionCodeAutoRunVulscan,
         SecurityActionCodeAutoRunValscanWithAutofix,
-        SecurityActionCodeAutoDeployPackage
+        SecurityActionCodeAutoDeployPackage,
+        // codes the agents send that have no name above
+        VIGMODE_ALERT_REMOTE_CODE_INJECTION_BLOCKED,
+        VIGMODE_ALERT_INVALID_CODE_EXEC_BLOCKED,
+        VIGMODE_ALERT_LUA_SCRIPT_DISABLED,
+        VIGMODE_ALERT_ACCOUNT_STORE_HOOK_BLOCKED,
+        VIGMODE_ALERT_LSASS_MEMORY_READ_BLOCKED,
+        VIGMODE_ALERT_INJECT_SUSPEND_BLOCKED,
+        VIGMODE_ALERT_CERTIFY_BLACKLIST,
+        VIGMODE_ALERT_CERTIFY_ADD_DIGITAL_SIGNER,
+        VIGMODE_ALERT_BLOCKED_USB,
+        VIGMODE_ALERT_BLOCKED_FIREWIRE,
+        VIGMODE_ALERT_BLOCKED_PCMCIA,
+        VIGMODE_ALERT_BLOCKED_NON_US_KEYBOARD,
+        VIGMODE_ALERT_BLOCKED_WRITE_TO_REMOVABLE_MEDIA,
+        VIGMODE_ALERT_BLOCKED_WRITE_TO_CD_DVD,
+        VIGMODE_ALERT_NETWORK_SHARE_ACCESS
     }
 
     public enum SecurityActionType
@@ -280,7 +298,13 @@ namespace CyviVia.ManagementSuite.PatchBiz
         VIGMODE_REASON_CERTIFY_WINTRUST_CACHE,
         SecurityActionTypeInformation,
         VIGMODE_REASON_BLACK_LISTED_PROCESS,
-        VIGMODE_REASON_TRIGGER_BY_MALWARE
+        VIGMODE_REASON_TRIGGER_BY_MALWARE,
+        // recertification approvals
+        ApproveCorruption = 100,
+        ApproveMissingUpdate,
+        ApproveModification,
+        ApproveUnexpected,
+        ApproveUnauthorized
     }
 
     public enum PatchActionCode

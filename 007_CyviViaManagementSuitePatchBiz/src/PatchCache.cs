@@ -6,7 +6,6 @@ using System.Xml;
 
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.ManagementSuite.Patch;
 using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.ManagementSuite.PatchBiz

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Xml.Serialization;
-using CyviVia.ManagementSuite.Patch;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Data;
 

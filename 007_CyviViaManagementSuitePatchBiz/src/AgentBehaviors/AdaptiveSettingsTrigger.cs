@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Diagnostics;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors

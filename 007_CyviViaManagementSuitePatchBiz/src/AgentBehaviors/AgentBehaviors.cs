@@ -78,7 +78,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
     public enum AdaptiveSetting_TriggerTypes
     {
         Location = 0,
-        IPAddressRange
+        IPAddressRange,
+        GPSLocation
     }
 
     public enum TrustValueEnum

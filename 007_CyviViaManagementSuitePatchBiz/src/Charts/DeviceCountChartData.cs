@@ -1,7 +1,6 @@
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Data;
 using System.Data;
-using CyviVia.ManagementSuite.PatchBiz.Reporting;
 
 namespace CyviVia.ManagementSuite.PatchBiz.Charts
 {

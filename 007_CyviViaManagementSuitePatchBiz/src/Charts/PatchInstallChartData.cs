@@ -66,7 +66,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
 	                            v.Severity={1} AND 
                                 cv.Detected=1 {2} {3} {4}",
                 additionalTables,    // 0
-                (int)SeverityType.Critical,   // 1
+                (int)PatchVulSeverity.Critical,   // 1
                 vulnFilter,   // 2
                 fs ?? "",   // 3
                 BuildScopeFilter("sc", scopeIdn)); // 4
@@ -113,7 +113,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
 	                            v.Severity<>{1} AND 
                                 cv.Detected=1 {2} {3} {4}",
                 additionalTables,    // 0
-                (int)SeverityType.Critical,   // 1
+                (int)PatchVulSeverity.Critical,   // 1
                 vulnFilter,   // 2
                 fs ?? "",   // 3
                 BuildScopeFilter("sc", scopeIdn));  // 4
@@ -158,7 +158,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
 	                            (cv.PatchInstallSucceeded=2 OR (cv.PatchDetected={1} AND cv.Detected=0)) 
                                 {2} {3} {4}",
                 additionalTables,    // 0
-                (int)DetectionState.Detected,    // 1
+                (int)Vulnerability.PatchDetectedEnum.PDYes,    // 1
                 vulnFilter,   // 2
                 fs ?? "",   // 3
                 BuildScopeFilter("sc", scopeIdn)); // 4

@@ -2,7 +2,6 @@ using System;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Data;
 using System.Data;
-using CyviVia.ManagementSuite.PatchBiz.Reporting;
 
 namespace CyviVia.ManagementSuite.PatchBiz.Charts
 {

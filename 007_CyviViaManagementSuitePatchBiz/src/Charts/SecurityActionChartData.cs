@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Data;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.PatchBiz.Reporting;
 
 namespace CyviVia.ManagementSuite.PatchBiz.Charts
 {

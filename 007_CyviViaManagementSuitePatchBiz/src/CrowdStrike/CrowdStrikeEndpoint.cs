@@ -1,4 +1,5 @@
 using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.Database;
 using System.Collections.Generic;
 
 namespace CyviVia.ManagementSuite.PatchBiz.CrowdStrike

@@ -1,5 +1,4 @@
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.Patch;
 using CyviVia.ManagementSuite.PatchBiz.XML;
 using System;
 using System.Collections.Generic;

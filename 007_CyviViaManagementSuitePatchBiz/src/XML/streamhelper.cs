@@ -693,7 +693,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
         }
         private static string GetUserAgentValue()
         {
-            KeyValue keyval = new KeyValue();
+            KeyValue.KeyValue keyval = new KeyValue.KeyValue();
             string userAgent = "";
             try
             {
