@@ -101,7 +101,8 @@ CREATE TABLE IF NOT EXISTS Scope (
 CREATE TABLE IF NOT EXISTS CustomGroupVuln (
   CustomGroupVuln_Idn serial PRIMARY KEY,
   CustomGroup_Idn int NOT NULL,
-  Vulnerability_Idn int NOT NULL
+  Member_Idn int NOT NULL,
+  InstallOrder int
 );
 
 -- Requests to forget stored scan results, applied to each computer's results (PatchTask).

@@ -68,8 +68,8 @@ namespace CyviVia.ManagementSuite.Data
         HIPS = Hips, Endpoint = EndpointSecurity, eAVScanBehavior = AV, eScanningBehavior = CV,
         eFirewallBehavior = WindowsFirewall, eDeviceControlBehavior = DeviceControl,
         // PatchBiz behaviour types with no value above.
-        SecPolicy = 30, HIPSAlter = 31, eSecurityBehavior = 32, eAppExeBlockingBehavior = 33, eAutofixBehavior = 34,
-        eAVPatternUpdateBehavior = 35, eAVAuditBehavior = 36, eEventThrottlingBehavior = 37, eManagementSuiteBehavior = 38,
+        SecPolicy = 200, HIPSAlter = 201, eSecurityBehavior = 202, eAppExeBlockingBehavior = 203, eAutofixBehavior = 204,
+        eAVPatternUpdateBehavior = 205, eAVAuditBehavior = 206, eEventThrottlingBehavior = 207, eManagementSuiteBehavior = 208,
     };
 
 

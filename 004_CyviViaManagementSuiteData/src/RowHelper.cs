@@ -12,7 +12,7 @@ namespace CyviVia.ManagementSuite.Data
     /// argument; where it returns false, the argument keeps what the caller passed in. That is how
     /// the Get methods keep their defaults.
     /// </summary>
-    public class RowHelper
+    public partial class RowHelper
     {
 
         public DataRow Row;

@@ -1157,7 +1157,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
         /// <summary>
         /// Any failure from RowHelper, including a missing column, gives defaultValue.
         /// </summary>
-        public static int GetOptionalRowIntValue(DataRow row, string columnName, int defaultValue)
+        public static int GetOptionalRowIntValue(DataRow row, string columnName, int defaultValue = 0)
         {
             try
             {
@@ -1973,7 +1973,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
         public static bool internal_UpgradePatchSourcesSettings_to_CurrentVersion(PatchSourcesSettings settings)
         {
             bool modifiedSettings = false;
-            foreach (var psSetting in settings.Sources)
+            foreach (PatchSourceSetting psSetting in settings.Sources)
             {
                 foreach (var ui in _upgradeInfo)
                 {

@@ -278,7 +278,11 @@ namespace CyviVia.ManagementSuite.PatchBiz
         VIGMODE_ALERT_BLOCKED_NON_US_KEYBOARD,
         VIGMODE_ALERT_BLOCKED_WRITE_TO_REMOVABLE_MEDIA,
         VIGMODE_ALERT_BLOCKED_WRITE_TO_CD_DVD,
-        VIGMODE_ALERT_NETWORK_SHARE_ACCESS
+        VIGMODE_ALERT_NETWORK_SHARE_ACCESS,
+        VIGMODE_ALERT_CLASSIC_BASE_EXE_MODIF,
+        ExecutionBlocked,
+        RunOnceExecutedWithScanFailures,
+        VIGMODE_ALERT_NEW_APPLICATION = VIGMODE_ALERT_UNAUTHORIZED_EXECUTION
     }
 
     public enum SecurityActionType
@@ -304,7 +308,9 @@ namespace CyviVia.ManagementSuite.PatchBiz
         ApproveMissingUpdate,
         ApproveModification,
         ApproveUnexpected,
-        ApproveUnauthorized
+        ApproveUnauthorized,
+        VIGMODE_REASON_TRUSTED_INSTALLER_PROCESS = VIGMODE_REASON_CERTIFY_TRUSTED_SYSTEM_COMPONENT,
+        VIGMODE_REASON_AUTHORIZED_INSTALLER_PROCESS = VIGMODE_REASON_CERTIFY_AUTHORIZED_INSTALLER
     }
 
     public enum PatchActionCode

@@ -299,12 +299,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
         public static bool IsCertificationLearning(AgentBehaviors.HipsState hipsConfig, XML.Action action)
         {
-            return (EnumHipsMode.Disabled != hipsConfig.HipsMode) && IsLearning(action);
+            return (AgentBehaviors.SecurityConfiguration.ProtectionMode.Off != hipsConfig.HipsMode) && IsLearning(action);
         }
 
         public static bool IsWhiteListLearning(AgentBehaviors.HipsState hipsConfig, XML.Action action)
         {
-            return (EnumWhiteListMode.Disabled != hipsConfig.WhiteListMode) && SecurityActionCode.VIGMODE_ALERT_NEW_APPLICATION == (SecurityActionCode)action.code && IsLearning(action);
+            return (AgentBehaviors.SecurityConfiguration.ProtectionMode.Off != hipsConfig.WhiteListMode) && SecurityActionCode.VIGMODE_ALERT_NEW_APPLICATION == (SecurityActionCode)action.code && IsLearning(action);
         }
 
         public static bool IsSecurityConfigLearning(AgentBehaviors.EndpointSecurity securityConfig, XML.Action action)
@@ -317,7 +317,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 {
                     policy.LoadReferencedConfigsFromDB(Data.DBLoadSaveLevel.All, updatedReferenceList);
                 }
-                AgentBehaviors.HipsState hipsConfig = (AgentBehaviors.HipsState)AgentBehavior.FindWithGuid(Data.BehaviorTypeEnum.HIPS, policy.HIPSGuid);
+                AgentBehaviors.HipsState hipsConfig = (AgentBehaviors.HipsState)AgentBehavior.FindWithGuid((int)Data.BehaviorTypeEnum.HIPS, policy.HIPSGuid);
                 return (IsCertificationLearning(hipsConfig, action) ||
                     IsWhiteListLearning(hipsConfig, action));
             }
@@ -660,7 +660,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 case Data.BehaviorTypeEnum.HIPS:
                 case Data.BehaviorTypeEnum.SecPolicy:
                 case Data.BehaviorTypeEnum.HIPSAlter:
-                    configGuid = AgentBehaviors.DBBehaviorInfo2.GetBehaviorID(computer_idn, Data.BehaviorTypeEnum.Endpoint);
+                    configGuid = AgentBehaviors.DBBehaviorInfo2.GetBehaviorID(computer_idn, (int)Data.BehaviorTypeEnum.Endpoint);
                     if (string.IsNullOrEmpty(configGuid))
                     {
                         return null;
@@ -672,7 +672,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     return null;
             }
 
-            return (AgentBehaviors.EndpointSecurity)AgentBehavior.FindWithGuid(Data.BehaviorTypeEnum.Endpoint, configGuid);
+            return (AgentBehaviors.EndpointSecurity)AgentBehavior.FindWithGuid((int)Data.BehaviorTypeEnum.Endpoint, configGuid);
         }
 
         public static string GetActionCodeAsString(SecurityActionCode code)

@@ -5,6 +5,7 @@ using System.Data;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Diagnostics;
+using RollingLog = CyviVia.ManagementSuite.Diagnostics.RollingLog;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.UserManagement.Business;
 using System.Security;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.ManagementSuite.Database;
+using EColumn = CyviVia.ManagementSuite.Database.EColumn;
 using CyviVia.ManagementSuite.Diagnostics;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
@@ -174,7 +174,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
       {
          string sqlTriggerInUse = string.Format("select count(r.AdaptiveSettingsRule_Idn) from AdaptiveSettingsRule r, ASRuleBehaviorIndex i where r.AdaptiveSettingsRule_Idn = i.AdaptiveSettingsRule_Idn and r.AdaptiveSettingsTrigger_Idn = ? and i.AgentBehavior_Idn = ?");
 
-         int count = CyviVia.ManagementSuite.Database.DB.db.ExecuteScalarP(sqlTriggerInUse, t.ID, ab.ID);
+         int count = CyviVia.ManagementSuite.Data.DB.db.ExecuteScalarP(sqlTriggerInUse, t.ID, ab.ID);
          return (count > 0);
       }
 

@@ -205,6 +205,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
         public bool Enabled = true;
         public string Version = "11.0101";
 
+        // The values SetRule takes for its protection type, source-process flags, target flags and
+        // rule flags, under the names the default rules use.
+        public enum ActionEnum { ActionAlert = 0, ActionDeny = 1, ActionAskUser = 2 }
+        public enum LogEnum { LogAll = 0, LogApplication = 1, LogInterpreter = 2 }
+        public enum ActivateEnum { ActivateImmediatly = 0, ActivateScript = 1 }
+        public enum FlagEnum { FlagNone = 0, FlagAccess = 1, FlagContent = 4 }
+
         [Flags]
         public enum ProtectionTypeFlags { DenyAccess       = 0x00000001,
                                          DenyModification  = 0x00000002, 

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using CyviVia.ManagementSuite.Diagnostics;
+using RollingLog = CyviVia.ManagementSuite.Diagnostics.RollingLog;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.ScanAndBlock.Winconsole;
 using CyviVia.ManagementSuite.UserManagement.Business;

@@ -22,7 +22,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 			
 			policy.DeviceControlGuid = DeviceControl.GetDefaultBehavior().Guid;
 			policy.HIPSGuid = HipsState.GetDefaultBehavior().Guid;
-			policy.LANDeskFirewallGuid = LANDeskFirewall.GetDefaultBehavior().Guid;
+			policy.CyviViaFirewallGuid = CyviViaFirewall.GetDefaultBehavior().Guid;
 			policy.AppSenseGuid = AppSenseBehavior.GetDefaultBehavior().Guid;
 
 			policy.LearningListGuid = TrustedFileList.GetDefaultBehavior().Guid;
@@ -53,9 +53,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 		/// </summary>
 		public string HIPSGuid;
 		/// <summary>
-		/// Guid of LANDesk firewall agent behavior
+		/// Guid of the suite's firewall agent behavior
 		/// </summary>
-		public string LANDeskFirewallGuid;
+		public string CyviViaFirewallGuid;
 		/// <summary>
 		/// Guid of AppSense agent behavior
 		/// </summary>
@@ -75,9 +75,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 		/// </summary>
 		public HipsState HIPSConfig;
 		/// <summary>
-		/// LANDeskFirewall behavior
+		/// The suite's firewall behavior
 		/// </summary>
-		public LANDeskFirewall LANDeskFirewallConfig;
+		public CyviViaFirewall CyviViaFirewallConfig;
 		/// <summary>
 		/// AppSense behavior
 		/// </summary>
@@ -89,7 +89,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 		/// </summary>
 		public bool UseDeviceControl;
 		public bool UseHIPS;
-		public bool UseLANDeskFirewall;
+		public bool UseCyviViaFirewall;
 		public bool UseAppSense;
 		public bool LearningMatchAnyList;
 		public bool AddToTrustedFileList;
@@ -122,8 +122,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 				this.DeviceControlConfig = (DeviceControl)Exportable.LoadFromDB(typeof(DeviceControl), whatToLoad, this.DeviceControlGuid);
 			if (!string.IsNullOrEmpty(this.HIPSGuid) && this.HIPSConfig == null)
 				this.HIPSConfig = (HipsState)Exportable.LoadFromDB(typeof(HipsState), whatToLoad, this.HIPSGuid);
-			if (!string.IsNullOrEmpty(this.LANDeskFirewallGuid) && this.LANDeskFirewallConfig == null)
-				this.LANDeskFirewallConfig = (LANDeskFirewall)Exportable.LoadFromDB(typeof(LANDeskFirewall), whatToLoad, this.LANDeskFirewallGuid);
+			if (!string.IsNullOrEmpty(this.CyviViaFirewallGuid) && this.CyviViaFirewallConfig == null)
+				this.CyviViaFirewallConfig = (CyviViaFirewall)Exportable.LoadFromDB(typeof(CyviViaFirewall), whatToLoad, this.CyviViaFirewallGuid);
 			if (!string.IsNullOrEmpty(this.AppSenseGuid) && this.AppSenseConfig == null)
 				this.AppSenseConfig = (AppSenseBehavior)Exportable.LoadFromDB(typeof(AppSenseBehavior), whatToLoad, this.AppSenseGuid);
 		}
@@ -161,7 +161,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 			this.TrustedFileLists = null;
 			this.DeviceControlConfig = null;
 			this.HIPSConfig = null;
-			this.LANDeskFirewallConfig = null;
+			this.CyviViaFirewallConfig = null;
 			this.AppSenseConfig = null;
 		}
 

@@ -617,6 +617,17 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
             StreamHelper.DeleteFile(basePath + ".db.zip");
         }
 
+        /// <summary>
+        /// The list's files as XML, for a configuration file beside the others; the agent gets
+        /// them from the list's database file, so a disabled configuration writes no files.
+        /// </summary>
+        public override bool WriteConfigurationXML(System.IO.MemoryStream memStream, bool enableConfiguration)
+        {
+            List<TrustedFile> files = enableConfiguration ? GetFileList() : new List<TrustedFile>();
+            new XmlSerializer(typeof(List<TrustedFile>), new XmlRootAttribute("TrustedFiles")).Serialize(memStream, files);
+            return true;
+        }
+
         public override bool IsInUse(ref List<string> configNames)
         {
             bool inUse = false;

@@ -80,7 +80,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
          try
          {
             string sqlGetVars = string.Format("select v.Variables_Idn as ID, v.Name from Variables v");
-            System.Data.DataTable dtVars = CyviVia.ManagementSuite.Database.DB.db.ExecuteDataTable(sqlGetVars);
+            System.Data.DataTable dtVars = CyviVia.ManagementSuite.Data.DB.db.ExecuteDataTable(sqlGetVars);
 
             List<Tuple<int, string>> existingVars = dtVars.AsEnumerable().Select(row => { return new Tuple<int, string>(row.GetInt("ID"), row.GetString("Name")); }).ToList();
 
@@ -102,11 +102,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                if (existingVar != null)
                {
                   int id = existingVar.Item1;
-                  CyviVia.ManagementSuite.Database.DB.db.ExecuteUpdateP("Variables", columns, values, id);
+                  CyviVia.ManagementSuite.Data.DB.db.ExecuteUpdateP("Variables", columns, values, id);
                }
                else
                {
-                  CyviVia.ManagementSuite.Database.DB.db.ExecuteInsertP("Variables", columns, values);
+                  CyviVia.ManagementSuite.Data.DB.db.ExecuteInsertP("Variables", columns, values);
                }
             });
             // Cleared so that a later save does not apply the same variables again.

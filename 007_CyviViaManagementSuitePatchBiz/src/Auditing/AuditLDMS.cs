@@ -8,5 +8,16 @@ namespace CyviVia.Auditing.Proxy
         {
             CyviVia.ManagementSuite.Diagnostics.Audit.Add(userName, machineName, feature, eventName, itemName, oldValue, newValue, data, coreName);
         }
+
+        public static void Add(string userName, string machineName, string feature, string eventName, string itemName,
+            string oldValue, string newValue, string coreName)
+        {
+            Add(userName, machineName, feature, eventName, itemName, oldValue, newValue, null, coreName);
+        }
+
+        public static void Add(string userName, string machineName, string feature, string eventName, string itemName, string coreName)
+        {
+            Add(userName, machineName, feature, eventName, itemName, null, null, null, coreName);
+        }
     }
 }

@@ -127,7 +127,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.PatchTelemetry
         {
             List<string> patchLanguages = new List<string>();
 
-            foreach (var patchLanguage in PatchSources.Sources.PatchLanguages)
+            foreach (PatchLanguage patchLanguage in PatchSources.Sources.PatchLanguages)
             {
                 if (patchLanguage.Enabled)
                 {
