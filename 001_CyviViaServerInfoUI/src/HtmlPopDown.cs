@@ -74,7 +74,7 @@ public class HtmlPopDownTable : HtmlPopDown
 	/// An empty attrs value becomes the "popdown" class. The header class defaults to "itemList"
 	/// instead of the base "rptHdrFont".
 	/// </summary>
-	public void Header(ref StringBuilder sbOut, string name, string id, string [] hdrs, HorizontalAlign[] justify_, string attrs)
+	public void Header(ref StringBuilder sbOut, string name, string id, string [] hdrs, HorizontalAlign[] justify_, string attrs = "")
 	{			if (attrs == "")
 			attrs = " class='popdown'";
 		Header( ref sbOut, name,id,"","","itemList","","","", hdrs, justify_, attrs );

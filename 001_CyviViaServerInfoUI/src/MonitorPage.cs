@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.OleDb;
@@ -1111,7 +1112,7 @@ namespace CyviVia.ServerInfo.UI
 	//
 	// NOTE: header row css is "tblHdr" content row css is "listItem"
 	//
-	protected void addTableRow(Table tb, string[] vals, bool isheader, bool hasstatus, string statuscol)
+	protected void addTableRow(Table tb, string[] vals, bool isheader = false, bool hasstatus = false, string statuscol = "")
 	{
 		if (tb != null)
 		{

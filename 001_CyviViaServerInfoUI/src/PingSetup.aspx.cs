@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Collections;
 using System.ComponentModel;
 using System.Data;

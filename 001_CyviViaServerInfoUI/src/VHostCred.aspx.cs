@@ -1,8 +1,8 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Data;
 using System.Globalization;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.Virtualization.Business;
 using System.Collections.Specialized;
 using System.Web.UI.HtmlControls;
 using CyviVia.WebConsole.Controls;

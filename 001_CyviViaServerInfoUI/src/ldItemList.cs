@@ -8,6 +8,8 @@ using CyviVia.ServerInfo.Business;
 
 namespace CyviVia.ServerInfo.UI
 {
+	// Another copy of ldItemColumnDef, which builds from ldItemColumnDef.cs.
+#if LDITEMLIST_COLUMNDEF
 	public class ldItemColumnDef
 	{
 		public string			ID;
@@ -20,6 +22,7 @@ namespace CyviVia.ServerInfo.UI
 		public ldItemColumnDef( string title, string id, bool bsort, bool bwrap )	{ Name=title; ID = id; isSortable = bsort; wrap = bwrap; justify = HorizontalAlign.NotSet; width = -1; }
 		public ldItemColumnDef( string title, string id, bool bsort ) { Name = title; ID = id; isSortable=bsort; wrap = true; justify = HorizontalAlign.NotSet; width = -1; }
 	}
+#endif
 	
 	[DefaultProperty("Text"), ToolboxData("<{0}:ldItemList runat=server></{0}:ldItemList>" )]
 

@@ -1,4 +1,6 @@
 using System;
+using AlertLogBiz = CyviVia.AlertManager.Business.AlertLogBiz;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.ComponentModel;
 using System.Data;
 using System.Web;
@@ -45,8 +47,8 @@ namespace CyviVia.ServerInfo.UI
 			get
 			{
 				if (RulesetType.ToUpper() == "MONITOR")
-					return this.SecurePage.GetString("pagetitle.monitorconf"); ;
-				return this.SecurePage.GetString("pagetitle.alertconf"); 
+					return SecurePage.GetString("pagetitle.monitorconf"); ;
+				return SecurePage.GetString("pagetitle.alertconf"); 
 			}
 		}
     

@@ -5,7 +5,6 @@ using System.Data;
 namespace CyviVia.ServerInfo.UI
 {
 	using CyviVia.WebConsole;
-	using CyviVia.WebConsole.Interfaces;
 
 	using System.Xml;
 	using CyviVia.ManagementSuite;

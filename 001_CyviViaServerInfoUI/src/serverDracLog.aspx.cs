@@ -6,7 +6,6 @@ using System.Web;
 namespace CyviVia.ServerInfo.UI
 {
 	using CyviVia.WebConsole;
-	using CyviVia.WebConsole.Interfaces;
 
 	using System.Xml;
 	using CyviVia.ManagementSuite;

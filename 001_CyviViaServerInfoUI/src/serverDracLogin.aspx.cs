@@ -6,7 +6,6 @@ using System.Web;
 namespace CyviVia.ServerInfo.UI
 {
 	using CyviVia.WebConsole;
-	using CyviVia.WebConsole.Interfaces;
 
 	using CyviVia.ManagementSuite;
 	using CyviVia.WebConsole.ClientComm;
@@ -14,7 +13,6 @@ namespace CyviVia.ServerInfo.UI
 	using System.ComponentModel;
 	using CyviVia.WebConsole.Utils;
 	using System.Xml;
-	using CyviVia.WebConsole.Provider;
 
 	/// <summary>
 	/// Summary description for serverDracLogin.

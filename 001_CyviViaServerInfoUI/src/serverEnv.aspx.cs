@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Web;
 using System.Web.UI;
 using System.Data;

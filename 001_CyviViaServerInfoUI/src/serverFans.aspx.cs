@@ -6,7 +6,6 @@ using System.Data;
 using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using CyviVia.ServerInfo.Common;
 using System.Text;
 using System.Xml;
 

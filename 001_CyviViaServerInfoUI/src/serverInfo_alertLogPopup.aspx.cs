@@ -1,4 +1,5 @@
 using CyviVia.ServerInfo.Business;
+using AlertLogBiz = CyviVia.AlertManager.Business.AlertLogBiz;
 using CyviVia.WebConsole.Common;
 using CyviVia.WebConsole.Utils;
 using System;
@@ -40,7 +41,7 @@ namespace CyviVia.ServerInfo.UI
 
             if (iAlertLogID >= 0 && sAlertID != string.Empty && sRuleSet != string.Empty && sInstance != string.Empty)
             {
-                CyviVia.ServerInfo.Business.AlertLogBiz biz = new AlertLogBiz(this.Dictionary);
+                AlertLogBiz biz = new AlertLogBiz(this.Dictionary);
 
                 DataTable alertParameterTable = biz.GetAlertParameters(iAlertLogID);
                 

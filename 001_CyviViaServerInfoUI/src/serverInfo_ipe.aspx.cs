@@ -10,16 +10,12 @@ using System.Web.UI.WebControls;
 using System.Resources;
 using System.Data;
 
-using CyviVia.LDClient;
-using CyviVia.Alert;
 using CyviVia.ServerInfo.Business;
 using CyviVia.WebConsole.Common;
 using CyviVia.WebConsole.Utils;
 using CyviVia.WebConsole.Controls;
 using CyviVia.WebConsole.ClientComm;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.Virtualization.Business;
-using CyviVia.ManagementSuite.Security;
 
 namespace CyviVia.ServerInfo.UI
 {

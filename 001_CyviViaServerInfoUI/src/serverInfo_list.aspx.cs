@@ -4,13 +4,11 @@ using System.Web.UI;
 using System.Xml;
 using System.Collections;
 using System.Text;
-using CyviVia.LDClient;
 using CyviVia.ServerInfo.Business;
 using CyviVia.WebConsole.Controls;
 using CyviVia.WebConsole.Utils;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.WebConsole.Common;
-using CyviVia.ManagementSuite.Security;
 
 using System.Security.Cryptography;
 using CyviVia.DataServices;

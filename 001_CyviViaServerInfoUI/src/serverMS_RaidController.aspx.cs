@@ -10,9 +10,7 @@ using System.Text;
 using System.Security.Cryptography;
 
 using CyviVia.WebConsole.Controls;
-using CyviVia.ServerInfo.Common ;
 using CyviVia.ServerInfo.Business;
-using CyviVia.PlatformUtils;
 
 
 namespace CyviVia.ServerInfo.UI

@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Xml;
 using System.Data;
 using System.Collections;
@@ -9,7 +10,6 @@ using CyviVia.WebConsole.Controls;
 using CyviVia.WebConsole.Utils;
 using CyviVia.WebConsole.Common;
 using CyviVia.ServerInfo.Business;
-using CyviVia.Virtualization.Business;
 
 namespace CyviVia.ServerInfo.UI
 {

@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using CyviVia.WebConsole.Controls;
-using CyviVia.WebConsole.CHelpers;
 using CyviVia.ServerInfo.Business;
 
 namespace CyviVia.ServerInfo.UI

@@ -1,12 +1,11 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Data;
 using System.Text;
 using System.Globalization;
 
 using CyviVia.WebConsole.Controls;
 using CyviVia.ServerInfo.Business;
-using CyviVia.ServerInfo.Common;
-using CyviVia.PlatformUtils;
 
 namespace CyviVia.ServerInfo.UI
 {

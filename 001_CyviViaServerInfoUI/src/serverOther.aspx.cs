@@ -5,7 +5,6 @@ namespace CyviVia.ServerInfo.UI
 	using System.Web;
 	using System.Web.UI.WebControls;
 	using System.Web.UI.HtmlControls;
-	using CyviVia.ManagementSuite.SystemUpdates;
 
 	/// <summary>
 	/// Summary description for serverOther.

@@ -23,7 +23,7 @@ using System.Web.Services;
 
 namespace CyviVia.ServerInfo.UI
 {
-	public class  serverPerfCntrActive : CyviVia.WebConsole.Common.MonitorPage
+	public class  serverPerfCntrActive : MonitorPage
 	{
 		protected CyviVia.WebConsole.Controls.PageTitle pt1;
 		protected LDListHeader _ListHdr;

@@ -21,12 +21,11 @@ using CyviVia.DataServices;
 using CyviVia.ManagementSuite.Database;
 
 using CBA8Interface;
-using CyviVia.Virtualization.Business;
 
 
 namespace CyviVia.ServerInfo.UI
 {
-	public class serverPerformance : CyviVia.WebConsole.Common.MonitorPage
+	public class serverPerformance : MonitorPage
 	{
 		protected System.Web.UI.WebControls.RadioButtonList m_rbList;
 		protected System.Web.UI.WebControls.DropDownList m_ddList;

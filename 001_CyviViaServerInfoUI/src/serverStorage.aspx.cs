@@ -3,6 +3,7 @@
 #endif
 
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Data;
 using System.Text;
 using System.Web;

@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.ComponentModel;
 using System.Data;
 using System.Web;
@@ -127,7 +128,7 @@ namespace CyviVia.ServerInfo.UI
 			{
 				// Any failure leaves both fields empty, which produces a console link that only
 				// has scheme and host.
-				tempdata = getTableRows(CyviVia.ServerInfo.Business.SqlQueries.ProdInfo,
+				tempdata = getTableRows(SqlQueries.ProdInfo,
 					new Object[] {ServerId});
 			
 				// A non-null but empty result throws on [0]; the empty catch absorbs it.

@@ -1,4 +1,5 @@
 using System;
+using SqlQueries = CyviVia.ServerInfo.Data.SqlQueries;
 using System.Web;
 using System.Text;
 using CyviVia.ServerInfo.Business;
@@ -71,7 +72,7 @@ namespace CyviVia.ServerInfo.UI
 
         protected void loadKeyboardTable()
         {
-            System.Data.DataRow[] tableRows = getTableRows(CyviVia.ServerInfo.Business.SqlQueries.KeyboardInfo, ServerId);
+            System.Data.DataRow[] tableRows = getTableRows(SqlQueries.KeyboardInfo, ServerId);
 
             if (tableRows != null)
             {
@@ -87,7 +88,7 @@ namespace CyviVia.ServerInfo.UI
 
         protected void loadMouseTable()
         {
-            System.Data.DataRow[] tableRows = getTableRows(CyviVia.ServerInfo.Business.SqlQueries.PointingDeviceInfo, ServerId);
+            System.Data.DataRow[] tableRows = getTableRows(SqlQueries.PointingDeviceInfo, ServerId);
 
             if (tableRows != null)
             {
