@@ -1,0 +1,14 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.ARSC" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.arsc") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<div class="pageHeader"><%= GetString("pagetitle.arsc") %></div>
+</form>
+</body>
+</html>

@@ -1,0 +1,1 @@
+<%@ Application Inherits="ServerInfo.Global" Language="C#" %>

@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.Remote" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.remote") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<wc:PageTitle id="pt1" runat="server" />
+<% RenderPage(); %>
+</form>
+</body>
+</html>

@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverBIOS" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.bios") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<si:PopdownTable id="m_tableBios" runat="server" titleResource="pagetitle.bios" showCounts="false" />
+</form>
+</body>
+</html>

@@ -1,0 +1,16 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverDracCommandLog" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.commandLog.drac") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<wc:PageTitle id="pt1" runat="server" />
+<table class="list"><wc:LDListHeader id="_ListHdr" runat="server" /><% WriteListRows(); %></table>
+<wc:Paginate2 id="pg1" runat="server" />
+</form>
+</body>
+</html>

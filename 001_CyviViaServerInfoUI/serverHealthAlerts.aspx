@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverHealthAlerts" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.healthAlert") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
+</form>
+</body>
+</html>

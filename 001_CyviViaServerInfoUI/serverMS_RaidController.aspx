@@ -1,0 +1,23 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverMS_RaidController" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.raid_controller") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+<script>
+function reloadPage() {
+  setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
+}
+function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
+</script>
+</head>
+<body id="_waiting_body" runat="server">
+<form id="form1" runat="server">
+<input type="hidden" id="_waiting_JobID" runat="server"><input type="hidden" id="_waiting_refreshCount" runat="server">
+<%= Waiting_ErrorMessage %><%= Waiting_GatheringRealtimeDataMessage %>
+<input type="hidden" id="_operation" runat="server">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<wc:PageTitle id="pagetitle" runat="server" />
+<table class="list"><% RenderList(); %></table>
+</form>
+</body>
+</html>

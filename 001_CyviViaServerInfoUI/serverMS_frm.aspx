@@ -1,0 +1,11 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverMS_frm" %>
+<html>
+<head>
+<title><%= CyviVia.ServerInfo.Business.L10n.GetString("nav.Raid.arrayView") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<frameset cols="240,*" border="<%= FrameBorder %>">
+  <frame name="raidtree" src="serverMS_tree.aspx?cidn=<%= Server.UrlEncode(cidn) %>&m=<%= Server.UrlEncode(m) %>&view=<%= Server.UrlEncode(view) %>">
+  <frame name="raidcore" src="blank.htm">
+</frameset>
+</html>

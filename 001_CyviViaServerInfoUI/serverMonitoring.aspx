@@ -1,0 +1,16 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverMonitoring" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.monitoring") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<si:PopdownTable id="m_PD_Perfmon" runat="server" titleResource="monitoring.performance.more" showCounts="false" />
+<si:PopdownTable id="m_PD_Threshold" runat="server" titleResource="pagetitle.monitoring" showCounts="false" />
+</form>
+</body>
+</html>

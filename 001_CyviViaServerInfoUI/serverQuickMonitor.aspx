@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverQuickMonitor" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.quickmonitor") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<% showGraph(); %>
+</form>
+</body>
+</html>

@@ -1,0 +1,18 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverSMBIOSEventLog_listentries" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.logs.bios") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<wc:PageTitle id="pt1" runat="server" />
+<input type="hidden" name="cmd" value="">
+<table class="list"><wc:LDListHeader id="_ListHdr" runat="server" /><% WriteListRows(); %></table>
+<wc:Paginate2 id="pg1" runat="server" />
+<div id="_body" runat="server"></div>
+</form>
+</body>
+</html>

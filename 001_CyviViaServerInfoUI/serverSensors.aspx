@@ -1,0 +1,33 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverSensors" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.sensors") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+<script>
+function reloadPage() {
+  setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
+}
+function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
+</script>
+<script>
+function checkSensor(kind) { }
+</script>
+</head>
+<body id="_waiting_body" runat="server">
+<form id="form1" runat="server">
+<input type="hidden" id="_waiting_JobID" runat="server"><input type="hidden" id="_waiting_refreshCount" runat="server">
+<%= Waiting_ErrorMessage %><%= Waiting_GatheringRealtimeDataMessage %>
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<asp:Literal id="m_statusMsg" runat="server" />
+<div id="pagediv" runat="server">
+<si:PopdownTable id="m_TempsTable" runat="server" titleResource="serverFans.titleTemperatures" />
+<input type="hidden" id="m_inputDataTemp" runat="server"><asp:Button id="m_btnApplyTemp" runat="server" />
+<si:PopdownTable id="m_VoltsTable" runat="server" titleResource="sensors.voltages" />
+<input type="hidden" id="m_inputDataVolt" runat="server"><asp:Button id="m_btnApplyVolt" runat="server" />
+<input type="hidden" id="m_usr" runat="server"><input type="hidden" id="m_pwd" runat="server"><input type="hidden" id="m_flag" runat="server">
+</div>
+</form>
+</body>
+</html>

@@ -1,0 +1,19 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverServices" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.services") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<wc:PageTitle id="pt1" runat="server" />
+<asp:Literal id="m_statusMsg" runat="server" /><%= ErrorMessage %>
+<wc:Menu id="Menu1" runat="server" />
+<input type="hidden" name="op" value=""><input type="hidden" name="name" value="">
+<table class="list"><wc:LDListHeader id="_ListHdr" runat="server" /><% RenderList(); %></table>
+<si:ldItemList id="m_ServicesList" runat="server" Visible="false" jumpButtonTextID="button.go" />
+</form>
+</body>
+</html>

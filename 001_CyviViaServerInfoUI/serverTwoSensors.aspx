@@ -1,0 +1,16 @@
+<%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverTwoSensors" %>
+<html>
+<head>
+<title><%= GetString("pagetitle.twoSensors") %></title>
+<link rel="stylesheet" href="css/serverinfo.css">
+</head>
+<body>
+<form id="form1" runat="server">
+<input type="hidden" name="_operation" value="">
+<asp:Literal id="m_StatusMsg" runat="server" />
+<%= createPageTitleHelp() %>
+<si:PopdownTable id="m_tableSensorNumeric" runat="server" titleResource="sensors.type" />
+<si:PopdownTable id="m_tableSensorDiscrete" runat="server" titleResource="twoSensors.type" />
+</form>
+</body>
+</html>
