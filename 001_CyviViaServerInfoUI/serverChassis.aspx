@@ -17,7 +17,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" id="_operation" runat="server">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="_pagetitle" runat="server" />
-<asp:Literal id="m_statusMsg" runat="server" />
+
 <input type="hidden" id="m_hSensorId" runat="server">
 <si:PopdownTable id="m_chassisIntrusion" runat="server" titleResource="chassis.intrusion.currentstate" />
 <input type="button" id="m_hSubmit" runat="server" value="Acknowledge" onclick="document.forms[0]._operation.value='acknowledge'; document.forms[0].submit();">

@@ -17,7 +17,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pagetitle" runat="server" />
-<asp:Literal id="m_statusMsg" runat="server" />
+
 <div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" name="config" runat="server"></select></div>
 <div id="usagediv" runat="server"><asp:Table id="m_usagetable" runat="server" CssClass="list" />
 <input type="hidden" id="m_inputData" runat="server"><input type="hidden" id="m_usr" runat="server"><input type="hidden" id="m_pwd" runat="server"><input type="hidden" id="m_flag" runat="server">

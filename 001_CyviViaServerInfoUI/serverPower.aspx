@@ -17,7 +17,6 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pt1" runat="server" />
-<asp:Literal id="m_statusMsg" runat="server" />
 <div id="pagediv" runat="server"><div id="listDiv1" runat="server"><table class="list"><wc:LDListHeader id="lh1" runat="server" /><%= RenderList() %></table></div></div>
 <input type="hidden" id="_ui" runat="server">
 </form>

@@ -10,7 +10,11 @@ function reloadPage() {
 function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
 </script>
 <script>
-function checkSensor(kind) { }
+// The sensor, threshold and value typed in become the threshold post (sensorid=..&limit=value).
+function checkSensor(kind) {
+  var f = document.forms[0];
+  f["m_inputData" + (kind == "temp" ? "Temp" : "Volt")].value = "sensorid=" + encodeURIComponent(f.sensorId.value) + "&" + f.limit.value + "=" + encodeURIComponent(f.limitValue.value);
+}
 </script>
 </head>
 <body id="_waiting_body" runat="server">
@@ -20,13 +24,15 @@ function checkSensor(kind) { }
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <%= createPageTitleHelp() %>
-<asp:Literal id="m_statusMsg" runat="server" />
 <div id="pagediv" runat="server">
 <si:PopdownTable id="m_TempsTable" runat="server" titleResource="serverFans.titleTemperatures" />
 <input type="hidden" id="m_inputDataTemp" runat="server"><asp:Button id="m_btnApplyTemp" runat="server" />
 <si:PopdownTable id="m_VoltsTable" runat="server" titleResource="sensors.voltages" />
 <input type="hidden" id="m_inputDataVolt" runat="server"><asp:Button id="m_btnApplyVolt" runat="server" />
 <input type="hidden" id="m_usr" runat="server"><input type="hidden" id="m_pwd" runat="server"><input type="hidden" id="m_flag" runat="server">
+<p><%= GetString("sensors.cols.sensor") %> <input type="text" name="sensorId" size="4">
+<select name="limit"><option>LowerCritical</option><option>LowerNonCritical</option><option>UpperNonCritical</option><option selected>UpperCritical</option></select>
+<input type="text" name="limitValue" size="6"></p>
 </div>
 </form>
 </body>

@@ -9,7 +9,7 @@
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pt1" runat="server" />
-<asp:Literal id="m_statusMsg" runat="server" />
+
 <table class="list"><wc:LDListHeader id="lh1" runat="server" /><%= RenderList() %></table>
 <si:ldItemList id="m_packagesList" runat="server" Visible="false" jumpButtonTextID="button.go" />
 </form>

@@ -17,7 +17,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pagetitle" runat="server" />
-<asp:Literal id="m_statusMsg" runat="server" />
+
 <input type="hidden" id="_getadapterinfo" runat="server">
 <div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" name="config" runat="server"></select></div>
 <div id="m_logicaldiv" runat="server"><asp:Table id="m_logicaltable" runat="server" CssClass="list" />

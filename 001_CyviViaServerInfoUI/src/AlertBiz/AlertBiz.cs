@@ -4,7 +4,7 @@ using System.Data;
 
 namespace CyviVia.ManagementSuite.AlertBiz
 {
-	/// <summary>Reads of the alert tables (AlertRulesets, AlertRules, AlertHandlerConfigs, AlertStrings, ...).</summary>
+	/// <summary>Reads of the alert tables (AlertRulesets, AlertRules, AlertHealthContrib, AlertHandlerConfigs, AlertStrings).</summary>
 	static class AlertTables
 	{
 		public static DataRow[] Rows(string sql, params object[] args)
@@ -65,16 +65,15 @@ namespace CyviVia.ManagementSuite.AlertBiz
 			{
 				List<AlertRule> rules = new List<AlertRule>();
 				foreach (DataRow r in AlertTables.Rows(
-					"SELECT ar.AlertRules_Idn, ar.AlertHandlerConfigs_Idn, ar.State, ar.ContributeToHealth, an.AlertId, ax.StringValue " +
-					"FROM AlertRules ar LEFT OUTER JOIN MonitorRules mr ON mr.MonitorRules_Idn = ar.MonitorRules_Idn " +
-					"LEFT OUTER JOIN AlertNames an ON an.AlertNames_Idn = mr.AlertNames_Idn " +
-					"LEFT OUTER JOIN AlertStrings ax ON an.AlertId = ax.StringId AND ax.Lang = 'ENU' " +
+					"SELECT ar.AlertRules_Idn, ar.AlertHandlerConfigs_Idn, ar.State, ar.AlertId, ax.StringValue, hc.ContributeToHealth " +
+					"FROM AlertRules ar LEFT OUTER JOIN AlertStrings ax ON ax.StringId = ar.AlertId AND ax.Lang = 'ENU' " +
+					"LEFT OUTER JOIN AlertHealthContrib hc ON hc.AlertRulesets_Idn = ar.AlertRulesets_Idn AND hc.AlertId = ar.AlertId " +
 					"WHERE ar.AlertRulesets_Idn = ? ORDER BY ar.AlertRules_Idn", m_idn))
 				{
 					AlertRule rule = new AlertRule();
 					rule.ID = Convert.ToInt32(r["AlertRules_Idn"]);
 					rule.AlertHandlerConfigs_Idn = r["AlertHandlerConfigs_Idn"] == DBNull.Value ? 0 : Convert.ToInt32(r["AlertHandlerConfigs_Idn"]);
-					rule.State = AlertTables.Text(r, "State");
+					rule.State = AlertTables.Text(r, "State").Trim();
 					rule.ContributeToHealth = r["ContributeToHealth"] != DBNull.Value && Convert.ToInt32(r["ContributeToHealth"]) != 0;
 					string text = AlertTables.Text(r, "StringValue");
 					rule.AssociatedAlertName = new AlertName(text != string.Empty ? text : AlertTables.Text(r, "AlertId"));
