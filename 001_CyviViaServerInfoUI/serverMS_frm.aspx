@@ -1,7 +1,7 @@
 <%@ Page Language="C#" Inherits="CyviVia.ServerInfo.UI.serverMS_frm" %>
 <html>
 <head>
-<title><%= CyviVia.ServerInfo.Business.L10n.GetString("nav.Raid.arrayView") %></title>
+<asp:Literal id="_title" runat="server" />
 <link rel="stylesheet" href="css/serverinfo.css">
 </head>
 <frameset cols="240,*" border="<%= FrameBorder %>">

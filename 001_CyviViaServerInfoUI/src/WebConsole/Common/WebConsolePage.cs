@@ -82,7 +82,7 @@ namespace CyviVia.WebConsole.Common
 				base.Render(writer);
 				return;
 			}
-			writer.Write("<html><head><link rel=\"stylesheet\" href=\"css/serverinfo.css\"></head><body><div class=\"errorMsg\">");
+			writer.Write("<html><head><link rel=\"stylesheet\" href=\"css/serverinfo.css\"></head><body><div class=\"pageFailure\">");
 			writer.Write(HttpUtility.HtmlEncode(m_failure));
 			writer.Write("</div></body></html>");
 		}
