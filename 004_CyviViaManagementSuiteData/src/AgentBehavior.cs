@@ -175,11 +175,11 @@ namespace CyviVia.ManagementSuite.Data
             if (Int32.TryParse(group, out iGroup))
             {
 
-                if (iGroup == (int)GroupType.Alert)
+                if (iGroup == (int)HardCodedGroup.Alert)
                 {
                     return DataStrings.Vulnerability_Alert;
                 }
-                else if (iGroup == (int)GroupType.Compliance)
+                else if (iGroup == (int)HardCodedGroup.Compliance)
                 {
                     return DataStrings.Vulnerability_Compliance;
                 }

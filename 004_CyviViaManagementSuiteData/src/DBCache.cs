@@ -218,6 +218,10 @@ namespace CyviVia.ManagementSuite.Data {
             return (T)(object)LoadWithColumnValue(typeof(T), whatToLoad, columnName, value);
         }
 
+        public static List<T> Load<T>(String sql) {
+            return Load<T>(sql, DBLoadSaveLevel.Everything);
+        }
+
         public static List<T> Load<T>(String sql, DBLoadSaveLevel whatToLoad, params object[] otherParams) {
             return ConvertResultsToType<T>(Load(sql, whatToLoad, typeof(T), otherParams));
         }

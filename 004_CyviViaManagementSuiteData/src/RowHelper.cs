@@ -223,6 +223,11 @@ namespace CyviVia.ManagementSuite.Data
             return GetInt(Row, columnName, defaultValue);
         }
 
+        public static int GetInt(DataRow row, string columnName)
+        {
+            return GetInt(row, columnName, -1);
+        }
+
         public static int GetInt(DataRow row, string columnName, int defaultValue)
         {
             // The default goes in as the starting value. If the column is NULL, the nullable

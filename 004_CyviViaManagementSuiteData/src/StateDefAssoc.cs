@@ -1,5 +1,6 @@
 using System;
 using CyviVia.ManagementSuite.Database;
+using CyviVia.ManagementSuite.Data.StateDefinition;
 using System.Collections.Generic;
 using System.Text;
 

@@ -84,12 +84,6 @@ namespace CyviVia.ManagementSuite.Database
         TASK_SERVER_SIDE_SUBSCRIPTION = 3,
     }
 
-    /// <summary>The built-in vulnerability groups a behavior may name by number.</summary>
-    public enum GroupType
-    {
-        Alert = -2,
-        Compliance = -3,
-    }
 
     /// <summary>Named loggers over the rolling log.</summary>
     public class LogForNet

@@ -9,6 +9,7 @@ namespace CyviVia.ManagementSuite.Data.StateDefinition
         Vulnerability   = 100,
         Package         = 101,
         VulGroup        = 102,
-        PackageGroup    = 103
+        PackageGroup    = 103,
+        DeviceGroup     = 104
     }
 }
