@@ -477,7 +477,38 @@ namespace CyviVia.ManagementSuite.Data
 		/// <summary>
 		/// AllTypes (100) is a filter value placed above every real type.
 		/// </summary>
-		AllTypes = 100
+		AllTypes = 100,
+		// Other names the patch code uses for the types above
+		OtherVulnerabilities = Vulnerability,
+		Security = Configuration,
+		UserDefined = Custom,
+		Blocked = Blocker,
+		Patch = Software,
+		Driver = Drivers,
+		Definitions = AV,
+		UpdatePackageVulnerability = SWPackage,
+		NumTypes = TypeLastTypePlusOne,
+		HistoryAntiVirus = CyviViaAV,
+		eOSVulDefault = Vulnerability,
+		ALL = -1,
+		All = -1,
+		AllPatches = -2,
+		// Types the patch code adds
+		AlertCompliance = 12,
+		RebootPatch = 16,
+		MSInstallPatch = 17,
+		ServicePack = 18,
+		ServicePackEssential = 19,
+		Informational = 20,
+		ClientPatchInstaller = 21,
+		BestPracticeVulnerability = 22,
+		SoftwareDeploymentV3 = 23,
+		SoftwareAndHardwareComplianceRevisionTwo = 24,
+		MIARecord = 25,
+		CROWDSTRIKE = 26,
+		// A type at or above AND is no definition type; UNKNOWN is or'd into a type not found.
+		AND = 0x1000,
+		UNKNOWN = 0x2000
 	};
 
 	public enum WNetRscDisplay

@@ -129,7 +129,7 @@ namespace CyviVia.ManagementSuite.Data
 
         public enum FirewallType
         {
-            WindowsXP, Vista
+            WindowsXP, Vista, WindowsXPSP2, WindowsVista
         }
 
         public enum AntivirusSettingsOSType

@@ -64,6 +64,23 @@ namespace CyviVia.ManagementSuite.Data
         RebootAgent = 29,
         // FindWithGuid: look the type up from the behavior's row
         Find_Unknown = -2,
+        // Other names the security and patch code uses for the types above
+        Endpoint = EndpointSecurity,
+        HIPS = Hips,
+        eManagementSuiteBehavior = Agent,
+        eAVScanBehavior = AV,
+        eScanningBehavior = CV,
+        eAppExeBlockingBehavior = Hips,
+        eFirewallBehavior = WindowsFirewall,
+        eSecurityBehavior = EndpointSecurity,
+        eDeviceControlBehavior = DeviceControl,
+        // Behaviors the security and patch code adds
+        eAutofixBehavior = 20,
+        eAVPatternUpdateBehavior = 21,
+        eAVAuditBehavior = 22,
+        eEventThrottlingBehavior = 23,
+        SecPolicy = 24,
+        HIPSAlter = 25,
     };
 
 

@@ -10,7 +10,8 @@ namespace CyviVia.ManagementSuite.Data
 {
 	public class DeviceCounts : DBSaveable
 	{
-		public enum ScanTypeEnum { HWLastScanDate, SWLastScanDate, VALastScanDate, SpywareLastScanDate, SecurityLastScanDate, UpdateLastScanDate, UserDefinedLastScanDate, BlockedLastScanDate, PatchSWLastScanDate, PatchDriversLastScanDate, PatchAVLastScanDate, ComplianceLastScanDate, SWPackageLastScanDate };
+		public enum ScanTypeEnum { HWLastScanDate, SWLastScanDate, VALastScanDate, SpywareLastScanDate, SecurityLastScanDate, UpdateLastScanDate, UserDefinedLastScanDate, BlockedLastScanDate, PatchSWLastScanDate, PatchDriversLastScanDate, PatchAVLastScanDate, ComplianceLastScanDate, SWPackageLastScanDate,
+			INVENTORY = HWLastScanDate, Inventory = HWLastScanDate, VULSCAN = VALastScanDate, Vulscan = VALastScanDate };
 		/// <summary>
 		/// Checkpoints for trend charts, in days before now, ordered from oldest to newest.
 		/// </summary>

@@ -357,7 +357,9 @@ namespace CyviVia.ManagementSuite.Data
 		{
 			minute, 
 			hour, 
-			day
+			day,
+			Minute = minute,
+			Hour = hour
 		};
 		[Flags]
 		public enum MachineLockedStateFlags
@@ -378,7 +380,11 @@ namespace CyviVia.ManagementSuite.Data
 			/// <summary>
 			/// IDLE is LOCK, STARTSCREENSAVER and LOGOFF, 2 + 8 + 64 = 74.
 			/// </summary>
-			IDLE		= LOCK + STARTSCREENSAVER + LOGOFF
+			IDLE		= LOCK + STARTSCREENSAVER + LOGOFF,
+			// Other names the patch code uses
+			None		= NONE,
+			DontCare	= ALL,
+			LoggedIn	= LOGON + UNLOCK + STOPSCREENSAVER + STARTSHELL
 		};
 
 		/// <summary>

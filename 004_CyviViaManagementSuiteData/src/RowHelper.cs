@@ -253,6 +253,11 @@ namespace CyviVia.ManagementSuite.Data
             return GetIntNullable(Row, columnName, defaultValue);
         }
 
+        public static int? GetIntNullable(DataRow row, string columnName)
+        {
+            return GetIntNullable(row, columnName, null);
+        }
+
         public static int? GetIntNullable(DataRow row, string columnName, int? defaultValue)
         {
             // NULL yields null even when a non-null default was given. The default survives only

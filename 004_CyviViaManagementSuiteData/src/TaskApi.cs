@@ -23,6 +23,13 @@ namespace CyviVia.ManagementSuite.Data {
     [ComVisible(true), Guid("15953818-9FB7-4d2d-8CE7-B58F7C99AC58")]
     [ClassInterface( ClassInterfaceType.None )]
     public class TaskApi : ITaskApi {
+        /// <summary>Machine statuses (MACSTATUS numbers) by the names the provisioning code uses.</summary>
+        public static class TaskMachineStatus
+        {
+            public const int TaskInProgress = (int)MACSTATUS.WORKING;
+            public const int TaskStopped = (int)MACSTATUS.CANCELED;
+        }
+
         public const string UNASSIGNED_DEVICE_ID = "Unassigned";
         string _sLastException;
         TASKAPI_ERROR _lastError;

@@ -55,8 +55,8 @@ namespace CyviVia.ManagementSuite.Data
 		ChangeSettings,
 		AV,
 		Installer,
-		Provisioning
-	
+		Provisioning,
+		TaskSchedule
 	}
 
     /// <summary>
@@ -76,7 +76,22 @@ namespace CyviVia.ManagementSuite.Data
         ShowPercentCompleteDialog,	// params PercentCount, NULL
         DisableCancel,				// params NULL, NULL
         EnableCancel,				// params NULL, NULL
-        Custom				        // For customer-defined messages
+        Custom,				        // For customer-defined messages
+        // Other names callers use for the messages above
+        NORMAL = NormalMessage, Message = NormalMessage, Info = NormalMessage, Log = NormalMessage, LogMessage = NormalMessage,
+        LogOnly = NormalMessage, Verbose = NormalMessage, Warning = NormalMessage, STATUS = NormalMessage, Status = NormalMessage,
+        StatusBarText = NormalMessage, ProgressSecondaryText = NormalMessage, CurrentAction = NormalMessage, Step = NormalMessage,
+        Text_Progress = NormalMessage, TASK = NormalMessage, TASK_START_END = NormalMessage, PET_INFORM = NormalMessage,
+        PET_INFORMATION = NormalMessage, PE_INFORATIONAL_MESSAGE = NormalMessage, PE_UPDATE_STATUS = NormalMessage,
+        milestones = NormalMessage, deruping = NormalMessage, Shutdown = NormalMessage, FileRemovePrepComplete = NormalMessage,
+        FileRemoveComplete = NormalMessage, FailedButContinuing = NormalMessage, NumberOfWorkItems = NormalMessage,
+        ERROR = ErrorMessage, Error = ErrorMessage, PET_ERROR = ErrorMessage, PE_ERROR = ErrorMessage, LogError = ErrorMessage,
+        CORE_PROGRESS_EVENT_TYPES_ERROR = ErrorMessage,
+        GROUP = GroupMessage,
+        DONE = DoneSuccess, Complete = DoneSuccess, Finished = DoneSuccess, Success = DoneSuccess, LogSuccess = DoneSuccess,
+        PERCENT = PercentCompleteMessage, PERCENT_COMPLETE = PercentCompleteMessage, Percent_Complete = PercentCompleteMessage,
+        PercentCompleteInPhase = PercentCompleteMessage, PET_PROGRESS = PercentCompleteMessage, PE_UPDATE_PROGRESS = PercentCompleteMessage,
+        UPDATEPROGRESS = PercentCompleteMessage, StatusBarProgress = PercentCompleteMessage
     };
 
     public struct RetainFileInfo
