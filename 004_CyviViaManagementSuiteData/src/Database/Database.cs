@@ -134,6 +134,9 @@ namespace CyviVia.ManagementSuite.Database
 
         public static int DateTimeToTimeT(DateTime dt)
         {
+            // No time_t before 1970: earlier dates (DateTime.MinValue for "never") give 0.
+            if (dt.Year < 1970)
+                return 0;
             return (int)(dt.ToUniversalTime() - Epoch).TotalSeconds;
         }
 
