@@ -747,3 +747,13 @@ CREATE TABLE IF NOT EXISTS APM_POLICY_STATUS (
 );
 CREATE TABLE IF NOT EXISTS APM_POLICY_MACH_NAMES (APM_POLICY_MACH_NAMES_IDN serial PRIMARY KEY, APM_POLICY_USERS_IDN int, COMPUTER_IDN int, CANONICAL_NAME citext);
 ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS PolicyHash citext;
+
+-- Behaviour types this part's AgentBehavior class serves, and that class for core sync and exports.
+INSERT INTO BehaviorType (Name, BehaviorType, ExportableClass, Prefix, RequiredByClient, CanBeAdaptive) VALUES
+  ('Agent', 0, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'agent', 1, 0),
+  ('CV', 2, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'scan', 0, 0),
+  ('Compliance', 3, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'compliance', 0, 0);
+INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.AgentBehavior', 'AgentBehavior', 1);
+CREATE TABLE IF NOT EXISTS SLM_COMPUTERGROUP (SLM_COMPUTERGROUP_IDN serial PRIMARY KEY, GROUPNAME citext, QUERYID int);
+CREATE TABLE IF NOT EXISTS PatchSettings (PatchSettings_Idn serial PRIMARY KEY, Name citext NOT NULL, Value citext);
