@@ -223,6 +223,11 @@ namespace CyviVia.ManagementSuite.Data
             return GetInt(Row, columnName, defaultValue);
         }
 
+        public static int GetInt(DataRow row, string columnName)
+        {
+            return GetInt(row, columnName, -1);
+        }
+
         public static int GetInt(DataRow row, string columnName, int defaultValue)
         {
             // The default goes in as the starting value. If the column is NULL, the nullable
@@ -246,6 +251,11 @@ namespace CyviVia.ManagementSuite.Data
         public int? GetIntNullable(string columnName, int? defaultValue)
         {
             return GetIntNullable(Row, columnName, defaultValue);
+        }
+
+        public static int? GetIntNullable(DataRow row, string columnName)
+        {
+            return GetIntNullable(row, columnName, null);
         }
 
         public static int? GetIntNullable(DataRow row, string columnName, int? defaultValue)
