@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.Provisioning.Data;
+using dhcp_server_types = CyviVia.ManagementSuite.Database.dhcp_server_types;
 namespace CyviVia.Provisioning.Business
 {
 	/// <summary>

@@ -17,7 +17,16 @@ namespace CyviVia.Provisioning.Business
             LinuxOther = 7,
             WinPEOther = 8,
             CyviViaWinV2 = 9,
-            Dism = 10
+            Dism = 10,
+            // The names the capture and deploy editors list under Windows PE.
+            LDWINV2 = CyviViaWinV2,
+            GHOSTWIN = Symantec,
+            SymantecWin = Symantec,
+            XIMAGEWIN = XImage,
+            XImageWin = XImage,
+            DISMWIN = Dism,
+            OTHER = WinPEOther,
+            OtherWin = WinPEOther
         }
 
         /// <summary>

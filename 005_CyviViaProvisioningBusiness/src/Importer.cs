@@ -1,7 +1,6 @@
 using System.Web.Services;
 
 using CyviVia.ManagementSuite.Diagnostics;
-using CyviVia.ManagementSuite.SoftwareDistribution.Data;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using PDataAccess  =  CyviVia.Provisioning.Data;
 

@@ -10,6 +10,11 @@ namespace CyviVia.Provisioning.Business
 	/// </summary>
 	public class PActionType
 	{
+		// The action types the offline media copies files for.
+		public const int ApplyScript = (int)Action_Types.Inject_script;
+		public const int DeployImage = (int)Action_Types.Deploy_image;
+		public const int DeployAgent = (int)Action_Types.Configure_agent;
+
 		private PRollingLog _log= null;
 		private string strName;
 		private Action_Types at;

@@ -2,10 +2,8 @@ using System;
 
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 using CyviVia.ManagementSuite.Diagnostics;
 
-using CyviVia.Provisioning.Data.PAction_CTOSStub;
 
 namespace CyviVia.Provisioning.Business
 {

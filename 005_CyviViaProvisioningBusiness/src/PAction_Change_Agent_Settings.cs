@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Specialized;
 
-using CyviVia.Provisioning.Data.PAction_ChangeAgentSettingsStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 
 ///
 /// This class defines the provisioning action for Change Deployment Agent Settings

@@ -1,9 +1,7 @@
 using System;
 
-using CyviVia.Provisioning.Data.PAction_CompareVariableStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 
 ///
 /// This class defines the provisioning action for CompareVariable.

@@ -1,10 +1,7 @@
 using System;
 
-using CyviVia.Provisioning.Data.PAction_ChangeCustomizeMappedSoftwareStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
-using CyviViaPkgImpl;
 using CyviVia.ManagementSuite.Diagnostics;
 
 ///

@@ -2,7 +2,6 @@ using System;
 
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 
 namespace CyviVia.Provisioning.Business
 {

@@ -3,10 +3,8 @@ using System.Data;
 using System.Collections.Generic;
 using System.Text;
 
-using CyviVia.Provisioning.Data.PAction_JoinDomainStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 
 namespace CyviVia.Provisioning.Business
 {

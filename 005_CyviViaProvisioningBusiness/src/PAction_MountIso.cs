@@ -1,6 +1,5 @@
 using System;
 
-using CyviVia.Provisioning.Data.PActionMountIsoStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
 

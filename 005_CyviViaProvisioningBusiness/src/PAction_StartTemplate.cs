@@ -1,9 +1,7 @@
 using System;
 
-using CyviVia.Provisioning.Data.PAction_StartTemplateStub;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBAN;
 
 namespace CyviVia.Provisioning.Business
 {

@@ -6,7 +6,6 @@ using System.Xml;
 using CyviVia.Provisioning.Data;
 using System.Globalization;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
-using CyviVia.ManagementSuite.SoftwareDistribution.Data;
 
 
 namespace CyviVia.Provisioning.Business

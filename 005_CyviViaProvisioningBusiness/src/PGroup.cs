@@ -2,7 +2,6 @@ namespace CyviVia.Provisioning.Business {
 
 	using CyviVia.ManagementSuite;
 	using CyviVia.ManagementSuite.Data;
-	using CyviVia.ManagementSuite.RBA;
 	using CyviVia.ManagementSuite.UserManagement.Business;
 	using CyviVia.Provisioning.Data;
 	using System;

@@ -13,6 +13,7 @@ using CyviVia.DataServices;
 
 namespace CyviVia.Provisioning.Business
 {
+	using global::ProvisioningInterfaces;
     public class PHistoryEntry : PTree, IParameters
     {
         public const string parameters_tagstr = "parameters";

@@ -4,9 +4,6 @@ using System.Xml;
 using CyviVia.ManagementSuite;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using CyviVia.Provisioning.Data;
-using CyviVia.Provisioning.Providers.xCast.Business;
-using CyviVia.Provisioning.Transforms.Multicast.Business;
-using CyviVia.Provisioning.Transforms.Snapshot.Business;
 
 namespace CyviVia.Provisioning.Business
 {

@@ -123,7 +123,7 @@ namespace CyviVia.Provisioning.Business
                     err = new PError("L10n.Provisioning.Error.Database", null, err_detail, null);
                     bSuccess = false;
                 }
-                else if (sect.RequiredEnvironmentFlag == (int)Environment.ExecutesInPE) { could_execute_in_pe = true; }
+                else if (sect.RequiredEnvironmentFlag == (int)SectionEnvironmentType.PE) { could_execute_in_pe = true; }
             }
 
 

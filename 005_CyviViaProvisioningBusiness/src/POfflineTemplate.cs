@@ -6,7 +6,6 @@ using CyviVia.ManagementSuite.Data;
 using CyviVia.Provisioning.Data;
 using CyviVia.DataServices;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBA;
 
 
 namespace CyviVia.Provisioning.Business

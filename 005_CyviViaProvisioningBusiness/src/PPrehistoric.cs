@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using CyviVia.Provisioning.Data;
 
-using CyviVia.ManagementSuite.RBA;
 using CyviVia.ManagementSuite.Data;
 
 namespace CyviVia.Provisioning.Business
 {
+	using global::ProvisioningInterfaces;
 	/// <summary>
 	/// Builds the per-device history for one task run from a flattened template: one history task
 	/// row, one history entry per action or condition, and the variables that apply to each.

@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using CyviVia.Provisioning.Data;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.UserManagement;
+using Database = CyviVia.ManagementSuite.Database;
 
 //warning CS0618: 'CyviVia.ManagementSuite.Database.Database.ExecuteSql(string, System.Data.CommandType, System.Data.IDbDataParameter[])' is obsolete: 'Please use ExecuteSql(string, CommandType, IDbDataParameter[], ref CommandStatus). This will return a status value to the caller indicating if the command succeeded or failed.'
 #pragma warning disable 0618

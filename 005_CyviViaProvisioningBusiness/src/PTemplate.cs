@@ -6618,41 +6618,27 @@ namespace CyviVia.Provisioning.Business
 {
 
 	/// <summary>
-	/// Represents all of the <Type>PPreBootOS</Type> enumerator values.
-	///
-	/// <pre>
-	///		public enum PreBoot_Environments
-	///		{
-	///			IGNORE			=0,
-	///			WINDOWS			=1,
-	///			DOS				=2,
-	///			RASD			=3,
-	///			MINICIS			=4
-	///		}
-	///	</pre>
+	/// Represents all of the <Type>PPreBootOS</Type> enumerator values: the environment a
+	/// template's first actions run in (a template's Preboot_OS).
 	/// </summary>
 	public enum PreBoot_Environments
 	{
 		/// <summary>
 		/// Value of 0
 		/// </summary>
-		IGNORE			= 0,
+		NotSpecified	= 0,
 		/// <summary>
 		/// Value of 1
 		/// </summary>
-		WINDOWS			= 1,
+		WindowsPE		= 1,
 		/// <summary>
-		/// Value of 2 - unused
+		/// Value of 2: the Mac netboot environment
 		/// </summary>
-		DOS				= 2,
+		Netboot			= 2,
 		/// <summary>
-		/// Value of 3 - unused
+		/// Value of 3: the bootix Linux PE
 		/// </summary>
-		RASD			= 3,
-		/// <summary>
-		/// Value of 4
-		/// </summary>
-		MINICIS			= 4
+		bootixLinuxPE	= 3
 	}
 
 }

@@ -3,7 +3,6 @@ using System;
 using CyviVia.Provisioning.Data; 
 using CyviVia.ManagementSuite.KeyValue; 
 using CyviVia.ManagementSuite.Database; 
-using CyviVia.ManagementSuite.RBA; 
 
 namespace CyviVia.Provisioning.Business
 { 

@@ -3,7 +3,6 @@ using System.Collections;
 
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.KeyValue;
-using CyviVia.ManagementSuite.RBA;
 using CyviVia.Provisioning.Data;
 
 namespace CyviVia.Provisioning.Business

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 
 using CyviVia.Provisioning.Data;
-using CyviVia.Provisioning.PAL;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.KeyValue;
 

@@ -1,11 +1,9 @@
 using System.Web; 
-using CyviVia.Provisioning.PAL;
 using CyviVia.Provisioning.Data;
 using Microsoft.Win32;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.KeyValue;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.RBA;
 
 namespace CyviVia.Provisioning.Business
 {

@@ -19,6 +19,7 @@ namespace CyviVia.Provisioning.Business
     // issues.
     public enum ServerIdentifierType
     {
+        None = 0,
         MACAddress = 1,
         SerialNumber = 2,
         AMT_GUID = 3,

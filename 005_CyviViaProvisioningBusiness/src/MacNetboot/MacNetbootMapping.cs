@@ -10,7 +10,6 @@ using Managementsuite.Diagnostics;
 using System.Net;
 using System.Collections;
 using System.Collections.Generic;
-using CyviVia.ManagementSuite.RBA;
 using System.Security.Cryptography;
 using CyviVia.ManagementSuite.KeyValue;
 using Microsoft.Win32;

@@ -4,12 +4,12 @@ using System.Collections;
 using System.Data;
 using System.Data.Odbc;
 using System.Xml;
-using ManagementSuite.Business;
-using ManagementSuite.Data;
+
+using CyviVia.ManagementSuite.Data;
 using System.Data.OleDb;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using Microsoft.Win32;
-using ManagementSuite;
+using CyviVia.ManagementSuite;
 
 namespace CyviVia.Provisioning.Business.ProductMapping
 {

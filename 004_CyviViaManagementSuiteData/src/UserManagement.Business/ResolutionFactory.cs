@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using CyviVia.ManagementSuite.Database;
+
+namespace CyviVia.ManagementSuite.UserManagement.Business
+{
+    /// <summary>The rights a console user may hold (ConsoleUserRight.RightId).</summary>
+    public enum LDMSRights
+    {
+        SuperAdmin = 0,
+        AWDefaultRights = 1,
+        EditPublicBehaviors = 2,
+        EditTeamUserBehaviors = 3,
+        EditMyBehaviors = 4,
+        PMUCanChangeScanStatus = 5
+    }
+
+    /// <summary>Resolves the current console user's rights (table ConsoleUserRight).</summary>
+    public static class ResolutionFactory
+    {
+        /// <summary>True when the current console user holds every right given, or is a super administrator.</summary>
+        public static bool CheckRights(params LDMSRights[] rights)
+        {
+            CyviViaDatabase db = DBCache.db;
+            int user = DBCache.CurrentUserIdn;
+            if (db == null || user <= 0)
+                return false;
+            int[] held = db.ExecuteDataTableP("SELECT RightId FROM ConsoleUserRight WHERE ConsoleUser_Idn = ?", user)
+                .Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray();
+            return held.Contains((int)LDMSRights.SuperAdmin) || rights.All(r => held.Contains((int)r));
+        }
+    }
+}
