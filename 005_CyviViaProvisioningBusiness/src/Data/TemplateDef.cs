@@ -162,9 +162,10 @@ namespace CyviVia.Provisioning.Data
 			return _ProvisioningBaseTable.Ints("SELECT PROV_TEMPLATE_DEF_IDN FROM PROV_TEMPLATE_REL WHERE PARENT_TEMPLATE_DEF_IDN = ? ORDER BY PROV_TEMPLATE_REL_IDN", parentIdn);
 		}
 
+		/// <summary>The templates that include the child; the root (0), which every template hangs under, is no template and is left out.</summary>
 		public static int[] GetParentIdnArrayUsingChildIdn(int childIdn)
 		{
-			return _ProvisioningBaseTable.Ints("SELECT PARENT_TEMPLATE_DEF_IDN FROM PROV_TEMPLATE_REL WHERE PROV_TEMPLATE_DEF_IDN = ? ORDER BY PROV_TEMPLATE_REL_IDN", childIdn);
+			return _ProvisioningBaseTable.Ints("SELECT PARENT_TEMPLATE_DEF_IDN FROM PROV_TEMPLATE_REL WHERE PROV_TEMPLATE_DEF_IDN = ? AND PARENT_TEMPLATE_DEF_IDN > 0 ORDER BY PROV_TEMPLATE_REL_IDN", childIdn);
 		}
 	}
 

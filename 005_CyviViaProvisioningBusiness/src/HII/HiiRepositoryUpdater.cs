@@ -411,7 +411,7 @@ namespace CyviVia.Provisioning.Business.HII
                     using (SQLiteTransaction tx = dbConn.BeginTransaction())
                     {
                         //Ensure Arch database is up to date
-                        for (int i = 0; i < (int)HiiOperatingSystem.HiiArchitecture.Max; i++)
+                        for (int i = 0; i < (int)HiiOperatingSystem.HiiArchitecture.MAX; i++)
                         {
                             // Every name of HiiArchitecture from 0 up to, but not including, Max
                             // gets one Architecture row if it is missing. Device inserts later
