@@ -312,13 +312,13 @@ INSERT INTO PROV_ACTION_TYPE (NAME, DESCRIPTION, INTERNAL_NAME, ENUM_VALUE, MIGH
 INSERT INTO PROV_ACTION_SECTIONS (PROV_ACTION_TYPE_IDN, PROV_SECTION_DEF_IDN)
   SELECT t.PROV_ACTION_TYPE_IDN, s.PROV_SECTION_DEF_IDN FROM PROV_ACTION_TYPE t, PROV_SECTION_DEF s;
 
--- The operating systems (POSFamily, POSVendor, POSArchitecture, POSType flags); a major
+-- The operating systems (names are keys of the strings in L10n.resx; POSFamily, POSVendor, POSArchitecture, POSType flags); a major
 -- version of -1 is a primary entry: a preboot environment.
 INSERT INTO PROV_OPERATINGSYSTEM_DEF (NAME, FAMILY, VENDOR, MAJOR_VER, MINOR_VER, ARCHITECTURE, OS_TYPE) VALUES
-  ('Windows PE', 1, 1, -1, 0, 3, 63),
-  ('Windows 10', 1, 1, 10, 0, 2, 18),
-  ('Windows Server 2019', 1, 1, 10, 0, 2, 4),
-  ('Red Hat Enterprise Linux 8', 2, 2, 8, 0, 2, 4),
-  ('SUSE Linux Enterprise Server 15', 2, 4, 15, 0, 2, 4),
-  ('VMware ESX 3', 2, 8, 3, 0, 1, 4),
-  ('macOS', 8, 16, 10, 15, 2, 1);
+  ('Provisioning.OSName.WindowsPE', 1, 1, -1, 0, 3, 63),
+  ('Provisioning.OSName.Windows10', 1, 1, 10, 0, 2, 18),
+  ('Provisioning.OSName.WindowsServer2019', 1, 1, 10, 0, 2, 4),
+  ('Provisioning.OSName.RedHat8', 2, 2, 8, 0, 2, 4),
+  ('Provisioning.OSName.SuSE15', 2, 4, 15, 0, 2, 4),
+  ('Provisioning.OSName.ESX3', 2, 8, 3, 0, 1, 4),
+  ('Provisioning.OSName.MacOS', 8, 16, 10, 15, 2, 1);

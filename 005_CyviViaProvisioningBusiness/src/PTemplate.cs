@@ -3947,6 +3947,8 @@ namespace CyviVia.Provisioning.Business
 									}
 								}
 								lastOrderIdn++;
+								if ( success )
+								{
 								FlowEntryFactory	f	= FlowEntryFactory.getInstance();
 								FlowEntry			e	= f.create( parentTemplateId, section.SectionIdn, lastOrderIdn, FlowEntryType.Template, 
 										childTemplateId);
@@ -3956,6 +3958,7 @@ namespace CyviVia.Provisioning.Business
 								if( ! success)
 								{
 									err	= new PError( "L10n.Provisioning.Error.DatabaseError", null,PBL.DEBUGLOC, err);
+								}
 								}
 							}
 						}

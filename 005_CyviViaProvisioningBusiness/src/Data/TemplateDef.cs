@@ -273,10 +273,12 @@ namespace CyviVia.Provisioning.Data
 			Base = 2,
 			Users = 3,
 			User = 4,
-			Database = 5,
-			DynamicAccount = 6,
+			/// <summary>A template group: a row of PROV_TEMPLATE_GROUP_DEF (the templates name it DynamicAccount).</summary>
 			TemplateGroupDef = 7,
-			AllTemplatesUnderOwnerIdn = 8
+			DynamicAccount = TemplateGroupDef,
+			/// <summary>All the templates of an owner (the templates name it Database).</summary>
+			AllTemplatesUnderOwnerIdn = 8,
+			Database = AllTemplatesUnderOwnerIdn
 		}
 
 		public Type EntryType { get; private set; }
