@@ -478,16 +478,37 @@ namespace CyviVia.ManagementSuite.Data
 		/// AllTypes (100) is a filter value placed above every real type.
 		/// </summary>
 		AllTypes = 100,
-		// Other names the callers use for these types (PatchBiz).
-		OtherVulnerabilities = Vulnerability, Security = Configuration, UserDefined = Custom, Blocked = Blocker,
-		Patch = Software, Driver = Drivers, Definitions = AV, UpdatePackageVulnerability = SWPackage,
-		AlertCompliance = Compliance, All = AllTypes, ALL = AllTypes, AllPatches = AllTypes,
-		NumTypes = TypeLastTypePlusOne, HistoryAntiVirus = CyviViaAV, eOSVulDefault = Vulnerability,
-		// Types and markers of PatchBiz with no value above.
-		ServicePack = 16, ServicePackEssential = 17, Informational = 18, ClientPatchInstaller = 19,
-		SoftwareDeploymentV3 = 20, RebootPatch = 21, MIARecord = 22, SoftwareAndHardwareComplianceRevisionTwo = 23,
-		BestPracticeVulnerability = 24, CROWDSTRIKE = 25, MSInstallPatch = 26,
-		AND = 1000, UNKNOWN = 0x2000
+		// Other names the patch code uses for the types above
+		OtherVulnerabilities = Vulnerability,
+		Security = Configuration,
+		UserDefined = Custom,
+		Blocked = Blocker,
+		Patch = Software,
+		Driver = Drivers,
+		Definitions = AV,
+		UpdatePackageVulnerability = SWPackage,
+		NumTypes = TypeLastTypePlusOne,
+		HistoryAntiVirus = CyviViaAV,
+		eOSVulDefault = Vulnerability,
+		ALL = -1,
+		All = -1,
+		AllPatches = -2,
+		// Types the patch code adds
+		AlertCompliance = 12,
+		RebootPatch = 16,
+		MSInstallPatch = 17,
+		ServicePack = 18,
+		ServicePackEssential = 19,
+		Informational = 20,
+		ClientPatchInstaller = 21,
+		BestPracticeVulnerability = 22,
+		SoftwareDeploymentV3 = 23,
+		SoftwareAndHardwareComplianceRevisionTwo = 24,
+		MIARecord = 25,
+		CROWDSTRIKE = 26,
+		// A type at or above AND is no definition type; UNKNOWN is or'd into a type not found.
+		AND = 0x1000,
+		UNKNOWN = 0x2000
 	};
 
 	public enum WNetRscDisplay

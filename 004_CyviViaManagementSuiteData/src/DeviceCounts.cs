@@ -11,7 +11,7 @@ namespace CyviVia.ManagementSuite.Data
 	public class DeviceCounts : DBSaveable
 	{
 		public enum ScanTypeEnum { HWLastScanDate, SWLastScanDate, VALastScanDate, SpywareLastScanDate, SecurityLastScanDate, UpdateLastScanDate, UserDefinedLastScanDate, BlockedLastScanDate, PatchSWLastScanDate, PatchDriversLastScanDate, PatchAVLastScanDate, ComplianceLastScanDate, SWPackageLastScanDate,
-			Inventory = HWLastScanDate, INVENTORY = HWLastScanDate, Vulscan = VALastScanDate, VULSCAN = VALastScanDate };
+			INVENTORY = HWLastScanDate, Inventory = HWLastScanDate, VULSCAN = VALastScanDate, Vulscan = VALastScanDate };
 		/// <summary>
 		/// Checkpoints for trend charts, in days before now, ordered from oldest to newest.
 		/// </summary>

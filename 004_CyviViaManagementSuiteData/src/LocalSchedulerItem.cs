@@ -358,7 +358,8 @@ namespace CyviVia.ManagementSuite.Data
 			minute, 
 			hour, 
 			day,
-			Minute = minute, Hour = hour
+			Minute = minute,
+			Hour = hour
 		};
 		[Flags]
 		public enum MachineLockedStateFlags
@@ -380,7 +381,10 @@ namespace CyviVia.ManagementSuite.Data
 			/// IDLE is LOCK, STARTSCREENSAVER and LOGOFF, 2 + 8 + 64 = 74.
 			/// </summary>
 			IDLE		= LOCK + STARTSCREENSAVER + LOGOFF,
-			None = NONE, DontCare = NONE, LoggedIn = LOGON
+			// Other names the patch code uses
+			None		= NONE,
+			DontCare	= ALL,
+			LoggedIn	= LOGON + UNLOCK + STOPSCREENSAVER + STARTSHELL
 		};
 
 		/// <summary>
