@@ -630,7 +630,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			Dictionary<string, VulnerabilityCacheEntry> failedRepairEntries = new Dictionary<string, VulnerabilityCacheEntry>();
 
 			ProgressEvent.TriggerEvent(ProgressEventTypes.CurrentAction, string.Format(PatchResources.GetString("Event.AddingScanCounts"), this.DisplayName));
-			ChartData.ComputerNotScannedCountsDict notScannedCounts = new ChartData.ComputerNotScannedCountsDict(Computer_Idn);
+			Data.ChartData.ComputerNotScannedCountsDict notScannedCounts = new Data.ChartData.ComputerNotScannedCountsDict(Computer_Idn);
 
 			foreach (CVResult entry in this.EntriesTable.Values)
 			{

@@ -4,7 +4,6 @@ using CyviVia.ManagementSuite.Database;
 using System.Data;
 using System.Data.Common;
 using CyviVia.ManagementSuite.PatchBiz.AgentBehaviors;
-using CyviVia.ManagementSuite.Alerting;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {

@@ -490,7 +490,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     }
 
                     RollingLog.Log("Making all.cab for {0}", strFullFolderPath);
-                    CabifyFolderContents cabBuilder = new CabifyFolderContents();
+                    CAB.CabifyFolderContents cabBuilder = new CAB.CabifyFolderContents();
                     // The builder is pointed at the parent of the requested folder.
                     cabBuilder.Go(Path.GetDirectoryName(strFullFolderPath));
                 }

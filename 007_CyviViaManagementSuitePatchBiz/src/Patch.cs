@@ -20,7 +20,6 @@ using CyviVia.ManagementSuite.SoftwareDistribution.Apm;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.KeyValue;
 using Quamenia.ManagementSuite.Telemetry;
-using UserManagement.Business.Queries;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {
@@ -2119,7 +2118,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
 			try
 			{
-				Database.Database database = DBCache.db;
+				CyviViaDatabase database = DBCache.db;
 				bool doSave = false;
 				CVResults results = null;
 

@@ -11,6 +11,7 @@ using CyviVia.ManagementSuite.PatchBiz.XML;
 
 namespace CyviVia.ManagementSuite.PatchBiz
 {
+    using Database = CyviVia.ManagementSuite.Database.Database;
 	public class PatchProduct
     {
         #region internal stuff

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Data;
 using System.Xml.Serialization;
-using CyviVia.ManagementSuite.PatchBiz.GenericBusiness;
 using CyviVia.ManagementSuite.PatchBiz.XML;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;

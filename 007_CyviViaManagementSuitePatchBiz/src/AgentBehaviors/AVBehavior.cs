@@ -4,7 +4,6 @@ using System.ServiceModel;
 
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
-using CyviVia.ManagementSuite.PatchBiz.Apm;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 {

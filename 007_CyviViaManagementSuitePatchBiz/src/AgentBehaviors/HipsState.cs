@@ -6,7 +6,6 @@ using CyviVia.ManagementSuite.Database;
 using System.Collections;
 using System.Xml.Serialization;
 using System.IO;
-using CyviVia.Core.Alerting.Payload;
 using CyviVia.DataServices;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Diagnostics;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Data.Variables;
+using ExportableSaveState = CyviVia.ManagementSuite.Database.ExportableSaveState;
 
 namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 {

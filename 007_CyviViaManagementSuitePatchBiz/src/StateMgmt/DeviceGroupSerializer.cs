@@ -24,7 +24,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
 
             bool shouldUpdateMachines = false;
 
-            string cmd = string.Format(@"Select distinct CustomGroup_Idn as ID, Guid, Revision, LastSavedDate as Date from CustomGroup where Type = 0 AND CustomGroup_Idn in (Select Target_Idn from StateDefAssoc where TargetType = {0})", (int)TargetType.DeviceGroup);
+            string cmd = string.Format(@"Select distinct CustomGroup_Idn as ID, Guid, Revision, LastSavedDate as Date from CustomGroup where Type = 0 AND CustomGroup_Idn in (Select Target_Idn from StateDefAssoc where TargetType = {0})", (int)SDTargetType.DeviceGroup);
             
             List<SDEntry> deviceGroups = DB.Load<SDEntry>(cmd, DBLoadSaveLevel.LoadImmutable);
 

@@ -28,7 +28,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
                                        "where QueryType = 0 AND " +
                                        "Query_Idn in (Select Target_Idn from StateDefAssoc " +
                                        "where TargetType = {0})",
-                                       (int)SWD_StateDefinitionTargetType.Package);
+                                       (int)SDTargetType.Query);
 
             // Only queries of type 0 that are linked to package targets are loaded; each becomes
             // one entry in the list.

@@ -3,7 +3,6 @@ using System.Net;
 using System.Data;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.ManagementSuite.SoftwareDistribution.Database;
 using CyviVia.ManagementSuite.PatchBiz.AgentBehaviors;
 
 namespace CyviVia.ManagementSuite.PatchBiz.Upgrade

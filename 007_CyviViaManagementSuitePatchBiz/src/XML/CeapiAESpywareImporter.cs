@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using CyviVia.ManagementSuite;
-using CyviVia.ManagementSuite.PatchBiz.MBSA;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.Data;
 using System.Xml.XPath;
@@ -685,11 +684,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			foreach(FileHash file in list)
 			{
 				RollingLog.Log("Checking file {0}...", file.FileName);
-				if (HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, HashType.MD5).ToLower() != file.HashCode.ToLower())
+				if (HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, PatchBiz.HashType.MD5).ToLower() != file.HashCode.ToLower())
 				{
 					RollingLog.Log("Updating file {0}...", file.FileName);
 					RollingLog.Log("Local Hash: [{0}]",
-						HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, HashType.MD5).ToLower());
+						HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, PatchBiz.HashType.MD5).ToLower());
 					RollingLog.Log("Global Hash: [{0}]", file.HashCode.ToLower());
 					File.Delete(Path.Combine(SpywarePath, file.FileName));
 					if (UpdateFile(file.FileName))

@@ -1,4 +1,3 @@
-using CyviVia.ManagementSuite.PatchBiz.Importer;
 
 namespace CyviVia.ManagementSuite.PatchBiz.XML
 {

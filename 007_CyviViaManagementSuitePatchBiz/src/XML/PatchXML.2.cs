@@ -9,7 +9,6 @@ using System.Text;
 using System.Web.UI;
 using System.Xml.Serialization;
 using CyviVia.ManagementSuite.Data;
-using CyviVia.ManagementSuite.DataExchange;
 
 namespace CyviVia.ManagementSuite.PatchBiz.XML
 {

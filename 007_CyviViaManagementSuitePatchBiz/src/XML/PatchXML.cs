@@ -1187,8 +1187,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			CompareContainer newInfo = new CompareContainer(this);
 			CompareContainer oldInfo = new CompareContainer(oldPatch);
 
-			string ser1 = CyviVia.ManagementSuite.PatchBiz.XML.GlobalBiz.SerializeObjectToString(CyviVia.ManagementSuite.PatchBiz.XML.GlobalBiz.NullOutIfEmpty(newInfo));
-			string ser2 = CyviVia.ManagementSuite.PatchBiz.XML.GlobalBiz.SerializeObjectToString(CyviVia.ManagementSuite.PatchBiz.XML.GlobalBiz.NullOutIfEmpty(oldInfo));
+			string ser1 = CyviVia.ManagementSuite.PatchBiz.GlobalBiz.SerializeObjectToString(CyviVia.ManagementSuite.PatchBiz.GlobalBiz.NullOutIfEmpty(newInfo));
+			string ser2 = CyviVia.ManagementSuite.PatchBiz.GlobalBiz.SerializeObjectToString(CyviVia.ManagementSuite.PatchBiz.GlobalBiz.NullOutIfEmpty(oldInfo));
 			if (String.Compare(ser1, ser2) != 0)
 				return true;
 
