@@ -110,3 +110,9 @@ CREATE TABLE PatchTask (
   PatchTask_Idn serial PRIMARY KEY,
   TaskType int NOT NULL, Param1 citext, Param2 citext, Param3 citext, RequestDate timestamp NOT NULL
 );
+
+-- Definition filters (autofix, scan status ... settings applied to new definitions), kept as XML.
+CREATE TABLE FilterDefinition (
+  FilterDefinition_Idn serial PRIMARY KEY,
+  value text
+);

@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+
+namespace CyviVia.Tests.Part007
+{
+    // Definition content as a publisher serves it: one definition file per vulnerability and a
+    // signed index (a table of contents) that names each with its revision and SHA-256. The
+    // signer is a certificate made for the test run and trusted by this user while it runs.
+    static class Content
+    {
+        static readonly Lazy<X509Certificate2> signer = new Lazy<X509Certificate2>(MakeTrustedSigner);
+
+        public static string UniqueId(string prefix)
+        {
+            return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+        }
+
+        public static string Definition(string vulId, string patchFile, int revision = 1)
+        {
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                "<Vulnerability Vul_ID=\"" + vulId + "\" Lang=\"INTL\" Revision=\"" + revision + "\" Type=\"Vulnerability\" Severity=\"1\" Status=\"Enabled\">\n" +
+                "  <Summary>Remote code execution in the sample service</Summary>\n" +
+                "  <Patches>\n" +
+                "    <Patch UniqueFilename=\"" + patchFile + "\" Download=\"DAuto\">\n" +
+                "      <Name>" + patchFile + "</Name>\n" +
+                "      <URL>http://127.0.0.1/patches/" + patchFile + "</URL>\n" +
+                "    </Patch>\n" +
+                "  </Patches>\n" +
+                "</Vulnerability>\n";
+        }
+
+        /// <summary>A new folder holding the definition and a signed index naming it; returns the folder.</summary>
+        public static string DefinitionsFolder(string vulId, string patchFile, int revision = 1)
+        {
+            string folder = NewFolder("defs");
+            byte[] definition = Encoding.UTF8.GetBytes(Definition(vulId, patchFile, revision));
+            File.WriteAllBytes(Path.Combine(folder, "V_" + vulId + ".xml"), definition);
+            string sha256;
+            using (SHA256 sha = SHA256.Create())
+                sha256 = Convert.ToBase64String(sha.ComputeHash(definition));
+            File.WriteAllText(Path.Combine(folder, "index.xml"), Sign(
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                "<VulnerabilityTOC Lang=\"INTL\">\n" +
+                "  <Entries>\n" +
+                "    <Entry Name=\"" + vulId + "\" Revision=\"" + revision + "\" Lang=\"INTL\" SHA256=\"" + sha256 + "\" />\n" +
+                "  </Entries>\n" +
+                "</VulnerabilityTOC>\n"));
+            return folder;
+        }
+
+        public static string NewFolder(string what)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "cyvivia-" + what + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// The document with an enveloped XML signature by the test signer (made through the
+        /// framework's XML-signature classes, loaded by name since the test project does not
+        /// reference their assembly).
+        /// </summary>
+        public static string Sign(string xml)
+        {
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(xml);
+            Assembly security = Assembly.Load("System.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+            Func<string, object[], object> make = (name, args) => Activator.CreateInstance(security.GetType("System.Security.Cryptography.Xml." + name), args);
+            object signed = make("SignedXml", new object[] { doc });
+            signed.GetType().GetProperty("SigningKey").SetValue(signed, signer.Value.PrivateKey);
+            object reference = make("Reference", new object[] { "" });
+            reference.GetType().GetMethod("AddTransform").Invoke(reference, new[] { make("XmlDsigEnvelopedSignatureTransform", new object[0]) });
+            signed.GetType().GetMethod("AddReference").Invoke(signed, new[] { reference });
+            object keyInfo = make("KeyInfo", new object[0]);
+            keyInfo.GetType().GetMethod("AddClause").Invoke(keyInfo, new[] { make("KeyInfoX509Data", new object[] { signer.Value }) });
+            signed.GetType().GetProperty("KeyInfo").SetValue(signed, keyInfo);
+            signed.GetType().GetMethod("ComputeSignature", Type.EmptyTypes).Invoke(signed, null);
+            XmlElement signature = (XmlElement)signed.GetType().GetMethod("GetXml").Invoke(signed, null);
+            doc.DocumentElement.AppendChild(doc.ImportNode(signature, true));
+            using (MemoryStream ms = new MemoryStream())
+            {
+                doc.Save(ms);
+                return new UTF8Encoding(false).GetString(ms.ToArray());
+            }
+        }
+
+        static X509Certificate2 MakeTrustedSigner()
+        {
+            string dir = NewFolder("signer");
+            Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=CyviVia-test-content", dir);
+            Run("pkcs12 -export -out signer.pfx -inkey key.pem -in cert.pem -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", dir);
+            X509Certificate2 cert = new X509Certificate2(Path.Combine(dir, "signer.pfx"), "test", X509KeyStorageFlags.Exportable);
+            X509Certificate2 root = new X509Certificate2(cert.RawData);
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(root);
+            store.Close();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(root);
+                store.Close();
+            };
+            return cert;
+        }
+
+        static void Run(string arguments, string dir)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("openssl", arguments)
+            {
+                WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true
+            };
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                    throw new InvalidOperationException("openssl " + arguments + " failed");
+            }
+        }
+    }
+}
