@@ -16,6 +16,28 @@ namespace CyviVia.Tests.Part007
     {
         static readonly Lazy<X509Certificate2> signer = new Lazy<X509Certificate2>(MakeTrustedSigner);
 
+        /// <summary>Starts PatchBiz as the core's host does (licences, settings); once per run.</summary>
+        public static void StartPatchBiz()
+        {
+            CyviVia.ManagementSuite.PatchBiz.GlobalBiz.Initialize(false);
+        }
+
+        /// <summary>The core server as an inventoried device (its alerts are raised against it); made once.</summary>
+        public static void CoreIsInventoried()
+        {
+            var db = CyviVia.ManagementSuite.Database.DBCache.db;
+            string core = db.CoreName.Split('.')[0];
+            if (db.ExecuteScalarP("SELECT count(*) FROM Computer WHERE DeviceName = ?", core) == 0)
+                db.ExecuteInsertP("Computer", new[] { "DeviceId", "DeviceName", "DisplayName" }, "{" + Guid.NewGuid().ToString().ToUpper() + "}", core, core);
+        }
+
+        /// <summary>The alerts the alerting stand-in has been handed (alerts.log in the run folder).</summary>
+        public static string[] RaisedAlerts()
+        {
+            string log = Path.Combine(Environment.GetEnvironmentVariable("CYVIVIA_RUN") ?? Path.GetTempPath(), "alerts.log");
+            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
         public static string UniqueId(string prefix)
         {
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
@@ -52,6 +74,19 @@ namespace CyviVia.Tests.Part007
                 "  </Entries>\n" +
                 "</VulnerabilityTOC>\n"));
             return folder;
+        }
+
+        /// <summary>
+        /// The sources file a patch-source site serves (its name carries the core's version): the
+        /// sources, each an index path under the site with the licence it needs, if any, and the site.
+        /// </summary>
+        public static void WriteSourcesFile(string siteFolder, params string[] indexAndLicence)
+        {
+            var sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<PatchSources>\n  <Sources>\n");
+            for (int i = 0; i < indexAndLicence.Length; i += 2)
+                sb.Append("    <Source><URL>" + indexAndLicence[i] + "</URL><Description>source " + i + "</Description><License>" + indexAndLicence[i + 1] + "</License><Enabled>true</Enabled></Source>\n");
+            sb.Append("  </Sources>\n  <Sites><Source><URL>" + siteFolder + "</URL><Description>local site</Description><Enabled>true</Enabled></Source></Sites>\n</PatchSources>\n");
+            File.WriteAllText(Path.Combine(siteFolder, CyviVia.ManagementSuite.PatchBiz.PatchSources.GetPatchSourcesFileName()), sb.ToString());
         }
 
         public static string NewFolder(string what)

@@ -28,5 +28,25 @@ namespace CyviVia.Tests.Part007
             Assert.Single(patches);
             Assert.Equal("fix-" + vulId + ".exe", ((Patch)patches[0]).UniqueFilename);
         }
+    
+        [Fact]
+        public void UnsignedIndexAndAlteredDefinitionAreRefusedAndRaiseAlerts()
+        {
+            Content.CoreIsInventoried();
+            string unsigned = Content.UniqueId("CVV"), altered = Content.UniqueId("CVV");
+
+            string folder = Content.DefinitionsFolder(unsigned, "a.exe");
+            string index = Path.Combine(folder, "index.xml");
+            File.WriteAllText(index, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(index), "<Signature.*</Signature>", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+            Assert.False(PatchSourceIO.ImportDefinitions(index, "test", Vulnerability.Statuses.Enabled));
+            Assert.Null(Vulnerability.Find(unsigned, "INTL"));
+            Assert.Contains(Content.RaisedAlerts(), a => a.Contains(SignaturesDidntMatchAlert.AlertName) && a.Contains(index));
+
+            folder = Content.DefinitionsFolder(altered, "b.exe");
+            File.AppendAllText(Path.Combine(folder, "V_" + altered + ".xml"), "<!-- altered -->");
+            PatchSourceIO.ImportDefinitions(Path.Combine(folder, "index.xml"), "test", Vulnerability.Statuses.Enabled);
+            Assert.Null(Vulnerability.Find(altered, "INTL"));
+            Assert.Contains(Content.RaisedAlerts(), a => a.Contains(HashesDidntMatchAlert.AlertName));
+        }
     }
 }
