@@ -130,7 +130,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
         {
             string strHashFile = "";
             //-- 9.5.[2] PATCHES: putting the cache of hashes in the LDHashDir directory
-            int lastIndexOfFwdSlash = strUNCPath.LastIndexOf('\\');
+            int lastIndexOfFwdSlash = strUNCPath.LastIndexOfAny(new[] { '\\', '/' });
             strHashFile = strUNCPath.Substring(0, lastIndexOfFwdSlash + 1);
             strHashFile += "LDHashDir";
             strHashFile += strUNCPath.Substring(lastIndexOfFwdSlash);

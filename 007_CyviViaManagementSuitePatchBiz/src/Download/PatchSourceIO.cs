@@ -119,11 +119,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     continue;
                 if (p.FileUpToDate())
                     continue;
+                // The patch folder is written with either separator (a Windows path or one of this machine).
                 string target = p.LocalPath;
+                int slash = target.LastIndexOfAny(new[] { '\\', '/' });
+                string folder = target.Substring(0, slash), file = target.Substring(slash + 1);
                 ProgressEvent.TriggerEvent(ProgressEventTypes.NormalMessage, string.Format(PatchResources.GetString("Event.DownloadingPatch"), p.UniqueFilename));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                if (!new Downloader().DownloadFile(p.URL, Path.GetDirectoryName(target), Path.GetFileName(target), Path.GetFileName(target) + ".tmp")
-                    || !p.FileUpToDate())
+                if (!new Downloader().DownloadFile(p.URL, folder, file, file + ".tmp") || !p.FileUpToDate())
                 {
                     FailedPatchAlert.GetInstance().AddFailedPatch(p);
                     ok = false;

@@ -43,34 +43,34 @@ namespace CyviVia.Tests.Part007
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
         }
 
-        public static string Definition(string vulId, string patchFile, int revision = 1)
+        public static string Definition(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<Vulnerability Vul_ID=\"" + vulId + "\" Lang=\"INTL\" Revision=\"" + revision + "\" Type=\"Vulnerability\" Severity=\"1\" Status=\"Enabled\">\n" +
                 "  <Summary>Remote code execution in the sample service</Summary>\n" +
                 "  <Patches>\n" +
-                "    <Patch UniqueFilename=\"" + patchFile + "\" Download=\"DAuto\">\n" +
+                "    <Patch UniqueFilename=\"" + patchFile + "\" Download=\"DAuto\"" + (hashes == null ? "" : " Sha256=\"" + hashes.Split('|')[0] + "\" Hash=\"" + hashes.Split('|')[1] + "\"") + ">\n" +
                 "      <Name>" + patchFile + "</Name>\n" +
-                "      <URL>http://127.0.0.1/patches/" + patchFile + "</URL>\n" +
+                "      <URL>" + (patchUrl ?? "http://127.0.0.1/patches/" + patchFile) + "</URL>\n" +
                 "    </Patch>\n" +
                 "  </Patches>\n" +
                 "</Vulnerability>\n";
         }
 
         /// <summary>A new folder holding the definition and a signed index naming it; returns the folder.</summary>
-        public static string DefinitionsFolder(string vulId, string patchFile, int revision = 1)
+        public static string DefinitionsFolder(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null)
         {
             string folder = NewFolder("defs");
-            byte[] definition = Encoding.UTF8.GetBytes(Definition(vulId, patchFile, revision));
+            byte[] definition = Encoding.UTF8.GetBytes(Definition(vulId, patchFile, revision, patchUrl, hashes));
             File.WriteAllBytes(Path.Combine(folder, "V_" + vulId + ".xml"), definition);
-            string sha256;
+            string definitionSha256;
             using (SHA256 sha = SHA256.Create())
-                sha256 = Convert.ToBase64String(sha.ComputeHash(definition));
+                definitionSha256 = Convert.ToBase64String(sha.ComputeHash(definition));
             File.WriteAllText(Path.Combine(folder, "index.xml"), Sign(
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<VulnerabilityTOC Lang=\"INTL\">\n" +
                 "  <Entries>\n" +
-                "    <Entry Name=\"" + vulId + "\" Revision=\"" + revision + "\" Lang=\"INTL\" SHA256=\"" + sha256 + "\" />\n" +
+                "    <Entry Name=\"" + vulId + "\" Revision=\"" + revision + "\" Lang=\"INTL\" SHA256=\"" + definitionSha256 + "\" />\n" +
                 "  </Entries>\n" +
                 "</VulnerabilityTOC>\n"));
             return folder;
@@ -87,6 +87,23 @@ namespace CyviVia.Tests.Part007
                 sb.Append("    <Source><URL>" + indexAndLicence[i] + "</URL><Description>source " + i + "</Description><License>" + indexAndLicence[i + 1] + "</License><Enabled>true</Enabled></Source>\n");
             sb.Append("  </Sources>\n  <Sites><Source><URL>" + siteFolder + "</URL><Description>local site</Description><Enabled>true</Enabled></Source></Sites>\n</PatchSources>\n");
             File.WriteAllText(Path.Combine(siteFolder, CyviVia.ManagementSuite.PatchBiz.PatchSources.GetPatchSourcesFileName()), sb.ToString());
+        }
+
+        /// <summary>The file's SHA-256 and MD5 ("sha256|md5"), Base64 as the content gives them.</summary>
+        public static string Hashes(string path)
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            using (SHA256 sha = SHA256.Create())
+            using (MD5 md5 = MD5.Create())
+                return Convert.ToBase64String(sha.ComputeHash(bytes)) + "|" + Convert.ToBase64String(md5.ComputeHash(bytes));
+        }
+
+        /// <summary>Imports one definition whose single patch is fetched from the given address.</summary>
+        public static CyviVia.ManagementSuite.PatchBiz.Vulnerability ImportDefinition(string vulId, string patchFile, string patchUrl = null, string hashes = null)
+        {
+            string folder = DefinitionsFolder(vulId, patchFile, 1, patchUrl, hashes);
+            CyviVia.ManagementSuite.PatchBiz.PatchSourceIO.ImportDefinitions(Path.Combine(folder, "index.xml"), "test", CyviVia.ManagementSuite.PatchBiz.Vulnerability.Statuses.Enabled);
+            return CyviVia.ManagementSuite.PatchBiz.Vulnerability.Find(vulId, "INTL");
         }
 
         public static string NewFolder(string what)
