@@ -116,3 +116,19 @@ CREATE TABLE FilterDefinition (
   FilterDefinition_Idn serial PRIMARY KEY,
   value text
 );
+
+-- Each computer's latest scan results (serialized, compressed), its platform and the last scan
+-- date of each kind of definition on the computer row.
+CREATE TABLE CVResults (
+  CVResults_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL,
+  LastScanDate timestamp,
+  Platform_Idn int,
+  results bytea
+);
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS VALastScanDate timestamp,
+  ADD COLUMN IF NOT EXISTS SpywareLastScanDate timestamp, ADD COLUMN IF NOT EXISTS SecurityLastScanDate timestamp,
+  ADD COLUMN IF NOT EXISTS UpdateLastScanDate timestamp, ADD COLUMN IF NOT EXISTS UserDefinedLastScanDate timestamp,
+  ADD COLUMN IF NOT EXISTS BlockedLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchSWLastScanDate timestamp,
+  ADD COLUMN IF NOT EXISTS PatchDriversLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchAVLastScanDate timestamp,
+  ADD COLUMN IF NOT EXISTS ComplianceLastScanDate timestamp, ADD COLUMN IF NOT EXISTS SWPackageLastScanDate timestamp;

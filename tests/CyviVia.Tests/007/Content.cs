@@ -31,6 +31,14 @@ namespace CyviVia.Tests.Part007
                 db.ExecuteInsertP("Computer", new[] { "DeviceId", "DeviceName", "DisplayName" }, "{" + Guid.NewGuid().ToString().ToUpper() + "}", core, core);
         }
 
+        /// <summary>A new inventoried device; returns its Computer_Idn.</summary>
+        public static int NewComputer(string name = null)
+        {
+            name = name ?? UniqueId("pc");
+            return CyviVia.ManagementSuite.Database.DBCache.db.ExecuteInsertP("Computer", new[] { "DeviceId", "DeviceName", "DisplayName", "Type" },
+                "{" + Guid.NewGuid().ToString().ToUpper() + "}", name, name, "Workstation");
+        }
+
         /// <summary>The alerts the alerting stand-in has been handed (alerts.log in the run folder).</summary>
         public static string[] RaisedAlerts()
         {
