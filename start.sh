@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the ServerInfo console: a fresh database with db/ loaded (db/setup.sh), the registry
-# values the console reads, the agent stand-in (when built), fastcgi-mono-server4 and nginx on
-# 127.0.0.1. Prints the URL to open. `start.sh stop` stops what it started.
+# values the console reads, the agent stand-in (stubs/Agent, built here when it is there),
+# fastcgi-mono-server4 and nginx on 127.0.0.1. Prints the URL to open. `start.sh stop` stops what it started.
 # Settings (environment): those of db/env.sh, CYVIVIA_WEB_PORT (8080), CYVIVIA_AGENT_PORT (8091),
 # CYVIVIA_FASTCGI_PORT (CYVIVIA_WEB_PORT + 1000), CYVIVIA_DEBUG (0; 1 or 2 shows the console's
 # debug messages).
@@ -31,6 +31,7 @@ fi
 stop
 
 [ -f "$SITE/bin/CyviVia.ServerInfo.UI.dll" ] || dotnet build "$SITE/CyviVia.ServerInfo.UI.csproj" -nologo -v:q
+[ ! -f stubs/Agent/Agent.csproj ] || dotnet build stubs/Agent/Agent.csproj -nologo -v:q >/dev/null
 db/setup.sh
 
 # Registry values the console reads beside the two db/setup.sh writes.
@@ -40,7 +41,6 @@ using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ServerManager\")) k.SetValu
 using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ServerManager\\Setup\")) k.SetValue(\"LdmainPath\", \"$CYVIVIA_RUN/ldmain/\");
 using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ServerManager\\Setup\\Version\")) k.SetValue(\"DEBUG\", ${CYVIVIA_DEBUG:-0});
 using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ManagementSuite\\Setup\\Version\")) k.SetValue(\"ProductVersion\", \"$(git describe --always 2>/dev/null || echo 0)\");
-using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ManagementSuite\")) k.SetValue(\"CurrentLanguage\", \"ENU\");
 "
 
 mkdir -p "$WEB/tmp"

@@ -56,7 +56,7 @@ namespace CyviVia.WebConsole.ClientComm
 			get { return m_error; }
 		}
 
-		/// <summary>Set to a value other than empty or "0" to log each reply to LogPath.</summary>
+		/// <summary>"1" or "true" logs each reply to LogPath.</summary>
 		public string Log
 		{
 			get { return m_log; }
@@ -109,7 +109,7 @@ namespace CyviVia.WebConsole.ClientComm
 				m_error = shell_Error_enum.Provider_Error;
 			else
 				m_error = shell_Error_enum.None;
-			if (doc != null && m_log != string.Empty && m_log != "0" && m_logPath != string.Empty)
+			if (doc != null && (m_log == "1" || string.Equals(m_log, "true", StringComparison.OrdinalIgnoreCase)) && m_logPath != string.Empty)
 			{
 				try { File.AppendAllText(m_logPath, DateTime.Now + " " + m_page + "\n" + doc.OuterXml + "\n"); }
 				catch (Exception) { }

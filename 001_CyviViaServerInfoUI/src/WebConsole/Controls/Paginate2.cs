@@ -37,7 +37,7 @@ namespace CyviVia.WebConsole.Controls
 		{
 			int top = TOPIndex, ipp = ItemsPerPage;
 			writer.Write("<div class=\"paginate\">");
-			writer.Write(string.Format(CyviVia.WebConsole.Common.SecurePage.GetString("paginate.items"),
+			writer.Write(string.Format(CyviVia.WebConsole.Common.SecurePage.GetString("paginate2.items"),
 				total == 0 ? 0 : top + 1, top + DisplayCount, total));
 			if (top > 0)
 				writer.Write(" <a href=\"" + HttpUtility.HtmlAttributeEncode(PagingUrl.With("top", Math.Max(0, top - ipp).ToString(), "ipp", ipp.ToString())) + "\">&lt;</a>");

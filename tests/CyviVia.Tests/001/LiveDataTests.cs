@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace CyviVia.Tests.Part001
+{
+    /// <summary>The pages show what the agent (stand-in) reads from this machine, and the changes made through them.</summary>
+    [Collection("console")]
+    public class LiveDataTests
+    {
+        readonly ConsoleFixture _console;
+        readonly string _q;
+
+        public LiveDataTests(ConsoleFixture console)
+        {
+            _console = console;
+            _q = "cidn=" + console.Device + "&m=web1&isAdmin=true";
+        }
+
+        static string MemInfo(string key)
+        {
+            return File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith(key + ":")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1];
+        }
+
+        [Fact]
+        public void MemoryPageShowsThisMachinesTotalMemory()
+        {
+            // The page shows bytes in the largest unit of 1024 below them, GB and up with two decimals.
+            decimal size = long.Parse(MemInfo("MemTotal")) * 1024m;
+            int unit = 0;
+            while (size > 1024) { size /= 1024; unit++; }
+            string shown = (unit >= 3 ? decimal.Round(size, 2) : decimal.Round(size + 0.5m, 0)) + "&nbsp;&nbsp;" + new[] { "bytes", "KB", "MB", "GB", "TB" }[unit];
+
+            string html = _console.NewBrowser().GetGathered("serverMemory.aspx?UI=usage&" + _q);
+            Assert.Contains(shown, html);
+        }
+
+        [Fact]
+        public void CpuPageShowsThisMachinesProcessor()
+        {
+            string model = File.ReadAllLines("/proc/cpuinfo").First(l => l.StartsWith("model name")).Split(new[] { ':' }, 2)[1].Trim();
+            string html = _console.NewBrowser().GetGathered("serverCPU.aspx?UI=processor&" + _q);
+            Assert.Contains(model, html);
+        }
+
+        [Fact]
+        public void ProcessStartedHereIsListedAndEndedThroughTheProcessesPage()
+        {
+            using (var sleeper = Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false }))
+            {
+                string pid = sleeper.Id.ToString();
+                var browser = _console.NewBrowser();
+                string page = "serverProcesses.aspx?" + _q;
+                string html = browser.Get(page);
+                Assert.Contains(">" + pid + "<", html);
+
+                html = browser.Post(page, new Dictionary<string, string>
+                {
+                    { "op", "kill" }, { "pName", "sleep" }, { "pID", pid }, { "CSRFToken", Browser.Hidden(html)["CSRFToken"] },
+                });
+                Assert.True(sleeper.WaitForExit(10000));
+                Assert.DoesNotContain(">" + pid + "<", browser.Get(page));
+            }
+        }
+
+        [Fact]
+        public void PostWithoutTheRequestTokenIsRefused()
+        {
+            using (var sleeper = Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false }))
+            {
+                string html = _console.NewBrowser().Post("serverProcesses.aspx?" + _q, new Dictionary<string, string>
+                {
+                    { "op", "kill" }, { "pName", "sleep" }, { "pID", sleeper.Id.ToString() },
+                });
+                Assert.Contains("The request was not authorized.", html);
+                Assert.False(sleeper.WaitForExit(1000));
+                sleeper.Kill();
+            }
+        }
+
+        [Fact]
+        public void ThresholdSetOnTheSensorsPageReadsBackChangedOnTheFansPage()
+        {
+            var browser = _console.NewBrowser();
+            string fans = "serverFans.aspx?ui=temps&" + _q;
+            string sensorId = Regex.Match(browser.GetGathered(fans), "<td class=itemNot value=\"([^\"]+)\"").Groups[1].Value;
+            Assert.NotEqual("", sensorId);
+
+            string sensors = "serverSensors.aspx?" + _q;
+            string html = browser.GetGathered(sensors);
+            browser.PostBack(sensors, html, new Dictionary<string, string>
+            {
+                { "_operation", "" }, { "m_inputDataTemp", "sensorid=" + Uri.UnescapeDataString(sensorId) + "&UpperCritical=87" }, { "m_inputDataVolt", "" },
+            });
+
+            html = browser.GetGathered(fans);
+            Assert.Contains("87 &deg;C", html);
+        }
+
+        [Fact]
+        public void SummaryShowsTheProcessorLoadAndTheRootDrive()
+        {
+            string html = _console.NewBrowser().GetGathered("serverSummary.aspx?" + _q);
+            Assert.Matches(@"CPU usage</a>&nbsp;</td><td[^>]*>\d+%", html);
+            Assert.Contains(">Drive /</a>", html);
+        }
+
+        [Fact]
+        public void ServiceStoppedThroughTheServicesPageShowsStopped()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverServices.aspx?" + _q;
+            string html = browser.Get(page);
+            Assert.Matches("name=\"sshd\"[^\n]*>running</td>", html);
+            html = browser.Post(page, new Dictionary<string, string>
+            {
+                { "op", "stop" }, { "name", "sshd" }, { "CSRFToken", Browser.Hidden(html)["CSRFToken"] },
+            });
+            Assert.Matches("name=\"sshd\"[^\n]*>stopped</td>", html);
+        }
+
+        [Fact]
+        public void LogClearedThroughTheLogsPageHasNoEntries()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverLogs.aspx?log=messages&" + _q;
+            string html = browser.Get(page);
+            Assert.Contains("Linux version 5.14.0 booted", html);
+            html = browser.PostBack(page, html, new Dictionary<string, string> { { "cmd", "clear" }, { "target", "messages" } });
+            Assert.DoesNotContain("Linux version 5.14.0 booted", html);
+        }
+
+        [Fact]
+        public void TestAlertRaisedOnTheTestPageShowsInTheHealthPopup()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverTest.aspx?" + _q;
+            string html = browser.Get(page);
+            browser.PostBack(page, html, new Dictionary<string, string>
+            {
+                { "m_alertId", "internal.test.alert" }, { "m_state", "3" }, { "m_instance", "disk9" },
+                { "m_pName1", "reason" }, { "m_pValue1", "checked" }, { "m_pName2", "" }, { "m_pValue2", "" },
+            });
+            html = browser.GetGathered("serverInfo_healthpopup.aspx?button=internal.monitoring.button.storage&" + _q);
+            Assert.Contains("internal.test.alert (disk9)", html);
+        }
+    }
+}
