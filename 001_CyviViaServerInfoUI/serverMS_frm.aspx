@@ -6,6 +6,6 @@
 </head>
 <frameset cols="240,*" border="<%= FrameBorder %>">
   <frame name="raidtree" src="serverMS_tree.aspx?cidn=<%= Server.UrlEncode(cidn) %>&m=<%= Server.UrlEncode(m) %>&view=<%= Server.UrlEncode(view) %>">
-  <frame name="raidcore" src="blank.htm">
+  <frame name="raidcore" src="about:blank">
 </frameset>
 </html>

@@ -17,7 +17,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:ErrorCtrl id="error1" runat="server" Visible="false" />
-<wc:Tree id="tree1" runat="server" />
+<wc:Tree id="tree1" runat="server" Target="raidcore" TypeDocs=",serverMS_RaidArrays.aspx,serverMS_RaidController.aspx,serverMS_RaidEnclosure.aspx,serverMS_RaidDisk.aspx" />
 </form>
 </body>
 </html>

@@ -149,5 +149,31 @@ namespace CyviVia.Tests.Part001
             html = browser.GetGathered("serverInfo_healthpopup.aspx?button=internal.monitoring.button.storage&" + _q);
             Assert.Contains("internal.test.alert (disk9)", html);
         }
+
+        [Fact]
+        public void NetworkAndCounterPagesShowWhatTheAgentReads()
+        {
+            var browser = _console.NewBrowser();
+            Assert.Contains(">lo<", browser.GetGathered("serverNetwork.aspx?UI=stats&" + _q));
+            Assert.Contains("Processor(_Total)\\% Processor Time", browser.Get("serverPerformance.aspx?" + _q));
+        }
+
+        [Fact]
+        public void RaidTreeLinksEachItemToItsPage()
+        {
+            string html = _console.NewBrowser().GetGathered("serverMS_tree.aspx?view=array&" + _q);
+            Assert.Matches("href=\"serverMS_RaidController.aspx\\?[^\"]*controllerId=0\">PERC 6/i Integrated", html);
+        }
+
+        [Fact]
+        public void CardLogClearedThroughItsPageHasNoEntries()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverDracLog.aspx?" + _q;
+            string html = browser.GetGathered(page);
+            Assert.Contains("Server power cycled", html);
+            html = browser.PostBack(page, html, new Dictionary<string, string> { { "_operation", "clear" } });
+            Assert.DoesNotContain("Server power cycled", browser.Gathered(page, html));
+        }
     }
 }

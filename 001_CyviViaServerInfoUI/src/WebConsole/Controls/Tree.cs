@@ -8,13 +8,18 @@ namespace CyviVia.WebConsole.Controls
 {
 	/// <summary>
 	/// A tree of Groups/Group elements (attributes Id, Name, Type = index into ImageList, doc and
-	/// queryString). A group with a doc links to it in the servercore frame, carrying the page's
-	/// cidn and m.
+	/// queryString). A group with a doc (or, without one, the page TypeDocs gives for its Type) links
+	/// to it in the Target frame, carrying the page's cidn and m and the group's ids.
 	/// </summary>
 	public class Tree : WebControl
 	{
 		public XmlDocument TreeDocument;
 		public ArrayList ImageList = new ArrayList();
+
+		/// <summary>Pages by Type, comma-separated (set in the markup).</summary>
+		public string TypeDocs { get; set; }
+
+		public string Target { get; set; } = "servercore";
 
 		protected override void Render(HtmlTextWriter writer)
 		{
@@ -38,8 +43,11 @@ namespace CyviVia.WebConsole.Controls
 					writer.Write("<img src=\"" + HttpUtility.HtmlAttributeEncode(ImageList[type].ToString()) + "\" border=0 width=16 height=16 align=absmiddle> ");
 				string name = HttpUtility.HtmlEncode(g.GetAttribute("Name"));
 				string doc = g.GetAttribute("doc");
+				string[] byType = (TypeDocs ?? string.Empty).Split(',');
+				if (doc == string.Empty && type >= 0 && type < byType.Length)
+					doc = byType[type].Trim();
 				if (doc != string.Empty)
-					writer.Write("<a class=tree target=\"servercore\" href=\"" + HttpUtility.HtmlAttributeEncode(Link(g, doc)) + "\">" + name + "</a>");
+					writer.Write("<a class=tree target=\"" + HttpUtility.HtmlAttributeEncode(Target) + "\" href=\"" + HttpUtility.HtmlAttributeEncode(Link(g, doc)) + "\">" + name + "</a>");
 				else
 					writer.Write(name);
 				RenderGroups(writer, g);
