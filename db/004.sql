@@ -418,7 +418,7 @@ CREATE TABLE IF NOT EXISTS Report (
   IsCanned int,
   LastSavedBy citext,
   LastSavedDate timestamp,
-  Layout text /*Object*/,
+  Layout bytea,
   Name citext,
   ReportType int,
   Revision int,
@@ -617,6 +617,14 @@ CREATE TABLE IF NOT EXISTS NetworkSoftware (NetworkSoftware_Idn serial PRIMARY K
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS LoginName citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS InventoryServer citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS NetwareAddr citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS HWMonitoringType citext;
+-- Management agent, web user agent and agent state of each device (columns every query shows).
+CREATE TABLE IF NOT EXISTS CyviVia (CyviVia_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL);
+ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS LDMSManaged citext, ADD COLUMN IF NOT EXISTS InventoryScannerVersion citext;
+CREATE TABLE IF NOT EXISTS WUserAgent (WUserAgent_Idn serial PRIMARY KEY, Computer_Idn int);
+ALTER TABLE WUserAgent ADD COLUMN IF NOT EXISTS Installed citext;
+CREATE TABLE IF NOT EXISTS AgentState (Computer_Idn int PRIMARY KEY, Available int, RC_Enabled int, HTML5_Enabled int);
+CREATE OR REPLACE VIEW AgentState_V AS SELECT Computer_Idn, Available, RC_Enabled, HTML5_Enabled FROM AgentState;
 ALTER TABLE TCP ADD COLUMN IF NOT EXISTS SubnetMask citext;
 ALTER TABLE TCP ADD COLUMN IF NOT EXISTS NetworkSoftware_Idn int;
 CREATE TABLE IF NOT EXISTS UnmodeledData (UnmodeledData_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, MetaObjAttrRelations_Idn int NOT NULL, DataString citext);
@@ -635,7 +643,10 @@ INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
   ('"Computer"."Network"', 'NetworkSoftware', 'Computer_Idn'),
   ('"Computer"."Network"."TCPIP"', 'TCP', 'Computer_Idn'),
   ('"Computer"."OS"', 'Operating_System', 'Computer_Idn'),
-  ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn');
+  ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn'),
+  ('"Computer"."CyviVia Management"', 'CyviVia', 'Computer_Idn'),
+  ('"Computer"."CyviVia Management"."Web User Agent"', 'WUserAgent', 'Computer_Idn'),
+  ('"Computer"."Agent State"', 'AgentState_V', 'Computer_Idn');
 INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
 SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', a.PrimaryKey, 0
 FROM MetaObjects o JOIN (VALUES
@@ -652,7 +663,14 @@ FROM MetaObjects o JOIN (VALUES
   ('"Computer"."Network"."TCPIP"', 'Host Name', 'HostName', 'VARCHAR', 0),
   ('"Computer"."OS"', 'Name', 'OSType', 'VARCHAR', 0),
   ('"Computer"."OS"', 'Version', 'Version', 'VARCHAR', 0),
-  ('"Computer"."Group"', 'ID', 'CustomGroup_Idn', 'INT', 0)
+  ('"Computer"."Group"', 'ID', 'CustomGroup_Idn', 'INT', 0),
+  ('"Computer"', 'HW Monitoring Type', 'HWMonitoringType', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"', 'LDMS Managed', 'LDMSManaged', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"', 'Inventory Scanner Version', 'InventoryScannerVersion', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"."Web User Agent"', 'Installed', 'Installed', 'VARCHAR', 0),
+  ('"Computer"."Agent State"', 'Available', 'Available', 'INT', 0),
+  ('"Computer"."Agent State"', 'Legacy HTML5 Remote Control Enabled', 'HTML5_Enabled', 'INT', 0),
+  ('"Computer"."Agent State"', 'Legacy Remote Control Enabled', 'RC_Enabled', 'INT', 0)
 ) AS a(Bnf, Name, ColumnName, DataType, PrimaryKey) ON a.Bnf = o.Bnf;
 
 -- The exportable classes of this part that core sync and exports know (ExportableContainer).
@@ -705,7 +723,7 @@ CREATE TABLE IF NOT EXISTS Package (
   Pre_Req_Query_Idn int, ReturnCodeTemplate_Idn int, DiscardPeriodHours int, Guid citext, Revision int, SyncEnabled int,
   ConsoleUser_Idn int, LastSavedDate timestamp
 );
-CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, FILE_SIZE bigint);
+CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, SHA256HASH citext, FILE_SIZE bigint);
 
 -- Script settings, state-definition links, variables, vulnerability tags, group type names.
 CREATE TABLE IF NOT EXISTS OSDSettings (OSDSettings_Idn serial PRIMARY KEY, Script_Idn int NOT NULL, Settings bytea);

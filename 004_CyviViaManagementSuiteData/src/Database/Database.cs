@@ -173,7 +173,7 @@ namespace CyviVia.ManagementSuite.Database
                 else if (c == '\'' || c == '"' || c == '[') quote = c == '[' ? ']' : c;
                 else if (c == '?') n++;
             }
-            return n;
+            return n > 0 ? n : NumberedCount(sql);
         }
 
         static object[] Flatten(object[] args)
@@ -216,6 +216,7 @@ namespace CyviVia.ManagementSuite.Database
 
         protected DbCommand Command(string sql, IList<object> args, int timeout = 0)
         {
+            sql = Numbered(sql, ref args);
             return SqlServerOnPostgres.Command(_connection, _transaction, sql, args, timeout > 0 ? timeout : Timeout);
         }
 
