@@ -107,6 +107,13 @@ CREATE TABLE IF NOT EXISTS ClientAuthStatus (
   CertResult_ID int,
   Computer_Idn int
 );
+-- The names of the client certificate results (IISClientCertResult).
+CREATE TABLE IF NOT EXISTS ClientAuthStatusEnum (CertResult_ID int PRIMARY KEY, DisplayName citext);
+INSERT INTO ClientAuthStatusEnum (CertResult_ID, DisplayName) VALUES
+  (1, 'Certificate valid'), (2, 'Certificate not needed, client is local'), (-9999, 'Certificate status unknown'),
+  (-1, 'Certificate blocked'), (-2, 'Certificate pending approval'), (-3, 'Certificate does not match'),
+  (-4, 'Certificate not valid'), (-5, 'Certificate not provided');
+ALTER TABLE CompSystem ADD COLUMN IF NOT EXISTS SerialNum citext;
 CREATE TABLE IF NOT EXISTS ClientDecryptStatus (
   ClientDecryptStatus_Idn serial PRIMARY KEY,
   Computer_Idn int,
@@ -774,3 +781,25 @@ INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
   ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.AgentBehavior', 'AgentBehavior', 1);
 CREATE TABLE IF NOT EXISTS SLM_COMPUTERGROUP (SLM_COMPUTERGROUP_IDN serial PRIMARY KEY, GROUPNAME citext, QUERYID int);
 CREATE TABLE IF NOT EXISTS PatchSettings (PatchSettings_Idn serial PRIMARY KEY, Name citext NOT NULL, Value citext);
+
+-- Applications reported broken after a patch, and those confirmed working with their patches.
+CREATE TABLE IF NOT EXISTS PatchIssueReport (
+  PatchIssueReport_Idn serial PRIMARY KEY, Computer_Idn int, ReportDate timestamp, UserName citext,
+  Crashed int, AppName citext, ImageName citext, FileSize int, ProductName citext, CompanyName citext,
+  Description citext, Version citext, sha1 citext, sha256 citext, md5 citext, PatchAssociated int,
+  Reason int, Notes citext, DisplayUI int
+);
+CREATE TABLE IF NOT EXISTS ReportedGoodApps (
+  ReportedGoodApps_Idn serial PRIMARY KEY, FileSize int, ProductName citext, CompanyName citext,
+  Description citext, Version citext, sha1 citext, sha256 citext, md5 citext
+);
+CREATE TABLE IF NOT EXISTS PatchesRelatedToGoodApps (
+  PatchesRelatedToGoodApps_Idn serial PRIMARY KEY, PatchVulId citext, PatchFilename citext, PatchIdn int
+);
+CREATE TABLE IF NOT EXISTS GoodAppsToGoodPatchesToComputers (
+  GoodAppsToGoodPatchesToComputers_Idn serial PRIMARY KEY, ReportedGoodApps_Idn int,
+  PatchesRelatedToGoodApps_Idn int, Computer_Idn int, ReportDate timestamp, CoreTaskID citext
+);
+
+-- Server roles and features found on devices (charts of them).
+CREATE TABLE IF NOT EXISTS ServerRoles (ServerRoles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext, Type citext);

@@ -52,12 +52,22 @@ namespace CYVIVIA.LDCrypto.Facade
             return Encoding.UTF8.GetString(Decrypt(Convert.FromBase64String(encrypted), KeyXMLBase.GetKey(keyType)));
         }
 
-        internal static byte[] Encrypt(byte[] data, byte[] key)
+        /// <param name="sameForSameData">The IV is drawn from the key and the data, so the same data
+        /// gives the same bytes (callers compare encrypted blobs to find what they already hold).</param>
+        internal static byte[] Encrypt(byte[] data, byte[] key, bool sameForSameData = false)
         {
             using (Aes aes = Aes.Create())
             {
                 aes.Key = key;
-                aes.GenerateIV();
+                if (sameForSameData)
+                    using (var mac = new HMACSHA256(key))
+                    {
+                        byte[] iv = new byte[16];
+                        Buffer.BlockCopy(mac.ComputeHash(data), 0, iv, 0, 16);
+                        aes.IV = iv;
+                    }
+                else
+                    aes.GenerateIV();
                 using (ICryptoTransform t = aes.CreateEncryptor())
                 {
                     byte[] body = t.TransformFinalBlock(data, 0, data.Length);

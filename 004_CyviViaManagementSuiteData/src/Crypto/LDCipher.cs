@@ -9,7 +9,10 @@ namespace CyviVia.Crypto
         byte[] CryptAllInOne(byte[] data);
     }
 
-    /// <summary>The cipher of the core's metadata key, which guards data the core keeps for clients.</summary>
+    /// <summary>
+    /// The cipher of the core's metadata key, which guards data the core keeps for clients. The
+    /// same data always encrypts to the same bytes, as the callers compare stored blobs.
+    /// </summary>
     public class LDCipher : ILDCipher
     {
         const int MetaKeyType = 100;
@@ -35,7 +38,7 @@ namespace CyviVia.Crypto
             if (data == null)
                 return null;
             byte[] key = KeyXMLBase.GetKey(MetaKeyType);
-            return _encrypt ? CryptUtils.Encrypt(data, key) : CryptUtils.Decrypt(data, key);
+            return _encrypt ? CryptUtils.Encrypt(data, key, true) : CryptUtils.Decrypt(data, key);
         }
 
         public void Dispose()

@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using CyviVia.AppSearch;
+using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.Data.ChartData;
+using CyviVia.ManagementSuite.Data.ClientDataStore;
+using CyviVia.ManagementSuite.Database;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CyviVia.Tests.Part004
+{
+    public class ScopeTests
+    {
+        [Fact]
+        public void TeamScopeLimitsItsMembersToTheDevicesItResolvesTo()
+        {
+            string name = "SCOPEPC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int computer = TaskTests.NewComputer(name);
+            TaskTests.NewComputer(name + "-other");
+            var scope = new DBScope { Name = "only " + name, ScopeType = 2, BNF = "\"Computer\".\"Display Name\" = \"" + name + "\"" };
+            Assert.Equal(scope.Name, scope.SaveUsingNameAsGuid());
+            Assert.True(scope.Resolve());
+            Assert.Equal(new[] { computer }, DBCache.db.ExecuteDataTableP("SELECT Computer_Idn FROM ScopeComputer WHERE Scope_Idn = ?", scope.ID).Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray());
+
+            DBConsoleUser team = DBConsoleUser.GetOrCreate("team-" + name, 1);
+            Assert.True(DBConsoleUser.IsTeam(team.ID) || DBConsoleUser.LoadAllTeams().Any(t => t.ID == team.ID));
+            int user = DBCache.db.ExecuteInsert("ConsoleUser", new[] { "UserName" }, "CORP\\member-" + name);
+            DBCache.db.ExecuteInsert("ConsoleUserGroup", new[] { "Group_Idn", "User_Idn" }, team.ID, user);
+            DBCache.db.ExecuteInsert("ConsoleUserScope", new[] { "ConsoleUser_Idn", "Scope_Idn" }, team.ID, scope.ID);
+            Assert.Equal(new[] { scope.ID }, Scope2.GetUserScopeIdns(user).ToArray());
+            Assert.Contains(scope.ID, Scope2.GetMachineScopes(computer));
+
+            var all = new DBScope { Name = "all " + name, ScopeType = 1 };
+            all.SaveUsingNameAsGuid();
+            DBCache.db.ExecuteInsert("ConsoleUserScope", new[] { "ConsoleUser_Idn", "Scope_Idn" }, user, all.ID);
+            Assert.Empty(Scope2.GetUserScopeIdns(user));
+        }
+    }
+
+    public class InventoryTests
+    {
+        [Fact]
+        public void DeviceSummaryAndAgentStateAreReadFromItsInventory()
+        {
+            string name = "INVPC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int computer = TaskTests.NewComputer(name);
+            DBCache.db.ExecuteInsert("AgentState", new[] { "Computer_Idn", "Available", "RC_Enabled", "HTML5_Enabled" }, computer, 1, 0, 1);
+
+            var summary = new ComputerToPropetyDictionary().GetComputerSummaryAttributesAsPropertyDictionary(computer);
+            Assert.Equal(name, summary["Display Name"]);
+            Assert.Equal("Linux", ((PropertyDictionary)summary["OS"])["Name"]);
+
+            AgentStateSingleton.Instance.Refresh();
+            Assert.True(AgentStateSingleton.Instance.IsOnline(computer));
+            Assert.True(AgentStateSingleton.Instance.IsLegacyHTML5RCEnabled(computer));
+            Assert.False(AgentStateSingleton.Instance.IsLegacyRCEnabled(computer));
+        }
+    }
+
+    public class ClientSecurityTests
+    {
+        [Fact]
+        public void AuthStatusIsKeptPerDeviceAndClientDataIsStoredEncryptedOnce()
+        {
+            int computer = TaskTests.NewComputer("AUTHPC-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string deviceID = ClientAuthStatus.GetDeviceID(computer);
+            var status = new ClientAuthStatus { DeviceID = deviceID, AuthRequired = true, CertResult_ID = IISClientCertResult.CertNotProvided, AuthDate = DateTime.Now };
+            Assert.True(status.Save());
+            new ClientAuthStatus { DeviceID = deviceID, AuthRequired = true, AuthSucceeded = true, CertResult_ID = IISClientCertResult.CertValid }.Save();
+            ClientAuthStatus loaded = ClientAuthStatus.LoadWithComputerIdn(computer);
+            Assert.Equal(IISClientCertResult.CertValid, loaded.CertResult_ID);
+            Assert.Equal("Certificate valid", loaded.CertResult);
+            Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM ClientAuthStatus WHERE Computer_Idn = ?", computer));
+
+            DBCache.db.ExecuteInsert("CompSystem", new[] { "Computer_Idn", "SerialNum" }, computer, "SN-" + computer);
+            CDSClient client = CDSClient.FindOrCreate(deviceID, "laptop");
+            byte[] secret = Encoding.UTF8.GetBytes("recovery key 1234-5678");
+            Assert.True(client.AddClientData("RecoveryKey", secret));
+            Assert.True(CDSClient.Find("SN-" + computer).AddClientData("RecoveryKey", secret));
+            CDSClientData stored = CDSClientData.Find(client.ID, "RecoveryKey").Single();
+            Assert.NotEqual(secret, stored.EncryptedData);
+            Assert.Equal(secret, stored.DecryptRecoveryKeyData());
+        }
+    }
+
+    public class PatchDataTests
+    {
+        [Fact]
+        public void BrokenAppReportMovesToTheWorkingListWithItsPatchesAndBack()
+        {
+            int computer = TaskTests.NewComputer("PATCHPC-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string vul = "MS-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int report = DBCache.db.ExecuteInsert("PatchIssueReport", new[] { "Computer_Idn", "ReportDate", "AppName", "md5" }, computer, DateTime.Now, "viewer.exe", "d41d8cd9");
+            DBCache.db.ExecuteInsert("PatchIssueList", new[] { "PatchIssueReport_Idn", "PatchVulId", "PatchFilename", "Impact", "PatchIdn", "CoreTaskID" }, report, vul, "kb1.msu", 1, 7, "12");
+
+            PatchReport bad = PatchReport.GetAllBadReportsByVulID(vul).Single();
+            Assert.Equal("viewer.exe", bad.AppName);
+            bad.WriteAsGoodPatch(vul);
+            Assert.Empty(PatchReport.GetAllBadReportsByVulID(vul));
+            Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM GoodAppsToGoodPatchesToComputers g JOIN PatchesRelatedToGoodApps p ON p.PatchesRelatedToGoodApps_Idn = g.PatchesRelatedToGoodApps_Idn WHERE p.PatchVulId = ? AND g.Computer_Idn = ?", vul, computer));
+
+            new PatchReport("viewer.exe", "", "", "", DateTime.Now) { Computer_Idn = computer, Md5 = "d41d8cd9" }.WriteAsBadPatch(vul);
+            PatchReport again = PatchReport.GetAllBadReportsByVulID(vul).Single();
+            Assert.Equal(1, again.PatchAssociated);
+            Assert.Equal("kb1.msu", PatchIssueList.GetAllByPatchIssueReportId(again.ID).Single().PatchFilename);
+        }
+    }
+
+    public class DataCacheTests
+    {
+        [Fact]
+        public void GetterResultsAreCachedPerUserUntilReloaded()
+        {
+            int computer = TaskTests.NewComputer("ROLEPC-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string role = "Role-" + Guid.NewGuid().ToString("N");
+            DBCache.db.ExecuteInsert("ServerRoles", new[] { "Computer_Idn", "Name", "Type" }, computer, role, "Role");
+            Func<DataTable, int> count = t => t.Rows.Cast<DataRow>().Where(r => (string)r["ItemName"] == role).Select(r => Convert.ToInt32(r["ItemValue"])).Single();
+
+            DataTable first = DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, "ItemName ASC");
+            Assert.Equal(1, count(first));
+            DBCache.db.ExecuteInsert("ServerRoles", new[] { "Computer_Idn", "Name", "Type" }, TaskTests.NewComputer("ROLEPC2-" + computer), role, "Role");
+            Assert.Equal(1, count(DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, "ItemName DESC")));
+            Assert.Equal(2, count(DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, null, 10, true)));
+        }
+    }
+
+    public class AppStoreTests
+    {
+        [Fact]
+        public void SearchForManyAppsIsSentInRoundsOfThreeAndMerged()
+        {
+            var listener = new HttpListener();
+            int port = new Random().Next(20000, 40000);
+            listener.Prefixes.Add("http://localhost:" + port + "/appsearch/");
+            listener.Start();
+            var rounds = new List<string>();
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext ctx = listener.GetContext();
+                        string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                        rounds.Add(body);
+                        string[] ids = body.Split('"').Where(s => s.StartsWith("id")).ToArray();
+                        string json = "{\"NumberResults\":" + ids.Length + ",\"NumPages\":1,\"HasNext\":false,\"Results\":["
+                            + string.Join(",", ids.Select(i => "{\"trackId\":\"" + i + "\",\"trackName\":\"App " + i + "\",\"version\":\"1.0\"}")) + "]}";
+                        byte[] bytes = Encoding.UTF8.GetBytes(json);
+                        ctx.Response.ContentType = "application/json";
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            });
+            server.IsBackground = true;
+            server.Start();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\CyviVia\ManagementSuite"))
+                key.SetValue("AppSearchTestURL", "http://localhost:" + port + "/appsearch/");
+            try
+            {
+                var query = new AppSearchQuery();
+                query.query.query_params.trackId = Enumerable.Range(1, 7).Select(i => "id" + i).ToArray();
+                AppSearchResult result = AppStoreSearcher.GetInstance().Search(query);
+
+                Assert.Equal(3, rounds.Count);
+                Assert.Equal(7, result.NumberResults);
+                var app = new AppMetadata(result.Results[6]) { Configuration = new[] { new AppMetadata.ConfigData { Key = "server", Value = "core" } } };
+                AppMetadata back = AppMetadata.FromXmlString(app.ToXmlString());
+                Assert.Equal("App id7", back.trackName);
+                Assert.Equal("core", back.Configuration.Single().Value);
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\CyviVia\ManagementSuite"))
+                    key.DeleteValue("AppSearchTestURL", false);
+                listener.Stop();
+            }
+        }
+    }
+
+    public class ImageTests
+    {
+        [Fact]
+        public void ThumbnailIsMadeSmallerButNeverLarger()
+        {
+            using (var picture = new Bitmap(200, 100))
+            {
+                string source = DataCompression.ImageToCompressedBase64String(picture);
+                using (Image thumb = DataCompression.ImageFromCompressedBase64String(ImageTools.GenerateThumbnailImageToSource(source, 50, 40)))
+                    Assert.Equal(new Size(50, 40), thumb.Size);
+                using (Image same = ImageTools.GenerateThumbnailImage(source, 400, 400))
+                    Assert.Equal(new Size(200, 100), same.Size);
+            }
+        }
+    }
+}
