@@ -803,3 +803,9 @@ CREATE TABLE IF NOT EXISTS GoodAppsToGoodPatchesToComputers (
 
 -- Server roles and features found on devices (charts of them).
 CREATE TABLE IF NOT EXISTS ServerRoles (ServerRoles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext, Type citext);
+
+-- Directory groups of each device and of its users (inventory), and the groups under each OU.
+CREATE TABLE IF NOT EXISTS LDAPMachineGroups (LDAPMachineGroups_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPUserGroups (LDAPUserGroups_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPGroups (LDAPGroups_Idn serial PRIMARY KEY, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPOUGroupLookup (LDAPOUGroupLookup_Idn serial PRIMARY KEY, Name citext, LDAPGroups_Idn int);
