@@ -1,0 +1,139 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using CyviVia.Provisioning.Business;
+using Xunit;
+using static CyviVia.Tests.Part005.TemplateTests;
+
+namespace CyviVia.Tests.Part005
+{
+    // Included templates, flattening and freezing, XML import, groups, sections and conditions.
+    [Collection("Part005")]
+    public class StructureTests
+    {
+        static int IncludedPair(out int childId)
+        {
+            int parentId = NewTemplate("Parent");
+            childId = NewTemplate("Child");
+            NewAction(parentId, "parent step", Action_Types.Execute_file, "<parameters><program>p.exe</program></parameters>");
+            NewAction(childId, "child step", Action_Types.Execute_file, "<parameters><program>c.exe</program></parameters>");
+            PError err = null;
+            Assert.True(PTemplate.AddIncludedTemplate(parentId, childId, ref err), Msg(err));
+            return parentId;
+        }
+
+        [Fact]
+        public void IncludedTemplateIsADescendantAndCanNotBeIncludedTwice()
+        {
+            int childId;
+            int parentId = IncludedPair(out childId);
+            PError err = null;
+            ArrayList descendants;
+            Assert.True(PTemplate.GetDescendantTemplates(parentId, out descendants, ref err), Msg(err));
+            Assert.Equal(new[] { childId }, descendants.Cast<PTemplate>().Select(t => t.Id).ToArray());
+            Assert.False(PTemplate.AddIncludedTemplate(parentId, childId, ref err));
+            Assert.Contains("Template already included", err.FullMessage);
+        }
+
+        [Fact]
+        public void FlatteningCopiesTheIncludedActionsAndFreezingLocksTheTemplate()
+        {
+            int childId;
+            int parentId = IncludedPair(out childId);
+            PError err = null;
+            PTemplate flat;
+            Assert.True(PTemplate.Flatten(parentId, out flat, ref err), Msg(err));
+            Assert.NotEqual(parentId, flat.Id);
+            Assert.Contains("child step", ActionNames(flat.Id));
+            Assert.Contains("parent step", ActionNames(flat.Id));
+
+            Assert.False(new PTemplate(flat.Id).IsFrozen());
+            Assert.True(PTemplate.Freeze(flat.Id, ref err), Msg(err));
+            Assert.True(new PTemplate(flat.Id).IsFrozen());
+        }
+
+        [Fact]
+        public void ExportedTemplateIsImportedAsANewTemplate()
+        {
+            int templateId = NewTemplate("Exported");
+            NewAction(templateId, "run setup", Action_Types.Execute_file, "<parameters><program>setup.exe</program></parameters>");
+            var t = new PTemplate(templateId);
+            Assert.True(t.AddVariable("site", "north", PVariable.Transform.None));
+            Assert.True(t.Commit(), Msg(t.Error));
+
+            PError err = null;
+            string xml;
+            var passwords = new Dictionary<string, string>();
+            Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
+            xml = xml.Replace(t.Name, t.Name + "-imported");
+
+            Assert.Equal(ImportRet.Succeeded, PTemplate.ImportXml(true, 1, xml, passwords, ref err));
+            ArrayList all;
+            Assert.True(PTemplate.GetAllTemplates(1, out all, ref err), Msg(err));
+            // A template imported as new is named with the time of the import appended.
+            PTemplate copy = all.OfType<PTemplate>().Single(x => x.Name.StartsWith(t.Name + "-imported"));
+            Assert.Equal(new[] { "run setup" }, ActionNames(copy.Id));
+            Assert.Equal("north", copy.Variables.Cast<PVariable>().Single(v => v.Name == "site").Value);
+        }
+
+        [Fact]
+        public void GroupsHoldTemplatesAndMove()
+        {
+            PError err = null;
+            int outer, inner;
+            Assert.True(PGroup.Create(Unique("Outer"), "", 1, 0, out outer, ref err), Msg(err));
+            Assert.True(PGroup.Create(Unique("Inner"), "", 1, 0, out inner, ref err), Msg(err));
+            int templateId = NewTemplate("Grouped");
+            Assert.True(PTemplate.CreateShortcut(templateId, inner, ref err), Msg(err));
+
+            Assert.True(PGroup.Move(inner, outer, ref err), Msg(err));
+            ArrayList children;
+            Assert.True(PGroup.GetChildren(outer, out children, ref err), Msg(err));
+            PGroup moved = children.OfType<PGroup>().Single();
+            Assert.Equal(inner, moved.Id);
+            Assert.True(PGroup.GetChildren(inner, out children, ref err), Msg(err));
+            Assert.Equal(new[] { templateId }, children.OfType<PTemplate>().Select(x => x.Id).ToArray());
+
+            Assert.False(PGroup.Delete(inner, ref err));
+        }
+
+        [Fact]
+        public void ConditionHoldsItsActionInsideTheSection()
+        {
+            int templateId = NewTemplate("Conditional");
+            var template = new PTemplate(templateId);
+            PSection section = template.Child.Cast<PSection>().Single(s => s.Id == PostOs);
+
+            var check = new PAction();
+            check.Name = "is it a laptop";
+            check.ActionType = (int)Action_Types.Execute_file;
+            check.Parameters = "<parameters><program>chassis.exe</program></parameters>";
+            var condition = new PCondition();
+            condition.ConditionType = CyviVia.Provisioning.Data.Condition_Type.IF;
+            condition.SectionId = section.Id;
+            condition.Child.Add(check);
+            Assert.True(template.AddAction(condition), Msg(template.Error));
+            Assert.True(template.Commit(), Msg(template.Error));
+
+            PSection read = new PTemplate(templateId).Child.Cast<PSection>().Single(s => s.Id == PostOs);
+            PCondition readCondition = read.Child.OfType<PCondition>().Single();
+            Assert.Equal("is it a laptop", readCondition.Action.Name);
+            Assert.Equal(readCondition.Id, ((PAction)readCondition.Child[0]).SectionId);
+        }
+
+        [Fact]
+        public void SectionsComeInTheirOrderAndAllowTheStockActions()
+        {
+            PError err = null;
+            ArrayList sections;
+            Assert.True(PSection.GetSections(out sections, ref err), Msg(err));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, sections.Cast<PSection>().Select(s => s.BusinessEnum).ToArray());
+            var action = new PAction();
+            action.ActionType = (int)Action_Types.Copy_file;
+            Assert.True(action.IsActionValidForSection(PostOs));
+            Assert.False(action.IsActionValidForSection(99));
+        }
+    }
+}
