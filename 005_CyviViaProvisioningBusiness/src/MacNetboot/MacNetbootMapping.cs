@@ -6,7 +6,7 @@ using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business;
 using CyviVia.ManagementSuite.SoftwareDistribution.Business.DistApi;
 using CyviVia.Provisioning.Data;
-using Managementsuite.Diagnostics;
+using CyviVia.Provisioning.Business.PEImageConfig;
 using System.Net;
 using System.Collections;
 using System.Collections.Generic;

@@ -76,6 +76,19 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
 			return GetDirectoryOf(fileUNC);
 		}
 
+		/// <summary>
+		/// The folder above a folder path or URL ("\\srv\share\dir\" gives "\\srv\share\",
+		/// "http://core/a/b/" gives "http://core/a/"), ending with its separator.
+		/// </summary>
+		public static string GetParentPath(string path)
+		{
+			if (string.IsNullOrEmpty(path))
+				return string.Empty;
+			string trimmed = path.TrimEnd('\\', '/');
+			int last = trimmed.LastIndexOfAny(new[] { '\\', '/' });
+			return last < 0 ? string.Empty : trimmed.Substring(0, last + 1);
+		}
+
 		public static string GetDirectoryOf(string fileUNC)
 		{
 			// Null or one-character input yields an empty string rather than throwing.
