@@ -217,6 +217,12 @@ CREATE TABLE IF NOT EXISTS ConsoleUserRight (
   RightId int NOT NULL
 );
 
+CREATE TABLE IF NOT EXISTS ClientConfig (
+  ClientConfig_Idn serial PRIMARY KEY
+);
+ALTER TABLE ClientConfig ADD COLUMN IF NOT EXISTS Name citext;
+ALTER TABLE ClientConfig ADD COLUMN IF NOT EXISTS ProductType int;
+
 CREATE TABLE IF NOT EXISTS LD_TASK (
   LD_TASK_IDN serial PRIMARY KEY
 );
@@ -264,32 +270,32 @@ INSERT INTO PROV_SECTION_DEF (SECTION_ORDER, NAME, DESCRIPTION, ENUM_VALUE, REQU
 
 -- The stock action types (Action_Types values), by the internal names their XML carries.
 INSERT INTO PROV_ACTION_TYPE (NAME, DESCRIPTION, INTERNAL_NAME, ENUM_VALUE, MIGHT_REBOOT) VALUES
-  ('Capture image', 'Capture a disk image', 'Capture_image', 1, 1),
-  ('Configure agent', 'Install and configure the agent', 'Configure_agent', 2, 1),
-  ('Control service', 'Start or stop a service', 'Control_service', 3, 0),
-  ('Copy file', 'Copy a file', 'Copy_file', 4, 0),
-  ('Delete file', 'Delete a file', 'Delete_file', 5, 0),
+  ('Download file', 'Download a file', 'Download_file', 1, 0),
+  ('Execute file', 'Run a program', 'Execute_file', 2, 0),
+  ('Reboot/shutdown', 'Reboot or shut down the device', 'Reboot_shutdown', 3, 1),
+  ('Scripted install', 'Install an OS from a script', 'Scripted_install', 4, 1),
+  ('Capture image', 'Capture a disk image', 'Capture_image', 5, 1),
   ('Deploy image', 'Deploy a disk image', 'Deploy_image', 6, 1),
-  ('Distribute software', 'Install a software package', 'Distribute_software', 7, 1),
-  ('Download file', 'Download a file', 'Download_file', 8, 0),
-  ('Execute file', 'Run a program', 'Execute_file', 9, 0),
-  ('Inject driver', 'Add a driver to the installed OS', 'Inject_driver', 10, 0),
-  ('Inject script', 'Add an install script', 'Inject_script', 11, 0),
-  ('Install service', 'Install a service', 'Install_service', 12, 0),
-  ('Patch system', 'Apply patches', 'Patch_system', 13, 1),
-  ('Reboot/shutdown', 'Reboot or shut down the device', 'Reboot_shutdown', 14, 1),
-  ('Scripted install', 'Install an OS from a script', 'Scripted_install', 15, 1),
-  ('Uninstall service', 'Remove a service', 'Uninstall_service', 16, 0),
-  ('Update registry', 'Change the registry', 'Update_registry', 17, 0),
-  ('Map drive', 'Map or unmap a network drive', 'Map_drive', 18, 0),
-  ('Partition', 'Partition a disk', 'Partition', 19, 0),
-  ('Replace text', 'Replace text in a file', 'Replace_text', 20, 0),
-  ('Unzip file', 'Unpack an archive', 'Unzip_file', 21, 0),
-  ('Capture profile', 'Capture the user profiles', 'Capture_profile', 22, 0),
-  ('Deploy profile', 'Restore the user profiles', 'Deploy_profile', 23, 0),
-  ('Download from preferred server', 'Download a file from the preferred server', 'Download_fromPreferred', 24, 0),
-  ('Map to preferred server', 'Map a drive on the preferred server', 'Map_toPreferred', 25, 0),
-  ('Device name prompt', 'Ask for the device name', 'DeviceNamePrompt', 26, 0),
+  ('Inject driver', 'Add a driver to the installed OS', 'Inject_driver', 7, 0),
+  ('Configure agent', 'Install and configure the agent', 'Configure_agent', 8, 1),
+  ('Patch system', 'Apply patches', 'Patch_system', 9, 1),
+  ('Distribute software', 'Install a software package', 'Distribute_software', 10, 1),
+  ('Update registry', 'Change the registry', 'Update_registry', 11, 0),
+  ('Inject script', 'Add an install script', 'Inject_script', 12, 0),
+  ('Replace text', 'Replace text in a file', 'Replace_text', 13, 0),
+  ('Install service', 'Install a service', 'Install_service', 14, 0),
+  ('Uninstall service', 'Remove a service', 'Uninstall_service', 15, 0),
+  ('Control service', 'Start or stop a service', 'Control_service', 16, 0),
+  ('Copy file', 'Copy a file', 'Copy_file', 17, 0),
+  ('Delete file', 'Delete a file', 'Delete_file', 18, 0),
+  ('Unzip file', 'Unpack an archive', 'Unzip_file', 19, 0),
+  ('Map drive', 'Map or unmap a network drive', 'Map_drive', 20, 0),
+  ('Partition', 'Partition a disk', 'Partition', 21, 0),
+  ('Download from preferred server', 'Download a file from the preferred server', 'Download_fromPreferred', 22, 0),
+  ('Map to preferred server', 'Map a drive on the preferred server', 'Map_toPreferred', 23, 0),
+  ('Device name prompt', 'Ask for the device name', 'DeviceNamePrompt', 24, 0),
+  ('Capture profile', 'Capture the user profiles', 'Capture_profile', 25, 0),
+  ('Deploy profile', 'Restore the user profiles', 'Deploy_profile', 26, 0),
   ('Mapped software installer', 'Install the mapped software', 'MappedSoftwareInstaller', 27, 1),
   ('Windows refresh', 'Refresh Windows', 'WindowsRefresh', 28, 1),
   ('Hardware-independent imaging', 'Inject the drivers the hardware needs', 'HII', 29, 0),
