@@ -690,7 +690,7 @@ namespace CyviVia.Provisioning.Business
 				}
 				else
 				{
-					Value = GetWithTransform(myvar.Value, myvar.TransformType);
+					Value = GetWithTransform(myvar.ValueNoTransform, myvar.TransformType);
 					variableId = myvar.Id;
 				}
 			}
