@@ -548,7 +548,7 @@ namespace CyviVia.Provisioning.Business
 
                             // could be an Action, or a condition
                             this.actionId = (ActionFactory.getInstance().create(this.name, this.description,
-                                                                                this.Action.ParamVersion, this.actionType,
+                                                                                this.actionType, XMLFactory_ActionConverter.getCurrentXMLVersion(PAction.GetActionTypeString(this.actionType)),
                                                                                 this._parameters, this.MustSucceed ? ActionStatusType.Success : ActionStatusType.Failed) as ActionDef).Insert();
 
                             bSuccess = OleDbHelper.IsGoodInsertReturnValue(this.actionId);
