@@ -55,11 +55,16 @@ sed -e "s|@RUN@|$WEB|g" -e "s|@SITE@|$SITE|g" -e "s|@PORT@|$CYVIVIA_WEB_PORT|g" 
 nginx -c "$WEB/nginx.conf" -p "$WEB" -g "daemon off;" > "$WEB/nginx.out" 2>&1 &
 echo $! > "$WEB/nginx.pid"
 
+# The console answers once a page comes back with 200.
+answers() {
+  (exec 3<>"/dev/tcp/127.0.0.1/$CYVIVIA_WEB_PORT" &&
+    printf 'GET /serverHealth.aspx HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n' >&3 && head -1 <&3 | grep -q ' 200') 2>/dev/null
+}
 URL="http://127.0.0.1:$CYVIVIA_WEB_PORT"
+up=0
 for _ in $(seq 120); do
-  code="$(curl -s -o /dev/null -w '%{http_code}' "$URL/serverHealth.aspx" || true)"
-  [ "$code" = "200" ] && break
+  answers && { up=1; break; }
   sleep 0.5
 done
-[ "$code" = "200" ] || { echo "the console did not start (see $WEB/)" >&2; exit 1; }
+[ "$up" = 1 ] || { echo "the console did not start (see $WEB/)" >&2; exit 1; }
 echo "Console: $URL/serverInfo_frm.aspx?cidn=<device>&m=<name> (README: Start the console)"

@@ -598,7 +598,7 @@ CREATE TABLE IF NOT EXISTS LD_TASK_MACHINE (
   LD_TASK_IDN int NOT NULL, COMPUTER_IDN int NOT NULL,
   MAC_STATUS int, MAC_RETCODE int, MAC_WOKE_UP int, STATUS_TIME timestamp,
   RETCODE_MESSAGE citext, CUSTOM_MESSAGE citext,
-  APM_POLICY_USERS_IDN int, SOURCE_TYPE int, SOURCE_IDN int, PACKAGE_IDN int
+  APM_POLICY_USERS_IDN int, SOURCE_TYPE int, SOURCE_IDN int, PACKAGE_IDN int, STAGE int
 );
 CREATE TABLE IF NOT EXISTS LD_LDAP_TARGETS (
   LD_LDAP_TARGETS_IDN serial PRIMARY KEY,
@@ -674,3 +674,86 @@ INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
 -- Assemblies the console may load (AssemblyHelper): this build's assemblies carry no strong name,
 -- so loading rests on the "*" entry.
 INSERT INTO TrustedToken (Token, Rights) VALUES ('*', 1);
+
+-- Rows that hang on a task (deleted with it).
+CREATE TABLE IF NOT EXISTS LD_TASK_USER (LD_TASK_USER_IDN serial PRIMARY KEY, LD_TASK_IDN int NOT NULL, ConsoleUser_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS LD_TASK_SMTP (LD_TASK_SMTP_IDN serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS TaskBnfMacros (TaskBnfMacros_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL, BnfMacros text);
+CREATE TABLE IF NOT EXISTS LD_ASYNC_REPLY (LD_ASYNC_REPLY_IDN serial PRIMARY KEY, LD_TASK_IDN int NOT NULL, INSTANCEID citext, ORIGINATOR citext);
+CREATE TABLE IF NOT EXISTS TaskAllowedMachines (TaskAllowedMachines_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL, Computer_Idn int);
+CREATE TABLE IF NOT EXISTS ApmTaskObjects (ApmTaskObjects_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS TaskFiles (TaskFiles_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS PROV_MAPPED_PACKAGES (PROV_MAPPED_PACKAGES_IDN serial PRIMARY KEY, LD_TASK_IDN int);
+CREATE TABLE IF NOT EXISTS PROV_RETRY_ACTION (PROV_RETRY_ACTION_IDN serial PRIMARY KEY, LD_TASK_IDN int);
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS PROCESSING_CHECKPOINT timestamp;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS ClientPolicyFile citext;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS ClientPolicyHash citext;
+
+-- Delegated tasks (a task another core runs for this one) and their machines' status.
+CREATE TABLE IF NOT EXISTS DelegatedTask (
+  DelegatedTask_Idn serial PRIMARY KEY, DelegatingTask_IDN int, DelegatingCoreName citext, TaskStatus int,
+  SkeletonComplete int, ProcessingCheckpoint timestamp
+);
+CREATE TABLE IF NOT EXISTS DelegatedStatus (DelegatedStatus_Idn serial PRIMARY KEY, DelegatedTask_Idn int, Computer_Idn int, MachineStatus int, MachineRetcode int);
+CREATE TABLE IF NOT EXISTS DelegatedBnfMacros (DelegatedBnfMacros_Idn serial PRIMARY KEY, DelegatedTask_Idn int NOT NULL, BnfMacros text);
+
+-- The global scheduler's tasks.
+CREATE TABLE IF NOT EXISTS GlobalTask (GlobalTask_Idn serial PRIMARY KEY, TaskState int, TaskStatus int);
+
+-- Packages, as far as this part reads them.
+CREATE TABLE IF NOT EXISTS Package (
+  Package_Idn serial PRIMARY KEY, Name citext, Description citext, Type int, Category_Idn int, Package_Files_Hash_Idn int,
+  Pre_Req_Query_Idn int, ReturnCodeTemplate_Idn int, DiscardPeriodHours int, Guid citext, Revision int, SyncEnabled int,
+  ConsoleUser_Idn int, LastSavedDate timestamp
+);
+CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, FILE_SIZE bigint);
+
+-- Script settings, state-definition links, variables, vulnerability tags, group type names.
+CREATE TABLE IF NOT EXISTS OSDSettings (OSDSettings_Idn serial PRIMARY KEY, Script_Idn int NOT NULL, Settings bytea);
+CREATE TABLE IF NOT EXISTS StateDefAssoc (
+  StateDefAssoc_Idn serial PRIMARY KEY, Content_Idn int, ContentType int, SubType int, Target_Idn int, TargetType int, ActionType int
+);
+CREATE TABLE IF NOT EXISTS LDAPObjTargets (LDAPObjTargets_Idn serial PRIMARY KEY, Path citext, Type int);
+CREATE TABLE IF NOT EXISTS Variables (Variables_Idn serial PRIMARY KEY, Name citext NOT NULL, Description citext, Type int, DefaultValue citext, IsReadOnly int);
+CREATE TABLE IF NOT EXISTS VulTag (VulTag_Idn serial PRIMARY KEY, Name citext NOT NULL);
+CREATE TABLE IF NOT EXISTS VulToTag (VulToTag_Idn serial PRIMARY KEY, Vulnerability_Idn int NOT NULL, VulTag_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS CustomGroupTypeEnum (CustomGroupTypeEnum_Idn serial PRIMARY KEY, Type int NOT NULL, Name citext);
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS REMOTE_OBJECT_HASH citext;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS REMOTE_OBJECT_NAME citext;
+ALTER TABLE LD_TASK_TEMPLATE ADD COLUMN IF NOT EXISTS REMOTE_OBJECT_HASH citext;
+ALTER TABLE LD_TASK_TEMPLATE ADD COLUMN IF NOT EXISTS REMOTE_OBJECT_NAME citext;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS Notes citext;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS ISIPV6 int;
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS TARGETED_IPV6 citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS PrimaryOwner citext;
+CREATE TABLE IF NOT EXISTS LDAPUserAttr (LDAPUserAttr_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, EmailAddr citext);
+
+-- Policy delivery (APMAPI): policy configurations, their targets and the users, machines and
+-- queries on them, and each object's policy status.
+CREATE TABLE IF NOT EXISTS APM_POLICY_CFG (
+  APM_POLICY_CFG_IDN serial PRIMARY KEY, POLICY_GUID citext, POLICY_NAME citext, POLICY_INFO citext,
+  POLICY_PKG_TYPE citext, POLICY_CAT citext, POLICY_CMD_LINE citext
+);
+CREATE TABLE IF NOT EXISTS APM_TG_POLICIES (
+  APM_TG_POLICIES_IDN serial PRIMARY KEY, APM_POLICY_CFG_IDN int, POLICY_TG_NAME citext, POLICY_TG_DATE_CREATED timestamp,
+  POLICY_TG_TYPE int, POLICY_TG_FREQUENCY int, POLICY_TG_INTERVAL int, TARGET_TYPE int,
+  LDAP_QUERY_DBID int, MACH_QUERY_DBID int, DEVICE_GROUP_DBID int, CONSOLEUSER_IDN int
+);
+CREATE TABLE IF NOT EXISTS APM_POL_TG_USERS (APM_POL_TG_USERS_IDN serial PRIMARY KEY, APM_TG_POLICIES_IDN int NOT NULL, APM_POLICY_USERS_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS APM_POL_TG_MACHS (APM_POL_TG_MACHS_IDN serial PRIMARY KEY, APM_TG_POLICIES_IDN int NOT NULL, OBJECT_ROOT_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS APM_POLICY_STATUS (
+  APM_POLICY_STATUS_IDN serial PRIMARY KEY, APM_POLICY_CFG_IDN int, OBJECT_ROOT_IDN int, APM_POLICY_USERS_IDN int,
+  POLICY_STATUS int, STATUS_DATE timestamp
+);
+CREATE TABLE IF NOT EXISTS APM_POLICY_MACH_NAMES (APM_POLICY_MACH_NAMES_IDN serial PRIMARY KEY, APM_POLICY_USERS_IDN int, COMPUTER_IDN int, CANONICAL_NAME citext);
+ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS PolicyHash citext;
+
+-- Behaviour types this part's AgentBehavior class serves, and that class for core sync and exports.
+INSERT INTO BehaviorType (Name, BehaviorType, ExportableClass, Prefix, RequiredByClient, CanBeAdaptive) VALUES
+  ('Agent', 0, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'agent', 1, 0),
+  ('CV', 2, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'scan', 0, 0),
+  ('Compliance', 3, 'CyviVia.ManagementSuite.Data.AgentBehavior', 'compliance', 0, 0);
+INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
+  ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.AgentBehavior', 'AgentBehavior', 1);
+CREATE TABLE IF NOT EXISTS SLM_COMPUTERGROUP (SLM_COMPUTERGROUP_IDN serial PRIMARY KEY, GROUPNAME citext, QUERYID int);
+CREATE TABLE IF NOT EXISTS PatchSettings (PatchSettings_Idn serial PRIMARY KEY, Name citext NOT NULL, Value citext);
