@@ -34,7 +34,7 @@ stop
 db/setup.sh
 
 # Registry values the console reads beside the two db/setup.sh writes.
-csharp -e "
+reg_set "
 var lm = Microsoft.Win32.Registry.LocalMachine;
 using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ServerManager\")) k.SetValue(\"CoreServer\", \"127.0.0.1\");
 using (var k = lm.CreateSubKey(@\"SOFTWARE\\CyviVia\\ServerManager\\Setup\")) k.SetValue(\"LdmainPath\", \"$CYVIVIA_RUN/ldmain/\");

@@ -16,11 +16,11 @@ psql_su "-c 'CREATE DATABASE $CYVIVIA_DB OWNER cyvivia'" >/dev/null
 psql_su "-d $CYVIVIA_DB -f -" < "$ROOT/stubs/SqlServer/functions.sql" >/dev/null
 for f in "$ROOT"/db/core.sql "$ROOT"/db/0*.sql; do
   [ -f "$f" ] || continue
-  PGPASSWORD=cyvivia psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$CYVIVIA_DB_PORT" -U cyvivia -d "$CYVIVIA_DB" -f "$f" >/dev/null
+  PGOPTIONS=--client-min-messages=warning PGPASSWORD=cyvivia psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$CYVIVIA_DB_PORT" -U cyvivia -d "$CYVIVIA_DB" -f "$f" >/dev/null
 done
 
 mkdir -p "$CYVIVIA_RUN/ldmain" "$MONO_REGISTRY_PATH"
-csharp -e "
+reg_set "
 using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\\CyviVia\\ManagementSuite\\Core\\Connections\\Local\"))
     k.SetValue(\"ConnectionString\", \"$CYVIVIA_CONNECTION\");
 using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\\CyviVia\\ManagementSuite\\Setup\"))

@@ -66,6 +66,26 @@ namespace Stubs.SqlServer
         static readonly Regex Identity = new Regex(@"@@IDENTITY|SCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase);
         static readonly Regex NVarChar = new Regex(@"\bN(VARCHAR|CHAR|TEXT)\s*\(\s*MAX\s*\)|\bN(VARCHAR|CHAR|TEXT)\b|\bVARCHAR\s*\(\s*MAX\s*\)|\bDATETIME\b", RegexOptions.IgnoreCase);
 
+        static readonly Regex Dbo = new Regex(@"\bdbo\.", RegexOptions.IgnoreCase);
+        static readonly Regex QuotedAlias = new Regex(@"(\S+)(\s+)\u0001(\d+)\u0002(?=\s*(?:,|\bFROM\b|$))", RegexOptions.IgnoreCase);
+        static readonly string[] NotBeforeAlias = { "SELECT", "LIKE", "THEN", "ELSE", "WHEN", "AND", "OR", "NOT", "IN", "IS",
+            "ON", "WHERE", "SET", "VALUES", "BY", "RETURN", "CASE", "ESCAPE", "DEFAULT", "DISTINCT", "BETWEEN", "ALL", "ANY" };
+
+        // SQL Server takes a 'quoted' column alias (expr 'Name' or expr AS 'Name'); PostgreSQL wants "name".
+        static string AliasOrLiteral(Match m, List<string> quoted)
+        {
+            string before = m.Groups[1].Value;
+            int n = int.Parse(m.Groups[3].Value);
+            char last = before[before.Length - 1];
+            if (!quoted[n].StartsWith("'") || !(char.IsLetterOrDigit(last) || last == '_' || last == ')' || last == '\u0002'))
+                return m.Value;
+            string word = Regex.Match(before, @"[A-Za-z_]+$").Value.ToUpperInvariant();
+            if (before.Length == word.Length && Array.IndexOf(NotBeforeAlias, word) >= 0)
+                return m.Value;
+            quoted[n] = "\"" + quoted[n].Substring(1, quoted[n].Length - 2).Replace("''", "'").ToLowerInvariant() + "\"";
+            return m.Value;
+        }
+
         /// <summary>Rewrites SQL Server text for PostgreSQL, leaving string literals as they are.</summary>
         public static string Rewrite(string sql)
         {
@@ -110,6 +130,8 @@ namespace Stubs.SqlServer
             s = Identity.Replace(s, "at_at_identity()");
             s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"
                 : m.Value.ToUpperInvariant().Contains("MAX") ? "text" : m.Value.Substring(1));
+            s = Dbo.Replace(s, "");
+            s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, quoted));
             s = RewriteStatements(s);
             return Regex.Replace(s, "\u0001(\\d+)\u0002", m => quoted[int.Parse(m.Groups[1].Value)]);
         }
