@@ -12,7 +12,18 @@ namespace CyviVia.ManagementSuite.UserManagement.Business
         EditPublicBehaviors = 2,
         EditTeamUserBehaviors = 3,
         EditMyBehaviors = 4,
-        PMUCanChangeScanStatus = 5
+        PMUCanChangeScanStatus = 5,
+        // rights PatchBiz checks
+        AdminRights = 6,
+        PMUCanChangeScopedScanStatus = 7,
+        PatchVulScanSettings = 8,
+        PatchAutofixRights = 9,
+        SecurityManagePublicBehaviors = 10,
+        SecurityEditPublicBehaviorSettings = 11,
+        SecurityManagePrivateBehaviors = 12,
+        SecurityEditPrivateBehaviorSettings = 13,
+        AvEditPublicBehaviorSettings = 14,
+        AvEditPrivateBehaviorSettings = 15
     }
 
     /// <summary>Resolves the current console user's rights (table ConsoleUserRight).</summary>
