@@ -203,6 +203,49 @@ CREATE TABLE PROV_MACHINEMAPPING (
   LASTUSED timestamp
 );
 
+-- Software-distribution snippets of actions, in this column order (inserted without a column list).
+CREATE TABLE PROV_SWD_SNIPPET (
+  PROV_ACTION_DEF_IDN int PRIMARY KEY,
+  UPDATE_TIME timestamp,
+  SWD_SNIPPET bytea
+);
+
+-- Packages mapped to the products a device has, and the packages chosen for a device's task.
+CREATE TABLE PROV_ProductMapping (
+  PROV_ProductMapping_Idn serial PRIMARY KEY,
+  ProductID int NOT NULL,
+  PackageID int NOT NULL,
+  Critical int NOT NULL DEFAULT 0,
+  Disabled int NOT NULL DEFAULT 0,
+  Customizable int NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS PROV_MAPPED_PACKAGES (PROV_MAPPED_PACKAGES_IDN serial PRIMARY KEY);
+ALTER TABLE PROV_MAPPED_PACKAGES
+  ADD COLUMN IF NOT EXISTS LD_TASK_IDN int,
+  ADD COLUMN IF NOT EXISTS PACKAGE_IDN int,
+  ADD COLUMN IF NOT EXISTS COMPUTER_IDN int,
+  ADD COLUMN IF NOT EXISTS CRITICAL int NOT NULL DEFAULT 0;
+
+-- Hardware of devices as HII reads it; the Idn columns come last, as rows are inserted without a
+-- column list.
+CREATE TABLE PROV_HARDWARE_INFO (
+  HardwareName citext,
+  HardwareHash citext,
+  Prov_Hardware_Info_Idn serial PRIMARY KEY
+);
+
+CREATE TABLE PROV_HARDWARE_ID (
+  HardwareId citext NOT NULL,
+  Prov_Hardware_Info_Idn int NOT NULL,
+  Hardware_Id_Order int NOT NULL
+);
+
+CREATE TABLE PROV_HARDWARE_INFO_TO_COMPUTER (
+  Prov_Hardware_Info_Idn int NOT NULL,
+  Computer_Idn int NOT NULL
+);
+
 CREATE TABLE MacNetbootImage (
   MacNetbootImage_Idn serial PRIMARY KEY,
   MacHardwareRevision citext NOT NULL,
@@ -232,6 +275,19 @@ CREATE TABLE IF NOT EXISTS PACKAGE (
   PACKAGE_IDN serial PRIMARY KEY
 );
 ALTER TABLE PACKAGE ADD COLUMN IF NOT EXISTS NAME citext;
+
+CREATE TABLE IF NOT EXISTS Product (
+  Product_Idn serial PRIMARY KEY
+);
+ALTER TABLE Product ADD COLUMN IF NOT EXISTS Title citext;
+ALTER TABLE Product ADD COLUMN IF NOT EXISTS Version citext;
+ALTER TABLE Product ADD COLUMN IF NOT EXISTS Action int;
+
+CREATE TABLE IF NOT EXISTS ProductComputer (
+  ProductComputer_Idn serial PRIMARY KEY
+);
+ALTER TABLE ProductComputer ADD COLUMN IF NOT EXISTS Product_Idn int;
+ALTER TABLE ProductComputer ADD COLUMN IF NOT EXISTS Computer_Idn int;
 
 CREATE TABLE IF NOT EXISTS PACKAGE_SETTING (
   PACKAGE_SETTING_IDN serial PRIMARY KEY,

@@ -85,9 +85,9 @@ namespace CyviVia.Provisioning.Business
                            // The reader is closed before the insert because it is still open on
                            // the same helper.
                            reader.Close();
-                           System.Data.OleDb.OleDbParameter[] parms = new System.Data.OleDb.OleDbParameter[2];
-                           parms[0] = new System.Data.OleDb.OleDbParameter("sourceIdn", source);
-                           parms[1] = new System.Data.OleDb.OleDbParameter("LastUsed", null);
+                           System.Data.Odbc.OdbcParameter[] parms = new System.Data.Odbc.OdbcParameter[2];
+                           parms[0] = new System.Data.Odbc.OdbcParameter("sourceIdn", source);
+                           parms[1] = new System.Data.Odbc.OdbcParameter("LastUsed", null);
 
                            OleDbHelper.InsertRow("PROV_MACHINEMAPPING", parms);
                        }

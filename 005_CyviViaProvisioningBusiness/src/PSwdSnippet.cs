@@ -81,6 +81,7 @@ namespace CyviVia.Provisioning.Business
 
             // The third column is read as UTF-16 bytes, matching how the writers encode the
             // snippet; a non-byte value makes the cast null and decoding throws.
+            dataReader.Read();
             _xmlSnippet = Encoding.Unicode.GetString(dataReader[2] as byte[]);
         }
 

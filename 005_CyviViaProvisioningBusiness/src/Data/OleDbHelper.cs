@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using System.Data.OleDb;
+using System.Data.Common;
 using System.Linq;
 using CyviVia.ManagementSuite.Database;
 
@@ -68,8 +68,11 @@ namespace CyviVia.Provisioning.Data
 			return Db.ExecuteScalarPObj(sql, null, (object)(args ?? new object[0]));
 		}
 
-		/// <summary>Inserts a row of the named columns; true when one row was written.</summary>
-		public static bool InsertRow(string table, params OleDbParameter[] parameters)
+		/// <summary>
+		/// Inserts a row of the named columns (the parameters' names and values); true when one
+		/// row was written. Any provider's parameter objects will do: Mono has no OLE DB ones.
+		/// </summary>
+		public static bool InsertRow(string table, params DbParameter[] parameters)
 		{
 			string sql = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table,
 				string.Join(", ", parameters.Select(p => p.ParameterName)),

@@ -66,7 +66,7 @@ namespace CyviVia.Provisioning.Business.ProductMapping
                 {
                     // COMPUTER_IDN is the destination device, not the source that the packages
                     // were read from.
-                    bool rowInserted = OleDbHelper.InsertRow("PROV_MAPPED_PACKAGES", new OleDbParameter("LD_TASK_IDN", ldTaskIdn), new OleDbParameter("PACKAGE_IDN", mapped.Package_idn), new OleDbParameter("COMPUTER_IDN", oldCompIdn), new OleDbParameter("CRITICAL", mapped.Critical));
+                    bool rowInserted = OleDbHelper.InsertRow("PROV_MAPPED_PACKAGES", new OdbcParameter("LD_TASK_IDN", ldTaskIdn), new OdbcParameter("PACKAGE_IDN", mapped.Package_idn), new OdbcParameter("COMPUTER_IDN", oldCompIdn), new OdbcParameter("CRITICAL", mapped.Critical));
                 }
                 OleDbHelper.CommitTransaction();
             }
@@ -273,7 +273,7 @@ namespace CyviVia.Provisioning.Business.ProductMapping
             foreach (UpdateProduct product in products)
             {
                 // Critical is a bool here; it is stored through the OLE DB parameter as given.
-                bool rowInserted = OleDbHelper.InsertRow("PROV_MAPPED_PACKAGES", new OleDbParameter("LD_TASK_IDN", taskIdn), new OleDbParameter("PACKAGE_IDN", product.PackageID), new OleDbParameter("COMPUTER_IDN", computerIdn), new OleDbParameter("CRITICAL", product.Critical));
+                bool rowInserted = OleDbHelper.InsertRow("PROV_MAPPED_PACKAGES", new OdbcParameter("LD_TASK_IDN", taskIdn), new OdbcParameter("PACKAGE_IDN", product.PackageID), new OdbcParameter("COMPUTER_IDN", computerIdn), new OdbcParameter("CRITICAL", product.Critical));
             }
             OleDbHelper.CommitTransaction();
             return true;

@@ -1,0 +1,124 @@
+using System;
+using System.Collections;
+using System.Linq;
+using CyviVia.ManagementSuite.Database;
+using CyviVia.Provisioning.Business;
+using CyviVia.Provisioning.Business.MacNetboot;
+using CyviVia.Provisioning.Business.ProductMapping;
+using Xunit;
+using static CyviVia.Tests.Part005.TemplateTests;
+
+namespace CyviVia.Tests.Part005
+{
+    // Device naming, machine and product mapping, netboot images, settings, imaging command
+    // lines and scripted-install scripts.
+    [Collection("Part005")]
+    public class ServiceTests
+    {
+        static int Device(string name = null)
+        {
+            return DBCache.db.ExecuteInsert("Computer", new[] { "DeviceName", "Type" }, name ?? "dev-" + Guid.NewGuid().ToString("N").Substring(0, 6), "Workstation");
+        }
+
+        [Fact]
+        public void NamingTemplateHandsOutTheNextSequenceNumber()
+        {
+            string name = Unique("LAB-%seq%");
+            Assert.Equal(1, ComputerNaming.InsertNameTemplate(name));
+            Assert.Equal(1, ComputerNaming.GetDeviceNamingSequence(name));
+            Assert.Equal(2, ComputerNaming.GetDeviceNamingSequence(name));
+            Assert.Equal(-1, ComputerNaming.GetDeviceNamingSequence(Unique("unknown")));
+            Assert.Contains(name, ComputerNaming.GetAllNameTemplates().Rows.Cast<System.Data.DataRow>().Select(r => r["Template"].ToString()));
+        }
+
+        [Fact]
+        public void MachineMappingLinksAnOldDeviceToItsReplacement()
+        {
+            int oldDevice = Device("old-pc"), newDevice = Device();
+            var mapping = new MachineMapping();
+            mapping.AddSource(new ArrayList { oldDevice });
+            Assert.True(mapping.AddDestination(oldDevice, newDevice));
+            Assert.Equal(oldDevice, MachineMapping.getMachineMappingSourceForDevice(newDevice));
+            Assert.Equal(new[] { newDevice }, MachineMapping.getMachineMappingDestForDevice(oldDevice).Cast<int>().ToArray());
+            Assert.Equal("old-pc", MachineMapping.getSourceDeviceName(newDevice));
+            Assert.True(mapping.RemoveMapping(oldDevice, newDevice));
+            Assert.Equal(-1, MachineMapping.getMachineMappingSourceForDevice(newDevice));
+        }
+
+        [Fact]
+        public void SoftwareMappedToAProductIsOfferedForTheDevicesTask()
+        {
+            CyviViaDatabase db = DBCache.db;
+            int device = Device();
+            int product = db.ExecuteInsert("Product", new[] { "Title", "Version", "Action" }, "Office", "16", 3);
+            db.ExecuteInsert("ProductComputer", new[] { "Product_Idn", "Computer_Idn" }, product, device);
+            int package = db.ExecuteInsert("PACKAGE", new[] { "NAME" }, Unique("office-pkg"));
+            ProductToPackageManagement.AddProductToPackageMapping(product, package);
+            Assert.Contains(product, MappedSoftware.GetAllMonitoredProducts().Select(p => p.Product_idn));
+
+            Assert.True(MappedSoftware.CreateProductMappingCacheForDevice(device, 77));
+            string xml = MappedSoftware.GetMappedSoftwareXML(device, 77);
+            Assert.Contains(package.ToString(), xml);
+        }
+
+        [Fact]
+        public void SoftwareSnippetOfAnActionIsSavedAndLoaded()
+        {
+            int templateId = NewTemplate("Snippet");
+            int action = NewAction(templateId, "install office", Action_Types.Distribute_software, "<parameters />");
+            var snippet = new PSwdSnippet(action);
+            snippet.XmlSnippet = "<package id=\"5\" />";
+            snippet.Save();
+            var loaded = new PSwdSnippet(new PAction(action).ActionIdn);
+            loaded.Load();
+            Assert.Equal("<package id=\"5\" />", loaded.XmlSnippet);
+        }
+
+        [Fact]
+        public void NetbootDefaultImageIsKeptAndCleared()
+        {
+            MacNetbootMapping mapping = MacNetbootMapping.getInstance(null, true);
+            mapping.MacNetbootSetDefaultImage("Catalina.nbi");
+            Assert.Equal("Catalina.nbi", mapping.MacNetbootSelectedDefaultImage);
+            mapping.MacNetbootSetDefaultImage(L10n.GetString("Provisiong.MacNetboot.None"));
+            Assert.Equal(L10n.GetString("Provisiong.MacNetboot.None"), mapping.MacNetbootSelectedDefaultImage);
+        }
+
+        [Fact]
+        public void ProvisioningSettingsAreKeptInKeyValue()
+        {
+            PXE.PXETimeout = 9;
+            Assert.Equal(9, PXE.PXETimeout);
+            PXE.PXEMessage = "Press F12";
+            Assert.Equal("Press F12", PXE.PXEMessage);
+            Assert.True(Utilities.SaveProvisioningHistoryDays(30));
+            Assert.Equal(30, Utilities.DaysToKeepHistory);
+        }
+
+        [Fact]
+        public void ImagingCommandLinesFollowTheTool()
+        {
+            Assert.Equal("/Apply-Image /ImageFile:\"d:\\img.wim\" /Index:1 /ApplyDir:C:\\", ImageTools.BuildImageDeployCmdLine(ImageTools.ImagingToolType.Dism, "d:\\img.wim"));
+            Assert.Equal("/apply img.swm /ref img*.swm 1 C:", ImageTools.BuildImageDeployCmdLine(ImageTools.ImagingToolType.XImage, "img.swm"));
+            Assert.Equal("my own command", ImageTools.BuildImageDeployCmdLine(ImageTools.ImagingToolType.Other, "my own command"));
+        }
+
+        [Fact]
+        public void InstallScriptGetsTheProvisioningHandOffForItsOs()
+        {
+            PError err = null;
+            ArrayList oses;
+            Assert.True(POSDef.GetAllOSDef(out oses, ref err), Msg(err));
+            POSDef redHat = oses.Cast<POSDef>().Single(o => o.Vendor == POSVendor.RedHat);
+            POSDef windows = oses.Cast<POSDef>().First(o => o.Vendor == POSVendor.Microsoft && o.MajorVersion >= 6);
+            string output;
+            Assert.True(ScriptMunger.MungeScript(11, 12, 13, redHat, "install\n%post\necho done\n", out output, ref err));
+            Assert.Contains("%%post", output);
+            Assert.Contains("-report 11 12 13", output);
+
+            string unattend = "<unattend><settings pass=\"oobeSystem\"><component><FirstLogonCommands></FirstLogonCommands></component></settings></unattend>";
+            Assert.True(ScriptMunger.MungeScript(11, 12, 13, windows, unattend, out output, ref err));
+            Assert.Contains("-report 11 12 13</CommandLine>", output);
+        }
+    }
+}
