@@ -147,7 +147,7 @@ namespace CyviVia.Provisioning.Business
                     }
                     else
                     {
-                        _db3path = driverlibrarypath + "\\drivers.db3";
+                        _db3path = System.IO.Path.Combine(driverlibrarypath, "drivers.db3");
                     }
                 }
 

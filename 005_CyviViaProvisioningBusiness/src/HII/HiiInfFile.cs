@@ -74,8 +74,8 @@ namespace CyviVia.Provisioning.Business.HII
             {
                 if (filePath.Contains(rootPath))
                     filePath = filePath.Substring(rootPath.Length);
-                if (!filePath.EndsWith("\\"))
-                    filePath += "\\";
+                if (!filePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                    filePath += System.IO.Path.DirectorySeparatorChar;
                 return filePath;
             }
         }
@@ -87,8 +87,8 @@ namespace CyviVia.Provisioning.Business.HII
         {
             get
             {
-                if (fileName.Contains('\\'))
-                    fileName = fileName.Substring(fileName.LastIndexOf('\\') + 1);
+                if (fileName.Contains(System.IO.Path.DirectorySeparatorChar))
+                    fileName = fileName.Substring(fileName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
 
                 return fileName;
             }

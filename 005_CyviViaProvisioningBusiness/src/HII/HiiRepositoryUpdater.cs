@@ -93,9 +93,9 @@ namespace CyviVia.Provisioning.Business.HII
         {
             get
             {
-                if(!path.EndsWith(@"\"))
+                if(!path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 {
-                    path += @"\";
+                    path += System.IO.Path.DirectorySeparatorChar;
                 }
                 return path;
             }
