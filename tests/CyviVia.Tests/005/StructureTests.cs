@@ -135,5 +135,18 @@ namespace CyviVia.Tests.Part005
             Assert.True(action.IsActionValidForSection(PostOs));
             Assert.False(action.IsActionValidForSection(99));
         }
+
+        [Fact]
+        public void TreeOfAUserWithoutRightsIsTheirPrivateOne()
+        {
+            PError err = null;
+            int group;
+            Assert.True(PGroup.Create(Unique("Mine"), "", 7, 0, out group, ref err), Msg(err));
+            PGroup tree;
+            Assert.True(PGroup.GetTree(7, out tree, ref err), Msg(err));
+            Assert.Equal(CyviVia.Provisioning.Data.PGroupType.Private, tree.GroupType);
+            PGroup own = tree.ChildGroups.Cast<PGroup>().Single(g => g.GroupType == CyviVia.Provisioning.Data.PGroupType.User && g.OwnerId == 7);
+            Assert.Contains(group, own.ChildGroups.Cast<PGroup>().Select(g => g.Id));
+        }
     }
 }
