@@ -107,6 +107,13 @@ CREATE TABLE IF NOT EXISTS ClientAuthStatus (
   CertResult_ID int,
   Computer_Idn int
 );
+-- The names of the client certificate results (IISClientCertResult).
+CREATE TABLE IF NOT EXISTS ClientAuthStatusEnum (CertResult_ID int PRIMARY KEY, DisplayName citext);
+INSERT INTO ClientAuthStatusEnum (CertResult_ID, DisplayName) VALUES
+  (1, 'Certificate valid'), (2, 'Certificate not needed, client is local'), (-9999, 'Certificate status unknown'),
+  (-1, 'Certificate blocked'), (-2, 'Certificate pending approval'), (-3, 'Certificate does not match'),
+  (-4, 'Certificate not valid'), (-5, 'Certificate not provided');
+ALTER TABLE CompSystem ADD COLUMN IF NOT EXISTS SerialNum citext;
 CREATE TABLE IF NOT EXISTS ClientDecryptStatus (
   ClientDecryptStatus_Idn serial PRIMARY KEY,
   Computer_Idn int,
@@ -418,7 +425,7 @@ CREATE TABLE IF NOT EXISTS Report (
   IsCanned int,
   LastSavedBy citext,
   LastSavedDate timestamp,
-  Layout text /*Object*/,
+  Layout bytea,
   Name citext,
   ReportType int,
   Revision int,
@@ -617,6 +624,14 @@ CREATE TABLE IF NOT EXISTS NetworkSoftware (NetworkSoftware_Idn serial PRIMARY K
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS LoginName citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS InventoryServer citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS NetwareAddr citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS HWMonitoringType citext;
+-- Management agent, web user agent and agent state of each device (columns every query shows).
+CREATE TABLE IF NOT EXISTS CyviVia (CyviVia_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL);
+ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS LDMSManaged citext, ADD COLUMN IF NOT EXISTS InventoryScannerVersion citext;
+CREATE TABLE IF NOT EXISTS WUserAgent (WUserAgent_Idn serial PRIMARY KEY, Computer_Idn int);
+ALTER TABLE WUserAgent ADD COLUMN IF NOT EXISTS Installed citext;
+CREATE TABLE IF NOT EXISTS AgentState (Computer_Idn int PRIMARY KEY, Available int, RC_Enabled int, HTML5_Enabled int);
+CREATE OR REPLACE VIEW AgentState_V AS SELECT Computer_Idn, Available, RC_Enabled, HTML5_Enabled FROM AgentState;
 ALTER TABLE TCP ADD COLUMN IF NOT EXISTS SubnetMask citext;
 ALTER TABLE TCP ADD COLUMN IF NOT EXISTS NetworkSoftware_Idn int;
 CREATE TABLE IF NOT EXISTS UnmodeledData (UnmodeledData_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, MetaObjAttrRelations_Idn int NOT NULL, DataString citext);
@@ -635,7 +650,10 @@ INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
   ('"Computer"."Network"', 'NetworkSoftware', 'Computer_Idn'),
   ('"Computer"."Network"."TCPIP"', 'TCP', 'Computer_Idn'),
   ('"Computer"."OS"', 'Operating_System', 'Computer_Idn'),
-  ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn');
+  ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn'),
+  ('"Computer"."CyviVia Management"', 'CyviVia', 'Computer_Idn'),
+  ('"Computer"."CyviVia Management"."Web User Agent"', 'WUserAgent', 'Computer_Idn'),
+  ('"Computer"."Agent State"', 'AgentState_V', 'Computer_Idn');
 INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
 SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', a.PrimaryKey, 0
 FROM MetaObjects o JOIN (VALUES
@@ -652,7 +670,14 @@ FROM MetaObjects o JOIN (VALUES
   ('"Computer"."Network"."TCPIP"', 'Host Name', 'HostName', 'VARCHAR', 0),
   ('"Computer"."OS"', 'Name', 'OSType', 'VARCHAR', 0),
   ('"Computer"."OS"', 'Version', 'Version', 'VARCHAR', 0),
-  ('"Computer"."Group"', 'ID', 'CustomGroup_Idn', 'INT', 0)
+  ('"Computer"."Group"', 'ID', 'CustomGroup_Idn', 'INT', 0),
+  ('"Computer"', 'HW Monitoring Type', 'HWMonitoringType', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"', 'LDMS Managed', 'LDMSManaged', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"', 'Inventory Scanner Version', 'InventoryScannerVersion', 'VARCHAR', 0),
+  ('"Computer"."CyviVia Management"."Web User Agent"', 'Installed', 'Installed', 'VARCHAR', 0),
+  ('"Computer"."Agent State"', 'Available', 'Available', 'INT', 0),
+  ('"Computer"."Agent State"', 'Legacy HTML5 Remote Control Enabled', 'HTML5_Enabled', 'INT', 0),
+  ('"Computer"."Agent State"', 'Legacy Remote Control Enabled', 'RC_Enabled', 'INT', 0)
 ) AS a(Bnf, Name, ColumnName, DataType, PrimaryKey) ON a.Bnf = o.Bnf;
 
 -- The exportable classes of this part that core sync and exports know (ExportableContainer).
@@ -684,7 +709,6 @@ CREATE TABLE IF NOT EXISTS TaskAllowedMachines (TaskAllowedMachines_Idn serial P
 CREATE TABLE IF NOT EXISTS ApmTaskObjects (ApmTaskObjects_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
 CREATE TABLE IF NOT EXISTS TaskFiles (TaskFiles_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
 CREATE TABLE IF NOT EXISTS PROV_MAPPED_PACKAGES (PROV_MAPPED_PACKAGES_IDN serial PRIMARY KEY, LD_TASK_IDN int);
-CREATE TABLE IF NOT EXISTS PROV_RETRY_ACTION (PROV_RETRY_ACTION_IDN serial PRIMARY KEY, LD_TASK_IDN int);
 ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS PROCESSING_CHECKPOINT timestamp;
 ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS ClientPolicyFile citext;
 ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS ClientPolicyHash citext;
@@ -706,7 +730,7 @@ CREATE TABLE IF NOT EXISTS Package (
   Pre_Req_Query_Idn int, ReturnCodeTemplate_Idn int, DiscardPeriodHours int, Guid citext, Revision int, SyncEnabled int,
   ConsoleUser_Idn int, LastSavedDate timestamp
 );
-CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, FILE_SIZE bigint);
+CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, SHA256HASH citext, FILE_SIZE bigint);
 
 -- Script settings, state-definition links, variables, vulnerability tags, group type names.
 CREATE TABLE IF NOT EXISTS OSDSettings (OSDSettings_Idn serial PRIMARY KEY, Script_Idn int NOT NULL, Settings bytea);
@@ -757,3 +781,31 @@ INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
   ('CyviVia.ManagementSuite.Data', 'CyviVia.ManagementSuite.Data.AgentBehavior', 'AgentBehavior', 1);
 CREATE TABLE IF NOT EXISTS SLM_COMPUTERGROUP (SLM_COMPUTERGROUP_IDN serial PRIMARY KEY, GROUPNAME citext, QUERYID int);
 CREATE TABLE IF NOT EXISTS PatchSettings (PatchSettings_Idn serial PRIMARY KEY, Name citext NOT NULL, Value citext);
+
+-- Applications reported broken after a patch, and those confirmed working with their patches.
+CREATE TABLE IF NOT EXISTS PatchIssueReport (
+  PatchIssueReport_Idn serial PRIMARY KEY, Computer_Idn int, ReportDate timestamp, UserName citext,
+  Crashed int, AppName citext, ImageName citext, FileSize int, ProductName citext, CompanyName citext,
+  Description citext, Version citext, sha1 citext, sha256 citext, md5 citext, PatchAssociated int,
+  Reason int, Notes citext, DisplayUI int
+);
+CREATE TABLE IF NOT EXISTS ReportedGoodApps (
+  ReportedGoodApps_Idn serial PRIMARY KEY, FileSize int, ProductName citext, CompanyName citext,
+  Description citext, Version citext, sha1 citext, sha256 citext, md5 citext
+);
+CREATE TABLE IF NOT EXISTS PatchesRelatedToGoodApps (
+  PatchesRelatedToGoodApps_Idn serial PRIMARY KEY, PatchVulId citext, PatchFilename citext, PatchIdn int
+);
+CREATE TABLE IF NOT EXISTS GoodAppsToGoodPatchesToComputers (
+  GoodAppsToGoodPatchesToComputers_Idn serial PRIMARY KEY, ReportedGoodApps_Idn int,
+  PatchesRelatedToGoodApps_Idn int, Computer_Idn int, ReportDate timestamp, CoreTaskID citext
+);
+
+-- Server roles and features found on devices (charts of them).
+CREATE TABLE IF NOT EXISTS ServerRoles (ServerRoles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext, Type citext);
+
+-- Directory groups of each device and of its users (inventory), and the groups under each OU.
+CREATE TABLE IF NOT EXISTS LDAPMachineGroups (LDAPMachineGroups_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPUserGroups (LDAPUserGroups_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPGroups (LDAPGroups_Idn serial PRIMARY KEY, Name citext);
+CREATE TABLE IF NOT EXISTS LDAPOUGroupLookup (LDAPOUGroupLookup_Idn serial PRIMARY KEY, Name citext, LDAPGroups_Idn int);
