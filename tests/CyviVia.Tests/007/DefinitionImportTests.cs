@@ -11,6 +11,7 @@ using Xunit;
 namespace CyviVia.Tests.Part007
 {
     // Against the PostgreSQL database that test.sh sets up.
+    [Collection("PatchBiz")]
     public class DefinitionImportTests
     {
         [Fact]

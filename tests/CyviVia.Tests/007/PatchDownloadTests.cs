@@ -6,6 +6,7 @@ using Xunit;
 
 namespace CyviVia.Tests.Part007
 {
+    [Collection("PatchBiz")]
     public class PatchDownloadTests
     {
         [Fact]

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace CyviVia.Tests.Part007
 {
+    [Collection("PatchBiz")]
     public class PatchSourcesTests
     {
         static PatchSources SourcesWithSites(params string[] siteUrls)

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace CyviVia.Tests.Part007
 {
+    [Collection("PatchBiz")]
     public class ScanResultTests
     {
         static VulScanResult Result(int computer, string vulId, bool detected)
