@@ -132,3 +132,31 @@ ALTER TABLE Computer ADD COLUMN IF NOT EXISTS VALastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS BlockedLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchSWLastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS PatchDriversLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchAVLastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS ComplianceLastScanDate timestamp, ADD COLUMN IF NOT EXISTS SWPackageLastScanDate timestamp;
+
+-- Whether each computer needs a reboot (the core's per-computer CyviVia row).
+CREATE TABLE IF NOT EXISTS CyviVia (CyviVia_Idn serial PRIMARY KEY, Computer_Idn int);
+ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS RebootNeeded int, ADD COLUMN IF NOT EXISTS RebootNeededOn timestamp;
+
+-- Behaviour types PatchBiz's classes serve, and those classes for core sync and exports.
+INSERT INTO BehaviorType (Name, BehaviorType, ExportableClass, Prefix, RequiredByClient, CanBeAdaptive) VALUES
+  ('Hips', 4, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.HipsState', 'hips', 0, 0),
+  ('Lta8021x', 6, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.Lta8021xBehavior', 'lta8021x', 0, 0),
+  ('EPS', 7, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.EndpointSecurity', 'eps', 0, 1),
+  ('DCM', 8, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.DeviceControl', 'dcm', 0, 0),
+  ('LDF', 13, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.CyviViaFirewall', 'ldf', 0, 0),
+  ('TrustedFileList', 15, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.TrustedFileList', 'tfl', 0, 0),
+  ('RebootAgent', 29, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.RebootBehavior', 'reboot', 0, 1),
+  ('OSS', 31, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.OtherSecurityBehavior', 'oss', 0, 1),
+  ('AppSense', 32, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.AppSenseBehavior', 'appsense', 0, 0),
+  ('CustomVariables', 46, 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.VariablesBehavior', 'custvar', 0, 1);
+INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.HipsState', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.Lta8021xBehavior', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.EndpointSecurity', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.DeviceControl', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.CyviViaFirewall', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.TrustedFileList', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.RebootBehavior', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.OtherSecurityBehavior', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.AppSenseBehavior', 'AgentBehavior', 1),
+  ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.VariablesBehavior', 'AgentBehavior', 1);
