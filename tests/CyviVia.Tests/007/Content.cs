@@ -60,6 +60,7 @@ namespace CyviVia.Tests.Part007
                 "    <Patch UniqueFilename=\"" + patchFile + "\" Download=\"DAuto\"" + (hashes == null ? "" : " Sha256=\"" + hashes.Split('|')[0] + "\" Hash=\"" + hashes.Split('|')[1] + "\"") + ">\n" +
                 "      <Name>" + patchFile + "</Name>\n" +
                 "      <URL>" + (patchUrl ?? "http://127.0.0.1/patches/" + patchFile) + "</URL>\n" +
+                "      <Cmds><Cmd Type=\"Execute\"><Args><Arg N=\"Path\" V=\"%SDMCACHE%%PATCHFILENAME%\" /><Arg N=\"Args\" V=\"/quiet /norestart\" /></Args></Cmd></Cmds>\n" +
                 "    </Patch>\n" +
                 "  </Patches>\n" +
                 "</Vulnerability>\n";
