@@ -51,7 +51,7 @@ namespace CyviVia.Tests.Part007
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
         }
 
-        public static string Definition(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null, string vendor = "Contoso")
+        public static string Definition(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null, string vendor = "Contoso", string patchExtra = null)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
                 "<Vulnerability Vul_ID=\"" + vulId + "\" Lang=\"INTL\" Revision=\"" + revision + "\" Type=\"Vulnerability\" Severity=\"1\" Status=\"Enabled\">\n" +
@@ -62,6 +62,7 @@ namespace CyviVia.Tests.Part007
                 "      <Name>" + patchFile + "</Name>\n" +
                 "      <URL>" + (patchUrl ?? "http://127.0.0.1/patches/" + patchFile) + "</URL>\n" +
                 "      <Platforms><ID>win10</ID></Platforms>\n" +
+                (patchExtra ?? "") +
                 "      <Cmds><Cmd Type=\"Execute\"><Args><Arg N=\"Path\" V=\"%SDMCACHE%%PATCHFILENAME%\" /><Arg N=\"Args\" V=\"/quiet /norestart\" /></Args></Cmd></Cmds>\n" +
                 "    </Patch>\n" +
                 "  </Patches>\n" +
@@ -69,10 +70,10 @@ namespace CyviVia.Tests.Part007
         }
 
         /// <summary>A new folder holding the definition and a signed index naming it; returns the folder.</summary>
-        public static string DefinitionsFolder(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null, string vendor = "Contoso")
+        public static string DefinitionsFolder(string vulId, string patchFile, int revision = 1, string patchUrl = null, string hashes = null, string vendor = "Contoso", string patchExtra = null)
         {
             string folder = NewFolder("defs");
-            byte[] definition = Encoding.UTF8.GetBytes(Definition(vulId, patchFile, revision, patchUrl, hashes, vendor));
+            byte[] definition = Encoding.UTF8.GetBytes(Definition(vulId, patchFile, revision, patchUrl, hashes, vendor, patchExtra));
             File.WriteAllBytes(Path.Combine(folder, "V_" + vulId + ".xml"), definition);
             string definitionSha256;
             using (SHA256 sha = SHA256.Create())
@@ -110,9 +111,9 @@ namespace CyviVia.Tests.Part007
         }
 
         /// <summary>Imports one definition whose single patch is fetched from the given address.</summary>
-        public static CyviVia.ManagementSuite.PatchBiz.Vulnerability ImportDefinition(string vulId, string patchFile, string patchUrl = null, string hashes = null, string vendor = "Contoso")
+        public static CyviVia.ManagementSuite.PatchBiz.Vulnerability ImportDefinition(string vulId, string patchFile, string patchUrl = null, string hashes = null, string vendor = "Contoso", string patchExtra = null)
         {
-            string folder = DefinitionsFolder(vulId, patchFile, 1, patchUrl, hashes, vendor);
+            string folder = DefinitionsFolder(vulId, patchFile, 1, patchUrl, hashes, vendor, patchExtra);
             CyviVia.ManagementSuite.PatchBiz.PatchSourceIO.ImportDefinitions(Path.Combine(folder, "index.xml"), "test", CyviVia.ManagementSuite.PatchBiz.Vulnerability.Statuses.Enabled);
             return CyviVia.ManagementSuite.PatchBiz.Vulnerability.Find(vulId, "INTL");
         }
