@@ -160,3 +160,23 @@ INSERT INTO CoreSyncType (AssemblyName, ClassName, GroupKey, SyncEnabled) VALUES
   ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.OtherSecurityBehavior', 'AgentBehavior', 1),
   ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.AppSenseBehavior', 'AgentBehavior', 1),
   ('PatchBiz', 'CyviVia.ManagementSuite.PatchBiz.AgentBehaviors.VariablesBehavior', 'AgentBehavior', 1);
+
+-- Trends: daily copies of the definitions' counts, whole and per scope, and the worst per severity and type.
+CREATE TABLE PatchTrend (
+  PatchTrend_Idn serial PRIMARY KEY, Vulnerability_Idn int NOT NULL,
+  Detected int DEFAULT 0, Scanned int DEFAULT 0, NotScannedCount int DEFAULT 0, Repaired int DEFAULT 0, RepairFailures int DEFAULT 0,
+  LogDate timestamp
+);
+CREATE TABLE PatchTrendScoped (
+  PatchTrendScoped_Idn serial PRIMARY KEY, Vulnerability_Idn int NOT NULL, Scope_Idn int NOT NULL,
+  Detected int DEFAULT 0, Scanned int DEFAULT 0, NotScannedCount int DEFAULT 0, Repaired int DEFAULT 0, RepairFailures int DEFAULT 0,
+  LogDate timestamp
+);
+CREATE TABLE PatchTrendCompCounts (
+  PatchTrendCompCounts_Idn serial PRIMARY KEY, Severity int, Type int,
+  DetectedCount int DEFAULT 0, ScannedCount int DEFAULT 0, NotScannedCount int DEFAULT 0, LogDate timestamp
+);
+CREATE TABLE PatchTrendCompCountsScoped (
+  PatchTrendCompCountsScoped_Idn serial PRIMARY KEY, Scope_Idn int NOT NULL, Severity int, Type int,
+  DetectedCount int DEFAULT 0, ScannedCount int DEFAULT 0, NotScannedCount int DEFAULT 0, LogDate timestamp
+);

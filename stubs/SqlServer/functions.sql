@@ -29,3 +29,9 @@ DO $$ BEGIN
   CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_minus_days);
   CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_plus_days);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+
+-- A date compared with a number: SQL Server turns the number into a date (days after 1900-01-01).
+CREATE OR REPLACE FUNCTION sqlserver_date_ge_number(timestamp, double precision) RETURNS boolean AS $$ SELECT $1 >= timestamp '1900-01-01' + make_interval(secs => $2 * 86400) $$ LANGUAGE sql IMMUTABLE;
+DO $$ BEGIN
+  CREATE OPERATOR >= (LEFTARG = timestamp, RIGHTARG = double precision, FUNCTION = sqlserver_date_ge_number);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
