@@ -180,3 +180,20 @@ CREATE TABLE PatchTrendCompCountsScoped (
   PatchTrendCompCountsScoped_Idn serial PRIMARY KEY, Scope_Idn int NOT NULL, Severity int, Type int,
   DetectedCount int DEFAULT 0, ScannedCount int DEFAULT 0, NotScannedCount int DEFAULT 0, LogDate timestamp
 );
+
+-- What agents' endpoint security did (blocked, allowed, learnt ...), with exception requests and monitored-folder changes.
+CREATE TABLE SecurityAction (
+  SecurityAction_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL,
+  ActionTaken citext, ActionCode int, ActionDate timestamp, Application citext,
+  MD5Hash citext, SHA1Hash citext, SHA256Hash citext, Type int, FileSize bigint, FileDate timestamp,
+  FileVersion citext, CompanyName citext, ProductName citext, ProductVersion citext,
+  UserName citext, ConfigGUID citext, LocationID citext
+);
+CREATE TABLE SecurityExceptionRequest (
+  SecurityExceptionRequest_Idn serial PRIMARY KEY, SecurityAction_Idn int NOT NULL, Computer_Idn int,
+  ExceptReqStatus int DEFAULT 0, ExceptReqDescript citext, CommentToClient citext
+);
+CREATE TABLE SAMonitoredDirModi (
+  SAMonitoredDirModi_Idn serial PRIMARY KEY, SecurityAction_Idn int NOT NULL, Computer_Idn int,
+  Directory citext, Info citext
+);
