@@ -71,6 +71,51 @@ namespace Stubs.SqlServer
         static readonly string[] NotBeforeAlias = { "SELECT", "LIKE", "THEN", "ELSE", "WHEN", "AND", "OR", "NOT", "IN", "IS",
             "ON", "WHERE", "SET", "VALUES", "BY", "RETURN", "CASE", "ESCAPE", "DEFAULT", "DISTINCT", "BETWEEN", "ALL", "ANY" };
 
+        static readonly Regex OutputInserted = new Regex(@"\s+OUTPUT\s+(INSERTED\.\w+(?:\s*,\s*INSERTED\.\w+)*)", RegexOptions.IgnoreCase);
+
+        // INSERT ... OUTPUT inserted.col VALUES (...) gives the new row's columns: RETURNING col.
+        static string Output(string s)
+        {
+            Match m = OutputInserted.Match(s);
+            if (!m.Success)
+                return s;
+            string cols = Regex.Replace(m.Groups[1].Value, @"INSERTED\.", "", RegexOptions.IgnoreCase);
+            s = s.Remove(m.Index, m.Length).TrimEnd();
+            bool semi = s.EndsWith(";");
+            return (semi ? s.Substring(0, s.Length - 1) : s) + " RETURNING " + cols + (semi ? ";" : "");
+        }
+
+        static readonly Regex Convert_ = new Regex(@"\bCONVERT\s*\(", RegexOptions.IgnoreCase);
+        static readonly Regex BinaryType = new Regex(@"^\s*(VARBINARY|BINARY|IMAGE)\b(\s*\([^)]*\))?\s*$", RegexOptions.IgnoreCase);
+
+        // CONVERT(type, expr[, style]) is CAST(expr AS type); binary types are bytea.
+        static string Converts(string s)
+        {
+            Match m;
+            int from = 0;
+            while ((m = Convert_.Match(s, from)).Success)
+            {
+                int depth = 0, comma1 = -1, comma2 = -1, end = -1;
+                for (int i = m.Index + m.Length; i < s.Length && end < 0; i++)
+                {
+                    char c = s[i];
+                    if (c == '(') depth++;
+                    else if (c == ')') { if (depth == 0) end = i; else depth--; }
+                    else if (c == ',' && depth == 0) { if (comma1 < 0) comma1 = i; else if (comma2 < 0) comma2 = i; }
+                }
+                if (end < 0 || comma1 < 0)
+                    return s;
+                string type = s.Substring(m.Index + m.Length, comma1 - m.Index - m.Length).Trim();
+                string expr = s.Substring(comma1 + 1, (comma2 < 0 ? end : comma2) - comma1 - 1).Trim();
+                if (BinaryType.IsMatch(type))
+                    type = "bytea";
+                string cast = "CAST(" + expr + " AS " + type + ")";
+                s = s.Substring(0, m.Index) + cast + s.Substring(end + 1);
+                from = m.Index + 5;
+            }
+            return s;
+        }
+
         // SQL Server takes a 'quoted' column alias (expr 'Name' or expr AS 'Name'); PostgreSQL wants "name".
         static string AliasOrLiteral(Match m, List<string> quoted)
         {
@@ -131,6 +176,8 @@ namespace Stubs.SqlServer
             s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"
                 : m.Value.ToUpperInvariant().Contains("MAX") ? "text" : m.Value.Substring(1));
             s = Dbo.Replace(s, "");
+            s = Converts(s);
+            s = Output(s);
             s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, quoted));
             s = RewriteStatements(s);
             return Regex.Replace(s, "\u0001(\\d+)\u0002", m => quoted[int.Parse(m.Groups[1].Value)]);
