@@ -197,3 +197,17 @@ CREATE TABLE SAMonitoredDirModi (
   SAMonitoredDirModi_Idn serial PRIMARY KEY, SecurityAction_Idn int NOT NULL, Computer_Idn int,
   Directory citext, Info citext
 );
+
+-- Files the agents have seen (one row per file), where each computer has it, and the trusted-file lists holding it.
+CREATE TABLE FileInfo (
+  FileInfo_Idn serial PRIMARY KEY, FileName citext, FileSize bigint, Title citext, Vendor citext, Version citext,
+  MD5Hash citext, SHA1Hash citext, SHA256Hash citext, CyviViaTrustValue int, OverrideTrustValue int, Reputation int,
+  PatchAction int
+);
+CREATE TABLE FileInfoInstance (
+  FileInfoInstance_Idn serial PRIMARY KEY, FileInfo_Idn int NOT NULL, Computer_Idn int NOT NULL, Path citext
+);
+CREATE TABLE TrustedFileInfo (
+  TrustedFileInfo_Idn serial PRIMARY KEY, AgentBehavior_Idn int NOT NULL, FileInfo_Idn int NOT NULL,
+  FileRights bigint, LockFileRights int DEFAULT 0, Description citext, TrustDate timestamp
+);

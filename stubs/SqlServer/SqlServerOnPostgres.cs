@@ -171,6 +171,7 @@ namespace Stubs.SqlServer
                 }
             }
             string s = code.ToString();
+            s = s.Replace("#CURRENT_DATE#", "getdate()"); // the data layer's macro for the server's date and time
             s = NoLock.Replace(s, "");
             s = Identity.Replace(s, "at_at_identity()");
             s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"

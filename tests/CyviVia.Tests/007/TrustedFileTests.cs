@@ -1,0 +1,32 @@
+using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.Database;
+using CyviVia.ManagementSuite.PatchBiz.AgentBehaviors;
+using Xunit;
+
+namespace CyviVia.Tests.Part007
+{
+    [Collection("PatchBiz")]
+    public class TrustedFileTests
+    {
+        [Fact]
+        public void ATrustedFileListKeepsItsFilesOnceEachAndFindsThemByHash()
+        {
+            Content.StartPatchBiz();
+            string md5 = System.Guid.NewGuid().ToString("N");
+            TrustedFileList list = TrustedFileList.GetNewBehavior();
+            list.AddFile(new TrustedFile { Details = new FileDetails { Name = "tool.exe", Size = 2048, Version = "1.0", MD5Hash = md5 }, Rights = FileRights.AllowExecution });
+            Assert.True(list.Save(true));
+            TrustedFileList other = TrustedFileList.GetNewBehavior();
+            other.AddFile(new TrustedFile { Details = new FileDetails { Name = "TOOL.EXE", Size = 2048, Version = "1.0", MD5Hash = md5 } });
+            Assert.True(other.Save(true));
+
+            TrustedFileList stored = (TrustedFileList)AgentBehavior.FindWithGuid(list.BehaviorType, list.Guid);
+            TrustedFile file = stored.GetFileByHash(md5);
+            Assert.Equal("tool.exe", file.FileName);
+            Assert.Equal(FileRights.AllowExecution, file.Rights);
+            // The same file in two lists is one known file.
+            Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM FileInfo WHERE MD5Hash = ?", md5));
+            Assert.Equal(2, DBCache.db.ExecuteScalarP("SELECT count(*) FROM TrustedFileInfo tfi, FileInfo fi WHERE fi.FileInfo_Idn = tfi.FileInfo_Idn AND fi.MD5Hash = ?", md5));
+        }
+    }
+}
