@@ -211,3 +211,21 @@ CREATE TABLE TrustedFileInfo (
   TrustedFileInfo_Idn serial PRIMARY KEY, AgentBehavior_Idn int NOT NULL, FileInfo_Idn int NOT NULL,
   FileRights bigint, LockFileRights int DEFAULT 0, Description citext, TrustDate timestamp
 );
+
+-- Location-aware settings: triggers (a GPS area or an address range), the rules they fire with the behaviours
+-- those switch to, and which behaviours hold which rules.
+CREATE TABLE AdaptiveSettingsTrigger (
+  AdaptiveSettingsTrigger_Idn serial PRIMARY KEY, Name citext, Type int,
+  Latitude float8, Longitude float8, Radius float8, Accuracy float8, StartIP citext, EndIP citext, VerifyCore int DEFAULT 0
+);
+CREATE TABLE AdaptiveSettingsRule (
+  AdaptiveSettingsRule_Idn serial PRIMARY KEY, Name citext, LockDeviceOnActivation int DEFAULT 0,
+  ScanOnActivation int DEFAULT 0, ScanOnActivationBehaviorUID citext, DisableUSBOnReboot int DEFAULT 0, BIOSPassword citext,
+  OtherSettings text, AdaptiveSettingsTrigger_Idn int
+);
+CREATE TABLE ASRuleSettings (
+  ASRuleSettings_Idn serial PRIMARY KEY, AdaptiveSettingsRule_Idn int NOT NULL, AgentBehavior_Idn int
+);
+CREATE TABLE ASRuleBehaviorIndex (
+  ASRuleBehaviorIndex_Idn serial PRIMARY KEY, AgentBehavior_Idn int NOT NULL, AdaptiveSettingsRule_Idn int NOT NULL
+);
