@@ -9,7 +9,7 @@ namespace CommonAgentSettingsProvider
     /// Moves an object's [BehaviorPair] properties to and from a behaviour's name/value pairs. A
     /// property is kept under "prefix_Name" (its PairName if it gives one; just Name when the prefix
     /// is empty); a [BehaviorPairInclude] property is an object whose own pairs go under
-    /// "prefix_Name". Enums marked [BehaviorStringEnum] are kept by name, other enums by number.
+    /// "prefix_Name". An enum value marked [BehaviorStringEnum] is kept as its text, other enum values by number.
     /// </summary>
     public static class BehaviorBase
     {
@@ -78,7 +78,11 @@ namespace CommonAgentSettingsProvider
             if (value is bool)
                 return ((bool)value) ? "true" : "false";
             if (value is Enum)
-                return Attribute.IsDefined(value.GetType(), typeof(BehaviorStringEnum)) ? value.ToString() : Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture);
+            {
+                FieldInfo field = value.GetType().GetField(value.ToString());
+                BehaviorStringEnum text = field == null ? null : (BehaviorStringEnum)Attribute.GetCustomAttribute(field, typeof(BehaviorStringEnum));
+                return text != null ? text.StringVal : Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture);
+            }
             if (value is DateTime)
                 return ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
             return Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -91,7 +95,15 @@ namespace CommonAgentSettingsProvider
             if (type == typeof(bool))
                 return string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1";
             if (type.IsEnum)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
+                {
+                    BehaviorStringEnum text = (BehaviorStringEnum)Attribute.GetCustomAttribute(field, typeof(BehaviorStringEnum));
+                    if (text != null && string.Equals(text.StringVal, value, StringComparison.OrdinalIgnoreCase))
+                        return field.GetValue(null);
+                }
                 return Enum.Parse(type, value, true);
+            }
             if (type == typeof(DateTime))
                 return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
