@@ -229,3 +229,16 @@ CREATE TABLE ASRuleSettings (
 CREATE TABLE ASRuleBehaviorIndex (
   ASRuleBehaviorIndex_Idn serial PRIMARY KEY, AgentBehavior_Idn int NOT NULL, AdaptiveSettingsRule_Idn int NOT NULL
 );
+
+-- What agents' antivirus quarantined or could not clean, and the patch events kept for audit (outbreak alerts ...).
+CREATE TABLE QuarantinedFiles (
+  QuarantinedFiles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Filename citext, Status int,
+  Virus citext, OriginalLocation citext, GUIDFilename citext, QuarantineDate timestamp
+);
+CREATE TABLE InfectedFiles (
+  InfectedFiles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Path citext, Virus citext, Failure citext
+);
+CREATE TABLE PatchAuditTrail (
+  PatchAuditTrail_Idn serial PRIMARY KEY, EventType int, Succeeded int, EventData1 int, EventData2 int,
+  EventDate timestamp, Message citext, Workflow int
+);

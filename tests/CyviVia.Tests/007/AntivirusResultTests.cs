@@ -1,0 +1,40 @@
+using System;
+using System.Data;
+using System.Linq;
+using CyviVia.ManagementSuite.PatchBiz;
+using Xunit;
+
+namespace CyviVia.Tests.Part007
+{
+    [Collection("PatchBiz")]
+    public class AntivirusResultTests
+    {
+        [Fact]
+        public void AgentsReportQuarantinedFilesAndAVirusOnEnoughComputersIsAnOutbreak()
+        {
+            Content.StartPatchBiz();
+            string virus = Content.UniqueId("Trojan.Test");
+            int first = Content.NewComputer(), second = Content.NewComputer();
+            foreach (int computer in new[] { first, second })
+            {
+                // An antivirus event (type 80) with its action code: 10, quarantined.
+                Patch.SetPatchInstallStatus(computer, virus, "Quarantined", 10, 0, 80);
+                Assert.True(QuarantinedFile.Save(computer, new[] { new QuarantinedFile(computer, "setup.exe", QuarantinedFile.QFileStatus.Infected, virus, "C:\\Downloads", Guid.NewGuid().ToString(), DateTime.Now) }));
+            }
+
+            QuarantinedFile kept = (QuarantinedFile)Assert.Single(QuarantinedFile.GetQuarantinedFiles(first));
+            Assert.Equal(virus, kept.Virus);
+            OutbreakChecker checker = OutbreakChecker.Start();
+            try
+            {
+                DataRow outbreak = checker.GetOutbreakInfo(2, 10).Rows.Cast<DataRow>().Single(r => r["Patch"].ToString() == virus);
+                Assert.Equal(2, Convert.ToInt32(outbreak["VirusCount"]));
+                Assert.DoesNotContain(checker.GetOutbreakInfo(3, 10).Rows.Cast<DataRow>(), r => r["Patch"].ToString() == virus);
+            }
+            finally
+            {
+                OutbreakChecker.Quit();
+            }
+        }
+    }
+}
