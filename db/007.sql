@@ -242,3 +242,6 @@ CREATE TABLE PatchAuditTrail (
   PatchAuditTrail_Idn serial PRIMARY KEY, EventType int, Succeeded int, EventData1 int, EventData2 int,
   EventDate timestamp, Message citext, Workflow int
 );
+
+-- The task handler that pushes antivirus definitions to agents, as installed with the core.
+INSERT INTO LD_SCHEDULE_EXE (EXE_NAME, EXE_UNC, EXE_CLSID) VALUES ('AV Definition Pusher', 'AVDefPusher.exe', 'NO TARGETS');

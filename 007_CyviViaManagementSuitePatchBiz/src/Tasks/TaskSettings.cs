@@ -291,17 +291,19 @@ namespace CyviVia.ManagementSuite.PatchBiz.Tasks
       }
 
       /// <summary>
-      /// Accepts the enum member names, not the lower-case strings GetRebootActionString writes, so
-      /// "always" or "never" read back as RebootIfNeeded.
+      /// Accepts the strings GetRebootActionString writes and the enum member names.
       /// </summary>
       public static RepairSettings.RebootActions RebootActionFromString(string str)
       {
          switch(str)
          {
+            case "always":
             case "RebootAlways":
                return RebootActions.RebootAlways;
+            case "never":
             case "RebootNever":
                return RebootActions.RebootNever;
+            case "rebootIfNeeded":
             case "RebootIfNeeded":
                return RebootActions.RebootIfNeeded;
             // Unrecognized text falls back to RebootIfNeeded, the same default the constructor
