@@ -245,3 +245,14 @@ CREATE TABLE PatchAuditTrail (
 
 -- The task handler that pushes antivirus definitions to agents, as installed with the core.
 INSERT INTO LD_SCHEDULE_EXE (EXE_NAME, EXE_UNC, EXE_CLSID) VALUES ('AV Definition Pusher', 'AVDefPusher.exe', 'NO TARGETS');
+
+-- Information-assurance vulnerability alerts, their severities and the definitions they name.
+CREATE TABLE IAVA (
+  IAVA_Idn serial PRIMARY KEY, IAVM citext, Title citext, ReleaseDate timestamp, IAVASeverity_ID int
+);
+CREATE TABLE IAVAtoVulID (
+  IAVAtoVulID_Idn serial PRIMARY KEY, IAVA_Idn int NOT NULL, Vul_ID citext NOT NULL
+);
+CREATE TABLE IAVASeverity (
+  IAVASeverity_Idn serial PRIMARY KEY, IAVASeverity_ID int NOT NULL, DisplayName citext
+);
