@@ -5,11 +5,14 @@
 set -euo pipefail
 source "$(dirname "$0")/env.sh"
 
-if ! pg_lsclusters -h | awk '{print $4}' | grep -q online; then
-  read -r ver name _ < <(pg_lsclusters -h | head -1)
-  pg_ctlcluster "$ver" "$name" start
-fi
+read -r ver name _ < <(pg_lsclusters -h | head -1)
+pg_lsclusters -h | head -1 | awk '{print $4}' | grep -q online || pg_ctlcluster "$ver" "$name" start
 psql_su() { su postgres -c "PGOPTIONS=--client-min-messages=warning psql -q -v ON_ERROR_STOP=1 -p $CYVIVIA_DB_PORT $*"; }
+# The tests and the console each keep a pool of connections per database: allow enough of them.
+if [ "$(psql_su "-tAc 'SHOW max_connections'")" -lt 400 ]; then
+  psql_su "-c 'ALTER SYSTEM SET max_connections = 400'" >/dev/null
+  pg_ctlcluster "$ver" "$name" restart
+fi
 psql_su "-c \"DO \\\$\\\$ BEGIN CREATE ROLE cyvivia LOGIN PASSWORD 'cyvivia'; EXCEPTION WHEN duplicate_object THEN NULL; END \\\$\\\$\"" >/dev/null
 psql_su "-c 'DROP DATABASE IF EXISTS $CYVIVIA_DB WITH (FORCE)'" >/dev/null
 psql_su "-c 'CREATE DATABASE $CYVIVIA_DB OWNER cyvivia'" >/dev/null
