@@ -137,7 +137,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
             try
             {
                 //get exclusive access to the file.
-                using (FileLocker fl = new FileLocker(Path.Combine(cabPath, "cablock.txt"), 30))
+                using (FileLocker fl = new FileLocker(Path.Combine(cabDir, "cablock.txt"), 30))
                 {
 					
                     string[] fileList = GetFileList(srcPath, bRecursive);
