@@ -67,7 +67,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
                     continue;
                 string source = StreamHelper.AddSlash(PatchSources.Sources.PatchesURL) + f.Name;
                 string destination = Path.Combine(BasesFolder, target.Substring(at + folder.Length));
-                if (!new Downloader().DownloadFile(source, Path.GetDirectoryName(destination), Path.GetFileName(destination), Path.GetFileName(destination) + ".tmp"))
+                if (!new Downloader().DownloadFile(source, Path.GetDirectoryName(destination), Path.GetFileName(destination), Path.GetFileName(destination)))
                 {
                     FailedPatchAlert.GetInstance().AVUpdateFailed(updateDescription);
                     return false;

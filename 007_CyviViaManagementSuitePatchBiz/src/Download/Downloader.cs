@@ -8,8 +8,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 {
 	/// <summary>
 	/// Fetches one file from a content source (an HTTP address or a local or UNC path, through
-	/// StreamHelper) into a folder: it is written under a temporary name first and moved into place
-	/// when complete, so that a failed download leaves no partial file behind.
+	/// StreamHelper) into a folder, under the name the caller gives for it (tempFileName; the same
+	/// as fileName when the caller needs no check before putting it in place). It is written under
+	/// a partial name first and renamed when complete, so that a failed download leaves no partial
+	/// file behind.
 	/// </summary>
 	public class Downloader
 	{
@@ -17,8 +19,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
 		public bool DownloadFile(string url, string destinationDirectory, string fileName, string tempFileName)
 		{
-			string temp = Path.Combine(destinationDirectory, tempFileName == fileName ? fileName + ".tmp" : tempFileName);
-			string target = Path.Combine(destinationDirectory, fileName);
+			string target = Path.Combine(destinationDirectory, string.IsNullOrEmpty(tempFileName) ? fileName : tempFileName);
+			string temp = target + ".part";
 			try
 			{
 				Directory.CreateDirectory(destinationDirectory);

@@ -124,7 +124,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 int slash = target.LastIndexOfAny(new[] { '\\', '/' });
                 string folder = target.Substring(0, slash), file = target.Substring(slash + 1);
                 ProgressEvent.TriggerEvent(ProgressEventTypes.NormalMessage, string.Format(PatchResources.GetString("Event.DownloadingPatch"), p.UniqueFilename));
-                if (!new Downloader().DownloadFile(p.URL, folder, file, file + ".tmp") || !p.FileUpToDate())
+                if (!new Downloader().DownloadFile(p.URL, folder, file, file) || !p.FileUpToDate())
                 {
                     FailedPatchAlert.GetInstance().AddFailedPatch(p);
                     ok = false;
