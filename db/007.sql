@@ -34,7 +34,7 @@ CREATE TABLE Patch (
   Ignore int DEFAULT 0, Hash citext, Sha1 citext, Sha256 citext, FileSize bigint,
   CanRunSilent int, Uninstallable int, Download int, Reboot int,
   SupercededByVulID citext, InPatchDir int, DiscardPeriodHours int DEFAULT 0,
-  Guid citext, FamilyId int, FamilyName citext, DetectedCount int DEFAULT 0, VulDownloadedState int DEFAULT 0
+  Guid citext, FamilyId bigint, FamilyName citext, DetectedCount int DEFAULT 0, VulDownloadedState int DEFAULT 0
 );
 
 CREATE TABLE PatchProduct (
@@ -255,4 +255,11 @@ CREATE TABLE IAVAtoVulID (
 );
 CREATE TABLE IAVASeverity (
   IAVASeverity_Idn serial PRIMARY KEY, IAVASeverity_ID int NOT NULL, DisplayName citext
+);
+
+-- Applications an installed patch changed on a computer, as agents report them (predictive patching).
+CREATE TABLE AffectedApps (
+  AffectedApps_Idn serial PRIMARY KEY, Computer_Idn int, Vulnerability_Idn int, Vul_ID citext, Patch_UniqueFilename citext,
+  FileInfo_Idn int, FileName citext, ImageName citext, FileSize bigint, ProductName citext, CompanyName citext,
+  Description citext, Version citext, sha1 citext, sha256 citext, md5 citext, md5_new citext, PatchIdn int
 );
