@@ -20,6 +20,8 @@ namespace CyviVia.Tests.Part007
         public static void StartPatchBiz()
         {
             CyviVia.ManagementSuite.PatchBiz.GlobalBiz.Initialize(false);
+            // One import thread: each thread keeps its own database connection after it ends (see the report).
+            CyviVia.ManagementSuite.Data.PatchSettings.SetIntValue("Download Update Threads", 1);
         }
 
         /// <summary>The core server as an inventoried device (its alerts are raised against it); made once.</summary>
