@@ -77,13 +77,15 @@ namespace CyviVia.ManagementSuite.Data
         DisableCancel,				// params NULL, NULL
         EnableCancel,				// params NULL, NULL
         Custom,				        // For customer-defined messages
+        TASK_START_END,             // a task began or ended
+        Shutdown,                   // the work is stopped
         // Other names callers use for the messages above
         NORMAL = NormalMessage, Message = NormalMessage, Info = NormalMessage, Log = NormalMessage, LogMessage = NormalMessage,
         LogOnly = NormalMessage, Verbose = NormalMessage, Warning = NormalMessage, STATUS = NormalMessage, Status = NormalMessage,
         StatusBarText = NormalMessage, ProgressSecondaryText = NormalMessage, CurrentAction = NormalMessage, Step = NormalMessage,
-        Text_Progress = NormalMessage, TASK = NormalMessage, TASK_START_END = NormalMessage, PET_INFORM = NormalMessage,
+        Text_Progress = NormalMessage, TASK = NormalMessage, PET_INFORM = NormalMessage,
         PET_INFORMATION = NormalMessage, PE_INFORATIONAL_MESSAGE = NormalMessage, PE_UPDATE_STATUS = NormalMessage,
-        milestones = NormalMessage, deruping = NormalMessage, Shutdown = NormalMessage, FileRemovePrepComplete = NormalMessage,
+        milestones = NormalMessage, deruping = NormalMessage, FileRemovePrepComplete = NormalMessage,
         FileRemoveComplete = NormalMessage, FailedButContinuing = NormalMessage, NumberOfWorkItems = NormalMessage,
         ERROR = ErrorMessage, Error = ErrorMessage, PET_ERROR = ErrorMessage, PE_ERROR = ErrorMessage, LogError = ErrorMessage,
         CORE_PROGRESS_EVENT_TYPES_ERROR = ErrorMessage,

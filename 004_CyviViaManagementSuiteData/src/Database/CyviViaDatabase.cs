@@ -15,6 +15,8 @@ namespace CyviVia.ManagementSuite.Database
         [ThreadStatic] static string _threadConnectionString;
         [ThreadStatic] static CyviViaDatabase _shared;
         static readonly Dictionary<int, string> _copiedConnectionStrings = new Dictionary<int, string>();
+        // The shared databases by thread, so that those of threads that have ended get closed.
+        static readonly List<KeyValuePair<Thread, CyviViaDatabase>> _sharedByThread = new List<KeyValuePair<Thread, CyviViaDatabase>>();
 
         IDALLib.IDALRecordsetClass _idal;
 
@@ -66,6 +68,13 @@ namespace CyviVia.ManagementSuite.Database
                 if (string.IsNullOrEmpty(cs))
                     return null;
                 _shared = new CyviViaDatabase(cs);
+                lock (_sharedByThread)
+                {
+                    foreach (var e in _sharedByThread.FindAll(e => !e.Key.IsAlive))
+                        e.Value.CloseConnection();
+                    _sharedByThread.RemoveAll(e => !e.Key.IsAlive || e.Key == Thread.CurrentThread);
+                    _sharedByThread.Add(new KeyValuePair<Thread, CyviViaDatabase>(Thread.CurrentThread, _shared));
+                }
             }
             return _shared;
         }
