@@ -1,7 +1,6 @@
 /*
- * Stand-in for the native Windows libraries the provisioning part calls through P/Invoke, built
- * as a Linux shared library and installed under each library's name (libKernel32.so,
- * libkernel32.so, libCPPRaxferWrapper.so, libPXEConfigRemote.so) for Mono to load:
+ * Stand-in for the native Windows libraries the provisioning part calls through P/Invoke, linked
+ * with cyvivia.c into libcyviviastandin.so, which the assemblies' .dll.config map the names to:
  *  - kernel32's GetPrivateProfileStringA / GetPrivateProfileIntA read INI files for real
  *    (sections and keys compared without case; Windows paths with backslashes are accepted);
  *  - CPPRaxferWrapper.dll (file transfer to and commands on a remote device) and

@@ -1,16 +1,17 @@
 /*
- * Stand-in for the native libraries PatchBiz calls through P/Invoke, built as a Linux shared
- * library and installed under each library's name (libldzip.so, libLDHashUtil_x64.so,
- * libmakecab.so, libpatchbizkernel32.so) for Mono to load:
- *  - ldzip.dll: CompressData / DecompressData / FreeResult / LDCompressFile compress for real
- *    with zlib (loaded at run time from libz.so.1); the compressed form is the original length
- *    (4 bytes, little-endian) followed by a zlib stream;
+ * Stand-in for the native Windows libraries the parts call through P/Invoke, built with gcc as
+ * one Linux shared library (libcyviviastandin.so) that each assembly's .dll.config maps the
+ * library names to:
+ *  - ldzip.dll: CompressData / DecompressData / LDCompressFile / FreeResult compress for real
+ *    with zlib (the original length in 4 bytes, little-endian, then the zlib stream);
  *  - LDHashUtil_x64.dll: GetMD5Hash / GetMD5HashForFile compute MD5 (RFC 1321);
- *  - makecab.dll: MakeCAB / MakeCABBasePath write a real cabinet file (MS-CAB, stored, without
- *    compression) of the files listed (UTF-16, each ended by a null, the list by another), named
- *    by their file name or by their path below the base path;
- *  - kernel32.dll (what PatchBiz alone calls): SetDllDirectory and LoadLibrary have nothing to do
- *    here, as the libraries above are found beside the assemblies.
+ *  - makecab.dll: MakeCAB / MakeCABBasePath write a real cabinet file (MS-CAB, stored without
+ *    compression) of the files named in a double-null-terminated UTF-16 list, each under its
+ *    file name or its path below the base path;
+ *  - CyviVia.ManagementSuite.WinConsole.Win32.DLL: RC4Crypt is RC4 over the data;
+ *  - kernel32's LoadLibrary / GetProcAddress / FreeLibrary / SetDllDirectory load a library for
+ *    real (dlopen of the same name ending in .so, as this machine has no DLLs).
+ * win32.c, linked into the same library, holds kernel32's INI readers and the provisioning DLLs.
  */
 #include <dlfcn.h>
 #include <stdint.h>
@@ -20,64 +21,7 @@
 #include <strings.h>
 #include <sys/stat.h>
 #include <time.h>
-
-/* ---- ldzip.dll ---- */
-
-typedef int (*compress2_fn)(unsigned char *, unsigned long *, const unsigned char *, unsigned long, int);
-typedef int (*uncompress_fn)(unsigned char *, unsigned long *, const unsigned char *, unsigned long);
-typedef unsigned long (*bound_fn)(unsigned long);
-
-static void *zlib(const char *name)
-{
-    static void *lib;
-    if (!lib)
-        lib = dlopen("libz.so.1", RTLD_NOW);
-    return lib ? dlsym(lib, name) : NULL;
-}
-
-static unsigned char *compress_buffer(const unsigned char *data, int size, int *outSize)
-{
-    compress2_fn compress2 = (compress2_fn)zlib("compress2");
-    bound_fn bound = (bound_fn)zlib("compressBound");
-    if (!compress2 || !bound || size < 0)
-        return NULL;
-    unsigned long len = bound((unsigned long)size);
-    unsigned char *out = malloc(len + 4);
-    if (!out)
-        return NULL;
-    out[0] = size & 0xff; out[1] = (size >> 8) & 0xff; out[2] = (size >> 16) & 0xff; out[3] = (size >> 24) & 0xff;
-    if (compress2(out + 4, &len, data, (unsigned long)size, 6) != 0) {
-        free(out);
-        return NULL;
-    }
-    *outSize = (int)len + 4;
-    return out;
-}
-
-void *CompressData(const unsigned char *data, int *size)
-{
-    return compress_buffer(data, *size, size);
-}
-
-void *DecompressData(const unsigned char *data, int *size)
-{
-    uncompress_fn uncompress = (uncompress_fn)zlib("uncompress");
-    if (!uncompress || *size < 4)
-        return NULL;
-    unsigned long len = data[0] | (data[1] << 8) | (data[2] << 16) | ((unsigned long)data[3] << 24);
-    unsigned char *out = malloc(len ? len : 1);
-    if (!out || uncompress(out, &len, data + 4, (unsigned long)(*size - 4)) != 0) {
-        free(out);
-        return NULL;
-    }
-    *size = (int)len;
-    return out;
-}
-
-void FreeResult(void *result)
-{
-    free(result);
-}
+#include <zlib.h>
 
 static void unixpath(const char *in, char *out, size_t n)
 {
@@ -85,20 +29,63 @@ static void unixpath(const char *in, char *out, size_t n)
     for (i = 0; in && in[i] && i + 1 < n; i++)
         out[i] = in[i] == '\\' ? '/' : in[i];
     out[i] = 0;
+    if (((out[0] >= 'A' && out[0] <= 'Z') || (out[0] >= 'a' && out[0] <= 'z')) && out[1] == ':')
+        memmove(out, out + 2, strlen(out + 2) + 1);
 }
 
-static unsigned char *read_file(const char *path, long *size)
+/* ---- ldzip.dll ---- */
+
+void *CompressData(const unsigned char *data, int *size)
 {
-    char p[4096];
-    unixpath(path, p, sizeof p);
-    FILE *f = fopen(p, "rb");
+    uLongf out = compressBound((uLong)*size) + 4;
+    unsigned char *buf = malloc(out);
+    if (!buf)
+        return NULL;
+    uLongf body = out - 4;
+    if (compress2(buf + 4, &body, data, (uLong)*size, Z_BEST_COMPRESSION) != Z_OK) {
+        free(buf);
+        *size = 0;
+        return NULL;
+    }
+    buf[0] = *size & 0xff; buf[1] = (*size >> 8) & 0xff; buf[2] = (*size >> 16) & 0xff; buf[3] = (*size >> 24) & 0xff;
+    *size = (int)body + 4;
+    return buf;
+}
+
+void *DecompressData(const unsigned char *data, int *size)
+{
+    if (*size < 4) {
+        *size = 0;
+        return NULL;
+    }
+    uLongf out = (uLongf)data[0] | ((uLongf)data[1] << 8) | ((uLongf)data[2] << 16) | ((uLongf)data[3] << 24);
+    unsigned char *buf = malloc(out ? out : 1);
+    if (!buf || uncompress(buf, &out, data + 4, (uLong)(*size - 4)) != Z_OK) {
+        free(buf);
+        *size = 0;
+        return NULL;
+    }
+    *size = (int)out;
+    return buf;
+}
+
+void FreeResult(void *result)
+{
+    free(result);
+}
+
+static unsigned char *read_file(const char *name, long *len)
+{
+    char path[4096];
+    unixpath(name, path, sizeof path);
+    FILE *f = fopen(path, "rb");
     if (!f)
         return NULL;
     fseek(f, 0, SEEK_END);
-    *size = ftell(f);
+    *len = ftell(f);
     fseek(f, 0, SEEK_SET);
-    unsigned char *buf = malloc(*size ? *size : 1);
-    if (buf && fread(buf, 1, *size, f) != (size_t)*size) {
+    unsigned char *buf = malloc(*len ? *len : 1);
+    if (buf && fread(buf, 1, *len, f) != (size_t)*len) {
         free(buf);
         buf = NULL;
     }
@@ -106,24 +93,24 @@ static unsigned char *read_file(const char *path, long *size)
     return buf;
 }
 
-unsigned int LDCompressFile(const char *fileIn, const char *fileOut)
+unsigned int LDCompressFile(const char *input, const char *output)
 {
-    long size;
-    int outSize;
-    char p[4096];
-    unsigned char *in = read_file(fileIn, &size);
-    if (!in)
+    long len;
+    unsigned char *data = read_file(input, &len);
+    if (!data)
         return 0;
-    unsigned char *out = compress_buffer(in, (int)size, &outSize);
-    free(in);
-    if (!out)
+    int size = (int)len;
+    unsigned char *packed = CompressData(data, &size);
+    free(data);
+    if (!packed)
         return 0;
-    unixpath(fileOut, p, sizeof p);
-    FILE *f = fopen(p, "wb");
-    int ok = f && fwrite(out, 1, outSize, f) == (size_t)outSize;
+    char path[4096];
+    unixpath(output, path, sizeof path);
+    FILE *f = fopen(path, "wb");
+    int ok = f && fwrite(packed, 1, size, f) == (size_t)size;
     if (f)
         fclose(f);
-    free(out);
+    free(packed);
     return ok ? 1 : 0;
 }
 
@@ -312,11 +299,58 @@ int MakeCABBasePath(const char *cabPath, const unsigned char *list, int listLeng
     return make_cab(cabPath, list, listLength, basePath);
 }
 
-/* ---- kernel32.dll ---- */
+/* ---- CyviVia.ManagementSuite.WinConsole.Win32.DLL ---- */
 
-int SetDllDirectory(const char *path) { return 1; }
-int SetDllDirectoryA(const char *path) { return 1; }
-int SetDllDirectoryW(const uint16_t *path) { return 1; }
-int LoadLibrary(const char *name) { return 1; }
-int LoadLibraryA(const char *name) { return 1; }
-int LoadLibraryW(const uint16_t *name) { return 1; }
+void RC4Crypt(const unsigned char *data, int dataLen, const unsigned char *password, int pwdLen, unsigned char *newData)
+{
+    unsigned char s[256];
+    int i, j = 0;
+    for (i = 0; i < 256; i++)
+        s[i] = (unsigned char)i;
+    for (i = 0; i < 256 && pwdLen > 0; i++) {
+        j = (j + s[i] + password[i % pwdLen]) & 0xff;
+        unsigned char t = s[i]; s[i] = s[j]; s[j] = t;
+    }
+    i = j = 0;
+    for (int k = 0; k < dataLen; k++) {
+        i = (i + 1) & 0xff;
+        j = (j + s[i]) & 0xff;
+        unsigned char t = s[i]; s[i] = s[j]; s[j] = t;
+        newData[k] = data[k] ^ s[(s[i] + s[j]) & 0xff];
+    }
+}
+
+/* ---- kernel32: loading a library ---- */
+
+static char dll_directory[4096];
+
+int SetDllDirectory(const char *path)
+{
+    unixpath(path ? path : "", dll_directory, sizeof dll_directory);
+    return 1;
+}
+
+void *LoadLibrary(const char *name)
+{
+    char path[4096], so[8200];
+    if (!name)
+        return NULL;
+    unixpath(name, path, sizeof path);
+    size_t n = strlen(path);
+    if (n > 4 && strcasecmp(path + n - 4, ".dll") == 0)
+        path[n - 4] = 0;
+    snprintf(so, sizeof so, "%s%s%s.so", path[0] != '/' && dll_directory[0] ? dll_directory : "",
+             path[0] != '/' && dll_directory[0] ? "/" : "", path);
+    return dlopen(so, RTLD_NOW);
+}
+
+void *GetProcAddress(void *module, const char *name)
+{
+    return module && name ? dlsym(module, name) : NULL;
+}
+
+int FreeLibrary(void *module)
+{
+    return module && dlclose(module) == 0;
+}
+
