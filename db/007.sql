@@ -263,3 +263,26 @@ CREATE TABLE AffectedApps (
   FileInfo_Idn int, FileName citext, ImageName citext, FileSize bigint, ProductName citext, CompanyName citext,
   Description citext, Version citext, sha1 citext, sha256 citext, md5 citext, md5_new citext, PatchIdn int
 );
+
+-- Software-distribution packages as state management publishes them: how the package runs, the
+-- package that uninstalls it, its dependencies, additional files and what detects it installed.
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS CommandLine citext;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS RunAs int;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS DisableWow64Redirect int;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS UACElevation int;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS RunMsiexecDirectly int;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS Uninstall_Package_Idn int;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS Package_Guid citext;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS LegacyApmGuid citext;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS LastSavedBy citext;
+ALTER TABLE Package ADD COLUMN IF NOT EXISTS SourceCore citext;
+CREATE TABLE IF NOT EXISTS PACKAGE_DEPENDENCIES (
+  PACKAGE_DEPENDENCIES_IDN serial PRIMARY KEY, PACKAGE_IDN int NOT NULL, CHILD_PACKAGE_IDN int NOT NULL
+);
+CREATE TABLE PackageAdditionalFile (
+  PackageAdditionalFile_Idn serial PRIMARY KEY, Package_Idn int NOT NULL, Package_Files_Hash_Idn int NOT NULL, Flags int, CommandLine citext
+);
+CREATE TABLE PackageDetectableItem (
+  PackageDetectableItem_Idn serial PRIMARY KEY, Package_Idn int NOT NULL, FilePath citext, MinVersion citext, SizeInBytes bigint,
+  Checksum citext, MinDate bigint, Flags citext, RegPath citext, RegValueName citext, RegData citext
+);

@@ -298,6 +298,9 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     count++;
                     if (count == expectedCount)                         // is this the last node?
                     {
+                        // A node without children (a found node's are dropped above) gets a list for the new one.
+                        if (ps.ChildSources == null)
+                            ps.ChildSources = new List<PatchSource>();
                         childSources = ps.ChildSources;
                         // The new node copies its parent's enabled state and visibility flags, so
                         // it is enabled only if the parent is.

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
-namespace CyviVia.ManagementSuite.Database
+namespace CyviVia.ManagementSuite.Data
 {
     /// <summary>
     /// Exclusive use of a lock file between processes: opens it without sharing, retrying for up
@@ -44,7 +44,10 @@ namespace CyviVia.ManagementSuite.Database
             try { File.Delete(path); } catch (IOException) { }
         }
     }
+}
 
+namespace CyviVia.ManagementSuite.Database
+{
     /// <summary>The four parts of a file's version resource (major, minor, build, revision).</summary>
     public static class FileVersion
     {

@@ -13,7 +13,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
     public class FileDeleter
     {
         protected Dictionary<string, bool> filesToKeep = new Dictionary<string, bool>();
-        protected Dictionary<string, bool> directoriesToBrowse = new Dictionary<string, bool>();
+        protected Dictionary<string, bool> directoriesToBrowse = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
         public void Reset()
         {
@@ -54,7 +54,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
 
         public void Protect(string path)
         {
-            directoriesToBrowse[Path.GetDirectoryName(path).ToLower()] = true;
+            // Folders are kept as written (a lowercased one is another folder where names have case).
+            directoriesToBrowse[Path.GetDirectoryName(path)] = true;
             filesToKeep[Path.GetFileName(path).ToLower()] = true;
         }
     }

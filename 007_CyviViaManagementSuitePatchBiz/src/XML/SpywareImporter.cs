@@ -108,7 +108,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 		{
 			get
 			{
-				return string.Format(@"\\{0}\ldlogon\spyware\", CoreName);
+				// The core's own ldlogon folder, which its share \\<core>\ldlogon names (the hash check
+				// reads these files there, under GlobalBiz.LDLogon): this platform has no UNC paths.
+				return Path.Combine(LDLogonPath, "spyware") + Path.DirectorySeparatorChar;
 			}
 		}
 		

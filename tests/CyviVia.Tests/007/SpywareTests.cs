@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using CyviVia.ManagementSuite.Data;
+using CyviVia.ManagementSuite.PatchBiz;
+using CyviVia.ManagementSuite.PatchBiz.XML;
+using Xunit;
+
+namespace CyviVia.Tests.Part007
+{
+    [Collection("PatchBiz")]
+    public class SpywareTests
+    {
+        [Fact]
+        public void ThreatsOfTheDownloadedEngineContentBecomeSpywareDefinitions()
+        {
+            Content.StartPatchBiz();
+            string spyware = Path.Combine(DB.LDLogonPath, "spyware");
+            if (Directory.Exists(spyware))
+                Directory.Delete(spyware, true);
+            // The content server: the engine's index (ceapi.dat) naming one content file with its MD5.
+            string server = Content.NewFolder("spyware");
+            string threats = "<Threats>" +
+                "<Threat ID=\"Adware.StandIn\"><TAC>8</TAC><Category>Adware</Category><Description>Shows ads</Description>" +
+                "<Signatures><registry>HKLM\\Software\\StandIn</registry><filename>standin.exe</filename></Signatures></Threat>" +
+                "<Threat ID=\"Keylogger.StandIn\"><TAC>2</TAC><Category>Keylogger</Category><Description>Logs keys</Description>" +
+                "<Signatures><process>klog.exe</process></Signatures></Threat></Threats>";
+            File.WriteAllText(Path.Combine(server, "core.1.0.aawdef"), threats);
+            string md5;
+            using (MD5 hash = MD5.Create())
+                md5 = Convert.ToBase64String(hash.ComputeHash(File.ReadAllBytes(Path.Combine(server, "core.1.0.aawdef"))));
+            File.WriteAllText(Path.Combine(server, "ceapi.dat"), "<CEAPI><Definitions><File CoreVersion=\"1\" UpdateVersion=\"0\" URI=\"core.1.0.aawdef\" Hash=\"" + md5 + "\" /></Definitions></CEAPI>");
+            File.WriteAllText(Path.Combine(server, "pubKey.dat"), "key");
+            File.WriteAllText(Path.Combine(server, "CEAPI_COMP.xml"), "<Compatibility />");
+
+            var import = new ImportSpyware(Vulnerability.Statuses.Enabled, server + "/", "Spyware");
+            Assert.True(import.Go(), import.Message);
+
+            Vulnerability adware = Vulnerability.Find("Adware.StandIn", "INTL");
+            Assert.Equal(VulnerabilityType.Spyware, adware.Type);
+            Assert.Equal("Adware", adware.Category);
+            Assert.Equal(1, adware.SeverityCode);
+            Assert.Equal(4, Vulnerability.Find("Keylogger.StandIn", "INTL").SeverityCode);
+            Assert.Contains("Keylogger.StandIn", import.toc.Entries.Cast<string>());
+            Assert.Equal(3, SignatureXML.Deserialize(Path.Combine(spyware, "signatures.xml")).SignaturesCount);
+        }
+    }
+}
