@@ -318,13 +318,27 @@ namespace CyviVia.ManagementSuite.Database
             return ExecuteReaderP(sql);
         }
 
-        /// <summary>A reader over the result; the caller disposes it before the next command.</summary>
+        /// <summary>
+        /// A reader over the result. Outside a transaction it reads on a connection of its own, so
+        /// other commands can run while it is open; disposing the reader closes that connection.
+        /// </summary>
         public IDataReader ExecuteReaderP(string sql, params object[] args)
         {
             return Run(sql, () =>
             {
-                DbCommand cmd = Command(sql, Flatten(args));
-                return (IDataReader)cmd.ExecuteReader();
+                if (_transaction != null)
+                    return (IDataReader)Command(sql, Flatten(args)).ExecuteReader();
+                DbConnection own = SqlServerOnPostgres.Open(ConnectionString);
+                try
+                {
+                    DbCommand cmd = SqlServerOnPostgres.Command(own, null, sql, Flatten(args), Timeout);
+                    return (IDataReader)cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                }
+                catch
+                {
+                    own.Dispose();
+                    throw;
+                }
             });
         }
 
