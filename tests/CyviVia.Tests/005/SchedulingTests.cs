@@ -32,7 +32,10 @@ namespace CyviVia.Tests.Part005
             CyviViaDatabase db = DBCache.db;
             if (db.ExecuteScalarP("SELECT count(*) FROM LD_SCHEDULE_EXE WHERE EXE_NAME = 'Server Provisioning'") == 0)
                 db.ExecuteInsert("LD_SCHEDULE_EXE", new[] { "EXE_NAME" }, "Server Provisioning");
-            int user = db.ExecuteInsert("ConsoleUser", new[] { "UserName" }, Unique("CORE\\tech"));
+            int user;
+            do   // users below 3 get no provisioning task
+                user = db.ExecuteInsert("ConsoleUser", new[] { "UserName" }, Unique("CORE\\tech"));
+            while (user < 3);
             int scope = db.ExecuteInsert("Scope", new[] { "Name", "ScopeType" }, "All devices", 1);
             db.ExecuteInsert("ConsoleUserScope", new[] { "ConsoleUser_Idn", "Scope_Idn" }, user, scope);
             int templateId = NewTemplate("Lookup");
