@@ -21,8 +21,8 @@ namespace CyviVia.Tests.Part004
         [Fact]
         public void DueTaskIsHandedToTheSchedulerWithItsFailedMachinesRetargeted()
         {
-            // Other tests' waiting tasks are held, so that this one is the task that is due.
-            DBCache.db.ExecuteNonQueryP("UPDATE LD_TASK SET TASK_STATUS = ? WHERE TASK_STATUS = ?", (int)STATUS.HOLD, (int)STATUS.WAITING);
+            // Other tests' waiting and start-now tasks are held, so that this one is the task that is due.
+            DBCache.db.ExecuteNonQueryP("UPDATE LD_TASK SET TASK_STATUS = ? WHERE TASK_STATUS IN (?, ?)", (int)STATUS.HOLD, (int)STATUS.WAITING, (int)STATUS.DO_NOW);
             ETask task = NewTask(STATUS.WAITING, DateTime.Now.AddMinutes(-5));
             int failed = TaskTests.NewComputer("SCHED1"), done = TaskTests.NewComputer("SCHED2");
             TaskMachine.AddComputersToTask(DBCache.db, task.ID, new[] { failed, done });
