@@ -220,8 +220,9 @@ namespace CyviVia.Tests.Part003
         [Fact]
         public void StringsFallBackAndTheLanguageDefaultsToEnglish()
         {
-            Assert.Equal("String not found", L10n.GetString("AlertState.Ok"));
-            Assert.Equal("AlertState.Ok", L10n.GetStringNoMessage("AlertState.Ok"));
+            Assert.Equal("Critical", L10n.GetString("AlertState.Critical"));
+            Assert.Equal("String not found", L10n.GetString("AlertState.Unknown"));
+            Assert.Equal("AlertState.Unknown", L10n.GetStringNoMessage("AlertState.Unknown"));
             // The registry names no language here (setup writes none): English, and no file-name prefix.
             // (No test writes the registry: Mono's registry is not safe to write while other threads read it.)
             Assert.Equal("en-US", L10n.GetCurrentCulture().Name);
