@@ -23,6 +23,9 @@ for f in "$ROOT"/db/core.sql "$ROOT"/db/0*.sql; do
 done
 
 mkdir -p "$CYVIVIA_RUN/ldmain" "$MONO_REGISTRY_PATH"
+# The patch share (PatchSources' PatchDir, by default \\<core>\LDLogon\patch) in the install folder here;
+# PatchBiz reads this file once and keeps it in its settings.
+echo "<PatchSources><PatchDir>$CYVIVIA_RUN/ldmain/ldlogon/patch</PatchDir></PatchSources>" > "$CYVIVIA_RUN/ldmain/patchsources.xml"
 reg_set "
 using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\\CyviVia\\ManagementSuite\\Core\\Connections\\Local\"))
     k.SetValue(\"ConnectionString\", \"$CYVIVIA_CONNECTION\");

@@ -19,7 +19,7 @@ namespace CyviVia.Tests.Part005
             File.WriteAllText(ldmain + "ldpclient.conf", "#PROXY_HOST=proxyhost.mydomain.com\nOTHER=1\n");
             var err = new PError();
 
-            PDownloadContent.SetupProxy(new PatchSources(), ldmain, true, "10.1.2.3", "", false, true, "proxyuser1", "pw", ref err);
+            PDownloadContent.SetupProxy(PatchSources.Deserialize(), ldmain, true, "10.1.2.3", "", false, true, "proxyuser1", "pw", ref err);
 
             PatchSources saved = PatchSources.Deserialize();
             Assert.Equal("10.1.2.3", saved.ProxyServerAddress);

@@ -12,7 +12,9 @@ namespace CyviVia.Tests.Part007
             string sites = "";
             foreach (string url in siteUrls)
                 sites += "<Source><URL>" + url + "</URL><Description>" + url + "</Description><Enabled>true</Enabled></Source>";
-            return PatchSources.DeserializeFromString("<PatchSources><AutoStatus>Enabled</AutoStatus><Sites>" + sites + "</Sites></PatchSources>");
+            PatchSources sources = PatchSources.DeserializeFromString("<PatchSources><AutoStatus>Enabled</AutoStatus><Sites>" + sites + "</Sites></PatchSources>");
+            sources.PatchDir = PatchSources.Sources.PatchDir;   // the patch share setup names
+            return sources;
         }
 
         [Fact]
