@@ -91,13 +91,7 @@ CREATE TABLE ViewFilter (
   Name citext, Severities citext, Platforms citext
 );
 
--- Scopes and the members of custom groups of definitions (also used by 004).
-CREATE TABLE IF NOT EXISTS Scope (
-  Scope_Idn serial PRIMARY KEY,
-  Name citext,
-  ScopeType int DEFAULT 0
-);
-
+-- The members of custom groups of definitions (scopes are 004's).
 CREATE TABLE IF NOT EXISTS CustomGroupVuln (
   CustomGroupVuln_Idn serial PRIMARY KEY,
   CustomGroup_Idn int NOT NULL,

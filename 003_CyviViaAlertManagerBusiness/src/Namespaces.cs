@@ -5,4 +5,3 @@ namespace AlertBiz { }
 namespace Alert.Common { }
 namespace CyviVia.AlertManager.Constants { }
 namespace CyviVia.Database { }
-namespace CBA8Interface { }

@@ -10,7 +10,6 @@ namespace CyviVia.Provisioning.Business
 {
     public class BootMediaHelper
     {
-        readonly string _logFile;
         Func<int, bool> _progressCurrent;
         Action<int> _progressOverall;
         Action<string> _operation;
@@ -18,7 +17,6 @@ namespace CyviVia.Provisioning.Business
 
         public BootMediaHelper(string logLocation)
         {
-            _logFile = logLocation;
             TempDir = Path.Combine(Path.GetTempPath(), "BootMedia-" + Guid.NewGuid().ToString("N"));
         }
 

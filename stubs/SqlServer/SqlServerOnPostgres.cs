@@ -85,6 +85,9 @@ namespace Stubs.SqlServer
             return (semi ? s.Substring(0, s.Length - 1) : s) + " RETURNING " + cols + (semi ? ";" : "");
         }
 
+        // DATEADD(hour, ...), DATEDIFF(day, ...), DATEPART(year, ...): the part is a name in SQL Server, text in functions.sql.
+        static readonly Regex DatePartName = new Regex(@"\b(DATEADD|DATEDIFF|DATEPART)\s*\(\s*([A-Za-z]+)\s*,", RegexOptions.IgnoreCase);
+
         static readonly Regex Convert_ = new Regex(@"\bCONVERT\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex BinaryType = new Regex(@"^\s*(VARBINARY|BINARY|IMAGE)\b(\s*\([^)]*\))?\s*$", RegexOptions.IgnoreCase);
 
@@ -177,6 +180,7 @@ namespace Stubs.SqlServer
             s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"
                 : m.Value.ToUpperInvariant().Contains("MAX") ? "text" : m.Value.Substring(1));
             s = Dbo.Replace(s, "");
+            s = DatePartName.Replace(s, "$1('$2',");
             s = Converts(s);
             s = Output(s);
             s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, quoted));

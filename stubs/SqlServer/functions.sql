@@ -3,12 +3,19 @@
 CREATE EXTENSION IF NOT EXISTS citext;
 
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp AS $$ SELECT localtimestamp $$ LANGUAGE sql STABLE;
-CREATE OR REPLACE FUNCTION getutcdate() RETURNS timestamp AS $$ SELECT (now() AT TIME ZONE 'utc') $$ LANGUAGE sql STABLE;
 CREATE OR REPLACE FUNCTION isnull(anyelement, anyelement) RETURNS anyelement AS $$ SELECT coalesce($1, $2) $$ LANGUAGE sql IMMUTABLE;
 CREATE OR REPLACE FUNCTION len(text) RETURNS int AS $$ SELECT length(rtrim($1)) $$ LANGUAGE sql IMMUTABLE;
-CREATE OR REPLACE FUNCTION datalength(text) RETURNS int AS $$ SELECT octet_length($1) $$ LANGUAGE sql IMMUTABLE;
-CREATE OR REPLACE FUNCTION charindex(text, text) RETURNS int AS $$ SELECT strpos($2, $1) $$ LANGUAGE sql IMMUTABLE;
-CREATE OR REPLACE FUNCTION newid() RETURNS text AS $$ SELECT upper(gen_random_uuid()::text) $$ LANGUAGE sql VOLATILE;
+-- DATEADD, DATEDIFF, DATEPART(part, ...): the rewriter quotes the part (year, month, day, hour, ...).
+-- DATEDIFF counts the part's boundaries crossed, as SQL Server does.
+CREATE OR REPLACE FUNCTION dateadd(text, int, timestamp) RETURNS timestamp AS $$ SELECT $3 + ($2 || ' ' || $1)::interval $$ LANGUAGE sql IMMUTABLE;
+CREATE OR REPLACE FUNCTION datediff(text, timestamp, timestamp) RETURNS int AS $$
+  SELECT (CASE lower($1)
+    WHEN 'year' THEN extract(year FROM $3) - extract(year FROM $2)
+    WHEN 'month' THEN (extract(year FROM $3) - extract(year FROM $2)) * 12 + extract(month FROM $3) - extract(month FROM $2)
+    WHEN 'day' THEN $3::date - $2::date
+    ELSE extract(epoch FROM date_trunc(lower($1), $3) - date_trunc(lower($1), $2)) / extract(epoch FROM ('1 ' || $1)::interval)
+  END)::int $$ LANGUAGE sql IMMUTABLE;
+CREATE OR REPLACE FUNCTION datepart(text, timestamp) RETURNS int AS $$ SELECT date_part($1, $2)::int $$ LANGUAGE sql IMMUTABLE;
 
 -- @@IDENTITY / SCOPE_IDENTITY(): the last value a serial column took in this session.
 CREATE OR REPLACE FUNCTION at_at_identity() RETURNS bigint AS $$

@@ -22,11 +22,8 @@ namespace System.Data.SQLite
 
         public SQLiteConnection(string connectionString)
         {
-            ConnectionString = connectionString;
             Inner = new SqliteConnection(Translate(connectionString));
         }
-
-        public string ConnectionString { get; private set; }
 
         static string Translate(string cs)
         {

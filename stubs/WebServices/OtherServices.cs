@@ -13,7 +13,6 @@ namespace CyviVia.ManagementSuite.Data.Core_Anonymous
     {
         public string Url { get; set; }
         public int Timeout { get; set; } = 100000;
-        public ICredentials Credentials { get; set; }
 
         static RegistryKey Key()
         {
@@ -46,7 +45,6 @@ namespace CyviVia.ManagementSuite.Data.CoreSettings
     {
         public string Url { get; set; }
         public int Timeout { get; set; } = 100000;
-        public ICredentials Credentials { get; set; }
 
         /// <summary>The core's single sign-on setting (0: off).</summary>
         public int GetSingleSignOnSetting()

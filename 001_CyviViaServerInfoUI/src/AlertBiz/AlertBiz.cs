@@ -45,17 +45,14 @@ namespace CyviVia.ManagementSuite.AlertBiz
 	{
 		private int m_idn;
 
-		public string RulesetName { get; private set; }
-
 		/// <summary>The ruleset of that (internal) name, or null.</summary>
 		public AlertRuleset Find(string name)
 		{
-			DataRow[] rows = AlertTables.Rows("SELECT AlertRulesets_Idn, RulesetName FROM AlertRulesets WHERE RulesetInternalName = ? OR RulesetName = ?", name, name);
+			DataRow[] rows = AlertTables.Rows("SELECT AlertRulesets_Idn FROM AlertRulesets WHERE RulesetInternalName = ? OR RulesetName = ?", name, name);
 			if (rows.Length == 0)
 				return null;
 			AlertRuleset rs = new AlertRuleset();
 			rs.m_idn = Convert.ToInt32(rows[0]["AlertRulesets_Idn"]);
-			rs.RulesetName = AlertTables.Text(rows[0], "RulesetName");
 			return rs;
 		}
 

@@ -48,10 +48,6 @@ namespace CyviVia.ServerInfo.Business
 			UpperCritical = new Threshold(node.SelectSingleNode("UpperCritical"), m_scale);
 		}
 
-		public Sensor(XmlElement element) : this((XmlNode)element)
-		{
-		}
-
 		string Text(string name)
 		{
 			XmlNode n = m_node.SelectSingleNode(name);

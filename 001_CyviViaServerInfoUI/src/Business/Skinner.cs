@@ -11,16 +11,9 @@ namespace CyviVia.ServerInfo.Business
 	/// </summary>
 	public static class Skinner
 	{
-		[ThreadStatic] static int s_serverId;
-
-		public static int ServerId
-		{
-			get { return s_serverId; }
-		}
-
+		/// <summary>The device the page shows; each lookup below takes its server id, so nothing is kept.</summary>
 		public static void SetServerId(int serverId)
 		{
-			s_serverId = serverId;
 		}
 
 		static string Map(string relative)

@@ -12,11 +12,8 @@ namespace CyviVia.ManagementSuite.Database
 	/// </summary>
 	public class Power
 	{
-		private readonly HybridDictionary m_dictionary;
-
 		public Power(HybridDictionary dictionary)
 		{
-			m_dictionary = dictionary;
 			LastDeviceName = string.Empty;
 			LastErrorString = string.Empty;
 			RedirectStrings = new ArrayList();

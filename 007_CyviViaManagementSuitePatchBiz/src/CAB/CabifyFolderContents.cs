@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
-using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.ManagementSuite.PatchBiz.CAB
 {
@@ -13,9 +10,6 @@ namespace CyviVia.ManagementSuite.PatchBiz.CAB
     /// </summary>
     public class CabifyFolderContents
     {
-        [DllImport("makecab.dll", CallingConvention = CallingConvention.StdCall)]
-        static extern bool MakeCAB(string lpCABFilePath, byte[] bySourceFileList, int nSourceFileListLength, string lpLOGFilePath);
-
         static readonly string[] foldersWithoutCab = { "cab", "backups", "ldhashdir" };
 
         /// <summary>The name of a folder's cab file: the folder's name with ".cab".</summary>
@@ -41,13 +35,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.CAB
                 if (files.Length == 0)
                     continue;
                 string cab = Path.Combine(folder, GetCabFileName(folder));
-                // The file list as the cab maker reads it: UTF-16 names, each ended by a null, the list by another.
-                byte[] list = Encoding.Unicode.GetBytes(string.Join("\0", files) + "\0\0");
-                if (!MakeCAB(cab, list, list.Length, Path.ChangeExtension(cab, ".log")))
-                {
-                    RollingLog.Log("CabifyFolderContents: making {0} failed", cab);
+                // 004's cab maker (it keeps a cab that is up to date and logs a failure).
+                if (!new CyviVia.ManagementSuite.Data.CAB.CabifyFolderContents().CreateCAB(cab, files, Path.ChangeExtension(cab, ".log")))
                     ok = false;
-                }
             }
             return ok;
         }

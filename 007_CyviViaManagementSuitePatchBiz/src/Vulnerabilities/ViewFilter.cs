@@ -48,17 +48,6 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			return f;
 		}
 
-		/// <summary>Stores the filter (a new row when ID is 0).</summary>
-		public void Save()
-		{
-			string[] columns = { "Name", "Severities", "Platforms" };
-			object[] values = { Name, string.Join(",", IncludedSeverities), string.Join(",", IncludedPlatforms) };
-			if (ID <= 0)
-				ID = DBCache.db.ExecuteInsertP("ViewFilter", columns, values);
-			else
-				DBCache.db.ExecuteUpdateP("ViewFilter", columns, values, ID);
-		}
-
 		/// <summary>
 		/// The filter as conditions on the alias v, each starting with " AND"; the platforms are
 		/// matched through the definition's patches. Empty when the filter lets everything through.

@@ -97,6 +97,20 @@ namespace CyviVia.Tests.Part004
         }
     }
 
+    public class DeviceCountTests
+    {
+        [Fact]
+        public void SnapshotOfNDaysAgoIsTheOldestWithinThoseDaysAndHalfADay()
+        {
+            int scope = new Random().Next(100000, int.MaxValue);
+            DateTime now = DateTime.Now;
+            foreach (double daysAgo in new[] { 30.0, 7.4, 6.0, 0.1 })
+                DBCache.db.ExecuteInsertP("DeviceCounts", new[] { "LogDate", "Scope_Idn" }, now.AddDays(-daysAgo), scope);
+            Assert.Equal(now.AddDays(-7.4), DeviceCounts.GetSnapshot(scope, 7).LogDate, TimeSpan.FromSeconds(1));
+            Assert.Null(DeviceCounts.GetSnapshot(scope + 1, 7));
+        }
+    }
+
     public class PackageTests
     {
         [Fact]

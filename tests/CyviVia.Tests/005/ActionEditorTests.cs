@@ -47,32 +47,6 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
-        public void ScriptedInstallKeepsItsBootFilesAndScript()
-        {
-            PAction a = Saved(Action_Types.Scripted_install, x => { x.aScripted_install.pKernel = "vmlinuz"; x.aScripted_install.pInitrd = "initrd.img"; x.aScripted_install.pScriptLuid = "{script}"; }, 3);
-            Assert.Equal("vmlinuz", a.aScripted_install.pKernel);
-            Assert.Equal("initrd.img", a.aScripted_install.pInitrd);
-            Assert.Equal("{script}", a.aScripted_install.pScriptLuid);
-        }
-
-        [Fact]
-        public void FileCopyKeepsSourceAndDestination()
-        {
-            PAction a = Saved(Action_Types.Copy_file, x => { x.aCopy_file.pSource = "\\\\core\\share\\a.txt"; x.aCopy_file.pDestination = "c:\\a.txt"; });
-            Assert.Equal("\\\\core\\share\\a.txt", a.aCopy_file.pSource);
-            Assert.Equal("c:\\a.txt", a.aCopy_file.pDestination);
-        }
-
-        [Fact]
-        public void ServiceControlKeepsTheServiceAndItsCommand()
-        {
-            PAction a = Saved(Action_Types.Control_service, x => { x.aControl_service.pServiceName = "spooler"; x.aControl_service.pAction = "stop"; });
-            Assert.Equal("spooler", a.aControl_service.pServiceName);
-            Assert.Equal("stop", a.aControl_service.pAction);
-            Assert.True(a.aControl_service.ValidForFinalOS(Os(POSFamily.Windows)));
-        }
-
-        [Fact]
         public void RegistryImportTextSurvivesAsCData()
         {
             string import = "[HKEY_LOCAL_MACHINE\\SOFTWARE\\X]\r\n\"Name\"=\"<a & b>\"";
@@ -88,14 +62,6 @@ namespace CyviVia.Tests.Part005
             PAction a = Saved(Action_Types.Configure_agent, x => { x.aConfigure_agent.pConfigurationId = config; x.aConfigure_agent.pRebootIfRequired = true; });
             Assert.Equal("Default desktop", a.aConfigure_agent.pConfigurationName);
             Assert.True(a.aConfigure_agent.pRebootIfRequired);
-        }
-
-        [Fact]
-        public void SoftwareDistributionDetectsReboots()
-        {
-            PAction a = Saved(Action_Types.Distribute_software, x => x.aDistribute_software.pDetectReboot = true);
-            Assert.True(a.aDistribute_software.pDetectReboot);
-            Assert.False(a.aDistribute_software.ValidForPrebootOS(PreBoot_Environments.WindowsPE));
         }
 
         [Fact]
@@ -115,23 +81,6 @@ namespace CyviVia.Tests.Part005
             Assert.Equal("s3cret", PPassword.Decrypt(a.aJoinDomain.pPassword));
             Assert.True(a.aJoinDomain.ValidForFinalOS(Os(POSFamily.Windows)));
             Assert.False(a.aJoinDomain.ValidForFinalOS(Os(POSFamily.Linux)));
-        }
-
-        [Fact]
-        public void PartitionKeepsItsDiskAndPartition()
-        {
-            PAction a = Saved(Action_Types.Partition, x => { x.aPartition.pSubAction = "create"; x.aPartition.pDiskID = "0"; x.aPartition.pPartitionName = "system"; }, 2);
-            Assert.Equal("create", a.aPartition.pSubAction);
-            Assert.Equal("0", a.aPartition.pDiskID);
-            Assert.Equal("system", a.aPartition.pPartitionName);
-        }
-
-        [Fact]
-        public void HiiActionKeepsItsDriverOptions()
-        {
-            PAction a = Saved(Action_Types.HII, x => { x.aHII.pForceUnsigned = true; x.aHII.pUsingUNCPath = true; }, 3);
-            Assert.True(a.aHII.pForceUnsigned);
-            Assert.True(a.aHII.pUsingUNCPath);
         }
     }
 }

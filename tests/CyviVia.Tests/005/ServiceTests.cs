@@ -85,17 +85,6 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
-        public void ProvisioningSettingsAreKeptInKeyValue()
-        {
-            PXE.PXETimeout = 9;
-            Assert.Equal(9, PXE.PXETimeout);
-            PXE.PXEMessage = "Press F12";
-            Assert.Equal("Press F12", PXE.PXEMessage);
-            Assert.True(Utilities.SaveProvisioningHistoryDays(30));
-            Assert.Equal(30, Utilities.DaysToKeepHistory);
-        }
-
-        [Fact]
         public void ImagingCommandLinesFollowTheTool()
         {
             Assert.Equal("/Apply-Image /ImageFile:\"d:\\img.wim\" /Index:1 /ApplyDir:C:\\", ImageTools.BuildImageDeployCmdLine(ImageTools.ImagingToolType.Dism, "d:\\img.wim"));

@@ -67,6 +67,7 @@ namespace CyviVia.Tests.Part005
             string xml;
             var passwords = new Dictionary<string, string>();
             Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
+            Assert.Contains("<action-type>Execute_file</action-type>", xml);
             xml = xml.Replace(t.Name, t.Name + "-imported");
 
             Assert.Equal(ImportRet.Succeeded, PTemplate.ImportXml(true, 1, xml, passwords, ref err));

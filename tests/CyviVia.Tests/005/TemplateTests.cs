@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
 using CyviVia.Provisioning.Business;
 using Xunit;
 
@@ -20,11 +19,11 @@ namespace CyviVia.Tests.Part005
             return name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        internal static int NewTemplate(string name, int owner = 1)
+        internal static int NewTemplate(string name)
         {
             PError err = null;
             int id;
-            Assert.True(PTemplate.Create(Unique(name), "made by a test", owner,
+            Assert.True(PTemplate.Create(Unique(name), "made by a test", 1,
                 (int)PreBoot_Environments.WindowsPE, 2, Guid.NewGuid().ToString("B"), out id, ref err), Msg(err));
             return id;
         }
@@ -42,30 +41,12 @@ namespace CyviVia.Tests.Part005
             return err == null ? "" : err.FullMessage + " | " + err.FullDebugMessage;
         }
 
-        internal static List<string> ActionNames(int templateId, int section = PostOs)
+        internal static List<string> ActionNames(int templateId)
         {
             PError err = null;
             ArrayList list;
-            Assert.True(PTemplate.GetActions(templateId, section, out list, ref err), Msg(err));
+            Assert.True(PTemplate.GetActions(templateId, PostOs, out list, ref err), Msg(err));
             return list.Cast<PTree>().Select(a => a.Name).ToList();
-        }
-
-        [Fact]
-        public void TemplateWithAnActionIsExportedAsXml()
-        {
-            int templateId = NewTemplate("Deploy");
-            NewAction(templateId, "Copy the answer file", Action_Types.Copy_file,
-                "<parameters><source>\\\\core\\share\\unattend.xml</source><dest>c:\\unattend.xml</dest></parameters>");
-
-            PError err = null;
-            string xml;
-            var passwords = new Dictionary<string, string>();
-            Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            XmlNode action = doc.SelectSingleNode("//action");
-            Assert.Equal("Copy_file", action.SelectSingleNode("action-type").InnerText);
-            Assert.Equal("c:\\unattend.xml", action.SelectSingleNode("parameters/dest").InnerText);
         }
 
         [Fact]

@@ -48,6 +48,13 @@ namespace CyviVia.Tests.Part007
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
         }
 
+        /// <summary>A vulnerability scanner's finding for the computer: the definition's patch, detected or not.</summary>
+        public static CyviVia.ManagementSuite.PatchBiz.VulScanResult ScanResult(int computer, string vulId, bool detected = true)
+        {
+            return new CyviVia.ManagementSuite.PatchBiz.VulScanResult { Computer_Idn = computer, Vul_ID = vulId, Lang = "INTL", Patch = vulId + ".msu",
+                Detected = detected, Reason = "file version", Expected = "2.0", Found = "1.0", LastScanDate = DateTime.Now, DateDetected = DateTime.Now };
+        }
+
         public static string UniqueId(string prefix)
         {
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();

@@ -19,8 +19,7 @@ namespace CyviVia.Tests.Part007
             string vulId = Content.UniqueId("CVV");
             Vulnerability v = Content.ImportDefinition(vulId, vulId + ".msu");
             int computer = Content.NewComputer();
-            CVResults.ProcessScanResults(computer, DateTime.Now, new[] { new VulScanResult { Computer_Idn = computer, Vul_ID = vulId, Lang = "INTL",
-                Patch = vulId + ".msu", Detected = true, Reason = "file version", LastScanDate = DateTime.Now, DateDetected = DateTime.Now } });
+            CVResults.ProcessScanResults(computer, DateTime.Now, new[] { Content.ScanResult(computer, vulId) });
 
             PatchTrend.SaveTrendInfoForVulnerabilities(0);
 

@@ -49,7 +49,6 @@ namespace CyviVia.WebConsole.ClientComm
 		private string m_query = string.Empty;
 		private HTTP_STATUS m_status = HTTP_STATUS.NO_RESPONSE;
 		private string m_lastText;
-		private XmlDocument m_lastDoc;
 
 		public Client(string address, int port)
 		{
@@ -87,12 +86,6 @@ namespace CyviVia.WebConsole.ClientComm
 			get { return m_status; }
 		}
 
-		/// <summary>The last reply parsed, or null.</summary>
-		public XmlDocument LastDocument
-		{
-			get { return m_lastDoc; }
-		}
-
 		public bool CanReach
 		{
 			get { return m_address != string.Empty && m_port > 0; }
@@ -111,7 +104,6 @@ namespace CyviVia.WebConsole.ClientComm
 		/// <summary>Forgets the last reply.</summary>
 		public void dataReset()
 		{
-			m_lastDoc = null;
 			m_lastText = null;
 			m_status = HTTP_STATUS.NO_RESPONSE;
 		}
@@ -134,14 +126,14 @@ namespace CyviVia.WebConsole.ClientComm
 		/// <summary>The reply to a GET of the provider page, or null when there is none or it is no XML.</summary>
 		public XmlDocument queryProvider(bool log)
 		{
-			return m_lastDoc = Parse(queryProviderEx(log));
+			return Parse(queryProviderEx(log));
 		}
 
 		/// <summary>Posts form values (name=value&amp;...) to the provider page; the reply, or null when there is none.</summary>
 		public XmlDocument postProvider(string body)
 		{
 			m_lastText = Send("POST", Url(m_page, null), body ?? string.Empty, false);
-			return m_lastDoc = Parse(m_lastText);
+			return Parse(m_lastText);
 		}
 
 		/// <summary>
@@ -153,7 +145,7 @@ namespace CyviVia.WebConsole.ClientComm
 		{
 			string body = "args=" + HttpUtility.UrlEncode(args ?? string.Empty) + "&wait=" + (wait ? "1" : "0") + "&timeout=" + timeoutSeconds;
 			response = Send("POST", Url("/remote/" + HttpUtility.UrlPathEncode(command), null), body, false) ?? string.Empty;
-			XmlDocument doc = m_lastDoc = Parse(response);
+			XmlDocument doc = Parse(response);
 			if (m_status != HTTP_STATUS.OK)
 				return m_status == HTTP_STATUS.NO_RESPONSE ? -1 : (int)m_status;
 			XmlNode err = doc == null ? null : doc.SelectSingleNode("//LDPROV/ERROR");

@@ -417,7 +417,7 @@ namespace CyviVia.WebConsole.ClientComm
 				if (c < 'A' || c > 'Z')
 					lang = "ENU";
 			return getTableRows(
-				"SELECT a.AlertLog_Idn, a.EffectiveState, a.GMTTime AS LocalTime, coalesce(d.StringValue, a.AlertId) AS " + lang + ", CAST(NULL AS citext) AS RulesetName, a.Instance " +
+				"SELECT a.AlertLog_Idn, a.EffectiveState, a.GMTTime AS LocalTime, coalesce(d.StringValue, a.AlertId) AS " + lang + ", NULL AS RulesetName, a.Instance " +
 				"FROM AlertLog a LEFT JOIN AlertStrings d ON d.StringId = a.AlertId AND d.Lang = ? " +
 				"WHERE a.Computer_Idn = ? AND a.Purge = 0 ORDER BY a.GMTTime DESC",
 				new object[] { lang, Idn });

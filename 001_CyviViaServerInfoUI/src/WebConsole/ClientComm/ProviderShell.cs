@@ -75,11 +75,6 @@ namespace CyviVia.WebConsole.ClientComm
 			set { m_data = value; }
 		}
 
-		public string CurrentPage
-		{
-			get { return m_page; }
-		}
-
 		Client Agent
 		{
 			get { return m_info.ProviderInterface; }

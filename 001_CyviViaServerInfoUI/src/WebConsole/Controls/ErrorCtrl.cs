@@ -9,7 +9,6 @@ namespace CyviVia.WebConsole.Controls
 	{
 		public const int Info = 1;
 		public const int Warning = 3;
-		public const int Error = 4;
 	}
 
 	/// <summary>A message box: a failure (the default) or a success, with an optional longer text.</summary>
