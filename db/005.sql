@@ -300,6 +300,7 @@ CREATE TABLE IF NOT EXISTS Services (
   Services_Idn serial PRIMARY KEY,
   Computer_Idn int NOT NULL
 );
+ALTER TABLE Services ADD COLUMN IF NOT EXISTS Computer_Idn int;
 ALTER TABLE Services ADD COLUMN IF NOT EXISTS Name citext;
 ALTER TABLE Services ADD COLUMN IF NOT EXISTS PathName citext;
 

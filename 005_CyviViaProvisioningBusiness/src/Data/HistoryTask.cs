@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Data;
 
 namespace CyviVia.Provisioning.Data
@@ -69,8 +70,7 @@ namespace CyviVia.Provisioning.Data
 
 		public static HistoryTask Get(int idn)
 		{
-			HistoryTask[] all = Where("PROV_HISTORY_TASK_IDN = ?", idn);
-			return all.Length > 0 ? all[0] : null;
+			return Where("PROV_HISTORY_TASK_IDN = ?", idn).FirstOrDefault();
 		}
 
 		public static HistoryTask[] GetByComputerIdn(int computerIdn)
@@ -86,8 +86,7 @@ namespace CyviVia.Provisioning.Data
 		/// <summary>The newest run of the task on the device, or null.</summary>
 		public static HistoryTask GetLast(int computerIdn, int ldTaskIdn)
 		{
-			HistoryTask[] all = Where("COMPUTER_IDN = ? AND LD_TASK_IDN = ? ORDER BY PROV_HISTORY_TASK_IDN DESC", computerIdn, ldTaskIdn);
-			return all.Length > 0 ? all[0] : null;
+			return Where("COMPUTER_IDN = ? AND LD_TASK_IDN = ? ORDER BY PROV_HISTORY_TASK_IDN DESC", computerIdn, ldTaskIdn).FirstOrDefault();
 		}
 
 		public static int InsertRow(int computerIdn, int ldTaskIdn, int templateIdn, int retryNumber)
@@ -192,8 +191,7 @@ namespace CyviVia.Provisioning.Data
 
 		public static HistoryEntry Get(int idn)
 		{
-			HistoryEntry[] all = Where("PROV_HISTORY_ENTRY_IDN = ?", idn);
-			return all.Length > 0 ? all[0] : null;
+			return Where("PROV_HISTORY_ENTRY_IDN = ?", idn).FirstOrDefault();
 		}
 
 		/// <summary>The run's entries in a section (or condition), in their order.</summary>
@@ -279,8 +277,7 @@ namespace CyviVia.Provisioning.Data
 	{
 		public static HistoryVariable fetchInstance(int historyVariableIdn)
 		{
-			HistoryVariable[] all = HistoryVariable.Where("PROV_HISTORY_VARIABLE_IDN = ?", historyVariableIdn);
-			return all.Length > 0 ? all[0] : null;
+			return HistoryVariable.Where("PROV_HISTORY_VARIABLE_IDN = ?", historyVariableIdn).FirstOrDefault();
 		}
 	}
 
