@@ -730,7 +730,7 @@ CREATE TABLE IF NOT EXISTS Package (
   Pre_Req_Query_Idn int, ReturnCodeTemplate_Idn int, DiscardPeriodHours int, Guid citext, Revision int, SyncEnabled int,
   ConsoleUser_Idn int, LastSavedDate timestamp
 );
-CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, SHA256HASH citext, FILE_SIZE bigint);
+CREATE TABLE IF NOT EXISTS PACKAGE_FILES_HASH (PACKAGE_FILES_HASH_IDN serial PRIMARY KEY, FULL_PATH citext, HASH citext, SHA256HASH citext);
 
 -- Script settings, state-definition links, variables, vulnerability tags, group type names.
 CREATE TABLE IF NOT EXISTS OSDSettings (OSDSettings_Idn serial PRIMARY KEY, Script_Idn int NOT NULL, Settings bytea);

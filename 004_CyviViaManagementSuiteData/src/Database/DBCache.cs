@@ -52,12 +52,6 @@ namespace CyviVia.ManagementSuite.Database
                 return _items.Remove(key);
         }
 
-        public void Clear()
-        {
-            lock (_items)
-                _items.Clear();
-        }
-
         internal T Get<T>(string key, Func<T> load, int minutes)
         {
             if (ContainsKey(key))

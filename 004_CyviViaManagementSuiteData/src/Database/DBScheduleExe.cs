@@ -6,15 +6,6 @@ namespace CyviVia.ManagementSuite.Database
     public class DBScheduleExe : DBSaveable
     {
         [EColumn] public string EXE_NAME;
-        [EColumn] public string EXE_UNC;
-        [EColumn] public string EXE_CLSID;
-        [EColumn] public string IGSCLIENT_ASSEMBLY;
-        [EColumn] public string IGSCLIENT_CLASS;
-        [EColumn] public string IGSSERVER_ASSEMBLY;
-        [EColumn] public string IGSSERVER_CLASS;
-        [EColumn] public string STHClientAssembly;
-        [EColumn] public string STHClientClass;
-        [EColumn] public string STHServerClassId;
 
         public int ID { get; set; } = -1;
 

@@ -80,11 +80,7 @@ namespace CyviVia.ManagementSuite.Database
 
         public string LDMainPath
         {
-            get
-            {
-                string p = RegistryString(SetupKey, "LdmainPath") ?? Diagnostics.Utility.SetupPath;
-                return p.EndsWith("\\") || p.EndsWith("/") ? p : p + System.IO.Path.DirectorySeparatorChar;
-            }
+            get { return Diagnostics.Utility.SetupPath; }
         }
         public string LDLogonPath { get { return System.IO.Path.Combine(LDMainPath, "ldlogon") + System.IO.Path.DirectorySeparatorChar; } }
 

@@ -15,21 +15,15 @@ namespace CyviVia.ManagementSuite.Database
         {
             ColumnName = columnName;
             ReadOnly = readOnly;
-            IsHardCoded = isHardCoded;
-            IsViewColumn = isViewColumn;
         }
 
         public EColumn(bool readOnly = false, bool isHardCoded = false, bool isViewColumn = false)
         {
             ReadOnly = readOnly;
-            IsHardCoded = isHardCoded;
-            IsViewColumn = isViewColumn;
         }
 
         public string ColumnName { get; private set; }
         public bool ReadOnly { get; private set; }
-        public bool IsHardCoded { get; private set; }
-        public bool IsViewColumn { get; private set; }
 
         /// <summary>The column's name in a result row: the alias, else the name without its table prefix.</summary>
         public string ColumnNameTrimmed

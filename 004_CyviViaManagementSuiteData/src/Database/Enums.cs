@@ -104,16 +104,6 @@ namespace CyviVia.ManagementSuite.Database
         {
             RollingLog.LogDebug("{0}: {1}", _name, message);
         }
-
-        public void Info(string message)
-        {
-            RollingLog.Log("{0}: {1}", _name, message);
-        }
-
-        public void Error(string message)
-        {
-            RollingLog.Log("{0}: Error: {1}", _name, message);
-        }
     }
 
     /// <summary>Strings of the data layer's resources by name; null when there is none.</summary>

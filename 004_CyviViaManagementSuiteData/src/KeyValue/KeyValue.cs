@@ -81,18 +81,6 @@ namespace CyviVia.ManagementSuite.KeyValue
                 SetIntValue2(db, app, key, value);
         }
 
-        public string GetStringValue(string connectionString, string app, string key)
-        {
-            using (IDatabase db = DBProvider.GetDatabaseInstance(connectionString))
-                return GetStringValue2(db, app, key);
-        }
-
-        public void SetStringValue(string connectionString, string app, string key, string value)
-        {
-            using (IDatabase db = DBProvider.GetDatabaseInstance(connectionString))
-                SetStringValue2(db, app, key, value);
-        }
-
         // IKeyValue: on the database this instance was made for.
         int IKeyValue.GetIntValue(string app, string key) { return GetIntValue2(_db, app, key); }
         string IKeyValue.GetStringValue(string app, string key) { return GetStringValue2(_db, app, key); }

@@ -169,13 +169,4 @@ namespace CyviVia.Provisioning.Data
 	{
 		NEW_OS = SectionType.PostOsInstall
 	}
-
-	/// <summary>The core the provisioning tables live on.</summary>
-	public static class DbConnection
-	{
-		public static string GetCoreName()
-		{
-			return OleDbHelper.Db.CoreName;
-		}
-	}
 }

@@ -13,11 +13,6 @@ namespace CyviVia.Tests.Part005
     [Collection("Part005")]
     public class HistoryTests
     {
-        static int Device()
-        {
-            return DBCache.db.ExecuteInsert("Computer", new[] { "DeviceName", "Type" }, "dev-" + Guid.NewGuid().ToString("N").Substring(0, 6), "Workstation");
-        }
-
         static int LdTask()
         {
             return DBCache.db.ExecuteInsert("LD_TASK", new[] { "TASK_NAME" }, "provision " + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -37,7 +32,7 @@ namespace CyviVia.Tests.Part005
             int templateId = NewTemplate("Run");
             NewAction(templateId, "first", Action_Types.Execute_file, "<parameters><application>a.exe</application></parameters>");
             NewAction(templateId, "second", Action_Types.Execute_file, "<parameters><application>b.exe</application></parameters>");
-            int device = Device(), ldTask = LdTask();
+            int device = ServiceTests.Device(), ldTask = LdTask();
 
             PHistoryTask task = PPreHistoric.Historicalize(templateId, ldTask, device);
             Assert.NotNull(task);
@@ -62,7 +57,7 @@ namespace CyviVia.Tests.Part005
             int templateId = NewTemplate("Retry");
             NewAction(templateId, "first", Action_Types.Execute_file, "<parameters><application>a.exe</application></parameters>");
             NewAction(templateId, "second", Action_Types.Execute_file, "<parameters><application>b.exe</application></parameters>");
-            int device = Device(), ldTask = LdTask();
+            int device = ServiceTests.Device(), ldTask = LdTask();
             DBCache.db.ExecuteInsert("PROV_RETRY_ACTION", new[] { "LD_TASK_IDN", "COMPUTER_IDN", "PROV_SECTION_DEF_IDN", "ACTION_ORDER", "CONDITIONAL_ACTION_ORDER", "ACTION_STATE_OVERRIDE" },
                 ldTask, device, PostOs, 0, -1, 10);
 
@@ -78,7 +73,7 @@ namespace CyviVia.Tests.Part005
             int templateId = NewTemplate("Inject");
             NewAction(templateId, "first", Action_Types.Execute_file, "<parameters><application>a.exe</application></parameters>");
             NewAction(templateId, "last", Action_Types.Execute_file, "<parameters><application>z.exe</application></parameters>");
-            PHistoryTask task = PPreHistoric.Historicalize(templateId, LdTask(), Device());
+            PHistoryTask task = PPreHistoric.Historicalize(templateId, LdTask(), ServiceTests.Device());
             PHistoryEntry first = Entries(templateId, task)[0];
 
             var injected = new PHistoryEntry();

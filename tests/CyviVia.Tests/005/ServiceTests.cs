@@ -15,7 +15,7 @@ namespace CyviVia.Tests.Part005
     [Collection("Part005")]
     public class ServiceTests
     {
-        static int Device(string name = null)
+        internal static int Device(string name = null)
         {
             return DBCache.db.ExecuteInsert("Computer", new[] { "DeviceName", "Type" }, name ?? "dev-" + Guid.NewGuid().ToString("N").Substring(0, 6), "Workstation");
         }

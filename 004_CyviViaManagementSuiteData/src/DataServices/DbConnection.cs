@@ -1,8 +1,8 @@
 using CyviVia.ManagementSuite.Database;
 
-namespace CyviVia.ManagementSuite.PatchBiz
+namespace CyviVia.DataServices
 {
-    /// <summary>Facts of the core's database connection (the provisioning part has its own of the same name).</summary>
+    /// <summary>Facts of the core's database connection.</summary>
     public static class DbConnection
     {
         /// <summary>The name of the core server the database belongs to.</summary>
