@@ -85,6 +85,16 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void PxeSettingsFallBackToTheirDefaultsUntilSet()
+        {
+            DBCache.db.ExecuteNonQueryP("DELETE FROM KeyValue WHERE AppName = ? AND KeyName IN (?, ?)", PXE.PROVISIONING_APP, PXE.PROVISIONING_PXE_TIMEOUT_KEY, PXE.PROVISIONING_PXE_MESSAGE_KEY);
+            Assert.Equal(4, PXE.PXETimeout);
+            Assert.Equal(L10n.GetString("PXE.DefaultMessage"), PXE.PXEMessage);
+            PXE.PXETimeout = 9;
+            Assert.Equal(9, PXE.PXETimeout);
+        }
+
+        [Fact]
         public void ImagingCommandLinesFollowTheTool()
         {
             Assert.Equal("/Apply-Image /ImageFile:\"d:\\img.wim\" /Index:1 /ApplyDir:C:\\", ImageTools.BuildImageDeployCmdLine(ImageTools.ImagingToolType.Dism, "d:\\img.wim"));
