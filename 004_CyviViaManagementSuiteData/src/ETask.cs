@@ -1256,11 +1256,6 @@ namespace CyviVia.ManagementSuite.Data
         private void LoadTaskContent(DBLoadSaveLevel whatToLoad)
         {
             Type packageType = GetPackageType();
-            // The package component ("package.data") is not installed here: no package content to load.
-            if (packageType == null)
-            {
-                return;
-            }
             Exportable prototype = Exportable.New(packageType);
             string sql = prototype.SelectPrefix + " WHERE e.Package_Idn in (Select ContentIdn from TaskContent where LD_Task_Idn = ? AND ContentType = ?)" + prototype.And_EnumerateFilter;
             List<Exportable> packages = Exportable.LoadFromDBWithSQL(packageType, whatToLoad, sql, new object[] { ID, "PreTaskPackage" });
