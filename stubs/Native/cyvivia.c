@@ -23,15 +23,8 @@
 #include <time.h>
 #include <zlib.h>
 
-static void unixpath(const char *in, char *out, size_t n)
-{
-    size_t i;
-    for (i = 0; in && in[i] && i + 1 < n; i++)
-        out[i] = in[i] == '\\' ? '/' : in[i];
-    out[i] = 0;
-    if (((out[0] >= 'A' && out[0] <= 'Z') || (out[0] >= 'a' && out[0] <= 'z')) && out[1] == ':')
-        memmove(out, out + 2, strlen(out + 2) + 1);
-}
+/* A Windows path as this machine names it (win32.c) */
+void unixpath(const char *in, char *out, size_t n);
 
 /* ---- ldzip.dll ---- */
 

@@ -16,7 +16,7 @@
 #include <unistd.h>
 #include <limits.h>
 
-static void unixpath(const char *in, char *out, size_t n)
+void unixpath(const char *in, char *out, size_t n)
 {
     size_t i;
     for (i = 0; in && in[i] && i + 1 < n; i++)
