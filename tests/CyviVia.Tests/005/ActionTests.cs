@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
+using System.Xml;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.Provisioning.Business;
 using Xunit;
@@ -52,15 +54,26 @@ namespace CyviVia.Tests.Part005
             string guid = string.Empty;
             int blob;
             Assert.True(POSInstallScript.Create(1, 2, Unique("answers"), "", "[Unattended]", out scriptId, out blob, ref guid, ref err), Msg(err));
-            string actionXml = "<action name=\"install\" version=\"4\"><description /><action-type>Scripted_install</action-type>" +
-                "<parameters><scriptid>" + scriptId + "</scriptid><kernel>vmlinuz</kernel></parameters></action>";
-            var converter = typeof(PAction).Assembly.GetType("CyviVia.Provisioning.Business.XMLFactory_ActionConverter")
-                .GetMethod("getInstance", new[] { typeof(string), typeof(PError).MakeByRefType() });
-            object[] args = { actionXml, null };
-            var conv = (IXML_ActionConverter)converter.Invoke(null, args);
-            Assert.True(conv.ConvertActionXml(ref actionXml, ref err), Msg(err));
-            Assert.Contains("<scriptid>" + guid + "</scriptid>", actionXml);
-            Assert.Contains("<scriptidKickstart>" + scriptId + "</scriptidKickstart>", actionXml);
+            // A template exported by an older core: its scripted install names the script by id (XML version 4).
+            int templateId = NewTemplate("Older");
+            NewAction(templateId, "install", Action_Types.Scripted_install, "<parameters><kernel>vmlinuz</kernel></parameters>", 3);
+            string xml;
+            var passwords = new Dictionary<string, string>();
+            Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
+            var doc = new XmlDocument();
+            doc.LoadXml(xml);
+            var action = (XmlElement)doc.SelectSingleNode("//action");
+            action.SetAttribute("version", "4");
+            action.SelectSingleNode("parameters").InnerXml = "<scriptid>" + scriptId + "</scriptid><kernel>vmlinuz</kernel>";
+            string name = new PTemplate(templateId).Name;
+            Assert.Equal(ImportRet.Succeeded, PTemplate.ImportXml(true, 1, doc.OuterXml.Replace(name, name + "-older"), passwords, ref err));
+
+            ArrayList all, actions;
+            Assert.True(PTemplate.GetAllTemplates(1, out all, ref err), Msg(err));
+            int copy = all.OfType<PTemplate>().Single(t => t.Name.StartsWith(name + "-older")).Id;
+            Assert.True(PTemplate.GetActions(copy, 3, out actions, ref err), Msg(err));
+            var imported = new PAction(actions.Cast<PTree>().Single().Id);
+            Assert.Equal(guid, imported.aScripted_install.pScriptLuid);
         }
 
         [Fact]
