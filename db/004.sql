@@ -809,3 +809,54 @@ CREATE TABLE IF NOT EXISTS LDAPMachineGroups (LDAPMachineGroups_Idn serial PRIMA
 CREATE TABLE IF NOT EXISTS LDAPUserGroups (LDAPUserGroups_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
 CREATE TABLE IF NOT EXISTS LDAPGroups (LDAPGroups_Idn serial PRIMARY KEY, Name citext);
 CREATE TABLE IF NOT EXISTS LDAPOUGroupLookup (LDAPOUGroupLookup_Idn serial PRIMARY KEY, Name citext, LDAPGroups_Idn int);
+
+-- Device columns the tasks, target resolution and agent versions read: how a device was found
+-- (ScanType, "Unmanaged Device" for one a task found), its directory location, agentless devices,
+-- each address's NetBIOS resolution, the agent's version and PXE state, the scanner's version, and
+-- the last inventory and vulnerability scans (device counts).
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS ScanType citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS ComputerLocation citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS LDAPLocation citext;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS Agentless int;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS HWLastScanDate timestamp;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS VALastScanDate timestamp;
+ALTER TABLE TCP ADD COLUMN IF NOT EXISTS NetBIOSRes citext;
+ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS AgentVersion citext;
+ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS PXEStatus citext;
+CREATE TABLE IF NOT EXISTS Scanner (Scanner_Idn serial PRIMARY KEY, Computer_Idn int);
+ALTER TABLE Scanner ADD COLUMN IF NOT EXISTS Version citext;
+-- The network adapters of a device (TaskApi.AddMachineEx, FindFirstBoundAdapterAddress).
+CREATE TABLE IF NOT EXISTS BoundAdapter (BoundAdapter_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL);
+ALTER TABLE BoundAdapter ADD COLUMN IF NOT EXISTS NetworkSoftware_Idn int, ADD COLUMN IF NOT EXISTS PhysAddress citext,
+  ADD COLUMN IF NOT EXISTS AdapterNo int, ADD COLUMN IF NOT EXISTS IPAddress citext, ADD COLUMN IF NOT EXISTS SubnetMask citext;
+-- The TaskApi's scripts (a private flag, scripts held in the database until written to disk),
+-- PXE holding queue, self-healing packages and their events, a task's policy rows (deleted with
+-- it) and the clients' time zones.
+ALTER TABLE Script ADD COLUMN IF NOT EXISTS Private int;
+CREATE TABLE IF NOT EXISTS Custom_Script (Custom_Script_Idn serial PRIMARY KEY, Script_FileName citext, Script_Contents text);
+CREATE TABLE IF NOT EXISTS PXEHoldingQueue (PXEHoldingQueue_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL);
+CREATE TABLE IF NOT EXISTS ESWD_Packages (ESWD_Packages_Idn serial PRIMARY KEY, Name citext, Source citext);
+CREATE TABLE IF NOT EXISTS ESWD_HEAL_EVENTS (
+  ESWD_HEAL_EVENTS_Idn serial PRIMARY KEY, Object_Idn int, ESWD_Package_Id int, Event_Code int, Event_Time timestamp,
+  Command_Line citext, System_Error int
+);
+CREATE TABLE IF NOT EXISTS TaskPolicy (TaskPolicy_Idn serial PRIMARY KEY, LD_TASK_IDN int NOT NULL);
+CREATE TABLE IF NOT EXISTS PWM_CLIENT_INFO (PWM_CLIENT_INFO_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Time_Zone citext, Daylight_Saving int);
+
+-- Query-language classes over those tables: a device's bound adapters, and the definitions its
+-- scans found (007's ComputerVulnerability; both classes name the same rows).
+INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
+  ('"Computer"."Network"."TCPIP"."Bound Adapter"', 'BoundAdapter', 'Computer_Idn'),
+  ('"Computer"."Security and Patch Definitions"', 'ComputerVulnerability', 'Computer_Idn'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'ComputerVulnerability', 'Computer_Idn');
+INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
+SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', 0, 0
+FROM MetaObjects o JOIN (VALUES
+  ('"Computer"."Network"."TCPIP"."Bound Adapter"', 'Physical Address', 'PhysAddress', 'VARCHAR'),
+  ('"Computer"."Security and Patch Definitions"', 'Vulnerability ID', 'Vul_ID', 'VARCHAR'),
+  ('"Computer"."Security and Patch Definitions"', 'Detected', 'Detected', 'INT'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'Patch Required', 'Patch', 'VARCHAR'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'Reason', 'Reason', 'VARCHAR'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'Expected', 'Expected', 'VARCHAR'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'Found', 'Found', 'VARCHAR')
+) AS a(Bnf, Name, ColumnName, DataType) ON a.Bnf = o.Bnf;

@@ -121,7 +121,7 @@ namespace CyviVia.ManagementSuite.Data
 		/// </summary>
 		Synced = -1,
 		Unknown = -2,
-		Local = -3
+		Local = 0
 	};
 
 	[ComVisible(true)]

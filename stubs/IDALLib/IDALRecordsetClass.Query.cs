@@ -197,7 +197,7 @@ namespace IDALLib
             return string.IsNullOrEmpty(lang) || string.Compare(lang, DefaultLanguage, true) == 0 || string.Compare(lang, "ENU", true) == 0;
         }
 
-        enum TokenKind { Path, Text, Word, Symbol }
+        enum TokenKind { Path, Text, Word, Symbol, Sql }
 
         struct Token
         {
@@ -240,6 +240,20 @@ namespace IDALLib
                     i = e + 1;
                     continue;
                 }
+                if (c == '(' && SubselectAt(text, i))
+                {
+                    // A SQL subselect in the filter, e.g. "Computer"."ID" IN (select ...), stays SQL.
+                    int s = i, depth = 0;
+                    for (char q = '\0'; i < text.Length && (depth > 0 || i == s); i++)
+                    {
+                        if (q != '\0') { if (text[i] == q) q = '\0'; }
+                        else if (text[i] == '\'' || text[i] == '"') q = text[i];
+                        else if (text[i] == '(') depth++;
+                        else if (text[i] == ')') depth--;
+                    }
+                    tokens.Add(new Token { Kind = TokenKind.Sql, Text = text.Substring(s, i - s) });
+                    continue;
+                }
                 if ("(),".IndexOf(c) >= 0) { tokens.Add(new Token { Kind = TokenKind.Symbol, Text = c.ToString() }); i++; continue; }
                 if ("=<>!".IndexOf(c) >= 0)
                 {
@@ -254,6 +268,12 @@ namespace IDALLib
                 tokens.Add(new Token { Kind = TokenKind.Word, Text = text.Substring(st, i - st) });
             }
             return tokens;
+        }
+
+        static bool SubselectAt(string text, int i)
+        {
+            string rest = text.Substring(i + 1).TrimStart();
+            return rest.StartsWith("select", StringComparison.OrdinalIgnoreCase) && (rest.Length == 6 || !char.IsLetterOrDigit(rest[6]));
         }
 
         static readonly HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -274,7 +294,7 @@ namespace IDALLib
             {
                 _m = m;
                 From.Add("Computer A0");
-                _aliases["\"Computer\""] = "A0";
+                _aliases["Computer|Computer_Idn"] = "A0";
             }
 
             /// <summary>The SQL column of an attribute path, joining its table; null when the path names no attribute.</summary>
@@ -283,7 +303,8 @@ namespace IDALLib
                 MetaAttribute a;
                 if (!_m.Attributes.TryGetValue(Normalize(bnf), out a))
                     return null;
-                string key = a.UserDefined ? a.Class.Path + "#" + a.ID : a.Class.Path;
+                // Classes kept in one table (joined on one column) read the same rows: one alias.
+                string key = a.UserDefined ? a.Class.Path + "#" + a.ID : a.Class.Table + "|" + a.Class.JoinColumn;
                 string alias;
                 if (!_aliases.TryGetValue(key, out alias))
                 {
@@ -387,7 +408,7 @@ namespace IDALLib
                     continue;
                 string col = joins.Column(bnf);
                 if (col != null)
-                    order.Add(col);
+                    order.Add(col + Direction(bnf));
             }
             string scopes = UserScopeIDsOn(connectionString);
             var sql = new StringBuilder("SELECT ");
@@ -403,6 +424,13 @@ namespace IDALLib
                 sql.Append(" ORDER BY ").Append(string.Join(", ", order));
             sortIndex = order.Count;
             return sql.ToString();
+        }
+
+        /// <summary>The direction that follows a sort column's path ("Computer"."Display Name" DESC), as SQL.</summary>
+        static string Direction(string bnf)
+        {
+            string tail = bnf.Substring(bnf.LastIndexOf('"') + 1).Trim();
+            return string.Compare(tail, "DESC", true) == 0 || string.Compare(tail, "ASC", true) == 0 ? " " + tail.ToUpperInvariant() : "";
         }
 
         /// <summary>The display masks of the columns, as a [1, n] array.</summary>
@@ -425,7 +453,7 @@ namespace IDALLib
 
         public string TranslateBNF(string connectionString, string bnf, string srcLang, string destLang)
         {
-            return TranslatePath(Meta(connectionString), bnf, srcLang, destLang);
+            return TranslatePath(Meta(connectionString), bnf, srcLang, destLang) + Direction(bnf ?? "");
         }
 
         /// <summary>A column's display name in the other language.</summary>
@@ -558,10 +586,14 @@ namespace IDALLib
             return m.Attributes.Values.Where(a => string.Compare(a.Class.Path, path, true) == 0).Select(a => a.Name).ToArray();
         }
 
-        /// <summary>The tables that hold device data.</summary>
+        /// <summary>The tables that hold device data, as a [1, n] array.</summary>
         public Array GetTableArray(string connectionString)
         {
-            return Meta(connectionString).Classes.Values.Select(c => c.Table).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] tables = Meta(connectionString).Classes.Values.Select(c => c.Table).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            var a = new object[1, tables.Length];
+            for (int i = 0; i < tables.Length; i++)
+                a[0, i] = tables[i];
+            return a;
         }
 
         static Array AttributeArray(IEnumerable<MetaAttribute> attributes)

@@ -180,12 +180,55 @@ namespace Stubs.SqlServer
             s = NVarChar.Replace(s, m => m.Value.ToUpperInvariant().StartsWith("DATETIME") ? "timestamp"
                 : m.Value.ToUpperInvariant().Contains("MAX") ? "text" : m.Value.Substring(1));
             s = Dbo.Replace(s, "");
+            s = UnionOrderBy(HexLiteral.Replace(s, HexNumber));
             s = DatePartName.Replace(s, "$1('$2',");
             s = Converts(s);
             s = Output(s);
             s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, quoted));
             s = RewriteStatements(s);
             return Regex.Replace(s, "\u0001(\\d+)\u0002", m => quoted[int.Parse(m.Groups[1].Value)]);
+        }
+
+        // A hex literal (TemplateType & 0x0000FFFF) is binary that SQL Server turns into the
+        // number of its bytes where it meets a number: an int for up to 4 bytes, a bigint for 8.
+        static readonly Regex HexLiteral = new Regex(@"(?<![\w@\u0002])0x([0-9A-Fa-f]{1,16})\b");
+
+        static string HexNumber(Match m)
+        {
+            string hex = m.Groups[1].Value;
+            long n = hex.Length <= 8 ? unchecked((int)Convert.ToUInt32(hex, 16)) : unchecked((long)Convert.ToUInt64(hex, 16));
+            return n < 0 ? "(" + n + ")" : n.ToString();
+        }
+
+        // SQL Server orders a UNION by the names of its first SELECT (ORDER BY vt.Name); PostgreSQL
+        // takes only the result's column names there, so the table's name or alias is dropped.
+        static readonly Regex Qualifier = new Regex(@"\b[A-Za-z_]\w*\.(?=[A-Za-z_\u0001])");
+
+        static string UnionOrderBy(string s)
+        {
+            var unions = new HashSet<int>();
+            int depth = 0;
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                bool wordStart = i == 0 || !(char.IsLetterOrDigit(s[i - 1]) || s[i - 1] == '_');
+                if (c == '(') depth++;
+                else if (c == ')') unions.Remove(depth--);
+                else if (c == ';') unions.Clear();
+                else if (wordStart && (IsWord(s, i, "UNION") || IsWord(s, i, "EXCEPT") || IsWord(s, i, "INTERSECT")))
+                    unions.Add(depth);
+                else if (wordStart && IsWord(s, i, "ORDER") && unions.Contains(depth))
+                {
+                    int e = i, d = 0;
+                    for (; e < s.Length && s[e] != ';' && d >= 0; e++)
+                        d += s[e] == '(' ? 1 : s[e] == ')' ? -1 : 0;
+                    if (d < 0) e--;
+                    string orderBy = Qualifier.Replace(s.Substring(i, e - i), "");
+                    s = s.Substring(0, i) + orderBy + s.Substring(e);
+                    i += orderBy.Length - 1;
+                }
+            }
+            return s;
         }
 
         // Walks the text by parenthesis depth: moves TOP n of each SELECT to a LIMIT at the end of

@@ -32,6 +32,11 @@ DO $$ BEGIN
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 CREATE OR REPLACE FUNCTION sqlserver_date_minus_days(timestamp, integer) RETURNS timestamp AS $$ SELECT $1 - make_interval(days => $2) $$ LANGUAGE sql IMMUTABLE;
 CREATE OR REPLACE FUNCTION sqlserver_date_plus_days(timestamp, integer) RETURNS timestamp AS $$ SELECT $1 + make_interval(days => $2) $$ LANGUAGE sql IMMUTABLE;
+-- A date minus a fraction of days (GetDate() - 30.5).
+CREATE OR REPLACE FUNCTION sqlserver_date_minus_fraction(timestamp, double precision) RETURNS timestamp AS $$ SELECT $1 - make_interval(secs => $2 * 86400) $$ LANGUAGE sql IMMUTABLE;
+DO $$ BEGIN
+  CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = double precision, FUNCTION = sqlserver_date_minus_fraction);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 DO $$ BEGIN
   CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_minus_days);
   CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_plus_days);

@@ -19,13 +19,15 @@ namespace CyviVia.Tests.Part004
         {
             string name = "QRYPC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             int computer = TaskTests.NewComputer(name);
-            TaskTests.NewComputer(name + "-other");
-            var query = new EQuery(0) { Name = "by-name-" + name, OwnerID = 1, Filter = "\"Computer\".\"Display Name\" = \"" + name + "\" AND \"Computer\".\"OS\".\"Name\" = \"Linux\"" };
+            int other = TaskTests.NewComputer(name + "-other");
+            TaskTests.NewComputer("not-" + name);
+            var query = new EQuery(0) { Name = "by-name-" + name, OwnerID = 1, Filter = "\"Computer\".\"Display Name\" LIKE \"" + name + "%\" AND \"Computer\".\"OS\".\"Name\" = \"Linux\"" };
             query.QueryFields = new List<QueryField> { new QueryField("IP", "\"Computer\".\"Network\".\"TCPIP\".\"Address\"", null) };
+            query.QuerySorts = new List<QuerySort> { new QuerySort("\"Computer\".\"Display Name\" DESC") };
             query.SaveToDB();
 
             DataTable found = DBCache.db.ExecuteDataTable(EQuery.Find(query.ID).GetSQL());
-            Assert.Equal(computer, Convert.ToInt32(found.Rows.Cast<DataRow>().Single()["Computer_Idn"]));
+            Assert.Equal(new[] { other, computer }, found.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["Computer_Idn"])).ToArray());
             Assert.Equal("010.000.000.007", found.Rows[0]["Address"]);
         }
     }
@@ -109,6 +111,29 @@ namespace CyviVia.Tests.Part004
             Assert.Equal(now.AddDays(-7.4), DeviceCounts.GetSnapshot(scope, 7).LogDate, TimeSpan.FromSeconds(1));
             Assert.Null(DeviceCounts.GetSnapshot(scope + 1, 7));
         }
+
+        [Fact]
+        public void SnapshotRecordsTheCountsOfEachScopeAndTheTrendReadsThemBack()
+        {
+            string name = "CNTPC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int scanned = TaskTests.NewComputer(name + "-1"), stale = TaskTests.NewComputer(name + "-2");
+            TaskTests.NewComputer(name + "-3");
+            DBCache.db.ExecuteNonQueryP("UPDATE Computer SET HWLastScanDate = ?, VALastScanDate = ? WHERE Computer_Idn = ?", DateTime.Now.AddHours(-1), DateTime.Now.AddHours(-2), scanned);
+            DBCache.db.ExecuteNonQueryP("UPDATE Computer SET HWLastScanDate = ? WHERE Computer_Idn = ?", DateTime.Now.AddDays(-400), stale);
+            var scope = new DBScope { Name = "counted " + name, ScopeType = 2, BNF = "\"Computer\".\"Display Name\" LIKE \"" + name + "%\"" };
+            DB.Save(scope);
+            Assert.True(scope.Resolve());
+
+            DeviceCounts now = DeviceCounts.QueryLatest(scope.ID, 30);
+            Assert.Equal(new[] { 3, 2, 1, 1, 1 }, new[] { now.Total, now.TotalInv, now.TotalInvUpToDate, now.TotalVulscan, now.TotalVulscanUpToDate });
+            Assert.True(DeviceCounts.QueryLatest(0, 30).Total >= 3);
+            // The scope has no snapshot of today yet: the trend takes one.
+            DataRow trend = DeviceCounts.GetTrendInfoAsTable(scope.ID, 30).Rows.Cast<DataRow>().Single();
+            Assert.Equal(3, Convert.ToInt32(trend[DataStrings.ColumnHeader_TotalDevices]));
+            Assert.Equal(2, Convert.ToInt32(trend[DataStrings.ColumnHeader_TotalInv]));
+            Assert.Equal(1, Convert.ToInt32(trend[DataStrings.ColumnHeader_TotalVulscanUpToDate]));
+            Assert.NotNull(DeviceCounts.GetLatestSnapshot());
+        }
     }
 
     public class PackageTests
@@ -138,6 +163,9 @@ namespace CyviVia.Tests.Part004
                 CoreSyncType type = CoreSyncType.FindType(query.AssemblyName, query.ClassName);
                 CoreSyncRequest request = CoreSyncRequest.Find(type.ID, target, query.Guid);
                 Assert.Equal(CoreSyncActionEnum.Save, request.RequestedAction);
+                var local = new EQuery(0) { Name = "local-" + Guid.NewGuid().ToString("N"), Filter = query.Filter, OwnerID = 1, SyncEnabled = SyncEnabledEnum.No };
+                local.SaveToDB();
+                Assert.Null(CoreSyncRequest.Find(type.ID, target, local.Guid));
 
                 Assert.True(CoreSyncHistory.Add(request, CoreSyncStatusEnum.Succeeded));
                 request.Delete();

@@ -57,6 +57,9 @@ namespace CyviVia.Tests.Part004
             var summary = new ComputerToPropetyDictionary().GetComputerSummaryAttributesAsPropertyDictionary(computer);
             Assert.Equal(name, summary["Display Name"]);
             Assert.Equal("Linux", ((PropertyDictionary)summary["OS"])["Name"]);
+            var hardware = new ComputerToPropetyDictionary().GetComputerHardwareAttributesAsPropertyDictionary(computer);
+            Assert.Equal(name, hardware["Device Name"]);
+            Assert.Equal("6.1", ((PropertyDictionary)hardware["OS"])["Version"]);
 
             AgentStateSingleton.Instance.Refresh();
             Assert.True(AgentStateSingleton.Instance.IsOnline(computer));
@@ -126,9 +129,52 @@ namespace CyviVia.Tests.Part004
 
             DataTable first = DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, "ItemName ASC");
             Assert.Equal(1, count(first));
-            DBCache.db.ExecuteInsert("ServerRoles", new[] { "Computer_Idn", "Name", "Type" }, TaskTests.NewComputer("ROLEPC2-" + computer), role, "Role");
+            int second = TaskTests.NewComputer("ROLEPC2-" + computer);
+            DBCache.db.ExecuteInsert("ServerRoles", new[] { "Computer_Idn", "Name", "Type" }, second, role, "Role");
             Assert.Equal(1, count(DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, "ItemName DESC")));
             Assert.Equal(2, count(DataTableCache.GetResults(ServersRolesFeatures.GetServerRoles, null, null, 10, true)));
+
+            // The chart's drill-down: a query listing the devices with the role.
+            EQuery devices = ServersRolesFeatures.CreateDALQueryForServerRoleorFeatures("Roles", role, 0, "Server roles");
+            Assert.Equal(new[] { computer, second }, DBCache.db.ExecuteDataTable(devices.GetSQL()).Rows.Cast<DataRow>()
+                .Select(r => Convert.ToInt32(r["Computer_Idn"])).OrderBy(i => i).ToArray());
+        }
+    }
+
+    public class ClientVersionTests
+    {
+        [Fact]
+        public void DevicesOnAnOlderAgentAreCountedByVersionLeavingAgentlessOnesOut()
+        {
+            string version = "EPM 9." + new Random().Next(100000, 999999);
+            foreach (int agentless in new[] { 0, 0, 1 })
+            {
+                int computer = TaskTests.NewComputer("AGENTPC");
+                DBCache.db.ExecuteNonQueryP("UPDATE Computer SET Agentless = ? WHERE Computer_Idn = ?", agentless, computer);
+                DBCache.db.ExecuteInsert("CyviVia", new[] { "Computer_Idn", "AgentVersion" }, computer, version);
+                DBCache.db.ExecuteInsert("Scanner", new[] { "Computer_Idn", "Version" }, computer, "9.0");
+            }
+            DataRow older = ClientVersions.GetPreviousAgentVersions().Rows.Cast<DataRow>().Single(r => (string)r["version"] == version);
+            Assert.Equal(2, Convert.ToInt32(older["cnt"]));
+            DataRow devices = ClientVersions.GetNumPreviousAgentVersionDevices().Rows[0];
+            Assert.True(Convert.ToInt32(devices["cnt"]) >= 2);
+            Assert.Equal(Math.Ceiling(Convert.ToDouble(devices["cnt"]) * 100 / Convert.ToDouble(devices["total"])), Convert.ToDouble(devices["percentage"]));
+        }
+    }
+
+    public class VulTagTests
+    {
+        [Fact]
+        public void TagsAreListedByNameWithTheDefinitionsTheyAreLinkedTo()
+        {
+            string name = "tag-" + Guid.NewGuid().ToString("N") + "-";
+            int unused = DBCache.db.ExecuteInsert("VulTag", new[] { "Name" }, name + "c");
+            int twice = DBCache.db.ExecuteInsert("VulTag", new[] { "Name" }, name + "a");
+            int once = DBCache.db.ExecuteInsert("VulTag", new[] { "Name" }, name + "b");
+            foreach (int[] link in new[] { new[] { 7, twice }, new[] { 8, twice }, new[] { 8, once } })
+                DBCache.db.ExecuteInsert("VulToTag", new[] { "Vulnerability_Idn", "VulTag_Idn" }, link[0], link[1]);
+            Assert.Equal(new[] { name + "a:2", name + "b:1", name + "c:0" },
+                VulTag.GetAllTagsWithLinkedCount().Where(t => t.Name.StartsWith(name)).Select(t => t.Name + ":" + t.LinkedCount).ToArray());
         }
     }
 

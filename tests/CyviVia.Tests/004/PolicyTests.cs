@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
 using Xunit;
@@ -22,6 +23,26 @@ namespace CyviVia.Tests.Part004
             task.SaveToDB();
             loaded.CreateTaskTarget(task.ID);
             Assert.Equal(MACSTATUS.WAITING, task.GetTaskMachineStatus(computer));
+        }
+
+        [Fact]
+        public void NewDefaultTemplateOfATypeTakesOverFromTheOldOne()
+        {
+            Func<string, ETaskTemplate> newDefault = name =>
+            {
+                var template = new ETaskTemplate { Name = name + "-" + Guid.NewGuid().ToString("N"), OwnerID = 1 };
+                template.SetTemplateType(ETaskTemplate.TaskTemplateType.WORKSPACE_TEMPLATE);
+                template.SetTemplateAsDefault(true);
+                template.SaveToDB();
+                return template;
+            };
+            ETaskTemplate old = newDefault("workspace");
+            Assert.Equal(old.ID, ETaskTemplate.GetDefaultTemplateByType(ETaskTemplate.TaskTemplateType.WORKSPACE_TEMPLATE).ID);
+            ETaskTemplate current = newDefault("workspace 2");
+            Assert.Equal(current.ID, ETaskTemplate.GetDefaultTemplateByType(ETaskTemplate.TaskTemplateType.WORKSPACE_TEMPLATE).ID);
+            ETaskTemplate cleared = ETaskTemplate.GetTemplatesByType(ETaskTemplate.TaskTemplateType.WORKSPACE_TEMPLATE).Single(t => t.ID == old.ID);
+            Assert.False(cleared.IsDefaultTemplate);
+            Assert.True(cleared.IsTemplateTypeOf(ETaskTemplate.TaskTemplateType.WORKSPACE_TEMPLATE));
         }
     }
 

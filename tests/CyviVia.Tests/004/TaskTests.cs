@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
 using Xunit;
@@ -39,6 +40,29 @@ namespace CyviVia.Tests.Part004
             Assert.Equal(STATUS.HOLD, copy.GetTaskStatus());
             Assert.Equal(1, TaskMachine.GetTargetedMachinesCount(DBCache.db, copy.ID));
             Assert.Equal("never", ETask.Find(copy.ID).GetOverride("RebootAction", null));
+        }
+
+        [Fact]
+        public void TaskIsDeletedWithItsRowsAndTheUnmanagedDevicesOnlyItFound()
+        {
+            string name = "UDDPC-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            int found = NewComputer(name), shared = NewComputer(name + "-shared"), managed = NewComputer(name + "-managed");
+            DBCache.db.ExecuteNonQueryP("UPDATE Computer SET ScanType = ? WHERE Computer_Idn IN (?, ?)", "Unmanaged Device", found, shared);
+            var task = new ETask { Name = "discover-" + name, OwnerID = 1 };
+            task.SaveToDB();
+            var other = new ETask { Name = "other-" + name, OwnerID = 1 };
+            other.SaveToDB();
+            TaskMachine.AddComputersToTask(DBCache.db, task.ID, new[] { found, shared, managed });
+            TaskMachine.AddComputerToTask(DBCache.db, other.ID, shared);
+            TaskBnfMacros.SetBnfMacros(DBCache.db, task.ID, "%OS%=Linux");
+
+            task.DeleteFromDB();
+            CyviViaDatabase db = DBCache.db;
+            Assert.Equal(0, db.ExecuteScalarP("SELECT count(*) FROM LD_TASK WHERE LD_TASK_IDN = ?", task.ID));
+            Assert.Equal(0, db.ExecuteScalarP("SELECT count(*) FROM LD_TASK_MACHINE WHERE LD_TASK_IDN = ?", task.ID));
+            Assert.Equal(0, db.ExecuteScalarP("SELECT count(*) FROM TaskBnfMacros WHERE LD_TASK_IDN = ?", task.ID));
+            Assert.Equal(new[] { shared, managed }, db.ExecuteDataTableP("SELECT Computer_Idn FROM Computer WHERE Computer_Idn IN (?, ?, ?) ORDER BY Computer_Idn", found, shared, managed)
+                .Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray());
         }
     }
 }
