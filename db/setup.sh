@@ -23,6 +23,8 @@ for f in "$ROOT"/db/core.sql "$ROOT"/db/0*.sql; do
 done
 
 mkdir -p "$CYVIVIA_RUN/ldmain" "$MONO_REGISTRY_PATH"
+# The install's folder of per-device PXE config files (provisioning's ldlogon\Provisioning\config).
+mkdir -p "$CYVIVIA_RUN/ldmain/ldlogon/Provisioning/config"
 # The patch share (PatchSources' PatchDir, by default \\<core>\LDLogon\patch) in the install folder here;
 # PatchBiz reads this file once and keeps it in its settings.
 echo "<PatchSources><PatchDir>$CYVIVIA_RUN/ldmain/ldlogon/patch</PatchDir></PatchSources>" > "$CYVIVIA_RUN/ldmain/patchsources.xml"

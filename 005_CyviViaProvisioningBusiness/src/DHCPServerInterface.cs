@@ -283,6 +283,11 @@ namespace CyviVia.Provisioning.Business
 			{
 				coreServerName = CoreName;
 			}
+			// This core's own ldmain share is its install folder.
+			if(string.Equals(coreServerName.Split('.')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+			{
+				return Path.Combine(InstallInfo.InstallPath, @"Provisioning\TargetLists\");
+			}
 
 			return String.Format
 				(

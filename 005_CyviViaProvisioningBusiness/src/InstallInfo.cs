@@ -96,7 +96,8 @@ namespace CyviVia.Provisioning.Business
             {
                 i++;
             }
-            return codebase.Substring( i );
+            // A Unix path keeps its leading separator (file:///usr/x gives /usr/x, file:///C:/x C:\x).
+            return codebase.Substring( Path.DirectorySeparatorChar == '/' ? i - 1 : i );
         }
 
         public static string GetCurrentAssemblyPath()

@@ -223,6 +223,7 @@ namespace CyviVia.Provisioning.Business
 		public PAction_Inject_driver(IParameters action)
 		{
 			this.action = action;
+			this._action = action;
 		}
 	}
 }

@@ -110,6 +110,7 @@ namespace CyviVia.Provisioning.Business
         public PAction_Replace_text(IParameters action)
         {
             this.action = action;
+            this._action = action;
         }
     }
 }

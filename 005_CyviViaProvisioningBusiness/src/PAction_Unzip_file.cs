@@ -149,6 +149,7 @@ namespace CyviVia.Provisioning.Business
         public PAction_Unzip_file(IParameters action)
         {
             this.action = action;
+            this._action = action;
         }
 
     }

@@ -447,9 +447,9 @@ namespace CyviVia.Provisioning.Business
 			try {
 				// With no action, for example an Else node, 0 is stored as the action id.
 				if (Action != null)
-					this._ConditionIdn = CyviVia.Provisioning.Data.Condition.Write(this._ConditionIdn, this.Description, Action.ActionIdn, Convert.ToInt32(this.ConditionType ));
+					this._ConditionIdn = CyviVia.Provisioning.Data.Condition.Write(this._ConditionIdn, this.Description, Action.ActionIdn, Convert.ToInt32(this.ConditionType ), this.Not);
 				else
-					this._ConditionIdn = CyviVia.Provisioning.Data.Condition.Write(this._ConditionIdn, this.Description, 0, Convert.ToInt32(this.ConditionType ));
+					this._ConditionIdn = CyviVia.Provisioning.Data.Condition.Write(this._ConditionIdn, this.Description, 0, Convert.ToInt32(this.ConditionType ), this.Not);
 			}
 			catch(Exception ex) {
 				err = new PError("L10n.Provisioning.Error.DatabaseError", null, PBL.DEBUGLOC + ex.Message, err);

@@ -244,6 +244,9 @@ namespace CyviVia.Provisioning.Business
 				case "Change_Agent_Settings":
 				case "Bootix_Execute_Script":
 				case "Customize_Mapped_Software":
+				case "Unzip_file":
+				case "Replace_text":
+				case "Inject_driver":
                     return new XMLFactory2_ActionConverter_NoConversion();
 
 				case "Scripted_install":

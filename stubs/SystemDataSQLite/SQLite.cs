@@ -3,7 +3,8 @@
 // package with SQLitePCLRaw's bundle_sqlite3, which uses the system's SQLite library (Debian's
 // libsqlite3-0, on x86 and Arm alike). Like System.Data.SQLite: the connection string may carry
 // Version=3 and a Data Source with one extra leading backslash; a command joins the
-// connection's open transaction by itself; parameters may be named without their prefix.
+// connection's open transaction by itself; parameters may be named without their prefix; a value
+// comes as its column's declared type makes it (INT an Int32, INTEGER an Int64, ...).
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -162,7 +163,8 @@ namespace System.Data.SQLite
         public object ExecuteScalar()
         {
             using (SqliteCommand cmd = Make())
-                return cmd.ExecuteScalar();
+            using (SqliteDataReader r = cmd.ExecuteReader())
+                return r.Read() && r.FieldCount > 0 ? SQLiteDataReader.Typed(r, 0) : null;
         }
 
         public SQLiteDataReader ExecuteReader()
@@ -190,8 +192,28 @@ namespace System.Data.SQLite
         public int GetInt32(int i) { return _r.GetInt32(i); }
         public string GetString(int i) { return _r.GetString(i); }
         public bool IsDBNull(int i) { return _r.IsDBNull(i); }
-        public object this[string name] { get { return _r[name]; } }
-        public object this[int i] { get { return _r[i]; } }
+        public object this[string name] { get { return Typed(_r, _r.GetOrdinal(name)); } }
+        public object this[int i] { get { return Typed(_r, i); } }
+
+        /// <summary>
+        /// An integer value as System.Data.SQLite types it by the column's declared type (its name
+        /// before any "(size)"): INT and INT32 give Int32, SMALLINT Int16, TINYINT Byte, BIT and
+        /// BOOLEAN Boolean, INTEGER and any other Int64.
+        /// </summary>
+        internal static object Typed(SqliteDataReader r, int i)
+        {
+            object value = r.GetValue(i);
+            if (!(value is long))
+                return value;
+            switch (r.GetDataTypeName(i).Split('(')[0].Trim().ToUpperInvariant())
+            {
+                case "INT": case "INT32": return Convert.ToInt32(value);
+                case "SMALLINT": return Convert.ToInt16(value);
+                case "TINYINT": return Convert.ToByte(value);
+                case "BIT": case "BOOLEAN": return (long)value != 0;
+                default: return value;
+            }
+        }
 
         public void Close()
         {

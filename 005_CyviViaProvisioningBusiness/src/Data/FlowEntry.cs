@@ -151,10 +151,10 @@ namespace CyviVia.Provisioning.Data
 		}
 
 		/// <summary>Writes the condition (a new one when conditionIdn is 0); its Idn.</summary>
-		public static int Write(int conditionIdn, string description, int actionIdn, int conditionType)
+		public static int Write(int conditionIdn, string description, int actionIdn, int conditionType, bool not)
 		{
-			string[] columns = { "DESCRIPTION", "PROV_ACTION_DEF_IDN", "CONDITION_TYPE" };
-			object[] values = { description, actionIdn, conditionType };
+			string[] columns = { "DESCRIPTION", "PROV_ACTION_DEF_IDN", "CONDITION_TYPE", "NOT_FLAG" };
+			object[] values = { description, actionIdn, conditionType, not ? 1 : 0 };
 			if (conditionIdn > 0 && OleDbHelper.Update("PROV_CONDITION_DEF", "PROV_CONDITION_DEF_IDN", conditionIdn, columns, values) > 0)
 				return conditionIdn;
 			return OleDbHelper.Insert("PROV_CONDITION_DEF", columns, values);

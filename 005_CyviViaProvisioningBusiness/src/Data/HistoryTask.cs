@@ -22,8 +22,9 @@ namespace CyviVia.Provisioning.Data
 	{
 		Unknown = 0,
 		None = 1,
-		Password = 2,
-		Sensitive = 3
+		Sensitive = 3,
+		/// <summary>A sensitive value is a password, kept encrypted (PScriptPublish decrypts it).</summary>
+		Password = Sensitive
 	}
 
 	/// <summary>Well-known console users of the variable lookups.</summary>

@@ -37,7 +37,8 @@ namespace CyviVia.ManagementSuite.Database
 				string path = Path.DirectorySeparatorChar == '/' ? location.Replace('\\', '/') : location;
 				if (!Directory.Exists(path))
 					return;
-				Directories.AddRange(Directory.GetDirectories(path, pattern).Select(Path.GetFileName));
+				// The pattern picks files; every folder is listed, as a web folder's listing gives them.
+				Directories.AddRange(Directory.GetDirectories(path).Select(Path.GetFileName));
 				Files.AddRange(Directory.GetFiles(path, pattern).Select(Path.GetFileName));
 			}
 		}

@@ -251,9 +251,9 @@ namespace CyviVia.Provisioning.Business.HII
                         cmd.Parameters.AddWithValue("@MajorVersion", os.MajorVersion);
                         cmd.Parameters.AddWithValue("@MinorVersion", minorversion);
                         cmd.Parameters.AddWithValue("@ProductType", os.IsServer ? 1 : 0);
-                        // ExecuteScalar returns null when nothing matches. That becomes -1. A
-                        // value that is not an int would throw on the cast.
-                        int? ret = (int?)cmd.ExecuteScalar();
+                        // ExecuteScalar returns null when nothing matches. That becomes -1.
+                        // MakeModel_Idn is an INTEGER column, which comes back as a long.
+                        int? ret = (int?)(long?)cmd.ExecuteScalar();
                         _bothMakeModelIdn =  ret.HasValue ? ret.Value : -1;
 
                         // The same command and parameters are reused. Only the architecture filter
@@ -261,7 +261,7 @@ namespace CyviVia.Provisioning.Business.HII
                         cmd.CommandText = "Select MakeModel_Idn from MakeModel where MakeName = @MakeName AND ModelName = @ModelName AND OS_Idn in (select OS_Idn from OS where MajorVersion = @MajorVersion and MinorVersion = @MinorVersion and ClientOrServer = @ProductType) AND Arch_idn in (Select Arch_IDN from Architecture where architecture = @Architecture)";
                         cmd.Parameters.AddWithValue("@Architecture", os.Architecture.ToString());
 
-                        ret = (int?)cmd.ExecuteScalar();
+                        ret = (int?)(long?)cmd.ExecuteScalar();
                         _makeModelIdn = ret.HasValue ? ret.Value : -1;
                     }
                 }

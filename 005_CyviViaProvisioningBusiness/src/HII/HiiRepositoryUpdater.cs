@@ -486,13 +486,9 @@ namespace CyviVia.Provisioning.Business.HII
                                                     dbCmd7.Parameters.Add(path);
                                                     dbCmd7.Parameters.Add(fileDate);
 
-                                                    // dbCmd starts out as the InfFiles insert. Its
-                                                    // CommandText is overwritten inside the OS loop, but
-                                                    // the insert runs before that loop for each file.
-                                                    // Each following file whose insert runs gets this
-                                                    // text back from dbCmd7's zero-row result only while
-                                                    // dbCmd still holds it, so the order of these steps
-                                                    // matters.
+                                                    // dbCmd is the InfFiles insert for every new file;
+                                                    // the architecture and OS lookups inside the OS loop
+                                                    // run on dbCmd2.
                                                     dbCmd.CommandText = @"insert into InfFiles (FilePath, FileName, Version, Date, updated) values (:path, :name, :version, :date, 2)";
                                                     dbCmd.Parameters.Add(name);
                                                     dbCmd.Parameters.Add(path);
@@ -604,8 +600,8 @@ namespace CyviVia.Provisioning.Business.HII
                                                             foreach (HiiOperatingSystem hiiOS in file.OperatingSystems)
                                                             {
                                                                 //fetch the arch idn for the architecture
-                                                                dbCmd.CommandText = string.Format(@"select Arch_idn from Architecture where Architecture='{0}'", Enum.GetName(typeof(HiiOperatingSystem.HiiArchitecture), hiiOS.Architecture));
-                                                                using (SQLiteDataReader dr2 = dbCmd.ExecuteReader())
+                                                                dbCmd2.CommandText = string.Format(@"select Arch_idn from Architecture where Architecture='{0}'", Enum.GetName(typeof(HiiOperatingSystem.HiiArchitecture), hiiOS.Architecture));
+                                                                using (SQLiteDataReader dr2 = dbCmd2.ExecuteReader())
                                                                 {
                                                                     if (dr2.Read() == false)
                                                                     {
@@ -621,8 +617,8 @@ namespace CyviVia.Provisioning.Business.HII
                                                                     device.Value = deviceId.id;
 
                                                                     //fetch the os idn for the device
-                                                                    dbCmd.CommandText = string.Format(@"select OS_idn from OS where OSFriendlyName='{0}'", hiiOS.FriendlyName);
-                                                                    using (SQLiteDataReader dr2 = dbCmd.ExecuteReader())
+                                                                    dbCmd2.CommandText = string.Format(@"select OS_idn from OS where OSFriendlyName='{0}'", hiiOS.FriendlyName);
+                                                                    using (SQLiteDataReader dr2 = dbCmd2.ExecuteReader())
                                                                     {
                                                                         if (dr2.Read() == false)
                                                                         {

@@ -73,6 +73,35 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void TextReplacementKeepsItsFileTextAndMode()
+        {
+            PAction a = Saved(Action_Types.Replace_text, x => { x.aReplace_text.InitializeDefaults(); x.aReplace_text.pSourcePath = "c:\\unattend.xml"; x.aReplace_text.pFindWhat = "%name%"; x.aReplace_text.pReplaceWith = "ws01"; x.aReplace_text.pReplaceAll = true; });
+            Assert.Equal("c:\\unattend.xml", a.aReplace_text.pSourcePath);
+            Assert.Equal("%name%", a.aReplace_text.pFindWhat);
+            Assert.Equal("ws01", a.aReplace_text.pReplaceWith);
+            Assert.True(a.aReplace_text.pReplaceAll);
+        }
+
+        [Fact]
+        public void SoftwareDistributionOffersTheOwnersAndThePublicPackages()
+        {
+            var db = CyviVia.ManagementSuite.Database.DBCache.db;
+            string mine = Unique("mine"), everyones = Unique("everyones"), others = Unique("others");
+            int owner = 1000 + new Random().Next(100000);
+            int minePkg = db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, mine, owner);
+            db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, everyones, 1);
+            db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, others, owner + 1);
+            PError err = null;
+            ArrayList list;
+            Assert.True(PAction_Distribute_software.GetSWDPackageList(owner, out list, ref err), Msg(err));
+            var names = list.Cast<PAction_Distribute_software.SWDPackageListItem>().Select(p => p.Name).ToList();
+            Assert.Contains(mine, names);
+            Assert.Contains(everyones, names);
+            Assert.DoesNotContain(others, names);
+            Assert.Equal(minePkg, list.Cast<PAction_Distribute_software.SWDPackageListItem>().Single(p => p.Name == mine).PackageId);
+        }
+
+        [Fact]
         public void DomainJoinKeepsItsPasswordEncryptedUnlessItIsAVariable()
         {
             PAction a = Saved(Action_Types.Join_domain, x => { x.aJoinDomain.pDomainName = "corp"; x.aJoinDomain.pPasswordIsVariable = false; x.aJoinDomain.pPassword = "s3cret"; });

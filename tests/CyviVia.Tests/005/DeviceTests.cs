@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.Provisioning.Business;
 using Xunit;
@@ -19,17 +22,28 @@ namespace CyviVia.Tests.Part005
             db.ExecuteInsert("BoundAdapter", new[] { "Computer_Idn", "PhysAddress" }, device, "00AABBCCDDEE");
             var dhcp = new DHCPServerInterface();
             dhcp.Initialize(true);
-            Assert.Equal(0, dhcp.addReservation(device, 5, "winpe.0", "setup.ini"));
+            Assert.Equal(0, dhcp.addReservation(device, 5, "winpe.0", "setup.ini", "[boot]\r\ntask=5\r\n"));
             Assert.True(DHCPServerInterface.IsConfiguredToPxeBoot(device));
+            // The device's config file, named after its adapter, in the install folder.
+            string config = dhcp.GetConfigFilePath(device);
+            Assert.StartsWith(InstallInfo.InstallPath, config);
+            Assert.EndsWith("01-00-AA-BB-CC-DD-EE", config);
+            Assert.Contains("task=5", File.ReadAllText(config));
 
             Assert.Equal(0, dhcp.InitializePXETargetList());
             PXEListStruct list;
             dhcp.BuildLDPXEConfigXMLs("tftp-host", out list);
             Assert.Contains("<macaddr>00:AA:BB:CC:DD:EE</macaddr>", list.szTargetListXML);
             Assert.Contains("<bootimage>winpe.0</bootimage>", list.szTargetListXML);
+            // The core keeps the target list in its own ldmain share: the install folder.
+            string source, dest;
+            Assert.Equal(0, dhcp.SaveTargetList(list.szTargetListXML, new PXEServerStruct("pxe1", IPAddress.Loopback, "127.0.0.1", "/pxe/system", CyviVia.ManagementSuite.Database.dhcp_server_types.LD_PXEPROXY), out source, out dest));
+            Assert.StartsWith(InstallInfo.InstallPath, source);
+            Assert.Contains("<macaddr>00:AA:BB:CC:DD:EE</macaddr>", File.ReadAllText(source));
 
             Assert.Equal(0, dhcp.removeReservation(device));
             Assert.False(DHCPServerInterface.IsConfiguredToPxeBoot(device));
+            Assert.False(File.Exists(config));
         }
 
         [Fact]
@@ -50,6 +64,20 @@ namespace CyviVia.Tests.Part005
             Assert.StartsWith("core=core name=rack1 ", args);
             Assert.Equal(ScannerRet.NameRequired, scanner.BuildBarescanArgs(BareMetalServer.getInstance(""), out args));
             Assert.Equal(ScannerRet.InsufficientArguments, scanner.BuildBarescanArgs(BareMetalServer.getInstance("empty"), out args));
+            Assert.Equal(new[] { "MAC address", "System serial number", "AMT GUID" }, ServerIdentifierFactory.GetServerIdentifierTypes().Select(t => t.localizedName).ToArray());
+
+            // A scan of this machine by its MAC address: barescan writes the scan file that lists it.
+            string mac = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).First(a => a.Length == 12 && a != "000000000000");
+            BareMetalServer self = BareMetalServer.ServerListFromCsv(Environment.MachineName + ";" + mac, ServerIdentifierType.MACAddress, out err).Single();
+            Assert.Equal(ScannerRet.Success, scanner.BuildBarescanArgs(self, out args));
+            string scanFile = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Environment.MachineName), "scn");
+            File.Delete(scanFile);
+            using (var barescan = BareMetalServerScanner.LaunchBarescanWithArgs(Path.Combine(InstallInfo.InstallPath, "barescan.exe"), args, false, false, false))
+                barescan.WaitForExit();
+            string[] scan = File.ReadAllLines(scanFile);
+            Assert.Contains("Device Name = " + Environment.MachineName, scan);
+            Assert.Contains("Network - NIC Address = " + mac, scan);
+            File.Delete(scanFile);
         }
     }
 }

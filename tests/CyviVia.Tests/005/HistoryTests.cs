@@ -43,6 +43,7 @@ namespace CyviVia.Tests.Part005
             PError err = null;
             Assert.True(PHistoryEntry.WriteActionStatus(task.Id, entries[0].Id, entries[1].Id, "SUCCESS", 0, 0, "ran a.exe", null, null, ref err), Msg(err));
             Assert.Equal(HistoryEntryStateType.SUCCESS, new PHistoryEntry(entries[0].Id).State);
+            Assert.Equal("Succeeded", new PHistoryEntry(entries[0].Id).sState);
             Assert.Equal("ran a.exe", new PHistoryEntry(entries[0].Id).CapturedText);
 
             ArrayList tasks;

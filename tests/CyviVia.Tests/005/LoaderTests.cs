@@ -72,11 +72,12 @@ namespace CyviVia.Tests.Part005
             Assert.True(PVariable.Add(PVariable.Source_Type.ConsoleUser, (int)UserEnum.Admin, "coreIP", "192.0.2.1", PVariable.Transform.None, ref err), Msg(err));
             int scriptId, blob;
             string guid = string.Empty;
-            Assert.True(POSInstallScript.Create(1, 4, Unique("kickstart"), "", "url --url http://%corename%/rhel\r\n", out scriptId, out blob, ref guid, ref err), Msg(err));
+            Assert.True(POSInstallScript.Create(1, 4, Unique("kickstart"), "", "url --url http://%corename%/rhel\r\nrootpw %rootpw%\r\n", out scriptId, out blob, ref guid, ref err), Msg(err));
             Assert.Equal(guid, POSInstallScript.LookupGuid(scriptId));
 
             int templateId = NewTemplate("Kickstart");
             NewAction(templateId, "install rhel", Action_Types.Scripted_install, "<parameters><scriptid>" + guid + "</scriptid></parameters>", 3);
+            Assert.True(PVariable.Add(PVariable.Source_Type.Template, templateId, "rootpw", "Tr0ub4dor", PVariable.Transform.Sensitive, ref err), Msg(err));
             int device = CyviVia.ManagementSuite.Database.DBCache.db.ExecuteInsert("Computer", new[] { "DeviceName" }, Unique("rhel"));
             int ldTask = CyviVia.ManagementSuite.Database.DBCache.db.ExecuteInsert("LD_TASK", new[] { "TASK_NAME" }, "rhel");
             PHistoryTask task = PPreHistoric.Historicalize(templateId, ldTask, device);
@@ -85,7 +86,7 @@ namespace CyviVia.Tests.Part005
 
             var publish = new PScriptPublish();
             string script = publish.GetPOSInstallScript(((PHistoryEntry)entries[0]).Id);
-            Assert.StartsWith("url --url http://core.example/rhel\n", script);
+            Assert.StartsWith("url --url http://core.example/rhel\nrootpw Tr0ub4dor\n", script);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.Provisioning.Business;
@@ -82,6 +83,29 @@ namespace CyviVia.Tests.Part005
             Assert.Equal("Catalina.nbi", mapping.MacNetbootSelectedDefaultImage);
             mapping.MacNetbootSetDefaultImage(L10n.GetString("Provisiong.MacNetboot.None"));
             Assert.Equal(L10n.GetString("Provisiong.MacNetboot.None"), mapping.MacNetbootSelectedDefaultImage);
+
+            // A local share: its .nbi folders are the images, the others its other folders.
+            string share = Path.Combine(Path.GetTempPath(), "netboot-" + Guid.NewGuid().ToString("N"));
+            foreach (string folder in new[] { "Catalina.nbi", "drivers", "tools" })
+                Directory.CreateDirectory(Path.Combine(share, folder));
+            Assert.Equal(new[] { "Catalina.nbi" }, mapping.GetMacImageFilesFromShare(share).Cast<string>().ToArray());
+            Assert.Equal(new[] { "drivers", "tools" }, mapping.GetNonMacFoldersFromShare(share).Cast<string>().OrderBy(f => f).ToArray());
+            Directory.Delete(share, true);
+        }
+
+        [Fact]
+        public void DeliveryMethodsAreListedByHowTheyReachDevices()
+        {
+            string push = Unique("push"), policy = Unique("policy"), both = Unique("both"), antivirus = Unique("av");
+            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, push, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_Push);
+            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, policy, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_Pull);
+            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, both, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_PushAndPull);
+            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, antivirus, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.AV);
+            Func<DeliveryMethodInfoTypes, string[]> names = types => new DeliveryMethodLookup().GetDeliveryMethods(types)
+                .Cast<DeliveryMethodInfo>().Select(m => m.Name).Where(n => n == push || n == policy || n == both || n == antivirus).OrderBy(n => n).ToArray();
+            Assert.Equal(new[] { both, push }.OrderBy(n => n), names(DeliveryMethodInfoTypes.Push));
+            Assert.Equal(new[] { both, policy }.OrderBy(n => n), names(DeliveryMethodInfoTypes.Policy));
+            Assert.Equal(new[] { both, policy, push }.OrderBy(n => n), names(DeliveryMethodInfoTypes.All));
         }
 
         [Fact]
@@ -89,7 +113,7 @@ namespace CyviVia.Tests.Part005
         {
             DBCache.db.ExecuteNonQueryP("DELETE FROM KeyValue WHERE AppName = ? AND KeyName IN (?, ?)", PXE.PROVISIONING_APP, PXE.PROVISIONING_PXE_TIMEOUT_KEY, PXE.PROVISIONING_PXE_MESSAGE_KEY);
             Assert.Equal(4, PXE.PXETimeout);
-            Assert.Equal(L10n.GetString("PXE.DefaultMessage"), PXE.PXEMessage);
+            Assert.Equal("Press F8 for the network boot menu", PXE.PXEMessage);
             PXE.PXETimeout = 9;
             Assert.Equal(9, PXE.PXETimeout);
         }

@@ -59,6 +59,9 @@ namespace CyviVia.Tests.Part005
         {
             int templateId = NewTemplate("Exported");
             NewAction(templateId, "run setup", Action_Types.Execute_file, "<parameters><program>setup.exe</program></parameters>");
+            NewAction(templateId, "unzip", Action_Types.Unzip_file, "<parameters><source>c:\\a.zip</source></parameters>");
+            NewAction(templateId, "replace", Action_Types.Replace_text, "<parameters><filename>c:\\a.ini</filename></parameters>");
+            NewAction(templateId, "driver", Action_Types.Inject_driver, "<parameters></parameters>");
             var t = new PTemplate(templateId);
             Assert.True(t.AddVariable("site", "north", PVariable.Transform.None));
             Assert.True(t.Commit(), Msg(t.Error));
@@ -68,6 +71,7 @@ namespace CyviVia.Tests.Part005
             var passwords = new Dictionary<string, string>();
             Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
             Assert.Contains("<action-type>Execute_file</action-type>", xml);
+            Assert.Contains("<action-type>Inject_driver</action-type>", xml);
             xml = xml.Replace(t.Name, t.Name + "-imported");
 
             Assert.Equal(ImportRet.Succeeded, PTemplate.ImportXml(true, 1, xml, passwords, ref err));
@@ -75,7 +79,7 @@ namespace CyviVia.Tests.Part005
             Assert.True(PTemplate.GetAllTemplates(1, out all, ref err), Msg(err));
             // A template imported as new is named with the time of the import appended.
             PTemplate copy = all.OfType<PTemplate>().Single(x => x.Name.StartsWith(t.Name + "-imported"));
-            Assert.Equal(new[] { "run setup" }, ActionNames(copy.Id));
+            Assert.Equal(new[] { "run setup", "unzip", "replace", "driver" }, ActionNames(copy.Id));
             Assert.Equal("north", copy.Variables.Cast<PVariable>().Single(v => v.Name == "site").Value);
         }
 
@@ -114,6 +118,7 @@ namespace CyviVia.Tests.Part005
             var condition = new PCondition();
             condition.ConditionType = CyviVia.Provisioning.Data.Condition_Type.IF;
             condition.SectionId = section.Id;
+            condition.Not = true;
             condition.Child.Add(check);
             Assert.True(template.AddAction(condition), Msg(template.Error));
             Assert.True(template.Commit(), Msg(template.Error));
@@ -121,6 +126,7 @@ namespace CyviVia.Tests.Part005
             PSection read = new PTemplate(templateId).Child.Cast<PSection>().Single(s => s.Id == PostOs);
             PCondition readCondition = read.Child.OfType<PCondition>().Single();
             Assert.Equal("is it a laptop", readCondition.Action.Name);
+            Assert.True(readCondition.Not);
             Assert.Equal(readCondition.Id, ((PAction)readCondition.Child[0]).SectionId);
         }
 
