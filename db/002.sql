@@ -12,6 +12,12 @@ ALTER TABLE AlertRulesets
   ADD COLUMN IF NOT EXISTS Guid citext;
 -- A new ruleset is not given RulesetStatic; the lists take 0 and 2, deleted ones are 4.
 ALTER TABLE AlertRulesets ALTER COLUMN RulesetStatic SET DEFAULT 0;
+-- Ruleset 2 is reserved: a static ruleset (RulesetStatic 2, which the list shows) that the deploy
+-- list leaves out. New rulesets are numbered after it.
+INSERT INTO AlertRulesets (AlertRulesets_Idn, RulesetName, RulesetStatic) VALUES (2, 'Reserved', 2)
+  ON CONFLICT DO NOTHING;
+SELECT setval(pg_get_serial_sequence('alertrulesets', 'alertrulesets_idn'),
+  (SELECT max(AlertRulesets_Idn) FROM AlertRulesets));
 
 -- State holds one digit per alert state, fixed width 5 (the rule's duplicate check pads to 5).
 CREATE TABLE IF NOT EXISTS AlertRules (AlertRules_Idn serial PRIMARY KEY);
@@ -103,11 +109,12 @@ CREATE TABLE IF NOT EXISTS AlertHandlers (
   ConfigURL citext, UIControlType int, UIControlFile citext
 );
 
--- StartTime/EndTime: HandlerConfiguration writes dates, ManageEmail writes 'HH:mm' text.
+-- StartTime/EndTime are dates: HandlerConfiguration writes dates, ManageEmail 'HH:mm' or '' (no
+-- window), which SQL Server, and the stand-in (stubs/SqlServer), store on 1900-01-01.
 CREATE TABLE IF NOT EXISTS AlertHandlerConfigs (
   AlertHandlerConfigs_Idn serial PRIMARY KEY,
   AlertHandlers_Idn int, DisplayName citext, Configuration citext, WeekDays citext,
-  StartTime citext, EndTime citext,
+  StartTime timestamp, EndTime timestamp,
   ConsoleUser_Idn int, LastSavedDate timestamp, SourceCore citext, Guid citext
 );
 

@@ -829,7 +829,7 @@ namespace CyviVia.AlertManager.Data
 				string strHighlightedSortCol = string.Empty;
 				if (sortCol1.Equals("alertName"))
 				{
-					strHighlightedSortCol = string.Format(@"b.{0}", getLangCode());
+					strHighlightedSortCol = getLangCode();   // the derived tables' own column (ENU)
 				}
 				else
 				{

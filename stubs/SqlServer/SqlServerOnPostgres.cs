@@ -48,6 +48,10 @@ namespace Stubs.SqlServer
                 value = Convert.ToInt32(value);
             if (value is bool)
                 return new NpgsqlParameter(name, NpgsqlDbType.Integer) { Value = (bool)value ? 1 : 0 };
+            if (value is string && DateOnlyInSqlServer.IsMatch((string)value))
+                // '' and a time of day, which SQL Server stores in a date column as that time on
+                // 1900-01-01: sent as text, so functions.sql's cast from text does so.
+                return new NpgsqlParameter(name, NpgsqlDbType.Text) { Value = value };
             if (value is string || value is char || value is Guid)
                 // Sent untyped, as SQL Server converts a string to the type of what it is compared with.
                 return new NpgsqlParameter(name, NpgsqlDbType.Unknown) { Value = value.ToString() };
@@ -59,6 +63,8 @@ namespace Stubs.SqlServer
                 return new NpgsqlParameter(name, NpgsqlDbType.Integer) { Value = Convert.ToInt32(value) };
             return new NpgsqlParameter(name, value);
         }
+
+        static readonly Regex DateOnlyInSqlServer = new Regex(@"^(\s*|\d{1,2}:\d{2}(:\d{2})?)$");
 
         static readonly Regex NoLock = new Regex(@"\s*\bWITH\s*\(\s*NOLOCK\s*\)|\s*\(\s*NOLOCK\s*\)", RegexOptions.IgnoreCase);
         static readonly Regex Top = new Regex(@"^TOP\s*(\(\s*(\d+|@p\d+)\s*\)|(\d+|@p\d+))\s*", RegexOptions.IgnoreCase);

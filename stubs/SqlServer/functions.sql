@@ -16,6 +16,15 @@ CREATE OR REPLACE FUNCTION datediff(text, timestamp, timestamp) RETURNS int AS $
     ELSE extract(epoch FROM date_trunc(lower($1), $3) - date_trunc(lower($1), $2)) / extract(epoch FROM ('1 ' || $1)::interval)
   END)::int $$ LANGUAGE sql IMMUTABLE;
 CREATE OR REPLACE FUNCTION datepart(text, timestamp) RETURNS int AS $$ SELECT date_part($1, $2)::int $$ LANGUAGE sql IMMUTABLE;
+-- Text into a date column, as SQL Server converts it: '' is 1900-01-01 00:00, a time of day is
+-- that time on 1900-01-01 (the binding sends those two as text; PostgreSQL's own input refuses them).
+CREATE OR REPLACE FUNCTION sqlserver_datetime(text) RETURNS timestamp AS $$
+  SELECT CASE WHEN btrim($1) = '' THEN timestamp '1900-01-01'
+    WHEN $1 ~ '^\s*\d{1,2}:\d{2}' THEN timestamp '1900-01-01' + $1::time
+    ELSE timestamp_in($1::cstring, 0, -1) END $$ LANGUAGE sql IMMUTABLE;
+DO $$ BEGIN
+  CREATE CAST (text AS timestamp) WITH FUNCTION sqlserver_datetime(text) AS ASSIGNMENT;
+EXCEPTION WHEN duplicate_object THEN NULL; END $$;
 
 -- @@IDENTITY / SCOPE_IDENTITY(): the last value a serial column took in this session.
 CREATE OR REPLACE FUNCTION at_at_identity() RETURNS bigint AS $$

@@ -74,7 +74,20 @@ namespace CyviVia.Tests.Part003
             Assert.Equal("ops@example.test", got.Distribution);
             Assert.Equal(18, got.EndTime.Hour);
 
+            // A setting without a time window: its times are stored as 1900-01-01 00:00, as on SQL Server.
+            var always = new HandlerConfiguration(dict) { HandlerId = 6, DisplayName = name + "-always" };
+            Assert.True(always.AddConfiguration());
+            int id2 = Config(always, 6, name + "-always").ConfigId;
+            new Email(dict) { Distribution = "all@example.test", Subject = "Any time" }.UpdateEmail(id2);
+            Email[] both = mail.GetEmailConfigList().Cast<Email>().Where(e => e.ConfigId == id || e.ConfigId == id2).OrderBy(e => e.ConfigId).ToArray();
+            Assert.Equal(new[] { 8, 0 }, both.Select(e => e.StartTime.Hour).ToArray());
+            Assert.Equal(new DateTime(1900, 1, 1), Config(always, 6, name + "-always").EndTime);
+            new Email(dict) { Subject = "Any time, changed" }.UpdateEmail(id2);
+            Assert.Equal("Any time, changed", mail.GetEmailConfig(id2).Subject);
+            Assert.Equal(new DateTime(1900, 1, 1), mail.GetEmailConfig(id2).StartTime);
+
             mail.DeleteEmail(id);
+            mail.DeleteEmail(id2);
             Assert.DoesNotContain(id, mail.GetEmailConfigList().Cast<Email>().Select(e => e.ConfigId));
             Assert.Null(Config(config, 6, name));
         }

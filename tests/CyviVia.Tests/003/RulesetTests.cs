@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;
@@ -51,7 +52,6 @@ namespace CyviVia.Tests.Part003
             int id = rs.RulesetId;
             Assert.Equal("internal." + id, AlertRuleset.GetRuleset(dict, id).RulesetInternalName);
             Assert.Contains(id, Ids(rs.GetRulesets(0)));
-            Assert.Equal(id != 2, Ids(rs.GetRulesets(1)).Contains(id));   // ruleset 2 is never deployed
 
             // The ruleset goes out as XML through alertrule2xml.exe, with its rules.
             string alertId; int handler, config;
@@ -70,6 +70,11 @@ namespace CyviVia.Tests.Part003
             int copy = rs.RulesetId;
             Assert.NotEqual(id, copy);
             Assert.Equal(new[] { alertId }, rs.GetRules(copy).Cast<AlertRules>().Select(r => r.RuleId).ToArray());
+            // Every ruleset a user made is offered for deployment; the reserved ruleset 2 is not.
+            int[] made = Db.Query("SELECT AlertRulesets_Idn FROM AlertRulesets WHERE RulesetStatic = 0").Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray();
+            int[] deploy = Ids(rs.GetRulesets(1));
+            Assert.Subset(new HashSet<int>(deploy), new HashSet<int>(made));
+            Assert.DoesNotContain(2, deploy);
 
             rs.DeleteRuleSet(id);
             Assert.DoesNotContain(id, Ids(rs.GetRulesets(0)));
@@ -171,11 +176,15 @@ namespace CyviVia.Tests.Part003
             int a1 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 5, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
             int a2 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 6, 10, 0, 0), 4, 4, "Fan 2", host, cidn, 0);
             int a3 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 7, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
+            string diskId = Db.Unique("Alert.Disk");
+            Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, diskId, "24", "Disk full", "Disk");
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, diskId, "Disk full", "ENU", diskId);
+            int a4 = Db.Insert("AlertLog", cols, diskId, new DateTime(2024, 3, 4, 10, 0, 0), 4, 4, "C:", host, cidn, 0);
             Db.Insert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, a1, "RPM", "0");
 
             var biz = new AlertLogBiz(dict) { ServerID = cidn };
             DataTable log = biz.GetAlertData();
-            Assert.Equal(new[] { a3, a2, a1 }, log.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["AlertLog_Idn"])).ToArray());
+            Assert.Equal(new[] { a3, a2, a1, a4 }, log.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["AlertLog_Idn"])).ToArray());
             biz.FilterColumn = "Instance";
             biz.FilterValue = "fan 1";
             biz.StartDate = new DateTime(2024, 3, 5);
@@ -186,8 +195,15 @@ namespace CyviVia.Tests.Part003
             RSMgr.Init(dict, "alert");
             int total = 0;
             DataTable page = RSMgr.RS.getAlertLogInfo("HostName", host, "GMTTime", "DESC", 10, 10, ref total);
-            Assert.Equal(3, total);
+            Assert.Equal(4, total);
             Assert.Equal("Fan stopped", page.Rows[0]["ENU"]);
+            // Sorted by alert name, with and without a filter (this host's rows, in the order given).
+            Func<string, string, string[]> byName = (filterValue, order) => RSMgr.RS.getAlertLogInfo("HostName", filterValue, "alertName", order, 100000, 100000, ref total)
+                .Rows.Cast<DataRow>().Where(r => r["HostName"].ToString() == host).Select(r => r["ENU"].ToString()).ToArray();
+            Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName(host, "ASC"));
+            Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName(host, "DESC"));
+            Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName("", "ASC"));
+            Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName("", "DESC"));
             Assert.Single(RSMgr.RS.getAlertParams((ulong)a1, ref total).Rows);
 
             File.Delete(Path.Combine(RulesFolder("alert"), "alert.del"));
@@ -196,7 +212,7 @@ namespace CyviVia.Tests.Part003
             Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.del")));
             RSMgr.RS.DeleteAlertLogEntry(a3.ToString(), "clear");
             biz = new AlertLogBiz(dict) { ServerID = cidn };
-            Assert.Equal(2, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single()["EffectiveState"]));
+            Assert.Equal(2, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["AlertLog_Idn"]) == a3)["EffectiveState"]));
             Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.clr")));
         }
 
