@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Stubs.SqlServer;
 
@@ -302,10 +303,15 @@ namespace CyviVia.ManagementSuite.Database
             return Table(sql, args == null ? null : args.Cast<object>().ToList());
         }
 
+        /// <summary>The result in a data set, its table named after the table it reads (FROM name).</summary>
         public DataSet ExecuteDataSet(string sql)
         {
             var ds = new DataSet();
-            ds.Tables.Add(Table(sql, null));
+            DataTable dt = Table(sql, null);
+            Match from = Regex.Match(sql, @"\bFROM\s+\[?(\w+)", RegexOptions.IgnoreCase);
+            if (from.Success)
+                dt.TableName = from.Groups[1].Value;
+            ds.Tables.Add(dt);
             return ds;
         }
 

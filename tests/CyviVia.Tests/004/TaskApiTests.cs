@@ -81,6 +81,13 @@ namespace CyviVia.Tests.Part004
             Assert.True(api.ReadScriptFromDB(held, out ds));
             Assert.Equal(Path.GetFileName(file), ds.Tables[0].Rows[0]["SCRIPT_FILENAME"]);
             Assert.Contains("REMEXEC0=setup.exe", (string)ds.Tables[0].Rows[0]["SCRIPT_CONTENTS"]);
+
+            // Written out to the install's scripts folder, it leaves the database.
+            string scripts = Directory.CreateDirectory(Path.Combine(DB.LDMainPath, "scripts")).FullName;
+            Assert.True(api.WriteScriptToDisk(held));
+            Assert.Contains("REMEXEC0=setup.exe", File.ReadAllText(Path.Combine(scripts, Path.GetFileName(file))));
+            Assert.True(api.ReadScriptFromDB(held, out ds));
+            Assert.Equal(0, ds.Tables[0].Rows.Count);
         }
 
         [Fact]
