@@ -769,7 +769,8 @@ CREATE TABLE IF NOT EXISTS APM_POLICY_STATUS (
   APM_POLICY_STATUS_IDN serial PRIMARY KEY, APM_POLICY_CFG_IDN int, OBJECT_ROOT_IDN int, APM_POLICY_USERS_IDN int,
   POLICY_STATUS int, STATUS_DATE timestamp
 );
-CREATE TABLE IF NOT EXISTS APM_POLICY_MACH_NAMES (APM_POLICY_MACH_NAMES_IDN serial PRIMARY KEY, APM_POLICY_USERS_IDN int, COMPUTER_IDN int, CANONICAL_NAME citext);
+-- The SQL Server insert fills it by position, skipping the identity column: here the id comes last.
+CREATE TABLE IF NOT EXISTS APM_POLICY_MACH_NAMES (COMPUTER_IDN int, COMPUTERLOCATION citext, DEVICENAME citext, CANONICAL_NAME citext, APM_POLICY_MACH_NAMES_IDN serial PRIMARY KEY);
 ALTER TABLE LD_TASK ADD COLUMN IF NOT EXISTS PolicyHash citext;
 
 -- Behaviour types this part's AgentBehavior class serves, and that class for core sync and exports.

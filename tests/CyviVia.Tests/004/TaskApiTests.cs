@@ -171,6 +171,17 @@ namespace CyviVia.Tests.Part004
             Assert.True(resolution.CleanupOrphanedLDAPTaskMachines(task.ID, false));
             Assert.Equal(1, TaskMachine.GetTargetedMachinesCount(DBCache.db, task.ID));
             Assert.Equal(MACSTATUS.ACTIVE, task.GetTaskMachineStatus(stays));
+
+            // A machine targeted by its canonical name (location/device name) is found through the
+            // canonical names kept for the computers.
+            string device = "OUPC4-" + task.ID;
+            int named = TaskTests.NewComputer(device);
+            DBCache.db.ExecuteNonQueryP("UPDATE Computer SET ComputerLocation = ? WHERE Computer_Idn = ?", "example.com/Sales", named);
+            var byName = new APM_Policy_User { USER_NAME = "CN=" + device + "," + ou, OBJECT_TYPE = (int)LDAP_OBJECT_TYPE.MACHINE, CANONICAL_NAME = "EXAMPLE.COM/SALES/" + device };
+            DB.Save(byName);
+            TaskMachine.AddLdapObject(DBCache.db, task.ID, byName.ID);
+            Assert.True(resolution.ResolveCanonicalNamesForAllComputers());
+            Assert.Equal(new[] { named }, resolution.ResolveLDAPMachines(task.ID, true).Select(m => m.computerIdn).ToArray());
         }
     }
 
