@@ -10,7 +10,7 @@
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pt1" runat="server" />
 <input type="hidden" id="hidrsType" runat="server">
-<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" name="config" runat="server" onchange="document.forms[0].submit();"></select></div>
+<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server" onchange="document.forms[0].submit();"></select></div>
 <asp:Table id="tableConfig" runat="server" CssClass="list" />
 <si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
 <input type="button" id="_btnShowLog" runat="server">

@@ -5,10 +5,10 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 </head>
 <body>
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 <si:PopdownTable id="m_tableBios" runat="server" titleResource="pagetitle.bios" showCounts="false" />
 </form>
 </body>

@@ -5,10 +5,10 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 </head>
 <body>
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 </form>
 </body>
 </html>

@@ -5,9 +5,9 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 </head>
 <body>
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 <wc:PageTitle id="pt1" runat="server" />
 <div id="_body" runat="server"></div>
 <wc:Menu id="Menu1" runat="server" />

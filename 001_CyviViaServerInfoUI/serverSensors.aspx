@@ -5,25 +5,25 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 <script>
 function reloadPage() {
-  setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
+  setTimeout(function () { var f = document.forms.form1; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
 }
-function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
+function refreshData() { var f = document.forms.form1; f._operation.value = "refresh"; f.submit(); }
 </script>
 <script>
 // The sensor, threshold and value typed in become the threshold post (sensorid=..&limit=value).
 function checkSensor(kind) {
-  var f = document.forms[0];
+  var f = document.forms.form1;
   f["m_inputData" + (kind == "temp" ? "Temp" : "Volt")].value = "sensorid=" + encodeURIComponent(f.sensorId.value) + "&" + f.limit.value + "=" + encodeURIComponent(f.limitValue.value);
 }
 </script>
 </head>
 <body id="_waiting_body" runat="server">
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <input type="hidden" id="_waiting_JobID" runat="server"><input type="hidden" id="_waiting_refreshCount" runat="server">
 <%= Waiting_ErrorMessage %><%= Waiting_GatheringRealtimeDataMessage %>
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 <div id="pagediv" runat="server">
 <si:PopdownTable id="m_TempsTable" runat="server" titleResource="serverFans.titleTemperatures" />
 <input type="hidden" id="m_inputDataTemp" runat="server"><asp:Button id="m_btnApplyTemp" runat="server" />

@@ -7,6 +7,12 @@
 function reloadPage() {
   setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
 }
+// Opens or closes a group of the adapters view (the div and image HtmlPopDown writes).
+function toggleGroup(div, img) {
+  var d = document.getElementById(div); if (!d) return;
+  var open = d.style.display == "none";
+  d.style.display = open ? "block" : "none"; d.style.visibility = open ? "visible" : "hidden";
+}
 function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
 </script>
 </head>
@@ -19,13 +25,13 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <wc:PageTitle id="pagetitle" runat="server" />
 
 <input type="hidden" id="_getadapterinfo" runat="server">
-<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" name="config" runat="server"></select></div>
+<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server"></select></div>
 <div id="m_logicaldiv" runat="server"><asp:Table id="m_logicaltable" runat="server" CssClass="list" />
 <input type="hidden" name="target"><input type="hidden" name="hiwarn"><input type="hidden" name="hicrit">
 <input type="button" id="m_btnApply" runat="server" value="Apply" onclick="document.forms[0]._operation.value='apply'; document.forms[0].submit();"></div>
 <div id="m_physicaldiv" runat="server"><asp:Table id="m_physicaltable" runat="server" CssClass="list" /></div>
 <div id="m_removablediv" runat="server"><asp:Table id="m_floppytable" runat="server" CssClass="list" /><asp:Table id="m_cdtable" runat="server" CssClass="list" /><asp:Table id="m_usbtable" runat="server" CssClass="list" /><asp:Table id="m_tapetable" runat="server" CssClass="list" /></div>
-<div id="m_adapterdiv" runat="server"><asp:Table id="m_adaptertable" runat="server" CssClass="list" /><asp:Table id="m_enclosuretable" runat="server" CssClass="list" /></div>
+<div id="m_adapterdiv" runat="server"><%= ExternalStorageTable %><asp:Table id="m_adaptertable" runat="server" CssClass="list" /><asp:Table id="m_enclosuretable" runat="server" CssClass="list" /></div>
 </form>
 </body>
 </html>

@@ -5,18 +5,18 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 <script>
 function reloadPage() {
-  setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
+  setTimeout(function () { var f = document.forms.form1; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
 }
-function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
+function refreshData() { var f = document.forms.form1; f._operation.value = "refresh"; f.submit(); }
 </script>
 </head>
 <body id="_waiting_body" runat="server">
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <input type="hidden" id="_waiting_JobID" runat="server"><input type="hidden" id="_waiting_refreshCount" runat="server">
 <%= Waiting_ErrorMessage %><%= Waiting_GatheringRealtimeDataMessage %>
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 <div id="pagediv" runat="server">
 <table class="summary">
 <tr><td class="title"><%= GetString("asset.system.mfg") %></td><td><%= mfg %></td></tr>

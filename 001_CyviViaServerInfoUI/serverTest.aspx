@@ -5,9 +5,9 @@
 <link rel="stylesheet" href="css/serverinfo.css">
 </head>
 <body>
+<%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<%= createPageTitleHelp() %>
 <table class="dialog">
 <tr><td><%= GetString("alerts.cols.desc") %></td><td><asp:DropDownList id="m_alertId" runat="server">
   <asp:ListItem Value="internal.test.alert">internal.test.alert</asp:ListItem></asp:DropDownList></td></tr>

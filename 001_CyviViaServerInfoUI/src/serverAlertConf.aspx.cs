@@ -144,7 +144,7 @@ namespace CyviVia.ServerInfo.UI
 
 				alertConfigSelect.Items.Clear();
 
-				string formConfigSelection = Request.Form["config"] == null ? "" : Request.Form["config"].ToString();
+				string formConfigSelection = Request.Form[alertConfigSelect.Name] == null ? "" : Request.Form[alertConfigSelect.Name].ToString();
                 
 				foreach ( AlertRulesetInstalled ars in alertRulesets )
 				{

@@ -589,10 +589,10 @@ namespace CyviVia.ServerInfo.UI
 
                         string lqry = "";
                         XmlNode ndRuleConfig = null;
-                        // The "config" form field picks which rule set's thresholds to use. With
+                        // The rule set select (alertConfigSelect) picks which rule set's thresholds to use. With
                         // no selection the first alert_config in document order is used, which is
                         // also the first item added to the dropdown.
-                        string cfgName = Request.Form["config"] == null ? "" : Request.Form["config"].ToString();
+                        string cfgName = Request.Form[alertConfigSelect.Name] == null ? "" : Request.Form[alertConfigSelect.Name].ToString();
                         if ( cfgName == "" )
                         {
                             if(ndlstAlertConfig.Count > 0)

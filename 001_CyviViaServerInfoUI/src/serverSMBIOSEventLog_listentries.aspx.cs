@@ -125,6 +125,7 @@ namespace CyviVia.ServerInfo.UI
 			if(this.Supported > 0)
 			{
 				//clear the log
+				pShell.ChangeProvider("/bios/clear", false);
 				pShell.setProviderValues("cmd=clear");
 			}
 

@@ -2,7 +2,8 @@
 // reads live data from through CyviVia.WebConsole.ClientComm. It is an HTTP server on 127.0.0.1
 // that answers the provider pages (/health, /CPUInfo, /process, /DRAC/users, ...) with LDPROV
 // documents in the shapes the console's pages read, runs jobs that bundle several pages, takes
-// the posts the pages send, and serves PERFCGI.exe for the performance graphs. Figures this machine has (CPU, memory, drives, network,
+// the posts the pages send, takes the remote commands (test alert; reboot, power off and on, which
+// only change its power state and last start, shown at /power), and serves PERFCGI.exe for the performance graphs. Figures this machine has (CPU, memory, drives, network,
 // processes) are read from /proc and /sys at each request; hardware it lacks (sensors, fans,
 // power, chassis, RAID, remote-access card, BIOS log, services, logs, counters) comes from the
 // settings file agent.xml, held in memory so that posts change what later reads show.

@@ -75,6 +75,20 @@ namespace CyviVia.AgentStandIn
 			Posts["/DRAC/users"] = CardUser;
 			Posts["/pfcounters/active"] = CounterPost;
 			Posts["/remote/alert"] = RemoteAlert;
+			Posts["/remote/reboot"] = f => Power("on", true);
+			Posts["/remote/poweron"] = f => Power("on", false);
+			Posts["/remote/poweroff"] = f => Power("off", false);
+		}
+
+		/// <summary>The power commands as the machine takes them: a reboot starts it again, power-on
+		/// starts it when it is off, power-off stops it; the /power page shows its state and last start.</summary>
+		static int Power(string state, bool restart)
+		{
+			XmlNode power = P("/power").SelectSingleNode("power");
+			if (restart || (state == "on" && Text(power, "state") != "on"))
+				Set(power, "lastBoot", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", Inv));
+			Set(power, "state", state);
+			return 0;
 		}
 
 		static int Remove(IEnumerable<XmlElement> items)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using CyviVia.AlertManager.Business;
 using CyviVia.ManagementSuite.Database;
@@ -17,9 +18,10 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
-        public void AlertConfigurationShowsARulesetCreatedThroughRSMgrOnceTheDeviceHasIt()
+        public void AlertConfigurationShowsRulesetsCreatedThroughRSMgrOnceTheDeviceHasThemAndAnotherIsChosen()
         {
-            string name = "Web rules " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
+            string[] names = { "Web rules " + suffix, "Other rules " + suffix };
             var dict = new HybridDictionary();
             dict["ConnectionString"] = _console.ConnectionString;
             try
@@ -27,22 +29,32 @@ namespace CyviVia.Tests.Part001
                 // The console's thread works on the console's database.
                 CyviViaDatabase.Open(_console.ConnectionString);
                 RSMgr.Init(dict, "alert");
-                RSMgr.RS.RulesetName = name;
-                RSMgr.RS.RulesetDescription = "for the page";
-                RSMgr.RS.AddRuleset();
+                foreach (string name in names)
+                {
+                    RSMgr.RS.RulesetName = name;
+                    RSMgr.RS.RulesetDescription = "for the page";
+                    RSMgr.RS.AddRuleset();
+                }
             }
             finally
             {
                 CyviViaDatabase.OpenFromRegistry();
             }
             using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
-            {
-                string internalName = db.ExecuteScalarPObj("SELECT RulesetInternalName FROM AlertRulesets WHERE RulesetName = ?", null, name).ToString();
-                // The device reports the ruleset deployed to it.
-                db.ExecuteInsert("AlertRulesetInstalled", new[] { "Computer_Idn", "RulesetName", "DisplayName" }, _console.Device, internalName, name);
-            }
-            string html = _console.NewBrowser().Get("serverAlertConf.aspx?cidn=" + _console.Device + "&m=web1");
-            Assert.Contains(name, html);
+                foreach (string name in names)
+                {
+                    string internalName = db.ExecuteScalarPObj("SELECT RulesetInternalName FROM AlertRulesets WHERE RulesetName = ?", null, name).ToString();
+                    // The device reports the ruleset deployed to it.
+                    db.ExecuteInsert("AlertRulesetInstalled", new[] { "Computer_Idn", "RulesetName", "DisplayName" }, _console.Device, internalName, name);
+                }
+            var browser = _console.NewBrowser();
+            string page = "serverAlertConf.aspx?cidn=" + _console.Device + "&m=web1";
+            string html = browser.Get(page);
+            Assert.Contains(names[0], html);
+
+            // The ruleset select posts the page back with the other one chosen.
+            html = browser.PostBack(page, html, new Dictionary<string, string> { { "alertConfigSelect", names[1] } });
+            Assert.Contains("<option selected=\"selected\" value=\"" + names[1] + "\">", html);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -151,11 +152,102 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
-        public void NetworkAndCounterPagesShowWhatTheAgentReads()
+        public void NetworkAndCounterPagesShowWhatTheAgentReadsAndACounterIsAddedAndDeleted()
         {
             var browser = _console.NewBrowser();
             Assert.Contains(">lo<", browser.GetGathered("serverNetwork.aspx?UI=stats&" + _q));
-            Assert.Contains("Processor(_Total)\\% Processor Time", browser.Get("serverPerformance.aspx?" + _q));
+            string active = "serverPerformance.aspx?" + _q;
+            Assert.Contains("Processor(_Total)\\% Processor Time", browser.Get(active));
+
+            // The counter page: an object picked shows its counters; Add posts the counter picked
+            // with its interval, history and thresholds (the page posts its counters' XML back).
+            string counters = "serverPerformanceCounter.aspx?" + _q;
+            string html = browser.PostBack(counters, browser.GetGathered(counters), new Dictionary<string, string> { { "_operation", "newObj" }, { "currObject", "Memory" } });
+            Assert.Contains("type=\"counter\" value=\"% Used\"", html);
+            html = browser.PostBack(counters, html, new Dictionary<string, string>
+            {
+                { "_operation", "submit" }, { "currCounter", "% Used" }, { "m_validateInput", "yes" },
+                { "m_inputData", "&intervalSeconds=60&historyDays=604800&loThreshold=&hiThreshold=97" },
+            });
+            Assert.Contains("The counters were changed.", html);
+
+            html = browser.Get(active);
+            Assert.Matches(@"Memory\\% Used</label></td><td class=listitem>1 minutes</td><td class=listitem>1 weeks</td>.*>97</td></tr>", html);
+            // Delete with the counter checked, as the page's script posts it.
+            html = browser.PostBack(active, html, new Dictionary<string, string>
+            {
+                { "m_inputData", "action=delete&keyword=" + Uri.EscapeDataString("Memory\\% Used") }, { "m_flag", "1" },
+            }, "m_btnDelete");
+            Assert.DoesNotContain("Memory\\% Used", html);
+            Assert.Contains("Processor(_Total)\\% Processor Time", html);
+        }
+
+        [Fact]
+        public void HealthSummaryRefreshShowsTheAgentsStates()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverHome.aspx?" + _q;
+            string html = browser.PostBack(page, browser.Get(page), new Dictionary<string, string> { { "_operation", "refresh" } });
+            Assert.Contains("onload=\"reloadPage();\"", html);
+            html = browser.Gathered(page, html);
+            // The agent's chassis intrusion sensor reads Warning.
+            Assert.Contains("id=\"chassis\">Warning</td>", html);
+            Assert.DoesNotContain("id=\"cpu\">Unknown</td>", html);
+        }
+
+        [Fact]
+        public void BiosLogClearedThroughItsPageHasNoEntries()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverSMBIOSEventLog_listentries.aspx?" + _q;
+            string html = browser.Get(page);
+            Assert.Contains("Boot from hard drive", html);
+            html = browser.PostBack(page, html, new Dictionary<string, string>(), "clear");
+            Assert.DoesNotContain("Boot from hard drive", html);
+        }
+
+        [Fact]
+        public void PowerCommandsSentFromThePowerPageAreTakenByTheAgent()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverShutdown.aspx?" + _q;
+            string html = browser.Get(page);
+            using (var agent = new WebClient())
+                foreach (string[] step in new[] { new[] { "reboot", "on" }, new[] { "poweroff", "off" }, new[] { "poweron", "on" } })
+                {
+                    html = browser.PostBack(page, html, new Dictionary<string, string> { { "operation", step[0] } });
+                    Assert.Contains("The command was sent.", html);
+                    // The agent's power state, and its last start (set by the reboot).
+                    Assert.Matches("<state>" + step[1] + "</state><lastBoot>\\d{4}-", agent.DownloadString(_console.AgentUrl + "power"));
+                }
+        }
+
+        [Fact]
+        public void AdaptersViewListsTheAdaptersWithTheirDisks()
+        {
+            string html = _console.NewBrowser().GetGathered("serverStorage.aspx?UI=adapters&" + _q);
+            Assert.Contains("&nbsp;SAS 6/iR Integrated", html);
+            Assert.Contains("SEAGATE ST3300657SS<br>S/N: 3SJ0A1B2", html);
+        }
+
+        [Fact]
+        public void CardUserAddedAndDeletedThroughTheUsersPage()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverDracLogin.aspx?cidn=" + _console.DracDevice + "&m=db2&isAdmin=true";
+            Assert.Contains("value=\"operator\">2</td>", browser.GetGathered(page));
+
+            // Added in the window the page opens for it, its name as the page's script sends it.
+            string add = page + "&dracAction=add";
+            browser.PostBack(add, browser.Get(add), new Dictionary<string, string> { { "dracUserName", "backup" }, { "dracPassword", "s3cret" } });
+            string html = browser.GetGathered(page);
+            string index = Regex.Match(html, "id=\"(\\d+)\" value=\"backup\"").Groups[1].Value;
+            Assert.NotEqual("", index);
+
+            html = browser.PostBack(page, html, new Dictionary<string, string> { { "dracAction", "delete" }, { "dracUserId", index }, { "dracUserName", "backup" } });
+            html = browser.Gathered(page, html);
+            Assert.DoesNotContain("id=\"" + index + "\" value=\"backup\"", html);
+            Assert.Contains("value=\"operator\">2</td>", html);
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Web;
+using CyviVia.ManagementSuite.Database;
 using Xunit;
 
 namespace CyviVia.Tests.Part001
@@ -72,11 +75,56 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
-        public void TreeShowsOnlyThePagesTheDeviceHas()
+        public void TreeShowsOnlyThePagesTheDeviceHasAndItsPlatformEventPageOpens()
         {
-            string html = _console.NewBrowser().Get("serverInfo_tree.aspx?cidn=" + _console.Device + "&m=web1");
+            var browser = _console.NewBrowser();
+            string html = browser.Get("serverInfo_tree.aspx?cidn=" + _console.Device + "&m=web1");
             Assert.Contains("serverSensors.aspx", html);          // an ASIC device has sensors
             Assert.DoesNotContain("serverDracInfo.aspx", html);   // but no remote-access card
+
+            string link = HttpUtility.HtmlDecode(Regex.Match(html, "href=\"(serverInfo_ipe\\.aspx[^\"]*)\"").Groups[1].Value);
+            string ipe = browser.GetGathered(link);
+            Assert.Contains("<title>Platform Event Status</title>", ipe);
+            Assert.Contains("<td class=tblHdr>Redundancy State</td><td>2</td>", ipe);
+            Assert.Contains("<td class=tblHdr>Total Power Usage (%)</td><td>31</td>", ipe);
+        }
+
+        [Fact]
+        public void SecondDevicesFirstHealthFrameShowsItsOwnHealth()
+        {
+            using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
+            {
+                db.ExecuteInsert("AlertHealth", new[] { "Computer_Idn", "State" }, _console.Device, 2);
+                db.ExecuteInsert("AlertHealth", new[] { "Computer_Idn", "State" }, _console.DracDevice, 4);
+            }
+            var browser = _console.NewBrowser();
+            Assert.Contains("&nbsp;Normal", browser.Get("serverHealth.aspx?cidn=" + _console.Device + "&m=web1"));
+            Assert.Contains("&nbsp;Critical", browser.Get("serverHealth.aspx?cidn=" + _console.DracDevice + "&m=db2"));
+        }
+
+        [Fact]
+        public void PingSettingsAppliedOnThePageAreShown()
+        {
+            var browser = _console.NewBrowser();
+            string page = "PingSetup.aspx?cidn=" + _console.Device + "&m=web1&isAdmin=true";
+            // The fields as the page's Apply script fills them.
+            string html = browser.PostBack(page, browser.Get(page), new Dictionary<string, string>
+            {
+                { "pingPollTime", "45" }, { "pingRetries", "4" }, { "m_inputData", "45|4|all" }, { "m_flag", "1" },
+            }, "m_btnApply");
+            Assert.Matches("<th>45</th><th>[^<]*</th><th>4</th>", html);
+        }
+
+        [Fact]
+        public void RemoteControlButtonsLaunchTheirKindOfSession()
+        {
+            using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
+                db.ExecuteInsert("WUserAgent", new[] { "Computer_Idn", "Status", "HTMLAccess" }, _console.Device, "Running", 1);
+            string html = _console.NewBrowser("Mozilla/5.0 (Windows NT 10.0; Win64; x64)").Get("Remote.aspx?cidn=" + _console.Device + "&m=web1");
+            foreach (string kind in new[] { "ssh", "sftp", "html5" })
+                Assert.Contains("onclick=\"rccLaunch('" + kind + "')\"", html);
+            Assert.Contains("function rccLaunch(kind)", html);
+            Assert.Contains("id: \"" + _console.Device + "\", name: \"web1\"", html);
         }
     }
 }

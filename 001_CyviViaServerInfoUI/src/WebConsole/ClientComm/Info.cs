@@ -93,6 +93,7 @@ namespace CyviVia.WebConsole.ClientComm
 		private readonly Hashtable m_state;
 		private Client m_client;
 
+		/// <summary>The session's values; a device (cidn) other than the session's one takes their place.</summary>
 		public Info(HttpSessionState session, string cidn)
 		{
 			m_state = session == null ? null : session[SessionKey] as Hashtable;
@@ -102,6 +103,8 @@ namespace CyviVia.WebConsole.ClientComm
 				if (session != null)
 					session[SessionKey] = m_state;
 			}
+			if (!string.IsNullOrEmpty(cidn) && cidn != ServerId)
+				Reset(cidn, null, null, null);
 		}
 
 		T Get<T>(string name, T dflt)
@@ -137,7 +140,7 @@ namespace CyviVia.WebConsole.ClientComm
 		public string HWMonitoringType { get { return m_HWMonitoringType; } set { m_HWMonitoringType = value; } }
 		public string m_HWMonitoringType { get { return Get("HWMonitoringType", string.Empty); } set { Set("HWMonitoringType", value ?? string.Empty); } }
 		public string HWServerType { get { return Get("HWServerType", string.Empty); } set { Set("HWServerType", value ?? string.Empty); } }
-		/// <summary>UNIX for a device that runs no Windows, else WINNT.</summary>
+		/// <summary>UNIX for a device that runs no Windows, else WIN32 (the names Remote offers its sessions by).</summary>
 		public string ServerType { get { return Get("ServerType", string.Empty); } set { Set("ServerType", value); } }
 		public string RTInvMon { get { return Get("RTInvMon", string.Empty); } set { Set("RTInvMon", value); } }
 		public string OSName { get { return Get("OSName", string.Empty); } set { Set("OSName", value); } }
@@ -249,7 +252,7 @@ namespace CyviVia.WebConsole.ClientComm
 					ipAddr = GetValue(r, "Address");
 					OSName = GetValue(r, "OSType");
 					OSVersion = GetValue(r, "Version");
-					ServerType = OSName.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ? "WINNT" : "UNIX";
+					ServerType = OSName.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 ? "WIN32" : "UNIX";
 					HWMonitoringType = GetValue(r, "HWMonitoringType");
 					HWServerType = GetValue(r, "HWServerType");
 					RTInvMon = GetValue(r, "RTInvMon");

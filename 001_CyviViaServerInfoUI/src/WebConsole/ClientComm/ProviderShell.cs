@@ -69,6 +69,7 @@ namespace CyviVia.WebConsole.ClientComm
 			set { m_logPath = value ?? string.Empty; }
 		}
 
+		/// <summary>The data last read: the current page's, or the finished job's (GetJobData).</summary>
 		public XmlDocument ProviderData
 		{
 			get { return m_data; }
@@ -224,10 +225,16 @@ namespace CyviVia.WebConsole.ClientComm
 			return JobStatus() == "complete";
 		}
 
-		/// <summary>The finished job's PROVJOBDOC, one LDPROV per page; null while it runs or when it failed.</summary>
+		/// <summary>
+		/// The finished job's PROVJOBDOC, one LDPROV per page; null while it runs or when it failed.
+		/// The job's data becomes the shell's ProviderData, as a read of one page does.
+		/// </summary>
 		public XmlDocument GetJobData()
 		{
-			return JobStatus() == "complete" ? m_jobDoc : null;
+			if (JobStatus() != "complete")
+				return null;
+			m_data = m_jobDoc;
+			return m_jobDoc;
 		}
 	}
 }
