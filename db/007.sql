@@ -280,3 +280,42 @@ CREATE TABLE PackageDetectableItem (
   PackageDetectableItem_Idn serial PRIMARY KEY, Package_Idn int NOT NULL, FilePath citext, MinVersion citext, SizeInBytes bigint,
   Checksum citext, MinDate bigint, Flags citext, RegPath citext, RegValueName citext, RegData citext
 );
+
+-- Query results the dashboards keep (PatchCache: a DataSet's XML by name).
+CREATE TABLE PatchCache (
+  PatchCache_Idn serial PRIMARY KEY, Name citext NOT NULL, CacheData bytea, LastUpdated timestamp
+);
+
+-- Files agents' antivirus backed up before cleaning them.
+CREATE TABLE BackupFiles (
+  BackupFiles_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Filename citext, Status int,
+  Virus citext, OriginalLocation citext, GUIDFilename citext, BackupDate timestamp
+);
+
+-- The severity names (the codes of Vulnerability.Severity), as the dashboards show them.
+CREATE TABLE VulSeverity (
+  VulSeverity_Idn serial PRIMARY KEY, Severity_Id int NOT NULL UNIQUE, DisplayName citext
+);
+INSERT INTO VulSeverity (Severity_Id, DisplayName) VALUES
+  (0, 'Service Pack'), (1, 'Critical'), (2, 'High'), (3, 'Medium'), (4, 'Low'), (5, 'Not Applicable'), (6, 'Unknown');
+-- The severity shares the dashboard compares with, one row per severity in its order, per kind of definition.
+CREATE TABLE DashboardVulsTrending (DashboardVulsTrending_Idn serial PRIMARY KEY, Percentage citext);
+CREATE TABLE DashboardSpywareTrending (DashboardSpywareTrending_Idn serial PRIMARY KEY, Percentage citext);
+CREATE TABLE DashboardThreatsTrending (DashboardThreatsTrending_Idn serial PRIMARY KEY, Percentage citext);
+
+-- The endpoint-detection connector: the service's endpoints, the credentials saved for one of them, and
+-- what its device list merges with: installed products, discovered devices without an agent, and the
+-- last software scan of each computer.
+CREATE TABLE CrowdStrikeEndpoint (
+  CrowdStrikeEndpoint_Idn serial PRIMARY KEY, Code citext, BaseUrl citext
+);
+CREATE TABLE CrowdStrikeConfig (
+  CrowdStrikeConfig_Idn serial PRIMARY KEY, ClientId citext, ClientSecret citext,
+  LastTimeTested timestamp, LastConnectionStatus citext, CrowdStrikeEndpoint_Idn int
+);
+CREATE TABLE IF NOT EXISTS ProductInstance (ProductInstance_Idn serial PRIMARY KEY, Computer_Idn int);
+ALTER TABLE ProductInstance ADD COLUMN IF NOT EXISTS Title citext, ADD COLUMN IF NOT EXISTS Version citext;
+CREATE TABLE IF NOT EXISTS UnmanagedNodes (UnmanagedNodes_Idn serial PRIMARY KEY);
+ALTER TABLE UnmanagedNodes ADD COLUMN IF NOT EXISTS NodeName citext, ADD COLUMN IF NOT EXISTS IPAddress citext,
+  ADD COLUMN IF NOT EXISTS OSName citext, ADD COLUMN IF NOT EXISTS PhysAddress citext, ADD COLUMN IF NOT EXISTS LastScanTime timestamp;
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS SWLastScanDate timestamp;

@@ -55,9 +55,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		}
 
 		/// <summary>
-		/// GetBuffer returns the whole internal array, which can be longer than the written XML and
-		/// end in zero padding. The table is also added to a new DataSet, which fails if it already
-		/// belongs to another DataSet.
+		/// The written XML, no longer than it is. The table is added to a new DataSet, which fails
+		/// if it already belongs to another DataSet.
 		/// </summary>
 		public byte[] GetCacheDataAsBytes()
 		{
@@ -66,7 +65,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 				DataSet dset = new DataSet();
 				dset.Tables.Add(CacheData);
 				dset.WriteXml(ms, XmlWriteMode.WriteSchema);
-				return ms.GetBuffer();
+				return ms.ToArray();
 			}
 		}
 

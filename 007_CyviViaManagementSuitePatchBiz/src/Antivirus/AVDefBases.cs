@@ -52,13 +52,15 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
 
         /// <summary>
         /// Puts the files of the update list that belong to these bases (those whose target lies in
-        /// the bases folder) in place, each checked against its hash; false when one is missing or
-        /// does not match, which leaves the bases as they were.
+        /// the bases folder) in place: each is fetched under a temporary name and checked against
+        /// its hash, and only when all match are they renamed into place; false when one is missing
+        /// or does not match, which leaves the bases as they were.
         /// </summary>
         public bool UpdateBases(string updateDescription, ArrayList files)
         {
             string folder = RelativeFolder.Replace('/', '\\').TrimEnd('\\') + "\\";
             Directory.CreateDirectory(BasesFolder);
+            ArrayList fetched = new ArrayList();
             foreach (FileUpdate f in files)
             {
                 string target = f.TargetName.Replace('/', '\\');
@@ -67,20 +69,32 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
                     continue;
                 string source = StreamHelper.AddSlash(PatchSources.Sources.PatchesURL) + f.Name;
                 string destination = Path.Combine(BasesFolder, target.Substring(at + folder.Length));
-                if (!new Downloader().DownloadFile(source, Path.GetDirectoryName(destination), Path.GetFileName(destination), Path.GetFileName(destination)))
+                fetched.Add(destination);
+                if (!new Downloader().DownloadFile(source, Path.GetDirectoryName(destination), Path.GetFileName(destination), Path.GetFileName(destination) + ".tmp"))
                 {
                     FailedPatchAlert.GetInstance().AVUpdateFailed(updateDescription);
-                    return false;
+                    return RemoveTempFiles(fetched);
                 }
-                string hash = f.SHA256.Length > 0 ? StreamHelper.CalculateSHA256Hash(destination) : StreamHelper.CalculateHash(destination);
+                string hash = f.SHA256.Length > 0 ? StreamHelper.CalculateSHA256Hash(destination + ".tmp") : StreamHelper.CalculateHash(destination + ".tmp");
                 if (hash != (f.SHA256.Length > 0 ? f.SHA256 : f.Hash))
                 {
                     ProgressEvent.TriggerEvent(ProgressEventTypes.Error, string.Format(PatchResources.GetString("AgentUpdate.HashDoesntMatch"), f.TargetName));
                     FailedPatchAlert.GetInstance().AVUpdateFailed(updateDescription);
-                    return false;
+                    return RemoveTempFiles(fetched);
                 }
             }
+            foreach (string destination in fetched)
+                if (!StreamHelper.MoveFile(destination + ".tmp", destination))
+                    return false;
             return true;
+        }
+
+        /// <summary>Deletes the temporary files fetched so far; false, for the failed update.</summary>
+        private static bool RemoveTempFiles(ArrayList fetched)
+        {
+            foreach (string destination in fetched)
+                StreamHelper.DeleteFile(destination + ".tmp");
+            return false;
         }
     }
 

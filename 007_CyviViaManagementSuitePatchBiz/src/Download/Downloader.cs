@@ -8,9 +8,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 {
 	/// <summary>
 	/// Fetches one file from a content source (an HTTP address or a local or UNC path, through
-	/// StreamHelper) into a folder, under the name the caller gives for it (tempFileName; the same
-	/// as fileName when the caller needs no check before putting it in place). It is written under
-	/// a partial name first and renamed when complete, so that a failed download leaves no partial
+	/// StreamHelper) into a folder, under the name the caller gives for it: tempFileName, a
+	/// temporary name (fileName + ".tmp") when the caller checks the file (its hash) before it
+	/// renames it to fileName, or fileName itself when no check comes first. It is written under a
+	/// partial name first and renamed when complete, so that a failed download leaves no partial
 	/// file behind.
 	/// </summary>
 	public class Downloader

@@ -124,8 +124,11 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 int slash = target.LastIndexOfAny(new[] { '\\', '/' });
                 string folder = target.Substring(0, slash), file = target.Substring(slash + 1);
                 ProgressEvent.TriggerEvent(ProgressEventTypes.NormalMessage, string.Format(PatchResources.GetString("Event.DownloadingPatch"), p.UniqueFilename));
-                if (!new Downloader().DownloadFile(p.URL, folder, file, file) || !p.FileUpToDate())
+                // Fetched under a temporary name and put in place only once its hash matches.
+                if (!new Downloader().DownloadFile(p.URL, folder, file, file + ".tmp") || !p.FileUpToDate(target + ".tmp")
+                    || !StreamHelper.MoveFile(target + ".tmp", target))
                 {
+                    StreamHelper.DeleteFile(target + ".tmp");
                     FailedPatchAlert.GetInstance().AddFailedPatch(p);
                     ok = false;
                 }

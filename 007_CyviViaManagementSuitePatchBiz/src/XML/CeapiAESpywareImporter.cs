@@ -675,7 +675,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 nav.MoveToParent();
             } while (nav.MoveToNext());
         }
-		void CheckFileHash()
+		/// <summary>
+		/// Each content file that ceapi.dat names is checked against its MD5 there; one that doesn't
+		/// match is fetched again: false when that fails or it still doesn't match (it is removed).
+		/// </summary>
+		bool CheckFileHash()
 		{
 			RollingLog.Log("CheckFileHash...");
 			ArrayList list = new ArrayList();
@@ -684,23 +688,30 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			foreach(FileHash file in list)
 			{
 				RollingLog.Log("Checking file {0}...", file.FileName);
-				if (HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, PatchBiz.HashType.MD5).ToLower() != file.HashCode.ToLower())
+				if (HashCalculator.GetHashForSingleFile(file.FilePathName, PatchBiz.HashType.MD5).ToLower() != file.HashCode.ToLower())
 				{
 					RollingLog.Log("Updating file {0}...", file.FileName);
 					RollingLog.Log("Local Hash: [{0}]",
-						HashCalculator.GetHashForSingleFile(@"spyware\" + file.FileName, PatchBiz.HashType.MD5).ToLower());
+						HashCalculator.GetHashForSingleFile(file.FilePathName, PatchBiz.HashType.MD5).ToLower());
 					RollingLog.Log("Global Hash: [{0}]", file.HashCode.ToLower());
 					File.Delete(Path.Combine(SpywarePath, file.FileName));
-					if (UpdateFile(file.FileName))
+					if (!UpdateFile(file.FileName))
+						return false;
+					if (HashCalculator.GetHashForSingleFile(file.FilePathName, PatchBiz.HashType.MD5).ToLower() != file.HashCode.ToLower())
 					{
-						if (Directory.Exists(this.ExportPath))
-						{
-							ExportSingleFile(file.FileName);
-						}
+						Message = string.Format(PatchResources.GetString("AgentUpdate.HashDoesntMatch"), file.FileName);
+						RollingLog.Log(Message);
+						File.Delete(file.FilePathName);
+						return false;
+					}
+					if (Directory.Exists(this.ExportPath))
+					{
+						ExportSingleFile(file.FileName);
 					}
 				}
 			}
 			RollingLog.Log("CheckFileHash...Done.");
+			return true;
 		}
 
         protected override bool UpdateSpywareDatabase()
@@ -825,7 +836,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 }
 
 				// Final checkup...
-				this.CheckFileHash();
+				if (!this.CheckFileHash())
+				{
+					this.RestoreOldFiles(true);
+					return false;
+				}
 
                 RollingLog.Log("Updating spyware content files...Done.");
 

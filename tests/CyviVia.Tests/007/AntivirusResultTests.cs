@@ -24,6 +24,10 @@ namespace CyviVia.Tests.Part007
 
             QuarantinedFile kept = (QuarantinedFile)Assert.Single(QuarantinedFile.GetQuarantinedFiles(first));
             Assert.Equal(virus, kept.Virus);
+            // What the antivirus backed up before cleaning it is kept per computer and counted by virus.
+            Assert.True(BackupFile.Save(first, new[] { new BackupFile(first, "setup.exe", QuarantinedFile.QFileStatus.Infected, virus, "C:\\Downloads", Guid.NewGuid().ToString(), DateTime.Now) }));
+            Assert.Equal("C:\\Downloads", ((BackupFile)Assert.Single(BackupFile.GetBackupFiles(first))).OriginalLocation);
+            Assert.Contains(CyviVia.ManagementSuite.PatchBiz.Charts.ChartData.GetTopBackupViruses().Rows.Cast<DataRow>(), r => r["ItemName"].ToString() == virus);
             OutbreakChecker checker = OutbreakChecker.Start();
             try
             {

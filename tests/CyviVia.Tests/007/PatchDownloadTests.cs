@@ -1,5 +1,7 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.ManagementSuite.PatchBiz;
 using Xunit;
@@ -29,6 +31,12 @@ namespace CyviVia.Tests.Part007
 
             Assert.False(new PatchSourceIO().DownloadPatches(vBad.GetAssociatedPatches(), true));
             Assert.Equal(0, DBCache.db.ExecuteScalarP("SELECT coalesce(InPatchDir, 0) FROM Patch WHERE Vulnerability_Idn = ?", vBad.ID));
+            // Refused before it took its place: nothing under its name, no temporary file left.
+            Assert.Equal(new[] { good + ".msu" }, Directory.GetFiles(patchFolder).Select(Path.GetFileName));
+            // The download service's alert lists the failures.
+            Content.CoreIsInventoried();
+            FailedPatchAlert.GetInstance().RaiseAlert();
+            Assert.Contains(Content.RaisedAlerts(), a => a.Contains("DefinitionDownloadFailed") && Regex.IsMatch(a, "Patches that failed to download: [1-9]"));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CyviVia.Tests.Part007
             Content.StartPatchBiz();
             string name = Content.UniqueId("push definitions");
             Assert.True(TaskHelper.CreateAVDefPusherTask(name) > 0);
-            Assert.Contains(TaskHelper.GetAVDefPusherTasks().Cast<AVConstants.AVScheduledTask>(), t => t.Name == PatchResources.GetString("Patch.AVDefPusherTask"));
+            Assert.Contains(TaskHelper.GetAVDefPusherTasks().Cast<AVConstants.AVScheduledTask>(), t => t.Name == "Push antivirus definitions");
 
             var repair = new RepairSettings { IsGroup = true, Id = "42", RebootAction = RepairSettings.RebootActions.RebootNever, PeerDownload = false };
             var read = (RepairSettings)TaskSettings.InterpretTaskSettings(TaskSettings.EncodeTaskSettings(repair));

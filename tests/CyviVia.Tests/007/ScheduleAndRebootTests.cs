@@ -21,6 +21,7 @@ namespace CyviVia.Tests.Part007
             Assert.True(reboot.Save(true));
             RebootBehavior stored = (RebootBehavior)AgentBehavior.FindWithGuid(RebootBehavior.BEHAVIOR_TYPE, reboot.Guid);
             Assert.Equal(RebootActionType.NeverReboot, stored.RebootAction);
+            Assert.Matches(@"^Reboot settings \d+$", stored.Name);
             Assert.Equal("never", stored.GetValue("RebootAction"));
             Assert.Equal("604800", stored.GetValue("AllowUserDeferRebootTimeout"));
         }

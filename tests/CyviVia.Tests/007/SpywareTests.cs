@@ -44,6 +44,20 @@ namespace CyviVia.Tests.Part007
             Assert.Equal(4, Vulnerability.Find("Keylogger.StandIn", "INTL").SeverityCode);
             Assert.Contains("Keylogger.StandIn", import.toc.Entries.Cast<string>());
             Assert.Equal(3, SignatureXML.Deserialize(Path.Combine(spyware, "signatures.xml")).SignaturesCount);
+
+            // Unchanged content is checked where it is kept and not fetched again.
+            File.Move(Path.Combine(server, "core.1.0.aawdef"), Path.Combine(server, "core.1.0.aawdef.moved"));
+            Assert.True(new ImportSpyware(Vulnerability.Statuses.Enabled, server + "/", "Spyware").Go());
+            Assert.Equal(threats, File.ReadAllText(Path.Combine(spyware, "core.1.0.aawdef")));
+
+            // A content file whose MD5 isn't the one ceapi.dat names is refused.
+            Directory.Delete(spyware, true);
+            File.WriteAllText(Path.Combine(server, "core.1.0.aawdef"), threats.Replace("Adware.StandIn", "Adware.Altered"));
+            import = new ImportSpyware(Vulnerability.Statuses.Enabled, server + "/", "Spyware");
+            Assert.False(import.Go());
+            Assert.Contains("core.1.0.aawdef", import.Message);
+            Assert.False(File.Exists(Path.Combine(spyware, "core.1.0.aawdef")));
+            Assert.Null(Vulnerability.Find("Adware.Altered", "INTL"));
         }
     }
 }

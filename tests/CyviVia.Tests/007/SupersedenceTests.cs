@@ -20,6 +20,11 @@ namespace CyviVia.Tests.Part007
             Assert.Contains(Patch.GetSupercededPatches().Cast<Patch>(), p => p.UniqueFilename == oldId + ".msu");
             Assert.Contains(oldId, ReplacedCache.LookupEntry(newId).Replaces);
             Assert.Contains(newId, ReplacedCache.LookupEntry(oldId).ReplacedBy);
+            // Pruning drops the replaced definition and keeps the one replaced by a definition not held here.
+            string otherId = Content.UniqueId("CVV");
+            Content.ImportDefinition(otherId, otherId + ".msu", patchExtra: "      <SupercededBy Vul_ID=\"CVV-NOT-HELD\" />\n");
+            ArrayList kept = new Pruner().Prune(new ArrayList { Vulnerability.Find(oldId, "INTL"), Vulnerability.Find(newId, "INTL"), Vulnerability.Find(otherId, "INTL") });
+            Assert.Equal(new[] { newId, otherId }, kept.Cast<Vulnerability>().Select(v => v.Vul_ID));
         }
     }
 }
