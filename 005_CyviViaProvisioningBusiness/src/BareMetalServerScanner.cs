@@ -63,8 +63,9 @@ namespace CyviVia.Provisioning.Business
 				}
 				else
 				{
-					//This will launch barescan
+					//This will launch barescan and wait for the scan file it writes
 					Process callout = LaunchBarescanWithArgs(Path.Combine(InstallInfo.InstallPath, "barescan.exe"), barescanArgs, false, false, false);
+					callout.WaitForExit();
 					
 					if(builtArgs != ScannerRet.Success)
 					{
@@ -75,7 +76,7 @@ namespace CyviVia.Provisioning.Business
 					{
 						//this merges the created ScanFile with the existing scan.
 						string ldiscn32Args = string.Format("/NTC={0} /S={0} /T=\"{1}\"", EscapeArgValue(m_Corename), this.GetTemporaryFilePath(server.ServerName));
-						Process ldiscn32 = BareMetalServerScanner.LaunchLDIScn32(string.Format(@"\\{0}\ldlogon\ldiscn32.exe", m_Corename), ldiscn32Args);
+						Process ldiscn32 = BareMetalServerScanner.LaunchLDIScn32(InstallInfo.CoreSharePath(string.Format(@"\\{0}\ldlogon\ldiscn32.exe", m_Corename)), ldiscn32Args);
 						if(builtArgs != ScannerRet.Success)
 						{
 							log.Log(PRollingLog.logLevel.ERROR, @"Unable to launch scanner for server {0}.", server.ServerName);

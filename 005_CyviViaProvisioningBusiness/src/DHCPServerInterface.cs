@@ -283,17 +283,12 @@ namespace CyviVia.Provisioning.Business
 			{
 				coreServerName = CoreName;
 			}
-			// This core's own ldmain share is its install folder.
-			if(string.Equals(coreServerName.Split('.')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-			{
-				return Path.Combine(InstallInfo.InstallPath, @"Provisioning\TargetLists\");
-			}
 
-			return String.Format
+			return InstallInfo.CoreSharePath(String.Format
 				(
 				   @"\\{0}\ldmain\Provisioning\TargetLists\",
 				   coreServerName
-				);
+				));
         }
         
         // Save XML file containing the target list to disk

@@ -2,6 +2,7 @@ using System;
 using Microsoft.Win32;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Management;
 using CyviVia.ManagementSuite.Data;
 
@@ -87,6 +88,18 @@ namespace CyviVia.Provisioning.Business
 				return provContentServerAndCoreDownloadDirectory;
 			}
 		}
+
+        /// <summary>
+        /// A path on this core's own ldmain share (\\<this core>\ldmain\...) is that path in the install
+        /// folder, one on its ldlogon share in the install folder's ldlogon; any other stays as it is.
+        /// </summary>
+        public static string CoreSharePath(string path)
+        {
+            Match share = Regex.Match(path, @"^\\\\([^\\.]+)[^\\]*\\(ldmain\\|(?=ldlogon\\))(.*)$", RegexOptions.IgnoreCase);
+            if(!share.Success || !string.Equals(share.Groups[1].Value, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                return path;
+            return Path.Combine(InstallPath, share.Groups[3].Value.Replace('\\', Path.DirectorySeparatorChar));
+        }
 
         private static string CodebaseToPath( string codebase )
         {

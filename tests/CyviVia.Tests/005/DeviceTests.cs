@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.Provisioning.Business;
 using Xunit;
@@ -66,18 +67,20 @@ namespace CyviVia.Tests.Part005
             Assert.Equal(ScannerRet.InsufficientArguments, scanner.BuildBarescanArgs(BareMetalServer.getInstance("empty"), out args));
             Assert.Equal(new[] { "MAC address", "System serial number", "AMT GUID" }, ServerIdentifierFactory.GetServerIdentifierTypes().Select(t => t.localizedName).ToArray());
 
-            // A scan of this machine by its MAC address: barescan writes the scan file that lists it.
+            // A scan of this machine by its MAC address, as the program joins it: barescan writes the
+            // scan file, and the inventory scanner on this core's own ldlogon share merges it.
             string mac = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).First(a => a.Length == 12 && a != "000000000000");
             BareMetalServer self = BareMetalServer.ServerListFromCsv(Environment.MachineName + ";" + mac, ServerIdentifierType.MACAddress, out err).Single();
-            Assert.Equal(ScannerRet.Success, scanner.BuildBarescanArgs(self, out args));
-            string scanFile = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Environment.MachineName), "scn");
-            File.Delete(scanFile);
-            using (var barescan = BareMetalServerScanner.LaunchBarescanWithArgs(Path.Combine(InstallInfo.InstallPath, "barescan.exe"), args, false, false, false))
-                barescan.WaitForExit();
-            string[] scan = File.ReadAllLines(scanFile);
-            Assert.Contains("Device Name = " + Environment.MachineName, scan);
-            Assert.Contains("Network - NIC Address = " + mac, scan);
-            File.Delete(scanFile);
+            IBareMetalServerScanner2 core = BareMetalServerScannerFactory.getInstance();
+            core.SetCoreInfo(Environment.MachineName, "admin");
+            Assert.Equal(ScannerRet.Success, core.CreateScanFiles(new List<BareMetalServer> { self }));
+            Assert.False(File.Exists(Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Environment.MachineName), "scn")));
+            // The core now lists it: found by its MAC address, a bare-metal device of this name.
+            MACHINE_DATA listed;
+            Assert.True(new TaskApi().GetMachineData(TemplateFinder.GetComputerId(self.ServerIdentifiers.ToArray()).Single(), out listed));
+            Assert.Equal(Environment.MachineName, listed.szNetBIOSName);
+            Assert.Equal("Bare Metal Provision", listed.szType);
+            Assert.Equal(mac, listed.szMACAddress);
         }
     }
 }
