@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.PatchBiz.AgentBehaviors;
 using Xunit;
@@ -21,6 +22,7 @@ namespace CyviVia.Tests.Part007
 
             HipsState stored = (HipsState)AgentBehavior.FindWithGuid((int)BehaviorTypeEnum.HIPS, hips.Guid);
             Assert.Equal(HipsState.GetDefaultFileWallRules().Rules.Count, stored.Filewall.Rules.Count);
+            Assert.Contains("Protect remote control", stored.Filewall.Rules.Cast<FileWallRule>().Select(r => r.Description));
             var users = new List<string>();
             Assert.True(stored.IsInUse(ref users));
             Assert.Contains(eps.Name, users);

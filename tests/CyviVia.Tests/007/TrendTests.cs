@@ -26,8 +26,10 @@ namespace CyviVia.Tests.Part007
             DataRow trend = DBCache.db.ExecuteDataTableP("SELECT Detected, Scanned FROM PatchTrend WHERE Vulnerability_Idn = ? ORDER BY LogDate DESC", v.ID).Rows[0];
             Assert.Equal(1, Convert.ToInt32(trend["Detected"]));
             Assert.Equal(1, Convert.ToInt32(trend["Scanned"]));
-            DataTable chart = PatchTrendCompCountsChartData.GetInfoAsTable(0, VulnerabilityType.Vulnerability, 30);
-            Assert.NotEmpty(chart.Rows.Cast<DataRow>());
+            // The chart as shown: its newest point is today's, one not-scanned count per severity.
+            DataTable chart = PatchTrendCompCountsChartData.GetInfoAsTable_OnlyShowSpecificDaysBack(0, VulnerabilityType.Vulnerability, 30);
+            Assert.Equal("Today", chart.Rows.Cast<DataRow>().Last()["XAxis"]);
+            Assert.True(chart.Columns.Contains("Not scanned (critical)"));
         }
     }
 }
