@@ -75,7 +75,7 @@ namespace CyviVia.Provisioning.Business
                     {
                         try
                         {
-                            _HIIDriverFilesRootPath = String.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", ((Database)DBCache.db).CoreFQDN);
+                            _HIIDriverFilesRootPath = InstallInfo.CoreSharePath(String.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", ((Database)DBCache.db).CoreFQDN));
                         }
                         catch (Exception)
                         {
@@ -138,7 +138,7 @@ namespace CyviVia.Provisioning.Business
                     {
                         try
                         {
-                            _db3path = String.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers\\drivers.db3", ((Database)DBCache.db).CoreFQDN);
+                            _db3path = InstallInfo.CoreSharePath(String.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers\\drivers.db3", ((Database)DBCache.db).CoreFQDN));
                         }
                         catch (Exception)
                         {

@@ -496,7 +496,7 @@ namespace CyviVia.Provisioning.Business.HII
                     {
                         try
                         {
-                            _HIIDriverFilesRootPath = String.Format(@"\\{0}\ldmain\cyvivia\files\drivers", ((Database)DBCache.db).CoreFQDN);
+                            _HIIDriverFilesRootPath = InstallInfo.CoreSharePath(String.Format(@"\\{0}\ldmain\cyvivia\files\drivers", ((Database)DBCache.db).CoreFQDN));
                         }
                         catch (Exception) { }
                     }
@@ -535,7 +535,7 @@ namespace CyviVia.Provisioning.Business.HII
                     {
                         try
                         {
-                            _db3path = string.Format(@"\\{0}\ldmain\cyvivia\files\drivers\drivers.db3", ((Database)DBCache.db).CoreFQDN);
+                            _db3path = InstallInfo.CoreSharePath(string.Format(@"\\{0}\ldmain\cyvivia\files\drivers\drivers.db3", ((Database)DBCache.db).CoreFQDN));
                         }
                         catch (Exception) { }
                     }

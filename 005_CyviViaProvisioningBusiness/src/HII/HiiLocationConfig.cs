@@ -94,11 +94,11 @@ namespace CyviVia.Provisioning.Business.HII
                 }
                 catch (Exception)
                 {
-                    _value = string.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", _coreName);
+                    _value = InstallInfo.CoreSharePath(string.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", _coreName));
                 }
                 if (string.IsNullOrEmpty(_value))
                 {
-                    _value = string.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", _coreName);
+                    _value = InstallInfo.CoreSharePath(string.Format("\\\\{0}\\ldmain\\cyvivia\\files\\drivers", _coreName));
                 }
 
                 return _value;

@@ -68,7 +68,7 @@ namespace CyviVia.Provisioning.Business.HII
             if (string.IsNullOrEmpty(path))
             {
                 log.Log(PRollingLog.logLevel.INFO,  "HII: Setting driver repository path to \"{0}\"", path);
-                path = string.Format(@"\\{0}\ldmain\cyvivia\files\drivers", DBCache.db.CoreFQDN);
+                path = InstallInfo.CoreSharePath(string.Format(@"\\{0}\ldmain\cyvivia\files\drivers", DBCache.db.CoreFQDN));
             }
             this.path = path;
             this.worker = worker;
@@ -79,7 +79,7 @@ namespace CyviVia.Provisioning.Business.HII
             if (string.IsNullOrEmpty(path))
             {
                 log.Log(PRollingLog.logLevel.INFO, "HII: Setting driver repository path to \"{0}\"", path);
-                path = string.Format(@"\\{0}\ldmain\cyvivia\files\drivers", DBCache.db.CoreFQDN);
+                path = InstallInfo.CoreSharePath(string.Format(@"\\{0}\ldmain\cyvivia\files\drivers", DBCache.db.CoreFQDN));
             }
             this.path = path;
         }

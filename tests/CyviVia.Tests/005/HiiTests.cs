@@ -40,14 +40,15 @@ NetX.Desc = ""Example NIC""
         [Fact]
         public void DriversInTheRepositoryAreFoundByHardwareId()
         {
-            string repository = Path.Combine(Path.GetTempPath(), "hii-" + Guid.NewGuid().ToString("N"));
+            // No driver folder is set: the library is this core's drivers share, in its install folder.
+            string repository = new HiiLocationConfig().GetHIIDriverFilesRootPath();
+            Assert.Equal(Path.Combine(InstallInfo.InstallPath, "cyvivia", "files", "drivers"), repository);
             Directory.CreateDirectory(Path.Combine(repository, "net"));
             File.WriteAllText(Path.Combine(repository, "net", "netx.inf"), NicInf);
             Directory.CreateDirectory(Path.Combine(repository, "disk"));
             File.WriteAllText(Path.Combine(repository, "disk", "diskx.inf"), NicInf.Replace("Class=Net", "Class=SCSIAdapter").Replace("VEN_8086&DEV_100E", "VEN_1234&DEV_5678"));
-            new HiiLocationConfig().SetHIIDriverFilesRootPath(repository);
 
-            var updater = new HiiRepositoryUpdater(repository);
+            var updater = new HiiRepositoryUpdater(null);
             updater.Run();
             Assert.Equal(2, DBProvider.GetKeyValueInstance().GetIntValue("HII", "HIIFileCount"));
 
