@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.pingSetup") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 // Apply sends "poll time|retries|group" (m_inputData) when both are whole numbers (m_flag 1).
 function apply_OnClick() {
@@ -18,7 +19,7 @@ function apply_OnClick() {
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<si:PopdownTable id="m_pingTable" runat="server" titleResource="pagetitle.pingSetup" showCounts="false" />
+<si:PopdownTable id="m_pingTable" ControlId="m_pingTableDiv" runat="server" titleResource="pagetitle.pingSetup" showCounts="false" />
 <table class="dialog"><tr><td>PollTime</td><td><input type="text" name="pingPollTime" size="6"></td></tr>
 <tr><td>Retries</td><td><input type="text" name="pingRetries" size="6"></td></tr></table>
 <input type="hidden" id="m_inputData" runat="server"><input type="hidden" id="m_flag" runat="server">

@@ -12,9 +12,9 @@
 <input type="hidden" id="hidrsType" runat="server">
 <div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server" onchange="document.forms[0].submit();"></select></div>
 <asp:Table id="tableConfig" runat="server" CssClass="list" />
-<si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
 <input type="button" id="_btnShowLog" runat="server">
 <asp:HyperLink id="m_testAlertLink" runat="server" />
 </form>
+<si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
 </body>
 </html>

@@ -3,13 +3,14 @@
 <head>
 <title><%= GetString("pagetitle.bios") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 </head>
 <body>
 <%= createPageTitleHelp() %>
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<si:PopdownTable id="m_tableBios" runat="server" titleResource="pagetitle.bios" showCounts="false" />
+<si:PopdownTable id="m_tableBios" ControlId="m_tableBiosDiv" runat="server" titleResource="pagetitle.bios" showCounts="false" />
 </form>
 </body>
 </html>

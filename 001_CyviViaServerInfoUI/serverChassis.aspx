@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.chassis") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 function reloadPage() {
   setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
@@ -19,9 +20,9 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <wc:PageTitle id="_pagetitle" runat="server" />
 
 <input type="hidden" id="m_hSensorId" runat="server">
-<si:PopdownTable id="m_chassisIntrusion" runat="server" titleResource="chassis.intrusion.currentstate" />
+<si:PopdownTable id="m_chassisIntrusion" ControlId="m_chassisIntrusionDiv" runat="server" titleResource="chassis.intrusion.currentstate" />
 <input type="button" id="m_hSubmit" runat="server" value="Acknowledge" onclick="document.forms[0]._operation.value='acknowledge'; document.forms[0].submit();">
-<si:PopdownTable id="m_chassisIdentify" runat="server" titleResource="chassis.identify.tip" />
+<si:PopdownTable id="m_chassisIdentify" ControlId="m_chassisIdentifyDiv" runat="server" titleResource="chassis.identify.tip" />
 <div id="_divIdentifycontrols" runat="server"><%= IdentifyHtml %>
 <input type="button" id="_btnturnon" runat="server" onclick="document.forms[0]._operation.value='turnonled'; document.forms[0].submit();">
 <input type="button" id="_btnturnoff" runat="server" onclick="document.forms[0]._operation.value='turnoffled'; document.forms[0].submit();"></div>

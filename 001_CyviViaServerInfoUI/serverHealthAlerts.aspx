@@ -9,7 +9,7 @@
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
 </form>
+<si:ldItemList id="m_alertsList" runat="server" jumpButtonTextID="button.go" />
 </body>
 </html>

@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.sensors") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 function reloadPage() {
   setTimeout(function () { var f = document.forms.form1; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
@@ -25,9 +26,9 @@ function checkSensor(kind) {
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
 <div id="pagediv" runat="server">
-<si:PopdownTable id="m_TempsTable" runat="server" titleResource="serverFans.titleTemperatures" />
+<si:PopdownTable id="m_TempsTable" ControlId="m_TempsTableDiv" runat="server" titleResource="serverFans.titleTemperatures" />
 <input type="hidden" id="m_inputDataTemp" runat="server"><asp:Button id="m_btnApplyTemp" runat="server" />
-<si:PopdownTable id="m_VoltsTable" runat="server" titleResource="sensors.voltages" />
+<si:PopdownTable id="m_VoltsTable" ControlId="m_VoltsTableDiv" runat="server" titleResource="sensors.voltages" />
 <input type="hidden" id="m_inputDataVolt" runat="server"><asp:Button id="m_btnApplyVolt" runat="server" />
 <input type="hidden" id="m_usr" runat="server"><input type="hidden" id="m_pwd" runat="server"><input type="hidden" id="m_flag" runat="server">
 <p><%= GetString("sensors.cols.sensor") %> <input type="text" name="sensorId" size="4">

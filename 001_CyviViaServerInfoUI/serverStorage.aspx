@@ -3,15 +3,10 @@
 <head>
 <title><%= GetString("tree.storage") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 function reloadPage() {
   setTimeout(function () { var f = document.forms[0]; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
-}
-// Opens or closes a group of the adapters view (the div and image HtmlPopDown writes).
-function toggleGroup(div, img) {
-  var d = document.getElementById(div); if (!d) return;
-  var open = d.style.display == "none";
-  d.style.display = open ? "block" : "none"; d.style.visibility = open ? "visible" : "hidden";
 }
 function refreshData() { var f = document.forms[0]; f._operation.value = "refresh"; f.submit(); }
 </script>

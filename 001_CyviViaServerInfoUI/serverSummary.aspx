@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.summary") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 function reloadPage() {
   setTimeout(function () { var f = document.forms.form1; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);
@@ -26,8 +27,8 @@ function refreshData() { var f = document.forms.form1; f._operation.value = "ref
 <tr><td class="title"><%= GetString("summary.os") %></td><td><%= OS %> <%= OSversion %></td></tr>
 <tr><td class="title"><%= GetString("pagetitle.health") %></td><td><%= serverHealthLink %></td></tr>
 </table>
-<si:PopdownTable id="m_platformTable" runat="server" titleResource="summary.platform" showCounts="false" />
-<si:PopdownTable id="m_healthTable" runat="server" titleResource="pagetitle.healthsummary" showCounts="false" />
+<si:PopdownTable id="m_platformTable" ControlId="m_platformTableDiv" runat="server" titleResource="summary.platform" showCounts="false" />
+<si:PopdownTable id="m_healthTable" ControlId="m_healthTableDiv" runat="server" titleResource="pagetitle.healthsummary" showCounts="false" />
 </div>
 <%= commonJavaScript() %>
 </form>

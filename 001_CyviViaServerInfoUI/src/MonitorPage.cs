@@ -364,7 +364,7 @@ namespace CyviVia.ServerInfo.UI
 	{
 		get
 		{
-			if (Request.QueryString["cidn"] != "")
+			if (!string.IsNullOrEmpty(Request.QueryString["cidn"]))
 				return Request.QueryString["cidn"];
 			else
 				return Request.QueryString["serverid"];
@@ -984,7 +984,7 @@ namespace CyviVia.ServerInfo.UI
 		buf += "<div id=header class=\"pageHeader\">";
 		buf += "<table class=\"pageTitle\" width=\"100%\">\n";
 		buf += "<tr><td width=\"15px\" ><img src=\"img/help.gif\" border=0 width=12 height=15 hspace=2 vspace=2 align=absmiddle onclick=\"showHelp();\"></td>\n";
-		buf += "<td nowrap><a onMouseOver=\"underline(this,true)\" onMouseOut=\"underline(this,false)\" onClick=\"showPopupWindow( '" + Request.ApplicationPath + "/serverHealthAlerts.aspx?cidn=" + ServerId + "&m=" + ServerName + "&ln=" + Language_ + "' );\" >" + title + "</a></td>";
+		buf += "<td nowrap><a onMouseOver=\"underline(this,true)\" onMouseOut=\"underline(this,false)\" onClick=\"showPopupWindow( '" + Request.ApplicationPath.TrimEnd('/') + "/serverHealthAlerts.aspx?cidn=" + ServerId + "&m=" + ServerName + "&ln=" + Language_ + "' );\" >" + title + "</a></td>";
 		if (DEBUG && ProductVersion != null)
 			buf += "<td>build: " + ProductVersion + "</td>\n";
 		buf += "<td align=right>&nbsp;</td>\n";

@@ -81,7 +81,7 @@ namespace CyviVia.ServerInfo.UI
 		{
 			get
 			{
-				string callString  = "<a style=\"cursor: hand;\" OnClick=\"showPopupWindow( '" + Request.ApplicationPath + "/serverHealthAlerts.aspx?cidn=" + urlArg(ServerId) + "&m=" + urlArg(ServerName) + "&ln=" + urlArg(Language_) + "' );\">";
+				string callString  = "<a style=\"cursor: hand;\" OnClick=\"showPopupWindow( '" + Request.ApplicationPath.TrimEnd('/') + "/serverHealthAlerts.aspx?cidn=" + urlArg(ServerId) + "&m=" + urlArg(ServerName) + "&ln=" + urlArg(Language_) + "' );\">";
 				callString = callString + ServerHealthString + "</a>";
 				return callString;
 			}

@@ -65,6 +65,15 @@ namespace CyviVia.Tests.Part001
             string html = _console.NewBrowser().Get(url);
             Assert.Contains("<title>" + title + "</title>", html.Replace("\r", "").Replace("\n", ""));
             Assert.DoesNotContain("class=\"pageFailure\"", html);
+
+            // Each group that collapses names a part of the page, and the page loads the script that toggles it.
+            html = HttpUtility.HtmlDecode(html);
+            foreach (Match m in Regex.Matches(html, "toggleGroup\\('([^']*)'"))
+            {
+                Assert.Matches("id=[\"']" + Regex.Escape(m.Groups[1].Value) + "[\"']", html);
+                string script = Regex.Match(html, "<script src=\"([^\"]+)\"").Groups[1].Value;
+                Assert.Contains("function toggleGroup(", new System.Net.WebClient().DownloadString(_console.Url + script));
+            }
         }
 
         [Fact]
@@ -100,6 +109,31 @@ namespace CyviVia.Tests.Part001
             var browser = _console.NewBrowser();
             Assert.Contains("&nbsp;Normal", browser.Get("serverHealth.aspx?cidn=" + _console.Device + "&m=web1"));
             Assert.Contains("&nbsp;Critical", browser.Get("serverHealth.aspx?cidn=" + _console.DracDevice + "&m=db2"));
+            // A page given the device as serverid, as its own code reads it, switches to it too.
+            Assert.Contains("&nbsp;Normal", browser.Get("serverHealth.aspx?serverid=" + _console.Device + "&m=web1"));
+        }
+
+        [Fact]
+        public void HealthAlertsOpenFromAPagesTitleAndSortByTheColumnClicked()
+        {
+            using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
+                foreach (string instance in new[] { "b-disk", "c-cpu", "a-mem" })
+                    db.ExecuteInsert("AlertLog", new[] { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "Purge", "Computer_Idn" },
+                        "internal.test.alert", System.DateTime.Now, 3, 3, instance, 0, _console.Device);
+            var browser = _console.NewBrowser();
+            // The page title opens the health alerts in a popup; its link is read as the browser resolves it.
+            string page = "serverBIOS.aspx?cidn=" + _console.Device + "&m=web1";
+            string link = Regex.Match(browser.Get(page), "showPopupWindow\\( '([^']*)'").Groups[1].Value;
+            var alerts = new System.Uri(new System.Uri(_console.Url + page), link);
+            Assert.Equal(new System.Uri(_console.Url).Authority, alerts.Authority);
+            string html = browser.Get(alerts.PathAndQuery.TrimStart('/'));
+
+            // A click on the Instance heading posts the list's own sort form with that column.
+            var form = Browser.Form(html, "sortform_m_alertsList");
+            int at = form.Fields.FindIndex(f => f.Key == "paginate_columnsort_m_alertsList");
+            form.Fields[at] = new KeyValuePair<string, string>(form.Fields[at].Key, "instance");
+            html = browser.Post(alerts.PathAndQuery.TrimStart('/'), form.Fields);
+            Assert.Matches("a-mem<.*b-disk<.*c-cpu<", html.Replace("\n", ""));
         }
 
         [Fact]
