@@ -22,7 +22,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <input type="hidden" id="m_hSensorId" runat="server">
 <si:PopdownTable id="m_chassisIntrusion" ControlId="m_chassisIntrusionDiv" runat="server" titleResource="chassis.intrusion.currentstate" />
 <input type="button" id="m_hSubmit" runat="server" value="Acknowledge" onclick="document.forms[0]._operation.value='acknowledge'; document.forms[0].submit();">
-<si:PopdownTable id="m_chassisIdentify" ControlId="m_chassisIdentifyDiv" runat="server" titleResource="chassis.identify.tip" />
+<si:PopdownTable id="m_chassisIdentify" ControlId="m_chassisIdentifyDiv" runat="server" titleResource="chassis.identify.tip" showCounts="false" />
 <div id="_divIdentifycontrols" runat="server"><%= IdentifyHtml %>
 <input type="button" id="_btnturnon" runat="server" onclick="document.forms[0]._operation.value='turnonled'; document.forms[0].submit();">
 <input type="button" id="_btnturnoff" runat="server" onclick="document.forms[0]._operation.value='turnoffled'; document.forms[0].submit();"></div>

@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.drac") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 function reloadPage() {
   setTimeout(function () { var f = document.forms.form1; f._operation.value = "checkproviderdata"; f.submit(); }, <%= Waiting_RefreshInterval %>);

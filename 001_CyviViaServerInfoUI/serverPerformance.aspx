@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.perfCounterMonitored") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 <script>
 // Delete and Acknowledge post the checked counters' keywords to the agent (m_inputData, m_flag 1).
 function checkedCounters(action) {

@@ -3,6 +3,7 @@
 <head>
 <title><%= GetString("pagetitle.alerttest") %></title>
 <link rel="stylesheet" href="css/serverinfo.css">
+<script src="js/serverinfo.js"></script>
 </head>
 <body>
 <%= createPageTitleHelp() %>

@@ -10,8 +10,8 @@
 <form id="form1" runat="server">
 <input type="hidden" name="_operation" value="">
 <asp:Literal id="m_StatusMsg" runat="server" />
-<si:PopdownTable id="m_tableSensorNumeric" ControlId="m_tableSensorNumericDiv" runat="server" titleResource="sensors.type" />
-<si:PopdownTable id="m_tableSensorDiscrete" ControlId="m_tableSensorDiscreteDiv" runat="server" titleResource="twoSensors.type" />
+<si:PopdownTable id="m_tableSensorNumeric" ControlId="m_tableSensorNumericDiv" runat="server" titleResource="twoSensors.numeric" />
+<si:PopdownTable id="m_tableSensorDiscrete" ControlId="m_tableSensorDiscreteDiv" runat="server" titleResource="twoSensors.discrete" />
 </form>
 </body>
 </html>

@@ -55,6 +55,14 @@ ALTER TABLE AlertParameters
 CREATE TABLE IF NOT EXISTS HealthString (HealthString_Idn serial PRIMARY KEY);
 ALTER TABLE HealthString
   ADD COLUMN IF NOT EXISTS Severity int, ADD COLUMN IF NOT EXISTS LocalString citext;
+-- Fixed data the alert log reads (AlertLogBiz joins both): the name of each health state, and
+-- the name of the alert the console's test page raises (internal.test.alert).
+INSERT INTO HealthString (Severity, LocalString)
+  SELECT v.s, v.n FROM (VALUES (0, 'Unknown'), (1, 'Information'), (2, 'Normal'), (3, 'Warning'),
+    (4, 'Critical'), (5, 'Security')) v(s, n) WHERE NOT EXISTS (SELECT 1 FROM HealthString WHERE Severity = v.s);
+INSERT INTO AlertStrings (StringId, StringValue, Lang, AlertId)
+  SELECT 'internal.test.alert', 'Test alert', 'ENU', 'internal.test.alert'
+  WHERE NOT EXISTS (SELECT 1 FROM AlertStrings WHERE StringId = 'internal.test.alert');
 
 -- Installed services, by operating system (the monitor rules' service picker).
 CREATE TABLE IF NOT EXISTS Services (Services_Idn serial PRIMARY KEY);

@@ -5,3 +5,6 @@ function toggleGroup(div, img) {
   var open = d.style.display == "none";
   d.style.display = open ? "block" : "none"; d.style.visibility = open ? "visible" : "hidden";
 }
+// The page title's help (MonitorPage.pageTitle/pageTitleHelp): shows or hides its helpTopic div.
+function showHelp() { var d = document.getElementById("helpTopic"); if (d) d.style.display = "block"; }
+function closeHelp() { var d = document.getElementById("helpTopic"); if (d) d.style.display = "none"; }

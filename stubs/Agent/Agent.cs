@@ -2,8 +2,8 @@
 // reads live data from through CyviVia.WebConsole.ClientComm. It is an HTTP server on 127.0.0.1
 // that answers the provider pages (/health, /CPUInfo, /process, /DRAC/users, ...) with LDPROV
 // documents in the shapes the console's pages read, runs jobs that bundle several pages, takes
-// the posts the pages send, takes the remote commands (test alert; reboot, power off and on, which
-// only change its power state and last start, shown at /power), and serves PERFCGI.exe for the performance graphs. Figures this machine has (CPU, memory, drives, network,
+// the posts the pages send, takes the remote commands (test alert, which the core's alert log
+// also gets; reboot, power off and on, which only change its power state and last start, shown at /power), and serves PERFCGI.exe for the performance graphs. Figures this machine has (CPU, memory, drives, network,
 // processes) are read from /proc and /sys at each request; hardware it lacks (sensors, fans,
 // power, chassis, RAID, remote-access card, BIOS log, services, logs, counters) comes from the
 // settings file agent.xml, held in memory so that posts change what later reads show.
@@ -61,6 +61,8 @@ namespace CyviVia.AgentStandIn
 		static readonly Dictionary<string, Func<Form, int>> Posts = new Dictionary<string, Func<Form, int>>();
 		static readonly Dictionary<int, Job> Jobs = new Dictionary<int, Job>();
 		static int lastJob;
+		/// <summary>The port the agent answers on.</summary>
+		static int Port;
 
 		static void Main(string[] args)
 		{
@@ -70,6 +72,7 @@ namespace CyviVia.AgentStandIn
 			Orig = (XmlDocument)Cfg.CloneNode(true);
 			string port = Environment.GetEnvironmentVariable("CYVIVIA_AGENT_PORT");
 			if (string.IsNullOrEmpty(port)) port = Text(Cfg.DocumentElement, "port", "8091");
+			Port = int.Parse(port);
 
 			Register();
 			Sampler.Tick = SampleCounters;

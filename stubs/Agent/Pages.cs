@@ -2,10 +2,13 @@
 // agent's state, the health summary and the performance counters.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Xml;
+using CyviVia.ManagementSuite.Database;
 
 namespace CyviVia.AgentStandIn
 {
@@ -504,7 +507,29 @@ namespace CyviVia.AgentStandIn
 			int.TryParse(state, out st);
 			string instance = bare.Count > 1 ? bare[1] : "";
 			AddAlert(bare[0], st, bare[0] + (instance == "" ? "" : " (" + instance + ")") + ": " + string.Join(", ", pairs), "");
+			LogToCore(bare[0], st, instance, pairs);
 			return 0;
+		}
+
+		/// <summary>The alert reaches the core, whose alert service logs it: an AlertLog row with its
+		/// AlertParameters for each device whose agent this is (127.0.0.1 and this port), in the core
+		/// database of the registry's connection string (none set up: not logged).</summary>
+		static void LogToCore(string alertId, int state, string instance, List<string> pairs)
+		{
+			string cs = CyviViaDatabase.CurrentConnectionString;
+			if (string.IsNullOrEmpty(cs)) return;
+			using (CyviViaDatabase db = CyviViaDatabase.NewOpen(cs))
+				foreach (DataRow d in db.ExecuteDataTableP("SELECT s.Computer_Idn FROM LDSystemManager s JOIN TCP t ON t.Computer_Idn = s.Computer_Idn " +
+					"WHERE s.Installed = '1' AND s.Port = ? AND t.Address = '127.0.0.1'", Port).Rows)
+				{
+					int id = db.ExecuteInsert("AlertLog", new[] { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "RemoteAddr", "Purge", "Computer_Idn" },
+						alertId, DateTime.UtcNow, state, state, instance, Dns.GetHostName(), "127.0.0.1", 0, d["Computer_Idn"]);
+					foreach (string p in pairs)
+					{
+						int eq = p.IndexOf('=');
+						db.ExecuteInsert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, id, eq < 0 ? p : p.Substring(0, eq), eq < 0 ? "" : p.Substring(eq + 1));
+					}
+				}
 		}
 
 		// ---- services, chassis, logs, card ----

@@ -137,7 +137,7 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
-        public void TestAlertRaisedOnTheTestPageShowsInTheHealthPopup()
+        public void TestAlertRaisedOnTheTestPageShowsInTheHealthPopupAndTheAlertLog()
         {
             var browser = _console.NewBrowser();
             string page = "serverTest.aspx?" + _q;
@@ -149,6 +149,8 @@ namespace CyviVia.Tests.Part001
             });
             html = browser.GetGathered("serverInfo_healthpopup.aspx?button=internal.monitoring.button.storage&" + _q);
             Assert.Contains("internal.test.alert (disk9)", html);
+            // The core logged it: the device's alert log lists it under its name.
+            Assert.Contains("aid=\"internal.test.alert\" state=\"3\" instance=\"disk9\" name=\"Test+alert\">Test alert</td>", browser.Get("serverAlertLog.aspx?" + _q));
         }
 
         [Fact]

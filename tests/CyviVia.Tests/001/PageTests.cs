@@ -66,13 +66,27 @@ namespace CyviVia.Tests.Part001
             Assert.Contains("<title>" + title + "</title>", html.Replace("\r", "").Replace("\n", ""));
             Assert.DoesNotContain("class=\"pageFailure\"", html);
 
-            // Each group that collapses names a part of the page, and the page loads the script that toggles it.
+            // Each group that collapses names a part of the page, and the page loads the script that toggles it;
+            // the title's help opens and closes through that script too.
             html = HttpUtility.HtmlDecode(html);
+            string script = Regex.Match(html, "<script src=\"([^\"]+)\"").Groups[1].Value;
+            string js = script == "" ? "" : new System.Net.WebClient().DownloadString(_console.Url + script);
             foreach (Match m in Regex.Matches(html, "toggleGroup\\('([^']*)'"))
             {
                 Assert.Matches("id=[\"']" + Regex.Escape(m.Groups[1].Value) + "[\"']", html);
-                string script = Regex.Match(html, "<script src=\"([^\"]+)\"").Groups[1].Value;
-                Assert.Contains("function toggleGroup(", new System.Net.WebClient().DownloadString(_console.Url + script));
+                Assert.Contains("function toggleGroup(", js);
+            }
+            if (Regex.IsMatch(html, "(show|close)Help\\(\\)"))
+                foreach (string f in new[] { "function showHelp(", "function closeHelp(" })
+                    Assert.Contains(f, js);
+
+            // Each group has a title of its own, and shows a count only of the rows under its headings.
+            var titles = new HashSet<string>();
+            foreach (Match g in Regex.Matches(html, "toggleGroup\\('([^']*)'[^>]*>(?:<img[^>]*>)?\u00a0([^<]*?)( \\(\\d+\\))?</a>"))
+            {
+                Assert.True(titles.Add(g.Groups[2].Value), "two groups titled " + g.Groups[2].Value);
+                if (g.Groups[3].Success)
+                    Assert.Matches("<div id=\"" + Regex.Escape(g.Groups[1].Value) + "\"[^>]*>\\s*<table>\\s*<tr>\\s*<td class=\"statusIcon\">\u00a0</td><th>", html);
             }
         }
 
