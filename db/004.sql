@@ -653,7 +653,8 @@ INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
   ('"Computer"."Group"', 'CustomGroupComputer', 'Member_Idn'),
   ('"Computer"."CyviVia Management"', 'CyviVia', 'Computer_Idn'),
   ('"Computer"."CyviVia Management"."Web User Agent"', 'WUserAgent', 'Computer_Idn'),
-  ('"Computer"."Agent State"', 'AgentState_V', 'Computer_Idn');
+  ('"Computer"."Agent State"', 'AgentState_V', 'Computer_Idn'),
+  ('"Computer"."Scope"', 'ScopeComputer', 'Computer_Idn');
 INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
 SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', a.PrimaryKey, 0
 FROM MetaObjects o JOIN (VALUES
@@ -664,6 +665,9 @@ FROM MetaObjects o JOIN (VALUES
   ('"Computer"', 'Type', 'Type', 'VARCHAR', 0),
   ('"Computer"', 'Login Name', 'LoginName', 'VARCHAR', 0),
   ('"Computer"', 'Inventory Server', 'InventoryServer', 'VARCHAR', 0),
+  ('"Computer"', 'Last Hardware Scan Date', 'HWLastScanDate', 'DATETIME', 0),
+  ('"Computer"', 'Last Vulnerability Scan Date', 'VALastScanDate', 'DATETIME', 0),
+  ('"Computer"."Scope"', 'ID', 'Scope_Idn', 'INT', 0),
   ('"Computer"."Network"', 'NIC Address', 'NicAddress', 'VARCHAR', 0),
   ('"Computer"."Network"."TCPIP"', 'Address', 'Address', 'VARCHAR', 0),
   ('"Computer"."Network"."TCPIP"', 'Subnet Mask', 'SubnetMask', 'VARCHAR', 0),
@@ -845,17 +849,18 @@ CREATE TABLE IF NOT EXISTS TaskPolicy (TaskPolicy_Idn serial PRIMARY KEY, LD_TAS
 CREATE TABLE IF NOT EXISTS PWM_CLIENT_INFO (PWM_CLIENT_INFO_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Time_Zone citext, Daylight_Saving int);
 
 -- Query-language classes over those tables: a device's bound adapters, and the definitions its
--- scans found (007's ComputerVulnerability; both classes name the same rows).
+-- scans detected (007's CVDetected, in db/007.sql's view; both classes name the same rows).
 INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
   ('"Computer"."Network"."TCPIP"."Bound Adapter"', 'BoundAdapter', 'Computer_Idn'),
-  ('"Computer"."Security and Patch Definitions"', 'ComputerVulnerability', 'Computer_Idn'),
-  ('"Computer"."Detected Patch and Compliance Definitions"', 'ComputerVulnerability', 'Computer_Idn');
+  ('"Computer"."Security and Patch Definitions"', 'CVDetected_V', 'Computer_Idn'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'CVDetected_V', 'Computer_Idn');
 INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
 SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', 0, 0
 FROM MetaObjects o JOIN (VALUES
   ('"Computer"."Network"."TCPIP"."Bound Adapter"', 'Physical Address', 'PhysAddress', 'VARCHAR'),
   ('"Computer"."Security and Patch Definitions"', 'Vulnerability ID', 'Vul_ID', 'VARCHAR'),
   ('"Computer"."Security and Patch Definitions"', 'Detected', 'Detected', 'INT'),
+  ('"Computer"."Detected Patch and Compliance Definitions"', 'Idn', 'Vulnerability_Idn', 'INT'),
   ('"Computer"."Detected Patch and Compliance Definitions"', 'Patch Required', 'Patch', 'VARCHAR'),
   ('"Computer"."Detected Patch and Compliance Definitions"', 'Reason', 'Reason', 'VARCHAR'),
   ('"Computer"."Detected Patch and Compliance Definitions"', 'Expected', 'Expected', 'VARCHAR'),

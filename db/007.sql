@@ -319,3 +319,33 @@ CREATE TABLE IF NOT EXISTS UnmanagedNodes (UnmanagedNodes_Idn serial PRIMARY KEY
 ALTER TABLE UnmanagedNodes ADD COLUMN IF NOT EXISTS NodeName citext, ADD COLUMN IF NOT EXISTS IPAddress citext,
   ADD COLUMN IF NOT EXISTS OSName citext, ADD COLUMN IF NOT EXISTS PhysAddress citext, ADD COLUMN IF NOT EXISTS LastScanTime timestamp;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS SWLastScanDate timestamp;
+
+-- The kinds of definition (the codes of Vulnerability.Type), by name.
+CREATE TABLE VulType (
+  VulType_Idn serial PRIMARY KEY, Type_ID int NOT NULL UNIQUE, DisplayName citext
+);
+INSERT INTO VulType (Type_ID, DisplayName) VALUES
+  (0, 'Vulnerabilities'), (1, 'Spyware'), (2, 'Security checks'), (3, 'Updates'), (4, 'Custom definitions'),
+  (5, 'Blocked applications'), (6, 'Software updates'), (7, 'Driver updates'), (8, 'Antivirus updates'), (9, 'Distribution packages');
+-- What the query language reads of this part (its metadata: db/004.sql): the definitions each
+-- device's scans detected, by Vul_ID, and each device's not-scanned counts per kind of definition
+-- (named as VulType names it), severity by severity.
+CREATE VIEW CVDetected_V AS SELECT d.*, 1 AS Detected,
+  (SELECT v.Vul_ID FROM Vulnerability v WHERE v.Vulnerability_Idn = d.Vulnerability_Idn) AS Vul_ID FROM CVDetected d;
+CREATE VIEW ComputerNotScannedCounts_V AS SELECT n.*, (SELECT t.DisplayName FROM VulType t WHERE t.Type_ID = n.Type) AS TypeName
+  FROM ComputerNotScannedCounts n;
+INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
+  ('"Computer"."Patch and Compliance scan summary"', 'ComputerNotScannedCounts_V', 'Computer_Idn');
+INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
+SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', 0, 0
+FROM MetaObjects o JOIN (VALUES
+  ('"Computer"."CyviVia Management"', 'Reboot Needed', 'RebootNeeded', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Type', 'TypeName', 'VARCHAR'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Service packs not scanned', 'NotScannedCount0', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Critical severity definitions not scanned', 'NotScannedCount1', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'High severity definitions not scanned', 'NotScannedCount2', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Medium severity definitions not scanned', 'NotScannedCount3', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Low severity definitions not scanned', 'NotScannedCount4', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Severity N/A definitions not scanned', 'NotScannedCount5', 'INT'),
+  ('"Computer"."Patch and Compliance scan summary"', 'Unknown severity definitions not scanned', 'NotScannedCount6', 'INT')
+) AS a(Bnf, Name, ColumnName, DataType) ON a.Bnf = o.Bnf;

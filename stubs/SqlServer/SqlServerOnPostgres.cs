@@ -125,19 +125,34 @@ namespace Stubs.SqlServer
             return s;
         }
 
-        // SQL Server takes a 'quoted' column alias (expr 'Name' or expr AS 'Name'); PostgreSQL wants "name".
-        static string AliasOrLiteral(Match m, List<string> quoted)
+        // SQL Server takes a 'quoted' column alias (expr 'Name' or expr AS 'Name'); PostgreSQL wants "Name".
+        // An alias in the outermost SELECT's columns names a result column and keeps its case, as in
+        // SQL Server; any other is folded, as the plain names that refer to it are.
+        static string AliasOrLiteral(Match m, string s, List<string> quoted, HashSet<int> kept)
         {
             string before = m.Groups[1].Value;
             int n = int.Parse(m.Groups[3].Value);
             char last = before[before.Length - 1];
-            if (!quoted[n].StartsWith("'") || !(char.IsLetterOrDigit(last) || last == '_' || last == ')' || last == '\u0002'))
+            if (!(char.IsLetterOrDigit(last) || last == '_' || last == ')' || last == '\u0002'))
                 return m.Value;
             string word = Regex.Match(before, @"[A-Za-z_]+$").Value.ToUpperInvariant();
             if (before.Length == word.Length && Array.IndexOf(NotBeforeAlias, word) >= 0)
                 return m.Value;
-            quoted[n] = "\"" + quoted[n].Substring(1, quoted[n].Length - 2).Replace("''", "'").ToLowerInvariant() + "\"";
+            if (quoted[n].StartsWith("'"))
+                quoted[n] = "\"" + quoted[n].Substring(1, quoted[n].Length - 2).Replace("''", "'") + "\"";
+            if (InOuterSelectList(s.Substring(0, m.Index)))
+                kept.Add(n);
             return m.Value;
+        }
+
+        // Whether text ends in the column list of the outermost SELECT (not in parentheses, after no FROM).
+        static bool InOuterSelectList(string before)
+        {
+            string p = before, q;
+            while ((q = Regex.Replace(p, @"\([^()]*\)", "")) != p)
+                p = q;
+            Match last = Regex.Match(p, @"\b(SELECT|FROM)\b", RegexOptions.IgnoreCase | RegexOptions.RightToLeft);
+            return p.IndexOf('(') < 0 && last.Success && last.Value.ToUpperInvariant() == "SELECT";
         }
 
         /// <summary>Rewrites SQL Server text for PostgreSQL, leaving string literals as they are.</summary>
@@ -156,8 +171,7 @@ namespace Stubs.SqlServer
                     while (e < sql.Length && (sql[e] != c || (e + 1 < sql.Length && sql[e + 1] == c && ++e > 0)))
                         e++;
                     string q = sql.Substring(p, Math.Min(e + 1, sql.Length) - p);
-                    // A "quoted" name is folded as PostgreSQL folds plain names: SQL Server's are caseless.
-                    quoted.Add(c == '"' ? q.ToLowerInvariant() : q);
+                    quoted.Add(q);
                     code.Append('\u0001').Append(quoted.Count - 1).Append('\u0002');
                     p = e + 1;
                 }
@@ -190,9 +204,15 @@ namespace Stubs.SqlServer
             s = DatePartName.Replace(s, "$1('$2',");
             s = Converts(s);
             s = Output(s);
-            s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, quoted));
+            var kept = new HashSet<int>();
+            s = QuotedAlias.Replace(s, m => AliasOrLiteral(m, s, quoted, kept));
             s = RewriteStatements(s);
-            return Regex.Replace(s, "\u0001(\\d+)\u0002", m => quoted[int.Parse(m.Groups[1].Value)]);
+            // Any other "quoted" name is folded as PostgreSQL folds plain names: SQL Server's are caseless.
+            return Regex.Replace(s, "\u0001(\\d+)\u0002", m =>
+            {
+                int i = int.Parse(m.Groups[1].Value);
+                return quoted[i].StartsWith("\"") && !kept.Contains(i) ? quoted[i].ToLowerInvariant() : quoted[i];
+            });
         }
 
         // A hex literal (TemplateType & 0x0000FFFF) is binary that SQL Server turns into the

@@ -28,11 +28,15 @@ namespace Community.CsharpSqlite
             Batteries_V2.Init();
         }
 
-        /// <summary>Opens (creating when missing) the database file.</summary>
+        /// <summary>
+        /// Opens (creating when missing) the database file. The managed library opens it through
+        /// the framework's file classes, which under Mono's MONO_IOMAP take a Windows path
+        /// (ldlogon\AgentBehaviors\...); the native library is handed that file's full path.
+        /// </summary>
         public static int sqlite3_open(string filename, ref sqlite3 db)
         {
             SQLitePCL.sqlite3 h;
-            int rc = raw.sqlite3_open_v2(filename, out h, raw.SQLITE_OPEN_READWRITE | raw.SQLITE_OPEN_CREATE, null);
+            int rc = raw.sqlite3_open_v2(System.IO.Path.GetFullPath(filename), out h, raw.SQLITE_OPEN_READWRITE | raw.SQLITE_OPEN_CREATE, null);
             db = new sqlite3 { Handle = h };
             return rc;
         }

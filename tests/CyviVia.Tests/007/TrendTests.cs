@@ -30,6 +30,13 @@ namespace CyviVia.Tests.Part007
             DataTable chart = PatchTrendCompCountsChartData.GetInfoAsTable_OnlyShowSpecificDaysBack(0, VulnerabilityType.Vulnerability, 30);
             Assert.Equal("Today", chart.Rows.Cast<DataRow>().Last()["XAxis"]);
             Assert.True(chart.Columns.Contains("Not scanned (critical)"));
+            // Its drill-down to the devices the definition was detected on: a saved query, run.
+            var drillDown = new NameValueList();
+            drillDown.AddSetting("vulnerabilityIdn", v.ID);
+            DataRow device = Assert.Single(ChartDALQueries.GetDataTableForAffectedComputers(drillDown).Rows.Cast<DataRow>());
+            Assert.Equal(computer, Convert.ToInt32(device["computer_idn"]));
+            Assert.Equal("file version", device["Reason"]);
+            Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM Query WHERE Name = ?", "Most detected definitions: " + vulId));
         }
     }
 }

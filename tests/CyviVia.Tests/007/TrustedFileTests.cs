@@ -27,6 +27,11 @@ namespace CyviVia.Tests.Part007
             // The same file in two lists is one known file.
             Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM FileInfo WHERE MD5Hash = ?", md5));
             Assert.Equal(2, DBCache.db.ExecuteScalarP("SELECT count(*) FROM TrustedFileInfo tfi, FileInfo fi WHERE fi.FileInfo_Idn = tfi.FileInfo_Idn AND fi.MD5Hash = ?", md5));
+            // Once its reputation is known, it goes into the reputation database agents receive.
+            DBCache.db.ExecuteNonQueryP("UPDATE FileInfo SET CyviViaTrustValue = 10 WHERE MD5Hash = ?", md5);
+            System.IO.File.Delete(TrustedFileDB.ReputationGoodDBPath + ".zip");
+            TrustedFileDB.BuildDefaultRemoteDotDB(true);
+            Assert.True(System.IO.File.Exists(TrustedFileDB.ReputationGoodDBPath + ".zip"));
         }
     }
 }
