@@ -38,7 +38,7 @@ ALTER TABLE AlertHealth ADD COLUMN IF NOT EXISTS State int;
 CREATE TABLE IF NOT EXISTS ServerAttribute (ServerAttribute_Idn serial PRIMARY KEY, Computer_Idn int);
 ALTER TABLE ServerAttribute ADD COLUMN IF NOT EXISTS ServerType citext;
 
--- Files found on the device, by product, and the scanner (the device's details).
+-- Files found on the device, by product (the device's details).
 CREATE TABLE IF NOT EXISTS CBA8_Files (CBA8_Files_Idn serial PRIMARY KEY, Computer_Idn int);
 ALTER TABLE CBA8_Files ADD COLUMN IF NOT EXISTS FileName citext, ADD COLUMN IF NOT EXISTS Version citext;
 CREATE TABLE IF NOT EXISTS VULSCAN_Files (VULSCAN_Files_Idn serial PRIMARY KEY, Computer_Idn int);
@@ -51,8 +51,6 @@ CREATE TABLE IF NOT EXISTS CDF_Files (CDF_Files_Idn serial PRIMARY KEY, Computer
 ALTER TABLE CDF_Files ADD COLUMN IF NOT EXISTS FileName citext, ADD COLUMN IF NOT EXISTS Version citext;
 CREATE TABLE IF NOT EXISTS BANDWIDTH_Files (BANDWIDTH_Files_Idn serial PRIMARY KEY, Computer_Idn int);
 ALTER TABLE BANDWIDTH_Files ADD COLUMN IF NOT EXISTS FileName citext, ADD COLUMN IF NOT EXISTS Version citext;
-CREATE TABLE IF NOT EXISTS Scanner (Scanner_Idn serial PRIMARY KEY, Computer_Idn int);
-ALTER TABLE Scanner ADD COLUMN IF NOT EXISTS Version citext;
 
 -- Inventory, as the pages show it.
 CREATE TABLE IF NOT EXISTS BIOS (BIOS_Idn serial PRIMARY KEY, Computer_Idn int);

@@ -817,23 +817,16 @@ CREATE TABLE IF NOT EXISTS LDAPOUGroupLookup (LDAPOUGroupLookup_Idn serial PRIMA
 
 -- Device columns the tasks, target resolution and agent versions read: how a device was found
 -- (ScanType, "Unmanaged Device" for one a task found), its directory location, agentless devices,
--- each address's NetBIOS resolution, the agent's version and PXE state, the scanner's version, and
--- the last inventory and vulnerability scans (device counts).
+-- each address's NetBIOS resolution, the agent's version and PXE state, and the last inventory scan
+-- (device counts).
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS ScanType citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS ComputerLocation citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS LDAPLocation citext;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS Agentless int;
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS HWLastScanDate timestamp;
-ALTER TABLE Computer ADD COLUMN IF NOT EXISTS VALastScanDate timestamp;
 ALTER TABLE TCP ADD COLUMN IF NOT EXISTS NetBIOSRes citext;
 ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS AgentVersion citext;
 ALTER TABLE CyviVia ADD COLUMN IF NOT EXISTS PXEStatus citext;
-CREATE TABLE IF NOT EXISTS Scanner (Scanner_Idn serial PRIMARY KEY, Computer_Idn int);
-ALTER TABLE Scanner ADD COLUMN IF NOT EXISTS Version citext;
--- The network adapters of a device (TaskApi.AddMachineEx, FindFirstBoundAdapterAddress).
-CREATE TABLE IF NOT EXISTS BoundAdapter (BoundAdapter_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL);
-ALTER TABLE BoundAdapter ADD COLUMN IF NOT EXISTS NetworkSoftware_Idn int, ADD COLUMN IF NOT EXISTS PhysAddress citext,
-  ADD COLUMN IF NOT EXISTS AdapterNo int, ADD COLUMN IF NOT EXISTS IPAddress citext, ADD COLUMN IF NOT EXISTS SubnetMask citext;
 -- The TaskApi's scripts (a private flag, scripts held in the database until written to disk),
 -- PXE holding queue, self-healing packages and their events, a task's policy rows (deleted with
 -- it) and the clients' time zones.

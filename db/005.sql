@@ -304,12 +304,6 @@ ALTER TABLE Services ADD COLUMN IF NOT EXISTS Computer_Idn int;
 ALTER TABLE Services ADD COLUMN IF NOT EXISTS Name citext;
 ALTER TABLE Services ADD COLUMN IF NOT EXISTS PathName citext;
 
-CREATE TABLE IF NOT EXISTS BoundAdapter (
-  BoundAdapter_Idn serial PRIMARY KEY,
-  Computer_Idn int NOT NULL
-);
-ALTER TABLE BoundAdapter ADD COLUMN IF NOT EXISTS PhysAddress citext;
-
 CREATE TABLE IF NOT EXISTS NetworkSoftware (
   NetworkSoftware_Idn serial PRIMARY KEY,
   Computer_Idn int NOT NULL

@@ -28,8 +28,6 @@ CREATE TABLE IF NOT EXISTS AlertHealth (AlertHealth_Idn serial PRIMARY KEY, Comp
 ALTER TABLE AlertHealth ADD COLUMN IF NOT EXISTS State int;
 CREATE TABLE IF NOT EXISTS ServerAttribute (ServerAttribute_Idn serial PRIMARY KEY, Computer_Idn int);
 ALTER TABLE ServerAttribute ADD COLUMN IF NOT EXISTS ServerType citext;
-CREATE TABLE IF NOT EXISTS Scanner (Scanner_Idn serial PRIMARY KEY, Computer_Idn int);
-ALTER TABLE Scanner ADD COLUMN IF NOT EXISTS Version citext;
 CREATE TABLE IF NOT EXISTS VULSCAN_Files (VULSCAN_Files_Idn serial PRIMARY KEY, Computer_Idn int);
 ALTER TABLE VULSCAN_Files ADD COLUMN IF NOT EXISTS FileName citext, ADD COLUMN IF NOT EXISTS Version citext;
 CREATE TABLE IF NOT EXISTS RC_Files (RC_Files_Idn serial PRIMARY KEY, Computer_Idn int);

@@ -120,8 +120,7 @@ CREATE TABLE CVResults (
   Platform_Idn int,
   results bytea
 );
-ALTER TABLE Computer ADD COLUMN IF NOT EXISTS VALastScanDate timestamp,
-  ADD COLUMN IF NOT EXISTS SpywareLastScanDate timestamp, ADD COLUMN IF NOT EXISTS SecurityLastScanDate timestamp,
+ALTER TABLE Computer ADD COLUMN IF NOT EXISTS SpywareLastScanDate timestamp, ADD COLUMN IF NOT EXISTS SecurityLastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS UpdateLastScanDate timestamp, ADD COLUMN IF NOT EXISTS UserDefinedLastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS BlockedLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchSWLastScanDate timestamp,
   ADD COLUMN IF NOT EXISTS PatchDriversLastScanDate timestamp, ADD COLUMN IF NOT EXISTS PatchAVLastScanDate timestamp,

@@ -32,7 +32,8 @@ CREATE TABLE Computer (
   DeviceId citext,
   DeviceName citext,
   DisplayName citext,
-  Type citext
+  Type citext,
+  VALastScanDate timestamp
 );
 
 CREATE TABLE TCP (
@@ -53,4 +54,20 @@ CREATE TABLE Operating_System (
   Computer_Idn int NOT NULL,
   OSType citext,
   Version citext
+);
+
+CREATE TABLE Scanner (
+  Scanner_Idn serial PRIMARY KEY,
+  Computer_Idn int,
+  Version citext
+);
+
+CREATE TABLE BoundAdapter (
+  BoundAdapter_Idn serial PRIMARY KEY,
+  Computer_Idn int NOT NULL,
+  NetworkSoftware_Idn int,
+  AdapterNo int,
+  PhysAddress citext,
+  IPAddress citext,
+  SubnetMask citext
 );

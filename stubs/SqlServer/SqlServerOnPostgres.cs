@@ -75,7 +75,8 @@ namespace Stubs.SqlServer
         static readonly Regex Dbo = new Regex(@"\bdbo\.", RegexOptions.IgnoreCase);
         static readonly Regex QuotedAlias = new Regex(@"(\S+)(\s+)\u0001(\d+)\u0002(?=\s*(?:,|\bFROM\b|$))", RegexOptions.IgnoreCase);
         static readonly string[] NotBeforeAlias = { "SELECT", "LIKE", "THEN", "ELSE", "WHEN", "AND", "OR", "NOT", "IN", "IS",
-            "ON", "WHERE", "SET", "VALUES", "BY", "RETURN", "CASE", "ESCAPE", "DEFAULT", "DISTINCT", "BETWEEN", "ALL", "ANY" };
+            "ON", "WHERE", "SET", "VALUES", "BY", "RETURN", "CASE", "ESCAPE", "DEFAULT", "DISTINCT", "BETWEEN", "ALL", "ANY",
+            "FROM", "JOIN" };
 
         static readonly Regex OutputInserted = new Regex(@"\s+OUTPUT\s+(INSERTED\.\w+(?:\s*,\s*INSERTED\.\w+)*)", RegexOptions.IgnoreCase);
 
@@ -136,11 +137,12 @@ namespace Stubs.SqlServer
             if (!(char.IsLetterOrDigit(last) || last == '_' || last == ')' || last == '\u0002'))
                 return m.Value;
             string word = Regex.Match(before, @"[A-Za-z_]+$").Value.ToUpperInvariant();
-            if (before.Length == word.Length && Array.IndexOf(NotBeforeAlias, word) >= 0)
+            if (before.Length == word.Length && Array.IndexOf(NotBeforeAlias, word) >= 0
+                || Regex.IsMatch(s.Substring(0, m.Groups[2].Index), @"\bTOP\s*(\(\s*)?(\d+|@p\d+)\s*\)?$", RegexOptions.IgnoreCase))
                 return m.Value;
             if (quoted[n].StartsWith("'"))
                 quoted[n] = "\"" + quoted[n].Substring(1, quoted[n].Length - 2).Replace("''", "'") + "\"";
-            if (InOuterSelectList(s.Substring(0, m.Index)))
+            if (InOuterSelectList(s.Substring(0, m.Groups[2].Index)))
                 kept.Add(n);
             return m.Value;
         }

@@ -21,7 +21,7 @@ CREATE OR REPLACE FUNCTION datepart(text, timestamp) RETURNS int AS $$ SELECT da
 CREATE OR REPLACE FUNCTION sqlserver_datetime(text) RETURNS timestamp AS $$
   SELECT CASE WHEN btrim($1) = '' THEN timestamp '1900-01-01'
     WHEN $1 ~ '^\s*\d{1,2}:\d{2}' THEN timestamp '1900-01-01' + $1::time
-    ELSE timestamp_in($1::cstring, 0, -1) END $$ LANGUAGE sql IMMUTABLE;
+    ELSE timestamp_in($1::cstring, 0, -1) END $$ LANGUAGE sql STABLE;
 DO $$ BEGIN
   CREATE CAST (text AS timestamp) WITH FUNCTION sqlserver_datetime(text) AS ASSIGNMENT;
 EXCEPTION WHEN duplicate_object THEN NULL; END $$;
@@ -34,21 +34,16 @@ EXCEPTION WHEN object_not_in_prerequisite_state THEN
   RETURN NULL;
 END $$ LANGUAGE plpgsql VOLATILE;
 
--- String concatenation with +, and a date minus a number of days.
+-- String concatenation with +, and a date plus or minus a number of days, whole or not (GetDate() - 30.5).
 CREATE OR REPLACE FUNCTION sqlserver_concat(text, text) RETURNS text AS $$ SELECT $1 || $2 $$ LANGUAGE sql IMMUTABLE;
 DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = sqlserver_concat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
-CREATE OR REPLACE FUNCTION sqlserver_date_minus_days(timestamp, integer) RETURNS timestamp AS $$ SELECT $1 - make_interval(days => $2) $$ LANGUAGE sql IMMUTABLE;
-CREATE OR REPLACE FUNCTION sqlserver_date_plus_days(timestamp, integer) RETURNS timestamp AS $$ SELECT $1 + make_interval(days => $2) $$ LANGUAGE sql IMMUTABLE;
--- A date minus a fraction of days (GetDate() - 30.5).
-CREATE OR REPLACE FUNCTION sqlserver_date_minus_fraction(timestamp, double precision) RETURNS timestamp AS $$ SELECT $1 - make_interval(secs => $2 * 86400) $$ LANGUAGE sql IMMUTABLE;
+CREATE OR REPLACE FUNCTION sqlserver_date_minus_days(timestamp, double precision) RETURNS timestamp AS $$ SELECT $1 - make_interval(secs => $2 * 86400) $$ LANGUAGE sql IMMUTABLE;
+CREATE OR REPLACE FUNCTION sqlserver_date_plus_days(timestamp, double precision) RETURNS timestamp AS $$ SELECT $1 + make_interval(secs => $2 * 86400) $$ LANGUAGE sql IMMUTABLE;
 DO $$ BEGIN
-  CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = double precision, FUNCTION = sqlserver_date_minus_fraction);
-EXCEPTION WHEN duplicate_function THEN NULL; END $$;
-DO $$ BEGIN
-  CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_minus_days);
-  CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = sqlserver_date_plus_days);
+  CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = double precision, FUNCTION = sqlserver_date_minus_days);
+  CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = double precision, FUNCTION = sqlserver_date_plus_days);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
 -- A date compared with a number: SQL Server turns the number into a date (days after 1900-01-01).

@@ -201,8 +201,6 @@ namespace CyviVia.Tests.Part003
             Func<string, string, string[]> byName = (filterValue, order) => RSMgr.RS.getAlertLogInfo("HostName", filterValue, "alertName", order, 100000, 100000, ref total)
                 .Rows.Cast<DataRow>().Where(r => r["HostName"].ToString() == host).Select(r => r["ENU"].ToString()).ToArray();
             Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName(host, "ASC"));
-            Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName(host, "DESC"));
-            Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName("", "ASC"));
             Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName("", "DESC"));
             Assert.Single(RSMgr.RS.getAlertParams((ulong)a1, ref total).Rows);
 

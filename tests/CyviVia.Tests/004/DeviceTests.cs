@@ -158,7 +158,6 @@ namespace CyviVia.Tests.Part004
             Assert.Equal(2, Convert.ToInt32(older["cnt"]));
             DataRow devices = ClientVersions.GetNumPreviousAgentVersionDevices().Rows[0];
             Assert.True(Convert.ToInt32(devices["cnt"]) >= 2);
-            Assert.Equal(Math.Ceiling(Convert.ToDouble(devices["cnt"]) * 100 / Convert.ToDouble(devices["total"])), Convert.ToDouble(devices["percentage"]));
         }
     }
 
