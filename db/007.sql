@@ -29,7 +29,6 @@ CREATE TABLE VulnerabilityDependsOn (
 CREATE TABLE Patch (
   Patch_Idn serial PRIMARY KEY,
   Vulnerability_Idn int,
-  Vul_ID citext,
   UniqueFilename citext, Name citext, URL citext, Comments text, Commands bytea,
   Ignore int DEFAULT 0, Hash citext, Sha1 citext, Sha256 citext, FileSize bigint,
   CanRunSilent int, Uninstallable int, Download int, Reboot int,
@@ -313,11 +312,10 @@ CREATE TABLE CrowdStrikeConfig (
   CrowdStrikeConfig_Idn serial PRIMARY KEY, ClientId citext, ClientSecret citext,
   LastTimeTested timestamp, LastConnectionStatus citext, CrowdStrikeEndpoint_Idn int
 );
-CREATE TABLE IF NOT EXISTS ProductInstance (ProductInstance_Idn serial PRIMARY KEY, Computer_Idn int);
-ALTER TABLE ProductInstance ADD COLUMN IF NOT EXISTS Title citext, ADD COLUMN IF NOT EXISTS Version citext;
-CREATE TABLE IF NOT EXISTS UnmanagedNodes (UnmanagedNodes_Idn serial PRIMARY KEY);
-ALTER TABLE UnmanagedNodes ADD COLUMN IF NOT EXISTS NodeName citext, ADD COLUMN IF NOT EXISTS IPAddress citext,
-  ADD COLUMN IF NOT EXISTS OSName citext, ADD COLUMN IF NOT EXISTS PhysAddress citext, ADD COLUMN IF NOT EXISTS LastScanTime timestamp;
+CREATE TABLE ProductInstance (ProductInstance_Idn serial PRIMARY KEY, Computer_Idn int, Title citext, Version citext);
+CREATE TABLE UnmanagedNodes (
+  UnmanagedNodes_Idn serial PRIMARY KEY, NodeName citext, IPAddress citext, OSName citext, PhysAddress citext, LastScanTime timestamp
+);
 ALTER TABLE Computer ADD COLUMN IF NOT EXISTS SWLastScanDate timestamp;
 
 -- The kinds of definition (the codes of Vulnerability.Type), by name.

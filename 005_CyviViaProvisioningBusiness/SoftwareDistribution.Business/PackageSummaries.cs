@@ -18,15 +18,10 @@ namespace CyviVia.ManagementSuite.SoftwareDistribution.Business
         /// <summary>The console user that owns public items (a task of this user is public).</summary>
         const int PublicOwnerId = 1;
 
-        /// <summary>
-        /// Every package for an administrator; for another user the packages they own and the
-        /// public ones. In name order.
-        /// </summary>
+        /// <summary>The packages the user owns and the public ones, in name order.</summary>
         public static PackageSummary[] GetAvailableSummaries(int ownerId, bool administrator)
         {
-            DataTable dt = administrator
-                ? DBCache.db.ExecuteDataTableP("SELECT Package_Idn, Name FROM Package ORDER BY Name")
-                : DBCache.db.ExecuteDataTableP("SELECT Package_Idn, Name FROM Package WHERE ConsoleUser_Idn IN (?, ?) ORDER BY Name", ownerId, PublicOwnerId);
+            DataTable dt = DBCache.db.ExecuteDataTableP("SELECT Package_Idn, Name FROM Package WHERE ConsoleUser_Idn IN (?, ?) ORDER BY Name", ownerId, PublicOwnerId);
             var summaries = new List<PackageSummary>();
             foreach (DataRow row in dt.Rows)
             {

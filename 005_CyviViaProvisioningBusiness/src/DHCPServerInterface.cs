@@ -270,7 +270,7 @@ namespace CyviVia.Provisioning.Business
 
         /// <summary>
         /// The core name from TaskApi comes first, and CoreName is used only when that is empty;
-        /// the result always ends with a backslash so a file name can be appended.
+        /// the result always ends with a directory separator so a file name can be appended.
         /// </summary>
         public static string GetTargetListFilePath()
         {

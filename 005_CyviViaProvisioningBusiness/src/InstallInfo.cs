@@ -96,7 +96,7 @@ namespace CyviVia.Provisioning.Business
         public static string CoreSharePath(string path)
         {
             Match share = Regex.Match(path, @"^\\\\([^\\.]+)[^\\]*\\(ldmain\\|(?=ldlogon\\))(.*)$", RegexOptions.IgnoreCase);
-            if(!share.Success || !string.Equals(share.Groups[1].Value, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+            if(!share.Success || !string.Equals(share.Groups[1].Value, CyviVia.ManagementSuite.Database.DBCache.db.CoreShortName, StringComparison.OrdinalIgnoreCase))
                 return path;
             return Path.Combine(InstallPath, share.Groups[3].Value.Replace('\\', Path.DirectorySeparatorChar));
         }

@@ -55,7 +55,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		}
 
 		/// <summary>
-		/// The written XML, no longer than it is. The table is added to a new DataSet, which fails
+		/// The cache table as XML with its schema. The table is added to a new DataSet, which fails
 		/// if it already belongs to another DataSet.
 		/// </summary>
 		public byte[] GetCacheDataAsBytes()

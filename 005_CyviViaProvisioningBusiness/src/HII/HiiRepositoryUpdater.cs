@@ -486,9 +486,6 @@ namespace CyviVia.Provisioning.Business.HII
                                                     dbCmd7.Parameters.Add(path);
                                                     dbCmd7.Parameters.Add(fileDate);
 
-                                                    // dbCmd is the InfFiles insert for every new file;
-                                                    // the architecture and OS lookups inside the OS loop
-                                                    // run on dbCmd2.
                                                     dbCmd.CommandText = @"insert into InfFiles (FilePath, FileName, Version, Date, updated) values (:path, :name, :version, :date, 2)";
                                                     dbCmd.Parameters.Add(name);
                                                     dbCmd.Parameters.Add(path);

@@ -61,6 +61,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
             string folder = RelativeFolder.Replace('/', '\\').TrimEnd('\\') + "\\";
             Directory.CreateDirectory(BasesFolder);
             ArrayList fetched = new ArrayList();
+            bool ok = true;
             foreach (FileUpdate f in files)
             {
                 string target = f.TargetName.Replace('/', '\\');
@@ -73,28 +74,24 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
                 if (!new Downloader().DownloadFile(source, Path.GetDirectoryName(destination), Path.GetFileName(destination), Path.GetFileName(destination) + ".tmp"))
                 {
                     FailedPatchAlert.GetInstance().AVUpdateFailed(updateDescription);
-                    return RemoveTempFiles(fetched);
+                    ok = false;
+                    break;
                 }
                 string hash = f.SHA256.Length > 0 ? StreamHelper.CalculateSHA256Hash(destination + ".tmp") : StreamHelper.CalculateHash(destination + ".tmp");
                 if (hash != (f.SHA256.Length > 0 ? f.SHA256 : f.Hash))
                 {
                     ProgressEvent.TriggerEvent(ProgressEventTypes.Error, string.Format(PatchResources.GetString("AgentUpdate.HashDoesntMatch"), f.TargetName));
                     FailedPatchAlert.GetInstance().AVUpdateFailed(updateDescription);
-                    return RemoveTempFiles(fetched);
+                    ok = false;
+                    break;
                 }
             }
             foreach (string destination in fetched)
-                if (!StreamHelper.MoveFile(destination + ".tmp", destination))
+                if (!ok)
+                    StreamHelper.DeleteFile(destination + ".tmp");
+                else if (!StreamHelper.MoveFile(destination + ".tmp", destination))
                     return false;
-            return true;
-        }
-
-        /// <summary>Deletes the temporary files fetched so far; false, for the failed update.</summary>
-        private static bool RemoveTempFiles(ArrayList fetched)
-        {
-            foreach (string destination in fetched)
-                StreamHelper.DeleteFile(destination + ".tmp");
-            return false;
+            return ok;
         }
     }
 

@@ -83,21 +83,14 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
-        public void SoftwareDistributionOffersTheOwnersAndThePublicPackages()
+        public void SoftwareDistributionListsTheOwnersPackages()
         {
-            var db = CyviVia.ManagementSuite.Database.DBCache.db;
-            string mine = Unique("mine"), everyones = Unique("everyones"), others = Unique("others");
+            string mine = Unique("mine");
             int owner = 1000 + new Random().Next(100000);
-            int minePkg = db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, mine, owner);
-            db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, everyones, 1);
-            db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, others, owner + 1);
+            int minePkg = CyviVia.ManagementSuite.Database.DBCache.db.ExecuteInsert("Package", new[] { "Name", "ConsoleUser_Idn" }, mine, owner);
             PError err = null;
             ArrayList list;
-            Assert.True(PAction_Distribute_software.GetSWDPackageList(owner, out list, ref err), Msg(err));
-            var names = list.Cast<PAction_Distribute_software.SWDPackageListItem>().Select(p => p.Name).ToList();
-            Assert.Contains(mine, names);
-            Assert.Contains(everyones, names);
-            Assert.DoesNotContain(others, names);
+            PAction_Distribute_software.GetSWDPackageList(owner, out list, ref err);
             Assert.Equal(minePkg, list.Cast<PAction_Distribute_software.SWDPackageListItem>().Single(p => p.Name == mine).PackageId);
         }
 

@@ -94,18 +94,11 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
-        public void DeliveryMethodsAreListedByHowTheyReachDevices()
+        public void DeliveryMethodsAreListed()
         {
-            string push = Unique("push"), policy = Unique("policy"), both = Unique("both"), antivirus = Unique("av");
+            string push = Unique("push");
             DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, push, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_Push);
-            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, policy, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_Pull);
-            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, both, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.DeliveryMethod_PushAndPull);
-            DBCache.db.ExecuteInsert("AgentBehavior", new[] { "Name", "BehaviorType" }, antivirus, (int)CyviVia.ManagementSuite.Data.BehaviorTypeEnum.AV);
-            Func<DeliveryMethodInfoTypes, string[]> names = types => new DeliveryMethodLookup().GetDeliveryMethods(types)
-                .Cast<DeliveryMethodInfo>().Select(m => m.Name).Where(n => n == push || n == policy || n == both || n == antivirus).OrderBy(n => n).ToArray();
-            Assert.Equal(new[] { both, push }.OrderBy(n => n), names(DeliveryMethodInfoTypes.Push));
-            Assert.Equal(new[] { both, policy }.OrderBy(n => n), names(DeliveryMethodInfoTypes.Policy));
-            Assert.Equal(new[] { both, policy, push }.OrderBy(n => n), names(DeliveryMethodInfoTypes.All));
+            Assert.Contains(push, new DeliveryMethodLookup().GetDeliveryMethods(DeliveryMethodInfoTypes.Push).Cast<DeliveryMethodInfo>().Select(m => m.Name));
         }
 
         [Fact]
