@@ -11,14 +11,13 @@
 // control for the device in a window of its own (only offered when the device allows it).
 var rccCore = "<%= HttpUtility.JavaScriptStringEncode(sCoreIPAddress ?? "") %>";
 var rccDevice = { id: "<%= HttpUtility.JavaScriptStringEncode(_ComputerIDN) %>", name: "<%= HttpUtility.JavaScriptStringEncode(_ServerName != "" ? _ServerName : ServerName) %>" };
-var rccHtmlAccess = "<%= m_htmlAccess %>" == "1";
 function rccLaunch(kind) {
   var query = "cidn=" + encodeURIComponent(rccDevice.id) + "&machine=" + encodeURIComponent(rccDevice.name);
   if (kind == "ssh" || kind == "sftp")
     window.location.href = kind + "://" + encodeURIComponent(rccDevice.name);
   else if (kind == "rc" || kind == "sol")
     window.location.href = "cyviviarc://" + rccCore + "/" + kind + "?" + query;
-  else if (kind == "html5" && rccHtmlAccess)
+  else if (kind == "html5")
     window.open(window.location.protocol + "//" + rccCore + "/remotecontrol/html5?" + query, "rc" + rccDevice.id);
 }
 </script>

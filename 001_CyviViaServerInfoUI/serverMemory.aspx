@@ -18,7 +18,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <asp:Literal id="m_StatusMsg" runat="server" />
 <wc:PageTitle id="pagetitle" runat="server" />
 
-<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server"></select></div>
+<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server" onchange="document.forms[0]._operation.value='updateThresholds'; document.forms[0].submit();"></select></div>
 <div id="usagediv" runat="server"><asp:Table id="m_usagetable" runat="server" CssClass="list" />
 <input type="hidden" id="m_inputData" runat="server"><input type="hidden" id="m_usr" runat="server"><input type="hidden" id="m_pwd" runat="server"><input type="hidden" id="m_flag" runat="server">
 <input type="button" id="m_btnApply" runat="server" value="Apply" onclick="document.forms[0]._operation.value='apply'; document.forms[0].submit();"></div>

@@ -20,7 +20,7 @@ function refreshData() { var f = document.forms[0]; f._operation.value = "refres
 <wc:PageTitle id="pagetitle" runat="server" />
 
 <input type="hidden" id="_getadapterinfo" runat="server">
-<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server"></select></div>
+<div id="m_ruleSetDiv" runat="server"><select id="alertConfigSelect" runat="server" onchange="document.forms[0]._operation.value='updateThresholds'; document.forms[0].submit();"></select></div>
 <div id="m_logicaldiv" runat="server"><asp:Table id="m_logicaltable" runat="server" CssClass="list" />
 <input type="hidden" name="target"><input type="hidden" name="hiwarn"><input type="hidden" name="hicrit">
 <input type="button" id="m_btnApply" runat="server" value="Apply" onclick="document.forms[0]._operation.value='apply'; document.forms[0].submit();"></div>

@@ -279,6 +279,7 @@ namespace CyviVia.ServerInfo.UI
 		PageUpdateStatus = 0;
 
 		m_Info.Reset(id, name, rulesetId,rulesetName);
+		m_Info.updateSystemHealthState();
 
 		errorMessageReset();
 

@@ -493,8 +493,8 @@ namespace CyviVia.ServerInfo.UI
 			if(m_titleAppend.Length > 0)
 				lcTitle.Text += m_titleAppend;
 			chLink.Controls.Add(lcTitle);
-			// The toggle script finds the panel by controlId and the icon by controlId plus img,
-			// so the IDs must match these names.
+			// The toggle script finds the panel by controlId, so its ID must be that name; it is also
+			// given the icon's ID (controlId plus img) but leaves the icon as it is.
 			m_showDiv.ID = m_controlid;
 			chLink.NavigateUrl = "javascript:toggleGroup('" + m_controlid + "', '" + m_controlid + "img');";
 

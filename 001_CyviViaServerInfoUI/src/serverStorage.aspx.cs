@@ -618,7 +618,7 @@ namespace CyviVia.ServerInfo.UI
                 {
                     string xp = "";
                     XmlNode nde_alert_config = null;
-                    string sel_config = (Request.Form["config"] == null) ? "" : Request.Form["config"].ToString();
+                    string sel_config = (Request.Form[alertConfigSelect.Name] == null) ? "" : Request.Form[alertConfigSelect.Name].ToString();
                     XmlNodeList nde_alerts = nde.SelectNodes("//alert_config");
                     if (nde_alerts != null)
                     {

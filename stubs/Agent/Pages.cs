@@ -522,8 +522,8 @@ namespace CyviVia.AgentStandIn
 				foreach (DataRow d in db.ExecuteDataTableP("SELECT s.Computer_Idn FROM LDSystemManager s JOIN TCP t ON t.Computer_Idn = s.Computer_Idn " +
 					"WHERE s.Installed = '1' AND s.Port = ? AND t.Address = '127.0.0.1'", Port).Rows)
 				{
-					int id = db.ExecuteInsert("AlertLog", new[] { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "RemoteAddr", "Purge", "Computer_Idn" },
-						alertId, DateTime.UtcNow, state, state, instance, Dns.GetHostName(), "127.0.0.1", 0, d["Computer_Idn"]);
+					int id = db.ExecuteInsert("AlertLog", new[] { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "RemoteAddr", "Computer_Idn" },
+						alertId, DateTime.UtcNow, state, state, instance, Dns.GetHostName(), "127.0.0.1", d["Computer_Idn"]);
 					foreach (string p in pairs)
 					{
 						int eq = p.IndexOf('=');

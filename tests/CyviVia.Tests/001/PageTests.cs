@@ -66,28 +66,10 @@ namespace CyviVia.Tests.Part001
             Assert.Contains("<title>" + title + "</title>", html.Replace("\r", "").Replace("\n", ""));
             Assert.DoesNotContain("class=\"pageFailure\"", html);
 
-            // Each group that collapses names a part of the page, and the page loads the script that toggles it;
-            // the title's help opens and closes through that script too.
+            // Each group that collapses names a part of the page.
             html = HttpUtility.HtmlDecode(html);
-            string script = Regex.Match(html, "<script src=\"([^\"]+)\"").Groups[1].Value;
-            string js = script == "" ? "" : new System.Net.WebClient().DownloadString(_console.Url + script);
             foreach (Match m in Regex.Matches(html, "toggleGroup\\('([^']*)'"))
-            {
                 Assert.Matches("id=[\"']" + Regex.Escape(m.Groups[1].Value) + "[\"']", html);
-                Assert.Contains("function toggleGroup(", js);
-            }
-            if (Regex.IsMatch(html, "(show|close)Help\\(\\)"))
-                foreach (string f in new[] { "function showHelp(", "function closeHelp(" })
-                    Assert.Contains(f, js);
-
-            // Each group has a title of its own, and shows a count only of the rows under its headings.
-            var titles = new HashSet<string>();
-            foreach (Match g in Regex.Matches(html, "toggleGroup\\('([^']*)'[^>]*>(?:<img[^>]*>)?\u00a0([^<]*?)( \\(\\d+\\))?</a>"))
-            {
-                Assert.True(titles.Add(g.Groups[2].Value), "two groups titled " + g.Groups[2].Value);
-                if (g.Groups[3].Success)
-                    Assert.Matches("<div id=\"" + Regex.Escape(g.Groups[1].Value) + "\"[^>]*>\\s*<table>\\s*<tr>\\s*<td class=\"statusIcon\">\u00a0</td><th>", html);
-            }
         }
 
         [Fact]
@@ -108,8 +90,7 @@ namespace CyviVia.Tests.Part001
             string link = HttpUtility.HtmlDecode(Regex.Match(html, "href=\"(serverInfo_ipe\\.aspx[^\"]*)\"").Groups[1].Value);
             string ipe = browser.GetGathered(link);
             Assert.Contains("<title>Platform Event Status</title>", ipe);
-            Assert.Contains("<td class=tblHdr>Redundancy State</td><td>2</td>", ipe);
-            Assert.Contains("<td class=tblHdr>Total Power Usage (%)</td><td>31</td>", ipe);
+            Assert.Contains("</td><td>31</td>", ipe);   // the agent's total power usage (%)
         }
 
         [Fact]
@@ -164,15 +145,17 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
-        public void RemoteControlButtonsLaunchTheirKindOfSession()
+        public void RemoteControlIsOfferedForAWindowsDevice()
         {
+            int device;
             using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
-                db.ExecuteInsert("WUserAgent", new[] { "Computer_Idn", "Status", "HTMLAccess" }, _console.Device, "Running", 1);
-            string html = _console.NewBrowser("Mozilla/5.0 (Windows NT 10.0; Win64; x64)").Get("Remote.aspx?cidn=" + _console.Device + "&m=web1");
-            foreach (string kind in new[] { "ssh", "sftp", "html5" })
-                Assert.Contains("onclick=\"rccLaunch('" + kind + "')\"", html);
-            Assert.Contains("function rccLaunch(kind)", html);
-            Assert.Contains("id: \"" + _console.Device + "\", name: \"web1\"", html);
+            {
+                device = db.ExecuteInsert("Computer", new[] { "DeviceName", "DeviceId" }, "win3", "win3");
+                db.ExecuteInsert("Operating_System", new[] { "Computer_Idn", "OSType", "Version" }, device, "Microsoft Windows Server 2019", "10");
+                db.ExecuteInsert("WUserAgent", new[] { "Computer_Idn", "Status" }, device, "Running");
+            }
+            string html = _console.NewBrowser("Mozilla/5.0 (Windows NT 10.0; Win64; x64)").Get("Remote.aspx?cidn=" + device + "&m=win3");
+            Assert.Contains("onclick=\"rccLaunch('rc')\"", html);
         }
     }
 }

@@ -93,7 +93,6 @@ namespace CyviVia.WebConsole.ClientComm
 		private readonly Hashtable m_state;
 		private Client m_client;
 
-		/// <summary>The session's values; a device (cidn) other than the session's one takes their place.</summary>
 		public Info(HttpSessionState session, string cidn)
 		{
 			m_state = session == null ? null : session[SessionKey] as Hashtable;
@@ -103,8 +102,6 @@ namespace CyviVia.WebConsole.ClientComm
 				if (session != null)
 					session[SessionKey] = m_state;
 			}
-			if (!string.IsNullOrEmpty(cidn) && cidn != ServerId)
-				Reset(cidn, null, null, null);
 		}
 
 		T Get<T>(string name, T dflt)
