@@ -586,10 +586,11 @@ namespace IDALLib
             return m.Attributes.Values.Where(a => string.Compare(a.Class.Path, path, true) == 0).Select(a => a.Name).ToArray();
         }
 
-        /// <summary>The tables that hold device data, as a [1, n] array.</summary>
+        /// <summary>The tables that hold device data by Computer_Idn, as a [1, n] array.</summary>
         public Array GetTableArray(string connectionString)
         {
-            string[] tables = Meta(connectionString).Classes.Values.Select(c => c.Table).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            string[] tables = Meta(connectionString).Classes.Values.Where(c => string.Compare(c.JoinColumn, "Computer_Idn", true) == 0)
+                .Select(c => c.Table).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var a = new object[1, tables.Length];
             for (int i = 0; i < tables.Length; i++)
                 a[0, i] = tables[i];

@@ -66,6 +66,27 @@ namespace CyviVia.Tests.Part004
             Assert.True(AgentStateSingleton.Instance.IsLegacyHTML5RCEnabled(computer));
             Assert.False(AgentStateSingleton.Instance.IsLegacyRCEnabled(computer));
         }
+
+        [Fact]
+        public void SoftwareIsReadIntoItsOwnDictionaryAndLeftOutOfTheHardwareOne()
+        {
+            int computer = TaskTests.NewComputer("SWPC-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            DBCache.db.ExecuteInsert("AppSoftwareSuites", new[] { "Computer_Idn", "SuiteName", "Version" }, computer, "Office", "16");
+            DBCache.db.ExecuteInsert("Font", new[] { "Computer_Idn", "Name" }, computer, "Arial");
+            DBCache.db.ExecuteInsert("SQLServer", new[] { "Computer_Idn", "Name" }, computer, "MSSQLSERVER");
+            string log = CyviVia.ManagementSuite.Diagnostics.RollingLog.LogPath;
+            int lines = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+
+            var software = new ComputerToPropetyDictionary().GetComputerSoftwareAttributesAsPropertyDictionary(computer);
+            PropertyDictionary suite = software.GetCollection("Software", "Suites").Single();
+            Assert.Equal("Office 16", suite["Name"] + " " + suite["Version"]);
+            Assert.Equal("Arial", software.GetCollection("Software", "Fonts").Single()["Name"]);
+            Assert.Equal("MSSQLSERVER", software.GetCollection("Software", "SQL Server").Single()["Name"]);
+            Assert.False(new ComputerToPropetyDictionary().GetComputerHardwareAttributesAsPropertyDictionary(computer).ContainsKey("Software"));
+            // The reads' failed tables: only Product and FileInfo, catalogues without Computer_Idn that the software read names.
+            var failed = File.ReadAllLines(log).Skip(lines).Where(l => l.Contains("SQL failed") && l.Contains("where Computer_Idn = ?") || l.Contains("\"Software\""));
+            Assert.All(failed, l => Assert.Matches(" from (Product|FileInfo) WITH", l));
+        }
     }
 
     public class ClientSecurityTests
