@@ -9,8 +9,7 @@ namespace CyviVia.Provisioning.Business
 	public class PAction_Inject_driver : PAction_Base
 	{
 		/// <summary>
-		/// Only this field is set by the constructor; the base _action stays unassigned for this
-		/// class.
+		/// The constructor sets both this field and the base _action.
 		/// </summary>
 		protected IParameters action;
 		protected const string pLastUsed_HashtableKey				= "LastUsed";

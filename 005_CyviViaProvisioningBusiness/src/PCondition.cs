@@ -97,6 +97,7 @@ namespace CyviVia.Provisioning.Business
 			nId = 0;
 			this.nodeType = Condition.NodeType;
 			this.ConditionType = Condition.ConditionType;
+			this.Not = Condition.Not;
 			Description = Condition.Description;
 
 			foreach(PTree pt in Condition.Child)

@@ -104,5 +104,16 @@ namespace CyviVia.Tests.Part005
             Assert.True(a.aJoinDomain.ValidForFinalOS(Os(POSFamily.Windows)));
             Assert.False(a.aJoinDomain.ValidForFinalOS(Os(POSFamily.Linux)));
         }
+
+        [Fact]
+        public void ServiceActionsNameTheirChoicesInEnglish()
+        {
+            PError err = null;
+            ArrayList list;
+            PAction_Control_service.GetStartupTypeList(out list, ref err);
+            Assert.Equal(new[] { "Stop", "Start", "Restart" }, list.Cast<PAction_Control_service.ServiceControlListItem>().Select(i => i.Name).ToArray());
+            PAction_Install_service.GetStartupTypeList(out list, ref err);
+            Assert.Equal(new[] { "Automatic", "Manual", "Disabled" }, list.Cast<PAction_Install_service.StartupTypeListItem>().Select(i => i.Name).ToArray());
+        }
     }
 }

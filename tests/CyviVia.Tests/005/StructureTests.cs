@@ -128,6 +128,12 @@ namespace CyviVia.Tests.Part005
             Assert.Equal("is it a laptop", readCondition.Action.Name);
             Assert.True(readCondition.Not);
             Assert.Equal(readCondition.Id, ((PAction)readCondition.Child[0]).SectionId);
+
+            PError err = null;
+            int cloneId;
+            Assert.True(PTemplate.Clone(templateId, 1, out cloneId, ref err), Msg(err));
+            PSection cloned = new PTemplate(cloneId).Child.Cast<PSection>().Single(s => s.Id == PostOs);
+            Assert.True(cloned.Child.OfType<PCondition>().Single().Not);
         }
 
         [Fact]
