@@ -654,7 +654,18 @@ INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
   ('"Computer"."CyviVia Management"', 'CyviVia', 'Computer_Idn'),
   ('"Computer"."CyviVia Management"."Web User Agent"', 'WUserAgent', 'Computer_Idn'),
   ('"Computer"."Agent State"', 'AgentState_V', 'Computer_Idn'),
-  ('"Computer"."Scope"', 'ScopeComputer', 'Computer_Idn');
+  ('"Computer"."Scope"', 'ScopeComputer', 'Computer_Idn'),
+  ('"Computer"."Software"."Suites"', 'AppSoftwareSuites', 'Computer_Idn'),
+  ('"Computer"."Software"."Applications"', 'AppSoftware', 'Computer_Idn'),
+  ('"Computer"."Software"."Fonts"', 'Font', 'Computer_Idn'),
+  ('"Computer"."Software"."SQL Server"', 'SQLServer', 'Computer_Idn'),
+  ('"Computer"."Software"."SQL Server Databases"', 'SQLServer_DB', 'Computer_Idn'),
+  ('"Computer"."Software"."Package Managers"', 'SWPkgManager', 'Computer_Idn'),
+  ('"Computer"."Software"."Data Files"', 'Data_Files', 'Computer_Idn'),
+  ('"Computer"."Software"."Desk Accessories"', 'DeskAccessory', 'Computer_Idn'),
+  ('"Computer"."Software"."Extensions"', 'Extension', 'Computer_Idn'),
+  ('"Computer"."Software"."Products"', 'ProductInstance', 'Computer_Idn'),
+  ('"Computer"."Software"."Files"', 'FileInfoInstance', 'Computer_Idn');
 INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
 SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, a.DataType, '', a.PrimaryKey, 0
 FROM MetaObjects o JOIN (VALUES
@@ -681,7 +692,23 @@ FROM MetaObjects o JOIN (VALUES
   ('"Computer"."CyviVia Management"."Web User Agent"', 'Installed', 'Installed', 'VARCHAR', 0),
   ('"Computer"."Agent State"', 'Available', 'Available', 'INT', 0),
   ('"Computer"."Agent State"', 'Legacy HTML5 Remote Control Enabled', 'HTML5_Enabled', 'INT', 0),
-  ('"Computer"."Agent State"', 'Legacy Remote Control Enabled', 'RC_Enabled', 'INT', 0)
+  ('"Computer"."Agent State"', 'Legacy Remote Control Enabled', 'RC_Enabled', 'INT', 0),
+  ('"Computer"."Software"."Suites"', 'Name', 'SuiteName', 'VARCHAR', 1),
+  ('"Computer"."Software"."Suites"', 'Version', 'Version', 'VARCHAR', 0),
+  ('"Computer"."Software"."Suites"', 'Publisher', 'Publisher', 'VARCHAR', 0),
+  ('"Computer"."Software"."Applications"', 'File Name', 'FileName', 'VARCHAR', 0),
+  ('"Computer"."Software"."Applications"', 'Vendor', 'Vendor', 'VARCHAR', 0),
+  ('"Computer"."Software"."Applications"', 'Version', 'Version', 'VARCHAR', 0),
+  ('"Computer"."Software"."Fonts"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."SQL Server"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."SQL Server Databases"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."Package Managers"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."Data Files"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."Desk Accessories"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."Extensions"', 'Name', 'Name', 'VARCHAR', 1),
+  ('"Computer"."Software"."Products"', 'Title', 'Title', 'VARCHAR', 1),
+  ('"Computer"."Software"."Products"', 'Version', 'Version', 'VARCHAR', 0),
+  ('"Computer"."Software"."Files"', 'Path', 'Path', 'VARCHAR', 1)
 ) AS a(Bnf, Name, ColumnName, DataType, PrimaryKey) ON a.Bnf = o.Bnf;
 
 -- The exportable classes of this part that core sync and exports know (ExportableContainer).
@@ -861,7 +888,9 @@ FROM MetaObjects o JOIN (VALUES
 ) AS a(Bnf, Name, ColumnName, DataType) ON a.Bnf = o.Bnf;
 
 -- A device's software (the software tables of ComputerToPropetyDictionary; Product and FileInfo
--- are catalogues, a device's rows are in their instance tables), and its query-language classes.
+-- are catalogues, a device's rows are in their instance tables). Their query-language classes are
+-- with the others above: each row an entry named by its primary key, but Applications, which the
+-- code names itself.
 CREATE TABLE IF NOT EXISTS AppSoftware (AppSoftware_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, FileName citext, Vendor citext, Version citext);
 CREATE TABLE IF NOT EXISTS Font (Font_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
 CREATE TABLE IF NOT EXISTS SQLServer (SQLServer_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
@@ -870,36 +899,3 @@ CREATE TABLE IF NOT EXISTS SWPkgManager (SWPkgManager_Idn serial PRIMARY KEY, Co
 CREATE TABLE IF NOT EXISTS Data_Files (Data_Files_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
 CREATE TABLE IF NOT EXISTS DeskAccessory (DeskAccessory_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
 CREATE TABLE IF NOT EXISTS Extension (Extension_Idn serial PRIMARY KEY, Computer_Idn int NOT NULL, Name citext);
-INSERT INTO MetaObjects (Bnf, TableName, JoinColumn) VALUES
-  ('"Computer"."Software"."Suites"', 'AppSoftwareSuites', 'Computer_Idn'),
-  ('"Computer"."Software"."Applications"', 'AppSoftware', 'Computer_Idn'),
-  ('"Computer"."Software"."Fonts"', 'Font', 'Computer_Idn'),
-  ('"Computer"."Software"."SQL Server"', 'SQLServer', 'Computer_Idn'),
-  ('"Computer"."Software"."SQL Server Databases"', 'SQLServer_DB', 'Computer_Idn'),
-  ('"Computer"."Software"."Package Managers"', 'SWPkgManager', 'Computer_Idn'),
-  ('"Computer"."Software"."Data Files"', 'Data_Files', 'Computer_Idn'),
-  ('"Computer"."Software"."Desk Accessories"', 'DeskAccessory', 'Computer_Idn'),
-  ('"Computer"."Software"."Extensions"', 'Extension', 'Computer_Idn'),
-  ('"Computer"."Software"."Products"', 'ProductInstance', 'Computer_Idn'),
-  ('"Computer"."Software"."Files"', 'FileInfoInstance', 'Computer_Idn');
--- Each row is one entry, named by its primary key (Applications are named by the code itself).
-INSERT INTO MetaObjAttrRelations (MetaObjects_Idn, Name, ColumnName, DataType, DisplayMask, PrimaryKey, UserDefined)
-SELECT o.MetaObjects_Idn, a.Name, a.ColumnName, 'VARCHAR', '', a.PrimaryKey, 0
-FROM MetaObjects o JOIN (VALUES
-  ('"Computer"."Software"."Suites"', 'Name', 'SuiteName', 1),
-  ('"Computer"."Software"."Suites"', 'Version', 'Version', 0),
-  ('"Computer"."Software"."Suites"', 'Publisher', 'Publisher', 0),
-  ('"Computer"."Software"."Applications"', 'File Name', 'FileName', 0),
-  ('"Computer"."Software"."Applications"', 'Vendor', 'Vendor', 0),
-  ('"Computer"."Software"."Applications"', 'Version', 'Version', 0),
-  ('"Computer"."Software"."Fonts"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."SQL Server"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."SQL Server Databases"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."Package Managers"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."Data Files"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."Desk Accessories"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."Extensions"', 'Name', 'Name', 1),
-  ('"Computer"."Software"."Products"', 'Title', 'Title', 1),
-  ('"Computer"."Software"."Products"', 'Version', 'Version', 0),
-  ('"Computer"."Software"."Files"', 'Path', 'Path', 1)
-) AS a(Bnf, Name, ColumnName, PrimaryKey) ON a.Bnf = o.Bnf;
