@@ -25,12 +25,12 @@ namespace CyviVia.ManagementSuite.Database
     }
 
     /// <summary>Kinds of task targets in ScheduledQueries.Query_Type (the numbers of ETask.QueryType).</summary>
-    public enum ScheduleTargetType
+    public static class ScheduleTargetType
     {
-        DbQuery = 1,
-        LdapQuery = 2,
-        DeviceGroup = 3,
-        Scope = 401,
+        public const int DbQuery = 1;
+        public const int LdapQuery = 2;
+        public const int DeviceGroup = 3;
+        public const int Scope = 401;
     }
 
     public enum QueryTypes

@@ -64,14 +64,16 @@ namespace CyviVia.Tests.Part007
             Assert.Equal("/qn", install.Commands[0].Arguments.Single(a => a.Name == "ARGS").Val);
             Assert.Equal("http://127.0.0.1/packages/app.msi", install.AdditionalFiles[0].Path);
 
-            // The query's and the group's content lists, and the device's list naming its group.
+            // The query's and the group's content lists, and the device's lists naming its group and its query.
             Assert.True(File.Exists(Path.Combine(ContentFileSystem.QueriesDir, query.Guid + ".xml")));
             Assert.Equal(pkgGuid, Assert.Single(Read<List<SD>>("Lists", "Queries", query.Guid + ".associatedContent.xml")).guid);
             SD assigned = Assert.Single(Read<List<SD>>("Lists", "DeviceGroups", group.Guid + ".associatedContent.xml"));
             Assert.Equal(v.Guid, assigned.guid);
             Assert.Equal(SDActionType.Enforce, assigned.actionType);
             string deviceId = db.ExecuteRowP("SELECT DeviceID FROM Computer WHERE Computer_Idn = ?", pc)["DeviceID"].ToString();
-            Assert.Equal(group.Guid, Assert.Single(Read<SDDeviceInfo>("Lists", "Devices", deviceId + ".deviceInfo.xml").deviceGroupContentList).guid);
+            SDDeviceInfo info = Read<SDDeviceInfo>("Lists", "Devices", deviceId + ".deviceInfo.xml");
+            Assert.Equal(group.Guid, Assert.Single(info.deviceGroupContentList).guid);
+            Assert.Equal(query.Guid, Assert.Single(info.queryContentList).guid);
             Assert.Contains(v.Guid, File.ReadAllText(Path.Combine(ContentFileSystem.ListsDir, "Definitions", "All.xml")));
             // The scanner's manifest covers what was written.
             Assert.Contains("Detect/Detect_" + pkgGuid + ".xml", File.ReadAllText(Path.Combine(DB.LDLogonPath, "StateMgmt.manifest.xml")));
