@@ -21,10 +21,10 @@ namespace CyviVia.ServerInfo.UI
 	public class PingSetup : CyviVia.ServerInfo.UI.MonitorPage
 	{
 		/// <summary>
-		/// Static, so this list is shared by every request and user of the page. getPingInfo clears
+		/// Per page instance, so each request has its own list. getPingInfo clears
 		/// and refills it on each load.
 		/// </summary>
-		static private System.Collections.ArrayList m_pingAL = new System.Collections.ArrayList();
+		private System.Collections.ArrayList m_pingAL = new System.Collections.ArrayList();
 
 		protected PopdownTable m_pingTable;
 		
