@@ -220,6 +220,8 @@ namespace CyviVia.ServerInfo.UI
 					{							
 						foreach(string deviceCIDN in selectedDevices.Split(','))
 						{
+							ServerIP = "";
+							Corename = "";
 							clientDataTable = m_Info.getTable(string.Format(SqlQueries.ComputerInfo(m_Info.IsOracle), ToIdnLiteral(deviceCIDN)));
 							IPAddress = ServerIP;
 							IPAddress = LDWC_IPAddress.Unpad(IPAddress);
@@ -235,6 +237,8 @@ namespace CyviVia.ServerInfo.UI
 						for(int i=0; i<targetCart.Count; i++)
 						{
 							string deviceCIDN= targetCart.GetKey(i);
+							ServerIP = "";
+							Corename = "";
 							clientDataTable = m_Info.getTable(string.Format(SqlQueries.ComputerInfo(m_Info.IsOracle), ToIdnLiteral(deviceCIDN)));
 							IPAddress = ServerIP;
 							IPAddress = LDWC_IPAddress.Unpad(IPAddress);
