@@ -476,11 +476,11 @@ namespace CyviVia.ServerInfo.UI
 
 					sbElements.Append("<tr>");
 					sbElements.AppendFormat("<td class=itemNot id=\"{0}\" aid=\"{4}\" state=\"{5}\" instance=\"{1}\" name=\"{2}\">{3}</td>", dr["AlertLog_Idn"].ToString(), Server.UrlEncode(dr["Instance"].ToString()), 
- 						Server.UrlEncode(dr["Name"].ToString()), GetDisplayString(dr["Name"].ToString()),
+ 						Server.UrlEncode(dr["Name"].ToString()), GetDisplayString(HttpUtility.HtmlEncode(dr["Name"].ToString())),
 						dr["AlertId"], dr["EffectiveState"].ToString());
 					sbElements.AppendFormat("<td class=listItem>{0}</td>", GetDisplayString(dr["GMTTime"].ToString()));
 					sbElements.AppendFormat("<td class=listItem>{0}</td>", GetDisplayString(dr["EffectiveState"].ToString()));
-					sbElements.AppendFormat("<td class=listItem>{0}</td>", GetDisplayString(dr["Instance"].ToString().Trim()));
+					sbElements.AppendFormat("<td class=listItem>{0}</td>", GetDisplayString(HttpUtility.HtmlEncode(dr["Instance"].ToString().Trim())));
 					sbElements.Append("</tr>\n");
 					i++;
 				}
@@ -709,7 +709,7 @@ namespace CyviVia.ServerInfo.UI
 		private string GetNextFormElement(string sCaption, string sName, string sValue)
 		{
 			return string.Format("<tr><td>{0}</td><td><input type=text name=\"{1}\" value=\"{2}\" class=queryItem></td></tr>\n",
-				sCaption, sName, sValue);
+				sCaption, sName, HttpUtility.HtmlEncode(sValue));
 		}
 
 		protected string RenderList()
