@@ -185,7 +185,7 @@ namespace CyviVia.ServerInfo.UI
                 if (CanConnect)
                 {
                     pShell.ChangeProvider("/chassis", false);
-                    pShell.setProviderValues("COMMAND=RESET&TARGET=" + Request.Form["m_hSensorId"].ToString(), true);
+                    pShell.setProviderValues("COMMAND=RESET&TARGET=" + HttpUtility.UrlEncode(Request.Form["m_hSensorId"]), true);
                 }
                 if (!Waiting_JobExists)
                   startJob();
