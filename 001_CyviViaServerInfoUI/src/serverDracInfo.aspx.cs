@@ -219,10 +219,10 @@ namespace CyviVia.ServerInfo.UI
 					DataTable table = m_Info.ExecDataTable("select Version from AppSoftwareSuites where Computer_Idn = " + Convert.ToInt32( cidn ) + " and SuiteName = 'Dell OpenManage Server Administrator' ");
 
 					// omVersion taken from the installed suite version decides which login path
-					// ipAddress returns; a dotted version string fails Convert.ToInt32 and falls
-					// into the catch.
+					// ipAddress returns; the dots of a dotted version string are dropped before
+					// it is converted.
 					if ( table.Rows.Count > 0 )
-						omVersion = Convert.ToInt32( m_Info.GetValue( table.Rows[0], "Version" ) );
+						omVersion = Convert.ToInt32( m_Info.GetValue( table.Rows[0], "Version" ).Replace( ".", "" ) );
 
 
 					table = m_Info.ExecDataTable("select * from RemoteAccessController where Computer_Idn = " + Convert.ToInt32( cidn ) );
