@@ -349,8 +349,8 @@ namespace CyviVia.ServerInfo.UI
 
 		/// <summary>
 		/// Builds an "&amp;"-joined query of only the non-empty fields, e.g.
-		/// "user=a&amp;action=delete&amp;index=3". Values go in unescaped, so an "&amp;" or "="
-		/// inside a password or name would split the field.
+		/// "user=a&amp;action=delete&amp;index=3". Request-supplied values are escaped, so an "&amp;" or "="
+		/// inside a password or name stays within its field.
 		/// </summary>
 		public void SendValues()
 		{
@@ -358,10 +358,10 @@ namespace CyviVia.ServerInfo.UI
 			
 			pShell.ChangeProvider("/DRAC/users", false);
 
-			attributeString += (userName == String.Empty) ? "" : String.Format("user={0}&", userName );
-			attributeString += (password == String.Empty) ? "" : String.Format("password={0}&", password );
+			attributeString += (userName == String.Empty) ? "" : String.Format("user={0}&", Uri.EscapeDataString(userName) );
+			attributeString += (password == String.Empty) ? "" : String.Format("password={0}&", Uri.EscapeDataString(password) );
 			attributeString += (action == String.Empty) ? "" : String.Format("action={0}&", action );
-			attributeString += (userId == String.Empty) ? "" : String.Format("index={0}", userId );
+			attributeString += (userId == String.Empty) ? "" : String.Format("index={0}", Uri.EscapeDataString(userId) );
 			// Drops the trailing "&" that is left when userId is empty.
 			if ( attributeString.EndsWith("&") )
 				attributeString = attributeString.Substring( 0, attributeString.Length-1);
