@@ -351,9 +351,9 @@ namespace CyviVia.ServerInfo.UI
 
                             sbElements.AppendFormat("<tr><td class=listItem>{0}</td><td class=listItem>{1}</td></tr>\n",
                                 // Name
-                                sName,
+                                HttpUtility.HtmlEncode(sName),
                                 // Status
-                                sEventInfo
+                                HttpUtility.HtmlEncode(sEventInfo)
                             );
                         }
                     }
@@ -426,11 +426,10 @@ namespace CyviVia.ServerInfo.UI
                         }
                         else
                         {
-                            // For ASIC2 a nominal cell is added only when there is no nominal
-                            // value, so the header (no nominal column for ASIC2) lines up only in
-                            // the rows that have a nominal value.
-                            if (sensor.rawNominalReading == "")
-                                col1Data.Add(SecurePage.GetString("notavailable"));
+                            // For ASIC2 a nominal cell is added only when the header has a
+                            // nominal column, so every row lines up with the header.
+                            if (m_Info.HWMonitoringType != "ASIC2")
+                                col1Data.Add((sensor.rawNominalReading == "") ? SecurePage.GetString("notavailable") : sensor.NominalReading.ToString() + " " + sensor.Units);
                         }
 
                         // A missing threshold is written as a non-breaking space only if some
