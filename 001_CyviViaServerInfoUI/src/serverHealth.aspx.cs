@@ -64,6 +64,7 @@ namespace CyviVia.ServerInfo.UI
 		#region Web Form Designer generated code
 		override protected void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 		}
 		
 		// <summary>
