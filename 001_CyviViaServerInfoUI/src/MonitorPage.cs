@@ -156,7 +156,7 @@ namespace CyviVia.ServerInfo.UI
 		 */
 		if (m_ConfigureAlertsLink != null)
 		{
-			m_ConfigureAlertsLink.NavigateUrl = "./serverAlertConf.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+			m_ConfigureAlertsLink.NavigateUrl = "./serverAlertConf.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			m_ConfigureAlertsLink.Text = GetString("Links.ConfigureAlerts");
 			m_ConfigureAlertsLink.CssClass = "bb";
 			m_ConfigureAlertsLink.Target = "_parent";
@@ -257,7 +257,7 @@ namespace CyviVia.ServerInfo.UI
 		 */
 		if (m_ConfigureAlertsLink != null)
 		{
-			m_ConfigureAlertsLink.NavigateUrl = "./serverAlertConf.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+			m_ConfigureAlertsLink.NavigateUrl = "./serverAlertConf.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			m_ConfigureAlertsLink.Text = GetString("Links.ConfigureAlerts");
 			m_ConfigureAlertsLink.CssClass = "bb";
 		}
@@ -299,7 +299,7 @@ namespace CyviVia.ServerInfo.UI
 		string ret = "";
 		string tmpRefresh = "";
 		string page = Request.Path;
-		string qs = "cidn=" + ServerId + "&amp;m=" + ServerName + "&amp;ln=" + Language_ + "&amp;norefresh=true";
+		string qs = "cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName) + "&amp;ln=" + Language_ + "&amp;norefresh=true";
 		
 		if (RefreshTimeout > 0)
 		{
@@ -938,7 +938,7 @@ namespace CyviVia.ServerInfo.UI
 		buf += "<div id=helpTopic class=helpDiv0 onclick=\"closeHelp();\">\n";
 		buf += "<table border=0 cellpadding=3 cellspacing=0>\n";
 		buf += "<tr valign=top>\n";
-		buf += "<td width=100% colspan=2>" + ServerName + " - " + title + "</td>\n";
+		buf += "<td width=100% colspan=2>" + HttpUtility.HtmlEncode(ServerName) + " - " + title + "</td>\n";
 		buf += "<td align=right><img src=\"img/close.gif\" border=0 width=12 height=12 onclick=\"closeHelp();\"></td>";
 		buf += "</tr>\n</table>\n</div>\n<br>\n";
 
@@ -985,7 +985,7 @@ namespace CyviVia.ServerInfo.UI
 		buf += "<div id=header class=\"pageHeader\">";
 		buf += "<table class=\"pageTitle\" width=\"100%\">\n";
 		buf += "<tr><td width=\"15px\" ><img src=\"img/help.gif\" border=0 width=12 height=15 hspace=2 vspace=2 align=absmiddle onclick=\"showHelp();\"></td>\n";
-		buf += "<td nowrap><a onMouseOver=\"underline(this,true)\" onMouseOut=\"underline(this,false)\" onClick=\"showPopupWindow( '" + Request.ApplicationPath.TrimEnd('/') + "/serverHealthAlerts.aspx?cidn=" + ServerId + "&m=" + ServerName + "&ln=" + Language_ + "' );\" >" + title + "</a></td>";
+		buf += "<td nowrap><a onMouseOver=\"underline(this,true)\" onMouseOut=\"underline(this,false)\" onClick=\"showPopupWindow( '" + Request.ApplicationPath.TrimEnd('/') + "/serverHealthAlerts.aspx?cidn=" + ServerId + "&m=" + HttpUtility.UrlEncode(ServerName) + "&ln=" + Language_ + "' );\" >" + title + "</a></td>";
 		if (DEBUG && ProductVersion != null)
 			buf += "<td>build: " + ProductVersion + "</td>\n";
 		buf += "<td align=right>&nbsp;</td>\n";

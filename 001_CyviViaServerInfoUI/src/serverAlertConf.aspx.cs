@@ -203,7 +203,7 @@ namespace CyviVia.ServerInfo.UI
 				}
 				else
 				{
-					m_alertsList.pageUrl = "serverAlertconf.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+					m_alertsList.pageUrl = "serverAlertconf.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 				}
 			}
 		}
@@ -334,35 +334,35 @@ namespace CyviVia.ServerInfo.UI
 		{
 			if (alertid.IndexOf("drives") > 0)
 			{
-				return "serverStorage.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverStorage.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			} 
 			else if (alertid.IndexOf("memory") > 0)
 			{
-				return "serverMemory.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverMemory.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("volt") > 0)
 			{
-				return "serverSensors.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverSensors.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("temper") > 0)
 			{
-				return "serverSensors.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverSensors.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("chassis") > 0)
 			{
-				return "serverChassis.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverChassis.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("fans") > 0)
 			{
-				return "serverFans.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverFans.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("processor") > 0)
 			{
-				return "serverCPU.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverCPU.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else if (alertid.IndexOf("service") > 0)
 			{
-				return "serverServices.aspx?cidn=" + ServerId + "&amp;m=" + ServerName;
+				return "serverServices.aspx?cidn=" + ServerId + "&amp;m=" + HttpUtility.UrlEncode(ServerName);
 			}
 			else
 				return null;
@@ -701,7 +701,7 @@ namespace CyviVia.ServerInfo.UI
 			sbElements.AppendFormat("<tr><td colspan=2 align=right><input type=submit value=\"{0}\" class=queryItem></td></tr>\n",
 				SecurePage.GetString("button.submit"));
 			sbElements.AppendFormat("<input type=hidden name=\"cidn\" value=\"{0}\">\n", ServerId);
-			sbElements.AppendFormat("<input type=hidden name=\"m\" value=\"{0}\">\n", ServerName);
+			sbElements.AppendFormat("<input type=hidden name=\"m\" value=\"{0}\">\n", HttpUtility.HtmlEncode(ServerName));
 			
 
 		}

@@ -101,7 +101,7 @@ namespace CyviVia.ServerInfo.UI
             // The link targets the "servercore" frame; the server name, option and tip are
             // inserted into the markup as given.
             cell.Text = "<a href=serverLogs.aspx?cidn=" + this.ServerId +
-                "&amp;m=" + this.ServerName +
+                "&amp;m=" + HttpUtility.UrlEncode(this.ServerName) +
                 "&log=" + option +
                 " target=\"servercore\" class=rptLink title=\"" + tip + "\">" + name + "</a>&nbsp;";
 

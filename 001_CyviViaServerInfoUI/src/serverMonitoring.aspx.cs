@@ -26,7 +26,7 @@ namespace CyviVia.ServerInfo.UI
 		{
             // The link opens in the frame named servercore, so it only works inside the console
             // frameset.
-            string s2 = String.Format("<a href=\"{0}?cidn={1}&amp;m={2}\" target=\"servercore\" class=rptLink title=\"{3}\">{4}</a>", page, this.ServerId, this.ServerName, SecurePage.GetString(tip), SecurePage.GetString(title));
+            string s2 = String.Format("<a href=\"{0}?cidn={1}&amp;m={2}\" target=\"servercore\" class=rptLink title=\"{3}\">{4}</a>", page, this.ServerId, System.Web.HttpUtility.UrlEncode(this.ServerName), SecurePage.GetString(tip), SecurePage.GetString(title));
             // The icon file name is taken relative to the img folder beside this page.
             string s1 = String.Format("<img src=\"img/{0}\">", image);
             pdt.addDataRow(s1, new string[] { s2 });

@@ -365,7 +365,7 @@ namespace CyviVia.ServerInfo.UI
 				{
 					// With no counters, a single row spanning all six columns links to the page
 					// for adding one.
-					sb.AppendFormat("<tr><td class=listitem colspan=\"6\">{0}  <a href=\"serverPerformanceCounter.aspx?cidn={1}&amp;m={2}\">{3}</a></td></tr>", SecurePage.GetString("perfcountermonitored.tbl1.noCntr"), ServerId, ServerName, SecurePage.GetString("perfcountermonitored.tbl1.addCounter"));
+					sb.AppendFormat("<tr><td class=listitem colspan=\"6\">{0}  <a href=\"serverPerformanceCounter.aspx?cidn={1}&amp;m={2}\">{3}</a></td></tr>", SecurePage.GetString("perfcountermonitored.tbl1.noCntr"), ServerId, HttpUtility.UrlEncode(ServerName), SecurePage.GetString("perfcountermonitored.tbl1.addCounter"));
 				} 
 				else
 				{
