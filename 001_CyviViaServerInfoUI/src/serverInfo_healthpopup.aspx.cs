@@ -163,8 +163,8 @@ namespace CyviVia.ServerInfo.UI
 					{
 						foreach(XmlNode node in reportsDoc.SelectNodes("//alert"))
 						{
-                            string sAlertRender = node.SelectSingleNode("alert_render") != null ? node.SelectSingleNode("alert_render").InnerText : "&nbsp;";
-							string sName = node.SelectSingleNode("alert_name") != null ? node.SelectSingleNode("alert_name").InnerText : "&nbsp;";
+                            string sAlertRender = node.SelectSingleNode("alert_render") != null ? HttpUtility.HtmlEncode(node.SelectSingleNode("alert_render").InnerText) : "&nbsp;";
+							string sName = node.SelectSingleNode("alert_name") != null ? HttpUtility.HtmlEncode(node.SelectSingleNode("alert_name").InnerText) : "&nbsp;";
                             string sState = node.SelectSingleNode("alert_state") != null ? node.SelectSingleNode("alert_state").InnerText : "0";
                             sState = m_Info.getStatusIcon(Convert.ToInt32(sState));
                             string sTime = node.SelectSingleNode("alert_localTime") != null ? node.SelectSingleNode("alert_localTime").InnerText : "&nbsp;";
