@@ -169,7 +169,7 @@ namespace CyviVia.ServerInfo.UI
                             string qsDoc = GetAttribute(child, "queryString");
 
                             sbElements.AppendFormat("<tr><td class=itemNot doc=\"{0}\" queryString=\"{1}\" name=\"{3}\" UID=\"{4}\" id=\"{5}\"><img src=\"{2}\" border=0 width=18 height=18 align=absmiddle hspace=3>{3}</td></tr>\n",
-                                                    new object[] { strAction, qsDoc, icons[nType], strName, uId, strId });
+                                                    new object[] { strAction, qsDoc, icons[nType], strName, HttpUtility.HtmlAttributeEncode(uId), strId });
                         }
 
                     }
