@@ -140,58 +140,58 @@ namespace CyviVia.ServerInfo.UI
                              
                 if((childNode=node.SelectSingleNode("Name"))!=null)
                 {
-                    // Values go into the HTML as InnerText without encoding.
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),childNode.InnerText);                    
+                    // Values go into the HTML as HTML-encoded InnerText.
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Status"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("State"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Progress"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Progress"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Progress"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Layout"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Layout"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Layout"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Size"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Size"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Size"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Device_Name"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Device_Name"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Device_Name"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Read_Policy"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Read_Policy"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Read_Policy"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Write_Policy"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Write_Policy"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Write_Policy"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Cache_Policy"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Cache_Policy"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Cache_Policy"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Stripe_Size"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Stripe_Size"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.array.Stripe_Size"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
             }
         }

@@ -118,67 +118,67 @@ namespace CyviVia.ServerInfo.UI
                              
                 if((childNode=node.SelectSingleNode("Name"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Status"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("State"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Slot_ID"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.slotId"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.slotId"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Number_of_Channels"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.numOfChannels"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.numOfChannels"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Rebuild_Rate"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.rebuildRate"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.rebuildRate"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Alarm_State"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.alarmState"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.alarmState"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Cluster_Mode"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.clusterMode"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.clusterMode"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("SCSI_Initiator_ID"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.scsiInitiatorId"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.scsiInitiatorId"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Driver_Version"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.driverVer"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.driverVer"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Firmware_Version"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.firmwareVer"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.firmwareVer"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Minimum_Required_Driver_Version"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.minDriverVer"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.minDriverVer"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Minimum_Required_Firmware_Version"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.minFirmwareVer"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.controller.minFirmwareVer"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
             }

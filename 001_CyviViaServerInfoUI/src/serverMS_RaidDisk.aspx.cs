@@ -166,57 +166,57 @@ namespace CyviVia.ServerInfo.UI
                              
                 if((childNode=node.SelectSingleNode("Name"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Name"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Status"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.Status"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("State"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.State"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Progress"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Progress"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Progress"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Capacity"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Capacity"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Capacity"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Used_RAID_Disk_Space"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Used_RAID_Disk_Space"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Used_RAID_Disk_Space"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Available_RAID_Disk_Space"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Available_RAID_Disk_Space"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Available_RAID_Disk_Space"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Hot_Spare"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Hot_Spare"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Hot_Spare"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Product_ID"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Product_ID"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Product_ID"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Revision"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Revision"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Revision"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
 
                 if((childNode=node.SelectSingleNode("Vendor_ID"))!=null)
                 {
-                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Vendor_ID"),childNode.InnerText);                    
+                    sbElements.AppendFormat("<tr><td class=tblHdr>{0}</td><td>{1}</td></tr>\n",SecurePage.GetString("raid.disk.Vendor_ID"),HttpUtility.HtmlEncode(childNode.InnerText));                    
                 }
             }
         }
