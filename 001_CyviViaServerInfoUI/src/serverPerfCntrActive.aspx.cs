@@ -550,8 +550,8 @@ namespace CyviVia.ServerInfo.UI
 
                     sbElements.Append("<tr>");                                                                                                                
                     //Keyword is hidden but within healthState column so we can obtain it later through javascript
-                    sbElements.AppendFormat("<td class=itemNot nowrap Value=\"{0}\" health=\"{1}\">",cntrData["magicWord"],cntrData["healthState"]);
-                    sbElements.AppendFormat("<img align=\"absmiddle\" border=\"0\" src=\"{0}\" width=\"16\">{1}</td>",cntrData["healthStateIcon"],cntrData["description"]);                                                                       //Counter Description
+                    sbElements.AppendFormat("<td class=itemNot nowrap Value=\"{0}\" health=\"{1}\">",HttpUtility.HtmlAttributeEncode(cntrData["magicWord"].ToString()),HttpUtility.HtmlAttributeEncode(cntrData["healthState"].ToString()));
+                    sbElements.AppendFormat("<img align=\"absmiddle\" border=\"0\" src=\"{0}\" width=\"16\">{1}</td>",cntrData["healthStateIcon"],HttpUtility.HtmlEncode(cntrData["description"].ToString()));                                                                       //Counter Description
                     sbElements.AppendFormat("<td class=listitem nowrap>{0}</td>",cntrData["checkEvery"]);                                                     //Check Every
                     sbElements.AppendFormat("<td class=listitem nowrap>{0}</td>",cntrData["historylength"]);                                                //Keep History
                     sbElements.AppendFormat("<td class=listitem nowrap>{0}</td>",cntrData["alertCount"]);                                                   //Alert Count
@@ -732,7 +732,21 @@ namespace CyviVia.ServerInfo.UI
             return "0";
         }
          Hashtable cntrData = new Hashtable();
-         LoadRowFromNode(m_cntrNodeList[m_cntrNodeList.Count - m_ddList.SelectedIndex - 1], ref cntrData);
+         XmlNode selectedNode = null;
+         foreach (XmlNode node in m_cntrNodeList)
+         {
+             XmlNode kw = node.SelectSingleNode("keyword");
+             if ((kw == null ? "" : kw.InnerText) == m_ddList.SelectedValue)
+             {
+                 selectedNode = node;
+                 break;
+             }
+         }
+         if (selectedNode == null)
+         {
+             return "0";
+         }
+         LoadRowFromNode(selectedNode, ref cntrData);
          string[] frequency = cntrData["checkEvery"].ToString().Split(' ');
       
       if(frequency[1] == SecurePage.GetString("perfcounter.tbl2.checkEvery.unit1")) //seconds
