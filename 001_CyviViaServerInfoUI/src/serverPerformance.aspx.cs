@@ -271,6 +271,10 @@ namespace CyviVia.ServerInfo.UI
 			debugMessage("serverPerformance() OnPostBack()");
 			base.OnPostBack();
             pageInit(); 
+			if (m_rbList.SelectedIndex > 0)
+			{
+				this.realHisSwitch = "interval=0";
+			}
 		}
 
 		public void LoadRowFromNode(XmlNode counter, ref Hashtable hash)
@@ -408,7 +412,8 @@ namespace CyviVia.ServerInfo.UI
 		protected Hashtable descMagicTbl = new Hashtable();
 		/// <summary>
 		/// "interval=2000" selects the live chart, and "interval=0" selects the history chart. The
-		/// live chart is the default until a radio or drop-down change event sets the value.
+		/// live chart is the default until a postback with history selected, or a radio or
+		/// drop-down change event, sets the value.
 		/// </summary>
 		protected string realHisSwitch = "interval=2000";
 		protected Hashtable cntrHT = new Hashtable();
