@@ -41,6 +41,7 @@ namespace CyviVia.ServerInfo.UI
 				if(m_xmlDoc.Value != string.Empty)
 				{
 					XD = new XmlDocument();
+					XD.XmlResolver = null;
 					XD.LoadXml(m_xmlDoc.Value);
 				}
 				return XD;
