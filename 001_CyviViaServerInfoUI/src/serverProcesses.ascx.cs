@@ -255,7 +255,7 @@ namespace CyviVia.ServerInfo.UI
                         critical = 1;
                     }
                     sbElements.AppendFormat("<tr>");
-                    sbElements.AppendFormat("<td class=itemNot name=\"{0}\" value=\"{1}\" critical=\"{2}\">{0}</td>", dv[i]["program"].ToString(), dv[i]["pid"].ToString(), critical);
+                    sbElements.AppendFormat("<td class=itemNot name=\"{0}\" value=\"{1}\" critical=\"{2}\">{0}</td>", Server.HtmlEncode(dv[i]["program"].ToString()), dv[i]["pid"].ToString(), critical);
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["pid"].ToString());
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["cputime"].ToString());
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["memoryusage"].ToString());
@@ -267,7 +267,7 @@ namespace CyviVia.ServerInfo.UI
                 else
                 {
                     sbElements.AppendFormat("<tr>");
-                    sbElements.AppendFormat("<td class=itemNot name=\"{0}\" value=\"{0}\">{0}</td>", dv[i]["program"].ToString());
+                    sbElements.AppendFormat("<td class=itemNot name=\"{0}\" value=\"{0}\">{0}</td>", Server.HtmlEncode(dv[i]["program"].ToString()));
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["user"].ToString());
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["pid"].ToString());
                     sbElements.AppendFormat("<td class=listItem>{0}</td>", dv[i]["cputime"].ToString());
