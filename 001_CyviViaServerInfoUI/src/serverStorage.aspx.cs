@@ -597,7 +597,7 @@ namespace CyviVia.ServerInfo.UI
 			if( m_btnApply != null )
 			{
 				m_btnApply.Value = GetString( "button.apply" );
-				m_btnApply.Visible = false;
+				m_btnApply.Visible = !Waiting_JobExists;
 
 				if( !CanModify )
 				{
