@@ -14,10 +14,9 @@ namespace CyviVia.ServerInfo.UI
 		protected PopdownTable m_otherTable;
         protected PopdownTable m_logTable;
 		/// <summary>
-		/// Static, so the icon path is shared by every request and every instance of this page in
-		/// the application.
+		/// Per page instance, so each request has its own icon path.
 		/// </summary>
-		public static string m_logIcon;
+		public string m_logIcon;
 
 
         public void pageInit()
@@ -47,7 +46,7 @@ namespace CyviVia.ServerInfo.UI
 		}
 
        
-		public static string logIcon
+		public string logIcon
 		{
 			get { return m_logIcon; }
 			set { m_logIcon = value; }
@@ -68,9 +67,8 @@ namespace CyviVia.ServerInfo.UI
             }
             else
             {
-                // logIcon is assigned before each addOptionRow because the row reads the static
-                // field when it builds its icon cell; this also changes the icon for every later
-                // request.
+                // logIcon is assigned before each addOptionRow because the row reads the field
+                // when it builds its icon cell.
                 logIcon = SecurePage.GetString(@"img.menu.logs.application");
                 this.addOptionRow(SecurePage.GetString(@"info.other.applicationlogs"), "Application", SecurePage.GetString(@"info.other.applicationlogsdesc"));
 

@@ -34,25 +34,24 @@ namespace CyviVia.ServerInfo.UI
 		public string lastReboot { get {return m_lastReboot;} }
 		public string percentUptime { get {return m_percentUptime;} }
 		/// <summary>
-		/// These fields are static, so their values are shared by every request and user in the
-		/// application domain. A request for one server can overwrite values another request is
-		/// still rendering.
+		/// These fields hold the values for the server shown by this page instance, so each
+		/// request keeps its own values.
 		/// </summary>
-		static string m_BiosVer="";
-		static string m_Mfg="";
-		static string m_Model="";
+		string m_BiosVer="";
+		string m_Mfg="";
+		string m_Model="";
 
-		static string m_ChassisType="";
-		static string m_OS="";
-		static string m_OSVer="";
+		string m_ChassisType="";
+		string m_OS="";
+		string m_OSVer="";
 
-		static string m_cpuLoad="";
-		static string m_uptime="";
-		static string m_lastReboot="";
-		static string m_percentUptime="";
-		static int m_cpuStatus=0;
-		static int m_memoryStatus=0;
-		static string m_KernelVersion = null;
+		string m_cpuLoad="";
+		string m_uptime="";
+		string m_lastReboot="";
+		string m_percentUptime="";
+		int m_cpuStatus=0;
+		int m_memoryStatus=0;
+		string m_KernelVersion = null;
 		static public bool m_isWrapOn = false;
 
 		static public bool IsWrapOn
@@ -61,7 +60,7 @@ namespace CyviVia.ServerInfo.UI
 			set {m_isWrapOn = value;}
 		}
 
-		static string m_lsmLocalConsole = "";
+		string m_lsmLocalConsole = "";
 
 		public string mfg { get {return HttpUtility.HtmlEncode(m_Mfg);} }
 		public string model { get {return HttpUtility.HtmlEncode(m_Model);} }
@@ -200,10 +199,11 @@ namespace CyviVia.ServerInfo.UI
 				m_Info.StoreCPUUsageProviderData(m_ProviderDoc);			
 			}
 
-				// Reset everything to "unknown" before gathering. Because the fields are static,
-				// skipping this would show the last server's values whenever a query returns no
-				// rows.
+				// Reset everything to "unknown" before gathering, so that a query returning no
+				// rows shows no earlier value.
 				m_BiosVer = SecurePage.GetString("unknown");
+				m_ChassisType = "";
+				m_KernelVersion = null;
 				m_Mfg = SecurePage.GetString("unknown");
 				m_Model = SecurePage.GetString("unknown");
 				m_OS = SecurePage.GetString("unknown");
