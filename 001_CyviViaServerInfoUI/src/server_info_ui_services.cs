@@ -122,12 +122,12 @@ namespace CyviVia.ServerInfo.UI
                 string data = "";
                 string providerSelector = "";
 
-                if (Request.Form["m_inputDataTemp"] != string.Empty)
+                if (!string.IsNullOrEmpty(Request.Form["m_inputDataTemp"]))
                 {
                     data = Request.Form["m_inputDataTemp"].ToString();
                     providerSelector = "/temperatures/thresholds";
                 }
-                else if (Request.Form["m_inputDataVolt"] != string.Empty)
+                else if (!string.IsNullOrEmpty(Request.Form["m_inputDataVolt"]))
                 {
                     data = Request.Form["m_inputDataVolt"].ToString();
                     providerSelector = "/voltages/thresholds";
