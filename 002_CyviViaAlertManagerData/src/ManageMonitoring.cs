@@ -99,7 +99,8 @@ namespace CyviVia.AlertManager.Data
 			try
 			{
 				//do the insert for the data needed
-				addOSLogs(ruleIdn, logName, severity);
+				if (!addOSLogs(ruleIdn, logName, severity))
+					return false;
 
 				return true;
 			}
