@@ -37,7 +37,7 @@ ALTER TABLE AlertNames
 CREATE TABLE IF NOT EXISTS AlertStrings (AlertStrings_Idn serial PRIMARY KEY);
 ALTER TABLE AlertStrings
   ADD COLUMN IF NOT EXISTS StringId citext, ADD COLUMN IF NOT EXISTS StringValue citext,
-  ADD COLUMN IF NOT EXISTS Lang citext, ADD COLUMN IF NOT EXISTS AlertId citext;
+  ADD COLUMN IF NOT EXISTS Lang citext;
 
 CREATE TABLE IF NOT EXISTS AlertLog (AlertLog_Idn serial PRIMARY KEY);
 ALTER TABLE AlertLog
@@ -60,8 +60,8 @@ ALTER TABLE HealthString
 INSERT INTO HealthString (Severity, LocalString)
   SELECT v.s, v.n FROM (VALUES (0, 'Unknown'), (1, 'Information'), (2, 'Normal'), (3, 'Warning'),
     (4, 'Critical'), (5, 'Security')) v(s, n) WHERE NOT EXISTS (SELECT 1 FROM HealthString WHERE Severity = v.s);
-INSERT INTO AlertStrings (StringId, StringValue, Lang, AlertId)
-  SELECT 'internal.test.alert', 'Test alert', 'ENU', 'internal.test.alert'
+INSERT INTO AlertStrings (StringId, StringValue, Lang)
+  SELECT 'internal.test.alert', 'Test alert', 'ENU'
   WHERE NOT EXISTS (SELECT 1 FROM AlertStrings WHERE StringId = 'internal.test.alert');
 
 -- Installed services, by operating system (the monitor rules' service picker).

@@ -451,9 +451,10 @@ namespace CyviVia.AlertManager.Data
 		{
 			return _getMonitoredLogByID;
 		}
-		public static string getMonitoredLogByPath(string path, int ruleID)
+		public static string getMonitoredLogByPath(string path, int ruleID, out object [] p)
 		{
-			return string.Format(_getMonitoredLogByPath, path, ruleID);
+			p = new object[]{path, ruleID};
+			return _getMonitoredLogByPath;
 		}
 		public static string getMonitoredLogByPath()
 		{
@@ -467,9 +468,10 @@ namespace CyviVia.AlertManager.Data
 		{
 			return _getMonitoredLogRuleInfoByMapID;
 		}
-		public static string addMonitoredLog(string filename, string backupfile,int ruleID, int monitorwholefile)
+		public static string addMonitoredLog(string filename, string backupfile,int ruleID, int monitorwholefile, out object [] p)
 		{
-			return string.Format(_addMonitoredLog, new object[]{filename,backupfile, monitorwholefile, ruleID});
+			p = new object[]{filename,backupfile, monitorwholefile, ruleID};
+			return _addMonitoredLog;
 		}
 		public static string addMonitoredLog()//use ? for bindings
 		{
@@ -484,10 +486,11 @@ namespace CyviVia.AlertManager.Data
 			return _addLogMonitorRule;
 		}
 		public static string updateMonitoredLog(string filename, string backupfile,
-			int monitorwholefile, int id)
+			int monitorwholefile, int id, out object [] p)
 		{
-			return string.Format(_updateMonitoredLog, new object[]{filename,backupfile,
-																	  monitorwholefile,id});
+			p = new object[]{filename,backupfile,
+																	  monitorwholefile,id};
+			return _updateMonitoredLog;
 		}
 
 		public static string updateMonitoredLog()
@@ -760,8 +763,8 @@ namespace CyviVia.AlertManager.Data
 		private static string _getConfigField = "SELECT CONFIGURATION FROM AlertHandlerConfigs WHERE AlertHandlerConfigs_Idn = ?";
 		private static string _getAlertRuleById = "SELECT a.AlertRules_Idn, a.AlertRulesets_Idn, c.AlertHandlerConfigs_Idn, a.AlertHandlers_Idn, a.AlertId, a.State, b.DisplayName as HandlerName, e.StringValue as AlertName, c.DisplayName FROM alertrules a, alerthandlers b, alerthandlerconfigs c, alertnames d, alertstrings e WHERE a.AlertRules_Idn = {1} AND c.alerthandlers_idn = b.alerthandlers_idn AND a.alerthandlerconfigs_idn = c.alerthandlerconfigs_idn AND a.alertid = d.alertid AND d.alertid = e.stringid";
 		private static string _deleteAlertRuleById = "DELETE FROM AlertRules WHERE AlertRules_Idn = ?";
-		private static string _getAlertRulesetRules = "SELECT a.AlertRules_Idn, a.AlertRulesets_Idn, a.AlertHandlerConfigs_Idn, a.AlertHandlers_Idn, a.AlertId, a.State, b.DisplayName as HandlerName, e.StringValue as AlertName, c.DisplayName FROM alertrules a, alerthandlers b, alerthandlerconfigs c, alertnames d, alertstrings e WHERE a.alertrulesets_idn = {1} AND c.alerthandlers_idn = b.alerthandlers_idn AND a.alerthandlerconfigs_idn = c.alerthandlerconfigs_idn AND a.alertid = d.alertid AND d.AlertId = e.AlertId";
-		private static string _getAlertRulesetRulesByState = "SELECT a.AlertRules_Idn, a.AlertRulesets_Idn, a.AlertHandlerConfigs_Idn, a.AlertHandlers_Idn, a.AlertId, a.State, b.DisplayName as HandlerName, e.StringValue as AlertName, c.DisplayName FROM alertrules a, alerthandlers b, alerthandlerconfigs c, alertnames d, alertstrings e WHERE a.alertrulesets_idn = {1} AND c.alerthandlers_idn = b.alerthandlers_idn AND a.alerthandlerconfigs_idn = c.alerthandlerconfigs_idn AND a.alertid = d.alertid AND a.State like '%{2}%' AND d.alertid = e.alertid";
+		private static string _getAlertRulesetRules = "SELECT a.AlertRules_Idn, a.AlertRulesets_Idn, a.AlertHandlerConfigs_Idn, a.AlertHandlers_Idn, a.AlertId, a.State, b.DisplayName as HandlerName, e.StringValue as AlertName, c.DisplayName FROM alertrules a, alerthandlers b, alerthandlerconfigs c, alertnames d, alertstrings e WHERE a.alertrulesets_idn = {1} AND c.alerthandlers_idn = b.alerthandlers_idn AND a.alerthandlerconfigs_idn = c.alerthandlerconfigs_idn AND a.alertid = d.alertid AND d.AlertId = e.StringId";
+		private static string _getAlertRulesetRulesByState = "SELECT a.AlertRules_Idn, a.AlertRulesets_Idn, a.AlertHandlerConfigs_Idn, a.AlertHandlers_Idn, a.AlertId, a.State, b.DisplayName as HandlerName, e.StringValue as AlertName, c.DisplayName FROM alertrules a, alerthandlers b, alerthandlerconfigs c, alertnames d, alertstrings e WHERE a.alertrulesets_idn = {1} AND c.alerthandlers_idn = b.alerthandlers_idn AND a.alerthandlerconfigs_idn = c.alerthandlerconfigs_idn AND a.alertid = d.alertid AND a.State like '%{2}%' AND d.alertid = e.stringid";
 		private static string _getMonitorRulesetRules = "SELECT a.MonitorRules_Idn, a.MonitorRulesets_Idn, a.MonitorId, a.Enabled, a.PollingInterval, a.WarningThreshold, a.CriticalThreshold, a.OSType, a.OSFamily, b.MonitorType as Monitortype, b.{0} as MonitorName FROM monitorrules a, monitornames b WHERE a.monitorrulesets_idn = {1} AND a.monitorid = b.monitorid";
 		private static string _getMonitorRuleById = "SELECT a.MonitorRules_Idn, a.MonitorRulesets_Idn, a.MonitorId, a.Enabled, a.PollingInterval, a.WarningThreshold, a.CriticalThreshold, a.OSType, a.OSFamily, b.MonitorType as MonitorType, b.{0} as MonitorName FROM monitorrules a, monitornames b WHERE a.MonitorRules_Idn = {1} AND a.monitorid = b.monitorid";
 		private static string _deleteMonitorRuleById = "DELETE FROM MonitorRules WHERE MonitorRules_Idn = ?";

@@ -30,7 +30,7 @@ namespace CyviVia.Tests.Part003
         {
             alertId = Db.Unique("Alert.Disk");
             Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU" }, alertId, "1234", "Disk space");
-            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, alertId, "Disk space", "ENU", alertId);
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, alertId, "Disk space", "ENU");
             handler = Db.Insert("AlertHandlers", new[] { "Handler", "DisplayName", "CoreHandler", "UIControlType" }, Db.Unique("xmldoc"), "Write XML", 1, 0);
             config = Db.Insert("AlertHandlerConfigs", new[] { "AlertHandlers_Idn", "DisplayName" }, handler, Db.Unique("to-file"));
         }
@@ -169,7 +169,7 @@ namespace CyviVia.Tests.Part003
             string host = Db.Unique("host");
             int cidn = Db.Computer("{" + Guid.NewGuid() + "}", host, "192.0.2.20");
             Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, alertId, "24", "Fan stopped", "Fan");
-            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, alertId, "Fan stopped", "ENU", alertId);
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, alertId, "Fan stopped", "ENU");
             Db.HealthString(4, "Critical");
             Db.HealthString(2, "OK");
             string[] cols = { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "Computer_Idn", "Purge" };
@@ -178,7 +178,7 @@ namespace CyviVia.Tests.Part003
             int a3 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 7, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
             string diskId = Db.Unique("Alert.Disk");
             Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, diskId, "24", "Disk full", "Disk");
-            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang", "AlertId" }, diskId, "Disk full", "ENU", diskId);
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, diskId, "Disk full", "ENU");
             int a4 = Db.Insert("AlertLog", cols, diskId, new DateTime(2024, 3, 4, 10, 0, 0), 4, 4, "C:", host, cidn, 0);
             Db.Insert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, a1, "RPM", "0");
 
