@@ -226,12 +226,12 @@ namespace CyviVia.AlertManager.Business{
 				if(StartTime !=DateTime.MinValue)
 					props["StartTime"] =StartTime;
 				else
-					props["StartTime"] =Convert.ToDateTime(dt.Rows[0]["StartTime"]);
+					props["StartTime"] =dt.Rows[0]["StartTime"];
 				
 				if(EndTime !=DateTime.MinValue)
 					props["EndTime"] =EndTime;
 				else
-					props["EndTime"] =Convert.ToDateTime(dt.Rows[0]["EndTime"]);
+					props["EndTime"] =dt.Rows[0]["EndTime"];
 				
 				props["SMTPPort"] =SMTPPort;
 				
