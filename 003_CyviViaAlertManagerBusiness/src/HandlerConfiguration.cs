@@ -233,9 +233,8 @@ namespace CyviVia.AlertManager.Business{
 		/// <returns></returns>
 		public bool UpdateConfiguration(int configId, string displayName) {
 			Hashtable properties =Bind_UpdateProperties_Fields(configId, displayName);
-			// The row being updated is itself in the list, so keeping its own name or text can
-			// report a duplicate.
-			if(!DuplicateConfigurationExist(Convert.ToInt32(properties["HandlerId"]))) {
+			// The row being updated is skipped, so keeping its own name or text is not a duplicate.
+			if(!DuplicateConfigurationExistForUpdate(Convert.ToInt32(properties["HandlerId"]), configId, properties["Configuration"], properties["DisplayName"])) {
 				
 				CreateFile();
 
@@ -244,6 +243,21 @@ namespace CyviVia.AlertManager.Business{
 			}
 			else
 				return false;
+		}
+
+		private bool DuplicateConfigurationExistForUpdate(int handlerId, int configId, object configuration, object displayName) {
+			DataTable dt =new ManageHandlers(_connectionString).GetConfigurationList(handlerId);
+			string config =(configuration ==null || configuration ==DBNull.Value) ? null : configuration.ToString();
+			string name =(displayName ==null || displayName ==DBNull.Value) ? null : displayName.ToString();
+			foreach(DataRow dr in dt.Rows) {
+				if(Convert.ToInt32(dr["AlertHandlerConfigs_Idn"]) ==configId)
+					continue;
+				if(dr["Configuration"] !=DBNull.Value && config !=null && Convert.ToInt32(dr["AlertHandlers_idn"]) ==handlerId && dr["Configuration"].ToString().ToUpper() ==config.ToUpper())
+					return true;
+				else if(name !=null && name !=String.Empty && dr["DisplayName"].ToString().ToUpper() ==name.ToUpper())
+					return true;
+			}
+			return false;
 		}
 
 		/// <summary>
