@@ -331,6 +331,7 @@ namespace CyviVia.ManagementSuite.Data
         // The link row goes first, then the user row itself, so a user removed from one target is
         // removed everywhere.
         Database.ExecuteNonQueryP("DELETE FROM APM_POL_TG_USERS WHERE APM_TG_POLICIES_IDN = ? AND APM_POLICY_USERS_IDN = ?", -1, poltgid, userid);
+        Database.ExecuteNonQueryP("DELETE FROM APM_POL_TG_USERS WHERE APM_POLICY_USERS_IDN = ?", -1, userid);
         Database.ExecuteNonQueryP("DELETE FROM APM_POLICY_USERS WHERE APM_POLICY_USERS_IDN = ?", -1, userid);
         return true;
       }
@@ -2632,16 +2633,15 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public static void ResolveDbQueryMachines2(int dbQueryId, int userId)
         {
+            // The shared IDAL's UserID is changed below to scope the generated SQL, so the
+            // current value is kept here for restoring.
+            int originalConsoleUserId = DBCache.IDAL.UserID;
             try
             {
                 System.Data.DataRow queryRow = DBCache.db.ExecuteRow("Query", dbQueryId);
                 string sFilter = queryRow["Filter"].ToString().Trim();
                 object inColumns = new string[0];
                 object inValues = new string[0];
-
-                // The shared IDAL's UserID is changed below to scope the generated SQL, so the
-                // current value is kept here for restoring.
-                int originalConsoleUserId = DBCache.IDAL.UserID;
 
                 // Add the "ComputerIdn" to column list
                 System.Collections.ArrayList columnList = new System.Collections.ArrayList();
@@ -2705,6 +2705,7 @@ namespace CyviVia.ManagementSuite.Data
                 if (iLeftIdx < 0 || iRightIdx < 0)
                 {
                     Diagnostics.RollingLog.Log("ResolveDbQueryMachines2: Failed to parse token:[{0}] in sql string:[{1}]", sSelectLeftToken, sqlStatement);
+                    DBCache.IDAL.UserID = originalConsoleUserId;
                     return;
                 }
                 else
@@ -2724,14 +2725,14 @@ namespace CyviVia.ManagementSuite.Data
                 string tempInsert = string.Format("insert into ScheduledQueriesTemp (Target_Idn, Query_Type, Query_Idn) {0}", sqlStatement);
                 DBCache.db.ExecuteNonQueryP(tempInsert, argsx);
                 DBCache.db.CommitTransaction();
-                // Restores the console user id only on success. After an exception the IDAL keeps
-                // userId.
+                // Restores the console user id.
                 DBCache.IDAL.UserID = originalConsoleUserId;
             }
             catch (Exception e)
             {
                 RollingLog.LogDebug("ResolveDbQueryMachines2: Got an exception resolving DAL query, exception was [{0}]", e.Message);
                 DBCache.db.RollbackTransaction();
+                DBCache.IDAL.UserID = originalConsoleUserId;
             }
 
         }
