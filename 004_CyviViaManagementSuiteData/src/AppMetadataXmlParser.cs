@@ -83,7 +83,10 @@ namespace CyviVia.ManagementSuite.Data
 				FileStream fsPkg = new FileStream(pkgPath, FileMode.Open, FileAccess.Read);
 				ZipFile zFile = new ZipFile(fsPkg);
 				Stream zipStream = zFile.GetInputStream(entry);
-				_appIcon = Image.FromStream(zipStream);
+				using (Image streamImage = Image.FromStream(zipStream))
+				{
+					_appIcon = new Bitmap(streamImage);
+				}
 				zipStream.Close();
 				zFile.Close();
 				fsPkg.Close();
