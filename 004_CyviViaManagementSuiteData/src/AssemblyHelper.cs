@@ -11,8 +11,9 @@ using Microsoft.Win32;
 namespace CyviVia.ManagementSuite.Data
 {
 	/// <summary>
-	/// Every loader here checks the assembly's signer rights after loading or activating it, so an
-	/// unauthorized assembly is already in the process when the exception is thrown.
+	/// The loaders here check the assembly's signer rights after loading it, so an unauthorized
+	/// assembly is already in the process when the exception is thrown. CreateInstanceFrom checks
+	/// before any type is constructed.
 	/// </summary>
 	public class AssemblyHelper
 	{
@@ -124,14 +125,22 @@ namespace CyviVia.ManagementSuite.Data
 
 		private static bool IsValidPath(string path)
 		{
-			// This is a plain string prefix match, so a path must already be in the same form and
-			// case as SetupPath to pass.
-			return path.StartsWith(Utility.SetupPath);
+			// Both paths are normalized before the prefix match, which stays case-sensitive, and the
+			// setup folder must be matched as a whole folder.
+			string fullPath = System.IO.Path.GetFullPath(path);
+			string setupPath = System.IO.Path.GetFullPath(Utility.SetupPath);
+			if (false == setupPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+			{
+				setupPath += System.IO.Path.DirectorySeparatorChar;
+			}
+			return fullPath.StartsWith(setupPath);
 		}
 
 		public static ObjectHandle CreateInstanceFrom(string path, string typeName)
 		{
 			string fullPath = System.IO.Path.GetFullPath(path);
+			// The path and the assembly's rights are checked before any type is constructed.
+			LoadFrom(fullPath);
 			ObjectHandle obj = Activator.CreateInstanceFrom(fullPath, typeName);
 			// A null handle has no assembly to check and is passed back unchanged.
 			if (null == obj)
@@ -139,8 +148,7 @@ namespace CyviVia.ManagementSuite.Data
 				return obj;
 			}
 
-			// Unwrap creates the object in this domain, so the type's assembly is loaded and
-			// constructed before the rights check runs.
+			// The unwrapped type's assembly is checked again, as the type may live in another assembly.
 			Assembly a = obj.Unwrap().GetType().Assembly;
 			if (false == CanLoadAssembly(a))
 			{
