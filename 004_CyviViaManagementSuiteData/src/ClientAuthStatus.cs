@@ -245,7 +245,7 @@ namespace CyviVia.ManagementSuite.Data
 				if (cacheCredentials)
 				{
 					status = context.Session["ClientAuthStatus"] as ClientAuthStatus;
-					if (status != null) { return status; } // Note that making changes to the DB will not be reflected until you restart IIS.
+					if (status != null && !(bRequireLocalSecurity && status.CertResult_ID == IISClientCertResult.CertNotNeeded_ClientIsLocal)) { return status; } // Note that making changes to the DB will not be reflected until you restart IIS.
 				}
 				else
 				{
