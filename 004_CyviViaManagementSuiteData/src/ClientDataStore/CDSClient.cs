@@ -190,6 +190,7 @@ namespace CyviVia.ManagementSuite.Data.ClientDataStore
             clientData.EncryptedData = data;
             clientData.DateReceived = DBCache.db.DatabaseDateNow;
             clientData.CDSClient_Idn = ID;
+            LoadClientDataIfNecessary();
             if (clientData.Save())
             {
                 this.ClientData.Add(clientData);
