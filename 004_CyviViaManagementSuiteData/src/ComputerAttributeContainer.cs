@@ -137,6 +137,7 @@ namespace CyviVia.ManagementSuite.Data
 					this.computerId = iComputerID;
 					this.hasInstances = bHasInstances;
 					this.displayName = strDisplayName;
+					SetAttributeInformation();
 				}
 			}
 		}
