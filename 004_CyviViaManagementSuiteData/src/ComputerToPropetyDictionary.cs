@@ -24,7 +24,7 @@ namespace CyviVia.ManagementSuite.Data
             PropertyDictionary pd = GetComputerAttributesAsPropertyDictionary(computerIdn, summaryTables);
 
             // cause virtual folder details to be lazy loaded
-            pd.FindOrCreateChildPropertyDictionary("__deleted", null);
+            pd?.FindOrCreateChildPropertyDictionary("__deleted", null);
 
             return pd;
         }
@@ -51,7 +51,7 @@ namespace CyviVia.ManagementSuite.Data
             var pd = GetComputerAttributesAsPropertyDictionary(computerIdn, tables.ToArray());
 
             object existing;
-            if (pd.TryGetValue("Software", out existing))
+            if (pd != null && pd.TryGetValue("Software", out existing))
             {
                 RollingLog.Log("WARNING: GetComputerHardwareAttributesAsPropertyDictionary - didn't expect \"Software\" component. Removing it");
                 pd.Remove("Software");
@@ -68,6 +68,10 @@ namespace CyviVia.ManagementSuite.Data
             var allowedTables = allowedTables1;
             allowedTables.Add("Computer");
             var pd = GetComputerAttributesAsPropertyDictionary(computerIdn, allowedTables.ToArray());
+            if (pd == null)
+            {
+                return null;
+            }
             // Everything except these keys is removed, so the result holds only identity fields
             // and the "Software" subtree.
             var keys = new List<string>() { "Software", "Device ID", "Last Software Scan Date", "Device Name", "Display Name" };
