@@ -211,13 +211,17 @@ namespace CyviVia.ManagementSuite.ScanAndBlock.Winconsole
                 Type encryptionHelperType = assembly.GetType("CyviVia.ManagementSuite.WinConsole.EncryptionHelper");
                 System.Reflection.MethodInfo methodInfo = encryptionHelperType.GetMethod("Encrypt");
                 string result = string.Empty;
-                // Only the invoke is guarded. A failure inside Encrypt yields an empty string,
-                // while a missing assembly, type or method throws to the caller.
+                // A failure inside Encrypt is logged and thrown to the caller, as is a missing
+                // assembly, type or method.
                 try
                 {
                     result = methodInfo.Invoke(null, new object[] { original }) as string;
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    RollingLog.Log("RemediationServersIO.Security.Encrypt - " + e.ToString());
+                    throw;
+                }
                 return result;
             }
 
@@ -227,7 +231,7 @@ namespace CyviVia.ManagementSuite.ScanAndBlock.Winconsole
                 Type encryptionHelperType = assembly.GetType("CyviVia.ManagementSuite.WinConsole.EncryptionHelper");
                 System.Reflection.MethodInfo methodInfo = encryptionHelperType.GetMethod("Decrypt");
                 string result = string.Empty;
-                // As in Encrypt, a failure inside Decrypt gives back an empty password.
+                // A failure inside Decrypt gives back an empty password.
                 try
                 {
                     result = methodInfo.Invoke(null, new object[] { encryptedString }) as string;
