@@ -390,7 +390,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             if (SpecificConsoleUserId == ownerID)
                 return true;
-            foreach (DBConsoleUser team in MyTeams)
+            foreach (DBConsoleUser team in LoadTeams(SpecificConsoleUserId))
                 if (team.ID == ownerID)
                     return true;
             return false;
