@@ -146,7 +146,10 @@ namespace CyviVia.ManagementSuite.Data
 
                 using (GZipStream gz = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    gz.Read(buffer, 0, buffer.Length);
+                    int offset = 0;
+                    int read;
+                    while (offset < buffer.Length && (read = gz.Read(buffer, offset, buffer.Length - offset)) > 0)
+                        offset += read;
                 }
 
                 return System.Text.Encoding.UTF8.GetString(buffer);
