@@ -106,7 +106,7 @@ namespace CyviVia.ManagementSuite.Data
             string content = String.Empty;
             if (File.Exists(path))
             {
-                using (BinaryReader br = new BinaryReader(File.Open(path, FileMode.Open)))
+                using (BinaryReader br = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     long lSize = br.BaseStream.Length;
                     byte[] arrBin = br.ReadBytes(Convert.ToInt32(lSize));
