@@ -597,14 +597,17 @@ namespace CyviVia.ManagementSuite.Data
         {
             // Members may be null during a sync save. Guids are cleared before saving so the whole
             // subtree is inserted as new rows.
-            if (includeMembers)
-                foreach (Exportable e in Members)
+            List<Exportable> members = includeMembers ? Members : null;
+            if (members != null)
+                foreach (Exportable e in members)
                     e.Guid = null;
 
+            List<ECustomGroup> subGroups = SubGroups;
             Guid = null;
 
-            foreach (ECustomGroup g in SubGroups)
-                g.ClearGuids(includeMembers);
+            if (subGroups != null)
+                foreach (ECustomGroup g in subGroups)
+                    g.ClearGuids(includeMembers);
         }
 
         public override void OnLoadFromDB(RowHelper rh, DBLoadSaveLevel whatToLoad)
