@@ -69,14 +69,14 @@ namespace CyviVia.ManagementSuite.Data
         }
         protected override void OnSaveToDB(bool failIfCoresDontMatch, DBLoadSaveLevel whatToSave)
         {
-            CreateFile(DestinationPath, Content);
+            CreateFile(DestinationPath, _content);
         }
 
         public static EFile LoadFromFile(string exportFilePath)
         {
             try
             {
-                using (System.IO.FileStream xmlFile = System.IO.File.Open(exportFilePath, System.IO.FileMode.Open))
+                using (System.IO.FileStream xmlFile = System.IO.File.Open(exportFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                 {
 
                     using (System.IO.StreamReader reader = new System.IO.StreamReader(xmlFile))
@@ -135,7 +135,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             if (System.IO.File.Exists(path))
             {
-                using (System.IO.FileStream xmlFile = System.IO.File.Open(path, System.IO.FileMode.Open))
+                using (System.IO.FileStream xmlFile = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                 {
                     if (xmlFile != null)
                     {
