@@ -461,9 +461,9 @@ namespace CyviVia.ManagementSuite.Data
             }
             catch
             {
-                // Any failure rolls back and is swallowed; the caller gets no exception, and no
-                // audit entry is written.
+                // Any failure rolls back and the exception is passed on to the caller.
                 db.RollbackTransaction();
+                throw;
             }
         }
 
