@@ -413,6 +413,7 @@ namespace CyviVia.ManagementSuite.Data
                 this._iniFileContent = null;
                 this._xmlFileContent = null;
                 this._txtFileContent = null;
+                this.shouldGetFileContent = true;
 
                 Database.RollingLog.Log("EScript.BeforeExport for '{0}': reloading any referenced agent behaviors", this.Name);
                 List<string> behaviorGuids = ExtractAgentBehaviorGuids(this.iniFileContent);
