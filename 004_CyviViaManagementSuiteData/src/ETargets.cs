@@ -753,7 +753,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             // The blobs are parsed one row at a time and the scan stops at the first match. With
             // no templates, the result is false.
-            List<string> targetBlobList = DBCache.db.ExecuteDataTable("select TargetBlob from LD_TARGETS t inner join LD_TASK_TEMPLATE tt on t.LD_TARGETS_IDN = tt.LD_TASK_CONFIG_IDN").AsEnumerable()
+            List<string> targetBlobList = DBCache.db.ExecuteDataTable("select TargetBlob from LD_TARGETS t inner join LD_TASK_TEMPLATE tt on t.LD_TARGETS_IDN = tt.LD_TARGETS_IDN").AsEnumerable()
                 .Select(r => r.GetString("TargetBlob")).ToList();
 
             foreach (string targetBlob in targetBlobList)
