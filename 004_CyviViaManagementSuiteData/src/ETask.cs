@@ -1885,7 +1885,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             string snapinName = "Software Distribution";
             SNAPIN_DATA snapin = Schedule.FindSnapin(DBCache.db, snapinName);
-            if (0 <= snapin.exeid)
+            if (0 >= snapin.exeid)
             {
                 Schedule.RegisterTaskSnapin(DBCache.db, snapinName, "PolicyTaskHandler.exe", "{AADE4449-9843-4f47-B2CB-BF2FDBB3A9C2}");
             }
