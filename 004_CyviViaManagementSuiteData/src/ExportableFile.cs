@@ -123,6 +123,11 @@ namespace CyviVia.ManagementSuite.Data
             
             string packageFilename = filename.Replace("%corename%", "%CORENAME%");
             packageFilename = packageFilename.Replace("%CORENAME%", DBCache.db.CoreName);
+            if (!File.Exists(packageFilename))
+            {
+                Diagnostics.RollingLog.Log("Did not find referenced file: '{0}'", packageFilename);
+                return;
+            }
             using (FileStream fileStream = File.OpenRead(packageFilename))
             {
                 using (BinaryReader br = new BinaryReader(fileStream))
@@ -160,8 +165,10 @@ namespace CyviVia.ManagementSuite.Data
 
             foreach (FileBits fb in exportable.ReferencedFileBits)
             {
+                string unpackFilename = fb.Filename.Replace("%corename%", "%CORENAME%");
+                unpackFilename = unpackFilename.Replace("%CORENAME%", DBCache.db.CoreName);
                 // See if the file hash is the same before unpackaging the files.
-                if (CalculateSHA1Hash(fb.Filename) == fb.SHA1)
+                if (CalculateSHA1Hash(unpackFilename) == fb.SHA1)
                 {
                     ProgressEvent.TriggerEvent(ProgressEventTypes.NormalMessage,
                         string.Format("@@Not unpacking file: '{0}'.  It is already up-to-date", fb.Filename));
@@ -171,7 +178,7 @@ namespace CyviVia.ManagementSuite.Data
                     string.Format("@@Unpacking file: '{0}'", fb.Filename));
                 try
                 {
-                    using (FileStream stream = File.Create(fb.Filename))
+                    using (FileStream stream = File.Create(unpackFilename))
                     {
                         stream.Write(fb.Bits, 0, fb.Bits.Length);
                     }
