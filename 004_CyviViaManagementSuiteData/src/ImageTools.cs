@@ -141,7 +141,7 @@ namespace CyviVia.ManagementSuite.Data
             }
 
             // Make a rotable image
-            using (var memoryStream = new MemoryStream())
+            var memoryStream = new MemoryStream();
             {
                 // Re-encoding in the source's format and reloading gives the result the original
                 // RawFormat instead of MemoryBmp, so GetImageFormat and SaveImage treat it as the
@@ -335,7 +335,7 @@ namespace CyviVia.ManagementSuite.Data
             var parameter = new EncoderParameter(Encoder.Quality, 100L);
             var epar = new EncoderParameters(1) { Param = { [0] = parameter } };
 
-            using (var memoryStream = new MemoryStream())
+            var memoryStream = new MemoryStream();
             {
                 using (var bitmap = new Bitmap(img))
                 {
@@ -361,7 +361,7 @@ namespace CyviVia.ManagementSuite.Data
                 // RawFormat through a Bitmap copy.
                 if (ImageFormat.Jpeg == GetImageFormat(img))
                 {
-                    SaveJpeg(imagePath, img);
+                    if (!SaveJpeg(imagePath, img)) return false;
                 }
                 else
                 {
@@ -501,7 +501,7 @@ namespace CyviVia.ManagementSuite.Data
 
             try
             {
-                using (MemoryStream ms = new MemoryStream(imageBytes))
+                MemoryStream ms = new MemoryStream(imageBytes);
                 {
                     // The second argument asks GDI+ to validate the image data while loading.
                     return Image.FromStream(ms, true);
@@ -565,7 +565,7 @@ namespace CyviVia.ManagementSuite.Data
                 Image imgResult = null;
 
                 byte[] imgBytes = Convert.FromBase64String(encodedImage);
-                using (MemoryStream memStream = new MemoryStream(imgBytes))
+                MemoryStream memStream = new MemoryStream(imgBytes);
                 {
                     imgResult = Image.FromStream(memStream);
                 }
@@ -584,7 +584,7 @@ namespace CyviVia.ManagementSuite.Data
         /// <returns>Image</returns>
         private static Image ByteArrayToImage(byte[] imageBytes)
         {
-            using (MemoryStream ms = new MemoryStream(imageBytes))
+            MemoryStream ms = new MemoryStream(imageBytes);
             {
                 return Image.FromStream(ms);
             }
