@@ -148,16 +148,12 @@ namespace CyviVia.ManagementSuite.Data
 
         public void CopyTo(NameValuePair[] array, int arrayIndex)
         {
-            int target = 0;
-            int index = 0;
+            int target = arrayIndex;
             foreach (var pair in _settingsDictionary.Values)
             {
-                // The first arrayIndex pairs are skipped and the rest are written from array[0]
+                // Every pair is written from array[arrayIndex]
                 // onward.
-                if (index++ >= arrayIndex)
-                {
-                    array[target++] = pair;
-                }
+                array[target++] = pair;
             }
         }
 
