@@ -15,7 +15,7 @@ namespace CyviVia.ManagementSuite.Data
         public static bool SuppressErrorEvent = false;
         /// <summary>
         /// Callbacks are keyed by thread, so events raised on a thread reach only the listener
-        /// registered for that thread. This map is used without a lock.
+        /// registered for that thread. This map is guarded by a lock on itself.
         /// </summary>
         static Dictionary<Thread, EventDelegate> callbacks = new Dictionary<Thread, EventDelegate>();
         static Dictionary<Thread, bool> shouldDieList = new Dictionary<Thread, bool>();
@@ -31,7 +31,7 @@ namespace CyviVia.ManagementSuite.Data
         public static EventDelegate GetCallbackForThread(Thread thread)
         {
             EventDelegate del = null;
-            callbacks.TryGetValue(thread, out del);
+            lock (callbacks) callbacks.TryGetValue(thread, out del);
             return del;
         }
         /// <summary>
@@ -40,7 +40,7 @@ namespace CyviVia.ManagementSuite.Data
         /// </summary>
         public static void RegisterForProgressEvents( Thread fromWhichThread, EventDelegate callback)
         {
-            callbacks[fromWhichThread] = callback;
+            lock (callbacks) callbacks[fromWhichThread] = callback;
             lock (shouldDieList)
             {
                 // cause the thread started earlier
@@ -53,7 +53,7 @@ namespace CyviVia.ManagementSuite.Data
         {
             try
             {
-                callbacks.Remove(fromWhichThread);
+                lock (callbacks) callbacks.Remove(fromWhichThread);
             }
             catch
             {
@@ -125,7 +125,9 @@ namespace CyviVia.ManagementSuite.Data
             EventDelegate del = null;
             // A thread registered with a null delegate drops all events silently. An unregistered
             // thread only logs errors and DoneFailed events.
-            if (callbacks.TryGetValue(Thread.CurrentThread, out del))
+            bool found;
+            lock (callbacks) found = callbacks.TryGetValue(Thread.CurrentThread, out del);
+            if (found)
             {
                 if (del != null)
                     del(type, status);
