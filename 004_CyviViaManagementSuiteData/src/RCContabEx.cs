@@ -141,7 +141,7 @@ namespace CyviVia.ManagementSuite.Data
                     newStream.Write(encodedPostData, 0, encodedPostData.Length);
                     newStream.Close();
 
-                    // Only WebException is caught, so other failures escape to the worker thread.
+                    // Any failure is logged below and ends the request.
                     // The list then stays empty or partly filled.
                     HttpWebResponse serverResponse = (HttpWebResponse)requestObject.GetResponse();
 
@@ -150,6 +150,10 @@ namespace CyviVia.ManagementSuite.Data
                 catch (WebException we)
                 {
                     RollingLog.Log("ContabMatchRequest web exception: {0}", we.Message);
+                }
+                catch (Exception e)
+                {
+                    RollingLog.Log("ContabMatchRequest exception: {0}", e.Message);
                 }
                 finally
                 {
@@ -208,12 +212,16 @@ namespace CyviVia.ManagementSuite.Data
                     xmlReader.XmlResolver = null;
                     try
                     {
-                        while (xmlReader.Read())
+                        while (!xmlReader.EOF)
                         {
                             if (xmlReader.NodeType == XmlNodeType.Element &&
                                 String.Compare(xmlReader.Name, XML_TAG_CONNECTION) == 0)
                             {
                                 ParseXMLRCConnection(xmlReader);
+                            }
+                            else
+                            {
+                                xmlReader.Read();
                             }
                         }
                     }
