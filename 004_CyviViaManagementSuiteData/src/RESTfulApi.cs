@@ -121,13 +121,20 @@ namespace CyviVia.ManagementSuite.Data
             try
             {
                 HttpWebResponse response = null;
-                // In practice GetResponse usually throws a WebException for a 401, which the catch
-                // below handles, so the retry only happens when a 401 response is actually
-                // returned here.
+                // GetResponse usually throws a WebException for a 401; its response is taken here
+                // so that the token is reset and the request retried.
                 for (int i = 0; i < 3; ++i)
                 {
                     HttpWebRequest request = BuildWebRequest(uri, httpMethod);
-                    using (response = request.GetResponse() as HttpWebResponse)
+                    try
+                    {
+                        response = request.GetResponse() as HttpWebResponse;
+                    }
+                    catch (WebException wex) when ((wex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
+                    {
+                        response = (HttpWebResponse)wex.Response;
+                    }
+                    using (response)
                     {
                         if (response.StatusCode == HttpStatusCode.Unauthorized)
                         {
