@@ -47,8 +47,7 @@ namespace CyviVia.ManagementSuite.Data
                 if (pd == null || !pd.TryGetValue(key, out obj))
                     return default(T);
 
-                if (obj is PropertyDictionary)
-                    pd = obj as PropertyDictionary;
+                pd = obj as PropertyDictionary;
             }
 
             return (T)obj;
