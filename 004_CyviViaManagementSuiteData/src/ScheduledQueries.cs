@@ -39,9 +39,9 @@ namespace CyviVia.ManagementSuite.Data
 		public bool VerifyDatabaseConnected()
 		{
 			string sql = "select count(*) from LD_TASK";
-			// Returns false when LD_TASK has no rows, so an empty task table reads as not
+			// A successful count returns zero or more, so an empty task table still reads as
 			// connected.
-			return Database.ExecuteScalar(sql) != 0;
+			return Database.ExecuteScalar(sql) >= 0;
 		}
     }
 
