@@ -1190,7 +1190,7 @@ namespace CyviVia.ManagementSuite.Data
 		/// <param name="taskId"></param>
 		public static void CancelDelegatedTask( CyviViaDatabase db, string core, int taskId )
 		{
-			string sql = string.Format( "UPDATE {0}DELEGATEDTASK SET TASKSTATUS = ? WHERE DELEGATEDTASK_IDN = ?", GetLinkInfo( db, core ) );
+			string sql = db.IsOracle ? string.Format( "UPDATE DELEGATEDTASK{0} SET TASKSTATUS = ? WHERE DELEGATEDTASK_IDN = ?", GetLinkInfo( db, core ) ) : string.Format( "UPDATE {0}DELEGATEDTASK SET TASKSTATUS = ? WHERE DELEGATEDTASK_IDN = ?", GetLinkInfo( db, core ) );
 
 			// This update always uses the linked DelegatedTask table, on both database types.
 			db.ExecuteNonQueryP( sql, new object[] { (int)STATUS.CANCEL_REQUESTED, taskId } );
@@ -1298,7 +1298,14 @@ namespace CyviVia.ManagementSuite.Data
 				}
 
 				// Update it if one needed updating
-				UpdateTaskStatusNow( taskIdToUpdate );
+				try
+				{
+					UpdateTaskStatusNow( taskIdToUpdate );
+				}
+				catch( Exception e )
+				{
+					RollingLog.Log( "Exception: {0}", e.ToString() );
+				}
 			}
 		}
 
@@ -1310,7 +1317,10 @@ namespace CyviVia.ManagementSuite.Data
 			{
 				// Delegated tasks are looked up by the delegating task id and this core's name in
 				// upper case, not by DelegatedTask_Idn.
-				sql = "select SkeletonComplete as SKELETON_COMPLETE, ProcessingCheckpoint as PROCESSING_CHECKPOINT from " + GetLinkInfo( database, core ) + "DelegatedTask where DelegatingTask_IDN = ? and DelegatingCoreName = ?";
+				if ( database.IsOracle )
+					sql = "select SkeletonComplete as SKELETON_COMPLETE, ProcessingCheckpoint as PROCESSING_CHECKPOINT from DelegatedTask" + GetLinkInfo( database, core ) + " where DelegatingTask_IDN = ? and DelegatingCoreName = ?";
+				else
+					sql = "select SkeletonComplete as SKELETON_COMPLETE, ProcessingCheckpoint as PROCESSING_CHECKPOINT from " + GetLinkInfo( database, core ) + "DelegatedTask where DelegatingTask_IDN = ? and DelegatingCoreName = ?";
 
 				int id = TaskDelegation.DelegatedTaskId( taskId );
 
