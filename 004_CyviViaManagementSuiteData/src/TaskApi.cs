@@ -397,7 +397,7 @@ namespace CyviVia.ManagementSuite.Data {
                     objectIdn,
                     pkgId,
                     eventCode,
-                    Database.PrepDateTime(Database.TimeTToDateTime(eventTime), DBCache.db.IsOracle, DBCache.db.IsUnicode)
+                    Database.TimeTToDateTime(eventTime)
                 );
 
                 if (fRow != null) {
@@ -416,19 +416,12 @@ namespace CyviVia.ManagementSuite.Data {
                 // DateTime throws ArgumentOutOfRangeException for an invalid date. That is caught
                 // and returns false.
                 DateTime date = new DateTime(year, month, day);
-                string d;
-                if (DBCache.db.IsOracle)
-                    d = string.Format("TO_DATE('{0}', 'YYYY-MM-DD HH24:MI:SS')", date.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss"));
-                else
-                    d = string.Format("{{ts '{0}'}}", date.ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss"));
-
 
                 string sBNF = "delete from eswd_heal_events where EVENT_TIME < ?";
 
-                // d is bound as a parameter, so the TO_DATE or {ts} wrapper is sent as a string
-                // value, not as SQL. The comparison then depends on the database converting that
-                // string.
-                DBCache.db.ExecuteNonQueryP(sBNF, d);
+                // The DateTime itself is bound as the parameter, so the comparison is made
+                // against a date value.
+                DBCache.db.ExecuteNonQueryP(sBNF, date);
                 return true;
             }
             catch (Exception e) {
@@ -1294,9 +1287,8 @@ namespace CyviVia.ManagementSuite.Data {
             int failedMachines = 0;
             TaskMachine.GetTaskMachineStats(database, taskId, out totalMachines, out successMachines, out failedMachines);
 
-            // This test needs a total count of zero together with a positive success count. So the
-            // result depends on how GetTaskMachineStats fills totalMachines, not on the success
-            // count matching the total.
+            // GetTaskMachineStats fills these with the failed, done and still-to-run counts, so
+            // every machine succeeded when none failed, none is left to run and one is done.
             if (totalMachines == 0 && failedMachines == 0 && successMachines > 0) {
                 return true;
             }
@@ -2564,9 +2556,8 @@ namespace CyviVia.ManagementSuite.Data {
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(FILE_PATH)) {
                     string SCRIPT_CONTENTS = "", line;
                     while ((line = sr.ReadLine()) != null) {
-                        // ReadLine drops the line endings and they are not added back, so a
-                        // multi-line file is stored as one line.
-                        SCRIPT_CONTENTS += line;
+                        // ReadLine drops the line endings, so one is added back after each line.
+                        SCRIPT_CONTENTS += line + Environment.NewLine;
                     }
                     return SCRIPT_CONTENTS;
                 }
@@ -3074,9 +3065,10 @@ namespace CyviVia.ManagementSuite.Data {
             string hour = "0";
             string min = "0";
             GetHourAndMinutes(targtedTZ.timeZone, ref hour, ref min);
-            // With a negative hour the minutes are still parsed as positive. Example: "GMT-03:30"
-            // gives TimeSpan(-3, 30, 0), which is -2:30, not -3:30.
-            TimeSpan ts = new TimeSpan(Convert.ToInt32(hour), Convert.ToInt32(min), 0);
+            // With a negative hour the minutes take the same sign. Example: "GMT-03:30" gives
+            // TimeSpan(-3, -30, 0), which is -3:30.
+            int minutes = Convert.ToInt32(min);
+            TimeSpan ts = new TimeSpan(Convert.ToInt32(hour), hour.Trim().StartsWith("-") ? -minutes : minutes, 0);
 
             TimeZoneInfo[] tzis = TimeZoneInfo.GetSystemTimeZones().Where(tzInfo => {
                 return tzInfo.BaseUtcOffset == ts;
@@ -3587,11 +3579,10 @@ namespace CyviVia.ManagementSuite.Data {
                     foreach (string column in colValuePairs.Keys) {
                         if (colValuePairs[column] != null) {
                             updateClause.AppendFormat(" {0} = ?,", column);
-                            // The extra "column != ?" tests make the update apply only when every
-                            // given value differs from the stored one. If one value already
-                            // matches, none of them is written. A NULL stored value also fails the
-                            // != test.
-                            whereClause.AppendFormat(" AND {0} != ?", column);
+                            // The extra "column != ?" tests are joined with OR, so the update
+                            // applies when any given value differs from the stored one. A NULL
+                            // stored value fails the != test.
+                            whereClause.AppendFormat(whereClause.Length == 0 ? " AND ({0} != ?" : " OR {0} != ?", column);
                             updateValues.Add(colValuePairs[column]);
                             whereValues.Add(colValuePairs[column]);
                         }
@@ -3602,7 +3593,7 @@ namespace CyviVia.ManagementSuite.Data {
 
                     // Update only if there are some values to be updated
                     if (updateClause.Length > 0) {
-                        string update = string.Format("UPDATE TCP SET {0} WHERE NetworkSoftware_Idn = ? {1}", updateClause, whereClause);
+                        string update = string.Format("UPDATE TCP SET {0} WHERE NetworkSoftware_Idn = ? {1})", updateClause, whereClause);
                         // The parameter order must follow the SQL text: the SET values first, then
                         // the NetworkSoftware id, then the values again for the != tests.
                         ArrayList paramList = new ArrayList(updateValues);
