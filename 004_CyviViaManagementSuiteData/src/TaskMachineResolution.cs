@@ -225,17 +225,17 @@ namespace CyviVia.ManagementSuite.Data
             apmPolicyUsersIdQuery = apmPolicyUsersIdQuery.TrimEnd(new char[] { ',' });
             
             // Check to see if the computer is targeted on a different policy object.
-            string sql = String.Format("SELECT count(*) from LD_LDAP_TARGETS where COMPUTER_IDN = ? and LD_TASK_IDN = ? and APM_POLICY_USERS_IDN = ?");
-            // The whole list is bound to a single "=" placeholder, so it compares against one
-            // value rather than a set.
-            if (database.ExecuteScalarP(sql, computerIdn, taskId, apmPolicyUsersIdQuery) != 0)
+            string sql = String.Format("SELECT count(*) from LD_LDAP_TARGETS where COMPUTER_IDN = ? and LD_TASK_IDN = ? and APM_POLICY_USERS_IDN in ({0})", apmPolicyUsersIdQuery);
+            // The list of integer ids is placed in an IN clause so every policy object is matched;
+            // an empty list skips this check.
+            if (apmPolicyUsersIdQuery.Length > 0 && database.ExecuteScalarP(sql, computerIdn, taskId) != 0)
             {
                 return false;
             }
 
             sql = "select count(*) from LD_LDAP_TARGETS where LD_TASK_IDN = ?";
-            // Three values are bound to a statement with one placeholder.
-            return database.ExecuteScalarP(sql, 0, taskId.ToString()) != 0;           
+            // The task id is bound to the single placeholder.
+            return database.ExecuteScalarP(sql, taskId) != 0;           
         }
 
         protected bool IsLdapObjectAlreadyTargeted(CyviViaDatabase database, int computerIdn, int taskId)
