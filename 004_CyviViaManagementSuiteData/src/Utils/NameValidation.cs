@@ -40,7 +40,7 @@ namespace CyviVia.ManagementSuite.Data.Utils
             var retval = DoValidate(proposedName);
             if(!retval)
             {
-                illegalChars = GetIllegalChars(proposedName);
+                illegalChars = GetIllegalChars(proposedName ?? string.Empty);
             }
             return retval;
         }
