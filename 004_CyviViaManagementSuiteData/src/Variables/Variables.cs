@@ -451,9 +451,9 @@ namespace CyviVia.ManagementSuite.Data.Variables
             try
             {
                 AgentBehavior ab = GetMostSpecificVarBehavior(agentBehaviorGuid);
-                // If no behavior is found, ab is null, and GetOverridesFromAgentBehavior throws on
-                // it, so the result is an empty list.
-                Dictionary<string, string> overrides = GetOverridesFromAgentBehavior(ab);
+                // If no behavior is found, ab is null, and no overrides apply, so only the default
+                // values are used.
+                Dictionary<string, string> overrides = ab == null ? new Dictionary<string, string>() : GetOverridesFromAgentBehavior(ab);
 
                 List<Variable> vList = GetAllVariables();
 
