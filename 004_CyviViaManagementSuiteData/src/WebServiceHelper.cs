@@ -495,7 +495,7 @@ namespace CyviVia.ManagementSuite.Data
 		/// </summary>
 		public static bool CreateClientInstallVulnerabilties(string coreName, string agentconfig)
 		{
-			bool result = true;
+			bool result = false;
 			try
 			{
                 ServicePointManager.ServerCertificateValidationCallback += CoreCertCheck;
@@ -506,6 +506,7 @@ namespace CyviVia.ManagementSuite.Data
 				// The method name string uses the server's spelling, which differs from this
 				// method's own name.
 				bool ret = wsi.InvokeMethod<bool>("VulCore", "CreateClientInstallVulnerabilities", new object[]{agentconfig});
+				result = ret;
 			}
 			catch(Exception ex)
 			{
@@ -523,13 +524,14 @@ namespace CyviVia.ManagementSuite.Data
 		/// </summary>
 		public static bool RemoveClientInstallVulnerabilties(string coreName, string agentconfig)
 		{
-			bool result = true;
+			bool result = false;
 			try
 			{
                 ServicePointManager.ServerCertificateValidationCallback += CoreCertCheck;
                 string url = String.Format("https://{0}/wsvulnerabilitycore/vulcore.asmx", coreName);
 				WebServiceInvoker wsi = new WebServiceInvoker(new Uri(url));
 				bool ret = wsi.InvokeMethod<bool>("VulCore", "RemoveClientInstallVulnerabilities", new object[]{agentconfig});
+				result = ret;
 			}
 			catch(Exception ex)
 			{
@@ -544,7 +546,7 @@ namespace CyviVia.ManagementSuite.Data
 
 		public static bool CreateAdvanceAgent(string coreName, string advanceAgentName, string uncOrHttpPath, bool peerDownLoadOnly, int allowedBandwidthLAN, int allowedBandwidthWAN, System.Net.NetworkCredential cred)
 		{
-			bool bResult = true;
+			bool bResult = false;
 			try
 			{
                 ServicePointManager.ServerCertificateValidationCallback += CoreCertCheck;
