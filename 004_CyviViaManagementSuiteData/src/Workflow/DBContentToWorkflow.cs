@@ -359,7 +359,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
             }
             if (step_idn < 1)
             {
-                step_idn = DBCache.db.ExecuteScalarP("Select top(1) WorkflowStep_Idn from WorkflowStep where workflow_idn = ? Order by RunOrder", workflow_idn);
+                step_idn = DBCache.db.ExecuteScalarP("Select top(1) WorkflowStep_Idn from WorkflowStep where workflow_idn = ? Order by RunOrder", 0, workflow_idn);
                 if (step_idn <= 0)
                 {
                     ProgressEvent.TriggerEvent(ProgressEventTypes.ErrorMessage, String.Format("Failed to find any steps for workflow id {0}", workflow_idn));
