@@ -199,6 +199,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
             Workflow_Idn = null;
             WorkflowStep_Idn = null;
             ContentToWorkflow_Idn = null;
+            ContentIdn = 0;
             StartDate = null;
             Action = -1;
             ActionEnum = WFActionEnum.Unknown;
