@@ -38,6 +38,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
         [XmlIgnore]
         public string BaggageXML;
         private bool _delayLoad = false;
+        private bool _delayLoadTemplates = false;
  
         // custom xml deserializer
         private void XmlToBaggage()
@@ -113,7 +114,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
 
             set
             {
-                _delayLoad = false;
+                _delayLoadTemplates = false;
                 _targetedTemplates = value; 
             }
         }
@@ -121,7 +122,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
 
         private void LoadTargetedTemplatesIfNecessary()
         {
-            if (!_delayLoad)
+            if (!_delayLoadTemplates)
                 return;
 
             // force load of steps
@@ -133,7 +134,7 @@ namespace CyviVia.ManagementSuite.Data.Workflow
                         _targetedTemplates.Add(step.Actions.TaskTemplateCloneGuid);
                 }
             }
-            _delayLoad = false;
+            _delayLoadTemplates = false;
         }
 
         // appends specified step as last step
@@ -193,9 +194,10 @@ namespace CyviVia.ManagementSuite.Data.Workflow
         public override void OnLoadFromDB(RowHelper rh, DBLoadSaveLevel whatToLoad)
         {
             XmlToBaggage();
-            // Steps and targeted templates are not read with the row. One shared flag defers both
+            // Steps and targeted templates are not read with the row. Separate flags defer each
             // until Steps or TargetedTemplates is first read.
             _delayLoad = true;
+            _delayLoadTemplates = true;
         }
 
         /// <summary>
