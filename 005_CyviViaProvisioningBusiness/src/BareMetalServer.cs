@@ -249,6 +249,11 @@ namespace CyviVia.Provisioning.Business
 			foreach(string line in lines)
 			{
 				string[] values = line.Split(";".ToCharArray());
+				if(values.Length < 2)
+				{
+					strErr = String.Format("Invalid import line: {0}", line);
+					break;
+				}
 				string serverName = values[0];
 				string serverIdentifier = values[1];
 
