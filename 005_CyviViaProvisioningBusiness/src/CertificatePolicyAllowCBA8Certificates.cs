@@ -14,20 +14,20 @@ namespace CyviVia.Provisioning.Business
 				return true;
 			}
 
-			// These are the errors we were able to accept
+			// These errors are rejected as well
 
 			// -2146762481 = CERT_E_CN_NO_MATCH (subject name mismatch)
 			if (-2146762481 == problem)
-				return true;
+				return false;
 			// -2146762478 = CERT_E_UNTRUSTEDCA
 			if (-2146762478 == problem)
-				return true;
+				return false;
 			// -2146762487 = CERT_E_UNTRUSTEDROOT
 			if (-2146762487 == problem)
-				return true;
+				return false;
 			// -2146762495 = "CERT_E_EXPIRED", ("A required certificate is not within its validity period when verifying against the current system clock or the timestamp in the signed file.")
 			if (-2146762495 == problem)
-				return true;
+				return false;
 
 			
 			// These are the errors we couldn't accept.
