@@ -521,7 +521,7 @@ namespace CyviVia.Provisioning.Business
                     }
 
                     // the first one in the list will be the TFTPAddress...
-                    if (dhcpHost == String.Empty)
+                    if (configureThisPxeServer && dhcpHost == String.Empty)
                     {
                         dhcpHost = dhcpAddr.ToString();
                     }
