@@ -25,9 +25,11 @@ namespace CyviVia.Provisioning.Business
                 // entities and DTDs are not fetched while loading.
                 xmldoc.XmlResolver = null;
 
-                XmlTextReader tr = new XmlTextReader(strInputFile);
-                tr.XmlResolver = null;
-                xmldoc.Load(tr);
+                using (XmlTextReader tr = new XmlTextReader(strInputFile))
+                {
+                    tr.XmlResolver = null;
+                    xmldoc.Load(tr);
+                }
                 GenericLoader loader = null;
 
                 XmlNode node = xmldoc.SelectSingleNode("/").FirstChild;
