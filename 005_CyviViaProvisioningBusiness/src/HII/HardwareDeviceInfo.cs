@@ -321,13 +321,13 @@ namespace CyviVia.Provisioning.Business.HII
                         SQLiteDataReader reader = cmd.ExecuteReader();
                         if (reader.Read())
                         {
-                            // The indexer returns DBNull rather than null for empty columns, so
-                            // these checks always pass and GetInt32 is reached for both columns.
-                            if (null != reader["inffiles_idn"])
+                            // Empty columns come back as DBNull, so each column is read only
+                            // when it holds a value.
+                            if (!reader.IsDBNull(0))
                             {
                                 deviceId = reader.GetInt32(0);
                             }
-                            if (null != reader["package_idn"])
+                            if (!reader.IsDBNull(1))
                             {
                                 // When a package is set, its id and name replace the INF file id.
                                 deviceId = reader.GetInt32(1);
@@ -343,11 +343,11 @@ namespace CyviVia.Provisioning.Business.HII
                             reader = cmd.ExecuteReader();
                             if (reader.Read())
                             {
-                                if (null != reader["inffiles_idn"])
+                                if (!reader.IsDBNull(0))
                                 {
                                     deviceId = reader.GetInt32(0);
                                 }
-                                if (null != reader["package_idn"])
+                                if (!reader.IsDBNull(1))
                                 {
                                     deviceId = reader.GetInt32(1);
                                     filepath = reader.GetString(2);
