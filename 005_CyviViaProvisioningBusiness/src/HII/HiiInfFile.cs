@@ -301,25 +301,22 @@ namespace CyviVia.Provisioning.Business.HII
                             List<SourceDiskInfo> newSourceDiskList = new List<SourceDiskInfo>();
                             string diskName = null;
                             // Each line is added under its own disk name as it is read. Every
-                            // entry then shares one growing list, so a disk with several lines can
-                            // end up with repeated entries.
+                            // disk name has its own list.
                             do
                             {
                                 SourceDiskInfo element = new SourceDiskInfo();
                                 GetSourceDiskInfo(sourceDiskLine, ref element);
                                 diskName = sourceDiskLine.GetString(0);
-                                newSourceDiskList.Add(element);
                                 List<SourceDiskInfo> sourceDiskList;
                                 if (sourceDisks.TryGetValue(diskName, out sourceDiskList))
-                                    sourceDiskList.AddRange(newSourceDiskList);
+                                    sourceDiskList.Add(element);
                                 else
-                                    sourceDisks.Add(diskName, newSourceDiskList);
+                                    sourceDisks.Add(diskName, new List<SourceDiskInfo>() { element });
                             }
                             while (sourceDiskLine.FindNextLine() == 0);
 
-                            // Adds the whole list again under the last disk name read. This runs
-                            // after the loop has already stored it, so entries in that list appear
-                            // more than once.
+                            // Adds newSourceDiskList under the last disk name read. The loop
+                            // stores each line itself and leaves this list empty.
                             List<SourceDiskInfo> _existingSourceDiskList;
                             if (sourceDisks.TryGetValue(diskName, out _existingSourceDiskList))
                                 _existingSourceDiskList.AddRange(newSourceDiskList);
@@ -361,7 +358,7 @@ namespace CyviVia.Provisioning.Business.HII
                         //This is a HACK to get around an MS INF defect
                         if ((diskInfo.Path.Substring(0, 2) == "./") || (diskInfo.Path.Substring(0, 2) == ".\\"))
                             diskInfo.Path = diskInfo.Path.Substring(2);
-                        if ((diskInfo.Path.Substring(diskInfo.Path.Length - 2) == "/.") || (diskInfo.Path.Substring(diskInfo.Path.Length - 2) == "\\."))
+                        if (diskInfo.Path.Length >= 2 && ((diskInfo.Path.Substring(diskInfo.Path.Length - 2) == "/.") || (diskInfo.Path.Substring(diskInfo.Path.Length - 2) == "\\.")))
                             diskInfo.Path = diskInfo.Path.Substring(0, diskInfo.Path.Length - 2);
                     }
 
@@ -406,14 +403,17 @@ namespace CyviVia.Provisioning.Business.HII
                 {
                     foreach (SourceDiskInfo _sdi in _kvp.Value)
                     {
+                        string _sdiPath = _sdi.Path;
+                        if (!string.IsNullOrEmpty(_sdiPath) && !_sdiPath.EndsWith("\\") && !_sdiPath.EndsWith("/"))
+                            _sdiPath += "\\";
                         if (!string.IsNullOrEmpty(_sdi.CabFile))
                         {
                             // Tries the disk's Path subfolder first and then the INF folder
                             // itself. Only the first of these that exists is added.
-                            if (System.IO.File.Exists(rootPath + FilePath + _sdi.Path + _sdi.CabFile))
+                            if (System.IO.File.Exists(rootPath + FilePath + _sdiPath + _sdi.CabFile))
                             {
-                                if (!_files.Contains(_sdi.Path.Replace("/", "\\") + _sdi.CabFile.Replace("/", "\\")))
-                                    _files.Add(_sdi.Path.Replace("/", "\\") + _sdi.CabFile.Replace("/", "\\"));
+                                if (!_files.Contains(_sdiPath.Replace("/", "\\") + _sdi.CabFile.Replace("/", "\\")))
+                                    _files.Add(_sdiPath.Replace("/", "\\") + _sdi.CabFile.Replace("/", "\\"));
                             }
                             else if (System.IO.File.Exists(rootPath + FilePath + _sdi.CabFile))
                             {
@@ -423,10 +423,10 @@ namespace CyviVia.Provisioning.Business.HII
                         }
                         if (!string.IsNullOrEmpty(_sdi.TagFile))
                         {
-                            if (System.IO.File.Exists(rootPath + FilePath + _sdi.Path + _sdi.TagFile))
+                            if (System.IO.File.Exists(rootPath + FilePath + _sdiPath + _sdi.TagFile))
                             {
-                                if (!_files.Contains(_sdi.Path.Replace("/", "\\") + _sdi.TagFile.Replace("/", "\\")))
-                                    _files.Add(_sdi.Path.Replace("/", "\\") + _sdi.TagFile.Replace("/", "\\"));
+                                if (!_files.Contains(_sdiPath.Replace("/", "\\") + _sdi.TagFile.Replace("/", "\\")))
+                                    _files.Add(_sdiPath.Replace("/", "\\") + _sdi.TagFile.Replace("/", "\\"));
                             }
                             else if (System.IO.File.Exists(rootPath + FilePath + _sdi.TagFile))
                             {
@@ -944,7 +944,7 @@ namespace CyviVia.Provisioning.Business.HII
                             // hardware ID.
                             if (deviceLine.GetFieldCount() >= 3)
                             {
-                                for (int i = 3; i < deviceLine.GetFieldCount(); i++)
+                                for (int i = 3; i <= deviceLine.GetFieldCount(); i++)
                                 {
                                     _deviceCompatIds.Add(deviceLine.GetString(i));
                                     compatIDfeatureScoreArrayList.Add(_incrementer.ToString().PadLeft(4, '0'));
@@ -953,10 +953,8 @@ namespace CyviVia.Provisioning.Business.HII
                             }
 
                             enumeratorName = deviceLine.GetString(1);
-                            // The feature score is cached per install section. A compatible-ID
-                            // list is given the score as a prefix only on the first line that
-                            // reads a given section, so later lines keep their bare four-digit
-                            // scores.
+                            // The feature score is cached per install section. Every
+                            // compatible-ID list is given the score as a prefix.
                             if (!_enumeratorFeatureScores.TryGetValue(enumeratorName, out _deviceIdFeatureScore))
                             {
                                 InfLine featureScoreLine = _file.FindFirstKey(enumeratorName, "FeatureScore");
@@ -975,11 +973,11 @@ namespace CyviVia.Provisioning.Business.HII
                                 }
                                 else
                                     _deviceIdFeatureScore = "FF"; // Assumes max score.  This is better than assuming '00' which is no score at all
-                                //Getting weird now, since we want a four byte score, but the default is two.
-                                for (int i = 0; i < compatIDfeatureScoreArrayList.Count; i++)
-                                    compatIDfeatureScoreArrayList[i] = _deviceIdFeatureScore + compatIDfeatureScoreArrayList[i].ToString(); //this works because the values are string converted
                                 _enumeratorFeatureScores.Add(enumeratorName, _deviceIdFeatureScore);
                             }
+                            //Getting weird now, since we want a four byte score, but the default is two.
+                            for (int i = 0; i < compatIDfeatureScoreArrayList.Count; i++)
+                                compatIDfeatureScoreArrayList[i] = _deviceIdFeatureScore + compatIDfeatureScoreArrayList[i].ToString(); //this works because the values are string converted
 
                             // The hardware ID score is the feature score followed by "0000". It
                             // ranks above any compatible-ID score that has the same prefix.
