@@ -141,8 +141,8 @@ namespace CyviVia.Provisioning.Business.HII
             // Windows 10/Server 2016
             osAndArchs[(int)HiiOsName.Win10x86] = new HiiOperatingSystem(10, 0, "Windows 10", HiiOsName.Win10x86, HiiOsName.Win8_1x86, HiiArchitecture.x86, false, true);
             osAndArchs[(int)HiiOsName.Win10x64] = new HiiOperatingSystem(10, 0, "Windows 10", HiiOsName.Win10x64, HiiOsName.Win8_1x64, HiiArchitecture.AMD64, false, true);
-            // Server 2016 skips 2012 R2 and falls back to Server2k12x64.
-            osAndArchs[(int)HiiOsName.Server2k16x64] = new HiiOperatingSystem(10, 0, "Server 2016", HiiOsName.Server2k16x64, HiiOsName.Server2k12x64, HiiArchitecture.AMD64, true, true);
+            // Server 2016 falls back to Server2k12R2x64.
+            osAndArchs[(int)HiiOsName.Server2k16x64] = new HiiOperatingSystem(10, 0, "Server 2016", HiiOsName.Server2k16x64, HiiOsName.Server2k12R2x64, HiiArchitecture.AMD64, true, true);
 
             // Server 2019
             osAndArchs[(int)HiiOsName.Server2k19x64] = new HiiOperatingSystem(10, 0, "Server 2019", HiiOsName.Server2k19x64, HiiOsName.Server2k16x64, HiiArchitecture.AMD64, true, true);
