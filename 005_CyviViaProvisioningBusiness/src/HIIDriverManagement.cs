@@ -311,8 +311,8 @@ namespace CyviVia.Provisioning.Business
                         // Both paths have the caller's prefix stripped before their first segments
                         // are compared. This needs every row to start with filepath, which the
                         // LIKE prefix search gives. When filepath is empty, nothing is stripped.
-                        string infFilePath = driverInf.FilePath.Remove(0, filepath.Length);
-                        string returnFilePath = ((Inf)returnValue[returnValue.Count - 1]).FilePath.Remove(0, filepath.Length);
+                        string infFilePath = driverInf.FilePath.Remove(0, (filepath ?? String.Empty).Length);
+                        string returnFilePath = ((Inf)returnValue[returnValue.Count - 1]).FilePath.Remove(0, (filepath ?? String.Empty).Length);
                         /* the filepath is the base, add it*/
                         if (driverInf.FilePath == filepath || driverInf.FilePath == "\\" )
                         {
@@ -863,10 +863,10 @@ namespace CyviVia.Provisioning.Business
             catch (Exception error)
             {
                 _log.Log(PRollingLog.logLevel.ERROR, "Exception in Assign: " + error.ToString());
+                count = 0;
             }
-            // count holds the result of the last statement run. After an exception it may still be
-            // 1 from an earlier statement, so the return value reflects count and not whether
-            // Commit ran.
+            // count holds the result of the last statement run. After an exception it is reset to
+            // 0, so an assignment that was rolled back is reported as failed.
             if (count == 1)
             {
                 _log.Log(PRollingLog.logLevel.VERBOSE, "Driver Assign returning successful");
@@ -1589,7 +1589,6 @@ namespace CyviVia.Provisioning.Business
                                 }
                             }
                         }
-                        returnValue.Add(tmp);
                     }
                 }
 
