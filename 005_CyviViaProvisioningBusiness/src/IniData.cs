@@ -105,10 +105,10 @@ namespace CyviVia.Provisioning.Business
             {
                 if( letters[i] == '\"')
                     inquote = ! inquote;
-                if( letters[i] == '=' && !inquote) 
+                if( letters[i] == '=' && !inquote && key) 
                 {
                     // Only the first unquoted '=' switches to the value; any later unquoted '=' is
-                    // dropped instead of being appended.
+                    // appended to the value.
                     if( key )
                         key = ! key;
                 }
