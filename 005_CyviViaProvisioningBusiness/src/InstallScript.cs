@@ -347,10 +347,10 @@ namespace CyviVia.Provisioning.Business
                     System.Xml.XmlNodeList ifsections = ((XmlElement)netsections[i]).GetElementsByTagName( "interfaces" );
                     for(int j = 0; j < ifsections.Count; j ++ )
                     {
-                        System.Xml.XmlNodeList ifData = ((XmlElement)ifsections[j]).GetElementsByTagName( "interface" );
-                        if( ifData[j].Name == "bootproto" )
+                        System.Xml.XmlNodeList ifData = ((XmlElement)ifsections[j]).GetElementsByTagName( "bootproto" );
+                        if( ifData.Count > 0 )
                         {
-                            if( ifData[j].Value == "dhcp" )
+                            if( ifData[0].InnerText == "dhcp" )
                             {
                                 m_AddressProtocol = address_protocols.DHCP;
                             }
@@ -747,8 +747,10 @@ namespace CyviVia.Provisioning.Business
                                 }
                                 else
                                 {
-                                    string elements = "<ipaddr>" + this.ipdaddr + "</ipaddr><netmask>" + this.netmask + "</netmask><gateway>" + this.gateway + "</gateway>";
-                                    ((XmlElement)ifsections[j]).InnerXml = elements;
+                                    string elements = "<ipaddr>" + this.ipdaddr + "</ipaddr>";
+                                    if( netmask.Count == 0 ) elements += "<netmask>" + this.netmask + "</netmask>";
+                                    if( gateway.Count == 0 ) elements += "<gateway>" + this.gateway + "</gateway>";
+                                    ((XmlElement)ifData[k]).InnerXml += elements;
                                     break;
                                 }
                             }
@@ -778,7 +780,7 @@ namespace CyviVia.Provisioning.Business
                                 }
                                 else
                                 {
-                                    ((XmlElement)routingSections[j]).InnerXml = "<netmask>-</netmask>";
+                                    ((XmlElement)destination[0].ParentNode).InnerXml += "<netmask>-</netmask>";
                                 }
                                 if( gateway.Count > 0 )
                                 {
@@ -786,14 +788,14 @@ namespace CyviVia.Provisioning.Business
                                 }
                                 else
                                 {
-                                    ((XmlElement)routingSections[j]).InnerXml = "<gateway>" + this.gateway + "</gateway>";
+                                    ((XmlElement)destination[0].ParentNode).InnerXml += "<gateway>" + this.gateway + "</gateway>";
                                 }
                             }
                             else
                             {
                                 // add a new thingee...
                                 string elements = "<route><destination>default</destination><device>-</device><gateway>" + this.gateway + "</gateway><netmask>-</netmask></route>";
-                                ((XmlElement)routes[0]).InnerXml = elements;
+                                ((XmlElement)routes[k]).InnerXml += elements;
                             }
                         }
                     }
