@@ -302,12 +302,12 @@ namespace CyviVia.Provisioning.Business.MacNetboot {
         private DistApi.DistributionApiClient _distributionApiClient = new DistApi.DistributionApiClient();
 
         /// <summary>
-        /// The instance is created lazily without locking. Only the credentials and rights from the
-        /// first call are kept, and later arguments are ignored.
+        /// The instance is created lazily without locking. A new instance is created whenever the
+        /// credentials or rights differ from those of the current instance.
         /// </summary>
         public static MacNetbootMapping getInstance(System.Net.ICredentials credentials, bool hasOSDeploymentViewRights)
         {
-            if (instance == null)
+            if (instance == null || instance._credentials != credentials || instance._hasOSDeploymentViewRights != hasOSDeploymentViewRights)
             {
                 instance = new MacNetbootMapping(credentials, hasOSDeploymentViewRights);
             }
