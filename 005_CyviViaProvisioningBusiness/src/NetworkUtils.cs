@@ -206,6 +206,11 @@ namespace CyviVia.Provisioning.Business
             string devName;
             string devIP;
             GetDeviceNameAndIPFromDB(computerIDN, out devName, out devIP);
+            if (string.IsNullOrEmpty(devName))
+            {
+                log.Log(PRollingLog.logLevel.ERROR, "FindValidAddresses() found no device name in the database for computer [{0}].", computerIDN);
+                return false;
+            }
             if (computerName != devName)
             {
                 log.Log(PRollingLog.logLevel.WARNING, "FindValidAddresses() is confused.  " +
