@@ -41,8 +41,8 @@ namespace CyviVia.Provisioning.Business
          */
         public PAction(int actionType, string whatever)
         {
-            ActionType = actionType;
             Refresh();
+            ActionType = actionType;
         }
 
         /**
