@@ -83,6 +83,7 @@ namespace CyviVia.Provisioning.Business
 				this.at = (Action_Types)at.EnumValue;
 				this.strDesc = at.Description;
 				this.bMightReboot = at.MightReboot;
+				this.strPluginPath = at.PluginPath;
 				this.iIDN = iIDN;
 
 				_log = new PRollingLog("PActionType");
