@@ -387,8 +387,10 @@ namespace CyviVia.Provisioning.Business
 					OleDbHelper.RollbackTransaction();
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				err = new PError("L10n.Provisioning.Error.DatabaseError", null, PBL.DEBUGLOC + ex.Message, err);
+				stat = false;
 				OleDbHelper.RollbackTransaction();
 			}
 			if (stat == true)
@@ -587,6 +589,7 @@ namespace CyviVia.Provisioning.Business
 			{
 				err = new PError("L10n.Provisioning.Error.DatabaseError",null, PBL.DEBUGLOC + ex.Message, err);
 				stat = false;
+				OleDbHelper.RollbackTransaction();
 			}
 			return stat;
 		}
@@ -614,6 +617,7 @@ namespace CyviVia.Provisioning.Business
 					this.nId = 0;
 					//implicitly refresh from any commited objects
 					this.Refresh();
+					this.Child.Clear();
 
 					ActionOrder ao=null;
 
@@ -1090,7 +1094,7 @@ namespace CyviVia.Provisioning.Business
                                     inputRequired = true;
                                 }
 								action.SectionId = SectionId;
-								stat = AddAction(action);
+								stat = AddAction(action) && stat;
 							}
 						}
 					}
