@@ -589,6 +589,8 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
         {
             var sourcePath = System.IO.Path.Combine(originalBootWimPath(isX64), "InstalledDrivers");
             var destPath = System.IO.Path.Combine(newBootWimPath(isX64), "InstalledDrivers");
+            if (!Directory.Exists(sourcePath))
+                return true;
 
             // Directories are created first because File.Copy will not create a missing target
             // folder.
@@ -703,6 +705,8 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
 				if (imageX.ExitCode != 0 || !exitedGracefully)
 				{
 					PRollingLogConsole.Log(string.Format("Something bad may have happened trying to mount the image. Or image was not mounted.", path));
+					if (commit)
+						throw new InvalidOperationException(string.Format("Unmounting {0} with commit failed.", path));
 					return;
 				}
 				imageX.Close();
@@ -743,12 +747,12 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
 					imageX.StandardOutput.ReadToEnd();
 
 				bool exitedGracefully = imageX.WaitForExit(300000);
-				// A failed mount is only logged and does not throw. Later steps then work on an
+				// A failed mount is logged and then throws, so later steps do not work on an
 				// empty directory.
 				if (imageX.ExitCode != 0 || !exitedGracefully)
 				{
 					PRollingLogConsole.Log(string.Format("Something bad may have happened trying to mount the image.", source, destination));
-					return;
+					throw new InvalidOperationException(string.Format("Mounting {0} onto {1} failed.", source, destination));
 				}
 				imageX.Close();
 			}
