@@ -37,11 +37,13 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
             }
         }      
         [DllImport("Advapi32.dll")]
-        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out IntPtr phkResult);
         [DllImport("Advapi32.dll")]
-        static extern uint RegCloseKey(int hKey);
+        static extern uint RegCloseKey(IntPtr hKey);
         [DllImport("advapi32.dll")]
         public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
+        [DllImport("advapi32.dll")]
+        static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, ref uint lpType, System.Text.StringBuilder lpData, ref uint lpcbData);
 
         public enum RegSAM : int
         {
@@ -114,7 +116,7 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
             {
                 // The path is embedded in a WMI object path in single quotes, so a path containing
                 // a quote breaks the lookup.
-                string dirToRemove = string.Format("win32_Directory.Name='{0}'", dirPath);
+                string dirToRemove = string.Format("win32_Directory.Name='{0}'", dirPath.Replace("\\", "\\\\"));
                 using (ManagementObject dir = new ManagementObject(dirToRemove))
                 {
                     dir.Get();
@@ -335,8 +337,9 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
                 procExe.StartInfo.CreateNoWindow = true;
                 procExe.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ret = UnMountWIMFile(procExe);
-                // Throws if the process never started, because there is nothing to wait for.
-                procExe.WaitForExit();
+                // Waits only when the process started, because otherwise there is nothing to wait for.
+                if (ret == RetSuccess)
+                    procExe.WaitForExit();
                 procExe.Close();
             }
 
@@ -355,7 +358,8 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
                 procExe.StartInfo.CreateNoWindow = true;
                 procExe.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ret = UnMountWIMFileNoCommit(procExe, tempPath);
-                procExe.WaitForExit();
+                if (ret == RetSuccess)
+                    procExe.WaitForExit();
                 procExe.Close();
             }
 
@@ -480,7 +484,7 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
             if (IsX64OS())
             {
                 UIntPtr hive = (UIntPtr)2147483650;//2147483650(0x80000002) : HKEY_LOCAL_MACHINE, value is in HEX string
-                int keyHandle = 0;
+                IntPtr keyHandle = IntPtr.Zero;
 
                 try
                 {
@@ -495,7 +499,7 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
                 finally
                 {
                     // A failed open leaves the handle at 0, so only opened keys are closed.
-                    if (keyHandle != 0)
+                    if (keyHandle != IntPtr.Zero)
                         RegCloseKey(keyHandle);
                 }
                 return true;
@@ -539,7 +543,7 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
             if (IsX64OS())
             {
                 UIntPtr hive = (UIntPtr)2147483650;//2147483650(0x80000002) : HKEY_LOCAL_MACHINE, value is in HEX string
-                int keyHandle = 0;
+                IntPtr keyHandle = IntPtr.Zero;
 
                 try
                 {
@@ -559,7 +563,7 @@ namespace CyviVia.Provisioning.Business.PEImageConfig
                 }
                 finally
                 {
-                    if (keyHandle != 0)
+                    if (keyHandle != IntPtr.Zero)
                         RegCloseKey(keyHandle);
                 }
             }
