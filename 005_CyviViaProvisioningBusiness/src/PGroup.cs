@@ -1269,11 +1269,21 @@ namespace CyviVia.Provisioning.Business {
 				}
 
 				if (ret) {
-					// Groups can move only under a user root or another real group. Nothing stops
-					// a group being moved under its own descendant.
+					// Groups can move only under a user root or another real group, and never under
+					// the group itself or one of its descendants.
 					if (newParentPn.EntryType != PresentationNode.Type.Users && newParentPn.EntryType != PresentationNode.Type.TemplateGroupDef) {
 						err = new PError("L10n.Provisioning.Error.UnableToMoveGroup", null, PBL.DEBUGLOC, err);
 						ret = false;
+					}
+
+					int ancestorId = newParentGroupId;
+					while (ret && ancestorId > 0) {
+						if (ancestorId == groupId) {
+							err = new PError("L10n.Provisioning.Error.UnableToMoveGroup", null, PBL.DEBUGLOC, err);
+							ret = false;
+						} else {
+							ancestorId = new PGroup(ancestorId).ParentGroupId;
+						}
 					}
 				}
 
@@ -1797,9 +1807,10 @@ namespace CyviVia.Provisioning.Business {
 							// templates from the last "templates" element.
 							ret2 = PTemplate.ImportXml2(importAsNew, ownerId, n.OuterXml, strDateTime, out templateList, null, ref err);
 
-							// Failed stops the loop but leaves ret true, so the group import still
-							// runs and the final result can still report success.
+							// Failed stops the loop and clears ret, so the group import is skipped
+							// and the final result reports failure.
 							if (ret2 == ImportRet.Failed) {
+								ret = false;
 								break;
 							} else if (ret2 == ImportRet.SucceededButInputRequired) {
 								objectInputNeeded = true;
@@ -2041,10 +2052,9 @@ namespace CyviVia.Provisioning.Business {
 							string fileName = node.Attributes["name"].InnerText;
 							XmlDocument importedFile = new XmlDocument();
 							importedFile.Load(ResolveImportFile(dirPath, fileName));
-							// Only the first child of each file is taken, so a file that opens
-							// with an XML declaration or a comment contributes that node rather
-							// than its root element.
-							ttemplates.AppendChild(masterFileDoc.ImportNode(importedFile.FirstChild, true));
+							// Only the root element of each file is taken, so an XML declaration
+							// or a leading comment is skipped.
+							ttemplates.AppendChild(masterFileDoc.ImportNode(importedFile.DocumentElement, true));
 						}
 					} else if (node.Attributes["class"].InnerText == "group") {
 						if (tgroups == null) {
@@ -2059,7 +2069,7 @@ namespace CyviVia.Provisioning.Business {
 							string fileName = node.Attributes["name"].InnerText;
 							XmlDocument importedFile = new XmlDocument();
 							importedFile.Load(ResolveImportFile(dirPath, fileName));
-							tgroups.AppendChild(masterFileDoc.ImportNode(importedFile.FirstChild, true));
+							tgroups.AppendChild(masterFileDoc.ImportNode(importedFile.DocumentElement, true));
 						}
 					} else if (node.Attributes["class"].InnerText == "script") {
 						if (tscripts == null) {
@@ -2074,7 +2084,7 @@ namespace CyviVia.Provisioning.Business {
 							string fileName = node.Attributes["name"].InnerText;
 							XmlDocument importedFile = new XmlDocument();
 							importedFile.Load(ResolveImportFile(dirPath, fileName));
-							tscripts.AppendChild(masterFileDoc.ImportNode(importedFile.FirstChild, true));
+							tscripts.AppendChild(masterFileDoc.ImportNode(importedFile.DocumentElement, true));
 						}
 					}
 				}
