@@ -1570,9 +1570,10 @@ namespace CyviVia.Provisioning.Business
                     if (!bAlwaysWrite)
                         err = new PError(null, null, PBL.DEBUGLOC, tPHeInjector.Error);
 
-                    ArrayList phistoryentryList;
+                    ArrayList phistoryentryList = null;
                     // can only be done between actions, or we deadlock
-                    bAlwaysWrite = PHistoryEntry.Read(tPHt.Template.Id, tPHe.HistoryTaskId, out phistoryentryList, ref err);
+                    if (bAlwaysWrite)
+                        bAlwaysWrite = PHistoryEntry.Read(tPHt.Template.Id, tPHe.HistoryTaskId, out phistoryentryList, ref err);
                     if (bAlwaysWrite)
                     {
                         tPHeInjector.Name = L10n.GetString("HistoryEntry.InjectedActionName");
