@@ -656,7 +656,7 @@ namespace CyviVia.Provisioning.Business
 									HistoryEntryId,
 									LastActionStatusTimestampUTC
 								);
-								bRet = OleDbHelper.IsGoodUpdateReturnValue(iReturn);
+								bRet = OleDbHelper.IsGoodUpdateReturnValue(iReturn) && bRet;
 							}
 						}
 						if (bRet == false)
