@@ -289,7 +289,8 @@ namespace CyviVia.Provisioning.Business
 					transformType = PVariable.Transform.DbLookup;
 				else if(transformName == PVariable.Transform.Sensitive.ToString())
 					transformType = PVariable.Transform.Sensitive;
-				value = parts[1];
+				if(transformType != PVariable.Transform.Unknown)
+					value = parts[1];
 			}
 		}
 
