@@ -109,12 +109,14 @@ namespace CyviVia.Provisioning.Business
 				OleDbHelper.BeginTransaction();
 
                 // A non-empty guid is tried as an update first; if no stored script has that guid,
-                // or Modify fails, control falls through to Create with the same guid.
+                // control falls through to Create with the same guid.
+                bool bModifyTried = false;
                 if (m_guid != string.Empty)
                 {
                     //modify
                     if (ScriptedOsScriptFactory.getInstance().fetch(m_guid) != null)
                     {
+                        bModifyTried = true;
                         bRetval = POSInstallScript.Modify(m_guid, m_nUserId, m_nOsId, m_name, m_comment, m_script, out m_nBlobId, ref err);
                     }
                 }
@@ -125,9 +127,9 @@ namespace CyviVia.Provisioning.Business
 					m_guid = Guid.NewGuid().ToString();
                 }
 
-                // Create also runs after a failed Modify, so a failed update can leave a second
-                // record instead of an error.
-                if (!bRetval)
+                // Create runs only when no update was attempted; a failed Modify is reported as
+                // an error.
+                if (!bRetval && !bModifyTried)
                 {
                     //create
 					bRetval = POSInstallScript.Create(m_nUserId, m_nOsId, m_name, m_comment, m_script, out m_nId, out m_nBlobId, ref m_guid, ref err);
