@@ -271,9 +271,11 @@ namespace CyviVia.Provisioning.Business
 
             string location = DriveLetter + "\\" + scriptId + ".script";
 
-            StreamWriter outfile = new StreamWriter(location);
-            outfile.Write(script.Script);
-            outfile.Flush();
+            using (StreamWriter outfile = new StreamWriter(location))
+            {
+                outfile.Write(script.Script);
+                outfile.Flush();
+            }
 
             return true;
         }
