@@ -229,9 +229,11 @@ namespace CyviVia.Provisioning.Business
                 OverallProgress(70);
                 // The task file is written to the drive root as offline_task.xml.
                 string sFileName = driveLetter + "\\" + "offline_task.xml";
-                StreamWriter outfile = new StreamWriter(sFileName);
-                outfile.Write(xmldoc);
-                outfile.Flush();
+                using (StreamWriter outfile = new StreamWriter(sFileName))
+                {
+                    outfile.Write(xmldoc);
+                    outfile.Flush();
+                }
 
                 ResetCurrentProgress();
                 CurrentOperation(L10n.GetString("CreateMedia.CopyProvUtils"));
