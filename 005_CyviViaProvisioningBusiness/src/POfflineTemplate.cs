@@ -232,6 +232,12 @@ namespace CyviVia.Provisioning.Business
                     PError err = new PError();
                     POSDef osDef = null;
                     POSDef.GetOS(template.Final_OS, out osDef, ref err);
+                    if (osDef == null)
+                    {
+                        this.err = err;
+                        CopiesSucceeded = AllCopiesSucceeded;
+                        return false;
+                    }
 
                     XmlElement xmlos = xmldoc.CreateElement("TargetOS");
                     xmlos.AppendChild(osDef.ExportXml(xmldoc));
