@@ -129,8 +129,7 @@ namespace CyviVia.Provisioning.Business
 
 		/// <summary>
 		/// Returns null, and writes nothing, when the template is not flattened. On an exception
-		/// the transaction is still committed in the finally block, and the partly built
-		/// history_task is returned.
+		/// the transaction is still committed in the finally block, and null is returned.
 		/// </summary>
 		public static PHistoryTask Historicalize( int console_user_idn, int template_idn, int ld_task_idn, int device_idn )
 		{
@@ -360,6 +359,7 @@ namespace CyviVia.Provisioning.Business
                                                 log.Log(PRollingLog.logLevel.VERBOSE, $"Conditional check 1 - Provisioning Retry Action for HistoryTaskId: {history_entry.HistoryTaskId}," +
                                                     $" setting SectionId/ActionId/SectionOrder {history_entry.SectionId}/{history_entry.ActionId}/{history_entry.SectionOrder} state to SKIPPING");
 
+                                                retryStartsHere = true;
                                             }
                                             else if ((history_entry.SectionId == iSectionToOverride) &&
                                                 (history_entry.SectionOrder < iActionToOverride))
@@ -421,10 +421,10 @@ namespace CyviVia.Provisioning.Business
                                                         foreach (ProvisioningRetryActionEntry retryAction in disableRetryActions)
                                                         {
                                                             // The match uses the parent condition's order and
-                                                            // the child's adjusted order. Section id is not
-                                                            // compared, so the same order in another section
-                                                            // also matches.
-                                                            if ((flow_entry2.parent.SectionOrder == retryAction.ActionOrder) &&
+                                                            // the child's adjusted order, within the parent
+                                                            // condition's section.
+                                                            if ((flow_entry.SectionId == retryAction.ProvSectionDefIdn) &&
+                                                                (flow_entry2.parent.SectionOrder == retryAction.ActionOrder) &&
                                                                 ((actionOrder == retryAction.ConditionalActionOrder)))
                                                             {
                                                                 // Setting this action state as SKIPPING (it's disable)                                                                
@@ -496,6 +496,7 @@ namespace CyviVia.Provisioning.Business
 				catch
 				{
 					fSuccess = false;
+					history_task = null;
 				}
 				finally
 				{
