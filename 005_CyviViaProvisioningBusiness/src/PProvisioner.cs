@@ -58,9 +58,9 @@ namespace CyviVia.Provisioning.Business
 
         private static string ReadLoginCoreNameFromTmp()
         {
-            // "NULL" is returned as a literal string on a core or local console, and when the file
-            // can't be read. The caller's empty check does not catch it.
-            string loginServer = "NULL";
+            // An empty string is returned on a core or local console, and when the file
+            // can't be read. The caller's empty check catches it.
+            string loginServer = string.Empty;
             if (IsAdditionalConsole())
             {
                 string filePath = System.IO.Path.GetTempPath();
