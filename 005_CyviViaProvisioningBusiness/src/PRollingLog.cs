@@ -217,7 +217,7 @@ namespace CyviVia.Provisioning.Business
 					if (logfile.Exists && logfile.IsReadOnly)
 					{
 						// If we can't log here, use temp.
-						if (directory.FullName == System.IO.Path.GetTempPath())
+						if (directory.FullName == System.IO.Path.GetTempPath().TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
 						{
 							throw new System.IO.IOException();
 						}
@@ -234,7 +234,7 @@ namespace CyviVia.Provisioning.Business
 				catch (System.UnauthorizedAccessException)
 				{
 					// working folder doesn't have write access?
-					if (directory.FullName == System.IO.Path.GetTempPath())
+					if (directory.FullName == System.IO.Path.GetTempPath().TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
 					{
 						throw;
 					}
@@ -243,7 +243,7 @@ namespace CyviVia.Provisioning.Business
 				catch (System.Security.SecurityException)
 				{
 					// write in our directory forbidden?
-					if (directory.FullName == System.IO.Path.GetTempPath())
+					if (directory.FullName == System.IO.Path.GetTempPath().TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
 					{
 						throw;
 					}
