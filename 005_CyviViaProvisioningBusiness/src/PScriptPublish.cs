@@ -104,7 +104,9 @@ namespace CyviVia.Provisioning.Business
 				// Moves start back to where the token began, so the insert lands where %name% was.
 				start -= length + 2;
 
-                value = value.Insert(start, Var.TransformType == HistoryVariableTransform.Password ? PPassword.Decrypt(Var.Value) : Var.Value);
+                string replacement = Var.TransformType == HistoryVariableTransform.Password ? PPassword.Decrypt(Var.Value) : Var.Value;
+                value = value.Insert(start, replacement);
+                start += replacement.Length;
             }
 		}
 
