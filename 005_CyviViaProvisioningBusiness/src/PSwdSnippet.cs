@@ -23,6 +23,7 @@ namespace CyviVia.Provisioning.Business
         /// failing on null.
         /// </summary>
         protected string _xmlSnippet="";
+        private bool _idTranslated;
         #endregion data
         #region Public Interface
 
@@ -94,7 +95,11 @@ namespace CyviVia.Provisioning.Business
         {
             // Must run first: the constructor's id is treated as an action-order id and replaced
             // by its definition id before the existence check and the write use it.
-            TranslateActionOrderIDToActionDefID();
+            if (!_idTranslated)
+            {
+                TranslateActionOrderIDToActionDefID();
+                _idTranslated = true;
+            }
 
             CyviViaDatabase db = CyviViaDatabase.Get();
             string sql = "select count(*) from PROV_SWD_SNIPPET";
@@ -123,8 +128,7 @@ namespace CyviVia.Provisioning.Business
             sql += " where PROV_ACTION_ORDER_IDN = ?";
             object[] parms = { _actionIdn };
 
-            // Overwrites the stored id, so calling Save twice translates an already translated id
-            // again.
+            // Overwrites the stored id; Save calls this only once per object.
             _actionIdn = db.ExecuteScalarP(sql, parms);
         }
 
