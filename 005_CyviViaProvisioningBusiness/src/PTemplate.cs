@@ -2058,9 +2058,10 @@ namespace CyviVia.Provisioning.Business
 			PTemplate		template	= null;
 			if ( success )
 			{
-				// Parsing goes into a separate template object built from this Id, so this
-				// instance changes only if the parse and the checks below succeed.
-				template	= new	PTemplate(Id);
+				// Parsing goes into a separate template object that has no Id, so nothing stored
+				// is purged here and this instance changes only if the parse and the checks
+				// below succeed.
+				template	= new	PTemplate();
 				ImportRet		ret	= template.ImportXml2( node.OuterXml, tempPasswordCache );
 				if ( ret == ImportRet.Failed )
 				{
@@ -3526,9 +3527,8 @@ namespace CyviVia.Provisioning.Business
 					log.Log(PRollingLog.logLevel.ERROR, "Template failed to commit: {0}", clonedTemplate.Error.FullMessage);
 					string oldName = clonedTemplate.Name;
 					// If the first commit fails, for example because of a duplicate name, a second
-					// clone is built with the default date-appended name and then renamed with a
-					// short hash suffix.
-					clonedTemplate = new PTemplate(inputTemplate);
+					// clone is built the same way and then renamed with a short hash suffix.
+					clonedTemplate = new PTemplate(inputTemplate, useLocked, clearPasswords);
 					string guid = System.Guid.NewGuid().ToString();
 					SHA256 sha256 = new SHA256CryptoServiceProvider();
 					byte[] ba = System.Text.Encoding.ASCII.GetBytes(guid);
@@ -5549,11 +5549,19 @@ namespace CyviVia.Provisioning.Business
 					StringBuilder		sb	= new StringBuilder();
 					foreach ( PTemplate t in ptemplateList )
 					{
-						t.ExportXml( out xml, ref tempPasswordCache);
+						if ( !t.ExportXml( out xml, ref tempPasswordCache) )
+						{
+							err	= new PError( null, null, PBL.DEBUGLOC, t.Error );
+							success	= false;
+							break;
+						}
 						sb.Append( xml );
 					}
-					templatesElement.InnerXml	= sb.ToString();
-					templatesXml				= templatesElement.OuterXml;
+					if ( success )
+					{
+						templatesElement.InnerXml	= sb.ToString();
+						templatesXml				= templatesElement.OuterXml;
+					}
 				}
 			}
 			catch ( Exception exception )
