@@ -162,6 +162,7 @@ namespace CyviVia.Provisioning.Business
 				{
 					try
 					{
+						ret = false;
 						OleDbHelper.BeginTransaction();
 						ret = Create(ParentTemplateId, ChildTemplateId, ref err);
 						if (ret)
@@ -172,7 +173,14 @@ namespace CyviVia.Provisioning.Business
 					}
 					finally
 					{
-						OleDbHelper.CommitTransaction();
+						if (ret)
+						{
+							OleDbHelper.CommitTransaction();
+						}
+						else
+						{
+							OleDbHelper.RollbackTransaction();
+						}
 					}
 				}
 				else //if it has been committed
