@@ -267,7 +267,7 @@ namespace CyviVia.Provisioning.Business
 		{
 			err = null;
 			bool ret = true;
-			if (needsToCommit)
+			if (NeedsToCommit || placeholderWasImported)
 			{
 				try
 				{
