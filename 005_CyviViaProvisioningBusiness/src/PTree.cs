@@ -95,7 +95,7 @@ namespace CyviVia.Provisioning.Business
 		{
 			get
 			{
-				if (parent != null)
+				if (parent != null && parent.nodeType == ElementNodeType.Group)
 				{
 					return parent.Id;
 				}
