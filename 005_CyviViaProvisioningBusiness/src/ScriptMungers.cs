@@ -129,13 +129,17 @@ sh /tmp/lin_prov_setup.sh $corename -report {0} {1} {2} >> $log
 			{
 				//find the beginning of %post script section
 				index = m_source.IndexOf(POST_TAG, 0);
-				// A %post at index 0, or none at all, skips the split; the whole source is kept in
-				// front of SETUP_SCRIPT via the exception path or the empty output.
+				// A %post at index 0 skips the split and the whole source follows SETUP_SCRIPT; with
+				// no %post at all the whole source is kept in front of SETUP_SCRIPT.
 				if (0 < index)
 				{
 					//leave the front end of the file intact
 					index = m_source.LastIndexOf('\n', index-1, index-1);
 					output = m_source.Substring(0, index);
+				}
+				else if (index < 0)
+				{
+					output = m_source;
 				}
 			}
 			catch (Exception ex)
@@ -152,7 +156,7 @@ sh /tmp/lin_prov_setup.sh $corename -report {0} {1} {2} >> $log
 			//to ensure our first script runs before the user scripted stuff
 			output = output + SETUP_SCRIPT;
 
-			if (index > 0)
+			if (index >= 0)
 			{
 				//add back the rest of the file
 				output = output + m_source.Substring(index, m_source.Length - index);
