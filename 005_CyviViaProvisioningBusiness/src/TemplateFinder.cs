@@ -164,7 +164,10 @@ namespace CyviVia.Provisioning.Business
             // More than three new matches for one MAC is treated as no match, and the method
             // reports 0 added.
             if (iRetVal > 3)
+            {
+                alIDNs.RemoveRange(alIDNs.Count - iRetVal, iRetVal);
                 return 0;
+            }
 
             return iRetVal;
         }
