@@ -369,12 +369,12 @@ namespace CyviVia.Provisioning.Business
                 action5.SectionId = (int)ActionSection.Mid;
                 action5.Name = L10n.GetString("TemplateWiz.Action.DeployImage");
                 action5.aDeploy_Image_Mac.pImagePath = secondaryImagePath;
-                // This changes action4, which has already been added, not action5. The second
-                // command line below is also built from action4 with that false boot-volume flag.
-                action4.aDeploy_Image_Mac.pTargetBootVolume = false;
+                // The secondary image does not target the boot volume. Its command line below is
+                // built with that false boot-volume flag.
+                action5.aDeploy_Image_Mac.pTargetBootVolume = false;
                 // The second argument casts POSFamily.Windows where the primary image passes a
                 // PrimaryOS value.
-                action5.aDeploy_Image_Mac.pArguments = action4.aDeploy_Image_Mac.BuildCommandLine(secondaryImagePath, (int)POSFamily.Windows, false, action4.aDeploy_Image_Mac.pTargetBootVolume, POSFamily.Windows);
+                action5.aDeploy_Image_Mac.pArguments = action5.aDeploy_Image_Mac.BuildCommandLine(secondaryImagePath, (int)POSFamily.Windows, false, action5.aDeploy_Image_Mac.pTargetBootVolume, POSFamily.Windows);
                 if (!template.AddAction(action5))
                     return null;
             }
