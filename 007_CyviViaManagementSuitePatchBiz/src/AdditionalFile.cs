@@ -26,6 +26,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
             AdditionalFile file = new AdditionalFile();
             file.Filename = this.Filename;
             file.Hash = this.Hash;
+            file.hashType = this.hashType;
 
             return file;
         }
