@@ -194,10 +194,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 
                 using (MemoryStream streamMem = new MemoryStream())
                 {
-                    // The result is ignored. On failure the stream may be empty or partial and is
-                    // still added as Firewall.xml.
-                    WriteConfigurationXML(streamMem,enableConfiguration);
-                    zipFile.AddFile(streamMem, string.Format("{0}{1}",folderName, "Firewall.xml"));
+                    // The result is checked. On failure nothing is added as Firewall.xml.
+                    if (WriteConfigurationXML(streamMem,enableConfiguration))
+                        zipFile.AddFile(streamMem, string.Format("{0}{1}",folderName, "Firewall.xml"));
                 }
             }
             catch (Exception)
@@ -263,8 +262,14 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                         // The save state is reset so the policy regenerates its output without a
                         // database write, then restored.
                         ExportableSaveState save_state = ExportableSaveState.PushAndResetSaveState();
-                        security_config.SaveAfterPolicyModification( DBCache.db);
-                        ExportableSaveState.PopSaveState(save_state); // Don't save to DB!!!
+                        try
+                        {
+                            security_config.SaveAfterPolicyModification( DBCache.db);
+                        }
+                        finally
+                        {
+                            ExportableSaveState.PopSaveState(save_state); // Don't save to DB!!!
+                        }
                     }
                 }
             }

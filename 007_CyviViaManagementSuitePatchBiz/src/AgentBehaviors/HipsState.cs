@@ -384,22 +384,23 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                     DigitalSign digitalSign = new DigitalSign();
                     digitalSign.WriteToMem(securityConfig.VendorList.ToArray(), digitalSignMem);
 
-                    // The return value is ignored. If writing fails, Viguard.xml is still added
-                    // with whatever the stream holds, which may be empty.
-                    WriteViguardXML(streamMem, securityConfig,enableHIPS);
+                    // If writing fails, Viguard.xml is not added.
+                    bool viguardWritten = WriteViguardXML(streamMem, securityConfig,enableHIPS);
 
                     Filewall.WriteToStream(filewallMem);
 
                     if (String.IsNullOrEmpty(folderName))
                     {
                         zipFile.AddFile(digitalSignMem, "DigitalSign.xml");
-                        zipFile.AddFile(streamMem, "Viguard.xml");
+                        if (viguardWritten)
+                            zipFile.AddFile(streamMem, "Viguard.xml");
                         zipFile.AddFile(filewallMem, "FILEWALL.XML");
                     }
                     else
                     {
                         zipFile.AddFile(digitalSignMem, folderName + "DigitalSign.xml");
-                        zipFile.AddFile(streamMem, folderName + "Viguard.xml");
+                        if (viguardWritten)
+                            zipFile.AddFile(streamMem, folderName + "Viguard.xml");
                         zipFile.AddFile(filewallMem, folderName + "FILEWALL.XML");
                     }
                 }
