@@ -99,7 +99,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 				// Matches on guid ignoring case or on the stored behavior id, so an entry whose
 				// guid is empty or unknown is still found by id. Only the first match is removed;
 				// a duplicate entry stays in the list and is deleted at the end.
-				if (string.Compare(oldInfo[i].Guid, guid, true) == 0 || id == oldInfo[i].AgentBehavior_Idn)
+				if ((!string.IsNullOrEmpty(guid) && string.Compare(oldInfo[i].Guid, guid, true) == 0) || id == oldInfo[i].AgentBehavior_Idn)
 				{
 					DBBehaviorInfo2 retval = oldInfo[i];
 					oldInfo.RemoveAt(i);
