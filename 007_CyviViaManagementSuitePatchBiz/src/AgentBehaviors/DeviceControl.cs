@@ -1001,9 +1001,10 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                 while ((temp = writer.ReadLine()) != null)
                 {
                     string exceptionType = AllowDenyType.Allow.ToString();
-                    // foundVar stays true once either section header has been seen, so every later
-                    // line in the file is parsed as an entry, including lines in unrelated
-                    // sections that follow.
+                    // foundVar is true only while inside either section; any other section
+                    // header ends it.
+                    if (temp.StartsWith("["))
+                        foundVar = false;
                     if (foundVar)
                     {
                         // do exceptions first
