@@ -186,13 +186,14 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                 }
                 // Saves at the stream's current position and leaves it open and unrewound.
                 doc.Save(strMem);
+                bRetVal = true;
             }
             catch (Exception e)
             {
                 string strMsg = e.Message;
             }
 
-            // bRetVal is never set to true, so callers get false even on success.
+            // bRetVal is true only when the document was saved.
             return bRetVal;
         }
     }
