@@ -539,9 +539,14 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                         // in this recursion, ep will no longer match the guid.
                         // this is necessary in case the endpoint security config's
                         // revision changes.
-                        ep.SaveAfterPolicyModification(DBCache.db);
-
-                        ExportableSaveState.PopSaveState(blah);
+                        try
+                        {
+                            ep.SaveAfterPolicyModification(DBCache.db);
+                        }
+                        finally
+                        {
+                            ExportableSaveState.PopSaveState(blah);
+                        }
                     }
                 }
             }

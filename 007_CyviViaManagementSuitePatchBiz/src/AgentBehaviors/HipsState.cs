@@ -762,8 +762,14 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                             // without writing it to the database. A failure for one policy is
                             // swallowed and the loop continues.
                             ExportableSaveState save_state = ExportableSaveState.PushAndResetSaveState();
-                            security_config.SaveAfterPolicyModification(DBCache.db);
-                            ExportableSaveState.PopSaveState(save_state); // Don't save to DB!!!
+                            try
+                            {
+                                security_config.SaveAfterPolicyModification(DBCache.db);
+                            }
+                            finally
+                            {
+                                ExportableSaveState.PopSaveState(save_state); // Don't save to DB!!!
+                            }
                         }
                     }
                     catch { }
