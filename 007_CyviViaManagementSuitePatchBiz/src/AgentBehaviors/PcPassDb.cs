@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Community.CsharpSqlite;
 
 using System.IO;
@@ -85,8 +86,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
          sqlite_execw(pdb, "PRAGMA temp_store = MEMORY");
          sqlite_execw(pdb, "PRAGMA synchronous = OFF");
 
-         sqlite_execw(pdb, "CREATE TABLE entries ( id INTEGER PRIMARY KEY AUTOINCREMENT, fileName TEXT, flags INTEGER, certifDateTime INTEGER, _group INTEGER );");
-         sqlite_execw(pdb, "CREATE TABLE identifiers ( id INTEGER PRIMARY KEY AUTOINCREMENT, entry INTEGER, type INTEGER, content TEXT, FOREIGN KEY(entry) REFERENCES entries(id) ON DELETE CASCADE );");
+         bool ok = sqlite_execw(pdb, "CREATE TABLE entries ( id INTEGER PRIMARY KEY AUTOINCREMENT, fileName TEXT, flags INTEGER, certifDateTime INTEGER, _group INTEGER );");
+         ok &= sqlite_execw(pdb, "CREATE TABLE identifiers ( id INTEGER PRIMARY KEY AUTOINCREMENT, entry INTEGER, type INTEGER, content TEXT, FOREIGN KEY(entry) REFERENCES entries(id) ON DELETE CASCADE );");
 
          // If files is empty, the loop never runs, so the division by total never happens and an
          // empty database is still produced.
@@ -115,12 +116,12 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
             
             // Single quotes are doubled to keep the name inside the SQL literal. _group is always
             // written as 0.
-            sqlite_execw(pdb, string.Format("INSERT INTO entries VALUES (null, '{0}', {1}, '{2}', {3});",
+            ok &= sqlite_execw(pdb, string.Format(CultureInfo.InvariantCulture, "INSERT INTO entries VALUES (null, '{0}', {1}, '{2}', {3});",
                file.Details.Name.Replace("'","''"), (long)file.Rights, file.TrustDate.ToOADate(), 0));
 
             // last_insert_rowid() links this row to the entry inserted just above, so nothing else
             // may run on pdb between the two inserts.
-            if(type != -1) sqlite_execw(pdb, string.Format("INSERT INTO identifiers VALUES (null, last_insert_rowid(), {0}, '{1}');", type, value.Replace("'","''")));
+            if(type != -1) ok &= sqlite_execw(pdb, string.Format("INSERT INTO identifiers VALUES (null, last_insert_rowid(), {0}, '{1}');", type, value.Replace("'","''")));
             #endregion
 
             // For example, 3 of 7 files gives 300 / 7 = 42. An event fires only when this whole
@@ -137,6 +138,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
          lock(sqlLocker)
          {
             Sqlite3.sqlite3_close(pdb);
+         }
+
+         if(!ok)
+         {
+            File.Delete(tempFile);
+            ProgressEvent.TriggerEvent(ProgressEventTypes.PET_ERROR, string.Format(PBResources.Event_FailedToCreateSqlite3Db, tempFile));
+            return false;
          }
 
          StreamHelper.MoveFile(tempFile, path);
