@@ -35,9 +35,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
 
             using (MemoryStream ms = new MemoryStream())
             {
+               if (!WriteConfigurationXML(ms, enableConfiguration))
+               {
+                  RollingLog.Log("SecurityConfiguration.SaveToFile: configuration could not be written for " + path);
+                  return false;
+               }
                using (Stream stream = File.Create(path))
                {
-                  WriteConfigurationXML(ms, enableConfiguration);
                   // GetBuffer can be larger than the data actually written, so only ms.Length
                   // bytes are copied.
                   byte[] buffer = ms.GetBuffer();
