@@ -143,6 +143,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
         {
             StringBuilder sb = new StringBuilder();
             Dictionary<int, TrustedFile> tfdic = new Dictionary<int, TrustedFile>();
+            List<object> ids = new List<object>();
             int counter = 0;
             // The last item marks the final batch, so a list whose length is not a multiple of 100
             // still flushes its remainder. An empty list throws here before any query runs.
@@ -153,16 +154,17 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                 // FileInfoID must have a value; a file that was never saved throws here. Two items
                 // with the same id leave only the later one updated.
                 tfdic[tf.FileInfoID.Value] = tf;
-                sb.AppendFormat("{0},", tf.FileInfoID);
+                sb.Append("?,");
+                ids.Add(tf.FileInfoID.Value);
                 // Ids are sent in batches of at most 100 so the IN list stays bounded; for 250
                 // files this runs three queries of 100, 100 and 50 ids.
                 if (++counter >= 100 || tf == maxItem)
                 {
                     // The left outer join keeps file records that no list uses, so they come back
                     // with a count of 0 rather than being skipped.
-                    string sql = "select fi.FileInfo_Idn, count(distinct (trustedfileinfo_idn)) as NumLists from FileInfo fi left outer join TrustedFileInfo tfi on tfi.FileInfo_Idn = fi.FileInfo_Idn where fi.FileInfo_Idn in (?) group by fi.FileInfo_Idn";
+                    string sql = "select fi.FileInfo_Idn, count(distinct (trustedfileinfo_idn)) as NumLists from FileInfo fi left outer join TrustedFileInfo tfi on tfi.FileInfo_Idn = fi.FileInfo_Idn where fi.FileInfo_Idn in (" + sb.ToString().TrimEnd(new char[] { ',' }) + ") group by fi.FileInfo_Idn";
 
-                    DataTable dt = DB.db.ExecuteDataTableP(sql, sb.ToString().TrimEnd(new char[] { ',' }));
+                    DataTable dt = DB.db.ExecuteDataTableP(sql, ids.ToArray());
 
                     foreach (DataRow dr in dt.Rows)
                     {
@@ -173,6 +175,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                         }
                     }
                     sb.Clear();
+                    ids.Clear();
                     counter = 0;
                     tfdic.Clear();
                 }
@@ -464,14 +467,18 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
             CyviViaDatabase db = DB.db;
 
             DataRow row = db.ExecuteRow(string.Format("SELECT " + TrustedFile.ColumnsToGet +
-                "FROM TrustedFileInfo tfi WHERE tfi.TrustedFileInfo_Idn = {0}", idn));
+                ", fi.FileName as FI_FileName, fi.FileSize as FI_FileSize, fi.Version as FI_Version, fi.Vendor as FI_CompanyName, fi.Title as FI_ProductName," +
+                "fi.MD5Hash as FI_MD5Hash, fi.SHA1Hash as FI_SHA1Hash, fi.SHA256Hash as FI_SHA256Hash, fi.CyviViaTrustValue, fi.OverrideTrustValue,\r\n" +
+                "(select count(distinct (fii.Computer_Idn)) from FileInfoInstance fii where fii.FileInfo_Idn = fi.FileInfo_Idn) as NumComputers,\r\n" +
+                "(select count(trustedfileinfo_idn) from trustedFileInfo tfi where tfi.FileInfo_Idn = fi.FileInfo_Idn) as NumTrustLists\r\n" +
+                "FROM TrustedFileInfo tfi, FileInfo fi WHERE fi.FileInfo_Idn = tfi.FileInfo_Idn AND tfi.TrustedFileInfo_Idn = {0}", idn));
             return row;
         }
 
         /// <summary>
         /// Returns false rather than throwing when the row is null or a column is missing or
         /// malformed. Changed is cleared only on success. The FI_ columns exist only in the joined
-        /// query of GetTrustedFilesDataTable.
+        /// queries of GetTrustedFilesDataTable and FindRow.
         /// </summary>
         public virtual bool Initialize(DataRow row)
         {
