@@ -223,7 +223,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
         public static List<string> GetGUIDFileByVirusComputer(string[] viruses, int[] computerIDs)
         {
-            DataTable table = DBCache.db.ExecuteDataTableP(string.Format("SELECT DISTINCT GUIDFilename FROM BackupFiles WHERE Virus in ? AND Computer_Idn in ?", new object[] { }), new object[] { string.Join("', '", viruses), string.Join(",", computerIDs) });
+            List<object> parameters = new List<object>();
+            string virusList = AddInParameters(viruses, parameters);
+            string computerList = AddInParameters(computerIDs, parameters);
+            DataTable table = DBCache.db.ExecuteDataTableP(string.Format("SELECT DISTINCT GUIDFilename FROM BackupFiles WHERE Virus in ({0}) AND Computer_Idn in ({1})", virusList, computerList), parameters.ToArray());
 
             List<string> guidFilenames = new List<string>();
 
@@ -236,6 +239,17 @@ namespace CyviVia.ManagementSuite.PatchBiz
             }
 
             return guidFilenames;
+        }
+
+        private static string AddInParameters(IEnumerable values, List<object> parameters)
+        {
+            List<string> marks = new List<string>();
+            foreach (object value in values)
+            {
+                marks.Add("?");
+                parameters.Add(value);
+            }
+            return string.Join(", ", marks.ToArray());
         }
     }
 }
