@@ -99,10 +99,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.Business
             
             _asyncThread = io.DownloadPatchesAsync(patches, true);
 
-            Data.ProgressEvent.RegisterForProgressEvents(_asyncThread, new Data.ProgressEvent.EventDelegate(ProgressEventHandler));
-
             if(_asyncThread == null)
+            {
+                _processing = false;
                 return false;
+            }
+
+            Data.ProgressEvent.RegisterForProgressEvents(_asyncThread, new Data.ProgressEvent.EventDelegate(ProgressEventHandler));
 
             return true;
         }
