@@ -168,6 +168,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.Business
             // stripping done in GetSql.
             string sql = DBCache.IDAL.GetSQL(CyviViaDatabase.Get().ConnectionString, filter, ref result, ref errmsg, ref ids);
 
+            if (sql == null)
+            {
+                return null;
+            }
+
             // Get the snippet to add to the vulnerable computer query
             string filterStr = GetVulnerabilityFilter(groupId);
 
