@@ -266,10 +266,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 					{
 						// GETDATE issue on rollups is hinky
 						int max = database.ExecuteScalar("select max(CVDetected_Idn) from CVDetected", 0);
-						CVDetected_Idn = max  + 1;
 						database.ExecuteInsertP("CVDetected",
 							new string[] { "CVDetected_Idn", "Computer_Idn", "Vulnerability_Idn", "Reason", "Expected", "Found", "Patch", "DateDetected", "PatchDetected", "PatchInstallSucceeded", "NumInstallTries"},
-							new object[] { CVDetected_Idn, Computer_Idn, Vulnerability_Idn, Reason, Expected, Found, Patch, DateDetected, (int)PatchDetected, PatchInstallSucceeded, NumInstallTries});
+							new object[] { max + 1, Computer_Idn, Vulnerability_Idn, Reason, Expected, Found, Patch, DateDetected, (int)PatchDetected, PatchInstallSucceeded, NumInstallTries});
+						CVDetected_Idn = max  + 1;
 					}
 					else
 					{
