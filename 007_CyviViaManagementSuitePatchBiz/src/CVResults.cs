@@ -133,11 +133,11 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			string[] typeArray = scanTypes.Split(',');
 			foreach (string typeAsString in typeArray)
 			{
-				// A non-numeric type throws here, outside the try, and aborts the rest of the
-				// list.
-				VulnerabilityType type = (VulnerabilityType)(System.Convert.ToInt32(typeAsString));
 				try
 				{
+					// A non-numeric type is logged and skipped, and the rest of the list is still
+					// processed.
+					VulnerabilityType type = (VulnerabilityType)(System.Convert.ToInt32(typeAsString));
 					// Only types below 10, plus AlertCompliance, have last-scan columns. Other
 					// type ids in the list are ignored without error.
 					if ((int)type < 10 || type == VulnerabilityType.AlertCompliance)
@@ -147,7 +147,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 				}
 				catch (Exception e)
 				{
-					RollingLog.Log("Error updating Last scan date for type {0}.  {1}", type, e.ToString());
+					RollingLog.Log("Error updating Last scan date for type {0}.  {1}", typeAsString, e.ToString());
 				}
 			}
 		}
