@@ -488,7 +488,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
                 vulnerability_Idn = parameters.GetSettingInt("id", -1);
             }
             // vul_id is used only for the segment name, while the filter matches on the Idn. When
-            // vul_id is supplied and no Idn is, the filter compares against -1.
+            // vul_id is supplied and no Idn is, the Idn is looked up from vul_id.
             if (string.IsNullOrEmpty(vul_id))// if we don't have the vul_id
             {
                 if (vulnerability_Idn == -1)
@@ -502,6 +502,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
                     DataRow dr = DBCache.db.ExecuteRowP("Select Vul_ID from Vulnerability where Vulnerability_Idn = ?", vulnerability_Idn);
                     vul_id = dr.GetString("Vul_ID");
                 }
+            }
+            else if (vulnerability_Idn == -1) // have the vul_id but not the Idn, let's look up the Idn
+            {
+                DataRow dr = DBCache.db.ExecuteRowP("Select Vulnerability_Idn from Vulnerability where Vul_ID = ?", vul_id);
+                vulnerability_Idn = dr.GetInt("Vulnerability_Idn", -1);
             }
             EQuery q = CreateDALQueryForAffectedComputers(chartTitle, vul_id, vulnerability_Idn, scopeIdn);
             string sql = q.GetSQL();
