@@ -172,12 +172,12 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
 			}
 			else
 			{
-				// The clause gets one "?" placeholder per comma-separated scope. For example,
-				// "3,9" becomes "Scope_Idn in (?,?)". Whoever runs the SQL has to bind one value
-				// per scope after all the other parameters.
+				// Each comma-separated scope is inlined as a number against the given table alias.
+				// For example, "3,9" becomes "Scope_Idn in (3,9)", so no extra parameters are
+				// bound.
 				string[] scopes = userScopeIDs.Split(new char[] { ',' });
-				return " AND c.Computer_Idn in (select Computer_Idn from ScopeComputer where Scope_Idn in (" +
-					string.Join(",", System.Linq.Enumerable.Repeat("?", System.Linq.Enumerable.Count(scopes))) + "))";
+				return string.Format(" AND {0}.Computer_Idn in (select Computer_Idn from ScopeComputer where Scope_Idn in ({1}))", tableAlias,
+					string.Join(",", System.Linq.Enumerable.Select(scopes, s => int.Parse(s).ToString())));
 			}
 		}
 
