@@ -25,12 +25,12 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
         #endregion
 
         /// <summary>
-        /// Whatever parameters are passed in are ignored: an empty list is sent on, so the scope
-        /// always falls back to 0.
+        /// The parameters passed in are sent on; if none are given an empty list is sent, so the
+        /// scope falls back to 0.
         /// </summary>
         public DataTable GetData(NameValueList parameters)
         {
-            NameValueList prams = new NameValueList();
+            NameValueList prams = parameters ?? new NameValueList();
             return GetDataTableForInvUpToDate(prams);
         }
 
