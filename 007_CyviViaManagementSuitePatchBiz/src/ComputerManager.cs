@@ -360,8 +360,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
 						}
 					}
-					//don't update address and host name info if it is Loop back address
-					if(did.ipAddress.CompareTo("127.000.000.001") == 0)
+					//don't update address and host name info if it is Loop back address or missing
+					if(null == did.ipAddress || did.ipAddress.CompareTo("127.000.000.001") == 0)
 					{
 						RollingLog.Log("Ignoring loopback address.");
 					}
