@@ -1039,9 +1039,9 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			for (int i = 0; i < srcTable.Rows.Count; i++)
 			{
 				int newRow = destTable.Rows.Count;
-				// The inner loop runs srcTable.Rows.Count times for each source row. Each source
-				// row is therefore appended that many times, not once.
-				for(int j = newRow; j < newRow + srcTable.Rows.Count; j++) 
+				// The inner loop runs once for each source row, so each source row is
+				// appended once.
+				for(int j = newRow; j < newRow + 1; j++) 
 				{
 					// Get the DataTable value for column(int) 
 					for (int k = 0; k < 10; k++)
