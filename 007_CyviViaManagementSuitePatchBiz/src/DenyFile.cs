@@ -110,8 +110,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		private static DataRow GetDataRow(string name)
 		{
 			CyviViaDatabase db = CyviViaDatabase.Get();
-			string sql = "select * from FileInfo where (FileName = ?) and (FileSize = -1)";
-			return db.ExecuteRowP(sql, name);
+			string sql = "select * from FileInfo where (upper(FileName) = ?) and (FileSize = -1)";
+			return db.ExecuteRowP(sql, name.Trim().ToUpper());
 		}
 
 		/// <summary>
