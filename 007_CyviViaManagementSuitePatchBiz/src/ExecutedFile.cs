@@ -132,7 +132,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
             CyviViaDatabase db = DBCache.db;
 
             DataRow ret = db.ExecuteRow(string.Format("SELECT " + ColumnsToGet +
-                                                      "FROM FileInfo f, FileInfoInstance fi WHERE f.FileInfo_Idn = fi.FileInfo_Idn AND fi.fileInfoIdn = {0}", fileInfoIdn));
+                                                      " FROM FileInfo f, FileInfoInstance fi WHERE f.FileInfo_Idn = fi.FileInfo_Idn AND fi.FileInfo_Idn = {0}", fileInfoIdn));
             return ret;
         }
 
