@@ -337,9 +337,9 @@ namespace CyviVia.ManagementSuite.PatchBiz
         /// </summary>
         public void DeleteFilter()
         {
-            // This dereferences the static list, which stays null until Definitions, Save or
-            // LoadAllPatchCampaignFilters has filled it.
-            _definitions.Remove(this);
+            // The static list stays null until Definitions, Save or LoadAllPatchCampaignFilters
+            // has filled it, so it is only updated when present.
+            _definitions?.Remove(this);
             DBCache.db.ExecuteDelete("FilterDefinition", this.FilterID);
             this.SendTelemetry(Telemetry.FunctionalityAction.DeleteFilter);
         }
@@ -358,7 +358,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 // IDs are collected so all rows are removed in one delete call after the in-memory
                 // list is updated.
                 ids.SetValue(f.FilterID, index);
-                _definitions.Remove(f);
+                _definitions?.Remove(f);
                 ++index;
             }
 
