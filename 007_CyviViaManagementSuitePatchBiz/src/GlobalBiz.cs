@@ -545,11 +545,14 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     if (!Directory.Exists(DirName))
                         Directory.CreateDirectory(DirName);
 
+                    bool ok;
                     using (Stream writer = File.Create(filename))
                     {
-                        SerializeObjectToStream(writer, o);
-                        return true;
+                        ok = SerializeObjectToStream(writer, o);
                     }
+                    if (!ok)
+                        File.Delete(filename);
+                    return ok;
                 }
                 catch (FileNotFoundException)
                 {

@@ -94,8 +94,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
             {
                 Progress.Normal(PatchResources.GetString("Event.WritingEnforceLogic"), entry.Guid);
                 SDEnforce enforce = SDEnfoceFromPackage(pkg);
-                GlobalBiz.SerializeObjectToFile(enforce, defPath);
-                File.SetLastWriteTime(defPath, pkg.LastSavedDate);
+                if (GlobalBiz.SerializeObjectToFile(enforce, defPath))
+                    File.SetLastWriteTime(defPath, pkg.LastSavedDate);
                 result = true;
             }
 
@@ -106,8 +106,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
             {
                 Progress.Normal(PatchResources.GetString("Event.WritingRevertLogic"), entry.Guid);
                 SDRevert revert = SDRevertFromPackage(pkg);
-                GlobalBiz.SerializeObjectToFile(revert, defPath);
-                File.SetLastWriteTime(defPath, pkg.LastSavedDate);
+                if (GlobalBiz.SerializeObjectToFile(revert, defPath))
+                    File.SetLastWriteTime(defPath, pkg.LastSavedDate);
                 result = true;
             }
             
