@@ -299,7 +299,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 string partialDir = "";
                 if (directory.Length > strFullPath.Length)
                 {
-                    partialDir = directory.Substring(strFullPath.Length);
+                    partialDir = directory.Substring(strFullPath.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 }
 
                 var foundFiles = GetHashForWildcard(Path.Combine(directory, wildcardFile));
