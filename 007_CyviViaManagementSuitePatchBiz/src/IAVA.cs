@@ -50,10 +50,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
 				string value;
 				// Any ID missing from the map, including 0 on a record never loaded, reads as the
-				// entry under key 99.
-				if (!SeverityMap.TryGetValue(IAVASeverity_ID, out value))
+				// entry under key 99, or "Unknown" when that key is absent.
+				if (!SeverityMap.TryGetValue(IAVASeverity_ID, out value) && !SeverityMap.TryGetValue(99, out value))
 				{
-					value = SeverityMap[99];
+					value = "Unknown";
 				}
 				return value;
 			}
