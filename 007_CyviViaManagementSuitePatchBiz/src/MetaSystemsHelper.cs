@@ -60,6 +60,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
             // that core's System_Idn; for example 0x00C00005 becomes 0x00C00000. Returns null
             // until GetCoreNames has filled the map, or when no core owns the range.
             p &= 0xFFC00000;
+            if (_idnToCoreMap == null)
+                return null;
             return (string)_idnToCoreMap[p];
         }
     }
