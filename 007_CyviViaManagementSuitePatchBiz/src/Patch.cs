@@ -351,10 +351,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		public bool GetAdditionalConfigBool(string name, bool defaultValue)
 		{
 			bool val = defaultValue;
-			// TryParse sets val to false when the text is null or not "true"/"false", so the
-			// default is lost on a missing or bad value; for example a missing name with
-			// defaultValue true still returns false.
-			bool.TryParse(GetAdditionalConfig(name), out val);
+			// The default is kept when the text is null or not "true"/"false".
+			bool parsed;
+			if (bool.TryParse(GetAdditionalConfig(name), out parsed))
+			{
+				val = parsed;
+			}
 			return val;
 		}
 
@@ -1591,7 +1593,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 					//  of data is queried as an integer.  To get around this, insert the patch
 					//  first, then call update to save the blob to the 'Commands' column.
 
-					this.ID = database.ExecuteInsertP("Patch", new string[] { "UniqueFilename", "Vulnerability_Idn", "Name", "URL", "Ignore", "Hash", "Sha1", "Sha256", "FileSize", "comments", "CanRunSilent", "Uninstallable", "Download", "Reboot", "SupercededByVulID", "InPatchDir", "DiscardPeriodHours" },
+					this.ID = database.ExecuteInsertP("Patch", new string[] { "UniqueFilename", "Vulnerability_Idn", "Name", "URL", "Ignore", "Hash", "Sha1", "Sha256", "FileSize", "comments", "CanRunSilent", "Uninstallable", "Download", "Reboot", "SupercededByVulID", "InPatchDir", "DiscardPeriodHours", "Guid", "FamilyId", "FamilyName" },
 						new object[] {
 							this.UniqueFilename, 
 							this.Vulnerability_Idn,
@@ -1609,7 +1611,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 							(int)this.Reboot,
 							supercededVulId,
 							this.InPatchDir,
-							this.DiscardPeriodHours
+							this.DiscardPeriodHours,
+							this.Guid,
+							this.FamilyId,
+							this.FamilyName
 						});
 
 					// Update the commands blob
@@ -1765,11 +1770,6 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		{
 			DataTable table = new DataTable();
 
-			if (!isInsert)
-			{
-				table.Columns.Add("Patch_Idn", typeof(int));
-			}
-
 			table.Columns.Add("UniqueFilename", typeof(string));
 			table.Columns.Add("Vulnerability_Idn", typeof(int));
 			table.Columns.Add("Name", typeof(string));
@@ -1789,6 +1789,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			table.Columns.Add("FamilyId", typeof (int));
 			table.Columns.Add("FamilyName", typeof (string));
 			table.Columns.Add("Vul_ID", typeof (string));
+
+			// The key goes last, as the update binds it to the WHERE clause's placeholder.
+			if (!isInsert)
+			{
+				table.Columns.Add("Patch_Idn", typeof(int));
+			}
 			
 			return table;
 		}
@@ -1805,12 +1811,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
 		private static string BuildBulkUpdateSqlCommand(DataTable table)
 		{
-			var columnNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
-			var setColumnsString = string.Join(", ", columnNames);
+			var columnNames = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).Where(n => n != "Patch_Idn").ToList();
+			var setColumnsString = string.Join(", ", columnNames.Select(n => n + " = ?"));
 
-			// The update matches rows by Vulnerability_Idn, which is the last placeholder; the
-			// table's columns fill the SET values in their order.
-			return "UPDATE Patch SET " + setColumnsString + " WHERE Vulnerability_Idn = ?";
+			// The update matches rows by Patch_Idn, which is the last placeholder; the other
+			// columns fill the SET values in their order.
+			return "UPDATE Patch SET " + setColumnsString + " WHERE Patch_Idn = ?";
 		}
 
 		private static string BuildBuikInsertSqlCommand(DataTable table)
@@ -3036,7 +3042,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			Patch newPatch = new Patch();
 			newPatch.ID = this.ID;
 
-			newPatch._gotBlobData = this._gotBlobData;
+			newPatch._gotBlobData = true;
 
 			try
 			{
