@@ -78,6 +78,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Patch2zero
         private bool ProcessScanResultsInternal(int DeviceID, string platform, string lang, DateTime? date, LinuxVulnerability[] vulnerabilities, string types)
         {
             RollingLog.Log($"Received {vulnerabilities.Count()} vulnerabilities from {DeviceID} ");
+            List<(VulnerabilityCacheEntry, string)> addedPatches = new List<(VulnerabilityCacheEntry, string)>();
 
             foreach (LinuxVulnerability vulnerability in vulnerabilities)
             {
@@ -132,6 +133,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Patch2zero
                             // takes the cached idn instead of the 0 that AssociatePatchesWithVuls
                             // fills in.
                             patchList.Last().Vulnerability_Idn = vulEntry.Vulnerability_Idn;
+                            addedPatches.Add((vulEntry, linuxProduct.UniqueFilename));
                         }
                     }
                 }
@@ -141,6 +143,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.Patch2zero
             // We have assign vul_idns to every patch we have been removing them where needed continue to insert
             // Insert DB associations
             DBCache.db.BeginTransaction();
+            try
+            {
             if (!Vulnerability.BulkInsert(vulList))
             {
                 RollingLog.Log("Vulnerability bulk insert failed, returning false");
@@ -210,6 +214,16 @@ namespace CyviVia.ManagementSuite.PatchBiz.Patch2zero
             }
             
             DBCache.db.CommitTransaction();
+            }
+            catch
+            {
+                DBCache.db.RollbackTransaction();
+                throw;
+            }
+            foreach ((VulnerabilityCacheEntry, string) added in addedPatches)
+            {
+                added.Item1.patches.Add(added.Item2);
+            }
             return true;
         }
 
@@ -297,7 +311,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Patch2zero
             string prod_id = product.ProductName + "_" + product.ProductMajorVersion + "_" + vulnerability.Vendor;
 
             // Find product
-            if(PatchProduct.Find(prod_id) == null && !CreateProduct(prod_id, vulnerability))
+            if(PatchProduct.Find(prod_id) == null && !patchProductList.Any(x => x.Prod_ID == prod_id) && !CreateProduct(prod_id, vulnerability))
             {
                 return false;
             }
