@@ -348,12 +348,6 @@ namespace CyviVia.ManagementSuite.PatchBiz
         {
             DataTable table = new DataTable();
 
-            //do not include pkey on insert - so that it will be auto-generated
-            if (!isInsert)
-            {
-                table.Columns.Add("PatchProduct_Idn", typeof(int));
-            }
-            
             //build rest of columns
             table.Columns.Add("Name", typeof(string));
             table.Columns.Add("Prod_ID", typeof(string));
@@ -363,6 +357,13 @@ namespace CyviVia.ManagementSuite.PatchBiz
             table.Columns.Add("LastSerialized", typeof(DateTime));
             table.Columns.Add("Hash", typeof(string));
             table.Columns.Add("ApprovedHash", typeof(string));
+
+            //do not include pkey on insert - so that it will be auto-generated; on update it goes
+            //last, as it fills the where clause's placeholder
+            if (!isInsert)
+            {
+                table.Columns.Add("PatchProduct_Idn", typeof(int));
+            }
                         
             return table;
         }
@@ -381,11 +382,11 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
         private static string BuildBulkUpdateSqlCommand(DataTable table)
         {
-            List<string> tableColumns = (from dc in table.Columns.Cast<DataColumn>() select dc.ColumnName).ToList();
+            List<string> tableColumns = (from dc in table.Columns.Cast<DataColumn>() where dc.ColumnName != "PatchProduct_Idn" select dc.ColumnName + " = ?").ToList();
             string updateClause = string.Join(", ", tableColumns);
 
             //always include where clause for pkey
-            return "UPDATE PatchProduct SET " + updateClause + " WHERE Vulnerability_Idn = ?";
+            return "UPDATE PatchProduct SET " + updateClause + " WHERE PatchProduct_Idn = ?";
         }
 
         private static string BuildBuikInsertSqlCommand(DataTable table)
@@ -474,7 +475,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
 
                 XmlSerializer dse = new XmlSerializer(typeof(BlobDataContainer));
                 dse.Serialize(stream, blobData);
-                return stream.GetBuffer();                
+                return stream.ToArray();                
             }
         }
 
@@ -577,6 +578,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
             }
             catch (Exception e)
             {
+                this._gotBlobData = false;
                 RollingLog.Log("Get PatchProductXML failed " + e.ToString());
             }
         }
@@ -838,7 +840,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
         {
             PatchProduct clone = new PatchProduct();
             clone.ID = this.ID;
-            clone._gotBlobData = this._gotBlobData;
+            clone._gotBlobData = true;
             try
             {
                 clone.Name = this.Name;
