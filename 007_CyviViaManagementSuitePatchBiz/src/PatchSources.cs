@@ -696,7 +696,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                     string source = PatchSettings.GetStringValue("patchsources.xml");
                     if (!string.IsNullOrEmpty(source))
                     {
-                        sources = DeserializeFromString(source);
+                        sources = DeserializeFromString(source) ?? new PatchSources();
                     }
                 }
             }
