@@ -355,11 +355,12 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		public static bool UpgradeTrendVulCounts ()
 		{
 			bool retval = true;
+			bool previousLogExceptions = DBCache.db.LogExceptions;
 			RollingLog.Log ("Merging trend vulnerability information");
 			try
 			{
 				CyviViaDatabase database = DBCache.db;
-				// Exceptions stay silenced on the shared cached database after this method
+				// Exceptions are silenced on the shared cached database until this method
 				// returns.
 				database.LogExceptions = false;
 
@@ -417,6 +418,10 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			{
 				RollingLog.Log ("UpgradeTrendVulCounts failed: " + error.ToString());
 				retval = false;
+			}
+			finally
+			{
+				DBCache.db.LogExceptions = previousLogExceptions;
 			}
 			return retval;
 		}
