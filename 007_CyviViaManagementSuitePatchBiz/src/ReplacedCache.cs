@@ -106,8 +106,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 {
                     string vul_id = RowHelper.GetString(row, "Vul_ID");
                     string supercededByVulID = RowHelper.GetString(row, "SupercededByVulID");
-                    // Reloading does not clear the cache, so entries only accumulate until
-                    // ClearCache is called.
+                    // LoadCache itself does not clear the cache; callers clear it before a reload
+                    // so removed relations do not remain.
                     lock (cache)
                     {
                         GetOrCreateEntry(vul_id).AddReplacedBy(supercededByVulID);
@@ -150,6 +150,7 @@ namespace CyviVia.ManagementSuite.PatchBiz
                 // to replacement data become visible without an explicit clear.
                 if (lastLookupTime < Vulnerability.GetMaxLastSerialized(DBCache.db))
                 {
+                    cache.Clear();
                     return LoadCache();
                 }
                 return true;
