@@ -21,6 +21,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
         public void SerializeContent()
         {
             fileDeleter.Reset();
+            DeviceToGroupMap.Clear();
 
             bool shouldUpdateMachines = false;
 
