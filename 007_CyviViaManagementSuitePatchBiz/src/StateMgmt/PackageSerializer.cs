@@ -80,13 +80,23 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
             if (ContentFileSystem.FileIsOlderOrMissing(defPath, entry.Date))
             {
                 Progress.Normal(PatchResources.GetString("Event.WritingDetectLogic"), entry.Guid);
-                SDDetect detect = SDDetectFromPackage(pkg);
-                GlobalBiz.SerializeObjectToFile(detect, defPath);
-                // The file time is set to the package save time so that the next run's
-                // FileIsOlderOrMissing check treats it as current until the package is saved
-                // again.
-                File.SetLastWriteTime(defPath, pkg.LastSavedDate);
-                result = true;
+                SDDetect detect = null;
+                try
+                {
+                    detect = SDDetectFromPackage(pkg);
+                }
+                catch (Exception)
+                {
+                    // The rules could not be read; the file is left stale so the next run builds it again.
+                }
+                if (detect != null && GlobalBiz.SerializeObjectToFile(detect, defPath))
+                {
+                    // The file time is set to the package save time so that the next run's
+                    // FileIsOlderOrMissing check treats it as current until the package is saved
+                    // again.
+                    File.SetLastWriteTime(defPath, pkg.LastSavedDate);
+                    result = true;
+                }
             }
 
             defPath = GetDefinitionPath(ContentFileSystem.StateEnforceDir, new SDEnforce(entry.Guid, entry.Type));
@@ -185,6 +195,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
             {
                 RollingLog.Log(ex.ToString());
                 Progress.Error("{0}", ex.Message);
+                throw;
             }
 
             return detectRules;
@@ -574,7 +585,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
         /// <returns></returns>
         private SDRevert SDRevertFromPackage(SWDPackageData.EPackage pkg)
         {
-            SDRevert sd = new SDRevert
+            SDRevert sd = new SDRevert(pkg.Guid, _definitionType)
             {
                 Title = pkg.Name
             };
@@ -601,7 +612,15 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
                 // The revert rule is built from the uninstall package, so its commands and unique
                 // name use that package's Guid.
                 SWDPackageData.EPackage uninstallPkg = (SWDPackageData.EPackage)Exportable.LoadFromDB(typeof(SWDPackageData.EPackage), pkg.uninstallPackageID);
-                rule = GetPackageRevertRule(uninstallPkg);
+                if (uninstallPkg == null)
+                {
+                    Progress.Error("Failed load package {0}", pkg.uninstallPackageID);
+                    rule = new SDRevertRule() { CanRevert = false };
+                }
+                else
+                {
+                    rule = GetPackageRevertRule(uninstallPkg);
+                }
             }
 
             rules.Add(rule);
