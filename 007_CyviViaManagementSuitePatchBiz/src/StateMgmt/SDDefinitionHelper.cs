@@ -17,7 +17,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.StateMgmt
 
         public SDDefinition Load(int id)
         {
-            VulnerabilityXML vXML = new VulnerabilityXML(Vulnerability.Find(id));
+            var found = Vulnerability.Find(id);
+            VulnerabilityXML vXML = found == null ? null : new VulnerabilityXML(found);
    
             if (vXML == null)
             {
