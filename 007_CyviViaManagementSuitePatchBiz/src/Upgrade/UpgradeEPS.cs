@@ -518,7 +518,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Upgrade
 
 				RollingLog.Log("Merging HipsAction and CyviViaFirewallAction tables into SecurityAction");
 
-				if (VersionCompareHelper.CompareToString(previousVersion, "9.1") < 0)
+				if (VersionCompareHelper.CompareToString(previousVersion, "9.0") < 0)
 				{
 					// Each source table is dropped only after its insert succeeds. If the insert
 					// throws, control goes to the catch and the table stays.
