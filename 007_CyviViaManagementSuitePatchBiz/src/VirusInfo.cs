@@ -176,11 +176,11 @@ namespace CyviVia.ManagementSuite.PatchBiz
 				GUIDFilename = GUIDFilename.Substring(0, 256);
 
 			// DateAsCTime is the value carried when serialised, since QuarantineDate is excluded
-			// from XML; it always overwrites QuarantineDate here, so a date set only through the
-			// constructor is lost unless DateAsCTime is also set. Zero or negative means no date.
+			// from XML; a positive value overwrites QuarantineDate here, zero keeps the date already
+			// held (set by Fill or the constructor), and a negative value means no date.
 			if (DateAsCTime > 0)
 				QuarantineDate = CTimeToDate(DateAsCTime);
-			else
+			else if (DateAsCTime < 0)
 				QuarantineDate = DateTime.MinValue;
 
 			try
