@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
@@ -1014,7 +1015,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 // extract to driver drivers/HIIDell
                 string destFolder = Path.Combine(this.DriverFolder, DriverSubFolder, Path.GetFileNameWithoutExtension(hdi.FileName));
                 // The new folder is recorded in the metadata before extraction runs. If extraction
-                // fails, the entry keeps this path but is not saved in this call.
+                // fails, the path is cleared again so the driver is downloaded on a later run.
                 _currentMetaData.ExtractedTo = destFolder;
                 if (!Directory.Exists(destFolder))
                 {
@@ -1028,6 +1029,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                     ProgressEvent.TriggerEvent(ProgressEventTypes.PET_ERROR,
                         string.Format(PatchResources.GetString("MessageText.ExtractHIIDriverCABError"),
                                       hdi.FileName));
+                    _currentMetaData.ExtractedTo = string.Empty;
                     return;
                 }
 
@@ -1121,14 +1123,20 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
         }
 
         /// <summary>
-        /// The certificate is read from the file's embedded signer certificate. This checks who
-        /// signed the file and that the chain is trusted, not that the file hash matches the
-        /// signature.
+        /// The certificate is read from the file's embedded signer certificate. This checks that
+        /// the file matches its Authenticode signature, who signed the file and that the chain
+        /// is trusted.
         /// </summary>
         private bool VerifyAuthenticDellSignature(string filePath)
         {
             try
             {
+                if (!HasValidFileSignature(filePath))
+                {
+                    RollingLog.Log("Authenticode signature check failed for {0}.", filePath);
+                    return false;
+                }
+
                 // Load the signer certificate from the file
                 var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(filePath);
 
@@ -1168,6 +1176,68 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 return false;
             }
             return true;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+        /// <summary>
+        /// Verifies that the file content matches its embedded Authenticode signature. An expired
+        /// signer certificate is accepted, matching the chain policy used by the caller.
+        /// </summary>
+        private static bool HasValidFileSignature(string filePath)
+        {
+            // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo();
+            fileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+            fileInfo.pcwszFilePath = filePath;
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                WinTrustData data = new WinTrustData();
+                data.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData));
+                data.dwUIChoice = 2;          // WTD_UI_NONE
+                data.fdwRevocationChecks = 0; // WTD_REVOKE_NONE
+                data.dwUnionChoice = 1;       // WTD_CHOICE_FILE
+                data.pFile = pFile;
+                int result = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+                // 0 = trusted; 0x800B0101 = CERT_E_EXPIRED
+                return result == 0 || result == unchecked((int)0x800B0101);
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         protected virtual bool NeedToDownload(HIIDriverInfo hdi)
