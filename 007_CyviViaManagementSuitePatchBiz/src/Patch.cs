@@ -1287,9 +1287,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 				XmlSerializer xs = new XmlSerializer(typeof(CommandsContainer));
 				xs.Serialize(stu, cc);
 
-				// GetBuffer returns the whole internal buffer, which can be longer than the
-				// written XML and end in zero bytes; readers must cope with that trailing padding.
-				return stu.GetBuffer();
+				// ToArray returns only the bytes written, so no trailing padding is stored.
+				return stu.ToArray();
 			}
 		}
 
@@ -1368,9 +1367,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 				XmlSerializer xs = new XmlSerializer(typeof(BlobDataContainer));
 				xs.Serialize(stu, cc);
 
-				// GetBuffer can return unused bytes past the serialized XML; the stored blob may
-				// therefore be longer than the data.
-				return stu.GetBuffer();
+				// ToArray returns only the bytes written, so no trailing padding is stored.
+				return stu.ToArray();
 			}
 		}
 

@@ -95,12 +95,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			set { _r.maxVersion = value; }
 		}
 		/// <summary>
-		/// regkey is not compared, so two rules that differ only in key path count as unchanged
-		/// here.
+		/// Any difference in key path, name or version range counts as a change.
 		/// </summary>
 		public bool HasChanged(PatchProductRegXML r)
 		{
 			if(r == null)
+				return true;
+			if(regkey != r.regkey)
 				return true;
 			if(regname != r.regname)
 				return true;
@@ -383,11 +384,6 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			// Compare is called.
 			if(Advanced.DetectScript != pp.Advanced.DetectScript)
 				return Difference.ScanDifference;
-            // A changed description returns straight away as minor, so the file, registry, RPM and
-            // bundle checks below never run; a scan change further down is then reported as minor
-            // only.
-            if (Advanced.DetectScriptDescription != pp.Advanced.DetectScriptDescription)
-                return Difference.MinorDifference;
 			for(int i = 0; i < DetectedByFiles.Count; i++)
 			{
 				if(((PatchProductFileXML)DetectedByFiles[i]).HasChanged((PatchProductFileXML) pp.DetectedByFiles[i]))
@@ -409,6 +405,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 					return Difference.ScanDifference;
 			}
 			// Check non-rescaning stuff.
+            // A changed description is reported as minor, after all scan checks have run.
+            if (Advanced.DetectScriptDescription != pp.Advanced.DetectScriptDescription)
+                return Difference.MinorDifference;
 			if(Name != pp.Name)
 				return Difference.MinorDifference;
 			if(Vendor != pp.Vendor)
@@ -479,9 +478,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 		        using ( mem = new MemoryStream() )
                 {
                     Serialize(mem);
-                    // GetBuffer returns the whole internal buffer, which can be longer than the
-                    // written XML, so trailing zero bytes may be stored with it.
-                    return mem.GetBuffer();
+                    // ToArray returns only the bytes written, so no trailing padding is stored.
+                    return mem.ToArray();
                 }
 			    
 			}
