@@ -768,6 +768,8 @@ ORDER BY s.Name";
 				}
 			}
 
+			this.ID = v.ID;
+
 			// Always save group membership if needed
 			this.SaveGroupMembership(false);
 
