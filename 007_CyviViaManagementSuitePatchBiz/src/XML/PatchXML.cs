@@ -411,16 +411,16 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 		{
 			// Reading this property can add a placeholder entry with an empty name. That entry
 			// then becomes part of AdditionalFiles and will be saved and compared like any other.
-			// In lean mode AdditionalFiles is null, so the assignment goes straight to the patch's
-			// list.
+			// In lean mode AdditionalFiles is null, so the getter works on the patch's list
+			// directly.
 			get
 			{
-				if (AdditionalFiles == null)
-					AdditionalFiles = new List<AdditionalFile>();
+				if (_patch.AdditionalFiles == null)
+					_patch.AdditionalFiles = new List<AdditionalFile>();
 
-				if (AdditionalFiles.Count == 0)
-					AdditionalFiles.Add(new AdditionalFile("", null));
-				return AdditionalFiles[0];
+				if (_patch.AdditionalFiles.Count == 0)
+					_patch.AdditionalFiles.Add(new AdditionalFile("", null));
+				return _patch.AdditionalFiles[0];
 			}
 		}
 
