@@ -31,6 +31,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 		/// never refreshed, so rows added or removed later are not seen.
 		/// </summary>
 		Dictionary<string, PatchProductCacheEntry> _patchProductCache = null;
+		private readonly object _patchProductCacheLock = new object();
 
 		/// <summary>
 		/// Deserialize a product toc from the specified path
@@ -57,9 +58,12 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 
 		private PatchProductCacheEntry GetPatchProductFromCache(string prodID)
 		{
-			// Worker threads can all reach this check at once, and more than one may build the
-			// dictionary.
-			if(_patchProductCache == null) LoadPatchProductCache();
+			// Worker threads can all reach this check at once; the lock lets only one build the
+			// dictionary, and the others wait until it is complete.
+			lock(_patchProductCacheLock)
+			{
+				if(_patchProductCache == null) LoadPatchProductCache();
+			}
 			
 			// look for it in the cache
 			PatchProductCacheEntry entry = null;
