@@ -480,6 +480,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 					{
 						ProgressEvent.TriggerEvent(ProgressEventTypes.LogError, String.Format(PatchResources.GetString("Progress.FailedToDelete"),  vsi.v.Vul_ID));
 					}
+					vsi.saved = true;
 					
 					ProgressEvent.TriggerEvent(ProgressEventTypes.LogMessage, id);
 					toc.NewVulnerabilitiesBySeverity[severity].Add(id);
