@@ -390,7 +390,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 						// A local copy is only tried for definitions not yet in the database, and
 						// it must match both the hash (when hashes are verified) and the TOC
 						// revision, otherwise it is dropped and the definition is downloaded.
-						vulxml = VulnerabilityXML.DeserializeLocalCopyWithHash(_tocPath, entry.Name,this.Lang, _verifyHashes ? entry.SHA256_dontReturnNull : null);
+						vulxml = VulnerabilityXML.DeserializeLocalCopyWithHash(_tocPath, entry.Name, entry.Lang != null ? entry.Lang : this.Lang, _verifyHashes ? entry.SHA256_dontReturnNull : null);
 						if(vulxml != null)
 						{
 							if(vulxml.CyviviaRevision != entry.Revision)
@@ -407,7 +407,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 
 					if(vulxml == null)
 					{
-						vulxml = VulnerabilityXML.DeserializeWithHash(_tocPath,entry.Name,this.Lang, _verifyHashes ? entry.SHA256_dontReturnNull : null);
+						vulxml = VulnerabilityXML.DeserializeWithHash(_tocPath,entry.Name, entry.Lang != null ? entry.Lang : this.Lang, _verifyHashes ? entry.SHA256_dontReturnNull : null);
 					}
 
 					if(vulxml != null && vulxml.Status != Vulnerability.Statuses.Deleted)
