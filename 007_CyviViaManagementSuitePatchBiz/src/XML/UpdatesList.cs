@@ -182,6 +182,12 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 				ul = UpdatesList.Deserialize( urlManager.URL + GetUpdatesFileName( true ) ); 
 			}
 
+			if (null == ul)
+			{
+				ProgressEvent.TriggerEvent( ProgressEventTypes.Info, PatchResources.GetString("EventText.NoAgentUpdatesFound") );
+				return;
+			}
+
 			ArrayList files = new ArrayList();
 
 			//Filter out the updates unrelated to what we are doing.
