@@ -17,6 +17,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
                 if (resolved.IsValid)
                     return true;
 
+                if (resolved.Chain.ChainStatus.Any(s => !IsAllowedStatus(cert, s)))
+                    return false;
+
                 var enumerator = resolved.Chain.ChainElements.GetEnumerator();
                 while (enumerator.MoveNext())
                 {
