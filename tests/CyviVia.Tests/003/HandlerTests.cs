@@ -43,7 +43,14 @@ namespace CyviVia.Tests.Part003
             Assert.Equal("/opt/b.sh", config.GetConfiguration(id));
             Assert.Equal(name + "-b", config.GetHandlerConfigRow(id).DisplayName);
             Assert.True(File.Exists(Path.Combine(DB.SetupPath, "LDLOGON", "alertrules", "alert.sig")));
+            // Keeping its own name and text is no duplicate; another configuration's name is.
+            Assert.True(config.UpdateConfiguration(id, name + "-b"));
+            var other = new HandlerConfiguration(dict) { HandlerId = handler, DisplayName = name + "-c", Configuration = "/opt/c.sh" };
+            Assert.True(other.AddConfiguration());
+            Assert.False(new HandlerConfiguration(dict).UpdateConfiguration(id, name + "-c"));
+            Assert.Equal(name + "-b", config.GetHandlerConfigRow(id).DisplayName);
 
+            other.DeleteConfiguration(Config(other, handler, name + "-c").ConfigId);
             config.DeleteConfiguration(id);
             Assert.Empty(config.GetConfigsList(handler));
         }

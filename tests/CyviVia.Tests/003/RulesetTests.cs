@@ -134,6 +134,14 @@ namespace CyviVia.Tests.Part003
 
             updated.DeleteRule(updated.Id);
             Assert.Empty(RSMgr.RSRULES.GetRulesetRules(rsId, 0));
+
+            // An alert's name is the strings row of its StringId.
+            string fanId = Db.Unique("Alert.Fan");
+            Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates" }, fanId, "24");
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, fanId, "Fan stopped", "ENU");
+            Assert.True(new AlertRules(dict) { RulesetsId = rsId, RuleId = fanId, HandlerConfigsId = config, HandlersId = handler, States = "4" }.AddRule());
+            Assert.Equal("Fan stopped", RSMgr.RSRULES.GetRulesetRules(rsId, 0).Cast<AlertRules>().Single().RuleName);
+            Assert.Single(RSMgr.RSRULES.GetRulesetRules(rsId, 4));
         }
 
         [Fact]
