@@ -63,6 +63,11 @@ namespace CyviVia.Tests.Part004
             Assert.True(api.SetPxeHoldingQueueStatus(device, "Holding"));
             Assert.True(api.SetPxeHoldingQueueStatus(device, "Released"));
             Assert.Equal("Released", api.GetPxeHoldingQueueStatus(device));
+
+            // A new address is written though the host name stays the same.
+            DBCache.db.ExecuteNonQueryP("UPDATE TCP SET HostName = ? WHERE Computer_Idn = ?", "pxepc", device);
+            Assert.Equal(device, api.InsertOrUpdateMachineInDb(new MACHINE_DATA { szMACAddress = mac, szDisplayName = "pxepc", szIP = "10.0.0.10", szHostName = "pxepc" }));
+            Assert.Equal("010.000.000.010", DBCache.db.ExecuteRowP("SELECT Address FROM TCP WHERE Computer_Idn = ?", device)["Address"]);
         }
 
         [Fact]
@@ -103,6 +108,8 @@ namespace CyviVia.Tests.Part004
             Assert.True(api.AddEvent(device, package, new EVENT_HEAL { eventCode = 3, eventTime = when, szCommandLine = "repair.exe /q" }) > 0);
             Assert.True(api.DoesEventExist(device, package, 3, when));
             Assert.False(api.DoesEventExist(device, package, 3, when + 60));
+            Assert.True(api.PurgeEvents(3, 2, 2026));
+            Assert.False(api.DoesEventExist(device, package, 3, when));
         }
 
         [Fact]
