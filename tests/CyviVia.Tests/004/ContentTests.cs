@@ -72,6 +72,12 @@ namespace CyviVia.Tests.Part004
             Assert.Equal(new[] { 1, 2 }, loaded.Steps.Select(s => s.RunOrder).ToArray());
             Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM Audit WHERE ItemName = ? AND EventName = ?", workflow.Name, AuditWorkflow.WFFeatureEvent_CreateProject));
 
+            // Templates set on a loaded project before its steps are read leave the steps stored.
+            EWorkflow again = EWorkflow.Find(workflow.ID);
+            again.TargetedTemplates = new List<string>();
+            again.SaveToDB(DBLoadSaveLevel.DerivedClass);
+            Assert.Equal(2, DBCache.db.ExecuteScalarP("SELECT count(*) FROM WorkflowStep WHERE Workflow_Idn = ?", workflow.ID));
+
             loaded.DeleteFromDB();
             Assert.Equal(0, DBCache.db.ExecuteScalarP("SELECT count(*) FROM WorkflowStep WHERE Workflow_Idn = ?", workflow.ID));
         }
