@@ -206,6 +206,7 @@ namespace CyviVia.Tests.Part004
             Assert.True(completion.SetTaskMachineStatusWithObjid(task.ID, b, (int)MACSTATUS.DONE, 0, 0));
             Assert.Equal((int)STATUS.DONEALL, completion.UpdateTaskStatus(task.ID));
             Assert.Equal(STATUS.DONEALL, task.GetTaskStatus());
+            Assert.True(TaskApi.IsTaskMachinesAllSucessfull(DBCache.db, task.ID));
             int adapter = DBCache.db.ExecuteInsert("NetworkSoftware", new[] { "Computer_Idn", "NicAddress" }, a, "00A0C9000001");
             DBCache.db.ExecuteNonQueryP("UPDATE TCP SET NetworkSoftware_Idn = ?, NetBIOSRes = ? WHERE Computer_Idn = ?", adapter, "DONEPC1", a);
             TASK_DATA taskData;
