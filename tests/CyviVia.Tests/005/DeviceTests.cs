@@ -55,6 +55,9 @@ namespace CyviVia.Tests.Part005
             // The import stops at the first identifier that is no MAC address (one with dashes).
             Assert.Equal(new[] { "rack1", "rack2" }, servers.Select(s => s.ServerName).ToArray());
             Assert.NotEqual(string.Empty, err);
+            // A line with a name only stops the import with an error too.
+            Assert.Single(BareMetalServer.ServerListFromCsv("rack1;001122334455\nrack4", ServerIdentifierType.MACAddress, out err));
+            Assert.NotEqual(string.Empty, err);
             List<BareMetalServer> back = BareMetalServer.ServerListFromXml(BareMetalServer.ServerListToXml(servers, true), true);
             Assert.Equal(servers, back);
 

@@ -136,5 +136,22 @@ namespace CyviVia.Tests.Part005
             Assert.True(ScriptMunger.MungeScript(11, 12, 13, windows, unattend, out output, ref err));
             Assert.Contains("-report 11 12 13</CommandLine>", output);
         }
+
+        [Fact]
+        public void AutoYastProfileWithAStaticAddressGetsItAndKeepsItsRoutes()
+        {
+            var script = new InstallScript();
+            script.data("<!DOCTYPE profile SYSTEM \"profile.dtd\">\n<profile><networking>"
+                + "<interfaces><interface><bootproto>static</bootproto><device>eth0</device></interface></interfaces>"
+                + "<routing><routes><route><destination>10.0.0.0</destination><gateway>10.1.1.1</gateway></route></routes></routing>"
+                + "</networking></profile>");
+            Assert.Equal(InstallScript.address_protocols.STATIC, script.IPAddressType);
+            script.ipdaddr = "10.2.2.2";
+            script.netmask = "255.255.0.0";
+            script.gateway = "10.2.0.1";
+            string output = script.createAutoYastBoilerPlate();
+            Assert.Contains("<device>eth0</device><ipaddr>10.2.2.2</ipaddr><netmask>255.255.0.0</netmask>", output);
+            Assert.Contains("<route><destination>10.0.0.0</destination><gateway>10.1.1.1</gateway></route><route><destination>default</destination>", output);
+        }
     }
 }

@@ -102,6 +102,8 @@ namespace CyviVia.Tests.Part005
             Assert.Equal(new[] { templateId }, children.OfType<PTemplate>().Select(x => x.Id).ToArray());
 
             Assert.False(PGroup.Delete(inner, ref err));
+            // A group can not move under its own child group.
+            Assert.False(PGroup.Move(outer, inner, ref err));
         }
 
         [Fact]
@@ -128,6 +130,8 @@ namespace CyviVia.Tests.Part005
             Assert.Equal("is it a laptop", readCondition.Action.Name);
             Assert.True(readCondition.Not);
             Assert.Equal(readCondition.Id, ((PAction)readCondition.Child[0]).SectionId);
+            readCondition.Refresh();
+            Assert.Single(readCondition.Child);
 
             PError err = null;
             int cloneId;
