@@ -51,5 +51,17 @@ namespace CyviVia.Tests.Part005
             int other = db.ExecuteInsert("Computer", new[] { "DeviceName" }, Unique("idle"));
             Assert.True(TemplateFinder.GetTemplateForServer(other, true, out foundTask) <= 0);
         }
+
+        [Fact]
+        public void MacAddressSharedByFourDevicesMatchesNone()
+        {
+            CyviViaDatabase db = DBCache.db;
+            string mac = "02" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+            for (int i = 0; i < 4; i++)
+                db.ExecuteInsert("BoundAdapter", new[] { "Computer_Idn", "PhysAddress" }, db.ExecuteInsert("Computer", new[] { "DeviceName" }, Unique("clone")), mac);
+            string err;
+            BareMetalServer server = BareMetalServer.ServerListFromCsv("clone;" + mac, ServerIdentifierType.MACAddress, out err)[0];
+            Assert.Empty(TemplateFinder.GetComputerId(server.ServerIdentifiers.ToArray()));
+        }
     }
 }

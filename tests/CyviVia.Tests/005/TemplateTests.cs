@@ -103,5 +103,49 @@ namespace CyviVia.Tests.Part005
             Assert.False(PTemplate.Create(name, "", 1, 0, 0, Guid.NewGuid().ToString("B"), out id, ref err));
             Assert.Contains("Duplicate template name", err.FullMessage);
         }
+
+        [Fact]
+        public void AFailedImportIntoATemplateKeepsItsActions()
+        {
+            int templateId = NewTemplate("Kept");
+            NewAction(templateId, "keep me", Action_Types.Execute_file, "<parameters><program>k.exe</program></parameters>");
+            PError err = null;
+            string xml;
+            var passwords = new Dictionary<string, string>();
+            Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
+            xml = xml.Replace("<preboot-os>WindowsPE</preboot-os>", "<preboot-os>NoSuchPreboot</preboot-os>");
+            Assert.Equal(ImportRet.Failed, new PTemplate(templateId).ImportXml(xml, passwords));
+            Assert.Equal(new[] { "keep me" }, ActionNames(templateId));
+        }
+
+        [Fact]
+        public void EsxKickstartKeepsTheUsersScript()
+        {
+            PError err = null;
+            ArrayList oses;
+            Assert.True(POSDef.GetAllOSDef(out oses, ref err), Msg(err));
+            POSDef esx = oses.Cast<POSDef>().First(o => o.Vendor == POSVendor.VMware);
+            foreach (string script in new[] { "install\nreboot\n", "%post\necho done\n" })
+            {
+                string output;
+                Assert.True(ScriptMunger.MungeScript(11, 12, 13, esx, script, out output, ref err));
+                Assert.Contains(script, output);
+                Assert.Contains("-report 11 12 13", output);
+            }
+        }
+
+        [Fact]
+        public void SoftwareSnippetSavedTwiceStaysWithItsAction()
+        {
+            int action = NewAction(NewTemplate("Snippet2"), "install", Action_Types.Distribute_software, "<parameters />");
+            var snippet = new PSwdSnippet(action);
+            snippet.XmlSnippet = "<package id=\"5\" />";
+            snippet.Save();
+            snippet.XmlSnippet = "<package id=\"6\" />";
+            snippet.Save();
+            var loaded = new PSwdSnippet(new PAction(action).ActionIdn);
+            loaded.Load();
+            Assert.Equal("<package id=\"6\" />", loaded.XmlSnippet);
+        }
     }
 }
