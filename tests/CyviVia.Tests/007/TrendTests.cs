@@ -38,5 +38,20 @@ namespace CyviVia.Tests.Part007
             Assert.Equal("file version", device["Reason"]);
             Assert.Equal(1, DBCache.db.ExecuteScalarP("SELECT count(*) FROM Query WHERE Name = ?", "Most detected definitions: " + vulId));
         }
+
+        [Fact]
+        public void TheAffectedDevicesDrillDownFindsTheDefinitionByItsIdAlone()
+        {
+            Content.StartPatchBiz();
+            string vulId = Content.UniqueId("CVV");
+            Content.ImportDefinition(vulId, vulId + ".msu");
+            int computer = Content.NewComputer();
+            CVResults.ProcessScanResults(computer, DateTime.Now, new[] { Content.ScanResult(computer, vulId) });
+
+            var drillDown = new NameValueList();
+            drillDown.AddSetting("vulid", vulId);
+            DataRow device = Assert.Single(ChartDALQueries.GetDataTableForAffectedComputers(drillDown).Rows.Cast<DataRow>());
+            Assert.Equal(computer, Convert.ToInt32(device["computer_idn"]));
+        }
     }
 }

@@ -33,5 +33,29 @@ namespace CyviVia.Tests.Part007
             TrustedFileDB.BuildDefaultRemoteDotDB(true);
             Assert.True(System.IO.File.Exists(TrustedFileDB.ReputationGoodDBPath + ".zip"));
         }
+
+        [Fact]
+        public void ATrustedFileLoadsByItsIdAndItsListCountsAreCountedAgain()
+        {
+            Content.StartPatchBiz();
+            string md5 = System.Guid.NewGuid().ToString("N"), md5Other = System.Guid.NewGuid().ToString("N");
+            TrustedFileList list = TrustedFileList.GetNewBehavior();
+            list.AddFile(new TrustedFile { Details = new FileDetails { Name = "one.exe", Size = 10, Version = "1.0", MD5Hash = md5 }, Rights = FileRights.AllowExecution });
+            list.AddFile(new TrustedFile { Details = new FileDetails { Name = "two.exe", Size = 20, Version = "1.0", MD5Hash = md5Other } });
+            Assert.True(list.Save(true));
+            TrustedFileList other = TrustedFileList.GetNewBehavior();
+            other.AddFile(new TrustedFile { Details = new FileDetails { Name = "one.exe", Size = 10, Version = "1.0", MD5Hash = md5 } });
+            Assert.True(other.Save(true));
+
+            TrustedFileList stored = (TrustedFileList)AgentBehavior.FindWithGuid(list.BehaviorType, list.Guid);
+            TrustedFile one = stored.GetFileByHash(md5), two = stored.GetFileByHash(md5Other);
+            TrustedFile byId = new TrustedFile(one.TrustedFileInfoID);
+            Assert.Equal("one.exe", byId.FileName);
+            Assert.Equal(2, byId.NumTrustLists);
+            one.NumTrustLists = two.NumTrustLists = 0;
+            TrustedFile.UpdateNumTrustLists(new System.Collections.Generic.List<TrustedFile> { one, two });
+            Assert.Equal(2, one.NumTrustLists);
+            Assert.Equal(1, two.NumTrustLists);
+        }
     }
 }
