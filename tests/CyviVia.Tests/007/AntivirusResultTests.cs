@@ -40,5 +40,15 @@ namespace CyviVia.Tests.Part007
                 OutbreakChecker.Quit();
             }
         }
+
+        [Fact]
+        public void AQuarantinedFileKeepsTheDateItWasQuarantined()
+        {
+            Content.StartPatchBiz();
+            int computer = Content.NewComputer();
+            DateTime when = new DateTime(2026, 3, 1, 10, 30, 0);
+            Assert.True(QuarantinedFile.Save(computer, new[] { new QuarantinedFile(computer, "setup.exe", QuarantinedFile.QFileStatus.Infected, "Trojan.Test", "C:\\Downloads", Guid.NewGuid().ToString(), when) }));
+            Assert.Equal(when, ((QuarantinedFile)Assert.Single(QuarantinedFile.GetQuarantinedFiles(computer))).QuarantineDate);
+        }
     }
 }

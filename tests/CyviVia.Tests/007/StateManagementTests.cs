@@ -78,5 +78,25 @@ namespace CyviVia.Tests.Part007
             // The scanner's manifest covers what was written.
             Assert.Contains("Detect/Detect_" + pkgGuid + ".xml", File.ReadAllText(Path.Combine(DB.LDLogonPath, "StateMgmt.manifest.xml")));
         }
+
+        [Fact]
+        public void PublishingTheGroupsAgainListsADevicesGroupOnce()
+        {
+            Content.StartPatchBiz();
+            string vulId = Content.UniqueId("CVV");
+            Vulnerability v = Content.ImportDefinition(vulId, "fix-" + vulId + ".exe");
+            int pc = Content.NewComputer();
+            ECustomGroup group = ECustomGroup.GetRoot(GroupMemberType.Computer, 1).NewGroup(Content.UniqueId("grp"));
+            group.NewMember(pc);
+            StateDefAssoc.AssociateContentWithTarget(v.ID, SDContentType.Vulnerability, group.ID, SDTargetType.DeviceGroup, SDActionType.Enforce);
+            for (int run = 0; run < 2; run++)
+            {
+                new DeviceGroupSerializer().SerializeContent();
+                new DeviceContentSerializer().SerializeContent();
+            }
+            string deviceId = DBCache.db.ExecuteRowP("SELECT DeviceID FROM Computer WHERE Computer_Idn = ?", pc)["DeviceID"].ToString();
+            SDDeviceInfo info = Read<SDDeviceInfo>("Lists", "Devices", deviceId + ".deviceInfo.xml");
+            Assert.Equal(group.Guid, Assert.Single(info.deviceGroupContentList).guid);
+        }
     }
 }
