@@ -56,5 +56,14 @@ namespace CyviVia.Tests.Part001
             html = browser.PostBack(page, html, new Dictionary<string, string> { { "alertConfigSelect", names[1] } });
             Assert.Contains("<option selected=\"selected\" value=\"" + names[1] + "\">", html);
         }
+
+        [Fact]
+        public void AssetContactWithQuotesReadsBackWhole()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverAsset.aspx?UI=contact&cidn=" + _console.Device + "&m=web1";
+            browser.PostBack(page, browser.Get(page), new Dictionary<string, string> { { "m_uname", "Jo \"JJ\" Smith" } });
+            Assert.Contains(new KeyValuePair<string, string>("m_uname", "Jo \"JJ\" Smith"), Browser.Form(browser.Get(page)).Fields);
+        }
     }
 }

@@ -228,6 +228,26 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
+        public void StorageApplyIsOfferedOnceGatheredAndSetsTheDriveThresholds()
+        {
+            var browser = _console.NewBrowser();
+            string page = "serverStorage.aspx?UI=logical&" + _q;
+            string html = browser.GetGathered(page);
+            Assert.Contains("id=\"m_btnApply\"", html);
+            html = browser.PostBack(page, html, new Dictionary<string, string> { { "_operation", "apply" }, { "target", "/" }, { "hiwarn", "90" }, { "hicrit", "98" } });
+            Assert.Contains(">90%</td><td class=\"listItem\">98%</td>", browser.Gathered(page, html));
+        }
+
+        [Fact]
+        public void CardUserWithAnAmpersandInItsNameIsAddedWhole()
+        {
+            var browser = _console.NewBrowser();
+            string add = "serverDracLogin.aspx?cidn=" + _console.DracDevice + "&m=db2&isAdmin=true&dracAction=add";
+            browser.PostBack(add, browser.Get(add), new Dictionary<string, string> { { "dracUserName", "R&D ops" }, { "dracPassword", "s3cret" } });
+            Assert.Contains("value=\"R&amp;D ops\"", browser.GetGathered("serverDracLogin.aspx?cidn=" + _console.DracDevice + "&m=db2&isAdmin=true"));
+        }
+
+        [Fact]
         public void CardUserAddedAndDeletedThroughTheUsersPage()
         {
             var browser = _console.NewBrowser();
