@@ -296,10 +296,10 @@ namespace CyviVia.WebConsole.ClientComm
 			switch (status)
 			{
 				case 1: return "info";
-				case 2: return "normal";
-				case 3: return "warning";
-				case 4: return "critical";
-				case 5: return "security";
+				case CompStatus.Healthy: return "normal";
+				case CompStatus.Warning: return "warning";
+				case CompStatus.Critical: return "critical";
+				case CompStatus.Security: return "security";
 				default: return "unknown";
 			}
 		}
@@ -317,7 +317,7 @@ namespace CyviVia.WebConsole.ClientComm
 		/// <summary>The icon of a state (0..5); -1 or another value gives a blank.</summary>
 		public string getStatusIcon(int status)
 		{
-			if (status < 0 || status > 5)
+			if (status < 0 || status > CompStatus.Security)
 				return "<img src=\"img/blank.gif\" border=0 width=16 height=16 align=absmiddle>";
 			return GetHealthIcon(status);
 		}
@@ -327,7 +327,7 @@ namespace CyviVia.WebConsole.ClientComm
 		{
 			if (string.IsNullOrEmpty(message))
 				return string.Empty;
-			return "<div class=\"statusMsg\">" + getStatusIcon(status > 5 ? 1 : status) + "&nbsp;" + message + "</div>";
+			return "<div class=\"statusMsg\">" + getStatusIcon(status > CompStatus.Security ? 1 : status) + "&nbsp;" + message + "</div>";
 		}
 
 		/// <summary>Sets the page's message; a negative status keeps the message from being shown.</summary>
@@ -472,16 +472,16 @@ namespace CyviVia.WebConsole.ClientComm
 			return doc == null ? null : doc.SelectSingleNode("//LDPROV[PAGE='" + page + "']");
 		}
 
-		/// <summary>2 (normal), 3 or 4 from the used share against the alert's warning (severity 3) and critical (4) thresholds.</summary>
+		/// <summary>Healthy, Warning or Critical from the used share against the alert's warning (severity 3) and critical (4) thresholds.</summary>
 		static int StateOf(XmlNode alertConfig, double usedPercent)
 		{
 			double warn = Number(alertConfig, "thresholds/threshold[severity='3']/set", 0);
 			double crit = Number(alertConfig, "thresholds/threshold[severity='4']/set", 0);
 			if (crit != 0 && usedPercent >= crit)
-				return 4;
+				return CompStatus.Critical;
 			if (warn != 0 && usedPercent >= warn)
-				return 3;
-			return 2;
+				return CompStatus.Warning;
+			return CompStatus.Healthy;
 		}
 
 		/// <summary>Physical, virtual, swap and cache memory from the /vmemory/monitor reply (else /memory).</summary>
@@ -499,7 +499,7 @@ namespace CyviVia.WebConsole.ClientComm
 				m.used = Long(p, ".//Used" + kind + "Memory");
 				double used = Number(p, ".//Used" + kind + "MemoryPercent", m.size > 0 ? 100.0 * m.used / m.size : 0);
 				m.percentage = 100 - (int)Math.Round(used);
-				m.status = kind == "Physical" || cfg == null ? 2 : StateOf(cfg, used);
+				m.status = kind == "Physical" || cfg == null ? CompStatus.Healthy : StateOf(cfg, used);
 				Memory.Add(m);
 			}
 			memoryInfo cache = new memoryInfo();
@@ -525,7 +525,7 @@ namespace CyviVia.WebConsole.ClientComm
 				di.size = Long(d, "capacity");
 				di.used = Long(d, "bytesUsed");
 				di.percentage = (int)Math.Round(Number(d, "percentAvailable", di.size > 0 ? 100.0 * (di.size - di.used) / di.size : 0));
-				di.status = di.size == 0 ? -1 : cfg == null ? 2 : StateOf(cfg, 100 - di.percentage);
+				di.status = di.size == 0 ? -1 : cfg == null ? CompStatus.Healthy : StateOf(cfg, 100 - di.percentage);
 				Drives.Add(di);
 			}
 			return 1;
