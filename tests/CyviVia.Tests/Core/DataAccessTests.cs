@@ -29,12 +29,12 @@ namespace CyviVia.Tests.Core
         {
             CyviViaDatabase db = DBCache.db;
             Assert.Equal(-1, db.ExecuteScalarP("SELECT ConsoleUser_Idn FROM ConsoleUser WHERE UserName = ?", -1, "nobody-" + Guid.NewGuid()));
-            int id = db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, "CORE\\Someone-" + id0);
+            int id = db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, "CORE\\Someone-" + runSuffix);
             // SQL Server's forms in the given SQL run as written, and names compare without case.
-            Assert.Equal(id, db.ExecuteScalarP("SELECT TOP 1 ConsoleUser_Idn FROM ConsoleUser WITH(NOLOCK) WHERE UserName = ? ORDER BY ConsoleUser_Idn", "core\\someone-" + id0));
+            Assert.Equal(id, db.ExecuteScalarP("SELECT TOP 1 ConsoleUser_Idn FROM ConsoleUser WITH(NOLOCK) WHERE UserName = ? ORDER BY ConsoleUser_Idn", "core\\someone-" + runSuffix));
         }
 
-        static readonly string id0 = Guid.NewGuid().ToString("N");
+        static readonly string runSuffix = Guid.NewGuid().ToString("N");
 
         [Fact]
         public void KeyValueSettingsAreKeptAndAMissingKeyThrows()
@@ -43,7 +43,7 @@ namespace CyviVia.Tests.Core
             kv.SetIntValue("Tests", "Answer", 41);
             kv.SetIntValue("Tests", "Answer", 42);
             Assert.Equal(42, kv.GetIntValue("tests", "ANSWER"));
-            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => kv.GetStringValue("Tests", "Never-" + id0));
+            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => kv.GetStringValue("Tests", "Never-" + runSuffix));
         }
     }
 }

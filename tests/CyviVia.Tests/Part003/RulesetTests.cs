@@ -181,24 +181,24 @@ namespace CyviVia.Tests.Part003
             Db.HealthString(4, "Critical");
             Db.HealthString(2, "OK");
             string[] cols = { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "Computer_Idn", "Purge" };
-            int a1 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 5, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
-            int a2 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 6, 10, 0, 0), 4, 4, "Fan 2", host, cidn, 0);
-            int a3 = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 7, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
+            int fan1Alert = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 5, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
+            int fan2Alert = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 6, 10, 0, 0), 4, 4, "Fan 2", host, cidn, 0);
+            int fan1LaterAlert = Db.Insert("AlertLog", cols, alertId, new DateTime(2024, 3, 7, 10, 0, 0), 4, 4, "Fan 1", host, cidn, 0);
             string diskId = Db.Unique("Alert.Disk");
             Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, diskId, "24", "Disk full", "Disk");
             Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, diskId, "Disk full", "ENU");
-            int a4 = Db.Insert("AlertLog", cols, diskId, new DateTime(2024, 3, 4, 10, 0, 0), 4, 4, "C:", host, cidn, 0);
-            Db.Insert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, a1, "RPM", "0");
+            int diskAlert = Db.Insert("AlertLog", cols, diskId, new DateTime(2024, 3, 4, 10, 0, 0), 4, 4, "C:", host, cidn, 0);
+            Db.Insert("AlertParameters", new[] { "AlertLog_Idn", "ParamName", "ParamValue" }, fan1Alert, "RPM", "0");
 
             var biz = new AlertLogBiz(dict) { ServerID = cidn };
             DataTable log = biz.GetAlertData();
-            Assert.Equal(new[] { a3, a2, a1, a4 }, log.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["AlertLog_Idn"])).ToArray());
+            Assert.Equal(new[] { fan1LaterAlert, fan2Alert, fan1Alert, diskAlert }, log.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["AlertLog_Idn"])).ToArray());
             biz.FilterColumn = "Instance";
             biz.FilterValue = "fan 1";
             biz.StartDate = new DateTime(2024, 3, 5);
             biz.EndDate = new DateTime(2024, 3, 6);
-            Assert.Equal(a1, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single()["AlertLog_Idn"]));
-            Assert.Equal("0", biz.GetAlertParameters(a1).Rows[0]["ParamValue"]);
+            Assert.Equal(fan1Alert, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single()["AlertLog_Idn"]));
+            Assert.Equal("0", biz.GetAlertParameters(fan1Alert).Rows[0]["ParamValue"]);
 
             RSMgr.Init(dict, "alert");
             int total = 0;
@@ -210,15 +210,15 @@ namespace CyviVia.Tests.Part003
                 .Rows.Cast<DataRow>().Where(r => r["HostName"].ToString() == host).Select(r => r["ENU"].ToString()).ToArray();
             Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName(host, "ASC"));
             Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName("", "DESC"));
-            Assert.Single(RSMgr.RS.getAlertParams((ulong)a1, ref total).Rows);
+            Assert.Single(RSMgr.RS.getAlertParams((ulong)fan1Alert, ref total).Rows);
 
             File.Delete(Path.Combine(RulesFolder("alert"), "alert.del"));
             File.Delete(Path.Combine(RulesFolder("alert"), "alert.clr"));
-            RSMgr.RS.DeleteAlertLogEntry(a1 + "," + a2, "delete");
+            RSMgr.RS.DeleteAlertLogEntry(fan1Alert + "," + fan2Alert, "delete");
             Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.del")));
-            RSMgr.RS.DeleteAlertLogEntry(a3.ToString(), "clear");
+            RSMgr.RS.DeleteAlertLogEntry(fan1LaterAlert.ToString(), "clear");
             biz = new AlertLogBiz(dict) { ServerID = cidn };
-            Assert.Equal(2, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["AlertLog_Idn"]) == a3)["EffectiveState"]));
+            Assert.Equal(2, Convert.ToInt32(biz.GetAlertData().Rows.Cast<DataRow>().Single(r => Convert.ToInt32(r["AlertLog_Idn"]) == fan1LaterAlert)["EffectiveState"]));
             Assert.True(File.Exists(Path.Combine(RulesFolder("alert"), "alert.clr")));
         }
 
