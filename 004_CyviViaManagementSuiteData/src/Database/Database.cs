@@ -329,12 +329,12 @@ namespace CyviVia.ManagementSuite.Database
             return Run(sql, () =>
             {
                 if (_transaction != null)
-                    return (IDataReader)Command(sql, Flatten(args)).ExecuteReader();
+                    return Command(sql, Flatten(args)).ExecuteReader();
                 DbConnection own = SqlServerOnPostgres.Open(ConnectionString);
                 try
                 {
                     DbCommand cmd = SqlServerOnPostgres.Command(own, null, sql, Flatten(args), Timeout);
-                    return (IDataReader)cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    return cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 }
                 catch
                 {
