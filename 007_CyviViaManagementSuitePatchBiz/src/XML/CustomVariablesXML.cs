@@ -1212,7 +1212,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
         /// Verifies that the file content matches its embedded Authenticode signature. An expired
         /// signer certificate is accepted, matching the chain policy used by the caller.
         /// </summary>
-        private static bool HasValidFileSignature(string filePath)
+        protected static bool HasValidFileSignature(string filePath)
         {
             // WINTRUST_ACTION_GENERIC_VERIFY_V2
             Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");

@@ -3,7 +3,6 @@ using System.IO;
 using CyviVia.ManagementSuite.Database;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
-using System.Runtime.InteropServices;
 
 namespace CyviVia.ManagementSuite.PatchBiz.XML
 {
@@ -75,7 +74,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
         {
 			try
 			{
-				if (!IsFileSignatureValid(filePath))
+				if (!HasValidFileSignature(filePath))
 				{
 					RollingLog.Log("File signature validation failed for {0}.", filePath);
 					return false;
@@ -107,61 +106,6 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 			{
 				RollingLog.Log("Failed to verify the Authenticode signature: {0}", ex.ToString());
 				return false;
-			}
-		}
-
-		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-		private struct WinTrustFileInfo
-		{
-			public uint cbStruct;
-			public string pcwszFilePath;
-			public IntPtr hFile;
-			public IntPtr pgKnownSubject;
-		}
-
-		[StructLayout(LayoutKind.Sequential)]
-		private struct WinTrustData
-		{
-			public uint cbStruct;
-			public IntPtr pPolicyCallbackData;
-			public IntPtr pSIPClientData;
-			public uint dwUIChoice;
-			public uint fdwRevocationChecks;
-			public uint dwUnionChoice;
-			public IntPtr pFile;
-			public uint dwStateAction;
-			public IntPtr hWVTStateData;
-			public IntPtr pwszURLReference;
-			public uint dwProvFlags;
-			public uint dwUIContext;
-		}
-
-		[DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
-		private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
-
-		private static bool IsFileSignatureValid(string filePath)
-		{
-			WinTrustFileInfo fileInfo = new WinTrustFileInfo();
-			fileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
-			fileInfo.pcwszFilePath = filePath;
-			IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
-			Marshal.StructureToPtr(fileInfo, pFile, false);
-			try
-			{
-				WinTrustData data = new WinTrustData();
-				data.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData));
-				data.dwUIChoice = 2; // no UI
-				data.dwUnionChoice = 1; // file
-				data.pFile = pFile;
-				Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-				int result = WinVerifyTrust(IntPtr.Zero, action, ref data);
-				// 0 = trusted; 0x800B0101 = CERT_E_EXPIRED, accepted as the chain check ignores expiry
-				return result == 0 || result == unchecked((int)0x800B0101);
-			}
-			finally
-			{
-				Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
-				Marshal.FreeHGlobal(pFile);
 			}
 		}
 
