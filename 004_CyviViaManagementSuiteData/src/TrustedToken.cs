@@ -45,10 +45,10 @@ namespace CyviVia.ManagementSuite.Data
             if (!force && TrustedTokens.Keys.Count > 0)
                 return;
 
+            List<TrustedToken> trustedTokens = DB.Load<TrustedToken>("select * from TrustedToken", DBLoadSaveLevel.Everything);
+
             // add the default * will all no rights
             TrustedTokens["*"] = TokenRights.None;
-
-            List<TrustedToken> trustedTokens = DB.Load<TrustedToken>("select * from TrustedToken", DBLoadSaveLevel.Everything);
             foreach (var tt in trustedTokens)
             {
                 TrustedTokens[tt.Token.ToLower()] = tt.Rights;

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using CyviVia.DataServices;
+using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.Database;
 using Xunit;
 
@@ -35,6 +36,19 @@ namespace CyviVia.Tests.Core
         }
 
         static readonly string runSuffix = Guid.NewGuid().ToString("N");
+
+        [Fact]
+        public void TokenRightsAreReadAgainAfterAFailedLookup()
+        {
+            CyviViaDatabase db = DBCache.db;
+            db.BeginTransaction();
+            // A failed statement makes every query fail until the transaction is rolled back.
+            Assert.ThrowsAny<Exception>(() => db.ExecuteNonQuery("SELECT 1/0"));
+            AssemblyHelper.ClearCache();
+            Assert.ThrowsAny<Exception>(() => TrustedToken.GetTokenRights("*"));
+            db.RollbackTransaction();
+            Assert.Equal(TokenRights.CanLoad, TrustedToken.GetTokenRights("*"));
+        }
 
         [Fact]
         public void KeyValueSettingsAreKeptAndAMissingKeyThrows()
