@@ -274,9 +274,9 @@ namespace CyviVia.ManagementSuite.Data {
                         if (noValues || !attribute.ReadOnly) {
                             String columnName = String.IsNullOrEmpty(attribute.ColumnName) ? propertyInfo.Name : attribute.ColumnName;
                             if (String.Compare(columnName, o.IDColumnName, true) != 0 && String.Compare(propertyInfo.Name, "ID") != 0) {
-                                columnNameList.Add(columnName);
                                 if (!noValues)
                                     objectList.Add(Massage(propertyInfo.GetValue(o, null)));
+                                columnNameList.Add(columnName);
                             }
                         }
                     }

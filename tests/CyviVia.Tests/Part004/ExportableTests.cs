@@ -27,6 +27,22 @@ namespace CyviVia.Tests.Part004
             Assert.Equal(2, loaded.ScopeType);
             Assert.Equal(scope.BNF, loaded.BNF);
             Assert.Equal("web servers", DBCache.db.ExecuteRowP("SELECT Description FROM Scope WHERE Scope_Idn = ?", id)["Description"]);
+
+            // A column whose getter throws is left out with its value; the others keep theirs.
+            var partial = new ScopeWithUnreadableType { Name = Unique("partial") };
+            Assert.Equal(partial.Name, DB.LoadWithID<DBScope>(DBLoadSaveLevel.Everything, DB.Save(partial)).Name);
+        }
+
+        class ScopeWithUnreadableType : DBSaveable
+        {
+            [EColumn]
+            public int ScopeType { get { throw new InvalidOperationException(); } set { } }
+            [EColumn]
+            public string Name { get; set; }
+            public int ID { get; set; }
+            public string TableName { get { return "Scope"; } }
+            public string IDColumnName { get { return "Scope_Idn"; } }
+            public void OnLoadFromDB(RowHelper rh, DBLoadSaveLevel whatToLoad) { }
         }
 
         [Fact]
