@@ -30,9 +30,8 @@ namespace CyviVia.ManagementSuite.Data.Security
 
                 RollingLog.Log("AuthenticatedSignData: Authenticating with core to see if the request to sign data is authorized...");
 
-                // The form body is "=" followed by the data. For example, "abc" is sent as "=abc".
-                // The data is not URL-encoded here.
-                byte[] byteContent = Encoding.UTF8.GetBytes("=" + data);
+                // The form body is "=" followed by the URL-encoded data. For example, "a+b" is sent as "=a%2Bb".
+                byte[] byteContent = Encoding.UTF8.GetBytes("=" + WebUtility.UrlEncode(data));
 
                 Uri endpoint = new Uri("https://" + ((CyviVia.ManagementSuite.Database.Database)CyviVia.ManagementSuite.Database.DBCache.db).CoreName + "/remotecontrolauth/api/signature");                
                 // The process's default network credentials are offered for both Negotiate and
