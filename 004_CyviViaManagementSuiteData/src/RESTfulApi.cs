@@ -220,9 +220,10 @@ namespace CyviVia.ManagementSuite.Data
                     return null;
                 }
 
-                JObject response = JObject.Parse(jsonRaw);
+                JToken response = JToken.Parse(jsonRaw);
 
-                return response;
+                // A collection (an array as the envelope's value) comes back as the "value" of the object.
+                return response is JArray ? new JObject(new JProperty("value", response)) : (JObject)response;
             }
             catch (Exception ex)
             {

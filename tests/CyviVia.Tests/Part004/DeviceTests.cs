@@ -254,6 +254,48 @@ namespace CyviVia.Tests.Part004
         }
     }
 
+    public class CoreWebApiTests
+    {
+        class ToLocalHost : IWebRequestCreate
+        {
+            public int Port;
+            public WebRequest Create(Uri uri) { return WebRequest.Create("http://localhost:" + Port + uri.PathAndQuery); }
+        }
+
+        [Fact]
+        public void CollectionFromTheRestApiIsReturnedUnderValue()
+        {
+            // The core's https://<core>/ldapi/ is answered by a listener on this machine.
+            string host = "core-" + Guid.NewGuid().ToString("N");
+            int port = new Random().Next(20000, 40000);
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + port + "/ldapi/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    HttpListenerContext ctx = listener.GetContext();
+                    byte[] bytes = Encoding.UTF8.GetBytes("{\"odata.metadata\":\"m\",\"value\":[{\"Name\":\"web1\"},{\"Name\":\"web2\"}]}");
+                    ctx.Response.ContentType = "application/json";
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            WebRequest.RegisterPrefix("https://" + host + "/", new ToLocalHost { Port = port });
+            try
+            {
+                Newtonsoft.Json.Linq.JObject machines = new RESTfulApi(host).Get("machines");
+                Assert.Equal(new[] { "web1", "web2" }, machines["value"].Select(m => (string)m["Name"]).ToArray());
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+
     public class ImageTests
     {
         [Fact]
