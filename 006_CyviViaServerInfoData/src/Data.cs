@@ -164,9 +164,7 @@ namespace CyviVia.ServerInfo.Data
             // sortOrder is the opposite direction, used by the middle step to pick rows from the
             // end of the first window.
             string sortOrder = string.Empty;
-            // This comparison is case-sensitive, so a lowercase "desc" that passed the check above
-            // maps to "DESC" here instead of "ASC".
-            if (sortOrd.Equals("DESC"))
+            if (sortOrd.Equals("DESC", StringComparison.OrdinalIgnoreCase))
                 sortOrder = "ASC";
             else
                 sortOrder = "DESC";

@@ -45,6 +45,7 @@ namespace CyviVia.Tests.Part006
             int total = 0;
             Assert.Equal(new[] { slots[2], slots[1] }, Ids(data.getTableRowsLong(all, "MemorySlot_Idn", "DESC", 2, 2, ref total, "ENU"), "MemorySlot_Idn"));
             Assert.Equal(3, total);
+            Assert.Equal(new[] { slots[1], slots[0] }, Ids(data.getTableRowsLong(all, "MemorySlot_Idn", "desc", 2, 3, ref total, "ENU"), "MemorySlot_Idn"));
             total = 0;
             Assert.Equal(new[] { slots[0], slots[1] }, Ids(data.getTableRowsxdLong(all, "MemorySlot_Idn", "ASC", 2, 2, ref total, "ENU"), "MemorySlot_Idn"));
             Assert.Equal(3, total);
