@@ -145,17 +145,17 @@ namespace CyviVia.AlertManager.Business
                 SqlStatement.Append(" AND Computer_Idn = ?");
                 parameters.Add(m_nServerID);
             }
+
+            // Language 
+            if (m_sLanguage.IndexOf("'") < 0 && m_sLanguage.Length == 3)
+            {
+                SqlStatement.Append(" AND lang = ?");
+                parameters.Add(m_sLanguage);
+            }
 						
             // Add filter portion
             if (!String.IsNullOrEmpty(m_sFilterValue))
             {
-                // Language 
-                if (m_sLanguage.IndexOf("'") < 0 && m_sLanguage.Length == 3)
-                {
-                    SqlStatement.Append(" AND lang = ?");
-                    parameters.Add(m_sLanguage);
-                }
-
                 // Value
                 String sFilterValue = m_sFilterValue.Replace("*", "%");
                 sFilterValue = sFilterValue.ToUpper();

@@ -178,6 +178,7 @@ namespace CyviVia.Tests.Part003
             int cidn = Db.Computer("{" + Guid.NewGuid() + "}", host, "192.0.2.20");
             Db.Insert("AlertNames", new[] { "AlertId", "PossibleStates", "ENU", "InstanceDescENU" }, alertId, "24", "Fan stopped", "Fan");
             Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, alertId, "Fan stopped", "ENU");
+            Db.Insert("AlertStrings", new[] { "StringId", "StringValue", "Lang" }, alertId, "Luefter steht", "DEU");   // listed once, in English
             Db.HealthString(4, "Critical");
             Db.HealthString(2, "OK");
             string[] cols = { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "HostName", "Computer_Idn", "Purge" };
