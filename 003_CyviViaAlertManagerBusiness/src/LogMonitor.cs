@@ -193,16 +193,15 @@ namespace CyviVia.AlertManager.Business
 		}
 		/// <summary>
 		/// Takes the getConfigString format; fewer than seven fields or non-numeric flags throw.
-		/// Each rule ahead of the match is flagged for deletion and the loop stops at the match, so
-		/// later rules keep their flag. With no match, every rule is flagged. IDs are compared as
-		/// text, so "07" never matches 7.
+		/// Only the matching rule is changed (and no longer flagged for deletion), so the settings
+		/// of several rules can be applied one call each. IDs are compared as text, so "07" never
+		/// matches 7.
 		/// </summary>
 		public void setRule(string ruleinfo)
 		{
 			string[] r = ruleinfo.Split('^');
 			foreach (LogMonitorRule l in m_LogRules)
 			{
-				l.DeleteThis = true;
 				if (l.IDn.ToString() == r[0])
 				{
 					l.DeleteThis = false;

@@ -18,6 +18,9 @@ namespace CyviVia.Tests.Part003
             LogMonitorRule.addLogMonitorRule(dict, name, "FATAL.*");   // same name: the rule is changed
             var rule = new LogMonitorRule(dict, name);
             Assert.Equal("FATAL.*", rule.RuleExpression);
+            string warnings = Db.Unique("warnings");
+            LogMonitorRule.addLogMonitorRule(dict, warnings, "WARN.*");
+            var rule2 = new LogMonitorRule(dict, warnings);
             Assert.Single(LogMonitorRule.getRuleList(dict).Cast<LogMonitorRule>(), r => r.RuleName == name);
 
             int monitorRule = new Random().Next(100000, int.MaxValue);
@@ -27,9 +30,14 @@ namespace CyviVia.Tests.Part003
             Assert.True(log.MonitorWholeFile);
 
             log.setRule(rule.IDn);
+            log.setRule(rule2.IDn);
+            // Each rule's settings in turn: both rules stay.
             log.setRule(rule.IDn + "^1^1^3^web^0^");
+            log.setRule(rule2.IDn + "^1^0^2^^0^");
             log.update();
-            LogMonitorRule mapped = new LogMonitor(dict, log.IDn, monitorRule).Rules.Cast<LogMonitorRule>().Single();
+            LogMonitorRule[] rules = new LogMonitor(dict, log.IDn, monitorRule).Rules.Cast<LogMonitorRule>().ToArray();
+            Assert.Equal(2, rules.Single(r => r.IDn == rule2.IDn).Alert_severity);
+            LogMonitorRule mapped = rules.Single(r => r.IDn == rule.IDn);
             Assert.True(mapped.Send_alert);
             Assert.Equal(3, mapped.Alert_severity);
             Assert.Equal("web", mapped.Alert_instance);
@@ -38,6 +46,7 @@ namespace CyviVia.Tests.Part003
             LogMonitor.removeMonitoredLog(dict, monitorRule, log.IDn);
             Assert.Empty(LogMonitor.getMonitoredLogList(dict, monitorRule));
             LogMonitorRule.removeLogMonitorRule(dict, name);
+            LogMonitorRule.removeLogMonitorRule(dict, warnings);
             Assert.Equal(-1, new LogMonitorRule(dict, name).IDn);
         }
     }
