@@ -503,7 +503,7 @@ namespace CyviVia.AlertManager.Data
 				using (CyviViaDatabase db = _provider.Database)
 				{
 					//Insert into the AlertRule table
-					db.ExecuteInsert(RulesTableName, RuleColumns(), RuleValues(hash));					
+					hash["RulesId"] = db.ExecuteInsert(RulesTableName, RuleColumns(), RuleValues(hash));					
 
 					//Insert into the AlertActions table
 					string[] columns = {"AlertRules_Idn", "AlertHandlerConfigs_Idn", "AlertActionFilters_Idn"};

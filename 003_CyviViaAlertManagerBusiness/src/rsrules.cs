@@ -678,6 +678,9 @@ namespace CyviVia.AlertManager.Business
 
 				if( retVal )
 				{
+					// The new rule's id, which InsertRule puts in the hash.
+					if( ruleId_p == -1 )
+						Id = Convert.ToInt32( ht[ "RulesId" ] );
 					UpdateSecondaryTables();
 					ModifyRulesetTime( RulesetsId );
 				}

@@ -168,6 +168,11 @@ namespace CyviVia.Tests.Part003
             Assert.Equal(60, got.PollingInterval);
             Assert.Equal(new[] { "cron", "sshd" }, got.Services.Cast<object>().Select(s => s.ToString()).OrderBy(s => s).ToArray());
             Assert.Equal("System", ((MonitorRules.LogSeverities)got.OSLogs.Cast<object>().Single()).logName);
+
+            // A rule added for the same monitor keeps its own services.
+            var added = new MonitorRules(dict) { RulesetsId = RSMgr.RS.RulesetId, RuleId = monitorId, MonitorType = "0157", OSType = "Linux", Enabled = 1, PollingInterval = 30, Services = new ArrayList { "cron" }, OSLogs = new ArrayList() };
+            Assert.True(added.AddRule());
+            Assert.Equal(new[] { "cron" }, ((MonitorRules)RSMgr.RSRULES.GetRulesetRule(added.Id)).Services.Cast<object>().Select(s => s.ToString()).ToArray());
         }
 
         [Fact]
