@@ -182,11 +182,10 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
             DataTable result2 = QueryDbMissingOtherPatches(type, currentFilter, scopeIdn);
             DataTable result3 = QueryDbInstalledPatches(type, currentFilter, scopeIdn);
 
-            // The cast to int assumes the provider returns COUNT(*) as a 32-bit integer. A
-            // provider that returns another numeric type would throw here.
-            int missingCriticalPatches = (int)result1.Rows[0]["MissingCriticalPatches"];
-            int missingOtherPatches = (int)result2.Rows[0]["MissingOtherPatches"];
-            int installedPatches = (int)result3.Rows[0]["InstalledPatches"];
+            // Providers return COUNT(*) as different numeric types, so each is converted to int.
+            int missingCriticalPatches = Convert.ToInt32(result1.Rows[0]["MissingCriticalPatches"]);
+            int missingOtherPatches = Convert.ToInt32(result2.Rows[0]["MissingOtherPatches"]);
+            int installedPatches = Convert.ToInt32(result3.Rows[0]["InstalledPatches"]);
 
             DataTable returnVal = new DataTable();
             returnVal.Columns.Add("ItemName", typeof(string));

@@ -30,6 +30,10 @@ namespace CyviVia.Tests.Part007
             DataTable chart = PatchTrendCompCountsChartData.GetInfoAsTable_OnlyShowSpecificDaysBack(0, VulnerabilityType.Vulnerability, 30);
             Assert.Equal("Today", chart.Rows.Cast<DataRow>().Last()["XAxis"]);
             Assert.True(chart.Columns.Contains("Not scanned (critical)"));
+            // The installed / missing chart counts a detection among the missing.
+            DBCache.db.ExecuteInsertP("ComputerVulnerability", new[] { "Computer_Idn", "Vul_ID", "Detected" }, computer, vulId, 1);
+            DataTable install = PatchInstallChartData.GetPatchInstallChartTable(VulnerabilityType.Vulnerability, null, 0);
+            Assert.True((int)install.Rows[1]["ItemValue"] + (int)install.Rows[2]["ItemValue"] >= 1);
             // Its drill-down to the devices the definition was detected on: a saved query, run.
             var drillDown = new NameValueList();
             drillDown.AddSetting("vulnerabilityIdn", v.ID);
