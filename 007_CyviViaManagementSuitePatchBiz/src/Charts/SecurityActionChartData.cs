@@ -94,7 +94,7 @@ ORDER BY
                 {
                     // Others adds up per-application device counts, so a device that hit several
                     // applications is counted more than once.
-                    cnt += (int)data.Rows[i][1];
+                    cnt += Convert.ToInt32(data.Rows[i][1]);
                 }
 
                 DataRow row = returnVal.NewRow();

@@ -25,6 +25,8 @@ namespace CyviVia.Tests.Part007
             Assert.Equal(2, DBCache.db.ExecuteScalarP("SELECT count(*) FROM SecurityAction WHERE Computer_Idn = ?", computer));
             Assert.Equal("I need this tool", DBCache.db.ExecuteDataTableP("SELECT ExceptReqDescript FROM SecurityExceptionRequest WHERE Computer_Idn = ?", computer).Rows[0][0]);
             Assert.Equal("C:\\Tools\\tool.exe", DBCache.db.ExecuteDataTableP("SELECT Application FROM SecurityAction WHERE Computer_Idn = ? AND ActionCode = ?", computer, (int)SecurityActionCode.VIGMODE_ALERT_EXCEPTION_REQUEST).Rows[0][0]);
+            // The top-applications chart, every application counted under Others.
+            Assert.True((int)CyviVia.ManagementSuite.PatchBiz.Charts.SecurityActionChartData.GetData(0, 0, 1).Rows[0]["ItemValue"] >= 1);
         }
     }
 }
