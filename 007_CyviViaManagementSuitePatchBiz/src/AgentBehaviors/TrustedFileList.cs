@@ -225,14 +225,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.AgentBehaviors
                 file.TrustDate = DateTime.Now;
             }
 
-            // Copy the key from matching item
+            // Copy the key from matching item, after AddFile has cleared it
             TrustedFile matchingFile = GetMatchingFile(file);
+            AddFile(file);
             if (matchingFile != null)
             {
                 file.TrustedFileInfoID = matchingFile.TrustedFileInfoID;
             }
-
-            AddFile(file);
         }
 
         public void AddOrMerge(TrustedFile file)
