@@ -396,10 +396,10 @@ namespace CyviVia.Provisioning.Business
                 {
                     while (reader.Read())
                     {                        
-                        // Source-only rows with a NULL destIdn can match here, and Convert turns
-                        // DBNull into an exception, so the whole lookup is logged and whatever was
-                        // collected so far is returned.
-                        list.Add(Convert.ToInt32(reader["destIdn"]));
+                        // Source-only rows with a NULL destIdn can match here; they name no
+                        // destination and are skipped.
+                        if (reader["destIdn"] != System.DBNull.Value)
+                            list.Add(Convert.ToInt32(reader["destIdn"]));
                     }
                 }
 

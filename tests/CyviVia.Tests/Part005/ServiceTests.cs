@@ -40,7 +40,10 @@ namespace CyviVia.Tests.Part005
             mapping.AddSource(new ArrayList { oldDevice });
             Assert.True(mapping.AddDestination(oldDevice, newDevice));
             Assert.Equal(oldDevice, MachineMapping.getMachineMappingSourceForDevice(newDevice));
+            Assert.True(mapping.ResetUsed(oldDevice, newDevice));
             Assert.Equal(new[] { newDevice }, MachineMapping.getMachineMappingDestForDevice(oldDevice).Cast<int>().ToArray());
+            // the source's own row (no destination) is passed over and the destination stamped as used
+            Assert.NotNull(DBCache.db.ExecuteScalarPObj("SELECT LastUsed FROM PROV_MACHINEMAPPING WHERE destIdn = ?", null, newDevice));
             Assert.Equal("old-pc", MachineMapping.getSourceDeviceName(newDevice));
             Assert.True(mapping.RemoveMapping(oldDevice, newDevice));
             Assert.Equal(-1, MachineMapping.getMachineMappingSourceForDevice(newDevice));
