@@ -143,9 +143,11 @@ namespace CyviVia.Provisioning.Business
 			}
             finally
             {
-                // The transaction is committed in finally, so it is committed on the exception
-                // path as well as on success.
-                OleDbHelper.CommitTransaction();
+                // A failed or thrown save is rolled back, so no part of it is kept.
+                if (bRetval)
+                    OleDbHelper.CommitTransaction();
+                else
+                    OleDbHelper.RollbackTransaction();
             }
 
 			return bRetval;
