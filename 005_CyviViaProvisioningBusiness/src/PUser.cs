@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using CyviVia.ManagementSuite.Data;
 using CyviVia.ManagementSuite.KeyValue;
 using CyviVia.ManagementSuite.Database;
+using CyviVia.ManagementSuite.UserManagement.Business;
 
 namespace CyviVia.Provisioning.Business
 {
@@ -77,10 +78,10 @@ namespace CyviVia.Provisioning.Business
 		#region Methods
 		private static void Initialize()
 		{
-			userId = 1;
+			userId = DBCache.CurrentUserIdn;
 
-			rba_ProvisioningIsVisibleRight = true;
-			rba_ProvisioningCreateRight = true;
+			rba_ProvisioningIsVisibleRight = ResolutionFactory.CheckRights(LDMSRights.ProvisioningIsVisible);
+			rba_ProvisioningCreateRight = ResolutionFactory.CheckRights(LDMSRights.ProvisioningCreate);
 			initialized = true;
 		}
 

@@ -23,7 +23,10 @@ namespace CyviVia.ManagementSuite.UserManagement.Business
         SecurityManagePrivateBehaviors = 12,
         SecurityEditPrivateBehaviorSettings = 13,
         AvEditPublicBehaviorSettings = 14,
-        AvEditPrivateBehaviorSettings = 15
+        AvEditPrivateBehaviorSettings = 15,
+        // rights provisioning checks
+        ProvisioningIsVisible = 16,
+        ProvisioningCreate = 17
     }
 
     /// <summary>Resolves the current console user's rights (table ConsoleUserRight).</summary>

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using CyviVia.ManagementSuite.Database;
+using CyviVia.ManagementSuite.UserManagement.Business;
 using CyviVia.Provisioning.Business;
 using Xunit;
 using static CyviVia.Tests.Part005.TemplateTests;
@@ -164,6 +166,26 @@ namespace CyviVia.Tests.Part005
             Assert.Equal(CyviVia.Provisioning.Data.PGroupType.Private, tree.GroupType);
             PGroup own = tree.ChildGroups.Cast<PGroup>().Single(g => g.GroupType == CyviVia.Provisioning.Data.PGroupType.User && g.OwnerId == 7);
             Assert.Contains(group, own.ChildGroups.Cast<PGroup>().Select(g => g.Id));
+        }
+
+        [Fact]
+        public void UserWithoutTheCreateRightMayLookButNotCreate()
+        {
+            var rightsRead = typeof(PUser).GetField("initialized", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            DBCache.db.ExecuteNonQueryExact("DELETE FROM ConsoleUserRight WHERE ConsoleUser_Idn = ? AND RightId = ?", DBCache.CurrentUserIdn, (int)LDMSRights.ProvisioningCreate);
+            rightsRead.SetValue(null, false);
+            try
+            {
+                PError err = null;
+                int id;
+                Assert.True(PUser.ValidateProvisioningIsVisibleRight(ref err), Msg(err));
+                Assert.False(PTemplate.Create(Unique("Refused"), "", 1, (int)PreBoot_Environments.WindowsPE, 2, Guid.NewGuid().ToString("B"), out id, ref err));
+            }
+            finally
+            {
+                ProvisioningUser.Grant(LDMSRights.ProvisioningCreate);
+                rightsRead.SetValue(null, false);
+            }
         }
     }
 }
