@@ -778,9 +778,14 @@ namespace CyviVia.ServerInfo.UI
     /**Following method is an asp.net web WebMethod that will be callable with 
     ***HTTP POST messages through the .aspx. It is called by AJAX javascript
     ***in the addAgentGraph function*/
-    [WebMethod]
+    [WebMethod(EnableSession = true)]
     public static string GetPerformanceGraphData(string cntrName, string IPAddr, string ServerPort, bool isRealTime, string timer)
     {
+        // The agent asked is the one of the device the session shows (the address and port of
+        // its record, which the page hands its script), not a host the caller names.
+        Info info = new Info(HttpContext.Current.Session, null);
+        IPAddr = info.ipAddr;
+        ServerPort = info.ServerPort.ToString();
         string baseUrl;
         if (Info.IsEBAAgent(IPAddr))
         {
@@ -850,7 +855,7 @@ namespace CyviVia.ServerInfo.UI
 
         if(!fixed_cntr_name.Equals(""))
         {
-            String url = baseUrl + "PERFCGI.exe?counter=" + fixed_cntr_name + "&" + historySwitch + "&timer=" + timer;
+            String url = baseUrl + "PERFCGI.exe?counter=" + fixed_cntr_name + "&" + historySwitch + "&timer=" + HttpUtility.UrlEncode(timer);
             HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(url));
             request.ServicePoint.Expect100Continue = false;
             request.KeepAlive = false;

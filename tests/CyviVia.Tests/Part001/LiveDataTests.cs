@@ -160,6 +160,10 @@ namespace CyviVia.Tests.Part001
             Assert.Contains(">lo<", browser.GetGathered("serverNetwork.aspx?UI=stats&" + _q));
             string active = "serverPerformance.aspx?" + _q;
             Assert.Contains("Processor(_Total)\\% Processor Time", browser.Get(active));
+            // The graph's data comes from the device's agent, whatever host and port the call names.
+            browser.Get("serverPerfCntrActive.aspx?" + _q);
+            Assert.Contains("\\\"values\\\": [", browser.PostJson("serverPerfCntrActive.aspx/GetPerformanceGraphData",
+                "{\"cntrName\":\"Processor(_Total)\\\\% Processor Time\",\"IPAddr\":\"127.0.0.1\",\"ServerPort\":\"1\",\"isRealTime\":false,\"timer\":\"5000\"}"));
 
             // The counter page: an object picked shows its counters; Add posts the counter picked
             // with its interval, history and thresholds (the page posts its counters' XML back).
