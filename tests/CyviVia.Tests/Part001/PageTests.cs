@@ -132,6 +132,20 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
+        public void TitlesRefreshFormPostsBackToTheWholeUrl()
+        {
+            // A query as a client may send it, a markup character unescaped.
+            string page = "/serverBIOS.aspx?cidn=" + _console.Device + "&m=web1&note=a>b";
+            using (var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", new System.Uri(_console.Url).Port))
+            {
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("GET " + page + " HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n");
+                tcp.GetStream().Write(request, 0, request.Length);
+                string html = new System.IO.StreamReader(tcp.GetStream()).ReadToEnd();
+                Assert.Contains("name=\"refresh_page\" method=post action=\"" + HttpUtility.HtmlEncode(page) + "\"", html);
+            }
+        }
+
+        [Fact]
         public void PingSettingsAppliedOnThePageAreShown()
         {
             var browser = _console.NewBrowser();
