@@ -259,8 +259,8 @@ namespace CyviVia.ServerInfo.UI
                     }
                 };
                 p.Start();
-				p.WaitForExit();
 				eventData = new StreamReader(p.StandardOutput.BaseStream, System.Text.Encoding.UTF8, false, 1024).ReadToEnd();
+				p.WaitForExit();
 
 				try
 				{
