@@ -128,8 +128,9 @@ namespace CyviVia.Provisioning.Business
 
 
 		/// <summary>
-		/// Returns null, and writes nothing, when the template is not flattened. On an exception
-		/// the transaction is still committed in the finally block, and null is returned.
+		/// Returns null, and writes nothing, when the template is not flattened. On an exception,
+		/// or a failed commit, the transaction is rolled back in the finally block; on an
+		/// exception null is returned.
 		/// </summary>
 		public static PHistoryTask Historicalize( int console_user_idn, int template_idn, int ld_task_idn, int device_idn )
 		{
@@ -500,9 +501,16 @@ namespace CyviVia.Provisioning.Business
 				}
 				finally
 				{
-					// Commits on every path, including after an exception, so any rows already
-					// written are kept.
-					CyviVia.Provisioning.Data.OleDbHelper.CommitTransaction();
+					// Commits only when every step succeeded; after a failed commit or an
+					// exception the rows already written are rolled back.
+					if (fSuccess == true)
+					{
+						CyviVia.Provisioning.Data.OleDbHelper.CommitTransaction();
+					}
+					else
+					{
+						CyviVia.Provisioning.Data.OleDbHelper.RollbackTransaction();
+					}
 				}
 			}
 

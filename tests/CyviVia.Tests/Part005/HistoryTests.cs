@@ -53,6 +53,19 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void RunWhoseHistoryCanNotBeBuiltLeavesNoHistory()
+        {
+            int templateId = NewTemplate("Unbuilt");
+            NewAction(templateId, "first", Action_Types.Execute_file, "<parameters><application>a.exe</application></parameters>");
+            PError err = null;
+            // A lookup variable whose attribute name is mistyped can not be resolved.
+            Assert.True(PVariable.Add(PVariable.Source_Type.Template, templateId, "serial", "\"Computer\".\"Serial Nmuber\"", PVariable.Transform.DbLookup, ref err), Msg(err));
+            int ldTask = LdTask();
+            Assert.Null(PPreHistoric.Historicalize(templateId, ldTask, ServiceTests.Device()));
+            Assert.Equal(0, DBCache.db.ExecuteScalarP("SELECT count(*) FROM PROV_HISTORY_TASK WHERE LD_TASK_IDN = ?", ldTask));
+        }
+
+        [Fact]
         public void RetryThatDisablesAnActionSkipsIt()
         {
             int templateId = NewTemplate("Retry");
