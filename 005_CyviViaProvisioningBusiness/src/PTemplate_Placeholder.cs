@@ -356,7 +356,14 @@ namespace CyviVia.Provisioning.Business
 				}
 				finally
 				{
-					OleDbHelper.CommitTransaction();
+					if (ret)
+					{
+						OleDbHelper.CommitTransaction();
+					}
+					else
+					{
+						OleDbHelper.RollbackTransaction();
+					}
 				}
 					
 			}

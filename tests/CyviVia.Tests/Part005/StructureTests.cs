@@ -40,6 +40,21 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void PlaceholderThatFailsToCommitLeavesNoInclude()
+        {
+            int parentId = NewTemplate("Parent"), childId = NewTemplate("Child");
+            // Without a section the include is written, then placing it in its section fails.
+            var placeholder = new PTemplate_Placeholder();
+            placeholder.TemplateId = parentId;
+            placeholder.IncludedTemplateId = childId;
+            Assert.False(placeholder.Commit());
+            PError err = null;
+            ArrayList descendants;
+            Assert.True(PTemplate.GetDescendantTemplates(parentId, out descendants, ref err), Msg(err));
+            Assert.Empty(descendants);
+        }
+
+        [Fact]
         public void FlatteningCopiesTheIncludedActionsAndFreezingLocksTheTemplate()
         {
             int childId;
