@@ -334,6 +334,7 @@ namespace CyviVia.Provisioning.Business
 								PVariable pv = dictEntry.Value as PVariable;
 								if (pv != null)
 								{
+									pv.EntryIdn = Id;
 									ret = pv.Commit();
 								}
 								if (!ret)

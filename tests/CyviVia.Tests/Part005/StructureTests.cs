@@ -101,6 +101,31 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void VariablesOfAnIncludeAreImportedWithIt()
+        {
+            int childId;
+            int parentId = IncludedPair(out childId);
+            PError err = null;
+            ArrayList actions;
+            Func<int, int> placeholderOf = t => PTemplate.GetActions(t, PostOs, out actions, ref err) ? actions.OfType<PTemplate_Placeholder>().Single().Id : 0;
+            int placeholder = placeholderOf(parentId);
+            Assert.True(PVariable.Add(PVariable.Source_Type.Flow, placeholder, "drive", "D:", PVariable.Transform.None, ref err), Msg(err));
+            string xml, name = new PTemplate(parentId).Name;
+            var passwords = new Dictionary<string, string>();
+            Assert.True(PTemplate.ExportXml(parentId, true, out xml, ref passwords, ref err), Msg(err));
+            Assert.Equal(ImportRet.Succeeded, PTemplate.ImportXml(true, 1, xml.Replace(name, name + "-imported"), passwords, ref err));
+
+            ArrayList all;
+            Assert.True(PTemplate.GetAllTemplates(1, out all, ref err), Msg(err));
+            int copy = all.OfType<PTemplate>().Single(x => x.Name.StartsWith(name + "-imported")).Id;
+            int copied = placeholderOf(copy);
+            string value;
+            int id;
+            Assert.True(PVariable.Read(PVariable.Source_Type.Flow, copied, "drive", out value, out id, ref err), Msg(err));
+            Assert.Equal("D:", value);
+        }
+
+        [Fact]
         public void GroupsHoldTemplatesAndMove()
         {
             PError err = null;
