@@ -549,11 +549,13 @@ namespace CyviVia.ManagementSuite.Database
 
         #region Transactions
 
-        /// <summary>Starts a transaction; nested calls join the one already open.</summary>
+        /// <summary>Starts a transaction; a nested call opens a savepoint in the one already open.</summary>
         public void BeginTransaction()
         {
             if (_transactionDepth++ == 0)
                 _transaction = _connection.BeginTransaction();
+            else
+                NonQuery("SAVEPOINT nested" + _transactionDepth, new object[0]);
         }
 
         public void CommitTransaction()
@@ -563,10 +565,18 @@ namespace CyviVia.ManagementSuite.Database
                 _transaction.Commit();
                 _transaction = null;
             }
+            else if (_transactionDepth > 0)
+                NonQuery("RELEASE SAVEPOINT nested" + (_transactionDepth + 1), new object[0]);
         }
 
+        /// <summary>A nested call undoes only what was written since its own BeginTransaction.</summary>
         public void RollbackTransaction()
         {
+            if (_transactionDepth > 1)
+            {
+                NonQuery("ROLLBACK TO SAVEPOINT nested" + _transactionDepth--, new object[0]);
+                return;
+            }
             if (_transaction != null)
                 _transaction.Rollback();
             _transaction = null;

@@ -51,6 +51,21 @@ namespace CyviVia.Tests.Core
         }
 
         [Fact]
+        public void ANestedRollbackUndoesOnlyWhatItWrote()
+        {
+            CyviViaDatabase db = DBCache.db;
+            string before = "before-" + runSuffix, inner = "inner-" + runSuffix, after = "after-" + runSuffix;
+            db.BeginTransaction();
+            db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, before);
+            db.BeginTransaction();
+            db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, inner);
+            db.RollbackTransaction();
+            db.ExecuteInsertP("ConsoleUser", new[] { "UserName" }, after);
+            db.RollbackTransaction();
+            Assert.Equal(0, db.ExecuteScalarP("SELECT count(*) FROM ConsoleUser WHERE UserName IN (?, ?, ?)", before, inner, after));
+        }
+
+        [Fact]
         public void KeyValueSettingsAreKeptAndAMissingKeyThrows()
         {
             IKeyValue kv = DBProvider.GetKeyValueInstance();
