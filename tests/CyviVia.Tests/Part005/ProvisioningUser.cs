@@ -11,8 +11,6 @@ namespace CyviVia.Tests.Part005
     // added to ConsoleUser when it is not there.
     public class ProvisioningUser
     {
-        internal static readonly LDMSRights[] Rights = { LDMSRights.ProvisioningIsVisible, LDMSRights.ProvisioningCreate };
-
         public ProvisioningUser()
         {
             CyviViaDatabase db = DBCache.db;
@@ -20,8 +18,8 @@ namespace CyviVia.Tests.Part005
             if (user <= 0)
                 user = db.ExecuteInsert("ConsoleUser", new[] { "UserName" }, DBCache.CurrentUserName);
             DBCache.SetUserDataItem("CurrentUserIdn", user, 0);
-            foreach (LDMSRights right in Rights)
-                Grant(right);
+            Grant(LDMSRights.ProvisioningIsVisible);
+            Grant(LDMSRights.ProvisioningCreate);
         }
 
         internal static void Grant(LDMSRights right)
