@@ -55,15 +55,15 @@ namespace CyviVia.ManagementSuite.PatchBiz
 		}
 
 		/// <summary>
-		/// The cache table as XML with its schema. The table is added to a new DataSet, which fails
-		/// if it already belongs to another DataSet.
+		/// The cache table as XML with its schema. A copy of the table is added to a new DataSet, so
+		/// a table that belongs to a DataSet (one read back by Load, or saved before) is written too.
 		/// </summary>
 		public byte[] GetCacheDataAsBytes()
 		{
 			using (MemoryStream ms = new MemoryStream())
 			{
 				DataSet dset = new DataSet();
-				dset.Tables.Add(CacheData);
+				dset.Tables.Add(CacheData.Copy());
 				dset.WriteXml(ms, XmlWriteMode.WriteSchema);
 				return ms.ToArray();
 			}

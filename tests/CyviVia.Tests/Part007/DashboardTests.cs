@@ -24,6 +24,9 @@ namespace CyviVia.Tests.Part007
             Assert.NotEqual("0%", fresh.Rows[0]["Percentage"]);
             DataTable cached = Dashboard.DashboardSeverityLevels(DBCache.db, PatchReportType.Vulnerability, false);
             Assert.Equal(fresh.Rows.Cast<DataRow>().Select(r => r["Percentage"]), cached.Rows.Cast<DataRow>().Select(r => r["Percentage"]));
+            // A table read from the cache, or one saved already, can be saved again.
+            Assert.True(PatchCache.Save("DashboardSeverityLevelsVulnerability", cached));
+            Assert.True(PatchCache.Save("DashboardSeverityLevelsVulnerability", fresh));
         }
     }
 }
