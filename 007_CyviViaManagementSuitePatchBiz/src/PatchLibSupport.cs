@@ -139,9 +139,8 @@ namespace CyviVia.ManagementSuite.PatchBiz
 			ArrayList newSources = new ArrayList();
 			foreach (PatchSourceSetting source in Sources)
 			{
-				// Only sources whose URL contains a slash are listed; URL must not be null here or
-				// Contains throws.
-				if(source.Enabled && source.URL.Contains("/"))
+				// Only sources with a URL are listed, as only those are updated from.
+				if(source.Enabled && !string.IsNullOrEmpty(source.URL))
 				{
 					newSources.Add(source.Description);
 				}                

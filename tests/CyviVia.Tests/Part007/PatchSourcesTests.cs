@@ -33,6 +33,7 @@ namespace CyviVia.Tests.Part007
             Assert.True(sources.MergeNewPatchSourcesContent(sources.GetPreferredSourceSite(), false));
             Assert.Equal(site, sources.GetPreferredSourceSite().URL);
             Assert.Equal(2, sources.GetPatchSourcesAsList().Count);
+            Assert.Equal(new[] { "source 0", "source 2" }, new PatchSourcesSettings(sources).GetEnabledSources());
 
             Assert.True(new PatchSourceIO().UpdateVulnerabilities(PatchSourceIO.WhatToUpdate.UpdateAll, null));
 
