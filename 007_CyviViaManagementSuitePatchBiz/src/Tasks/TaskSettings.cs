@@ -657,13 +657,13 @@ namespace CyviVia.ManagementSuite.PatchBiz.Tasks
          // convert the doc into a string...
          s.Seek(0, SeekOrigin.Begin);
          // Decodes the whole buffer, so a UTF-8 byte order mark written by the writer ends up at
-         // the start of the string.
+         // the start of the string; the string holds only the characters decoded.
          byte[] cBuff = new byte[s.Length]; 
          s.Read(cBuff, 0, (int)s.Length);
          char[] cBuff2 = new char[cBuff.Length];
          System.Text.Decoder d = System.Text.UTF8Encoding.UTF8.GetDecoder();
-         d.GetChars(cBuff, 0, cBuff.Length, cBuff2, 0);
-         string str = new string(cBuff2);
+         int iChars = d.GetChars(cBuff, 0, cBuff.Length, cBuff2, 0);
+         string str = new string(cBuff2, 0, iChars);
          
          return str;
       }

@@ -18,7 +18,9 @@ namespace CyviVia.Tests.Part007
             Assert.Contains(TaskHelper.GetAVDefPusherTasks().Cast<AVConstants.AVScheduledTask>(), t => t.Name == "Push antivirus definitions");
 
             var repair = new RepairSettings { IsGroup = true, Id = "42", RebootAction = RepairSettings.RebootActions.RebootNever, PeerDownload = false };
-            var read = (RepairSettings)TaskSettings.InterpretTaskSettings(TaskSettings.EncodeTaskSettings(repair));
+            string encoded = TaskSettings.EncodeTaskSettings(repair);
+            Assert.EndsWith("</VulscanSettings>", encoded, System.StringComparison.Ordinal);
+            var read = (RepairSettings)TaskSettings.InterpretTaskSettings(encoded);
             Assert.True(read.IsGroup);
             Assert.Equal("42", read.Id);
             Assert.Equal(RepairSettings.RebootActions.RebootNever, read.RebootAction);
