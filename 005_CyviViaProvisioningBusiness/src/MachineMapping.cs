@@ -166,7 +166,8 @@ namespace CyviVia.Provisioning.Business
 
         /// <summary>
         /// A destination can belong to only one mapping, so any row already using DestIdn is
-        /// deleted first. A PrevDestIdn of null or 0 means the source-only row is the one updated.
+        /// deleted first, unless DestIdn is PrevDestIdn (the row kept as it is). A PrevDestIdn of
+        /// null or 0 means the source-only row is the one updated.
         /// </summary>
         public bool UpdateDestination(int SourceIdn, int? PrevDestIdn, int DestIdn)
         {
@@ -175,7 +176,8 @@ namespace CyviVia.Provisioning.Business
                 OleDbHelper.BeginTransaction();
 
                 string sql = "delete from PROV_MACHINEMAPPING where destIdn = ?";
-                OleDbHelper.ExecuteNonQuery(System.Data.CommandType.Text, sql, DestIdn);
+                if (PrevDestIdn != DestIdn)
+                    OleDbHelper.ExecuteNonQuery(System.Data.CommandType.Text, sql, DestIdn);
 
                 // 0 is treated the same as null, so 0 can never be used as a real destination id
                 // here.

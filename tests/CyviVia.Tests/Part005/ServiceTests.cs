@@ -45,6 +45,9 @@ namespace CyviVia.Tests.Part005
             // the source's own row (no destination) is passed over and the destination stamped as used
             Assert.NotNull(DBCache.db.ExecuteScalarPObj("SELECT LastUsed FROM PROV_MACHINEMAPPING WHERE destIdn = ?", null, newDevice));
             Assert.Equal("old-pc", MachineMapping.getSourceDeviceName(newDevice));
+            // updating a mapping to the destination it already has keeps it
+            Assert.True(mapping.UpdateDestination(oldDevice, newDevice, newDevice));
+            Assert.Equal(oldDevice, MachineMapping.getMachineMappingSourceForDevice(newDevice));
             Assert.True(mapping.RemoveMapping(oldDevice, newDevice));
             Assert.Equal(-1, MachineMapping.getMachineMappingSourceForDevice(newDevice));
         }
