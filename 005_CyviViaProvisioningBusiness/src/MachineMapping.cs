@@ -425,6 +425,8 @@ namespace CyviVia.Provisioning.Business
             }
             catch (Exception e)
             {
+                if (list.Count > 0)
+                    OleDbHelper.RollbackTransaction();
                 log.Log(PRollingLog.logLevel.ERROR, "Exception Getting Maching Mappings from database: " + e);
             }
             return list;
