@@ -620,9 +620,11 @@ namespace CyviVia.Provisioning.Business
             }
             finally
             {
-                // Commit also runs after an exception, so a delete that happened before the
-                // failure is kept.
-                OleDbHelper.CommitTransaction();
+                // A failure rolls back the delete too, so the old reservation is kept.
+                if(rc == 0)
+                    OleDbHelper.CommitTransaction();
+                else
+                    OleDbHelper.RollbackTransaction();
             }
 
             return(rc);
