@@ -67,20 +67,20 @@ namespace CyviVia.Provisioning.Business
 					Process callout = LaunchBarescanWithArgs(Path.Combine(InstallInfo.InstallPath, "barescan.exe"), barescanArgs, false, false, false);
 					callout.WaitForExit();
 					
-					if(builtArgs != ScannerRet.Success)
+					if(callout.ExitCode != 0)
 					{
 						log.Log(PRollingLog.logLevel.ERROR, "Unable to launch barescan for server {0}.", server.ServerName);
-						rRet = builtArgs;
+						rRet = ScannerRet.ScanFailed;
 					}
 					else
 					{
 						//this merges the created ScanFile with the existing scan.
 						string ldiscn32Args = string.Format("/NTC={0} /S={0} /T=\"{1}\"", EscapeArgValue(m_Corename), this.GetTemporaryFilePath(server.ServerName));
 						Process ldiscn32 = BareMetalServerScanner.LaunchLDIScn32(InstallInfo.CoreSharePath(string.Format(@"\\{0}\ldlogon\ldiscn32.exe", m_Corename)), ldiscn32Args);
-						if(builtArgs != ScannerRet.Success)
+						if(ldiscn32.ExitCode != 0)
 						{
 							log.Log(PRollingLog.logLevel.ERROR, @"Unable to launch scanner for server {0}.", server.ServerName);
-							rRet = builtArgs;
+							rRet = ScannerRet.ScanFailed;
 						}
 						else
 						{

@@ -136,7 +136,8 @@ namespace CyviVia.Provisioning.Business
 		Success = 0,
 		NameRequired = 1,
 		InsufficientArguments = 2,
-		WebServiceCallFailed = 3
+		WebServiceCallFailed = 3,
+		ScanFailed = 4
 	}
 
 	/// <summary>Error numbers of the business layer (PError.ErrorNumber).</summary>
