@@ -250,8 +250,8 @@ namespace CyviVia.Provisioning.Business
                 if (File.Exists(Database_Path))
                  {
                     // The leading backslash added here turns a UNC path "\\host\..." into a Data
-                    // Source starting with three backslashes.
-                    _conn = new SQLiteConnection(@"Data Source=\" + Database_Path + @";Version=3");
+                    // Source starting with three backslashes; a local path takes none.
+                    _conn = new SQLiteConnection(@"Data Source=" + (Database_Path.StartsWith(@"\\") ? @"\" : "") + Database_Path + @";Version=3");
                     _conn.Open();
                     _LoadedDB = true;
                 }

@@ -231,7 +231,7 @@ namespace CyviVia.Provisioning.Business.HII
 
             if (File.Exists(Database_Path))
             {
-                using (SQLiteConnection cnn = new SQLiteConnection("Data Source=\\" + Database_Path + ";Version=3"))
+                using (SQLiteConnection cnn = new SQLiteConnection("Data Source=" + (Database_Path.StartsWith("\\\\") ? "\\" : "") + Database_Path + ";Version=3"))
                 {
                     using (SQLiteCommand cmd = new SQLiteCommand(cnn))
                     {
@@ -305,7 +305,7 @@ namespace CyviVia.Provisioning.Business.HII
             {
                 //We no longer need to use the 3 machines ids (Model, Chassis, Base Board), because HII version 1.1 supports multiple IDs from all adapters.
                 //We just need to use the primary ID - but we must do that before using multiple IDs.
-                using (SQLiteConnection cnn = new SQLiteConnection("Data Source=\\" + Database_Path + ";Version=3"))
+                using (SQLiteConnection cnn = new SQLiteConnection("Data Source=" + (Database_Path.StartsWith("\\\\") ? "\\" : "") + Database_Path + ";Version=3"))
                 {
                     using (SQLiteCommand cmd = new SQLiteCommand(cnn))
                     {

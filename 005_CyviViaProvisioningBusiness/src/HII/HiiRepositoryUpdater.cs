@@ -114,8 +114,8 @@ namespace CyviVia.Provisioning.Business.HII
             {
                 // The extra leading backslash turns a share path like \\host\share\ into
                 // \\\host\share\ in the connection string, which this SQLite provider parses back
-                // into the UNC path.
-                return @"Data Source=\" + DBFullPath + @";Version=3";
+                // into the UNC path; a local path takes none.
+                return @"Data Source=" + (DBFullPath.StartsWith(@"\\") ? @"\" : "") + DBFullPath + @";Version=3";
             }
         }
 
