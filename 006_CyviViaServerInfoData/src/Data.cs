@@ -446,8 +446,7 @@ namespace CyviVia.ServerInfo.Data
 		}
 
 		/// <summary>
-		/// The secsTimeout argument is not passed on; the call uses 10. Without a verify query the
-		/// result is always false.
+		/// Without a verify query the result is always false.
 		/// </summary>
 		public bool ExecuteNonQuery(string Sql, string SqlVerify, int secsTimeout)
 		{
@@ -464,7 +463,7 @@ namespace CyviVia.ServerInfo.Data
 				using (CyviViaDatabase DB = CyviViaDatabase.GetFresh()) 
                 {
 					// Execute the insert query without recordsAffected check
-					DB.ExecuteNonQuery(Sql, 10);
+					DB.ExecuteNonQuery(Sql, secsTimeout);
 
 					// Make sure it succeeded
 					if (SqlVerify != string.Empty)

@@ -68,6 +68,12 @@ namespace CyviVia.Tests.Part006
         }
 
         [Fact]
+        public void StatementLongerThanTenSecondsRunsWithinTheTimeoutGiven()
+        {
+            Assert.True(PageData().ExecuteNonQuery("select pg_sleep(11)", "select 1", 60));
+        }
+
+        [Fact]
         public void ArchivedHardwareLogEntriesAreDeleted()
         {
             int cidn = Db.Computer("{" + Guid.NewGuid() + "}", "bmc02", "192.0.2.32");
