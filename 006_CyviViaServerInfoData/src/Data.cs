@@ -330,7 +330,8 @@ namespace CyviVia.ServerInfo.Data
 		}
 
 		/// <summary>
-		/// ItemArray returns a copy, so assigning into it leaves the rows unchanged.
+		/// Database nulls in text columns become empty strings; other columns, which cannot hold
+		/// one, keep their nulls.
 		/// </summary>
 		public void makeSafeDataRows(ref System.Data.DataRow[] rows)
 		{
@@ -340,9 +341,9 @@ namespace CyviVia.ServerInfo.Data
 			{
 				for(int i =0; i < row.ItemArray.Length; i++) 
 				{
-					if(row.ItemArray[i] == System.DBNull.Value) 
+					if(row.ItemArray[i] == System.DBNull.Value && row.Table.Columns[i].DataType == typeof(string)) 
 					{
-						row.ItemArray[i] = "";
+						row[i] = "";
 					}
 				}
 			}

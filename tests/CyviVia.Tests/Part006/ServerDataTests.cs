@@ -56,6 +56,18 @@ namespace CyviVia.Tests.Part006
         }
 
         [Fact]
+        public void NullTextInRowsBecomesEmpty()
+        {
+            int cidn = Db.Computer("{" + Guid.NewGuid() + "}", "db02", "192.0.2.33");
+            Db.Insert("MemorySlot", new[] { "Computer_Idn" }, cidn);
+            Data data = PageData();
+            DataRow[] rows = data.getTableRows(SqlQueries.MemoryModules, new object[] { cidn.ToString() });
+            data.makeSafeDataRows(ref rows);
+            Assert.Equal("", rows[0]["SlotNo"]);
+            Assert.Equal(DBNull.Value, rows[0]["InstalledSize"]);
+        }
+
+        [Fact]
         public void AssetInfoIsInsertedThenUpdated()
         {
             int cidn = Db.Computer("{" + Guid.NewGuid() + "}", "app01", "192.0.2.31");
