@@ -231,12 +231,15 @@ namespace CyviVia.ManagementSuite.ScanAndBlock.Winconsole
                 Type encryptionHelperType = assembly.GetType("CyviVia.ManagementSuite.WinConsole.EncryptionHelper");
                 System.Reflection.MethodInfo methodInfo = encryptionHelperType.GetMethod("Decrypt");
                 string result = string.Empty;
-                // A failure inside Decrypt gives back an empty password.
+                // A failure inside Decrypt is logged and gives back an empty password.
                 try
                 {
                     result = methodInfo.Invoke(null, new object[] { encryptedString }) as string;
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    RollingLog.Log("RemediationServersIO.Security.Decrypt - " + e.ToString());
+                }
                 return result;
             }
         }
