@@ -902,7 +902,11 @@ namespace CyviVia.Provisioning.Business
 			{
 				newValue = exc.UntranslatableString;
 			}
-			this._value = newValue;
+			if (this._value != newValue)
+			{
+				this._value = newValue;
+				this.needsToCommit = true;
+			}
 		}
 
 		private static bool CoreLanguageMismatch(BnfLookup regularBnf, string language)

@@ -38,6 +38,10 @@ namespace CyviVia.Tests.Part005
             int id;
             Assert.True(PVariable.Read(PVariable.Source_Type.ConsoleUser, (int)UserEnum.Admin, name, out value, out id, ref err), Msg(err));
             Assert.Equal("core.example", value);
+            // Loading it again with a new value replaces the stored one.
+            Assert.True(Load("<?xml version=\"1.0\"?><variables><variable name=\"" + name + "\" transform=\"none\">core2.example</variable></variables>"));
+            Assert.True(PVariable.Read(PVariable.Source_Type.ConsoleUser, (int)UserEnum.Admin, name, out value, out id, ref err), Msg(err));
+            Assert.Equal("core2.example", value);
             Assert.False(Load("<nothing />"));
         }
 
