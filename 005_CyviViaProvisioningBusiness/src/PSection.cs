@@ -252,7 +252,8 @@ namespace CyviVia.Provisioning.Business
     }
 
     /// <summary>
-    /// Every child is committed even after one fails; the error for the last failure is kept.
+    /// Every child is committed even after one fails; the error for the last failure is kept, and
+    /// then the writes of all of them are rolled back.
     /// </summary>
     public override bool Commit()
     {
@@ -268,10 +269,18 @@ namespace CyviVia.Provisioning.Business
           }
         }
       } 
+      catch {
+        retVal = false;
+        throw;
+      }
       finally {
-        // The transaction is committed in the finally block, so failed or thrown child commits are
-        // still committed along with the successful ones.
-        OleDbHelper.CommitTransaction();
+        // Commits only when every child committed; after a failed or thrown child commit the
+        // children's writes are rolled back.
+        if (retVal) {
+          OleDbHelper.CommitTransaction();
+        } else {
+          OleDbHelper.RollbackTransaction();
+        }
       }
       return retVal;
     }

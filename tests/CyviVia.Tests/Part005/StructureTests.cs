@@ -183,6 +183,28 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void SectionWhoseIncludeFailsKeepsNoneOfItsNewActions()
+        {
+            int templateId = NewTemplate("Section"), goneId = NewTemplate("Gone");
+            PError err = null;
+            Assert.True(PTemplate.Delete(goneId, ref err), Msg(err));
+            var template = new PTemplate(templateId);
+            var action = new PAction();
+            action.Name = "run setup";
+            action.ActionType = (int)Action_Types.Execute_file;
+            action.Parameters = "<parameters><program>setup.exe</program></parameters>";
+            action.SectionId = PostOs;
+            Assert.True(template.AddAction(action), Msg(template.Error));
+            // The included template was deleted meanwhile, so the include can not be written.
+            var placeholder = new PTemplate_Placeholder();
+            placeholder.SectionId = PostOs;
+            placeholder.IncludedTemplateId = goneId;
+            Assert.True(template.AddAction(placeholder), Msg(template.Error));
+            Assert.False(template.Commit());
+            Assert.Empty(ActionNames(templateId));
+        }
+
+        [Fact]
         public void SectionsComeInTheirOrderAndAllowTheStockActions()
         {
             PError err = null;
