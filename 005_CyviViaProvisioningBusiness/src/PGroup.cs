@@ -1837,7 +1837,13 @@ namespace CyviVia.Provisioning.Business {
 				err = new PError("L10n.Provisioning.Error.InternalError", null, PBL.DEBUGLOC + ex.Message, err);
 				ret = false;
 			} finally {
-				OleDbHelper.CommitTransaction();
+				// Commits only a whole import; after a failed template or group import what was
+				// already written is rolled back.
+				if (ret) {
+					OleDbHelper.CommitTransaction();
+				} else {
+					OleDbHelper.RollbackTransaction();
+				}
 			}
 
 			if (!ret) {

@@ -149,6 +149,22 @@ namespace CyviVia.Tests.Part005
         }
 
         [Fact]
+        public void TreeWhoseGroupFailsToImportLeavesNoTemplate()
+        {
+            int templateId = NewTemplate("Treed");
+            PError err = null;
+            string xml, name = new PTemplate(templateId).Name;
+            var passwords = new Dictionary<string, string>();
+            Assert.True(PTemplate.ExportXml(templateId, false, out xml, ref passwords, ref err), Msg(err));
+            // The group names a template the tree does not hold.
+            xml = "<tree version=\"2\">" + xml.Replace(name, name + "-treed") + "<groups><group name=\"" + Unique("G") + "\"><template idref=\"nosuch\" /></group></groups></tree>";
+            Assert.Equal(ImportRet.Failed, PGroup.ImportXml(true, 1, xml, ref err));
+            ArrayList all;
+            Assert.True(PTemplate.GetAllTemplates(1, out all, ref err), Msg(err));
+            Assert.DoesNotContain(all.OfType<PTemplate>(), x => x.Name.StartsWith(name + "-treed"));
+        }
+
+        [Fact]
         public void ConditionHoldsItsActionInsideTheSection()
         {
             int templateId = NewTemplate("Conditional");
