@@ -88,10 +88,11 @@ namespace CyviVia.Provisioning.Business
         }
 
         /// <summary>
-        /// Undoes Setup and clears the boot helper's temp area. It is called on every exit path,
-        /// including after an exception, so it must not depend on how far creation got.
+        /// Undoes Setup and clears the boot helper's temp area, unless keepTemp is set. It is called
+        /// on every exit path, including after an exception, so it must not depend on how far
+        /// creation got.
         /// </summary>
-        private void Cleanup()
+        private void Cleanup(bool keepTemp = false)
         {
             string path = DB.SetupPath + @"\" + corefilename;
             if (System.IO.File.Exists(path))
@@ -99,7 +100,8 @@ namespace CyviVia.Provisioning.Business
                 System.IO.File.Delete(path);
             }
 
-            _BootHelper.CleanupTemp();  //cleanup bootmedia helper temp.
+            if (!keepTemp)
+                _BootHelper.CleanupTemp();  //cleanup bootmedia helper temp.
         }
 
         #endregion Internal
@@ -261,21 +263,25 @@ namespace CyviVia.Provisioning.Business
                 OverallProgress(90);
 
                 // On failure the boot files stay in the helper's temp directory, which is named in
-                // the log. That directory is then cleared by the cleanup step below.
+                // the log. The cleanup steps below then keep that directory, so that the files can
+                // be copied by hand.
+                bool bKeepTemp = false;
                 if (!_BootHelper.CopyFilesToUsb(driveLetter))
                 {
                     retvalue = CreationResult.PartialSuccess;
+                    bKeepTemp = true;
                     _log.Log(PRollingLog.logLevel.ERROR, "Could not copy files to USB.  Media will be missing boot files.  Please manually copy from the temp location: {0} ", _BootHelper.TempDir);
                 }
 
                 ResetCurrentProgress();
                 CurrentOperation(L10n.GetString("CreateMedia.Cleanup"));
                 OverallProgress(95);
-                _BootHelper.CleanupTemp();
+                if (!bKeepTemp)
+                    _BootHelper.CleanupTemp();
                 ResetCurrentProgress();
                 OverallProgress(100);
                 CurrentOperation("");
-                Cleanup();
+                Cleanup(bKeepTemp);
             }
             catch (Exception e)
             {

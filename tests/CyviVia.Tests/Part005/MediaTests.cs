@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CyviVia.ManagementSuite.Database;
 using CyviVia.Provisioning.Business;
 using CyviVia.Provisioning.Business.PEImageConfig;
@@ -31,6 +32,29 @@ namespace CyviVia.Tests.Part005
             Assert.True(File.Exists(Path.Combine(usb, "bootmgr.marker")));
             string task = File.ReadAllText(usb + "\\offline_task.xml");
             Assert.Contains("setup.exe", task);
+            Directory.Delete(usb, true);
+            File.Delete(usb + "\\offline_task.xml");
+        }
+
+        [Fact]
+        public void BootFilesThatCanNotBeCopiedToTheDriveAreKeptForACopyByHand()
+        {
+            string boot = Path.Combine(BootMediaHelper.SourceDir, "boot");
+            Directory.CreateDirectory(boot);
+            Directory.CreateDirectory(Path.Combine(boot, "efi"));
+            File.WriteAllText(Path.Combine(boot, "efi", "bootx64.efi"), "loader");
+            int templateId = NewTemplate("Unbootable");
+            string usb = Path.Combine(Path.GetTempPath(), "usb-" + Guid.NewGuid().ToString("N"));
+            // A file where the loader's folder goes keeps the boot files from being copied to the drive.
+            Directory.CreateDirectory(usb);
+            File.WriteAllText(Path.Combine(usb, "efi"), "");
+            string[] before = Directory.GetDirectories(Path.GetTempPath(), "BootMedia-*");
+
+            Assert.Equal(POfflineProvision.CreationResult.PartialSuccess, new POfflineProvision().CreateUsb(usb, new PTemplate(templateId)));
+            // The temp folder the log names still holds the boot files.
+            string kept = Directory.GetDirectories(Path.GetTempPath(), "BootMedia-*").Except(before).Single();
+            Assert.True(File.Exists(Path.Combine(kept, "media", "efi", "bootx64.efi")));
+            Directory.Delete(kept, true);
             Directory.Delete(usb, true);
             File.Delete(usb + "\\offline_task.xml");
         }
