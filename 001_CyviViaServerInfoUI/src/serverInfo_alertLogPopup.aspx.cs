@@ -76,11 +76,11 @@ namespace CyviVia.ServerInfo.UI
 
                     process.StartInfo.Arguments = sAlertRenderArguments.ToString();
                     process.Start();
-                    // Output is read only after the process exits.
-                    process.WaitForExit();
-
+                    // Output is read to its end before waiting for the exit, so a render larger
+                    // than the pipe holds does not block the process.
                     StreamReader renderReader = new StreamReader(process.StandardOutput.BaseStream, System.Text.Encoding.UTF8, false, 1024);
                     this.m_sAlertDescription = renderReader.ReadToEnd();
+                    process.WaitForExit();
                 }
             }
         }

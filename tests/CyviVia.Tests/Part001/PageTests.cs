@@ -132,6 +132,29 @@ namespace CyviVia.Tests.Part001
         }
 
         [Fact]
+        public void AlertDetailsShowARenderLargerThanThePipeHolds()
+        {
+            int alert;
+            using (var db = CyviViaDatabase.NewOpen(_console.ConnectionString))
+                alert = db.ExecuteInsert("AlertLog", new[] { "AlertId", "GMTTime", "State", "EffectiveState", "Instance", "Purge", "Computer_Idn" },
+                    "internal.test.alert", System.DateTime.Now, 3, 3, "disk9", 0, _console.Device);
+            // The renderer in the install folder (LdmainPath) writes 100 KB of text.
+            string render = System.IO.Path.Combine(ConsoleFixture.Root, ".run", "web-test", "ldmain", "alertrender.exe");
+            System.IO.File.WriteAllText(render, "#!/bin/sh\nhead -c 100000 /dev/zero | tr '\\000' x\necho ' end of the render'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + render).WaitForExit();
+            try
+            {
+                string html = _console.NewBrowser().Get("serverInfo_alertLogPopup.aspx?cidn=" + _console.Device + "&m=web1&id=" + alert
+                    + "&aid=internal.test.alert&name=Test+alert&instance=disk9");
+                Assert.Contains("x end of the render", html);
+            }
+            finally
+            {
+                System.IO.File.Delete(render);
+            }
+        }
+
+        [Fact]
         public void TitlesRefreshFormPostsBackToTheWholeUrl()
         {
             // A query as a client may send it, a markup character unescaped.
