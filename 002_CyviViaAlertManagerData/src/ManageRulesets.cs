@@ -846,7 +846,7 @@ namespace CyviVia.AlertManager.Data
 				string strSortOrd = sortOrd.Equals("DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
 
 				string strRevSortOrd = string.Empty;
-				if (sortOrd.Equals("DESC"))
+				if (strSortOrd.Equals("DESC"))
 				{
 					strRevSortOrd = "ASC";
 				}

@@ -216,6 +216,9 @@ namespace CyviVia.Tests.Part003
                 .Rows.Cast<DataRow>().Where(r => r["HostName"].ToString() == host).Select(r => r["ENU"].ToString()).ToArray();
             Assert.Equal(new[] { "Disk full", "Fan stopped", "Fan stopped", "Fan stopped" }, byName(host, "ASC"));
             Assert.Equal(new[] { "Fan stopped", "Fan stopped", "Fan stopped", "Disk full" }, byName("", "DESC"));
+            // The order is read in either case: a page sorted "desc" holds the rows "DESC" gives.
+            Func<string, int> firstOnPage = order => Convert.ToInt32(RSMgr.RS.getAlertLogInfo("HostName", host, "GMTTime", order, 1, 2, ref total).Rows[0]["AlertLog_Idn"]);
+            Assert.Equal(firstOnPage("DESC"), firstOnPage("desc"));
             Assert.Single(RSMgr.RS.getAlertParams((ulong)fan1Alert, ref total).Rows);
 
             File.Delete(Path.Combine(RulesFolder("alert"), "alert.del"));
