@@ -483,10 +483,11 @@ namespace CyviVia.AlertManager.Data
 					//Update the AlertRule table
 					db.ExecuteUpdate(RulesTableName, RuleColumns(), RuleValues(hash), ruleId);
 
-					//Update the AlertActions table
+					//Update the rule's own row of the AlertActions table
+					hash["RulesId"] = ruleId;
 					string[] columns = {"AlertRules_Idn", "AlertHandlerConfigs_Idn", "AlertActionFilters_Idn"};
 					object[] values = {hash["RulesId"], hash["HandlerConfigId"], hash["DefaultAlertFilterId"]};
-					db.ExecuteUpdate("AlertActions", columns, values, 2);		
+					db.ExecuteUpdate("AlertActions", columns, values, ruleId, "AlertRules_Idn");		
 				}
 				return true;
 			}

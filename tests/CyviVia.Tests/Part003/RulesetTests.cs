@@ -123,9 +123,17 @@ namespace CyviVia.Tests.Part003
             Assert.Equal(new[] { 2, 4 }, got.AlertStates.Take(2).ToArray());
             Assert.True(got.healthContributor);
 
+            // Another ruleset's rule; its action row stays as it is when this rule is updated.
+            RSMgr.RS.RulesetName = Db.Unique("other");
+            Assert.True(RSMgr.RS.AddRuleset());
+            Assert.True(new AlertRules(dict) { RulesetsId = RSMgr.RS.RulesetId, RuleId = alertId, HandlerConfigsId = config, HandlersId = handler, States = "4" }.AddRule());
+            Func<string> actions = () => string.Join(";", Db.Query("SELECT AlertActions_Idn, AlertRules_Idn FROM AlertActions ORDER BY AlertActions_Idn").Rows.Cast<DataRow>().Select(r => r[0] + "=" + r[1]));
+            string actionsBefore = actions();
+
             got.States = "3";
             got.healthContributor = false;
             Assert.True(got.Update());
+            Assert.Equal(actionsBefore, actions());
             AlertRules updated = (AlertRules)RSMgr.RSRULES.GetRulesetRule(got.Id);
             Assert.Equal(3, updated.State);
             Assert.False(updated.healthContributor);
