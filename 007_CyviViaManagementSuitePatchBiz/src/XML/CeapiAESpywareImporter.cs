@@ -202,8 +202,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.XML
 					}
 					if (version._majorVersion > majorVersion)
 					{
+						// The current entry is read again into the cleared list.
 						version.FileNames.Clear();
-						nav.MoveToPrevious();
 						majorVersion = version._majorVersion;
 					}
 					else

@@ -58,6 +58,16 @@ namespace CyviVia.Tests.Part007
             Assert.Contains("core.1.0.aawdef", import.Message);
             Assert.False(File.Exists(Path.Combine(spyware, "core.1.0.aawdef")));
             Assert.Null(Vulnerability.Find("Adware.Altered", "INTL"));
+
+            // A newer core version listed after the older one is the content fetched (no hashes to check here).
+            if (Directory.Exists(spyware))
+                Directory.Delete(spyware, true);
+            File.WriteAllText(Path.Combine(server, "core.2.0.aawdef"), threats.Replace("Keylogger.StandIn", "Keylogger.Newer"));
+            File.WriteAllText(Path.Combine(server, "ceapi.dat"), "<CEAPI><Definitions><File CoreVersion=\"1\" UpdateVersion=\"0\" URI=\"core.1.0.aawdef\" />" +
+                "<File CoreVersion=\"2\" UpdateVersion=\"0\" URI=\"core.2.0.aawdef\" /></Definitions></CEAPI>");
+            import = new ImportSpyware(Vulnerability.Statuses.Enabled, server + "/", "Spyware");
+            Assert.True(import.Go(), import.Message);
+            Assert.NotNull(Vulnerability.Find("Keylogger.Newer", "INTL"));
         }
     }
 }
