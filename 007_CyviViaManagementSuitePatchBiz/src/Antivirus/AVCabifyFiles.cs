@@ -110,7 +110,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
 		public bool Go(string srcPath)
 		{
 
-            return Go(srcPath, false, string.Empty);
+            // The folder's cab goes beside it, named after it, so it is not packed into itself.
+            return Go(srcPath, false, srcPath.TrimEnd('\\', '/') + ".cab");
 
 		}
 
@@ -123,9 +124,8 @@ namespace CyviVia.ManagementSuite.PatchBiz.Antivirus
                 return false;
             }
 
-			// With an empty cabPath, as in the one-argument Go, GetDirectoryName returns null and
-			// Directory.Exists(null) is false. CreateDirectory(null) then throws outside the try
-			// block.
+			// With an empty cabPath GetDirectoryName returns null and Directory.Exists(null) is
+			// false. CreateDirectory(null) then throws outside the try block.
 			string cabFile = Path.GetFileName(cabPath);
 			string cabDir = Path.GetDirectoryName(cabPath);
 

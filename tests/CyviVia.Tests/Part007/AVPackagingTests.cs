@@ -25,6 +25,9 @@ namespace CyviVia.Tests.Part007
             Assert.Contains("main signatures", text);
             // Unchanged definitions leave the cabinet as it is.
             Assert.True(new AVCabifyFiles().IsCabUpToDate(cab, bases));
+            // Given the folder alone, its cabinet is made beside it, named after it.
+            Assert.True(new AVCabifyFiles().Go(bases));
+            Assert.Contains("main signatures", Encoding.ASCII.GetString(File.ReadAllBytes(bases + ".cab")));
         }
     }
 }
