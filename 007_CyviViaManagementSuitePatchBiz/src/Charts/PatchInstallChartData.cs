@@ -56,8 +56,9 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
             }
 
             // The LEFT JOIN keeps computers that are in no scope. When a scope is chosen, the
-            // Scope_Idn term drops them again.
-            string sql = string.Format(@"SELECT COUNT(*) AS MissingCriticalPatches 
+            // Scope_Idn term drops them again. Without one, a computer in several scopes joins
+            // once per scope, so each row is counted once.
+            string sql = string.Format(@"SELECT COUNT(DISTINCT cv.ComputerVulnerability_Idn) AS MissingCriticalPatches 
                              FROM 
                                 ComputerVulnerability cv LEFT OUTER JOIN ScopeComputer sc ON cv.Computer_Idn=sc.Computer_Idn, 
                                 Vulnerability v {0} 
@@ -75,7 +76,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
             if (((Database.Database)DBCache.db).IsOracle)
                 sql = sql.Replace("(nolock)", "");
 
-            // COUNT(*) always returns exactly one row, even when nothing matches, so callers may
+            // COUNT always returns exactly one row, even when nothing matches, so callers may
             // read Rows[0].
             DataTable returnValue = ((Database.Database)DBCache.db).ExecuteDataTable(sql);
 
@@ -104,7 +105,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
                 vulnFilter += " AND (CVResults.Platform_Idn = Platform.Platform_Idn OR CVResults.Platform_Idn is null) AND CVResults.Computer_Idn = cv.Computer_Idn";
             }
 
-            string sql = string.Format(@"SELECT COUNT(*) AS MissingOtherPatches 
+            string sql = string.Format(@"SELECT COUNT(DISTINCT cv.ComputerVulnerability_Idn) AS MissingOtherPatches 
                              FROM 
                                 ComputerVulnerability cv LEFT OUTER JOIN ScopeComputer sc ON cv.Computer_Idn=sc.Computer_Idn, 
                                 Vulnerability v {0} 
@@ -149,7 +150,7 @@ namespace CyviVia.ManagementSuite.PatchBiz.Charts
                 vulnFilter += " AND (CVResults.Platform_Idn = Platform.Platform_Idn OR CVResults.Platform_Idn is null) AND CVResults.Computer_Idn = cv.Computer_Idn";
             }
 
-            string sql = string.Format(@"SELECT COUNT(*) AS InstalledPatches 
+            string sql = string.Format(@"SELECT COUNT(DISTINCT cv.ComputerVulnerability_Idn) AS InstalledPatches 
                              FROM 
                                 ComputerVulnerability cv LEFT OUTER JOIN ScopeComputer sc ON cv.Computer_Idn=sc.Computer_Idn, 
                                 Vulnerability v {0} 

@@ -30,10 +30,13 @@ namespace CyviVia.Tests.Part007
             DataTable chart = PatchTrendCompCountsChartData.GetInfoAsTable_OnlyShowSpecificDaysBack(0, VulnerabilityType.Vulnerability, 30);
             Assert.Equal("Today", chart.Rows.Cast<DataRow>().Last()["XAxis"]);
             Assert.True(chart.Columns.Contains("Not scanned (critical)"));
-            // The installed / missing chart counts a detection among the missing.
+            // The installed / missing chart counts a detection among the missing, once for a device in two scopes.
+            DBCache.db.ExecuteInsertP("ScopeComputer", new[] { "Scope_Idn", "Computer_Idn" }, 5, computer);
+            DBCache.db.ExecuteInsertP("ScopeComputer", new[] { "Scope_Idn", "Computer_Idn" }, 6, computer);
+            Func<int> missing = () => PatchInstallChartData.GetPatchInstallChartTable(VulnerabilityType.Vulnerability, null, 0).Rows.Cast<DataRow>().Skip(1).Sum(r => (int)r["ItemValue"]);
+            int before = missing();
             DBCache.db.ExecuteInsertP("ComputerVulnerability", new[] { "Computer_Idn", "Vul_ID", "Detected" }, computer, vulId, 1);
-            DataTable install = PatchInstallChartData.GetPatchInstallChartTable(VulnerabilityType.Vulnerability, null, 0);
-            Assert.True((int)install.Rows[1]["ItemValue"] + (int)install.Rows[2]["ItemValue"] >= 1);
+            Assert.Equal(before + 1, missing());
             // Its drill-down to the devices the definition was detected on: a saved query, run.
             var drillDown = new NameValueList();
             drillDown.AddSetting("vulnerabilityIdn", v.ID);
