@@ -280,7 +280,11 @@ namespace CyviVia.ManagementSuite.PatchBiz.CrowdStrike
                     device.SWLastScanDate = !row.IsNull("SWLastScanDate") ? Convert.ToDateTime(row["SWLastScanDate"]) : (DateTime?)null;
                     device.SerialNumber = Convert.ToString(row["SerialNumber"]);
 
-                    devices.Add(device);
+                    // A computer has a row per network address; it is listed once.
+                    if (!devices.Any(x => x.ComputerIdn == device.ComputerIdn))
+                    {
+                        devices.Add(device);
+                    }
                 }
             }
             catch (Exception ex)

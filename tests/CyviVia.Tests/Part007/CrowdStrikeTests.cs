@@ -48,6 +48,11 @@ namespace CyviVia.Tests.Part007
                 int computer = Content.NewComputer();
                 db.ExecuteInsertP("CompSystem", new[] { "Computer_Idn", "SerialNum" }, computer, serial);
                 db.ExecuteInsertP("ProductInstance", new[] { "Computer_Idn", "Title", "Version" }, computer, "CrowdStrike Sensor Platform", "7.10.17");
+                // A managed computer without the sensor, with two network addresses.
+                int twoNics = Content.NewComputer();
+                foreach (string address in new[] { "10.0.1.1", "10.0.2.1" })
+                    db.ExecuteInsertP("TCP", new[] { "Computer_Idn", "Address", "NetworkSoftware_Idn" }, twoNics, address,
+                        db.ExecuteInsertP("NetworkSoftware", new[] { "Computer_Idn" }, twoNics));
 
                 var devices = CrowdStrikeDevice.GetCrowdStrikeDevices("");
                 CrowdStrikeDevice merged = devices.Single(d => d.ComputerIdn == computer);
@@ -57,6 +62,7 @@ namespace CyviVia.Tests.Part007
                 CrowdStrikeDevice serviceOnly = devices.Single(d => d.DeviceName == onlyThere);
                 Assert.Equal(CrowdStrikeDevice.DeviceStatusEnum.ActionNeeded, serviceOnly.DeviceStatus);
                 Assert.Null(serviceOnly.ComputerIdn);
+                Assert.False(Assert.Single(devices, d => d.ComputerIdn == twoNics).HasCrowdStrikeAgentInstalled);
             }
             finally
             {
