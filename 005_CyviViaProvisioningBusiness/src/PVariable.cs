@@ -725,8 +725,10 @@ namespace CyviVia.Provisioning.Business
 					}
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				err = new PError("L10n.Provisioning.Error.DatabaseError", null, PBL.DEBUGLOC + e.Message, err);
+				bWorked = false;
 			}
 
 			return bWorked;

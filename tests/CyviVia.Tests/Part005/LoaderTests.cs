@@ -43,6 +43,18 @@ namespace CyviVia.Tests.Part005
             Assert.True(PVariable.Read(PVariable.Source_Type.ConsoleUser, (int)UserEnum.Admin, name, out value, out id, ref err), Msg(err));
             Assert.Equal("core2.example", value);
             Assert.False(Load("<nothing />"));
+            // A listing that the database refuses fails, instead of giving no variables.
+            ArrayList variables;
+            OleDbHelper.BeginTransaction();
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => OleDbHelper.ExecuteScalar("SELECT 1/0"));
+                Assert.False(PVariable.ReadAll(PVariable.Source_Type.ConsoleUser, (int)UserEnum.Admin, out variables, ref err));
+            }
+            finally
+            {
+                OleDbHelper.RollbackTransaction();
+            }
         }
 
         [Fact]
