@@ -19,7 +19,8 @@ namespace CyviVia.Provisioning.Business
 			List<BareMetalServer> bmsList = new List<BareMetalServer>();
 			bmsList.Add(bms);
 
-			IBareMetalServerScanner bs = getInstance();
+			IBareMetalServerScanner2 bs = getInstance();
+			bs.SetCoreInfo(CyviVia.ManagementSuite.Database.DBCache.db.CoreName, System.Environment.UserName);
 			return bs.CreateScanFiles(bmsList);
 		}
 	}

@@ -74,9 +74,7 @@ namespace CyviVia.Tests.Part005
             // scan file, and the inventory scanner on this core's own ldlogon share merges it.
             string mac = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).First(a => a.Length == 12 && a != "000000000000");
             BareMetalServer self = BareMetalServer.ServerListFromCsv(Environment.MachineName + ";" + mac, ServerIdentifierType.MACAddress, out err).Single();
-            IBareMetalServerScanner2 core = BareMetalServerScannerFactory.getInstance();
-            core.SetCoreInfo(Environment.MachineName, "admin");
-            Assert.Equal(ScannerRet.Success, core.CreateScanFiles(new List<BareMetalServer> { self }));
+            Assert.Equal(ScannerRet.Success, BareMetalServerScannerFactory.ScanOneMachine(self));
             Assert.False(File.Exists(Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Environment.MachineName), "scn")));
             // The core now lists it: found by its MAC address, a bare-metal device of this name.
             MACHINE_DATA listed;
