@@ -464,8 +464,8 @@ namespace CyviVia.Provisioning.Business
 
 
     /// <summary>
-    /// Returns 1 both when the file is missing and when it read some content, and 0 for an empty
-    /// file. Reading sets the type from the extension, so the data is not re-detected.
+    /// Returns 1 when it read some content, and 0 when the file is missing or empty.
+    /// Reading sets the type from the extension, so the data is not re-detected.
     /// </summary>
     public int readScript( string filename )
     {
@@ -473,7 +473,7 @@ namespace CyviVia.Provisioning.Business
         if(! File.Exists(filename) )
         {
             Console.WriteLine("{0} could not be found.",filename);  
-            return 1;
+            return ret;
         }
         m_scriptType = getFileType(filename);
         using( FileStream file       = new FileStream(filename, FileMode.Open) )

@@ -147,6 +147,7 @@ namespace CyviVia.Tests.Part005
         public void AutoYastProfileWithAStaticAddressGetsItAndKeepsItsRoutes()
         {
             var script = new InstallScript();
+            Assert.Equal(0, script.readScript(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".yst")));
             script.data("<!DOCTYPE profile SYSTEM \"profile.dtd\">\n<profile><networking>"
                 + "<interfaces><interface><bootproto>static</bootproto><device>eth0</device></interface></interfaces>"
                 + "<routing><routes><route><destination>10.0.0.0</destination><gateway>10.1.1.1</gateway></route></routes></routing>"
