@@ -166,7 +166,7 @@ namespace CyviVia.ManagementSuite.Data
         }
 
         /// <summary>
-        /// Convert a base64 encoded string into an image, and resize it to specified width/height
+        /// Convert a base64 encoded string into an image, and resize it to fit within specified width/height
         /// image will not be resized larger than it's orignial size.
         /// </summary>
         /// <param name="source">base64 encoded image</param>
@@ -182,7 +182,7 @@ namespace CyviVia.ManagementSuite.Data
                 // don't make the image bigger, only smaller
                 if (img.Width <= width && img.Height <= height) return img;
 
-                return ResizeImage(img, width, height);
+                return ResizeImageAndPreserveAspectRatio(img, width, height);
             }
             catch (Exception)
             {
@@ -192,7 +192,7 @@ namespace CyviVia.ManagementSuite.Data
         }
 
         /// <summary>
-        /// Convert a base64 encoded string into an image, and resize it to specified width/height
+        /// Convert a base64 encoded string into an image, and resize it to fit within specified width/height
         /// image will not be resized larger than it's orignial size.
         /// </summary>
         /// <param name="source">base64 encoded image</param>

@@ -305,7 +305,7 @@ namespace CyviVia.Tests.Part004
             {
                 string source = DataCompression.ImageToCompressedBase64String(picture);
                 using (Image thumb = DataCompression.ImageFromCompressedBase64String(ImageTools.GenerateThumbnailImageToSource(source, 50, 40)))
-                    Assert.Equal(new Size(50, 40), thumb.Size);
+                    Assert.Equal(new Size(50, 25), thumb.Size);
                 using (Image same = ImageTools.GenerateThumbnailImage(source, 400, 400))
                     Assert.Equal(new Size(200, 100), same.Size);
             }
