@@ -303,12 +303,12 @@ namespace CyviVia.ServerInfo.UI
 		
 		if (RefreshTimeout > 0)
 		{
-			if (Request.RawUrl.IndexOf("?") > 0)
+			if (page.IndexOf("?") > 0)
 				tmpRefresh = page + "&amp;" + qs;
 			else
 				tmpRefresh = page + "?" + qs;
 
-			ret = "<meta http-equiv=\"refresh\" content=" + RefreshTimeout.ToString() +
+			ret = "<meta http-equiv=\"refresh\" content=\"" + RefreshTimeout.ToString() +
 				 "; url=" + tmpRefresh + "\">";
 
 			debugMessage("pageRefresh() refreshing: " + tmpRefresh);
